@@ -1,0 +1,38 @@
+using Calteto.UI.Tools;
+
+namespace DorriRio.Bids
+{
+    public class BidItemColumnSelector : ColumnCollectionSelector
+    {
+        public EditColumnCollection Parts { get; set; } = EmptyColumnCollection.Empty;
+        
+        public EditColumnCollection Groups { get; set; } = EmptyColumnCollection.Empty;
+        
+        public EditColumnCollection Prices { get; set; } = EmptyColumnCollection.Empty;
+        
+        public EditColumnCollection Bids { get; set; } = EmptyColumnCollection.Empty;
+        
+        public EditColumnCollection Nest { get; set; } = EmptyColumnCollection.Empty;
+
+        public EditColumnCollection Link { get; set; } = EmptyColumnCollection.Empty;
+
+        /// <summary>
+        /// First matching case wins, so a value implementing several of these interfaces gets the
+        /// earlier case's columns. Unknown values and unset properties give
+        /// EmptyColumnCollection.Empty.
+        /// </summary>
+        public override EditColumnCollection SelectColumns(object value)
+        {
+            return value switch
+            {
+                Cards.Documents.IBidPart => Parts,
+                Cards.Documents.IBidGroup => Groups,
+                Cards.Documents.IBidPrice => Prices,
+                Cards.Documents.IBid => Bids,
+                Cards.Documents.IBidNest => Nest,
+                Cards.Documents.IBidItemLink => Link,
+                _ => EmptyColumnCollection.Empty,
+            };
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace DorriRio.Bids
+{
+    class BidItemSelector
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+using DorriRio.Printing;
+
+namespace DorriRio;
+
+public partial class CompanyView : UserControl
+{
+    public CompanyView()
+    {
+        InitializeComponent();
+        // The shared rates editor is relabelled because here it edits the company defaults.
+        ratesView.txtRatesName.Text = "Default Company Rates";
+    }
+}

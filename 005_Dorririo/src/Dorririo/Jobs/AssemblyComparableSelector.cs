@@ -1,0 +1,10 @@
+using Calteto.UI.Tools;
+
+namespace DorriRio.Jobs;
+
+/// <summary>
+/// Adds nothing to ComparableSelector; exists only as a separate type for assemblies.
+/// </summary>
+public class AssemblyComparableSelector : ComparableSelector
+{
+}

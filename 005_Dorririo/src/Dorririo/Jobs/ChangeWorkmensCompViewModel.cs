@@ -1,0 +1,8 @@
+namespace DorriRio.Jobs;
+
+/// <summary>
+/// Has no state and no members.
+/// </summary>
+public class ChangeWorkmensCompViewModel() {
+				
+}

@@ -1,0 +1,38 @@
+using System.Reactive.Linq;
+using Cards.Documents;
+using DynamicData;
+using DorriRio.Tasks;
+using Calteto.Repository;
+
+namespace DorriRio.Jobs.ViewModels;
+
+public static class DynamicTakeoffExtensions
+{
+    public static DocumentSet<IDynamicTakeoff> GetTakeoff(this IDynamicTakeoff doc)
+    {
+        // Only view models exposing their job item as IDynamicVMBase<IJobItem> get children;
+        // others get an empty set.
+        if (doc is IDynamicVMBase<IJobItem> vm)
+        {
+            return vm.Document.GetTakeoff(doc.Repository);
+        }
+        else
+        {
+            return DocumentSet<IDynamicTakeoff>.Empty();
+        }
+    }
+
+    /// <summary>
+    /// Each level maps to the next: job to extras, extra to drawings, drawing to assemblies,
+    /// assembly to parts. Anything else, parts included, yields an empty set.
+    /// </summary>
+    public static DocumentSet<IDynamicTakeoff> GetTakeoff(this IJobItem doc, IRepository rep) =>
+        doc switch
+        {
+            job j => rep.DocumentSet(j.TakeoffChildren<jobExtra>().Transform<IDynamicTakeoff, IJobItem, string>(d => new JobExtraVM((jobExtra)d, rep))),
+            jobExtra je => rep.DocumentSet(je.TakeoffChildren<drawing>().Transform<IDynamicTakeoff, IJobItem, string>(d => new DrawingVM((drawing)d, rep))),
+            drawing dr => rep.DocumentSet(dr.TakeoffChildren<assembly>().Transform<IDynamicTakeoff, IJobItem, string>(a => new AssemblyVM((assembly)a, rep))),
+            assembly ass => rep.DocumentSet(ass.TakeoffChildren<part>().Transform<IDynamicTakeoff, IJobItem, string>(p => new PartVM((part)p, rep))),
+            _ => DocumentSet<IDynamicTakeoff>.Empty(),
+        };
+}

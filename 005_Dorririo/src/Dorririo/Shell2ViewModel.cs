@@ -1,0 +1,18 @@
+namespace DorriRio;
+
+/// <summary>
+/// SetupMainFont does nothing here.
+/// </summary>
+public class Shell2ViewModel : IShell
+{
+
+   public void SetupMainFont()
+    {
+       
+    }
+    }
+
+internal interface IShell
+{
+    void SetupMainFont();
+}

@@ -1,0 +1,13 @@
+using System.Text.Json.Serialization;
+
+namespace Dorririo;
+
+/// <summary>
+/// AlreadyRunning and LockHeld mean the check did not run to completion.
+/// </summary>
+public enum UpdateCheckOutcome { Finished, AlreadyRunning, LockHeld }
+
+public enum PendingUpdateAction { None, Apply, Replace, KeepAsDeltaBase }
+
+// Serialized by member name elsewhere; never reorder or rename a member.
+public enum SkippedUpdateAction { Download, Ask, Skip }

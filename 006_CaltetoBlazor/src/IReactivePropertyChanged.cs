@@ -1,0 +1,12 @@
+using System;
+
+namespace Calteto.Blazor
+{
+    public interface IReactivePropertyChanged
+    {
+        /// <summary>
+        /// Each event carries a (sender, property name) pair.
+        /// </summary>
+        IObservable<(object, string)> PropertyChanged { get; }
+    }
+}

@@ -1,0 +1,16 @@
+global using System;
+global using System.Collections;
+global using System.Collections.Generic;
+global using System.Diagnostics;
+global using System.Globalization;
+global using System.Linq;
+global using System.Threading.Tasks;
+global using Microsoft.AspNetCore.Components;
+global using Microsoft.AspNetCore.Components.Web;
+global using Microsoft.AspNetCore.Components.Web.Virtualization;
+global using Microsoft.JSInterop;
+global using static Microsoft.AspNetCore.Components.Web.RenderMode;
+global using static Microsoft.AspNetCore.Components.Routing.Router;
+global using MudBlazor;
+global using Calteto.Repository;
+global using Calteto.Tools;

@@ -1,0 +1,6 @@
+namespace Dorririo.UI.ViewModels;
+
+public interface INestingSandboxSession
+{
+    void Attach(NestingSandboxViewModel viewModel);
+}

@@ -1,0 +1,6 @@
+namespace Dorririo.UI.ViewModels;
+
+public interface IProspectEditorSession
+{
+	void Attach(ProspectEditorViewModelBase viewModel);
+}

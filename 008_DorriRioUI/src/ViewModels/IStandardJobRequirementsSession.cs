@@ -1,0 +1,6 @@
+namespace Dorririo.UI.ViewModels;
+
+public interface IStandardJobRequirementsSession
+{
+    void Attach(StandardJobRequirementsViewModel viewModel);
+}

@@ -1,0 +1,6 @@
+namespace Dorririo.UI.ViewModels;
+
+public interface ITimeCardsSession
+{
+	void Attach(TimeCardViewModel viewModel);
+}

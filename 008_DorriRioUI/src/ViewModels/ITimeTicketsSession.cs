@@ -1,0 +1,6 @@
+namespace Dorririo.UI.ViewModels;
+
+public interface ITimeTicketsSession
+{
+	void Attach(TimeTicketsViewModel viewModel);
+}

@@ -1,0 +1,6 @@
+namespace Dorririo.UI.ViewModels;
+
+public interface IUsersSession
+{
+	void Attach(UserManagerViewModel viewModel);
+}

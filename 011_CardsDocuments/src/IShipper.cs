@@ -1,0 +1,23 @@
+using Cards.Documents.Attributes;
+using Calteto.Tools;
+using Calteto.Repository;
+using System.Collections.Concurrent;
+using AutoProps;
+namespace Cards.Documents
+{
+    /// <summary>
+    /// Shipper built on the shared item-order base; it can be glued to other documents and be a
+    /// glue target.
+    /// </summary>
+    public interface IShipper : IItemOrderBase<IShipperItem>, IGlueable, IGlueTarget
+    {
+        businessLink customer { get; set; }
+        string DisplayDescription { get; }
+        bool FOB { get; set; }
+        string FOBString { get; }
+        /// <summary>
+        /// A method rather than a property, so it may do work on each call.
+        /// </summary>
+        BusinessType BusinessType();
+    }
+}
