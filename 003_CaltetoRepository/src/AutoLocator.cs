@@ -7,6 +7,8 @@ using Autofac;
 using Calteto.Tools;
 using System.Reflection;
 using System.ComponentModel;
+using IContainer = Autofac.IContainer;
+using Module = Autofac.Module;
 
 
 namespace Calteto.Repository

@@ -9,7 +9,7 @@ using System.Text.Json.Serialization;
 namespace Calteto.Repository;
 
 /// <summary>Cross-repository cache-entry lifetime: an entry is evicted only once no open lease holds it.</summary>
-public interface ICacheLeases
+public partial interface ICacheLeases
 {
 	/// <summary>Opens a lease; dispose it to release.</summary>
 	CacheLease Open(string owner);

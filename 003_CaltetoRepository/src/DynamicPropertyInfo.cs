@@ -21,6 +21,8 @@ namespace Calteto.Repository
 
         public string Name => name;
 
+        public bool IsPublic => true;
+
         /// <summary>
         /// This is the runtime type of the type-info object, not the type of the view model.
         /// </summary>

@@ -138,7 +138,7 @@ public static class JsonDocumentExtensions
     /// Uses the shared document options when they are set, so serialized documents match what
     /// Deserialize expects.
     /// </summary>
-    public static JsonDocument FromObject(object cobj)
+    public static JsonDocument FromObject(this object cobj)
     {
         if (GenericsService.DocumentJsonOptions != null)
             return

@@ -9,7 +9,6 @@ using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using Calteto.Data;
 using Calteto.Documents;
-using Calteto.FileService;
 using Calteto.Services;
 
 namespace Calteto.Repository
