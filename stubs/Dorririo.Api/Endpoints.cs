@@ -76,6 +76,8 @@ static class Endpoints
         {
             var c = ctx.Caller();
             var doc = Skeleton("WorkScope", c);
+            var highest = store.OfType(c.CompanyId, "WorkScope").Select(w => DocQuery.Num(w["Number"]) ?? 0).DefaultIfEmpty(0).Max();
+            doc["Number"] = (highest + 1).ToString(CultureInfo.InvariantCulture);
             doc["CreatedBy"] = new JsonObject { ["Id"] = c.UserId, ["Email"] = c.Email, ["DisplayName"] = c.DisplayName };
             return ApiServer.Json(doc);
         });
@@ -104,7 +106,7 @@ static class Endpoints
         {
             var p = await ctx.Body();
             var id = S(p, "DocId");
-            var types = (p?["TypeFilter"] as JsonArray)?.Select(t => t?.GetValue<string>()).ToHashSet() is { Count: > 0 } f ? f : BidTree.ToHashSet<string?>();
+            var types = (p?["TypeFilter"] as JsonArray)?.Select(DocQuery.Text).ToHashSet() is { Count: > 0 } f ? f : BidTree.ToHashSet<string?>();
             var since = DocQuery.Date(p?["TimeStamp"])?.ToUnixTimeSeconds();
             var rows = store.All(Company(ctx))
                 .Where(d => S(d, "id") == id || S(d, "bidId") == id)
@@ -118,7 +120,7 @@ static class Endpoints
         {
             var p = await ctx.Body();
             var id = S(p, "DocId");
-            var types = (p?["TypeFilter"] as JsonArray)?.Select(t => t?.GetValue<string>()).ToHashSet() is { Count: > 0 } f ? f : BidChildren.ToHashSet<string?>();
+            var types = (p?["TypeFilter"] as JsonArray)?.Select(DocQuery.Text).ToHashSet() is { Count: > 0 } f ? f : BidChildren.ToHashSet<string?>();
             var rows = store.All(Company(ctx)).Where(d => (S(d, "id") == id || S(d, "priceId") == id) && types.Contains(S(d, "docType")));
             return ApiServer.Json(Arr(rows));
         });
@@ -139,7 +141,7 @@ static class Endpoints
 
         api.MapPost("LoadBids", async (HttpContext ctx, DocumentStore store) =>
         {
-            var ids = (await ctx.Body())?["DocIds"]?.AsArray().Select(i => i?.GetValue<string>()).ToHashSet() ?? [];
+            var ids = (await ctx.Body())?["DocIds"]?.AsArray().Select(DocQuery.Text).ToHashSet() ?? [];
             return ApiServer.Json(Arr(store.OfType(Company(ctx), "bid").Where(b => ids.Contains(S(b, "id")))));
         });
 
@@ -166,7 +168,7 @@ static class Endpoints
         {
             var p = await ctx.Body();
             string jobId = S(p, "JobId"), jobNo = S(p, "JobNumber");
-            var numbers = (p?["BidNumbers"] as JsonArray)?.Select(n => n?.GetValue<string>()).ToHashSet() ?? [];
+            var numbers = (p?["BidNumbers"] as JsonArray)?.Select(DocQuery.Text).ToHashSet() ?? [];
             var rows = store.OfType(Company(ctx), "bid").Where(b =>
                 (jobId != "" && S(b, "jobId") == jobId) || (jobNo != "" && (S(b, "jobNumber") == jobNo || S(b, "altnumber") == jobNo)) || numbers.Contains(S(b, "number")));
             return ApiServer.Json(Arr(rows));
@@ -179,12 +181,13 @@ static class Endpoints
             var since = DocQuery.Date(p?["Timestamp"])?.ToUnixTimeSeconds();
             var rows = store.OfType(Company(ctx), "bid").Where(b =>
                 Has(b, "number", S(p, "Number")) && Has(b, "name", S(p, "Name"))
-                && (S(p, "Customer") == "" || Has(b, "customer.name", S(p, "Customer")) || Has(b, "customer.Nickname", S(p, "Customer")))
-                && (S(p, "Estimator") == "" || Has(b, "estimator.DisplayName", S(p, "Estimator")) || Has(b, "estimator", S(p, "Estimator")))
+                && (S(p, "Customer") == "" || Has(b, "customer.name", S(p, "Customer")) || Has(b, "customer.nickname", S(p, "Customer")))
+                && (S(p, "Estimator") == "" || Has(b, "estimator.DisplayName", S(p, "Estimator")) || Has(b, "estimator.Email", S(p, "Estimator")))
                 && (S(p, "Address") == "" || DocQuery.Path(b, "address")?.ToJsonString().Contains(S(p, "Address"), StringComparison.OrdinalIgnoreCase) == true)
-                && InRange(b, "date", p?["Date"]) && InRange(b, "receivedDate", p?["ReceivedDate"])
-                && (p?["Status"] is not JsonValue st || DocQuery.Compare(b["status"], st) == 0)
-                && (DocQuery.Num(p?["ActiveDays"]) is not { } days || DocQuery.Date(b["createdOn"]) >= DateTimeOffset.Now.AddDays(-(double)days))
+                && InRange(b, "date", p?["Date"]) && InRange(b, "Received", p?["ReceivedDate"])
+                && (p?["Status"] is not JsonValue st || DocQuery.Compare(b["Status"], st) == 0)
+                && (!Is(p, "Active") || (!Is(b, "Complete") && !Is(b, "Void")))
+                && (DocQuery.Num(p?["ActiveDays"]) is not { } days || DocQuery.Date(b["date"] ?? b["createdOn"]) >= DateTimeOffset.Now.AddDays(-(double)days))
                 && (since is null || (DocQuery.Num(b["_ts"]) ?? 0) >= since));
             return ApiServer.Json(Arr(rows));
         });
@@ -285,7 +288,7 @@ static class Endpoints
         {
             var p = await ctx.Body();
             var read = Is(p, "Read");
-            var ids = (p?["Ids"] as JsonArray)?.Select(i => i?.GetValue<string>()).ToHashSet() ?? [];
+            var ids = (p?["Ids"] as JsonArray)?.Select(DocQuery.Text).ToHashSet() ?? [];
             var saved = new JsonArray();
             foreach (var n in MyNotifications(ctx, store).Where(n => ids.Contains(S(n, "id"))))
             {
@@ -299,8 +302,8 @@ static class Endpoints
         api.MapPost("HomeSearch", async (HttpContext ctx, DocumentStore store) =>
         {
             var p = await ctx.Body();
-            var types = (p?["Types"] as JsonArray)?.Select(t => t?.GetValue<string>()).ToHashSet() ?? [];
-            var ids = (p?["SearchIds"] as JsonArray)?.Select(t => t?.GetValue<string>()).ToHashSet() ?? [];
+            var types = (p?["Types"] as JsonArray)?.Select(DocQuery.Text).ToHashSet() ?? [];
+            var ids = (p?["SearchIds"] as JsonArray)?.Select(DocQuery.Text).ToHashSet() ?? [];
             var words = S(p, "SearchText").Split(' ', StringSplitOptions.RemoveEmptyEntries);
             var rows = store.All(Company(ctx)).Where(d => types.Contains(S(d, "docType")));
             rows = ids.Count > 0 ? rows.Where(d => ids.Contains(S(d, "id")))
@@ -317,7 +320,7 @@ static class Endpoints
     }
 
     static IEnumerable<JsonObject> MyNotifications(HttpContext ctx, DocumentStore store)
-        => store.OfType(Company(ctx), "CardsNotification").Where(n => S(n, "NotifyUserId") == ctx.Caller().UserId || S(n, "Notify.Id") == ctx.Caller().UserId || DocumentStore.Str(n["Notify"], "Id") == ctx.Caller().UserId);
+        => store.OfType(Company(ctx), "CardsNotification").Where(n => S(n, "NotifyUserId") == ctx.Caller().UserId || DocumentStore.Str(n["Notify"], "Id") == ctx.Caller().UserId);
 
     /// <summary>The words a document is found by: its SearchWords when it keeps them, else all its text values.</summary>
     static string SearchText(JsonObject d)
@@ -498,7 +501,7 @@ static class Endpoints
                 decimal Sum(IEnumerable<JsonObject> ts, string dept) => ts.Where(t => S(t, "Department").Contains(dept, StringComparison.OrdinalIgnoreCase))
                     .Sum(t => H(t, "AdjustedHours", "Hours") + H(t, "AdjustedOtHours", "OtHours") + H(t, "AdjustedDtHours", "DtHours"));
                 var contract = (DocQuery.Num(job["ContractAmount"]) ?? 0) + (DocQuery.Num(job["ChangeOrderAmount"]) ?? 0) - (DocQuery.Num(job["Discount"]) ?? 0);
-                var billed = billings.Where(b => S(b, "jobId") == S(job, "id") && (DocQuery.Date(b["date"] ?? b["createdOn"]) is not { } bd || bd.Date <= at))
+                var billed = billings.Where(b => S(b, "jobId") == S(job, "id") && (DocQuery.Date(b["DateBilled"] ?? b["createdOn"]) is not { } bd || bd.Date <= at))
                     .Sum(b => DocQuery.Num(b["Amount"]) ?? 0);
                 var budget = (DocQuery.Num(DocQuery.Path(job, "Calculation.ShopTotalHours")) ?? 0) + (DocQuery.Num(DocQuery.Path(job, "Calculation.FieldTotalHours")) ?? 0);
                 var before = cards.Where(Before).ToList();
@@ -529,16 +532,17 @@ static class Endpoints
             return ApiServer.Json(body, status);
         });
 
-        // The job's work scopes renumbered 1..n in their present order, saved and returned.
+        // The job's work scopes (its children, or glued to it) get job scope numbers 1..n in their present order.
         api.MapGet("UpdateJobScopeNumbers/{jobId}", (string jobId, HttpContext ctx, DocumentStore store) =>
         {
             var c = ctx.Caller();
-            var scopes = store.OfType(c.CompanyId, "WorkScope").Where(s => S(s, "parentId") == jobId || S(s, "jobId") == jobId)
-                .OrderBy(s => DocQuery.Num(s["Number"]) ?? decimal.MaxValue).ThenBy(s => DocQuery.Date(s["createdOn"]) ?? DateTimeOffset.MaxValue).ToList();
+            var scopes = store.OfType(c.CompanyId, "WorkScope")
+                .Where(s => S(s, "parentId") == jobId || ((s["Glue"] as JsonArray) ?? []).Any(g => S(g, "LinkToId") == jobId))
+                .OrderBy(s => DocQuery.Num(s["JobScopeNumber"]) ?? decimal.MaxValue).ThenBy(s => DocQuery.Date(s["createdOn"]) ?? DateTimeOffset.MaxValue).ToList();
             var saved = new JsonArray();
             for (int i = 0; i < scopes.Count; i++)
             {
-                scopes[i]["Number"] = (i + 1).ToString(CultureInfo.InvariantCulture);
+                scopes[i]["JobScopeNumber"] = (i + 1).ToString(CultureInfo.InvariantCulture);
                 saved.Add(store.Save(c.CompanyId, c, scopes[i], true).Body);
             }
             return ApiServer.Json(saved);
@@ -556,7 +560,7 @@ static class Endpoints
         });
         api.MapPost("LoadManyWPS", async (HttpContext ctx, DocumentStore store) =>
         {
-            var ids = ((await ctx.Body())?["DocIds"] as JsonArray)?.Select(i => i?.GetValue<string>()).ToHashSet() ?? [];
+            var ids = ((await ctx.Body())?["DocIds"] as JsonArray)?.Select(DocQuery.Text).ToHashSet() ?? [];
             return ApiServer.Json(Arr(store.OfType(Company(ctx), "WeldingProcedure").Where(w => ids.Contains(S(w, "id")))));
         });
         api.MapGet("wpsPins", (HttpContext ctx, DocumentStore store)
@@ -614,15 +618,39 @@ static class Endpoints
 
     static void MapClock(RouteGroupBuilder api)
     {
-        // ClockEmployee{id, Number, Name, TemplateId, Codes}: the active employees with their job codes.
+        // ClockEmployee{id, Number, Name, TemplateId, Codes}: the active employees with their job codes, the codes of
+        // their template (and its templates) added after their own, as 011 EmployeeModelEx.GetCodes merges them.
         api.MapGet("GetClockEmployees", (HttpContext ctx, DocumentStore store) =>
         {
-            var rows = store.OfType(Company(ctx), "employee").Where(e => DocQuery.Bool(e["IsActive"]) != false).Select(e => (JsonNode)new JsonObject
+            var company = Company(ctx);
+            var templates = store.OfType(company, "template").ToDictionary(t => S(t, "id"));
+            JsonArray Codes(JsonObject e, HashSet<string> seen, bool fromTemplate)
             {
-                ["id"] = S(e, "id"), ["Number"] = DocQuery.Num(e["Number"]) ?? DocQuery.Num(e["number"]) ?? 0,
-                ["Name"] = S(e, "Name") is { Length: > 0 } n ? n : $"{S(e, "FirstName")} {S(e, "LastName")}".Trim(),
-                ["TemplateId"] = e["TemplateId"]?.DeepClone(),
-                ["Codes"] = (e["JobCodes"] ?? e["Codes"])?.DeepClone() ?? new JsonArray(),
+                var codes = new JsonArray();
+                foreach (var jc in (e["Jobcodes"] as JsonArray) ?? [])
+                    codes.Add(new JsonObject
+                    {
+                        ["Code"] = S(jc, "Code"), ["Description"] = jc?["Description"]?.DeepClone(), ["IsClockable"] = jc?["IsClockable"]?.DeepClone(),
+                        ["IsJobRequired"] = jc?["JobRequired"]?.DeepClone(), ["FromTemplate"] = fromTemplate,
+                        ["IsDefault"] = Is(jc, "IsDefault") || (S(e, "DefaultJobCodeId") != "" && S(e, "DefaultJobCodeId") == S(jc, "Code")),
+                    });
+                if (templates.TryGetValue(S(e, "TemplateId"), out var t) && seen.Add(S(t, "id")))
+                {
+                    bool hasDefault = codes.Any(c => Is(c, "IsDefault"));
+                    foreach (var tc in Codes(t, seen, true).ToList())
+                    {
+                        if (codes.Any(c => S(c, "Code") == S(tc, "Code"))) continue;
+                        if (hasDefault) tc!["IsDefault"] = false; else hasDefault = Is(tc, "IsDefault");
+                        codes.Add(tc!.DeepClone());
+                    }
+                }
+                return codes;
+            }
+            var rows = store.OfType(company, "employee").Where(e => DocQuery.Bool(e["IsActive"]) != false).Select(e => (JsonNode)new JsonObject
+            {
+                ["id"] = S(e, "id"), ["Number"] = DocQuery.Num(e["empNo"]) ?? 0,
+                ["Name"] = $"{S(e, "FirstName")} {S(e, "LastName")}".Trim(), ["TemplateId"] = e["TemplateId"]?.DeepClone(),
+                ["Codes"] = Codes(e, [S(e, "id")], false),
             });
             return ApiServer.Json(Arr(rows));
         });
@@ -634,7 +662,7 @@ static class Endpoints
             return ApiServer.Json(body, status);
         });
         api.MapGet("GetLastClockOperation/{employeeId}", (string employeeId, HttpContext ctx, DocumentStore store)
-            => store.OfType(Company(ctx), "ClockOperation").Where(o => S(o, "EmployeeId") == employeeId || S(o, "employeeId") == employeeId)
+            => store.OfType(Company(ctx), "ClockOperation").Where(o => S(o, "EmployeeId") == employeeId && DocQuery.Bool(o["Void"]) != true)
                 .OrderByDescending(o => DocQuery.Date(o["TimeStamp"]) ?? DocQuery.Date(o["createdOn"]) ?? DateTimeOffset.MinValue)
                 .FirstOrDefault() is { } last ? ApiServer.Json(last) : Results.NotFound());
     }

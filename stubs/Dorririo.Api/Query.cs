@@ -61,7 +61,7 @@ public static class DocQuery
             rows = rows.Skip(start).Take(size).ToList();
         }
 
-        var select = (p["SelectProperties"] as JsonArray)?.Select(n => n?.GetValue<string>()).Where(s => !string.IsNullOrEmpty(s)).ToList();
+        var select = (p["SelectProperties"] as JsonArray)?.Select(DocQuery.Text).Where(s => !string.IsNullOrEmpty(s)).ToList();
         List<JsonNode> result = select is { Count: > 0 }
             ? rows.Select(d => (JsonNode)Project(d, select!)).ToList()
             : rows.Select(d => (JsonNode)d).ToList();
@@ -208,7 +208,7 @@ public static class DocQuery
                 return op == ArrayContains ? has : (ptype == TypeArray || v is JsonArray) && !has;
         }
         if (Kind(v) != JsonValueKind.String || Text(value) is not { } s) return false;
-        var text = v!.GetValue<string>();
+        var text = Text(v)!;
         return op switch
         {
             Contains => text.Contains(s, StringComparison.OrdinalIgnoreCase),
@@ -244,7 +244,7 @@ public static class DocQuery
             case JsonValueKind.False:
                 return Bool(sent) is { } bo ? (kind == JsonValueKind.True).CompareTo(bo) : null;
             case JsonValueKind.String:
-                return Text(sent) is { } s ? Math.Sign(string.CompareOrdinal(stored.GetValue<string>(), s)) : null;
+                return Text(sent) is { } s ? Math.Sign(string.CompareOrdinal(Text(stored), s)) : null;
         }
         return JsonNode.DeepEquals(stored, sent) ? 0 : null;
     }
@@ -263,7 +263,7 @@ public static class DocQuery
         return ra switch
         {
             3 => Num(a)!.Value.CompareTo(Num(b)!.Value),
-            4 => string.CompareOrdinal(a!.GetValue<string>(), b!.GetValue<string>()),
+            4 => string.CompareOrdinal(Text(a), Text(b)),
             _ => 0,
         };
     });
@@ -278,6 +278,8 @@ public static class DocQuery
         foreach (var step in path.Split('.'))
         {
             if (value is JsonObject o && o.TryGetPropertyValue(step, out var next)) value = next;
+            // A C# name sent for a renamed JSON one ("Id" for "id") still finds it.
+            else if (value is JsonObject oi && oi.FirstOrDefault(kv => string.Equals(kv.Key, step, StringComparison.OrdinalIgnoreCase)) is { Key: not null } kv) value = kv.Value;
             else if (value is JsonArray a && int.TryParse(step, out var i) && i >= 0 && i < a.Count) value = a[i];
             else { value = null; return false; }
         }
@@ -288,7 +290,7 @@ public static class DocQuery
 
     public static string? Text(JsonNode? n) => n switch
     {
-        JsonValue v when v.GetValueKind() == JsonValueKind.String => v.GetValue<string>(),
+        JsonValue v when v.GetValueKind() == JsonValueKind.String => v.TryGetValue<string>(out var s) ? s : JsonSerializer.Deserialize<string>(v.ToJsonString()),
         JsonValue v => v.ToJsonString(),
         _ => null,
     };
@@ -297,7 +299,7 @@ public static class DocQuery
     {
         if (n is not JsonValue v) return null;
         if (v.GetValueKind() == JsonValueKind.Number) return decimal.TryParse(v.ToJsonString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null;
-        if (v.GetValueKind() == JsonValueKind.String && decimal.TryParse(v.GetValue<string>(), NumberStyles.Float, CultureInfo.InvariantCulture, out var s)) return s;
+        if (v.GetValueKind() == JsonValueKind.String && decimal.TryParse(Text(v), NumberStyles.Float, CultureInfo.InvariantCulture, out var s)) return s;
         return null;
     }
 
@@ -305,7 +307,7 @@ public static class DocQuery
     {
         JsonValueKind.True => true,
         JsonValueKind.False => false,
-        JsonValueKind.String when bool.TryParse(n!.GetValue<string>(), out var b) => b,
+        JsonValueKind.String when bool.TryParse(Text(n), out var b) => b,
         _ => null,
     };
 
@@ -317,7 +319,7 @@ public static class DocQuery
         if (Kind(n) == JsonValueKind.Number && Num(n) is { } secs && secs > 100000000 && secs < 10000000000)
             return DateTimeOffset.FromUnixTimeSeconds((long)secs);
         if (Kind(n) != JsonValueKind.String) return null;
-        var s = n!.GetValue<string>();
+        var s = Text(n)!;
         foreach (var c in DateCultures)
             if (DateTimeOffset.TryParse(s, c, DateTimeStyles.AssumeLocal, out var d)) return d;
         return null;

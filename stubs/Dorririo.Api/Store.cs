@@ -107,8 +107,9 @@ public sealed class DocumentStore
                 doc["createdOn"] = DateTime.UtcNow;
             doc["_etag"] = $"\"{Guid.NewGuid():N}\"";
             doc["_ts"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            map[id] = (JsonObject)doc.DeepClone();
-            saved = (JsonObject)doc.DeepClone();
+            // Kept as parsed JSON, so every value reads back the way a client's would.
+            saved = JsonNode.Parse(doc.ToJsonString(ApiServer.Plain))!.AsObject();
+            map[id] = (JsonObject)saved.DeepClone();
             Persist();
         }
         Changed?.Invoke(company, (JsonObject)saved.DeepClone(), false);
