@@ -2,7 +2,8 @@
 // of 010 (FunctionsService, BidFunctionService, UserDataService, NotificationService, SearchService, POService,
 // InventoryService, Customer/Vendor/BusinessFunctionService, JobHoursService, JobWIPService,
 // ImportBillingService, WeldingFunctionService, WorkScopeService, AttachmentService, DxReportService,
-// PdfService, ComputerVersionService) and 008 ClockService, each answered from the stored documents.
+// PdfService, ComputerVersionService) and 008 ClockService and AutoCompleteService, each answered from the
+// stored documents.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -392,6 +393,44 @@ static class Endpoints
             => store.Get(Company(ctx), id) is { } d && IsCustomer(d) ? ApiServer.Json(d) : ApiServer.Json(null, 404));
         api.MapGet("Vendor/{id}", (string id, HttpContext ctx, DocumentStore store)
             => store.Get(Company(ctx), id) is { } d && IsVendor(d) ? ApiServer.Json(d) : ApiServer.Json(null, 404));
+
+        // 008 AutoCompleteService: GET ...?search=text, matched by containment, any case.
+        JsonNode Record(JsonObject b)
+        {
+            var a = b["Address"] as JsonObject ?? b["address"] as JsonObject;
+            return new JsonObject
+            {
+                ["Id"] = S(b, "id"), ["Name"] = b["name"]?.DeepClone(), ["Nickname"] = b["nickname"]?.DeepClone(),
+                ["address"] = a is null ? null : new JsonObject { ["address1"] = S(a, "address1"), ["address2"] = S(a, "address2"), ["city"] = S(a, "city"), ["state"] = S(a, "state"), ["zip"] = S(a, "zip") },
+            };
+        }
+        IResult Businesses(HttpContext ctx, DocumentStore store, Func<JsonObject, bool> kind, string search)
+            => ApiServer.Json(Arr(store.All(Company(ctx)).Where(kind).Where(b => Has(b, "name", search) || Has(b, "nickname", search))
+                .OrderBy(b => S(b, "name"), StringComparer.OrdinalIgnoreCase).Select(Record)));
+        api.MapGet("autocompletecustomer", (string? search, HttpContext ctx, DocumentStore store) => Businesses(ctx, store, IsCustomer, search ?? ""));
+        api.MapGet("autocompletevendor", (string? search, HttpContext ctx, DocumentStore store) => Businesses(ctx, store, IsVendor, search ?? ""));
+        api.MapGet("autocompleteuser", (string? search, HttpContext ctx, DocumentStore store)
+            => ApiServer.Json(Arr(Users(ctx, store).Where(u => Has(u, "DisplayName", search ?? "") || Has(u, "Email", search ?? "")).Select(Link))));
+        // Street addresses already written on stored documents.
+        api.MapGet("StreetAutoComplete", (string? search, HttpContext ctx, DocumentStore store) =>
+        {
+            var found = new List<JsonNode>();
+            void Walk(JsonNode? n)
+            {
+                if (n is JsonObject o)
+                {
+                    if (o.ContainsKey("address1") && Has(o, "address1", search ?? "") && S(o, "address1") != "")
+                    {
+                        var a = new JsonObject { ["address1"] = S(o, "address1"), ["address2"] = S(o, "address2"), ["city"] = S(o, "city"), ["state"] = S(o, "state"), ["zip"] = S(o, "zip") };
+                        if (!found.Any(f => JsonNode.DeepEquals(f, a))) found.Add(a);
+                    }
+                    foreach (var (_, v) in o) Walk(v);
+                }
+                else if (n is JsonArray arr) foreach (var v in arr) Walk(v);
+            }
+            foreach (var d in store.All(Company(ctx))) Walk(d);
+            return ApiServer.Json(Arr(found));
+        });
 
         // BusinessMergeRequest{KeepId, OldId}: the references to the old record move to the kept one
         // (011 BusinessReferences.Fields), its contacts join the kept one, and the old record is deleted.

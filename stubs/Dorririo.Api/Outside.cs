@@ -193,7 +193,7 @@ public sealed class OutsideServices
                 });
             return Results.Accepted();
         });
-        // {search} -> Graph messages whose subject or body holds the text.
+        // {search} -> Graph messages (subject, bodyPreview, webLink, sender, from, receivedDateTime) whose subject or body holds the text.
         api.MapPost("Graph/Email/Search", async (HttpContext ctx) =>
         {
             var p = await ctx.Body();
@@ -202,7 +202,11 @@ public sealed class OutsideServices
             lock (state)
                 return ApiServer.Json(new JsonArray(state["mail"]!.AsArray()
                     .Where(m => text == "" || S(m, "subject").Contains(text, StringComparison.OrdinalIgnoreCase) || S(m, "body").Contains(text, StringComparison.OrdinalIgnoreCase))
-                    .Select(m => (JsonNode?)m!.DeepClone()).Reverse().ToArray()));
+                    .Select(m => (JsonNode?)new JsonObject
+                    {
+                        ["id"] = S(m, "id"), ["subject"] = S(m, "subject"), ["bodyPreview"] = S(m, "bodyPreview"), ["webLink"] = null,
+                        ["sender"] = m!["sender"]?.DeepClone(), ["from"] = m["from"]?.DeepClone(), ["receivedDateTime"] = m["receivedDateTime"]?.DeepClone(),
+                    }).Reverse().ToArray()));
         });
     }
 

@@ -3,6 +3,7 @@
 // This file: the host. It listens on 127.0.0.1 at the address the "urls" setting gives (--urls), serves
 // HTTP/1.1 and cleartext HTTP/2 with prior knowledge on the same port (the client asks for HTTP/2 with
 // RequestVersionOrHigher, which on http:// means h2c and no fall-back), and maps the routes under /api/.
+// (Kestrel's start-up warning that HTTP/2 is off for the endpoint is about ALPN; PriorKnowledge below turns it on.)
 // Settings: "store" names an optional JSON file the documents are kept in; the sign-in settings are in SignIn.cs.
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
@@ -60,6 +61,23 @@ public static class ApiServer
         app.Services.GetRequiredService<OutsideServices>().Map(api);
         Relay.Map(app, api);
         return app;
+    }
+
+    /// <summary>
+    /// Starts the server in process on a free port of 127.0.0.1 with the program's test sign-in switched on for the
+    /// given secret; the tokens <see cref="TestSignIn.Token"/> (or 011 TestAuthToken.Create) makes with it are accepted.
+    /// </summary>
+    public static async Task<(WebApplication App, string BaseUrl)> StartLocalAsync(string secret, string? storeFile = null)
+    {
+        var args = new List<string>
+        {
+            "--urls=http://127.0.0.1:0", "--environment=Development", "--DORRIRIO_TEST_AUTH=1",
+            "--DORRIRIO_TEST_AUTH_SECRET=" + secret, "--Logging:LogLevel:Default=Warning",
+        };
+        if (storeFile is not null) args.Add("--store=" + storeFile);
+        var app = Build([.. args]);
+        await app.StartAsync();
+        return (app, BaseUrl(app));
     }
 
     /// <summary>The API root a started server answers on ("http://127.0.0.1:port/api/"), for the client's BaseURL.</summary>
