@@ -299,7 +299,9 @@ public static class DocQuery
     {
         if (n is not JsonValue v) return null;
         if (v.GetValueKind() == JsonValueKind.Number) return decimal.TryParse(v.ToJsonString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null;
-        if (v.GetValueKind() == JsonValueKind.String && decimal.TryParse(Text(v), NumberStyles.Float, CultureInfo.InvariantCulture, out var s)) return s;
+        // The client formats numbers it sends as text in its own culture.
+        if (v.GetValueKind() == JsonValueKind.String && (decimal.TryParse(Text(v), NumberStyles.Float, CultureInfo.InvariantCulture, out var s)
+            || decimal.TryParse(Text(v), NumberStyles.Float, CultureInfo.CurrentCulture, out s))) return s;
         return null;
     }
 
