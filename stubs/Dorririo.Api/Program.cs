@@ -66,8 +66,9 @@ public static class ApiServer
     /// <summary>
     /// Starts the server in process on a free port of 127.0.0.1 with the program's test sign-in switched on for the
     /// given secret; the tokens <see cref="TestSignIn.Token"/> (or 011 TestAuthToken.Create) makes with it are accepted.
+    /// <paramref name="roles"/> (comma separated, as DORRIRIO_TEST_ROLES) are the test account's roles, with Create/Modify.
     /// </summary>
-    public static async Task<(WebApplication App, string BaseUrl)> StartLocalAsync(string secret, string? storeFile = null)
+    public static async Task<(WebApplication App, string BaseUrl)> StartLocalAsync(string secret, string? storeFile = null, string? roles = null)
     {
         var args = new List<string>
         {
@@ -75,6 +76,7 @@ public static class ApiServer
             "--DORRIRIO_TEST_AUTH_SECRET=" + secret, "--Logging:LogLevel:Default=Warning",
         };
         if (storeFile is not null) args.Add("--store=" + storeFile);
+        if (roles is not null) args.Add("--DORRIRIO_TEST_ROLES=" + roles);
         var app = Build([.. args]);
         await app.StartAsync();
         return (app, BaseUrl(app));
