@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using Calteto.Repository;
 
 namespace Calteto.UI.Tools
 {

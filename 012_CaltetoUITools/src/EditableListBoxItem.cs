@@ -10,6 +10,7 @@ using System.Windows.Media;
 
 using Calteto.Repository;
 using Calteto.Tools;
+using Calteto.UI.Tools.Controls;
 
 namespace Calteto.UI.Tools
     {

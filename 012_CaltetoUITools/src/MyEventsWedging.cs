@@ -11,7 +11,7 @@ namespace Calteto.UI.Tools
     {
         private static IEnumerable<object> Empty = Array.Empty<object>();
         public override IEnumerable<object> FindMatchingItems(string searchText,IList items,IEnumerable<object> escapedItems,string textSearchPath,
-            TextSearchMode textSearchMode)
+            Telerik.Windows.Controls.TextSearchMode textSearchMode)
         {
             // Nulls are dropped once here so both the normal and the fallback path skip them.
             var safe = items?.OfType<object>().Where(t => t != null) ?? Array.Empty<object>();
