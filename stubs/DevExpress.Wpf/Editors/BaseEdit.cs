@@ -1,11 +1,15 @@
-// Stand-in for DevExpress.Xpf.Editors.BaseEdit, TextEditBase, TextEdit and ButtonEdit (DevExpress WPF editors):
-// a plain TextBox-based editor with an EditValue.
+// Stand-in for DevExpress.Xpf.Editors.BaseEdit, TextEditBase, TextEdit, ButtonEdit, ListBoxEdit and ImageEdit
+// (DevExpress WPF editors): plain WPF editors with an EditValue.
+using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Markup;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 
 [assembly: XmlnsDefinition("http://schemas.devexpress.com/winfx/2008/xaml/editors", "DevExpress.Xpf.Editors")]
+[assembly: XmlnsDefinition("http://schemas.devexpress.com/winfx/2008/xaml/editors", "DevExpress.Xpf.Editors.Settings")]
 [assembly: XmlnsPrefix("http://schemas.devexpress.com/winfx/2008/xaml/editors", "dxe")]
 
 namespace DevExpress.Xpf.Editors
@@ -80,6 +84,18 @@ namespace DevExpress.Xpf.Editors
             set => SetValue(TextProperty, value);
         }
 
+        public bool AcceptsReturn
+        {
+            get => textBox.AcceptsReturn;
+            set => textBox.AcceptsReturn = value;
+        }
+
+        public CharacterCasing CharacterCasing
+        {
+            get => textBox.CharacterCasing;
+            set => textBox.CharacterCasing = value;
+        }
+
         protected virtual void OnTextChanged(string oldText, string newText)
         {
         }
@@ -90,6 +106,9 @@ namespace DevExpress.Xpf.Editors
             if (e.OriginalSource == this)
                 textBox.Focus();
         }
+
+        /// <summary>The text box that receives the typing.</summary>
+        internal TextBox EditCore => textBox;
     }
 
     /// <summary>
@@ -97,16 +116,155 @@ namespace DevExpress.Xpf.Editors
     /// </summary>
     public class TextEdit : TextEditBase
     {
-        protected override void OnTextChanged(string oldText, string newText) => EditValue = newText;
+        bool syncing;
+
+        protected override void OnTextChanged(string oldText, string newText)
+        {
+            if (!syncing)
+                EditValueFromText(newText);
+        }
 
         protected override void OnEditValueChanged(object oldValue, object newValue)
         {
-            Text = newValue?.ToString() ?? "";
+            syncing = true;
+            TextFromEditValue(newValue);
+            syncing = false;
             base.OnEditValueChanged(oldValue, newValue);
         }
+
+        protected virtual void EditValueFromText(string text) => EditValue = text;
+
+        protected virtual void TextFromEditValue(object value) => Text = value?.ToString() ?? "";
     }
 
     public class ButtonEdit : TextEdit
     {
+        /// <summary>Null counts as editable.</summary>
+        public static readonly DependencyProperty IsTextEditableProperty = DependencyProperty.Register(nameof(IsTextEditable),
+            typeof(bool?), typeof(ButtonEdit),
+            new PropertyMetadata(null, (d, e) => ((ButtonEdit)d).textBox.IsReadOnly = (bool?)e.NewValue == false));
+
+        public bool? IsTextEditable
+        {
+            get => (bool?)GetValue(IsTextEditableProperty);
+            set => SetValue(IsTextEditableProperty, value);
+        }
+    }
+
+    /// <summary>
+    /// A list to pick from; EditValue is the ValueMember of the selected item (or the item itself).
+    /// </summary>
+    public class ListBoxEdit : BaseEdit
+    {
+        readonly ListBox list = new();
+        bool syncing;
+
+        public ListBoxEdit()
+        {
+            Content = list;
+            list.SelectionChanged += (_, _) =>
+            {
+                if (syncing)
+                    return;
+                SelectedItem = list.SelectedItem;
+            };
+        }
+
+        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(nameof(ItemsSource),
+            typeof(object), typeof(ListBoxEdit), new PropertyMetadata(null, (d, e) => ((ListBoxEdit)d).list.ItemsSource = e.NewValue as IEnumerable));
+
+        public object ItemsSource
+        {
+            get => GetValue(ItemsSourceProperty);
+            set => SetValue(ItemsSourceProperty, value);
+        }
+
+        public static readonly DependencyProperty SelectedItemProperty = DependencyProperty.Register(nameof(SelectedItem),
+            typeof(object), typeof(ListBoxEdit), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
+                (d, e) => ((ListBoxEdit)d).OnSelectedItemChanged(e.NewValue)));
+
+        public object SelectedItem
+        {
+            get => GetValue(SelectedItemProperty);
+            set => SetValue(SelectedItemProperty, value);
+        }
+
+        public string DisplayMember
+        {
+            get => list.DisplayMemberPath;
+            set => list.DisplayMemberPath = value;
+        }
+
+        public string ValueMember { get; set; }
+
+        public DataTemplate ItemTemplate
+        {
+            get => list.ItemTemplate;
+            set => list.ItemTemplate = value;
+        }
+
+        void OnSelectedItemChanged(object item)
+        {
+            if (syncing)
+                return;
+            syncing = true;
+            list.SelectedItem = item;
+            EditValue = item == null ? null : LookUpEditBase.Member(item, ValueMember);
+            syncing = false;
+        }
+
+        protected override void OnEditValueChanged(object oldValue, object newValue)
+        {
+            if (!syncing)
+            {
+                syncing = true;
+                var item = list.Items.Cast<object>().FirstOrDefault(i => Equals(LookUpEditBase.Member(i, ValueMember), newValue));
+                list.SelectedItem = item;
+                SelectedItem = item;
+                syncing = false;
+            }
+            base.OnEditValueChanged(oldValue, newValue);
+        }
+    }
+
+    /// <summary>
+    /// Shows an image: Source, or an EditValue that is an ImageSource or image bytes.
+    /// </summary>
+    public class ImageEdit : BaseEdit
+    {
+        readonly Image image = new() { Stretch = Stretch.Uniform };
+
+        public ImageEdit()
+        {
+            Content = image;
+        }
+
+        public ImageSource Source
+        {
+            get => image.Source;
+            set => image.Source = value;
+        }
+
+        protected override void OnEditValueChanged(object oldValue, object newValue)
+        {
+            image.Source = newValue switch
+            {
+                ImageSource source => source,
+                byte[] bytes when bytes.Length > 0 => Load(bytes),
+                _ => null
+            };
+            base.OnEditValueChanged(oldValue, newValue);
+        }
+
+        static ImageSource Load(byte[] bytes)
+        {
+            var bitmap = new BitmapImage();
+            bitmap.BeginInit();
+            bitmap.CacheOption = BitmapCacheOption.OnLoad;
+            bitmap.StreamSource = new System.IO.MemoryStream(bytes);
+            bitmap.EndInit();
+            bitmap.Freeze();
+            return bitmap;
+        }
     }
 }

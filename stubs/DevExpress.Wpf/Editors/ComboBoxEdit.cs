@@ -29,10 +29,11 @@ namespace DevExpress.Xpf.Editors
                     e.Handled = true;
                 }
             };
+            textBox.LostKeyboardFocus += (_, _) => AcceptText();
         }
 
         public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(nameof(ItemsSource),
-            typeof(object), typeof(LookUpEditBase), new PropertyMetadata(null, (d, e) => ((LookUpEditBase)d).Refilter(null)));
+            typeof(object), typeof(LookUpEditBase), new PropertyMetadata(null, (d, e) => ((LookUpEditBase)d).OnItemsSourceChanged()));
 
         public object ItemsSource
         {
@@ -50,26 +51,62 @@ namespace DevExpress.Xpf.Editors
             set => SetValue(SelectedItemProperty, value);
         }
 
-        public string DisplayMember { get; set; }
-        public string ValueMember { get; set; }
+        public static readonly DependencyProperty DisplayMemberProperty = DependencyProperty.Register(nameof(DisplayMember),
+            typeof(string), typeof(LookUpEditBase), new PropertyMetadata(null));
+
+        public string DisplayMember
+        {
+            get => (string)GetValue(DisplayMemberProperty);
+            set => SetValue(DisplayMemberProperty, value);
+        }
+
+        public static readonly DependencyProperty ValueMemberProperty = DependencyProperty.Register(nameof(ValueMember),
+            typeof(string), typeof(LookUpEditBase), new PropertyMetadata(null));
+
+        public string ValueMember
+        {
+            get => (string)GetValue(ValueMemberProperty);
+            set => SetValue(ValueMemberProperty, value);
+        }
+
+        public static readonly DependencyProperty ItemTemplateProperty = DependencyProperty.Register(nameof(ItemTemplate),
+            typeof(DataTemplate), typeof(LookUpEditBase), new PropertyMetadata(null, (d, e) => ((LookUpEditBase)d).list.ItemTemplate = (DataTemplate)e.NewValue));
 
         public DataTemplate ItemTemplate
         {
-            get => list.ItemTemplate;
-            set => list.ItemTemplate = value;
+            get => (DataTemplate)GetValue(ItemTemplateProperty);
+            set => SetValue(ItemTemplateProperty, value);
         }
 
-        public bool ImmediatePopup { get; set; }
+        public static readonly DependencyProperty ImmediatePopupProperty = DependencyProperty.Register(nameof(ImmediatePopup),
+            typeof(bool), typeof(LookUpEditBase), new PropertyMetadata(false));
+
+        public bool ImmediatePopup
+        {
+            get => (bool)GetValue(ImmediatePopupProperty);
+            set => SetValue(ImmediatePopupProperty, value);
+        }
+
+        /// <summary>The box shows the item's display text either way; the item template applies to the list.</summary>
+        public static readonly DependencyProperty ApplyItemTemplateToSelectedItemProperty = DependencyProperty.Register(
+            nameof(ApplyItemTemplateToSelectedItem), typeof(bool), typeof(LookUpEditBase), new PropertyMetadata(false));
+
+        public bool ApplyItemTemplateToSelectedItem
+        {
+            get => (bool)GetValue(ApplyItemTemplateToSelectedItemProperty);
+            set => SetValue(ApplyItemTemplateToSelectedItemProperty, value);
+        }
+
         public bool IncrementalFiltering { get; set; }
         public bool AutoComplete { get; set; }
         public FilterCondition FilterCondition { get; set; } = FilterCondition.StartsWith;
         public bool ShowPopupIfItemsSourceEmpty { get; set; } = true;
 
-        public bool IsTextEditable
-        {
-            get => !textBox.IsReadOnly;
-            set => textBox.IsReadOnly = !value;
-        }
+        /// <summary>
+        /// Raised for typed text that matches no item; a handler that adds the item sets Handled, and the text
+        /// is then looked up again.
+        /// </summary>
+        public event ProcessNewValueEventHandler ProcessNewValue;
 
         IEnumerable<object> Items => (ItemsSource as IEnumerable)?.Cast<object>() ?? Enumerable.Empty<object>();
 
@@ -77,7 +114,7 @@ namespace DevExpress.Xpf.Editors
 
         protected string DisplayText(object item) => item == null ? "" : (Member(item, DisplayMember) ?? item)?.ToString() ?? "";
 
-        protected static object Member(object item, string path)
+        protected internal static object Member(object item, string path)
         {
             if (string.IsNullOrEmpty(path))
                 return item;
@@ -85,6 +122,14 @@ namespace DevExpress.Xpf.Editors
             foreach (var name in path.Split('.'))
                 value = value?.GetType().GetProperty(name)?.GetValue(value);
             return value;
+        }
+
+        void OnItemsSourceChanged()
+        {
+            Refilter(null);
+            // A value that arrived before the items is matched again.
+            if (SelectedItem == null && EditValue != null)
+                SyncFromEditValue(EditValue);
         }
 
         protected virtual void Choose(object item)
@@ -110,14 +155,17 @@ namespace DevExpress.Xpf.Editors
         protected override void OnEditValueChanged(object oldValue, object newValue)
         {
             if (!syncing)
-            {
-                syncing = true;
-                var item = Items.FirstOrDefault(i => Equals(Member(i, ValueMember), newValue));
-                SelectedItem = item;
-                Text = item != null ? DisplayText(item) : newValue?.ToString() ?? "";
-                syncing = false;
-            }
+                SyncFromEditValue(newValue);
             base.OnEditValueChanged(oldValue, newValue);
+        }
+
+        void SyncFromEditValue(object value)
+        {
+            syncing = true;
+            var item = Items.FirstOrDefault(i => Equals(Member(i, ValueMember), value));
+            SelectedItem = item;
+            Text = item != null ? DisplayText(item) : value?.ToString() ?? "";
+            syncing = false;
         }
 
         /// <summary>
@@ -132,15 +180,38 @@ namespace DevExpress.Xpf.Editors
                 ShowPopup();
         }
 
+        bool Matches(object item, string text) =>
+            FilterCondition is FilterCondition.Contains or FilterCondition.Like
+                ? DisplayText(item).Contains(text, StringComparison.OrdinalIgnoreCase)
+                : DisplayText(item).StartsWith(text, StringComparison.OrdinalIgnoreCase);
+
         void Refilter(string text)
         {
-            list.ItemsSource = string.IsNullOrEmpty(text)
-                ? Items.ToList()
-                : Items.Where(i => FilterCondition == FilterCondition.Contains || FilterCondition == FilterCondition.Like
-                    ? DisplayText(i).Contains(text, StringComparison.OrdinalIgnoreCase)
-                    : DisplayText(i).StartsWith(text, StringComparison.OrdinalIgnoreCase)).ToList();
+            list.ItemsSource = string.IsNullOrEmpty(text) ? Items.ToList() : Items.Where(i => Matches(i, text)).ToList();
             if (list.SelectedItem == null && list.Items.Count > 0 && !string.IsNullOrEmpty(text))
                 list.SelectedIndex = 0;
+        }
+
+        /// <summary>
+        /// Typed text takes the item it names; text that names none goes to ProcessNewValue, and is dropped when
+        /// no handler takes it.
+        /// </summary>
+        void AcceptText()
+        {
+            if (syncing || IsTextEditable == false || Text == DisplayText(SelectedItem))
+                return;
+            var item = Items.FirstOrDefault(i => string.Equals(DisplayText(i), Text, StringComparison.OrdinalIgnoreCase));
+            if (item == null && !string.IsNullOrEmpty(Text))
+            {
+                var args = new ProcessNewValueEventArgs(Text);
+                ProcessNewValue?.Invoke(this, args);
+                if (args.Handled)
+                    item = Items.FirstOrDefault(i => string.Equals(DisplayText(i), args.DisplayText, StringComparison.OrdinalIgnoreCase));
+            }
+            if (item != null || string.IsNullOrEmpty(Text))
+                SelectedItem = item;
+            else
+                OnSelectedItemChanged(SelectedItem);
         }
 
         protected override void OnPreviewKeyDown(KeyEventArgs e)
@@ -151,10 +222,14 @@ namespace DevExpress.Xpf.Editors
                 (list.ItemContainerGenerator.ContainerFromIndex(list.SelectedIndex) as UIElement)?.Focus();
                 e.Handled = true;
             }
-            else if (e.Key == Key.Enter && IsPopupOpen && textBox.IsKeyboardFocusWithin)
+            else if (e.Key == Key.Enter && textBox.IsKeyboardFocusWithin)
             {
                 // AutoComplete takes the first match of the typed text.
-                Choose(list.SelectedItem ?? (AutoComplete ? list.Items.Cast<object>().FirstOrDefault() : null));
+                var item = IsPopupOpen ? list.SelectedItem ?? (AutoComplete ? list.Items.Cast<object>().FirstOrDefault() : null) : null;
+                if (item != null)
+                    Choose(item);
+                else
+                    AcceptText();
             }
             base.OnPreviewKeyDown(e);
         }
@@ -162,12 +237,21 @@ namespace DevExpress.Xpf.Editors
         protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
         {
             base.OnMouseLeftButtonUp(e);
-            if (!IsTextEditable)
+            if (IsTextEditable == false)
                 ShowPopup();
         }
     }
 
     public class ComboBoxEdit : LookUpEditBase
     {
+    }
+
+    public delegate void ProcessNewValueEventHandler(DependencyObject sender, ProcessNewValueEventArgs e);
+
+    public class ProcessNewValueEventArgs : RoutedEventArgs
+    {
+        public ProcessNewValueEventArgs(string displayText) => DisplayText = displayText;
+
+        public string DisplayText { get; set; }
     }
 }

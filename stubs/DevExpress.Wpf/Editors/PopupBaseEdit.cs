@@ -8,7 +8,7 @@ using System.Windows.Input;
 
 namespace DevExpress.Xpf.Editors
 {
-    public class PopupBaseEdit : TextEditBase
+    public class PopupBaseEdit : ButtonEdit
     {
         readonly Popup popup;
 
@@ -32,6 +32,15 @@ namespace DevExpress.Xpf.Editors
             grid.Children.Add(dock);
             grid.Children.Add(popup);
             Content = grid;
+        }
+
+        // The drop-down editors keep Text and EditValue in step themselves.
+        protected override void EditValueFromText(string text)
+        {
+        }
+
+        protected override void TextFromEditValue(object value)
+        {
         }
 
         /// <summary>The element shown inside the drop-down.</summary>
