@@ -62,10 +62,28 @@ namespace DevExpress.Xpf.Editors
         {
             if (choosing)
                 return;
+            // Typed text is the value until a suggestion is chosen.
+            choosing = true;
+            EditValue = newText;
+            choosing = false;
             QuerySubmitted?.Invoke(this, new AutoSuggestEditQuerySubmittedEventArgs(newText));
             if (ImmediatePopup && ItemsSource != null)
                 ShowPopup();
         }
+
+        protected override void OnEditValueChanged(object oldValue, object newValue)
+        {
+            if (!choosing)
+            {
+                choosing = true;
+                Text = ItemText(newValue);
+                choosing = false;
+            }
+            base.OnEditValueChanged(oldValue, newValue);
+        }
+
+        string ItemText(object item) =>
+            (item == null || string.IsNullOrEmpty(TextMember) ? item : LookUpEditBase.Member(item, TextMember))?.ToString() ?? "";
 
         void Choose(object item)
         {
@@ -73,7 +91,7 @@ namespace DevExpress.Xpf.Editors
                 return;
             choosing = true;
             EditValue = item;
-            Text = (string.IsNullOrEmpty(TextMember) ? item : item.GetType().GetProperty(TextMember)?.GetValue(item))?.ToString() ?? "";
+            Text = ItemText(item);
             choosing = false;
             ClosePopup();
             textBox.Focus();

@@ -28,7 +28,7 @@ namespace DevExpress.Xpf.Editors
             dock.Children.Add(button);
             Content = null;
             dock.Children.Add(textBox);
-            var grid = new Grid();
+            var grid = new System.Windows.Controls.Grid();
             grid.Children.Add(dock);
             grid.Children.Add(popup);
             Content = grid;
