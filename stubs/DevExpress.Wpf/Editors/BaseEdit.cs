@@ -170,12 +170,13 @@ namespace DevExpress.Xpf.Editors
             };
         }
 
-        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(nameof(ItemsSource),
-            typeof(object), typeof(ListBoxEdit), new PropertyMetadata(null, (d, e) => ((ListBoxEdit)d).list.ItemsSource = e.NewValue as IEnumerable));
+        /// <summary>The same property as ItemsControl.ItemsSource, so either can be bound.</summary>
+        public static readonly DependencyProperty ItemsSourceProperty = ItemsControl.ItemsSourceProperty.AddOwner(typeof(ListBoxEdit),
+            new FrameworkPropertyMetadata(null, (d, e) => ((ListBoxEdit)d).list.ItemsSource = e.NewValue as IEnumerable));
 
-        public object ItemsSource
+        public IEnumerable ItemsSource
         {
-            get => GetValue(ItemsSourceProperty);
+            get => (IEnumerable)GetValue(ItemsSourceProperty);
             set => SetValue(ItemsSourceProperty, value);
         }
 
