@@ -16,6 +16,7 @@ public class EditRow : ContentControl
     readonly ContentPresenter children = new() { Visibility = Visibility.Collapsed };
     RigidPopup childrenPopup;
     EditColumnCollection shownColumns;
+    readonly List<FrameworkElement> hoverCells = new();
 
     public EditRow()
     {
@@ -27,6 +28,8 @@ public class EditRow : ContentControl
         Content = panel;
         DataContextChanged += (_, _) => BuildCells();
         Loaded += (_, _) => OnLoaded();
+        MouseEnter += (_, _) => hoverCells.ForEach(c => c.Opacity = 1);
+        MouseLeave += (_, _) => hoverCells.ForEach(c => c.Opacity = 0);
     }
 
     public static readonly DependencyProperty ColumnsProperty = DependencyProperty.Register(nameof(Columns),
@@ -93,17 +96,18 @@ public class EditRow : ContentControl
     }
 
     /// <summary>
-    /// Cells are built again only when the row's columns change; a new item under the same columns reaches the
-    /// cells through their bindings.
+    /// Cells are built again when the row's columns change, or for a new item when a column picks its cell by
+    /// item; otherwise a new item reaches the cells through their bindings.
     /// </summary>
     void BuildCells()
     {
         var columns = ItemColumns();
-        if (ReferenceEquals(columns, shownColumns))
+        if (ReferenceEquals(columns, shownColumns) && columns?.Any(c => c.Selector != null) != true)
             return;
         shownColumns = columns;
         cells.Children.Clear();
         cells.ColumnDefinitions.Clear();
+        hoverCells.Clear();
         if (columns == null)
             return;
         if (columns.Background != null)
@@ -122,9 +126,8 @@ public class EditRow : ContentControl
                 ec.IsReadOnly = true;
             if (col.ShowOnlyWhenMouseOverRow)
             {
-                cell.Opacity = 0;
-                MouseEnter += (_, _) => cell.Opacity = 1;
-                MouseLeave += (_, _) => cell.Opacity = 0;
+                cell.Opacity = IsMouseOver ? 1 : 0;
+                hoverCells.Add(cell);
             }
             Grid.SetColumn(cell, i++);
             cells.Children.Add(cell);
