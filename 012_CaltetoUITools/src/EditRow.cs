@@ -18,6 +18,11 @@ public class EditRow : ContentControl
     EditColumnCollection shownColumns;
     readonly List<FrameworkElement> hoverCells = new();
 
+    static EditRow()
+    {
+        DefaultStyleKeyProperty.OverrideMetadata(typeof(EditRow), new FrameworkPropertyMetadata(typeof(EditRow)));
+    }
+
     public EditRow()
     {
         Focusable = false;
