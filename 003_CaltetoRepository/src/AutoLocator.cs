@@ -77,7 +77,7 @@ namespace Calteto.Repository
 
 		public static T GetInstance<T>(string key) where T : class
 		{
-			return Current.Resolve<T>(key);
+			return Current.ResolveNamed<T>(key);
 		}
 
 		/// <summary>
@@ -125,17 +125,17 @@ namespace Calteto.Repository
 
 		public static void SendError(Exception ex)
 		{
-			Current.Resolve<IErrorService>().Send(ex, null);
+			_ = Current.Resolve<IErrorService>().SendAsync(ex);
 		}
 
 		public static async Task SendErrorAsync(string ex)
 		{
-			await Current.Resolve<IErrorService>().SendAsync(ex, null);
+			await Current.Resolve<IErrorService>().SendAsync(ex);
 		}
 
 		public static async Task SendErrorAsync(Exception ex)
 		{
-			await Current.Resolve<IErrorService>().SendAsync(ex, null);
+			await Current.Resolve<IErrorService>().SendAsync(ex);
 		}
 
 		static DateTime? _systemDate = null;

@@ -24,6 +24,11 @@ namespace Calteto.Repository
     {
         string _id;
         SourceCache<IUnitOfWork, Type> uowCache;
+        ILocator _loc;
+
+        public ILocator Locator => _loc;
+
+        public void SetLocator(ILocator locator) => _loc = locator;
 
         public DynamicRepository()
         {
@@ -217,7 +222,7 @@ namespace Calteto.Repository
         }
         UnitOfWork<T> InternalCreateUOW<T>() where T : class, IDocument
         {
-            UnitOfWork<T> w = new UnitOfWork<T>();
+            UnitOfWork<T> w = new UnitOfWork<T>(_loc.ErrorService(), _loc.Current.Resolve<ISaveService>(), _loc);
 
             // The subscriptions are made before the unit of work is cached, so no event it raises
             // once it is visible is lost.
@@ -309,6 +314,10 @@ namespace Calteto.Repository
         {
             return GetUoW<T>().NewItems();
         }
+
+        public IEnumerable<T> DeletedItems<T>() where T : class, IDocument => GetUoW<T>().DeletedItems();
+
+        public void ClearUnnecessary<T>() where T : class, IDocument => GetUoW<T>().ClearUnnecessary();
 
         #endregion
 

@@ -193,7 +193,7 @@ namespace Calteto.Repository
         {
             // AutoRefresh re-runs the filter when the named property changes, so an item can move
             // in or out of the set without a new cache change.
-            return cache.Connect().AutoRefresh(propertyAccessor).Filter(filter, reapplyFilterWhenItemRefreshes: true).DocumentSet();
+            return cache.Connect().AutoRefresh(propertyAccessor).Filter(filter).DocumentSet();
         }
 
 

@@ -240,7 +240,7 @@ namespace Calteto.Repository
         private static void Report(ILocator? loc, string message)
         {
             // Errors while reporting are swallowed, so reporting can never fail the save.
-            try { loc?.Current?.GetService<ISaveStatus>()?.Report(message, isError: true); } catch { }
+            try { loc?.Current?.GetService<ISaveStatus>()?.Report(message, error: true); } catch { }
         }
     }
 }

@@ -654,9 +654,9 @@ public partial class WorkingSet<T> : IWorkingSet, IHaveLocator, ITypeCacheHolder
 		var result = await _saves.DeleteDocument(item);
 		return new DeleteResult<T>
 		{
-			Success = IsDeleted(result.code),
-			Item = result.item, 
-			Code = result.code
+			Success = IsDeleted(result.status),
+			Item = result.doc, 
+			Code = result.status
 		};
 	}
 	

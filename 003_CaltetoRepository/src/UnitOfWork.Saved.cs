@@ -1,0 +1,19 @@
+using DynamicData.Kernel;
+
+namespace Calteto.Repository
+{
+  public partial class UnitOfWork<T>
+  {
+    // The saved document may also be held by other repositories; each one drops its pending
+    // new or delete entry for it (IDocumentEX.Saved).
+    private void MarkSaved(string id)
+    {
+      if (string.IsNullOrEmpty(id))
+      {
+        return;
+      }
+      var doc = _scache.Lookup(id).ValueOrDefault() ?? _typeCache.Find(id);
+      doc?.Saved(_loc);
+    }
+  }
+}
