@@ -15,5 +15,17 @@ namespace Calteto.Repository
                 doc.SetAsNew();
             return clone;
         }
+
+        public static T CloneNew<T>(this T item) where T : class, IDocument => (T)CloneNew((object)item);
+
+        /// <summary>
+        /// Deep copy of a main document, made new for the given user.
+        /// </summary>
+        public static IMainDocument CloneMainNew(this IMainDocument item, IUser u)
+        {
+            var clone = (IMainDocument)ObjectCopier.Clone(item);
+            clone.SetMainAsNew(u);
+            return clone;
+        }
     }
 }

@@ -3,7 +3,6 @@ using DynamicData;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Calteto.Linq;
 using Calteto.Repository;
 
 namespace Cards.Documents

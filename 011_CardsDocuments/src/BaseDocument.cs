@@ -310,7 +310,7 @@ public abstract class BaseDocument : ObservableObject, IDocument, IDocumentChang
 
                 if (track)
                 {
-                    ProcessChange(property!, oldValue, value, DocumentChangeAction.Set, 0);
+                    ProcessChange(property!, oldValue, value, DocumentChangeAction.Property, 0);
                     RequestSave(property!);
                 }
             }

@@ -2,7 +2,6 @@ using System.Reactive.Linq;
 using System.Text.Json;
 using Newtonsoft.Json;
 using Calteto.Documents;
-using Calteto.Mongo;
 using Calteto.Repository;
 using Calteto.Tools;
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Calteto;
-using Calteto.Extensions;
-using Calteto.Models;
 using Calteto.Repository;
 using Calteto.Services;
 using Calteto.Tools;

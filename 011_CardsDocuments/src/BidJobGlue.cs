@@ -1,11 +1,6 @@
 using System.Text.Json.Serialization;
 using Cards.Documents;
-using Cards.Repository;
-using Calteto.Attributes;
-using Calteto.Cadence.Core;
 using Calteto.Documents;
-using Calteto.Exceptions;
-using Calteto.Extensions;
 using Calteto.Repository;
 using Calteto.Tools;
 
@@ -65,6 +60,6 @@ namespace Cards.Documents
         /// Built each time from the job number and price number, and not stored.
         /// </summary>
         [JsonIgnore]
-        public string Label => BidJobLink.Label(jobNumber, jobPriceNumber)!;
+        public string Label => BidJobLink.Label(jobNumber, jobPriceNumber, null)!;
     }
 }

@@ -1,4 +1,3 @@
-using Cards.Documents.Attributes;
 using System.ComponentModel;
 
 namespace Cards.Documents;

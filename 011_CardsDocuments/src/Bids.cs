@@ -5,9 +5,6 @@ using System.Reflection;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
-using Calteto.Attributes;
-using Calteto.Extensions;
-using Calteto.Mvvm;
 using Calteto.Repository;
 
 
@@ -69,8 +66,8 @@ namespace Cards.Documents
         }
     }
 
-    [CardsAuth(CardsCore.Bids)]
-    [SyncGroup(Constants.Bids, Constants.bidId)]
+    [CardsAuth(RoleTypes.Bids)]
+    [SyncGroup(SyncGroups.Bids, "bidId")]
     /// <summary>
     /// Represents a collection of bidDrawings GROUPED
     /// </summary>

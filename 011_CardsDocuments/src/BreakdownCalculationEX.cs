@@ -1,6 +1,4 @@
 using Calteto.Repository;
-using Calteto.Retool;
-using Calteto.Repository.ReactiveUI;
 using Microsoft.Extensions.DependencyInjection;
 using System.Text;
 using Calteto.Documents;

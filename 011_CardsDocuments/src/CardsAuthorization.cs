@@ -1,3 +1,4 @@
+using Calteto.Repository;
 namespace Cards.Documents;
 
 /// <summary>
@@ -447,7 +448,7 @@ public static class CardsAuthorization
         if (IsNonPersistentViewType(docType))
             return Task.FromResult(false);
 
-        var type = DocumentTypeService.DocumentType(docType);
+        var type = GenericsService.DocumentType(docType);
         // An attribute on the document type can grant access on its own. When it does not, the
         // decision falls back to the role policy for the type name.
         if (type != null && CardsAuthAttributeEX.IsCreateAuthorized(u, type))
@@ -493,7 +494,7 @@ public static class CardsAuthorization
         if (IsNonPersistentViewType(docType))
             return Task.FromResult(false);
 
-        var type = DocumentTypeService.DocumentType(docType);
+        var type = GenericsService.DocumentType(docType);
         if (type != null && CardsAuthAttributeEX.IsEditAuthorized(u, type))
             return Task.FromResult(true);
 
@@ -571,7 +572,7 @@ public static class CardsAuthorization
         if (RemoteTimeTicketAccess.IsDocType(docType))
             return Task.FromResult(RemoteTimeTicketAccess.HasPermission(u));
 
-        var type = DocumentTypeService.DocumentType(docType);
+        var type = GenericsService.DocumentType(docType);
         if (type != null && CardsAuthAttributeEX.IsViewAuthorized(u, type))
             return Task.FromResult(true);
 
@@ -661,7 +662,7 @@ public static class CardsAuthorization
             case nameof(purchaseorder): role = PurchaseOrders; break;
             case nameof(msize):
             case nameof(mtype): role = Administrator; break;
-            case nameof(shipperItem):
+            case "shipperItem":
             case nameof(shipperitem):
             case "NextShipperNumber":
             case nameof(shipper): role = Shippers; break;
@@ -862,7 +863,7 @@ public static class CardsAuthorization
 
     public static bool NotAuthorized(this user? u, Group group) => !u.IsAuthorized(group);
 
-    public static bool NotAuthorized(this user? u, params string[] roles) => !u.IsAuthorized(roles);
+    public static bool NotAuthorized(this user? u, params string[] roles) => !IsAuthorized(u, roles);
 
     public static bool NotEditAuthorized(this user? u, string role) => !u.IsEditAuthorized(role);
 

@@ -1,10 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 
-using Cards.Messaging;
-using Cards.Pdf;
 using Cards.Services;
 
-using Calteto.Messaging;
 using Calteto.Repository;
 using Calteto.Tools;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Extensions.DependencyInjection;
 using Cards.Documents.Extensions;
-using Cards.Repository;
 using Calteto.Repository;
 
 namespace Cards.Documents;

@@ -7,7 +7,6 @@ using System.Text.Json.Serialization;
 using NodaTime;
 using NodaTime.Text;
 using Calteto.Repository;
-using Calteto.Synchronization;
 using Calteto.Tools;
 
 namespace Cards.Documents;

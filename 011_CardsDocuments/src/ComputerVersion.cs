@@ -1,6 +1,5 @@
 using System;
 using Calteto.Documents;
-using Calteto.Payload;
 
 namespace Cards.Documents
 {

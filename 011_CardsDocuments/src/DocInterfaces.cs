@@ -7,6 +7,7 @@ using Calteto.Repository;
 /// </summary>
 public interface IBidItem : ICalculation
 {
+    public decimal grandtotal { get; }
     public string bidId { get; }
 
     public string priceId { get; }
@@ -17,7 +18,7 @@ public interface IBidItem : ICalculation
 /// <summary>
 /// Job item carrying takeoff status and a sort mark.
 /// </summary>
-public interface IJobItem : IDocumentBase, IJobId, ISortNumber
+public interface IJobItem : IDocumentBase, IJobId, ISortNumber, IHaveParent
 {
     TakeoffStatus? takeoffStatus { get; set; }
     public string SortMark { get; }

@@ -1,6 +1,4 @@
-using Cards.Documents.GluedDocuments;
 using DynamicData;
-using PropertyChanged;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -142,7 +140,7 @@ namespace Cards.Documents
             return string.Empty;
         }
 
-        public static string NumberOnly(string text)
+        public static string NumberOnly(this string text)
         {
             if (string.IsNullOrWhiteSpace(text)) return string.Empty;
 
@@ -282,7 +280,7 @@ namespace Cards.Documents
             return target.GlueDescription(loc) ?? string.Empty;
         }
 
-        public static IGlueTarget? FindGlueTarget(ILocator loc, string id)
+        public static IGlueTarget? FindGlueTarget(this ILocator loc, string id)
         {
             if (loc == null || id.IsEmpty()) return null;
             // Ids without '~' are never looked up in the cache.
@@ -351,7 +349,7 @@ namespace Cards.Documents
                 _ => string.Empty
             };
         }
-        public static string SubmittalGlueNumber(jobSubmittal s)
+        public static string SubmittalGlueNumber(this jobSubmittal s)
         {
             // Blank parts are skipped: jobNumber "100" and number "3" give "Submittal# 100 3";
             // both blank give "Submittal".

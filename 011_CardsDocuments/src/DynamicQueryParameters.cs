@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Cards.Documents;
 using System.Text.Json.Serialization;
-using Cards.Documents.NoSql;
 using Calteto.Tools;
 
 namespace Cards.Documents;

@@ -465,7 +465,7 @@ namespace Cards.Documents {
         /// Maps a runtime value to the query value type. Null matches none of the type patterns and
         /// maps to Object, as does any other unlisted type.
         /// </summary>
-        public static PropertyType GetJsonType(object value) {
+        public static PropertyType GetJsonType(this object value) {
             return value switch {
                 int => PropertyType.Number,
                 long => PropertyType.Number,

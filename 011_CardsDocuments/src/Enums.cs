@@ -37,7 +37,11 @@ public enum ExtraPriceType
     [Display(Name = "Credit")]
     CREDIT = 1,
     [Display(Name = "Not Accepted")]
-    NOTACCEPTED = 2
+    NOTACCEPTED = 2,
+    [Display(Name = "Money Only")]
+    MoneyOnly = 3,
+    [Display(Name = "Debit")]
+    DEBIT = 4
 }
 
 

@@ -1,5 +1,4 @@
 using System;
-using Cards.Domain;
 using Calteto.Documents;
 namespace Cards.Documents
 {

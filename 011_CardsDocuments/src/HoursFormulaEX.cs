@@ -9,7 +9,7 @@ public static class HoursFormulaEX
 	/// Effective field process hours. Evaluates FieldHoursFormula when
 	/// present; otherwise returns the concrete Field* properties.
 	/// </summary>
-	public static (decimal hours, HoursType type) ResolveFieldHours(this IBaseGroup group)
+	public static (decimal Hours, HoursType HoursType) ResolveFieldHours(this IBaseGroup group)
 	{
 		// An unusable formula falls back to the stored per-hour value and type, so bad text never
 		// zeroes the hours.
@@ -23,7 +23,7 @@ public static class HoursFormulaEX
 	/// Effective shop process hours. Evaluates ShopHoursFormula when
 	/// present; otherwise returns the concrete Shop* properties.
 	/// </summary>
-	public static (decimal hours, HoursType type) ResolveShopHours(this IBaseGroup group)
+	public static (decimal Hours, HoursType HoursType) ResolveShopHours(this IBaseGroup group)
 	{
 		// Same fallback rule as field hours.
 		if (group.ShopHoursFormula.TryEvaluate(out var hours, out var type))

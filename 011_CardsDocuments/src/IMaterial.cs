@@ -7,7 +7,7 @@ namespace Cards.Documents;
 /// <summary>
 /// A material line carrying cost, size, weight, and labor fields.
 /// </summary>
-public interface IMaterial : ISize, ILength, IQuan, IJustFob, IDataErrorActions
+public interface IMaterial : ISize, ILength, IQuan, IJustFob, IDataErrorActions, IDocumentBase
 {
     costdesig costdesig { get; set; }
     decimal costper { get; set; }

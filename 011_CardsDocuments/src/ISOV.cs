@@ -4,6 +4,7 @@ namespace Cards.Documents;
 
 public interface ISOV : ICalculation, IFob, IJustFob, IHaveParent, IDocument, IGalvanized, ISortNumber, IJobScope, ITextScope, IHaveBidRates, IIsActive
 {
+    HistoryCollection<SOVStatus> StatusHistory { get; set; }
   /// <summary>
   /// Default interface member; implementers get this group name unless they supply their own.
   /// </summary>

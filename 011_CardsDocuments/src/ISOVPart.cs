@@ -1,7 +1,6 @@
 using Cards.Documents;
 using System.Security.Cryptography;
 using Calteto.Repository;
-using AutoProps;
 using System.ComponentModel.DataAnnotations;
 using Calteto.Tools;
 using System.ComponentModel.DataAnnotations.Schema;

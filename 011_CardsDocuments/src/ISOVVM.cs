@@ -1,7 +1,4 @@
-using Cards.Parts;
-using Cards.SOVItems;
 using Calteto.Repository;
-using AutoProps;
 namespace Cards.Documents
 {
     /// <summary>

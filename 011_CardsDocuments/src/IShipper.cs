@@ -1,8 +1,6 @@
-using Cards.Documents.Attributes;
 using Calteto.Tools;
 using Calteto.Repository;
 using System.Collections.Concurrent;
-using AutoProps;
 namespace Cards.Documents
 {
     /// <summary>

@@ -1,3 +1,4 @@
+using Cards.Documents.Docs.material;
 using Calteto.Repository;
 namespace Cards.Documents
 {

@@ -1,7 +1,5 @@
 using System;
-using AutoProps;
 using Calteto.Repository;
-using Cards.Documents.Attributes;
 using Calteto.Tools;
 namespace Cards.Documents
 {

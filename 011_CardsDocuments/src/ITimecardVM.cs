@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Cards.Documents;
-using AutoProps;
 using Calteto.Repository;
 namespace Cards.Documents
 {

@@ -1,5 +1,4 @@
-using AutoProps;
-using Cards.Documents.Attributes;
+using Cards.Documents.Docs.material;
 using Calteto.Repository;
 namespace Cards.Documents
 {

@@ -1,10 +1,7 @@
 using System;
 using System.ComponentModel.DataAnnotations;
-using Cards.Documents.Attributes;
 using Calteto.Repository;
 using NodaTime;
-using Cards.Utilities;
-using AutoProps;
 using Calteto.Tools;
 
 namespace Cards.Documents

@@ -1,6 +1,5 @@
 using Calteto.Repository;
 using NodaTime;
-using AutoProps;
 namespace Cards.Documents
 {
     /// <summary>

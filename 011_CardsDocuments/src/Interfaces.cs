@@ -90,7 +90,7 @@ public interface IAttachment : IDocument
     bool Superceded { get; set; }
 }
 
-public interface IAttachmentVM : IDocumentVM, Cards.Documents.IAttachment
+public interface IAttachmentVM : IDocumentVM, Cards.Documents.IAttachment, IDisposable
 {
     Attachment Item { get; }
 }
@@ -233,6 +233,7 @@ public interface IBasePrice : ICalculation, IGalvanized, ISortNumber, IJobScope,
 /// </summary>
 public interface IBid : ICalculation, IGalvanized, ISortNumber, IJobScope, ITextScope, IHaveAddress, IBidRates, IRoundPrice, IDisplayPrice, IBidItem, IGrandTotal, IChildHours, INeedsAttention, IComparable, ISearchWords, ITopLevel, IResale, IGlueable, IGlueTarget
 {
+    ObservableDocumentCollection<BidJobGlue> jobLinks { get; set; }
     decimal AcceptedPrice { get; set; }
     string addendum { get; set; }
     string? altnumber { get; set; }
@@ -379,6 +380,7 @@ public interface ICalcNest : INest, IIsActive, ICalculation
 
 public interface ICalculation : IGalvanized, ISortNumber, IJobScope, ITextScope, IHaveBidRates, IIsActive, IFob, IJustFob
 {
+    bool IsOwnScope { get; set; }
     BidCalculation Calculation { get; set; }
 }
 
@@ -456,20 +458,6 @@ public interface IDisplayPrice
     decimal DisplayPrice { get; }
 }
 
-/// <summary>
-/// Tracking can be switched off during bulk loads so those edits are not reported. AcceptChanges
-/// makes the current state the new baseline.
-/// </summary>
-public interface IDocumentChangeTracker
-{
-    IObservable<DocumentChange> Changes();
-    IEnumerable<DocumentChange> CurrentChanges();
-    bool HasChanges();
-    void AcceptChanges();
-    void DisableTracking();
-    void EnableTracking();
-}
-
 public interface IDrawing : ISortNumber, IHaveParent, IDocument, IJobItem, IJobId, IHaveAttachments
 {
     DateTime date { get; set; }
@@ -491,6 +479,11 @@ public interface IDrawing : ISortNumber, IHaveParent, IDocument, IJobItem, IJobI
 
 public interface IEmployee : IMainDocumentBase
 {
+    ObservableDocumentCollection<rate> DefaultRates { get; }
+    ObservableDocumentCollection<jobcode> Jobcodes { get; }
+    ObservableDocumentCollection<salary> Salaries { get; }
+    ObservableDocumentCollection<vacrate> VacRates { get; }
+    ObservableDocumentCollection<vacation> VacationToAccrue { get; }
     string CellPhone { get; set; }
     string? Classification { get; set; }
     decimal? decimaltimeStarts { get; set; }

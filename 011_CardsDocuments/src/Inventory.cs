@@ -1,10 +1,10 @@
+using Cards.Documents.Docs.material;
 using System;
 using System.Collections.Generic;
 using Cards.Services;
 using System.Text.Json.Serialization;
 using Calteto.Documents;
 using Calteto.Repository;
-using Cards.Domain;
 using Calteto.Tools;
 using System.Threading.Tasks;
 

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Reactive.Linq;
 using Calteto.Repository;
 using Calteto.Tools;
-using Calteto.Tools.Text;
 
 namespace Cards.Documents;
 

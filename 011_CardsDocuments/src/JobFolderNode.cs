@@ -9,6 +9,7 @@ namespace Cards.Documents;
 /// </summary>
 public partial class JobFolderNode : SubDocument
 {
+    private ObservableDocumentCollection<JobFolderNode> _children;
     private string _name;
 
     public JobFolderNode()

@@ -7,6 +7,7 @@ namespace Cards.Documents;
 [SyncGroup("Jobs")]
 public partial class JobTypes : TDocument
 {
+    private ObservableDocumentCollection<JobType> _items;
   public JobTypes()
   {
     _items = new( this, "Items" );

@@ -5,6 +5,7 @@ namespace Cards.Documents;
 
 public class LaborRateSheet : SubDocument
 {
+    private ObservableDocumentCollection<LaborRateClassification> _classifications;
     private string _name = string.Empty;
     private string _department = string.Empty;
     private string _trade = string.Empty;

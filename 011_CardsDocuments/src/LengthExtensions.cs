@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Cards.Documents.Models;
-using Cards.Repository.Models;
 
 namespace Cards.Documents;
 

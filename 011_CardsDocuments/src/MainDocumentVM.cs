@@ -4,7 +4,7 @@ namespace Cards.Documents;
 
 
 /// <summary>
-/// Narrows DocumentVM to main documents; it adds no members of its own.
+/// Narrows DocumentVM to main documents; the main-document fields read and write the document.
 /// </summary>
 public class MainDocumentVM<T> : DocumentVM<T>, IMainDocumentBase where T : IMainDocument
 {
@@ -16,4 +16,10 @@ public class MainDocumentVM<T> : DocumentVM<T>, IMainDocumentBase where T : IMai
 	{
 
 	}
+
+	public string CompanyId { get => doc.CompanyId; set => doc.CompanyId = value; }
+	public string createdBy { get => doc.createdBy; set => doc.createdBy = value; }
+	public string createdById { get => doc.createdById; set => doc.createdById = value; }
+	public string SelfLink { get => doc.SelfLink; set => doc.SelfLink = value; }
+	public string ResourceId { get => doc.ResourceId; set => doc.ResourceId = value; }
 }

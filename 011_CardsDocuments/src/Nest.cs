@@ -14,6 +14,11 @@ namespace Cards.Documents;
 
 public partial class Nest:TDocument, INest
 {
+    private ObservableDocumentCollection<NestingItem> _parts;
+    private ObservableDocumentCollection<NestingPrice> _prices;
+    private ObservableDocumentCollection<NestedStock> _results;
+    private ObservableDocumentCollection<NestingItem> _stock;
+    private ObservableDocumentCollection<NestingItem> _unNestedParts;
     private bool? _generated;
     private string _job;
     private double _kerf;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Cards.Repository;
 using Newtonsoft.Json;
 using Calteto.Repository;
 

@@ -4,7 +4,6 @@ using Calteto.Documents;
 using Calteto.Repository;
 using Calteto.Tools;
 
-using static Calteto.Documents.BaseDocument;
 
 namespace Cards.Documents
 {

@@ -1,4 +1,3 @@
-using PropertyChanged;
 using Calteto.Documents;
 
 namespace Cards.Documents

@@ -186,7 +186,7 @@ namespace Cards.Documents
 			base.InsertItem(index, item);
 			if (!IsDeserializing)
 				RequestSave($"Insert[{index}]");
-			ProcessChange("Insert", null, item, DocumentChangeAction.Add, index);
+			ProcessChange("Insert", null, item, DocumentChangeAction.Insert, index);
 			WatchItem(item);
 		}
 
@@ -220,7 +220,7 @@ namespace Cards.Documents
 				e.PropertyName,
 				null,
 				sender.GetPropertyValue(e.PropertyName),
-				DocumentChangeAction.Change,
+				DocumentChangeAction.Property,
 				0
 			);
 		}

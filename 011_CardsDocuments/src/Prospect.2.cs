@@ -1,4 +1,3 @@
-using Src;
 using System;
 using System.ComponentModel;
 using System.Linq;

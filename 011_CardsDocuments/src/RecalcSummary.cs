@@ -819,37 +819,37 @@ public class RecalcSummary : SubDocument, IEquatable<RecalcSummary>
             return sum;
         }
 
-        if (status <= SOVStatus.GenerateCost || status > SOVStatus.InitialLaborCost)
+        if (status <= SOVStatus.BIDDING || status > SOVStatus.RETENTION)
             return sum;
 
         sum.ManualDetailing = sum1.ManualDetailing / 2m;
         sum.DetailingCosts = Divide(sum1.DetailingCosts, 2.0m);
         sum.FieldTrips = sum1.FieldTrips / 2m;
-        if (status <= SOVStatus.DetailingCost)
+        if (status <= SOVStatus.DETAIL)
             return getSum();
         sum.ManualDetailing = sum1.ManualDetailing;
         sum.FieldTrips = sum1.FieldTrips;
-        if (status <= SOVStatus.TransferMaterialWeight)
+        if (status <= SOVStatus.BACK)
             return getSum();
         sum.Material = sum1.Material;
         sum.Weight = sum1.Weight;
         sum.NestedMaterial = sum1.NestedMaterial;
         sum.NestedWeight = sum1.NestedWeight;
-        if (status <= SOVStatus.ShopLaborCost)
+        if (status <= SOVStatus.ORDER)
             return getSum();
         sum.AddShopHours(sum1.ShopHours.Select(sh => new HoursRate(sh.Rate, sh.Hours)));
         sum.SummarizeShopHours();
-        if (status <= SOVStatus.PanelFieldTrips)
+        if (status <= SOVStatus.FABRICATE)
             return getSum();
         sum.Galvanize = sum1.Galvanize;
         sum.Painting = sum1.Painting;
         sum.Sublet = sum1.Sublet;
         sum.Misc = sum1.Misc;
         sum.Buyout = sum1.Buyout;
-        if (status <= SOVStatus.GalvanizePaintingSubletFieldTrips)
+        if (status <= SOVStatus.GALVPAINT)
             return getSum();
         sum.Delivery = sum1.Delivery;
-        if (status <= SOVStatus.JobDelivery)
+        if (status <= SOVStatus.READYTOSHIP)
             return getSum();
         sum.AddFieldHours(sum1.FieldHours.Select(fh => new HoursRate(fh.Rate, fh.Hours)));
         sum.SummarizeFieldHours();

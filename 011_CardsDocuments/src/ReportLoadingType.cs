@@ -1,5 +1,3 @@
-using AutoProps;
-using Cards.Documents.Attributes;
 namespace Cards.Documents
 {
     /// <summary>

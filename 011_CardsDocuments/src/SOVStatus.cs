@@ -1,4 +1,3 @@
-using Cards.Documents.Attributes;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 namespace Cards.Documents

@@ -1,5 +1,4 @@
 using Calteto.Documents;
-using Calteto.Documents.Services;
 using Calteto.Repository;
 using Calteto.Tools;
 

@@ -1,6 +1,5 @@
 using Cards.Documents;
 using Calteto.Repository;
-using Calteto.Repository.JsonServer;
 using Calteto.Tools;
 
 namespace Cards.Documents;

@@ -1,4 +1,3 @@
-using Cards.Files;
 using DynamicData;
 using Calteto.Repository;
 using Calteto.Tools;

@@ -18,7 +18,7 @@ public static class StandardJobRequirementList
 		// same key; a blank description falls back to the type's display name.
 		var normalized = Regex.Replace((description ?? string.Empty).Trim(), @"\s+", " ");
 		if (normalized.Length == 0)
-			normalized = EnumEX.Display(type);
+			normalized = type.Display();
 
 		// The newline separates type from text so no type and description pair can run into
 		// another's key; upper-casing makes the match case-insensitive.
@@ -45,7 +45,7 @@ public static class StandardJobRequirementList
 	public static string Label(JobRequirementType type, string description)
 		{
 		var trimmed = (description ?? string.Empty).Trim();
-		return trimmed.Length == 0 ? EnumEX.Display(type) : trimmed;
+		return trimmed.Length == 0 ? type.Display() : trimmed;
 		}
 
 	/// <summary>

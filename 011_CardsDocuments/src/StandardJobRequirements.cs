@@ -5,13 +5,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Serialization;
 using Calteto.Documents;
-using Calteto.Methods;
 using Calteto.Repository;
 
 [SyncGroup("Jobs", true)]
 [CardsAuth("Administrator")]
 public class StandardJobRequirements : TDocument
 {
+    private ObservableDocumentCollection<StandardJobRequirement> _items;
     public StandardJobRequirements() => _items = new(this);
 
     public ObservableDocumentCollection<StandardJobRequirement> Items { get => _items; set => SetCollection(ref _items, value); }

@@ -15,6 +15,10 @@ namespace Cards.Documents
     /// </summary>
     public abstract class TDocument : BaseDocument, INotifyPropertyChanged, IMainDocument, IDataErrorInfo, INotifyDataErrorInfo
     {
+        // Backing fields of the Glue and Attachments collections that subclasses declare.
+        protected ObservableDocumentCollection<Glue> _glue;
+        protected ObservableDocumentCollection<Attachment> _attachments;
+
         public TDocument()
         {
 

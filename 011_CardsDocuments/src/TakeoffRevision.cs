@@ -17,17 +17,17 @@ public static class TakeoffRevision
 			drawing.AdditionalStringData(RevisionPendingProperty), "true", StringComparison.Ordinal);
 		}
 
-	public static IEnumerable<drawing> Current(IEnumerable<drawing> drawings)
+	public static IEnumerable<drawing> Current(this IEnumerable<drawing> drawings)
 		{
 		return drawings.Where(drawing => drawing != null && !drawing.superseded && !IsRevisionPending(drawing));
 		}
 
-	public static IEnumerable<assembly> Current(IEnumerable<assembly> assemblies)
+	public static IEnumerable<assembly> Current(this IEnumerable<assembly> assemblies)
 		{
 		return assemblies.Where(assembly => assembly != null && !assembly.superseded);
 		}
 
-	public static IEnumerable<part> Current(IEnumerable<part> parts)
+	public static IEnumerable<part> Current(this IEnumerable<part> parts)
 		{
 		return parts.Where(part => part != null && !part.superseded);
 		}
@@ -92,7 +92,7 @@ public static class TakeoffRevision
 		return total > int.MaxValue ? int.MaxValue : (int)total;
 	}
 
-	public static void ClearSuperseded(IJobItem item)
+	public static void ClearSuperseded(this IJobItem item)
 		{
 		switch (item)
 			{

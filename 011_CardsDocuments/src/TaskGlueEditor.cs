@@ -1,4 +1,3 @@
-using Cards.Documents.Search;
 using Calteto.Repository;
 
 namespace Cards.Documents;

@@ -1,4 +1,3 @@
-using Cards.Documents.Search;
 
 namespace Cards.Documents;
 

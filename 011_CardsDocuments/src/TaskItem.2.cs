@@ -1,5 +1,4 @@
-using Cards.Documents.Search;
-using Calteto.Management;
+using static Cards.Documents.SyncGroups;
 using Calteto.Repository;
 using System.Text.Json.Serialization;
 
@@ -206,7 +205,7 @@ public class TaskItem : TDocument, ITaskItem, IGlueable, IGlueTarget, IHaveAttac
 			// Change tracking and save requests are skipped while deserializing or mapping.
 			if (IsDeserializing is false && IsMapping is false)
 			{
-				ProcessChange(property, previous, value, DocumentChangeAction.Set);
+				ProcessChange(property, previous, value, DocumentChangeAction.Property, 0);
 				RequestSave(property);
 			}
 			return;

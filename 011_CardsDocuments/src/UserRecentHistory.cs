@@ -1,4 +1,3 @@
-using Calteto.Management;
 using System;
 using System.Collections.Generic;
 

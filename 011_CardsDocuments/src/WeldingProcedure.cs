@@ -755,6 +755,7 @@ namespace Cards.Documents
 	[SyncGroup("WeldingProcedures", true)]
 	public partial class WeldingProcedure : TDocument
 	{
+		private ObservableDocumentCollection<WeldingParameters> _weldingParameters;
 		/// <summary>
 		/// Every sub-document is created here with this procedure as parent and its own property
 		/// name, so sub-document changes are tied to the matching property. The sub-document

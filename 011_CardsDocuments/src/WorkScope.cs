@@ -1,4 +1,3 @@
-using Cards.Documents.Attributes;
 using System;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
@@ -11,11 +10,7 @@ using Calteto.Tools;
 
 namespace Cards.Documents
 {
-    /// <summary>
-    /// Access is declared under the Jobs name, built as the Job type name plus "s", so renaming Job
-    /// changes the key this document is checked against.
-    /// </summary>
-    [CardsAuth(nameof(Job) + "s")]
+    [CardsAuth(RoleTypes.Jobs)]
     [SyncGroup("WorkScopes", true)]
     public class WorkScope : GDocument, IWorkScope, ISearchWords
     {

@@ -8,6 +8,7 @@ namespace Cards.Documents;
 [CardsAuth("Jobs")]
 public class sovLink : baseLink, ISOVLink
 {
+	private HistoryCollection<SOVStatus> _statusHistory;
 	string _sOVName;
 	string _bidItemId;
 	string _jobId;

@@ -1,7 +1,7 @@
+using static Cards.Documents.SyncGroups;
 using System.Collections.Generic;
 using Calteto.Repository;
 using Cards.Tools;
-using Cards.Sync;
 using System.Text.Json.Serialization;
 
 namespace Cards.Documents
@@ -17,6 +17,8 @@ namespace Cards.Documents
         IFob,
         IJustFob
     {
+        private HistoryCollection<TakeoffStatus> _statusHistory;
+        private ObservableDocumentCollection<ShippingTracker> _workOrderHistory;
         /// <summary>
         /// Histories are created here so a freshly constructed assembly never has a null history
         /// before deserialization replaces it.

@@ -1,3 +1,4 @@
+using Cards.Documents.Tools;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Calteto.Repository;

@@ -133,7 +133,7 @@ public class basePriceVM<T> : CalculationVM<T>, IBasePriceVM where T : basePrice
           var bid = bidPriceEX.Bid(bidPrice, Locator);
           if (bid is not null)
           {
-            BidCalculationEX.UpdateRates(bidPrice, bid);
+            BidCalculationEX.UpdateRates((IBidRates)bidPrice, bid);
           }
         }
       }

@@ -9,7 +9,12 @@ namespace Cards.Documents;
 [SyncGroup("Bids", "bidId", true)]
 [CardsAuth("Bids")]
 public partial class bid : BCalcDocument, IBid {
-	private string? _name;
+
+	private ObservableDocumentCollection<communication> _communications;
+	private ObservableDocumentCollection<contact> _contacts;
+	private ObservableDocumentCollection<BidJobGlue> _jobLinks;
+	private HistoryCollection<BidStatus> _statusHistory;
+	private HistoryCollection<string> _statusNotesHistory;	private string? _name;
 	private string? _number;
 	private string? _altnumber;
 	private decimal _price;
@@ -227,8 +232,8 @@ public partial class bid : BCalcDocument, IBid {
 	/// Never returns null: a null assignment is replaced with a fresh address owned by this bid.
 	/// </summary>
 	public address address {
-		get => _address ??= new(this);
-		set => Set(ref _address, value ?? new(this));
+		get => _address ??= new(this, nameof(address));
+		set => Set(ref _address, value ?? new(this, nameof(address)));
 	}
 
 	/// <summary>

@@ -1,5 +1,4 @@
 using Cards.Documents;
-using Calteto.Models;
 using Calteto.Repository;
 
 namespace Cards.Documents

@@ -4,9 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Schema;
 using Calteto.Documents;
-using Calteto.Exceptions;
-using Calteto.Extensions;
-using Calteto.Logs;
 using Calteto.Repository;
 using Calteto.Tools;
 

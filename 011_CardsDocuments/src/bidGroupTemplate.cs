@@ -1,12 +1,8 @@
 using Cards.Documents;
-using Cards.Extensions;
-using Cards.Logic;
 using NodaTime;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using Calteto.Documents;
-using Calteto.Exceptions;
-using Calteto.Extensions;
 using Calteto.Repository;
 using Calteto.Tools;
 

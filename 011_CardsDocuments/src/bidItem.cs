@@ -1,4 +1,3 @@
-using Cards.Interfaces;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
@@ -11,7 +10,7 @@ namespace Cards.Documents
     /// A bid line item whose cost is worked out by Calculate or Sum according to ItemType,
     /// CostDesig and, for Profit and SalesTax lines, the owning bid's summary items.
     /// </summary>
-    [SyncGroup(syncGroupName: "Bids", single: true)]
+    [SyncGroup("Bids", true)]
     public class bidItem : TDocument
     {
         public BidItemType ItemType

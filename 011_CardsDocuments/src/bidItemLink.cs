@@ -1,11 +1,6 @@
 using Cards.Documents;
-using Cards.Extensions;
-using Cards.Logic;
 using Cards.Services;
 using Newtonsoft.Json;
-using Calteto.Attributes;
-using Calteto.Exceptions;
-using Calteto.Extensions;
 using Calteto.Repository;
 
 namespace Cards.Documents

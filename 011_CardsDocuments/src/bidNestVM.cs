@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using Cards.Documents.Extensions;
-using Cards.Repository;
 using Calteto.Repository;
 using Cards.Services;
 

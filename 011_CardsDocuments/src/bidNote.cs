@@ -9,7 +9,7 @@ using Calteto.Repository;
 
 
 namespace Cards.Documents {
-	[CardsAuth(groups: "Bids")]
+	[CardsAuth("Bids")]
 	[SyncGroup("Bids")]
 	[SyncGroup("Bids","bidId")]
 	public class bidNote:TDocument {

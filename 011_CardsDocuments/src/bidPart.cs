@@ -8,10 +8,10 @@ using System.Threading.Tasks;
 
 
 namespace Cards.Documents {
-	[CardsAuth(groups: "Bids")]
+	[CardsAuth("Bids")]
 	[SyncGroup("Bids","bidId")]
-	[CardsAuth(groups:"Bids")]
-	public class bidPart : basePart, IBidPart {
+	[CardsAuth("Bids")]
+	public class bidPart : basePart, IBidPart, IManualWeightBasis {
 
 		private String _bidId;
 		private decimal _childFieldHours;

@@ -4,19 +4,12 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using DynamicData.Binding;
 using DynamicData;
-using Cards.Message;
 using Cards.Services;
 using DynamicData.Cache.Internal;
-using Calteto.Extensions;
-using Calteto.Linq;
 using Calteto.Repository;
 using Calteto.Services;
-using Calteto.Management;
 using Calteto.Tools;
 using System.Linq.Expressions;
-using static Calteto.Linq.MetaMapper;
-using static Calteto.Linq.MetaMapper<Cards.Documents.BidSummary.CostValues>;
-using Area = Cards.Documents.BidSummary;
 
 namespace Cards.Documents
 {

@@ -3,7 +3,8 @@ using Calteto.Repository;
 
 namespace Cards.Documents {
     public class bidPriceVM : basePriceVM<bidPrice>, IBidPriceVM {
-        public bidPriceVM(bidPrice doc, ILocator loc) : base(doc, loc) {
+
+        private DocumentSet<IBidItemVM> _children;        public bidPriceVM(bidPrice doc, ILocator loc) : base(doc, loc) {
 
         }
         [ActivatorUtilitiesConstructor]

@@ -1,6 +1,4 @@
-using Calteto.Retool;
 using Calteto.Repository;
-using Calteto.Equations.Model;
 
 namespace Cards.Documents;
 

@@ -1,15 +1,16 @@
+using static Cards.Documents.SyncGroups;
 using System;
 using System.Linq;
 using Calteto.Repository;
-using Cards.Sync;
 
 namespace Cards.Documents;
 
 [SyncGroup(nameof(Jobs))]
-[SyncGroup(nameof(JobInfo), nameof(jobId))]
+[SyncGroup(JobsInfo, nameof(jobId))]
 [CardsAuth(nameof(Jobs))]
 public partial class billingWorksheet:TDocument
 {
+    private ObservableDocumentCollection<billingWorksheetLine> lines;
     public billingWorksheet() : base() {
         lines = new(this, nameof(Lines));
     }

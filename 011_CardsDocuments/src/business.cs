@@ -41,7 +41,7 @@ namespace Cards.Documents
         {
             // Only "customer" and "vender" change the flags; any other type leaves them as they
             // are.
-            var type = this.IdStringParts().docType;
+            var type = this.IdStringParts().typename;
 
             if (type == "customer")
             {
@@ -63,7 +63,7 @@ namespace Cards.Documents
             {
                 // Customer only gives "customer", vendor only gives "vender", neither gives
                 // "business", and both gives the type already in the id.
-                return IsCustomer ? IsVendor ? this.IdStringParts().docType : "customer" : IsVendor ? "vender" : "business";
+                return IsCustomer ? IsVendor ? this.IdStringParts().typename : "customer" : IsVendor ? "vender" : "business";
 			}
 		}
 

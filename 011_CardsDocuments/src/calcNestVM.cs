@@ -1,4 +1,3 @@
-using Cards.Repository;
 using Newtonsoft.Json;
 using Calteto.Repository;
 

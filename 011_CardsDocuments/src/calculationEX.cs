@@ -1,3 +1,4 @@
+using DynamicData;
 using Calteto.Repository;
 using Calteto.Services;
 

@@ -91,7 +91,7 @@ namespace Cards.Documents
 
         public override string ToString()
         {
-            return type.GetDescription() + ": " + ValueString;
+            return DescritionGetter.GetDescription(type) + ": " + ValueString;
        }
 
         public static implicit operator communicationRecord(communication com)
@@ -105,6 +105,7 @@ namespace Cards.Documents
     /// </summary>
     public class contact : SubDocument
     {
+        private ObservableDocumentCollection<communication> _communications;
         string _description;
         string _name;
         address _address;

@@ -1,13 +1,12 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
-using Cards.Interfaces;
 using Calteto.Repository;
 using Calteto.Tools;
 
 namespace Cards.Documents
 {
-    [SyncGroup(syncGroupName: "Customers", single: true)]
+    [SyncGroup("Customers", true)]
     public class customer : prospect
     {
         public customer() : base()

@@ -1,7 +1,7 @@
+using static Cards.Documents.SyncGroups;
 using System;
 using System.Collections.Generic;
 using Calteto.Repository;
-using Cards.Sync;
 using System.Text.Json.Serialization;
 
 using Calteto.Documents;
@@ -17,6 +17,7 @@ public partial class drawing :
     IJobId,
     IHaveAttachments
 {
+    private HistoryCollection<TakeoffStatus> _statusHistory;
 
     /// <summary>
     /// The history and attachments are created up front so neither is null on a new drawing.

@@ -18,6 +18,12 @@ namespace Cards.Documents
    [SyncGroup("Employees", true)]
    public class employee : TDocument, IEmployee
    {
+       private ObservableDocumentCollection<rate> _defaultRates;
+       private HistoryCollection<bool> _isActiveHistory;
+       private ObservableDocumentCollection<jobcode> _jobcodes;
+       private ObservableDocumentCollection<salary> _salaries;
+       private ObservableDocumentCollection<vacation> _vacationToAccrue;
+       private ObservableDocumentCollection<vacrate> _vacrates;
       DateTime _vacationStart;
       string _email;
       string _cell;
@@ -57,7 +63,7 @@ namespace Cards.Documents
          _vacrates = new ObservableDocumentCollection<vacrate>(this, nameof(VacRates));
          _vacationToAccrue = new ObservableDocumentCollection<vacation>(this, nameof(VacationToAccrue));
          // History of IsActive values, kept alongside the current flag.
-         _isActiveHistory = HistoryEX.NewHistory(this, nameof(IsActive));
+         _isActiveHistory = HistoryEX.NewHistory<bool>(this, nameof(IsActive));
       }
 
       public string Department

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Cards.Documents;
-using Cards.Interfaces;
 
 
 namespace Cards.Documents

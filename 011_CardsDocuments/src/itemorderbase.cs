@@ -1,5 +1,4 @@
 using System.Linq;
-using Cards.Documents.Models;
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 using Calteto;

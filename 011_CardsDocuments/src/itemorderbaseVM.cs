@@ -9,6 +9,7 @@ namespace Cards.Documents
 		where TOrder : itemorderbase<TItem>
 		where TItem : orderitem
 	{
+		private IDocumentSet<TItem> _items;
 		public itemorderbaseVM(TOrder doc, ILocator loc) : base(doc, loc)
 		{
 		}

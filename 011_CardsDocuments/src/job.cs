@@ -10,6 +10,13 @@ namespace Cards.Documents
     [SyncGroup("JobTakeoff", "jobId", true)]
     public partial class job : TCalcDocument, IJob
     {
+        private ObservableDocumentCollection<communication> _communications;
+        private ObservableDocumentCollection<contactLink> _contacts;
+        private HistoryCollection<JobStatus?> _jobStatusHistory;
+        private HistoryCollection<decimal> _percentCompleteHistory;
+        private HistoryCollection<SOVStatus> _statusHistory;
+        private HistoryCollection<decimal> _taxRateHistory;
+        private HistoryCollection<TakeoffStatus> _tstatusHistory;
         private string _name;
         private string _nickname;
         private string _number;
@@ -205,7 +212,7 @@ namespace Cards.Documents
         {
             get => _tstatus;
             // A null takeoff status is stored as Open, so the getter never returns null.
-            set => Set(ref _tstatus, value ?? TakeoffStatus.Open);
+            set => Set(ref _tstatus, value ?? TakeoffStatus.AUTO);
         }
 
         public HistoryCollection<TakeoffStatus> takeoffStatusHistory
@@ -526,9 +533,9 @@ namespace Cards.Documents
                 // from there and stored.
                 if (_estimator == null)
                 {
-                    if(ContainsAdditionalData(nameof(bidById)))
+                    if(ContainsAdditionalData("bidById"))
                     {
-                        UserLink link = new() { Id = AdditionalStringData(nameof(bidById)), DisplayName = AdditionalStringData(nameof(bidBy)) };
+                        UserLink link = new() { Id = AdditionalStringData("bidById"), DisplayName = AdditionalStringData("bidBy") };
                         Set(ref _estimator, link);
                     }
                 }
@@ -545,9 +552,9 @@ namespace Cards.Documents
                 // display name.
                 if (_projectManager == null)
                 {
-                    if (ContainsAdditionalData(nameof(projectManagerId)))
+                    if (ContainsAdditionalData("projectManagerId"))
                     {
-                        UserLink link = new() { Id = AdditionalStringData(nameof(projectManagerId)), DisplayName = projectManager };
+                        UserLink link = new() { Id = AdditionalStringData("projectManagerId"), DisplayName = projectManager };
                         Set(ref _projectManager, link);
                     }
                 }

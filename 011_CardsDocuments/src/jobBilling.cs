@@ -1,8 +1,6 @@
 using System.ComponentModel;
 using System.Text.Json.Serialization;
-using Cards.Documents.Base;
 using Cards.Documents.Interfaces;
-using Cards.Documents.Quickbooks;
 using Calteto.Documents;
 using Calteto.Repository;
 

@@ -1,13 +1,12 @@
 using System.ComponentModel;
 using System.Text.Json.Serialization;
-using Cards.Documents.Base;
 using Calteto.Documents;
 using Calteto.Repository;
 
 namespace Cards.Documents;
 
 [SyncGroup("JobInfo", nameof(jobId), true)]
-[CardsAuth(nameof(Permissions.Jobs))]
+[CardsAuth(RoleTypes.Jobs)]
 public partial class jobChangeOrder : TDocument, IJobChangeOrder, IHaveAttachments, IJobId
 {
 	public jobChangeOrder()

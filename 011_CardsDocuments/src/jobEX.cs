@@ -1,4 +1,4 @@
-using Cards.Bids;
+using Calteto.Repository;
 using DynamicData;
 using NodaTime;
 using System.Text;
@@ -19,6 +19,11 @@ namespace Cards.Documents
 		public static DocumentSet<jobExtra> Extras(this IJob b, ILocator loc)
 		{
 			return loc.RefreshQuery<jobExtra>(jex => jex.jobId, jex=> jex.jobId == b.Id);
+		}
+
+		public static DocumentSet<jobExtraVM> Extras(this IJobVM j)
+		{
+			return j.Locator.VMQuery<jobExtra, jobExtraVM>(jex => jex.jobId, jex => jex.jobId == j.Id, jex => j.Locator.ResolveVM<jobExtraVM>(jex));
 		}
 
 		public static string GetJobInfo(this IJob doc)
@@ -1034,6 +1039,11 @@ namespace Cards.Documents
 		public static DocumentSet<jobBilling> Billings(this IJob b, ILocator loc)
 		{
 			return b.RefreshQuery<jobBilling>(d => d.jobId, d => d.jobId == b.Id, loc);
+		}
+
+		public static DocumentSet<jobBillingVM> Billings(this IJobVM j)
+		{
+			return j.Locator.VMQuery<jobBilling, jobBillingVM>(d => d.jobId, d => d.jobId == j.Id, d => j.Locator.ResolveVM<jobBillingVM>(d));
 		}
 
 		public static DocumentSet<jobChangeOrder> ChangeOrders(this IJob b, ILocator loc)

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using Calteto.Documents;
-using Cards.Documents.Base;
 using Calteto.Repository;
 using Calteto.Tools;
 using System.Text.Json.Serialization;
@@ -12,6 +11,12 @@ namespace Cards.Documents;
 [SyncGroup("JobTakeoff", "jobId", true)]
 public partial class jobExtra : TDocument, IJobExtra, ISortNumber, IJobItem
 {
+	private HistoryCollection<bool> _acceptedHistory;
+	private HistoryCollection<decimal> _percentageCompleteHistory;
+	private HistoryCollection<decimal> _priceHistory;
+	private ObservableDocumentCollection<jobExtraPrice> _prices;
+	private HistoryCollection<JobStatus?> _statusHistory;
+	private HistoryCollection<TakeoffStatus> _tstatusHistory;
 	public jobExtra()
 	{
 		// Every history and child collection is created bound to this owner here, so none of them
@@ -19,9 +24,9 @@ public partial class jobExtra : TDocument, IJobExtra, ISortNumber, IJobItem
 		// properties by name.
 		_priceHistory = new(this, nameof(PriceHistory));
 		_acceptedHistory = new(this, nameof(AcceptedHistory));
-		_statusHistory = HistoryEX.NewHistory(this, nameof(Status));
+		_statusHistory = HistoryEX.NewHistory<JobStatus?>(this, nameof(Status));
 		_percentageCompleteHistory = new(this, nameof(PercentageCompleteHistory));
-		_tstatusHistory = HistoryEX.NewHistory(this, "takeoffStatus");
+		_tstatusHistory = HistoryEX.NewHistory<TakeoffStatus>(this, "takeoffStatus");
 		_prices = new(this, nameof(Prices));
 		_glue = new(this, nameof(Glue));
 	}

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Cards.Documents.Base;
 using Calteto.Documents;
 using Calteto.Repository;
 using Calteto.Tools;
@@ -189,7 +188,7 @@ public class jobExtraPrice : SubDocument, IJobExtraPrice
 	}
 
 	[JsonIgnore]
-	public bool IsAccepted => priceType is ExtraPriceType.Accepted or ExtraPriceType.MoneyOnly;
+	public bool IsAccepted => priceType is ExtraPriceType.ACCEPTED or ExtraPriceType.MoneyOnly;
 
 	public bool IsOld
 	{

@@ -10,6 +10,11 @@ namespace Cards.Documents
 {
 	public partial class jobExtraVM : MainDocumentVM<jobExtra>, IJobExtraVM
 	{
+		private IMTypeMSizeCache _cache;
+		private SOVCalculator _calculator;
+		private DocumentSet<drawing> _drawings;
+		private DocumentSet<IJobItem> _takeoff;
+		private IUserLinkService _users;
 
 		/// <summary>
 		/// The locator goes to the base; the user link service backs UserLinks and the cache is

@@ -1,7 +1,5 @@
 using Newtonsoft.Json;
 using Calteto.Repository;
-using Calteto.Repository.Cosmos;
-using Calteto.Repository.Json;
 using Calteto.Tools;
 
 namespace Cards.Documents;

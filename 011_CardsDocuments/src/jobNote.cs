@@ -1,7 +1,5 @@
 using System.Linq;
 using Calteto.Repository;
-using Calteto.Repository.Cosmos;
-using Calteto.Repository.Json;
 
 namespace Cards.Documents
 {

@@ -1,7 +1,5 @@
 using System.Linq;
 using Calteto.Repository;
-using Calteto.Repository.Copy;
-using Calteto.Repository.Json;
 
 namespace Cards.Documents
 {

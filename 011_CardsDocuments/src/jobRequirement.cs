@@ -1,8 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 using Calteto.Repository;
-using Calteto.Repository.Cosmos;
-using Calteto.Repository.Json;
 using Calteto.Tools;
 
 namespace Cards.Documents;

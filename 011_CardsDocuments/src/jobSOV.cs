@@ -3,13 +3,14 @@ using System.ComponentModel.DataAnnotations;
 using Calteto.Repository;
 using System.Text.Json.Serialization;
 using Calteto.Tools;
-using Cards.Changes;
 
 namespace Cards.Documents
 {
     [SyncGroup("JobInfo", "jobId", true)]
 	public partial class jobSOV: TDocument, IJobSOV
     {
+		private HistoryCollection<decimal> _percentCompleteHistory;
+		private HistoryCollection<SOVStatus> _statusHistory;
         private string _bidId, _jobId, _name;
 		private BidRates _rates;
         private string _parentId;

@@ -11,6 +11,8 @@ namespace Cards.Documents;
 [CardsAuth("Jobs")]
 public partial class jobSubmittal : TDocument, IHaveAttachments, IGlueTarget, Calteto.Repository.IHaveId, ISearchWords, IJobId
 {
+    private ObservableDocumentCollection<SubmittalNote> _noteLog;
+    private ObservableDocumentCollection<SubmittalStatusChange> _statusHistory;
   string _jobId;
   string _number;
   string _phase;

@@ -244,7 +244,7 @@ public class jobVM : CalculationVM<job>, IJobVM
 		_extras?.Dispose();
 		_billings?.Dispose();
 		_sovChildren?.Dispose();
-        _drawings?.Dispose();
+        (_drawings as IDisposable)?.Dispose();
 		_displayprice?.Dispose();
     }
 

@@ -12,6 +12,7 @@ namespace Cards.Documents;
 /// </summary>
 public partial class jobcode : SubDocument
 {
+    private ObservableDocumentCollection<rate> _rates;
 
     #region Variables
 

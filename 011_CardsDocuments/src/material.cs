@@ -2,14 +2,13 @@ using System.ComponentModel.DataAnnotations;
 using System.Reactive;
 using System.Text.Json.Serialization;
 using Cards.Documents.Tools;
-using Cards.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using NCalc;
 using Calteto.Repository;
 using Calteto.Tools;
 
 namespace Cards.Documents {
-	public class material : TDocument, IMaterial {
+	public class material : TDocument, IMaterial, IManualSubtotal {
 		protected costdesig _costdesig;
 		private decimal _costper;
 		private string? _grade;
@@ -35,7 +34,7 @@ namespace Cards.Documents {
 		private Nestable _nestable = Nestable.ONE_DIMENSION;
 
 		[JsonIgnore]
-		public BusyTasks Processing { get; } = [];
+		public BusyTasks Processing { get; } = new();
 
 		public const string DoubleSpace = "  ";
 		public const string SingleSpace = " ";

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Net.Http.Headers;
-using Cards.Documents.ProcessCosts;
 using Cards.Services;
 using Calteto.Repository;
 using Calteto.Tools;

@@ -1,7 +1,6 @@
 using System;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
-using Cards.Documents.ProcessCosts;
 using Calteto.Repository;
 using Calteto.Tools;
 

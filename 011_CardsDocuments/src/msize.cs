@@ -7,7 +7,10 @@ using Calteto.Tools;
 namespace Cards.Documents;
 
 public class msize : TDocument, IMsize {
-    private string          _mtypeId;
+
+    private ObservableDocumentCollection<SearchProperty> _aliases;
+    private ObservableDocumentCollection<SearchProperty> _mGrades;
+    private ObservableDocumentCollection<IntProperty> _nestinglengths;    private string          _mtypeId;
     private string          _defaultGrade;
     private DateTime        _lastModifiedOn;
     private decimal         _weightPer;

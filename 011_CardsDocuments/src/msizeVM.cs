@@ -3,7 +3,6 @@ using Microsoft.Extensions.DependencyInjection;
 using System.Linq;
 using System.Text.Json.Serialization;
 using Cards.Documents.Extensions;
-using Cards.Repository;
 using Calteto.Repository;
 using Cards.Services;
 

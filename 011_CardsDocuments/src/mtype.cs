@@ -6,6 +6,9 @@ namespace Cards.Documents;
 
 public class mtype : TDocument
 {
+    private ObservableDocumentCollection<SearchProperty> _aliases;
+    private ObservableDocumentCollection<SearchProperty> _mGrades;
+    private ObservableDocumentCollection<IntProperty> _nestinglengths;
     private weightdesig    _defaultWeightDesig;
     private string?         _description;
     private Nestable        _nestable;

@@ -1,12 +1,11 @@
 using System;
 using System.Text.Json.Serialization;
-using Calteto.Attributes;
 using Calteto.Repository;
 
 
 namespace Cards.Documents
 {
-    [SyncGroup(Constants.Bids, Constants.bidId)]
+    [SyncGroup(SyncGroups.Bids, "bidId")]
     public class oldBidDrawing : TCalcDocument
     {
         private string _bidId;

@@ -11,6 +11,7 @@ namespace Cards.Documents;
 /// </summary>
 public class orderitem : material, IOrderItem, IJustFob, INotes, ISortNumber
 {
+    private ObservableDocumentCollection<materialReceipt> _receipts;
 
   public orderitem()
   {

@@ -1,5 +1,4 @@
 using Calteto.Documents;
-using Cards.Documents.Sync;
 using Calteto.Repository;
 using System.Text.Json.Serialization;
 using System;

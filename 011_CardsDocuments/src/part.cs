@@ -1,6 +1,5 @@
 using System;
 using Calteto.Documents;
-using Cards.Documents.Sync;
 using System.Threading.Tasks;
 using Cards.Documents.Tools;
 using System.Collections.Generic;
@@ -16,10 +15,12 @@ namespace Cards.Documents;
 public partial class part : TDocument,
             IAssemblyPart
 {
+    private ObservableDocumentCollection<CutStatus> _cutStatus;
+    private HistoryCollection<TakeoffStatus> _statusHistory;
     public part()
     {
         Processing = new BusyTasks();
-        _statusHistory = HistoryEX.NewHistory<TakeoffStatus>(this);
+        _statusHistory = HistoryEX.NewHistory<TakeoffStatus>(this, "takeoffStatus");
         _cutStatus = new(this);
     }
 

@@ -1,5 +1,4 @@
 using Calteto.Documents;
-using Cards.Documents.Sync;
 using Calteto.Repository;
 using System.Text.Json.Serialization;
 using Calteto.Tools;
@@ -10,7 +9,8 @@ namespace Cards.Documents;
 public partial class partdef : material,
                   IPartDef
 {
-    public partdef() => _statusHistory = HistoryEX.NewHistory<TakeoffStatus>(this);
+    private HistoryCollection<TakeoffStatus> _statusHistory;
+    public partdef() => _statusHistory = HistoryEX.NewHistory<TakeoffStatus>(this, "takeoffStatus");
 
  
     public string jobId { get => _jobId; set => Set(ref _jobId, value); }
@@ -48,7 +48,7 @@ public partial class partdef : material,
         {
             // A null history is replaced with a new one so the collection is never null, and it is
             // re-linked to this def and its status property.
-            var hist = value ?? HistoryEX.NewHistory<TakeoffStatus>(this);
+            var hist = value ?? HistoryEX.NewHistory<TakeoffStatus>(this, "takeoffStatus");
             Set(ref _statusHistory, hist);
             hist.SetParentDoc(this, nameof(takeoffStatusHistory), nameof(takeoffStatus));
         }

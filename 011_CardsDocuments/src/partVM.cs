@@ -8,6 +8,7 @@ namespace Cards.Documents
 {
 	public partial class partVM : DocumentVM<part>, IAssemblyPartVM
 	{
+		private partdef _oldDef;
         public event Action<part> MarkHasChanged;
         /// <summary>
         /// Each part gets its definition through ConjurePartDef when it is wrapped, so def is set

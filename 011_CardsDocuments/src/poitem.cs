@@ -1,3 +1,4 @@
+using Cards.Documents.Docs.material;
 using System.Collections.ObjectModel;
 using System.Text.Json.Serialization;
 using Calteto.Tools;

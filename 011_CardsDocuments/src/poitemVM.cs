@@ -1,9 +1,7 @@
 using Cards.Services;
 using System.Collections.ObjectModel;
-using Cards.Services.EX;
 using Cards.Documents.Extensions;
 using Microsoft.Extensions.DependencyInjection;
-using Cards.Repository;
 using System.Reactive.Disposables;
 using Calteto.Repository;
 using System.Text.Json.Serialization;

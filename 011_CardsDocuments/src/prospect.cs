@@ -10,6 +10,8 @@ namespace Cards.Documents
     /// </summary>
     public class prospect : TDocument, IProspect
     {
+        private ObservableDocumentCollection<communication> _communications;
+        private ObservableDocumentCollection<contact> _contacts;
         public const string Prospect_Address = "Prospect_Address";
         public const string Prospect_Communications = "Prospect_Communications";
         public const string Prospect_Contacts = "Prospect_Contacts";

@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 using Calteto.Documents;
-using Calteto.Methods;
 
 namespace Cards.Documents;
 

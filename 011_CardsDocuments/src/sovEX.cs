@@ -48,7 +48,7 @@ public static class sovEX
     {
       // The new schedule's Id is taken into ex.sovId below, so later calls find it by id instead
       // of searching again.
-      sov = [];
+      sov = new();
       sov.SetAsNew();
       sov.SOVName = "SOV " + ex.Number;
       sov.jobId = ex.jobId;
@@ -98,7 +98,7 @@ public static class sovEX
 
     if( sov is null )
     {
-      sov = [];
+      sov = new();
       sov.SetAsNew();
       sov.SOVName = "SOV " + ex.Number;
       sov.jobId = ex.jobId;

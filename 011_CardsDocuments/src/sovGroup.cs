@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 using Calteto.Repository;
-using Calteto.Repository.JsonServer;
 using Calteto.Tools;
 
 namespace Cards.Documents;
@@ -12,6 +11,8 @@ namespace Cards.Documents;
 [SyncGroup("JobInfo", "jobId", true)]
 public class sovGroup : baseGroup, ISOVGroup
 {
+    private HistoryCollection<decimal> _percentCompleteHistory;
+    private HistoryCollection<SOVStatus> _statusHistory;
     private string _jobId;
     private string _bidId;
     private string _sovid;

@@ -13,6 +13,7 @@ namespace Cards.Documents;
 /// </summary>
 public class sovGroupVM : baseGroupVM<sovGroup>, ISOVGroupVM
 {
+	private DocumentSet<ISOVVM> _sovs;
 	public sovGroupVM(sovGroup _doc, ILocator loc) : base(_doc, loc)
 	{
 	}

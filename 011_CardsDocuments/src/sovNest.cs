@@ -1,5 +1,4 @@
 using Calteto.Repository;
-using Calteto.Synchronization;
 using Calteto.Tools;
 
 namespace Cards.Documents;
@@ -7,6 +6,7 @@ namespace Cards.Documents;
 [SyncGroup("JobInfo", "jobId", true)]
 public class sovNest : calcNest, ISOVNest
 {
+    private HistoryCollection<SOVStatus> _statusHistory;
     string _jobId;
     string _sovId;
     string _bidItemId;

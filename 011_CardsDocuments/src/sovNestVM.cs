@@ -1,8 +1,5 @@
-using Cards.Documents.ChangeTrackerDocument;
 using Microsoft.Extensions.DependencyInjection;
 using Cards.Documents.Extensions;
-using Cards.Services.EX;
-using Cards.Repository;
 using Calteto.Repository;
 
 namespace Cards.Documents;

@@ -13,6 +13,7 @@ namespace Cards.Documents;
 /// </summary>
 public class sovPartVM : basePartVM<sovPart>, ISOVVM
 {
+	private DocumentSet<ISOVVM> _sovs;
 	public sovPartVM(sovPart doc, ILocator loc) : base(doc, loc)
 	{
 	}

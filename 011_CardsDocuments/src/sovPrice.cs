@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using Calteto.Repository;
-using Calteto.Repository.JsonServer;
 using Calteto.Tools;
 
 namespace Cards.Documents;
@@ -11,6 +10,8 @@ namespace Cards.Documents;
 [SyncGroup("JobInfo", "jobId", true)]
 public class sovPrice : basePrice, ISOVPrice
 {
+    private HistoryCollection<decimal> _percentCompleteHistory;
+    private HistoryCollection<SOVStatus> _statusHistory;
     private string _jobId;
     private string _bidId;
     private string _sovid;

@@ -12,6 +12,7 @@ namespace Cards.Documents;
 /// </summary>
 public class sovPriceVM : basePriceVM<sovPrice>, ISOVPriceVM
 {
+	private DocumentSet<ISOVVM> _sovs;
 	public sovPriceVM(sovPrice _doc, ILocator loc) : base(_doc, loc)
 	{
 	}

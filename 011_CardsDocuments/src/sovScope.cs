@@ -1,9 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 using Calteto.Documents;
-using Calteto.Documents.Services;
 using Calteto.Repository;
-using Calteto.Repository.JsonServer;
 
 namespace Cards.Documents;
 
@@ -13,6 +11,7 @@ namespace Cards.Documents;
 [SyncGroup("JobInfo", "jobId", true)]
 public class sovScope : TCalcDocument
 {
+    private ObservableDocumentCollection<scopeTask> tasks;
     private string sovItemId1;
     private string jobId1;
     private string scopeName;

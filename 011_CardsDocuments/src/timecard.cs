@@ -524,7 +524,7 @@ namespace Cards.Documents
                 Job = this.Job,
                 EmployeeId = this.EmployeeId,
                 TimeStamp = TimeOut ?? TimeIn,
-                Action = !TimeOut.HasValue ? ClockAction.IN : ClockAction.OUT,
+                Action = !TimeOut.HasValue ? ClockAction.CLOCKIN : ClockAction.CLOCKOUT,
                 LastModifiedOn = LastModifiedOn
             };
             return op;
@@ -905,7 +905,7 @@ namespace Cards.Documents
         {
             get => _vacationPay;
             // Cost and pay totals depend on vacation pay, so their changes are raised with it.
-            set => Set(ref _vacationPay, value, extraProperties: new[] { "WCPay", "AllCost", "TotalCost" });
+            set => Set(ref _vacationPay, value, additionalProperties: new[] { "WCPay", "AllCost", "TotalCost" });
         }
         public bool TnM
         {
@@ -1132,7 +1132,7 @@ namespace Cards.Documents
 
 
             var dc = emp.DefaultJobCode(loc);
-            Money rate = 0.0M;
+            decimal rate = 0.0M;
             if (dc != null)
             {
                 // The employee's default job code supplies the starting rate and code. Without one

@@ -9,6 +9,7 @@ namespace Cards.Documents
 {
     public partial class user : TDocument, IUser
     {
+        private ObservableDocumentCollection<Claim> _claims;
         /// <summary>
         /// Shared sentinel for "no user", created on first use.
         /// </summary>

@@ -122,10 +122,10 @@ public static class TestAuthToken
 		var identity = new ClaimsIdentity(
 			new[]
 			{
-				new Claim("preferred_username", Email),
-				new Claim("email", Email),
-				new Claim(TestAuthMode.MarkerClaim, TestAuthMode.EnabledValue),
-				new Claim("iss", Issuer)
+				new System.Security.Claims.Claim("preferred_username", Email),
+				new System.Security.Claims.Claim("email", Email),
+				new System.Security.Claims.Claim(TestAuthMode.MarkerClaim, TestAuthMode.EnabledValue),
+				new System.Security.Claims.Claim("iss", Issuer)
 			},
 			AuthenticationType,
 			"preferred_username",

@@ -1,4 +1,3 @@
-using Cards.Documents.Comparers;
 using System;
 using System.Collections.Generic;
 using System.Linq;

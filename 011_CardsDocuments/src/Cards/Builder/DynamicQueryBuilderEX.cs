@@ -75,7 +75,7 @@ namespace Cards.Builder
         string comma = "";
         foreach (OrderByProperty obp in p.OrderBy)
         {
-          if (obp.sort == Sort.Ascending)
+          if (obp.sort == SortDirection.Ascending)
           {
             sb.Append($"{comma} r.{obp.property} ASC");
           }

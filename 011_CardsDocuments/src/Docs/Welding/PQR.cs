@@ -5,6 +5,7 @@ namespace Cards.Documents.Docs.Welding
 {
     public class PQR : WeldingProcedure
     {
+        private ObservableDocumentCollection<TestResult> _results;
         string? _arcSpotNugget;
         string? _testDate;
         string? _labTestNumber;

@@ -15,7 +15,7 @@ public interface IJobMaterial :
     IDataErrorActions,
     IDocument,
     ISortNumber,
-    IJob,
+    IJobString,
     INotifyPropertyChanged,
     INotifyPropertyChanging,
     IDocumentChangeTracker
