@@ -1,0 +1,124 @@
+using System.Net;
+using Calteto.Repository;
+using Calteto.Services;
+using Cards.Documents;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace DorriRio.Tests.Repository;
+
+public class RepositoryTests
+{
+    // Stands in for the remote save service: records what reaches it and answers with the status it is given.
+    sealed class FakeSaveService : ISaveService
+    {
+        public List<object> Saved { get; } = new();
+        public List<object> Deleted { get; } = new();
+        public HttpStatusCode SaveStatus { get; set; } = HttpStatusCode.OK;
+
+        public Task<(HttpStatusCode status, T doc, bool saved)> SaveDocument<T>(T doc)
+        {
+            Saved.Add(doc!);
+            return Task.FromResult((SaveStatus, doc, SaveStatus == HttpStatusCode.OK));
+        }
+
+        public Task<(HttpStatusCode status, T doc, bool saved)> ForceSaveDocument<T>(T doc) => SaveDocument(doc);
+
+        public Task<(HttpStatusCode status, T doc)> DeleteDocument<T>(T doc)
+        {
+            Deleted.Add(doc!);
+            return Task.FromResult((HttpStatusCode.OK, doc));
+        }
+    }
+
+    sealed class NoErrors : IErrorService
+    {
+        public Task SendAsync(Exception ex) => Task.CompletedTask;
+        public Task SendAsync(string error) => Task.CompletedTask;
+        public Task SendAsync(IEnumerable<string> errors) => Task.CompletedTask;
+    }
+
+    internal static ILocator NewLocator(ISaveService saves)
+    {
+        var services = new ServiceCollection();
+        services.LoadModule<RepositoryModule>();
+        services.AddSingleton(saves);
+        services.AddSingleton<IErrorService, NoErrors>();
+        services.AddSingleton<ILocator>(sp => new SingletonLocator(sp));
+        return services.BuildServiceProvider().GetRequiredService<ILocator>();
+    }
+
+    static jobPin NewPin(string job)
+    {
+        var pin = new jobPin { jobId = job, userId = "user~1" };
+        pin.SetNewId();
+        pin.AcceptChanges();
+        return pin;
+    }
+
+    [Fact]
+    public async Task Store_track_and_save_changes_send_new_changed_and_deleted_documents()
+    {
+        var saves = new FakeSaveService();
+        var rep = NewLocator(saves).Repository();
+
+        var pin = rep.StoreNew(NewPin("job~1"));
+        Assert.True(rep.HasChanges());
+        await rep.SaveChanges();
+        Assert.Same(pin, Assert.Single(saves.Saved));
+        Assert.Empty(rep.NewItems<jobPin>());
+        Assert.False(rep.HasChanges());
+
+        pin.jobId = "job~2";
+        Assert.True(rep.HasChanges());
+        await rep.SaveChanges();
+        Assert.Equal(2, saves.Saved.Count);
+        Assert.False(rep.HasChanges());
+
+        rep.Delete(pin);
+        Assert.Contains(pin, rep.DeletedItems<jobPin>());
+        await rep.SaveChanges();
+        Assert.Same(pin, Assert.Single(saves.Deleted));
+        Assert.Empty(rep.DeletedItems<jobPin>());
+        Assert.Null(rep.Item<jobPin>(pin.Id));
+    }
+
+    [Fact]
+    public async Task A_failed_save_keeps_the_document_pending()
+    {
+        var saves = new FakeSaveService { SaveStatus = HttpStatusCode.BadRequest };
+        var rep = NewLocator(saves).Repository();
+
+        var pin = rep.StoreNew(NewPin("job~1"));
+        await rep.SaveChanges();
+
+        Assert.Contains(pin, rep.NewItems<jobPin>());
+        Assert.True(rep.HasChanges());
+    }
+
+    [Fact]
+    public void A_new_document_deleted_before_saving_is_never_sent()
+    {
+        var saves = new FakeSaveService();
+        var rep = NewLocator(saves).Repository();
+
+        var pin = rep.StoreNew(NewPin("job~1"));
+        rep.Delete(pin);
+
+        Assert.Empty(rep.NewItems<jobPin>());
+        Assert.Empty(rep.DeletedItems<jobPin>());
+        Assert.False(rep.HasChanges());
+    }
+
+    [Fact]
+    public void Repositories_are_kept_per_key_and_share_the_type_cache()
+    {
+        var loc = NewLocator(new FakeSaveService());
+        var a = loc.Repository("A");
+        Assert.Same(a, loc.Repository("A"));
+        Assert.NotSame(a, loc.Repository("B"));
+
+        var pin = a.StoreItem(NewPin("job~1"));
+        Assert.Same(pin, loc.GetCache<jobPin>().Find(pin.Id));
+        Assert.Null(loc.Repository("B").Items<jobPin>().FirstOrDefault());
+    }
+}
