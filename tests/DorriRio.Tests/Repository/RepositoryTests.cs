@@ -9,7 +9,7 @@ namespace DorriRio.Tests.Repository;
 public class RepositoryTests
 {
     // Stands in for the remote save service: records what reaches it and answers with the status it is given.
-    sealed class FakeSaveService : ISaveService
+    internal sealed class FakeSaveService : ISaveService
     {
         public List<object> Saved { get; } = new();
         public List<object> Deleted { get; } = new();
