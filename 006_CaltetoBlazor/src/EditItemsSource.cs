@@ -3,6 +3,7 @@ using System.Reactive;
 using System.Reactive.Subjects;
 using System.Reactive.Linq;
 using DynamicData.Binding;
+using SortDirection = DynamicData.Binding.SortDirection;
 using DynamicData;
 using System.Collections.ObjectModel;
 using System.ComponentModel;

@@ -35,7 +35,7 @@ namespace Calteto.Blazor
         /// <summary>
         /// Column receives this request to make a cell active, which will put it in edit mode.
         /// </summary>
-        IObservable<(object, string)> ActivateRequest { get; }
+        IObservable<(object item, string property)> ActivateRequest { get; }
 
         /// <summary>
         /// Converters that move a value between the text used by the editor and the stored value,

@@ -7,6 +7,6 @@ namespace Calteto.Blazor
         /// <summary>
         /// Each event carries a (sender, property name) pair.
         /// </summary>
-        IObservable<(object, string)> PropertyChanged { get; }
+        IObservable<(object source, string prop)> PropertyChanged { get; }
     }
 }

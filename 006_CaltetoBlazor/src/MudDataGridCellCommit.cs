@@ -11,7 +11,7 @@ internal static class MudDataGridCellCommit
     /// A null grid completes at once, so callers can pass an optional grid reference without
     /// checking it first.
     /// </summary>
-    public static Task CommitAsync<T>(MudDataGrid<T>? grid, T item)
+    public static Task CommitAsync<T>(this MudDataGrid<T>? grid, T item)
     {
         if (grid is null)
         {

@@ -1,4 +1,5 @@
 using DynamicData.Binding;
+using SortDirection = DynamicData.Binding.SortDirection;
 using System;
 using System.Collections;
 using System.Collections.Generic;
