@@ -35,7 +35,7 @@ public class FileSystemAccess : ComponentBase, IAsyncDisposable
         {
             // The module path is relative to the app base, under the static content of a packaged
             // library.
-            _fsModule = await JS.InvokeAsync<IJSObjectReference>("import", "./_content/MyApp.FileSystemAccess/js/fs-access.js");
+            _fsModule = await JS.InvokeAsync<IJSObjectReference>("import", "./_content/Calteto.Blazor/js/fs-access.js");
             await TryRestoreHandle();
         }
     }
