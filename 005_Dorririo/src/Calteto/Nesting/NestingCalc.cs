@@ -663,7 +663,7 @@ namespace Calteto.Nesting
             Increase(items, gcol.Clone(), gcol.quan);
         }
 
-        public static bool Deduct(this IDictionary<int, GroupedNestColumn> items, NestColumn col, int quan)
+        public static bool Deduct(this IDictionary<int, GroupedNestColumn> items, NestColumn col, int quan = 1)
         {
             var key = col.GetHashCode();
             if (items.ContainsKey(key))
