@@ -1,0 +1,25 @@
+using System.Collections.Generic;
+
+using Velopack;
+
+namespace Dorririo;
+
+public static class PreviousReleaseSelector {
+
+	/// <summary>
+	/// The newest full release of the feed below <paramref name="current"/>, or null when the
+	/// feed holds none.
+	/// </summary>
+	public static VelopackAsset? PreviousFullRelease( IEnumerable<VelopackAsset>? assets, SemanticVersion? current ) {
+		if ( assets == null || current == null ) return null;
+
+		VelopackAsset? previous = null;
+		foreach ( var asset in assets ) {
+			if ( asset?.Version == null || asset.Type != VelopackAssetType.Full ) continue;
+			if ( asset.Version >= current ) continue;
+			if ( previous == null || asset.Version > previous.Version ) previous = asset;
+		}
+		return previous;
+	}
+
+}
