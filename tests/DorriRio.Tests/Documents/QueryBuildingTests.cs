@@ -1,0 +1,35 @@
+using System.Linq.Expressions;
+using Cards.Builder;
+using Cards.Documents;
+
+namespace DorriRio.Tests.Documents;
+
+public class QueryBuildingTests
+{
+    [Fact]
+    public void A_linq_filter_becomes_a_parameterised_query_for_the_company_and_document_type()
+    {
+        Expression<Func<job, bool>> filter = j => j.number == "2601" && j.ContractAmount > 1000m && (j.name.Contains("Mall") || j.County == "Kern");
+
+        var query = new DynamicQueryBuilder("Company~1").Build(filter.AsQuery());
+
+        Assert.Equal("SELECT * FROM docs r WHERE r.CompanyId = @cid and r.docType = @doctype and ((( r.number = @number1 and r.ContractAmount > @ContractAmount2) and( CONTAINS(r.name, @name3, true) or r.County = @County4)))", query.QueryText);
+        Assert.Equal(new Dictionary<string, string>
+        {
+            ["@cid"] = "Company~1", ["@doctype"] = "job", ["@number1"] = "2601",
+            ["@ContractAmount2"] = "1000", ["@name3"] = "Mall", ["@County4"] = "Kern",
+        }, query.parameters.ToDictionary(p => p.Key, p => p.Value.Value?.ToString()));
+    }
+
+    [Fact]
+    public void Each_comparison_keeps_its_operator_and_value_type()
+    {
+        Expression<Func<job, bool>> filter = j => j.ContractAmount >= 5m || j.name != "x";
+
+        var values = filter.AsQuery().PropertiesAndValues.Where(v => v.PropertyName != null && v.PropertyName != "").ToList();
+
+        Assert.Equal(new[] { "ContractAmount", "name" }, values.Select(v => v.PropertyName));
+        Assert.Equal(new[] { OperationType.GreaterThanOrEqual, OperationType.NotEquals }, values.Select(v => v.OperationType));
+        Assert.Equal(new[] { PropertyType.Number, PropertyType.String }, values.Select(v => v.PropertyType));
+    }
+}
