@@ -336,6 +336,8 @@ public interface INestingItem : IMaterial, IDocument
     string grade { get; set; }
     int length { get; set; }
     int quan { get; set; }
+    int cutQuan { get; set; }
+    int uncutQuan { get; }
     string? msizeId { get; set; }
     string mtypeId { get; set; }
     string phase { get; set; }

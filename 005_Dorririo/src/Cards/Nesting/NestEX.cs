@@ -1,7 +1,6 @@
 using Cards.Nesting;
 using Cards.Documents;
 using Cards.Services;
-using Stimulsoft.Base;
 using System;
 using System.Collections.Generic;
 using System.Linq;
