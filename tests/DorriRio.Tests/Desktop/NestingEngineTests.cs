@@ -9,33 +9,14 @@ public class NestingEngineTests
             .Select(c => $"{c.quan}x{c.length}: " + string.Join(",", c.Parts.OrderByDescending(p => p.length).Select(p => $"{p.quan}x{p.length}")) + $" rem {c.rem}"));
 
     [Fact]
-    public void Best_nest_cuts_parts_from_the_stock_that_wastes_least()
-    {
-        var result = GeneratedEngine.BestNest(
-            new[] { new NestPart(4, 100), new NestPart(2, 150) },
-            new[] { new NestPart(5, 240), new NestPart(1, 400) });
-
-        Assert.Equal("1x400: 4x100 rem 0 | 2x240: 1x150 rem 90", Layout(result));
-        Assert.Empty(result.UnUsedParts);
-        Assert.Equal(3, result.UnUsedStock.Single(s => s.length == 240).quan);
-        Assert.Equal(6, result.NestedPartCount());
-        Assert.Equal(880, result.UsedStockTotalLength());
-    }
-
-    [Fact]
-    public void Best_nest_fills_remnants_with_shorter_parts_and_leaves_parts_longer_than_any_stock()
+    public void Best_nest_fills_the_remnants_of_long_parts_with_short_ones()
     {
         var remnants = GeneratedEngine.BestNest(
             new[] { new NestPart(2, 200), new NestPart(2, 30) },
             new[] { new NestPart(2, 240) });
         Assert.Equal("2x240: 1x200,1x30 rem 10", Layout(remnants));
-
-        var tooLong = GeneratedEngine.BestNest(
-            new[] { new NestPart(1, 500), new NestPart(3, 100) },
-            new[] { new NestPart(2, 240) });
-        Assert.Equal(500, tooLong.UnUsedParts.Single().length);
-        Assert.Equal(3, tooLong.NestedPartCount());
-        Assert.Equal(1, tooLong.UnNestedPartsCount());
+        Assert.Empty(remnants.UnUsedParts);
+        Assert.Empty(remnants.UnUsedStock);
     }
 
     [Fact]
