@@ -37,9 +37,10 @@ public class RepositoryTests
         public Task SendAsync(IEnumerable<string> errors) => Task.CompletedTask;
     }
 
-    internal static ILocator NewLocator(ISaveService saves)
+    internal static ILocator NewLocator(ISaveService saves, Action<IServiceCollection>? more = null)
     {
         var services = new ServiceCollection();
+        more?.Invoke(services);
         services.LoadModule<RepositoryModule>();
         services.AddSingleton(saves);
         services.AddSingleton<IErrorService, NoErrors>();
