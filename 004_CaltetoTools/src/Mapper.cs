@@ -47,6 +47,18 @@ public static class Mapper
         SetValues(from, to, mappings?.Except(exclusions));
     }
 
+    /// <summary>
+    /// Copies the public properties the two objects share, or only those named in include, and
+    /// never those named in exclude.
+    /// </summary>
+    public static void AutoMap(this object from, object to, IEnumerable<string> exclude = null, IEnumerable<string> include = null)
+    {
+        var props = include ?? from.GetType().GetPublicInstancePropertyNames().Intersect(to.GetType().GetPublicInstancePropertyNames());
+        var excluded = new HashSet<string>(exclude ?? Enumerable.Empty<string>());
+        foreach (var prop in props.Where(p => !excluded.Contains(p)))
+            to.TrySetProperty(prop, from.GetPropertyValue(prop));
+    }
+
     public static void JsonMap<T>(this T from, T to)
     {
         var fromProps = from.GetType().GetPublicInstancePropertyNames();
