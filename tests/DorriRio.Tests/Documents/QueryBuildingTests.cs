@@ -1,6 +1,7 @@
 using System.Linq.Expressions;
 using Cards.Builder;
 using Cards.Documents;
+using Cards.Services;
 
 namespace DorriRio.Tests.Documents;
 
@@ -31,5 +32,15 @@ public class QueryBuildingTests
         Assert.Equal(new[] { "ContractAmount", "name" }, values.Select(v => v.PropertyName));
         Assert.Equal(new[] { OperationType.GreaterThanOrEqual, OperationType.NotEquals }, values.Select(v => v.OperationType));
         Assert.Equal(new[] { PropertyType.Number, PropertyType.String }, values.Select(v => v.PropertyType));
+    }
+
+    [Fact]
+    public void Conditions_on_linked_items_are_read_through_the_join_alias()
+    {
+        var query = new DynamicQueryBuilder("Company~1").Build(
+            new DynamicQueryParameters<TaskItem>().AddGlue(new TaskQueryParameters { Glue = "2601", GlueId = "job~1" }));
+
+        Assert.Equal("SELECT VALUE(r) FROM docs r JOIN g IN r.Glue WHERE r.CompanyId = @cid and r.docType = @doctype and ( CONTAINS(g.Description, @Description1, true) and g.LinkToId = @LinkToId2)", query.QueryText);
+        Assert.Equal("job~1", query.parameters["@LinkToId2"].Value);
     }
 }

@@ -1,3 +1,4 @@
+using Cards.Documents;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Text;
