@@ -16,11 +16,8 @@ public class ScheduleOfValuesTests
 
     public ScheduleOfValuesTests()
     {
-        // As the document module does at start-up: document types resolve from their ids.
-        GenericsService.RegisterDocumentNamespace("Cards.Documents", "Cards.Documents");
-        var active = new ActiveData();
-        active.SetUser(new user { Id = "user~1", IsActive = true });
-        _loc = RepositoryTests.NewLocator(new RepositoryTests.FakeSaveService(), s => s.AddSingleton(active));
+        _loc = RepositoryTests.NewLocator(new RepositoryTests.FakeSaveService(), s => s.LoadModule<DocumentModule>());
+        _loc.Current.GetRequiredService<ActiveData>().SetUser(new user { Id = "user~1", IsActive = true });
         _rep = _loc.Repository();
         _price = New(new bidPrice { bidId = _bid.Id, parentId = _bid.Id, IncludeInBase = true });
         _group = New(new bidGroup { bidId = _bid.Id, parentId = _price.Id, quan = 2 });
