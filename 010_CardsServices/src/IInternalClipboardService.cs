@@ -26,4 +26,11 @@ namespace Cards.Services
         /// </summary>
         bool Cut { get; }
     }
+
+    /// <summary>
+    /// The pasted items of one type.
+    /// </summary>
+    public interface IPaste<T> : IPaste, IEnumerable<T>
+    {
+    }
 }
