@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Cards.Documents;
-using Cards.Documents.Services;
 using Calteto.Repository;
 
 namespace Cards.Services;

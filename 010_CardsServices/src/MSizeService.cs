@@ -1,7 +1,6 @@
 using Cards.Documents;
 using Cards.Documents.Authorization;
 using Calteto.Repository;
-using Calteto.State;
 using Calteto.Tools;
 
 namespace Cards.Services;

@@ -1,5 +1,4 @@
 using Cards.Documents;
-using Calteto.State;
 
 namespace Cards.Services;
 

@@ -4,7 +4,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Cards.Documents;
 using Cards.Documents.Authorization;
-using Cards.Documents.Mapping;
 using Mindscape.Raygun4Net;
 using Calteto.Repository;
 using Calteto.Tools;

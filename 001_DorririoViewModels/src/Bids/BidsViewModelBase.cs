@@ -889,9 +889,9 @@ namespace Dorririo.ViewModels.Bids
         {
             BidJobLink.CopyBidHeader(oldBid, newBid, revision);
             newBid.StatusHistory.Clear();
-            // The new bid starts with no status history and Invalid status instead of inheriting
+            // The new bid starts with no status history and New status instead of inheriting
             // the old one.
-            newBid.Status = BidStatus.Invalid;
+            newBid.Status = BidStatus.NEW;
             // Every copy and revision points at the first bid in the chain: the old bid's original
             // id when set, else the old bid's id.
             newBid.originalBidId = oldBid.originalBidId.IsEmpty() ? oldBid.Id : oldBid.originalBidId;

@@ -28,9 +28,9 @@ namespace Cards.Graph
         Task<TeamsChannelMutationResult> CreateChannelAsync(string teamId, string channelName, string description);
 
         /// <summary>
-        /// Returns the folders created and those already there, plus whether anything was tried.
+        /// Returns whether the folders are in place, the folders created and those already there, and a warning when not.
         /// </summary>
-        Task<(bool attempted, string[] created, string[] existing, string message)> EnsureStandardJobFoldersAsync(
+        Task<(bool Succeeded, string[] CreatedFolders, string[] AlreadyExistedFolders, string? Warning)> EnsureStandardJobFoldersAsync(
             string teamId,
             string channelId,
             IEnumerable<JobFolderNode> folders);

@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Cards.Documents;
 using Cards.Documents.Authorization;
-using Cards.Documents.Services;
 using Cards.Graph.Models;
 using Cards.Services;
 using Calteto.Services;
@@ -72,7 +71,7 @@ public class TeamsGraphService : BaseHttpService2, ITeamsChannelOperations
     public async Task<IReadOnlyList<Channel>> ListChannelsAsync(string teamId) =>
         (await ListChannels(teamId)).ToList();
 
-    public Task<(bool Success, string[] Created, string[] Existing, string? Warning)> EnsureStandardJobFoldersAsync(
+    public Task<(bool Succeeded, string[] CreatedFolders, string[] AlreadyExistedFolders, string? Warning)> EnsureStandardJobFoldersAsync(
         string teamId,
         string channelId,
         IEnumerable<JobFolderNode> folders) =>
@@ -313,7 +312,7 @@ public class TeamsGraphService : BaseHttpService2, ITeamsChannelOperations
     /// <summary>
     /// Asks the Function App to ensure the given job folders exist in the channel's files folder.
     /// </summary>
-    public async Task<(bool Success, string[] Created, string[] Existing, string? Warning)> EnsureStandardJobFolders(
+    public async Task<(bool Success, string[] CreatedFolders, string[] Existing, string? Message)> EnsureStandardJobFolders(
         string teamId,
         string channelId,
         IEnumerable<JobFolderNode> folders)
