@@ -27,7 +27,7 @@ public class AccruedVacationService : QueryService<AccruedVacation>
         var firstDayOfNextYear = firstDayOfYear.AddYears(1);
         return await Query()
             .Add(nameof(AccruedVacation.EmployeeId), employeeId)
-            .Add(nameof(AccruedVacation.Date), firstDayOfYear, OperationType.GreaterThanEqual)
+            .Add(nameof(AccruedVacation.Date), firstDayOfYear, OperationType.GreaterThanOrEqual)
             .Add(nameof(AccruedVacation.Date), firstDayOfNextYear, OperationType.LessThan)
             .Execute();
     }
@@ -39,7 +39,7 @@ public class AccruedVacationService : QueryService<AccruedVacation>
         // Sums Hours over the year's entries; with no entries the total is 0.
         return (await Query()
             .Add(nameof(AccruedVacation.EmployeeId), employeeId)
-            .Add(nameof(AccruedVacation.Date), firstDayOfYear, OperationType.GreaterThanEqual)
+            .Add(nameof(AccruedVacation.Date), firstDayOfYear, OperationType.GreaterThanOrEqual)
             .Add(nameof(AccruedVacation.Date), firstDayOfNextYear, OperationType.LessThan)
             .Execute()).Select(d => d.Hours).Sum();
     }

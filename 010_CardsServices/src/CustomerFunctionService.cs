@@ -16,7 +16,7 @@ public class CustomerFunctionService : SyncQueryService<customer>, IProspectServ
 
     private ITypeCache<customer> _customerCache;
     public DateTime? stamp;
-    public CustomerFunctionService(ITokenProviderFactory factory, ITypeCache<customer> cache) : base(factory)
+    public CustomerFunctionService(ITokenProviderFactory factory, ITypeCache<customer> cache, ILocator loc) : base(factory, loc)
     {
         _customerCache = cache;
     }

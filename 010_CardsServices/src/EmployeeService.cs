@@ -111,7 +111,7 @@ public class EmployeeService : QueryService<employee>
 		var Next = Start.AddYears(1);
 		return Query<timecard>()
 			.Add(nameof(timecard.EmployeeId), employeeId)
-			.Add(nameof(timecard.TimeIn), Start, OperationType.GreaterThanEqual)
+			.Add(nameof(timecard.TimeIn), Start, OperationType.GreaterThanOrEqual)
 			.Add(nameof(timecard.TimeIn), Next, OperationType.LessThan)
 			.ArrayContains(vacCodes, nameof(timecard.Code));
 	}

@@ -177,9 +177,9 @@ public static class FunctionalTestCatalog
     {
         foreach (QueryPropertyValue filter in parameters.PropertiesAndValues)
         {
-            if (filter.OperationType != OperationType.Equal &&
-                filter.OperationType != OperationType.In &&
-                filter.OperationType != OperationType.NotIn)
+            if (filter.OperationType != OperationType.Equals &&
+                filter.OperationType != OperationType.ArrayContains &&
+                filter.OperationType != OperationType.NotArrayContains)
             {
                 continue;
             }
@@ -189,8 +189,8 @@ public static class FunctionalTestCatalog
                 continue;
             }
             var current = property.GetValue(item);
-            if (filter.OperationType == OperationType.Equal && !Same(current, filter.Value)) return false;
-            if (filter.OperationType == OperationType.In && !Contains(current, filter.Values)) return false;
+            if (filter.OperationType == OperationType.Equals && !Same(current, filter.Value)) return false;
+            if (filter.OperationType == OperationType.ArrayContains && !Contains(current, filter.Values)) return false;
         }
         return true;
     }
@@ -236,7 +236,7 @@ public static class FunctionalTestCatalog
     {
         object value = parameters?.PropertiesAndValues
             .FirstOrDefault(filter => filter.PropertyName == name &&
-                                      filter.OperationType == OperationType.Equal)?.Value;
+                                      filter.OperationType == OperationType.Equals)?.Value;
         if (value == null) return null;
         if (value is int i) return i;
         return int.TryParse(value.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out i)

@@ -39,7 +39,7 @@ public class POService : OrderServiceBase<purchaseorder> {
       // Due date is the next work day after now, both in local time.
       np.dueDate = DateTime.Now.NextWorkDay();
       // Returns the saved document, not the one sent.
-      var (_, p) = await SaveDocument(np);
+      var (_, p, _) = await SaveDocument(np);
       return p;
     }
 

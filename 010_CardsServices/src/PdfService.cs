@@ -11,7 +11,7 @@ public class PdfService : BaseHttpService2 {
   readonly string SavePDFConnection = BaseURL + "SavePDF";
 
   public PdfService(ITokenProviderFactory factory, ILocator loc)
-      : base(factory, loc, sendAccessToken: true) {
+      : base(factory, loc, standardScope: true) {
   }
 
   /// <summary>

@@ -65,25 +65,25 @@ namespace Cards.Services
                     var start = date.From.Value.Date;
                     var end = date.To.Value.Date.AddDays(1);
 
-                    q = q.AddDate("DateBilled", start, OperationType.GreaterThanOrEqualTo)
+                    q = q.AddDate("DateBilled", start, OperationType.GreaterThanOrEqual)
                          .AddDate("DateBilled", end, OperationType.LessThan);
                 }
                 else if (date.IsFrom && date.From != null)
                 {
-                    q = q.AddDate("DateBilled", date.From.Value, OperationType.GreaterThanOrEqualTo);
+                    q = q.AddDate("DateBilled", date.From.Value, OperationType.GreaterThanOrEqual);
                 }
                 else if (date.IsTo && date.To != null)
                 {
                     // Inclusive upper bound on the raw To value, so a To at midnight keeps only
                     // records billed at or before that instant.
-                    q = q.AddDate("DateBilled", date.To.Value, OperationType.LessThanOrEqualTo);
+                    q = q.AddDate("DateBilled", date.To.Value, OperationType.LessThanOrEqual);
                 }
                 else if (date.IsExact && date.Exact != null)
                 {
                     var start = date.Exact.Value.Date;
                     var end = date.Exact.Value.Date.AddDays(1);
 
-                    q = q.AddDate("DateBilled", start, OperationType.GreaterThanOrEqualTo)
+                    q = q.AddDate("DateBilled", start, OperationType.GreaterThanOrEqual)
                          .AddDate("DateBilled", end, OperationType.LessThan);
                 }
             }

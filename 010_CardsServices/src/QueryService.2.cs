@@ -119,4 +119,9 @@ public static class QueryServiceEx
 
     public IEnumerable<string> DepartmentFilters => User.DepartmentFilters();
 
+    /// <summary>
+    /// Runs a query of this service (see <see cref="QueryServiceEx.Execute{T}(DynamicQueryParameters{T})"/>).
+    /// </summary>
+    protected Task<IList<T>> Execute<T>(DynamicQueryParameters<T> q) => q.Execute();
+
 }

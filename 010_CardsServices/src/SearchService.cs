@@ -97,10 +97,8 @@ public class SearchService : QueryService<JsonDocument>
 		if (results.Items.Count <= 1)
 			return results;
 		// A shallow copy keeps the continuation token and other fields; only the item list is
-		// replaced.
-		var Page = results with { };
-		// Keeps the first document for each id, in order, e.g. ids A, B, A become A, B.
-		Page.Items = results.Items.DistinctBy(d => d.Id).ToList();
+		// replaced. It keeps the first document for each id, in order, e.g. ids A, B, A become A, B.
+		var Page = results with { Items = results.Items.DistinctBy(d => d.Id).ToList() };
 		return Page;
 	}
 }

@@ -195,8 +195,8 @@ namespace Cards.Services
         {
             var dt = new DateTime(dateTo.Year, 1, 1);
             var q = Query()
-                .AddDate(nameof(timecard.TimeIn), dateTo, OperationType.LTE)
-                .AddDate(nameof(timecard.TimeIn), dt, OperationType.GTE)
+                .AddDate(nameof(timecard.TimeIn), dateTo, OperationType.LessThanOrEqual)
+                .AddDate(nameof(timecard.TimeIn), dt, OperationType.GreaterThanOrEqual)
                 .Select(nameof(timecard.Job));
 
             var q2 = await q.Execute<timecard, jobresult>();

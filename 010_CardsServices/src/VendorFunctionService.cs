@@ -16,7 +16,7 @@ public class VendorFunctionService : SyncConsumerService, IProspectService<vende
 
     private ITypeCache<vender> _vendorCache;
     public DateTime? stamp;
-    public VendorFunctionService(ITokenProviderFactory factory, ITypeCache<vender> vendorCache) : base(factory, true)
+    public VendorFunctionService(ITokenProviderFactory factory, ITypeCache<vender> vendorCache, ILocator loc) : base(factory, loc, true)
     {
         // Joining the Vendors group starts in the constructor; callers can await Initializing to
         // know when it has finished.

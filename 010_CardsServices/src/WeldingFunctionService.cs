@@ -82,7 +82,7 @@ public class WeldingFunctionService : BaseHttpService2
     /// </summary>
     public object Convert( JsonDocument doc )
     {
-        switch (doc.docType())
+        switch (doc.docType)
         {
             case "WeldingProcedure":
                 return doc.ToObject<WeldingProcedure>();
@@ -91,7 +91,7 @@ public class WeldingFunctionService : BaseHttpService2
             case "":
                 return null;
             default:
-                throw new Exception($"WPS document not converted from {doc.docType()}");
+                throw new Exception($"WPS document not converted from {doc.docType}");
         }
     }
 

@@ -67,7 +67,7 @@ public class WorkScopeService : SyncQueryService<WorkScope>
 
     public async Task<WorkScope> GetNewScope()
     {
-        return await NewItem(NewScopeConnection);
+        return await NewItem<WorkScope>(NewScopeConnection);
     }
 
     protected override GroupSync GetGroupSync()

@@ -26,8 +26,8 @@ public interface IMTypeMSizeCache
     Task Refresh();
     Task<msize?> FindMSize(string mtypeAlias, string msizeAlias);
     Task<msize?> FindMSize(mtype mt, string msizeAlias);
-    Task<(mtype mt, msize ms)> FindMSizeById(string msizeId);
-    Task<(mtype mt, msize mz)> FindMTypeMSize(string mtypeAlias, string msizeAlias);
+    Task<(mtype? Type, msize? size)> FindMSizeById(string msizeId);
+    Task<(mtype? Type, msize? size)> FindMTypeMSize(string mtypeAlias, string msizeAlias);
     Task<mtype?> FindMType(IMaterial mat);
     Task<IEnumerable<string>> GetMSizeAliases(string type);
     Task<IEnumerable<string>> GetMTypeAliases();
