@@ -10,6 +10,7 @@ namespace Cards.Services
 	using Microsoft.Extensions.DependencyInjection;
 	using Microsoft.Extensions.Logging;
 	using Newtonsoft.Json;
+	using System.Text.Json;
 	using Calteto.Repository;
 	using Calteto.UI;
 
@@ -28,26 +29,29 @@ namespace Cards.Services
 
 		SignalRAuthInfo? authInfo;
 
-		const string BaseConnection2 =
-			 "https://relay.example/api";
+		/// <summary>
+		/// The relay's address; the setting sync:baseUrl points it elsewhere.
+		/// </summary>
+		static string BaseConnection2 =>
+			 (ClientAppConfiguration.Get("sync:baseUrl") ?? "https://relay.example/api").TrimEnd('/');
 
 
-		const string NegotiateConnection =
-			"https://relay.example/api/negotiate";
+		static string NegotiateConnection =>
+			$"{BaseConnection2}/negotiate";
 
-		const string NegotiateTestConnection =
-			"https://relay.example/api/negotiateTest";
+		static string NegotiateTestConnection =>
+			$"{BaseConnection2}/negotiateTest";
 
-		const string AddToGroupConnection =
-			"https://relay.example/api/addToGroup";
+		static string AddToGroupConnection =>
+			$"{BaseConnection2}/addToGroup";
 
-		const string RemoveFromGroupConnection =
-			"https://relay.example/api/removeFromGroup";
+		static string RemoveFromGroupConnection =>
+			$"{BaseConnection2}/removeFromGroup";
 
 		public IDispatcher Dispatcher { get; private set; }
 
-		public SignalRService(Documents.Authorization.ITokenProviderFactory factory)
-			: base(factory, false)
+		public SignalRService(Documents.Authorization.ITokenProviderFactory factory, ILocator loc)
+			: base(factory, loc, false)
 		{
 			// Initialization starts from the constructor without being awaited. Callers that need
 			// the connection must await Initializing.
@@ -55,6 +59,12 @@ namespace Cards.Services
 		}
 
         public Task Initializing { get; private set; }
+
+		/// <summary>
+		/// Raised with the raw JSON of a document another computer changed or deleted.
+		/// </summary>
+		public event Action<JsonDocument>? DocumentUpdated;
+		public event Action<JsonDocument>? DocumentDeleted;
 
         async Task Initialize()
 		{
@@ -100,15 +110,14 @@ namespace Cards.Services
 						{
 							logging.AddDebug();
 						})
-						.AddNewtonsoftJsonProtocol()
 						.WithAutomaticReconnect()
 						.Build();
 
-					connection.On<Newtonsoft.Json.Linq.JObject>("documentupdated",
-						DocumentUpdated);
+					connection.On<JsonDocument>("documentupdated",
+						OnDocumentUpdated);
 
-					connection.On<Newtonsoft.Json.Linq.JObject>("documentdeleted",
-						DocumentDeleted);
+					connection.On<JsonDocument>("documentdeleted",
+						OnDocumentDeleted);
 
 
 					connection.On<PingMessage>("ping",
@@ -205,7 +214,7 @@ namespace Cards.Services
 		// The client registers to receive updates of groups/ids
 		async Task<bool> AddToGroup(GroupSync g)
 		{
-			var message = g.ToMessage();
+			var message = g.ToMessage(Locator);
 			var response = await PostAsJsonAsync(AddToGroupConnection, message);
 
 			return response.IsSuccessStatusCode;
@@ -216,7 +225,7 @@ namespace Cards.Services
 			// CompanyId is set only when leaving a group; AddToGroup sends g as given.
 			var companyId = DorriRio.Services.DorririoAutoLocatorExtensions.GetCompanyId(AutoLocator.Current);
 			g.CompanyId = companyId;
-			var message = g.ToMessage();
+			var message = g.ToMessage(Locator);
 			var response = await PostAsJsonAsync(RemoveFromGroupConnection, message);
 
 			return response.IsSuccessStatusCode;
@@ -290,13 +299,13 @@ namespace Cards.Services
 			return await RemoveFromGroup(ur);
 		}
 
-		public void DocumentUpdated(Newtonsoft.Json.Linq.JObject doc)
+		public void OnDocumentUpdated(JsonDocument doc)
 		{
+			DocumentUpdated?.Invoke(doc);
 			// Runs synchronously on the UI dispatcher, because the caches feed bound collections.
 			Dispatcher.Invoke(() =>
 			{
-				var type = doc.DocumentType();
-				var td = doc.ToObject(type);
+				var td = doc.AsDocument();
 
 				// The dynamic cast picks DocUpdated<T> with the runtime document type, so the
 				// matching ITypeCache<T> is resolved.
@@ -319,12 +328,12 @@ namespace Cards.Services
 			cache.Delete(doc);
 		}
 
-		private void DocumentDeleted(Newtonsoft.Json.Linq.JObject doc)
+		private void OnDocumentDeleted(JsonDocument doc)
 		{
+			DocumentDeleted?.Invoke(doc);
 			Dispatcher.Invoke(() =>
 			{
-				var type = doc.DocumentType();
-				var td = doc.ToObject(type);
+				var td = doc.AsDocument();
 
 				DocDeleted((dynamic)td);
 			});

@@ -137,6 +137,7 @@ namespace Cards.Shell
             builder.AddTransient<JobFolderTemplateViewModel>();
             builder.AddTransient<StandardJobRequirementsViewModel>();
             builder.AddTransient<TimeTicketService>();
+            builder.AddTransient<EmployeeTicketService>();
             builder.AddTransient<JobTakeoffViewModel>();
             builder.AddTransient<CompanyViewModel>();
             builder.AddTransient<TestReportViewModel>();
