@@ -1,0 +1,34 @@
+using Cards.Services;
+
+namespace DorriRio.Tests.Services;
+
+public class ServiceRulesTests
+{
+    [Fact]
+    public void Job_numbers_are_two_digits_dash_three_digits_and_an_optional_extra()
+    {
+        Assert.True(JobTester.IsJob("21-300"));
+        Assert.True(JobTester.IsJob("21-300X04"));
+        Assert.False(JobTester.IsJob("21-30"));
+        Assert.False(JobTester.IsJob("21_300"));
+        Assert.False(JobTester.IsJob("21-300x045"));
+        Assert.False(JobTester.IsJob(null!));
+    }
+
+    [Fact]
+    public void Report_licence_is_missing_or_invalid_unless_a_key_is_configured()
+    {
+        Assert.Equal(StimulsoftLicenseKeyStatus.Missing, StimulsoftLicenseKey.Inspect(null).Status);
+        Assert.Equal(StimulsoftLicenseKeyStatus.Missing, StimulsoftLicenseKey.Inspect(" \"<Stimulsoft license key>\" ").Status);
+        var invalid = StimulsoftLicenseKey.Inspect("not-a-key");
+        Assert.Equal((StimulsoftLicenseKeyStatus.Invalid, null), (invalid.Status, invalid.Key));
+
+        // A licence covers this build only when signed, for WPF reports, and not expired at build time.
+        var built = new DateTime(2026, 6, 1);
+        var wpf = new StimulsoftLicensedProduct(built.AddDays(1), true);
+        Assert.True(StimulsoftLicenseKey.CoversThisBuild(true, [wpf], built));
+        Assert.False(StimulsoftLicenseKey.CoversThisBuild(false, [wpf], built));
+        Assert.False(StimulsoftLicenseKey.CoversThisBuild(true, [new StimulsoftLicensedProduct(built, true)], built));
+        Assert.False(StimulsoftLicenseKey.CoversThisBuild(true, [new StimulsoftLicensedProduct(built.AddYears(1), false)], built));
+    }
+}
