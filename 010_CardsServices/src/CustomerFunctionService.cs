@@ -104,7 +104,7 @@ public class CustomerFunctionService : SyncQueryService<customer>, IProspectServ
         var bids = await Query<bid>().Add(b => b.customer.Id == oldCustomer.Id).Execute();
         foreach (var bid in bids)
         {
-            bid.customer = newCustomer;
+            bid.customer = new businessRecord(newCustomer.Id, newCustomer.name, newCustomer.nickname, newCustomer.Address);
         }
         await SaveDocuments(bids);
     }
@@ -114,7 +114,7 @@ public class CustomerFunctionService : SyncQueryService<customer>, IProspectServ
         var jobs = await Query<job>().Add(b => b.customer.Id == oldCustomer.Id).Execute();
         foreach (var b in jobs)
         {
-            b.customer = newCustomer;
+            b.customer = new businessRecord(newCustomer.Id, newCustomer.name, newCustomer.nickname, newCustomer.Address);
         }
         await SaveDocuments(jobs);
     }
@@ -124,7 +124,7 @@ public class CustomerFunctionService : SyncQueryService<customer>, IProspectServ
         var shippers = await Query<shipper>().Add(b => b.customer.Id == oldCustomer.Id).Execute();
         foreach (var b in shippers)
         {
-            b.customer = newCustomer;
+            b.customer = new businessLink { Id = newCustomer.Id, Name = newCustomer.name, Nickname = newCustomer.nickname, address = newCustomer.Address.Clone() };
         }
         await SaveDocuments(shippers);
     }

@@ -22,7 +22,7 @@ public static class FunctionalTestCatalog
             DisplayName = "Functional Test",
             Email = "functional-test@functional.example",
             username = "functional-test",
-            UserType = UserType.Admin,
+            UserType = UserType.ADMIN,
             IsActive = true
         };
     }
@@ -143,7 +143,7 @@ public static class FunctionalTestCatalog
             WeekEndingDate = weekEnding,
             TimeStamp = FromLong(weekEnding),
             Manual = true,
-            Action = ClockAction.In
+            Action = ClockAction.CLOCKIN
         };
     }
 

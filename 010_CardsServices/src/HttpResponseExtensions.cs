@@ -38,12 +38,18 @@ namespace Cards.Services
 				?? new List<JsonDocument>()), names);
 
 		public static IList<T> ConvertProjection<T>(
-			IEnumerable<JsonDocument> rows, params string[] names) =>
+			this IEnumerable<JsonDocument> rows, params string[] names) =>
 			Convert<T>(rows, row => AcceptsProjectedRow(row, names),
 				names.FirstOrDefault() ?? typeof(T).Name);
 
-		public static IList<T> ConvertMany<T>(IEnumerable<JsonDocument> rows) =>
+		public static IList<T> ConvertMany<T>(this IEnumerable<JsonDocument> rows) =>
 			Convert<T>(rows, x => AcceptsDiscriminator(x, typeof(T).Name), typeof(T).Name);
+
+		/// <summary>
+		/// Rows of a query page as T, by the same rules as <see cref="ConvertMany{T}"/>.
+		/// </summary>
+		public static IList<T> SafeConvert<T>(this IEnumerable<JsonDocument> rows) =>
+			ConvertMany<T>(rows ?? []);
 
 		// A projected row qualifies when it carries no docType at all or one of
 		// the document types it is a projection of.

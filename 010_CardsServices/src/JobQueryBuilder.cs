@@ -26,7 +26,7 @@ namespace Cards.Services
         /// </summary>
         public IQueryable<job> Build(JobQueryParameters p)
         {
-            return Query
+            return this
                 .Active(p.Active)
                 .ActiveYear(p.ActiveYear)
                 .UnBilled(p.UnBilled)

@@ -17,13 +17,13 @@ namespace Cards.Services
         {
             try
             {
-                // Active means any status other than Complete or Rejected; a null status still
+                // Active means any status other than Completed or Canceled; a null status still
                 // passes this test.
                 if (active)
 				{
                     qb.Query = qb.Query.Where(t => 
-                        t.Status != JobStatus.Complete && 
-                        t.Status != JobStatus.Rejected);
+                        t.Status != JobStatus.COMPLETED && 
+                        t.Status != JobStatus.CANCELED);
                     qb.Execute = true;
                 }
             }

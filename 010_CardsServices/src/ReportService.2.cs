@@ -20,7 +20,7 @@ public class ReportInfo
     public string? ReportClass { get; set; }
     public string? ReportGroup { get; set; }
     [JsonConverter(typeof(JsonStringEnumConverter))]
-    public ReportLoadingType ReportLoading { get; set; } = ReportLoadingType.List;
+    public ReportLoadingType ReportLoading { get; set; } = ReportLoadingType.Manual;
 }
 
 /// <summary>

@@ -713,7 +713,7 @@ namespace Dorririo.ViewModels.Bids
             var price = new bidPrice();
             price.SetNewId();
             price.bidId = b.Id;
-            price.UpdateRates(b);
+            price.UpdateRates((IBidRates)b);
             // IncludeInBase is also set again below; both set it true.
             price.IncludeInBase = true;
             price.fob = b.fob;

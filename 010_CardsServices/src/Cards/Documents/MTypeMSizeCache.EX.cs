@@ -180,7 +180,7 @@ partial class MTypeMSizeCache
     {
         mat.msizeId = null;
         mat.mtypeId = null;
-        mat.Nestable = Nestable.None;
+        mat.Nestable = Nestable.EA;
     }
 
     private async Task<(bool ok, IList<(string Name, string Error)> errors)> InternalValidateSize(IMaterial mat, bool purchaseOrderLine)
@@ -215,7 +215,7 @@ partial class MTypeMSizeCache
                 if (size != null)
                 {
                     mat.msizeId = size.Id;
-                    mat.Nestable = size.nestable ?? Nestable.PipeLike;
+                    mat.Nestable = size.nestable ?? Nestable.ONE_DIMENSION;
                     if (grade.NotEmpty())
                     {
                         // Grades are compared on letters and digits only, so "S355-JR" and "S355
@@ -233,7 +233,7 @@ partial class MTypeMSizeCache
                     else if (!purchaseOrderLine || !string.Equals(linkedSizeId, size.Id, StringComparison.Ordinal))
                         mat.SetGrade(size.defaultGrade ?? type.defaultGrade);
                     // Only fills an empty designation; a chosen one is kept.
-                    if (mat.costdesig == costdesig.empty)
+                    if (mat.costdesig == costdesig.NONE)
                         mat.costdesig = type.DefaultCostDesig;
                 }
                 else
@@ -262,7 +262,7 @@ partial class MTypeMSizeCache
             var type = res.Type;
             if (type != null)
             {
-                if (type.nestable == Nestable.PipeLike)
+                if (type.nestable == Nestable.ONE_DIMENSION)
                 {
                     var lengths = await res.size.NestingLengths(this, type);
                     foreach (var length in lengths)

@@ -57,10 +57,10 @@ public partial class MTypeMSizeCache(MSizeService msizes, ILocator loc) : IMType
             mat.msizeId = msz.Id;
             mat.mtypeId = msz.mtypeId;
             // A size without its own nestable setting is treated as pipe-like.
-            mat.Nestable = msz.nestable ?? Nestable.PipeLike;
+            mat.Nestable = msz.nestable ?? Nestable.ONE_DIMENSION;
         }
         else
-            mat.Nestable = Nestable.None;
+            mat.Nestable = Nestable.EA;
     }
 
     public async Task<msize?> FindMSize(IMaterial mat, mtype? type = null)
