@@ -124,6 +124,9 @@ public interface IJob : ISOV, IJobItem, IHaveAddress, ISearchWords, IGlueable, I
     string? jobType { get; set; }
     DateTime? date { get; set; }
     string? bidId { get; set; }
+    string? TeamId { get; set; }
+    string? TeamChannelId { get; set; }
+    string? TeamChannelName { get; set; }
 }
 
 public interface IJobBilling : IDocument

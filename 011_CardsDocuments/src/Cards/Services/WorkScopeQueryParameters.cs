@@ -3,6 +3,7 @@ using System.Reactive.Linq;
 using System.Text;
 using System.Text.Json.Serialization;
 using Calteto.Tools;
+using Cards.Documents;
 
 namespace Cards.Services
 {
