@@ -59,6 +59,10 @@ namespace DorriRio.Services
 			return SendAsync(e, email);
 		}
 
+		Task IErrorService.SendAsync(Exception ex) => SendAsync(ex, null);
+		Task IErrorService.SendAsync(string error) => SendAsync(error, null);
+		Task IErrorService.SendAsync(IEnumerable<string> errors) => SendAsync(errors, null);
+
 		public void Track(string name, IDictionary<string, string> properties = null)
 		{
 		}
