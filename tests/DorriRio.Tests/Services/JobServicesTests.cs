@@ -15,6 +15,7 @@ namespace DorriRio.Tests.Services;
 /// The job services as the program builds them, over a handler that records each request and
 /// answers it; no network.
 /// </summary>
+[Collection(ApiTests.Collection)]
 public class JobServicesTests : IDisposable
 {
     const string Base = "http://api-under-test.invalid/api/";
@@ -32,6 +33,7 @@ public class JobServicesTests : IDisposable
     public void Dispose() => BaseHttpService2.SetBaseURL(ApiBaseUrl.Production);
 
     static JsonNode Body(Request r) => JsonNode.Parse(r.Body!)!;
+    static HttpResponseMessage Json(string json) => RecordingApi.Json(json);
 
     static IEnumerable<(string? Name, int Op, string? Value)> Filters(Request r) =>
         Body(r)["PropertiesAndValues"]!.AsArray().Select(f =>
@@ -133,40 +135,5 @@ public class JobServicesTests : IDisposable
         var rate = await tax.TaxRates(new address { city = "Pasadena", zip = "91101" });
         Assert.Equal(("Los Angeles", "Pasadena", 0.1025m), (rate!.County, rate.City, rate.Rate));
         Assert.Equal(Base + "SalesTax", Assert.Single(api.Requests).Url);
-    }
-
-    static HttpResponseMessage Json(string json) =>
-        new(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
-
-    public record Request(HttpMethod Method, string Url, string? Body, string? Authorization);
-
-    sealed class RecordingApi : HttpMessageHandler
-    {
-        public List<Request> Requests { get; } = [];
-        public Func<HttpRequestMessage, HttpResponseMessage> Answer { get; set; } = _ => new HttpResponseMessage(HttpStatusCode.NotFound);
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            var body = request.Content == null ? null : await request.Content.ReadAsStringAsync(cancellationToken);
-            Requests.Add(new Request(request.Method, request.RequestUri!.ToString(), body, request.Headers.Authorization?.ToString()));
-            return Answer(request);
-        }
-    }
-
-    sealed class FakeTokens(HttpMessageHandler handler) : ITokenProviderFactory, IRequestAuthenticator
-    {
-        public IRequestAuthenticator GetAuthenticator(params string[] scopes) => this;
-        public HttpClient CreateClient() => new(handler, false);
-        public HttpClient CreateClient(string key) => CreateClient();
-        public void SetScopes(params string[] scopes) { }
-
-        public Task AuthenticateRequestAsync(HttpRequestMessage request)
-        {
-            request.Headers.Authorization = new("Bearer", "header.payload.signature");
-            return Task.CompletedTask;
-        }
-
-        public Task AuthenticateRequestAsync(RequestInformation request, Dictionary<string, object>? additionalAuthenticationContext = null, CancellationToken cancellationToken = default) =>
-            Task.CompletedTask;
     }
 }
