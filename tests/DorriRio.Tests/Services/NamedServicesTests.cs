@@ -43,6 +43,26 @@ public class NamedServicesTests : IDisposable
     }
 
     [Fact]
+    public async Task Shipper_search_pages_on_with_the_servers_token_and_keeps_one_row_per_id()
+    {
+        var pages = new Queue<string>([
+            """{"Items":[{"id":"shipper~1","docType":"shipper","number":7},{"id":"shipper~1","docType":"shipper","number":7},{"id":"job~3","docType":"job"}],"HasMoreResults":true,"ContinuationToken":"t1"}""",
+            """{"Items":[{"id":"shipper~2","docType":"shipper","number":8}],"HasMoreResults":false,"ContinuationToken":null}"""]);
+        api.Answer = _ => RecordingApi.Json(pages.Dequeue());
+        var shippers = new ShipperService(tokens, locator, new FunctionsService(tokens, locator), new SearchService(tokens, locator));
+        var search = shippers.PagedSearchQuery("21-300");
+
+        Assert.Equal(new[] { "shipper~1" }, (await search.ExecuteNext()).Select(s => s.Id));
+        Assert.Equal(new[] { "shipper~2" }, (await search.ExecuteNext()).Select(s => s.Id));
+        Assert.Empty(await search.ExecuteNext());
+
+        Assert.Equal(2, api.Requests.Count);
+        Assert.All(api.Requests, r => Assert.Equal(Base + "HomeSearch", r.Url));
+        Assert.Equal(("21-300", "shipper"), ((string?)Body(api.Requests[0])["SearchText"], (string?)Body(api.Requests[0])["Types"]![0]));
+        Assert.Equal("t1", (string?)Body(api.Requests[1])["ContinuationToken"]);
+    }
+
+    [Fact]
     public async Task Contract_pdf_comes_back_as_the_jobs_change_order()
     {
         api.Answer = _ => RecordingApi.Json("""{"id":"jobChangeOrder~9","docType":"jobChangeOrder","jobId":"job~1"}""");
