@@ -47,4 +47,34 @@ public class HttpPolicyTests
         Assert.True(FunctionalTestMode.IsRequested(null, ["app.exe", "--FUNCTIONAL-TEST"]));
         Assert.False(FunctionalTestMode.IsRequested("0", ["--functional-test-nav=jobs"]));
     }
+
+    [Fact]
+    public void Save_failures_show_a_short_server_reason_or_plain_words()
+    {
+        Assert.Equal("Job number is taken", SaveClientMessages.Failure(HttpStatusCode.BadRequest, "\"Job number is taken\"", "job"));
+        Assert.Equal("job: Error saving your changes", SaveClientMessages.Failure(HttpStatusCode.BadRequest, new string('x', 161), "job"));
+        Assert.Equal("job: Error saving your changes (HTTP 500)", SaveClientMessages.RaygunFailure(HttpStatusCode.InternalServerError, "boom", "job"));
+
+        // A 412 keeps the server's own two sentences; a newer document in the body names the type.
+        const string exists = "This document already exists. Reload it before saving again.";
+        Assert.Equal(exists, SaveClientMessages.Precondition("\"" + exists + "\"", "bid"));
+        Assert.Equal("bid was changed before you. Redo your changes", SaveClientMessages.Precondition("{\"id\":\"bid~1\"}", "bid"));
+
+        Assert.Equal("You are not authorized to do that.", HttpUserMessage.ForStatus(HttpStatusCode.Forbidden));
+        Assert.Equal(HttpUserMessage.ForStatus(HttpStatusCode.InternalServerError), HttpUserMessage.ForDisplay(new Exception("Arg_NullReferenceException")));
+    }
+
+    [Fact]
+    public async Task A_busy_server_becomes_a_status_notice_other_errors_still_throw()
+    {
+        var notices = new List<Cards.Documents.StatusUpdateMessage>();
+        await ServerBusyNotice.Guard(
+            () => throw new InvalidOperationException("find", new HttpRequestException("x", null, HttpStatusCode.GatewayTimeout)),
+            notices.Add);
+        Assert.Equal((ServerBusyNotice.Message, true), (Assert.Single(notices).Description, notices[0].Error));
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => ServerBusyNotice.Guard(
+            () => throw new HttpRequestException("x", null, HttpStatusCode.NotFound), notices.Add));
+        Assert.Single(notices);
+    }
 }
