@@ -50,11 +50,11 @@ namespace Cards.Services
                 qb.Add(p => p.Glue.Join("g"));
                 if (p.Glue != null && p.Glue.NotEmpty())
                 {
-                    qb.Add<TaskItem, Glue>("g", g => g.Description.Contains(p.Glue));
+                    qb.Add<Glue>("g", g => g.Description.Contains(p.Glue));
                 }
                 if (p.GlueId != null && p.GlueId.NotEmpty())
                 {
-                    qb.Add<TaskItem, Glue>("g", g => g.LinkToId == p.GlueId);
+                    qb.Add<Glue>("g", g => g.LinkToId == p.GlueId);
                 }
             }
             return qb;

@@ -74,21 +74,21 @@ namespace Cards.Services
                 qb.Add(p => p.Glue.Join("g"));
                 if (p.Glue != null && p.Glue.NotEmpty())
                 {
-                    qb.Add<WorkScope, Glue>("g", g => g.Description.Contains(p.Glue));
+                    qb.Add<Glue>("g", g => g.Description.Contains(p.Glue));
                 }
                 if (p.ManagedBy != null && p.ManagedBy.NotEmpty())
                 {
                     // Manager links are told apart by the label "ManagerGlue"; the name is matched
                     // as a substring of the description.
-                    qb.Add<WorkScope, Glue>("g", g => g.Description.Contains(p.ManagedBy) && g.Label == "ManagerGlue");
+                    qb.Add<Glue>("g", g => g.Description.Contains(p.ManagedBy) && g.Label == "ManagerGlue");
                 }
                 if (p.UserId != null && p.UserId.NotEmpty())
                 {
-                    qb.Add<WorkScope, Glue>("g", g => g.Id == p.UserId);
+                    qb.Add<Glue>("g", g => g.Id == p.UserId);
                 }
                 if (p.GlueId != null && p.GlueId.NotEmpty())
                 {
-                    qb.Add<WorkScope, Glue>("g", g => g.LinkToId == p.GlueId);
+                    qb.Add<Glue>("g", g => g.LinkToId == p.GlueId);
                 }
             }
             return qb;

@@ -4,7 +4,6 @@ using System.Reactive.Linq;
 using System.Text;
 using System.Text.Json.Serialization;
 using Calteto.Tools;
-using Cards.Documents;
 
 namespace Cards.Services
 {
