@@ -106,6 +106,45 @@ public class JobServicesTests : IDisposable
     }
 
     [Fact]
+    public async Task New_job_comes_numbered_from_the_server_and_delete_counts_only_a_200()
+    {
+        var jobs = new JobFunctionService(tokens, locator);
+        api.Answer = _ => Json("""{"id":"job~5","docType":"job","number":"26-001"}""");
+        var created = await jobs.GetNewJob();
+        Assert.Equal(("job~5", "26-001"), (created.Id, created.number));
+        Assert.Equal((HttpMethod.Get, Base + "NewJob"), (api.Requests[0].Method, api.Requests[0].Url));
+
+        api.Answer = _ => new HttpResponseMessage(HttpStatusCode.OK);
+        Assert.True(await jobs.DeleteJob(created));
+        Assert.Equal((HttpMethod.Post, Base + "DeleteJob/job~5"), (api.Requests[1].Method, api.Requests[1].Url));
+        api.Answer = _ => new HttpResponseMessage(HttpStatusCode.NotFound);
+        Assert.False(await jobs.DeleteJob(created));
+        Assert.False(await jobs.DeleteJob(new job()));
+        Assert.Equal(3, api.Requests.Count);
+    }
+
+    [Fact]
+    public async Task Shipper_list_pages_through_a_typed_query_newest_first()
+    {
+        var pages = new Queue<string>([
+            """{"Items":[{"id":"shipper~9","docType":"shipper","number":9}],"HasMoreResults":true,"ContinuationToken":"p2"}""",
+            """{"Items":[{"id":"shipper~8","docType":"shipper","number":8}],"HasMoreResults":false}"""]);
+        api.Answer = _ => Json(pages.Dequeue());
+        var shippers = new ShipperService(tokens, locator, new FunctionsService(tokens, locator), new SearchService(tokens, locator));
+        var list = shippers.PagedQuery();
+
+        Assert.Equal(9, Assert.Single(await list.ExecuteNext()).number);
+        Assert.Equal(8, Assert.Single(await list.ExecuteNext()).number);
+        Assert.Empty(await list.ExecuteNext());
+
+        Assert.Equal(2, api.Requests.Count);
+        var first = Body(api.Requests[0]);
+        Assert.Equal(("shipper", false), ((string?)first["DocType"], (bool)first["ReturnAllResults"]!));
+        Assert.Equal(("number", 1), ((string?)first["OrderBy"]![0]!["property"], (int)first["OrderBy"]![0]!["sort"]!));
+        Assert.Equal("p2", (string?)Body(api.Requests[1])["ContinuationToken"]);
+    }
+
+    [Fact]
     public async Task Billing_search_filters_by_job_payment_and_billing_dates()
     {
         api.Answer = _ => Json("""[{"id":"jobBilling~2","docType":"jobBilling","jobNumber":"21-300","Balance":10}]""");
