@@ -91,7 +91,7 @@ namespace Cards.Services
 		{
 			// Nothing happens if a connection already exists or no user is signed in. A later call
 			// can retry once a user is present.
-			if (connection == null && AutoLocator.Current.CurrentUser() != null)
+			if (connection == null && Locator.Current.CurrentUser() != null)
 			{
 				var authInfo = await Negotiate();
 
