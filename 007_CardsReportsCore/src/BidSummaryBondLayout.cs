@@ -6,6 +6,7 @@ using System.Linq;
 using System.Xml.Linq;
 using Cards.Documents;
 using DevExpress.XtraReports.UI;
+using DorriRio.Bids;
 
 namespace Cards.Reports.Core;
 
@@ -14,7 +15,7 @@ namespace Cards.Reports.Core;
 /// collection without a bond band, a copy of the last Profits/Taxes detail band is
 /// inserted after it and bound to Bonds; deeper detail bands shift down one level.
 /// </summary>
-internal static class BidSummaryBondLayout
+public static class BidSummaryBondLayout
 {
     /// <summary>
     /// Summary data arrives either as a single BidSummaryData or as a sequence of BidPriceData.

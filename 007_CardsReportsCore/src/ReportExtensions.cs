@@ -165,7 +165,7 @@ public static class DxReportRenderer
     {
         // Materialized once, because the sources are enumerated twice and the deserializing query
         // would otherwise run again.
-        var sourcesList = sources as IList<(string, object?)> ?? sources.ToList();
+        var sourcesList = sources as IList<(string Source, object? Data)> ?? sources.ToList();
 
         var report = new CardsReport();
         report.LoadLayoutFromXml(layoutStream, false);
