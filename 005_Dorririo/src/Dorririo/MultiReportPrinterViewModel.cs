@@ -533,12 +533,12 @@ namespace DorriRio
 
         public async Task Design()
         {
-            await ProcessReports(rb => { rb?.Design(); }, PrintType.Designer);
+            await ProcessReports(rb => { rb?.Design(); }, PrintType.Design);
         }
 
         public async Task SaveToPdf()
         {
-            await ProcessReports(rb => { rb?.SaveToPdfAndRelease(); }, PrintType.File);
+            await ProcessReports(rb => { rb?.SaveToPdfAndRelease(); }, PrintType.Pdf);
         }
 
         public async Task DesignWIP()

@@ -545,7 +545,7 @@ public abstract class ReportBase : IHaveLocator
 
                 // Business object data is written next to the template as a json file with the
                 // same base name, so the template can be opened with sample data.
-                var json = rpt.BusinessObjectsStore.FromObject().ToString();
+                var json = rpt.BusinessObjectsStore.FromObject().RootElement.ToString();
                 var dir = Path.GetDirectoryName(savepath);
                 var fn = Path.GetFileNameWithoutExtension(savepath);
                 File.WriteAllText(Path.Combine(dir ?? "", fn + ".json"), json);

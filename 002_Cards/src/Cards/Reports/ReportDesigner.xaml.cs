@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Stimulsoft.Report;
-using Stimulsoft.Report.Dashboard;
 
 namespace Cards.Reports;
 

@@ -35,7 +35,7 @@ public static class StimulsoftRegistration
             try
             {
                 var prepared = StimulsoftLicenseKey.Inspect(ClientAppConfiguration.Get("stimulsoft-license-key"));
-                if (prepared.Status != StimulsoftLicenseKeyStatus.Ready || string.IsNullOrEmpty(prepared.Key))
+                if (prepared.Status != StimulsoftLicenseKeyStatus.Valid || string.IsNullOrEmpty(prepared.Key))
                 {
                     // Only an Invalid status gets the invalid message; any other non-ready status,
                     // or an empty key, counts as missing.

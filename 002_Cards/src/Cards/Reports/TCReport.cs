@@ -51,8 +51,8 @@ public class TCReport : ReportBase
 		// repository is read below.
 		var data = await dataTask;
 		await tempTask;
-		Repository.LoadAll<employee>(data.empls);
-		Repository.LoadAll<timecard>(data.time);
+		Repository.LoadAll<employee>(data.employees);
+		Repository.LoadAll<timecard>(data.timecards);
 		// Lists are read back from the repository after loading, so they hold only what this load
 		// put there.
 		var tm = Repository.Items<timecard>().ToList();

@@ -50,8 +50,8 @@ public class WCReport : ReportBase
 		// repository is read.
 		var data = await dataTask;
 		await tempTask;
-		Repository.LoadAll<employee>(data.empls);
-		Repository.LoadAll<timecard>(data.time);
+		Repository.LoadAll<employee>(data.employees);
+		Repository.LoadAll<timecard>(data.timecards);
 		var tm = Repository.Items<timecard>().ToList();
 		var empls = Repository.Items<employee>().ToDictionary(e => e.Id)!;
 		var temps = Repository.Items<template>().ToDictionary(e => e.Id)!;

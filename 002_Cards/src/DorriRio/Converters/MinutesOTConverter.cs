@@ -57,7 +57,7 @@ namespace DorriRio.Converters
 				HoursType.DT => "DT",
 				HoursType.OTP => "OTP",
 				HoursType.DTP => "DTP",
-				HoursType.Night => "NIGHT",
+				HoursType.NIGHT => "NIGHT",
 				_ => "",
 			};
 		}
@@ -105,7 +105,7 @@ namespace DorriRio.Converters
 		}
 
 		/// <summary>
-		/// Anything other than a string gives zero minutes of General type.
+		/// Anything other than a string gives zero minutes of AUTO type.
 		/// </summary>
 		private MinutesOT ConvertToMinutesOT(object value)
 		{
@@ -116,7 +116,7 @@ namespace DorriRio.Converters
 
 				return new MinutesOT(minutes, ot);
 			}
-			return new MinutesOT(0M, HoursType.General);
+			return new MinutesOT(0M, HoursType.AUTO);
 		}
 		private HoursOT ConvertToHoursOT(object value)
 		{
@@ -127,7 +127,7 @@ namespace DorriRio.Converters
 
 				return new HoursOT(hours, ot);
 			}
-			return new HoursOT(0.0M, HoursType.General);
+			return new HoursOT(0.0M, HoursType.AUTO);
 		}
 
 		/// <summary>
@@ -146,7 +146,7 @@ namespace DorriRio.Converters
 				if (stringValue.IndexOf("DTP", StringComparison.OrdinalIgnoreCase) >= 0)
 					return HoursType.DTP;
 				if (stringValue.IndexOf("NIGHT", StringComparison.OrdinalIgnoreCase) >= 0)
-					return HoursType.Night;
+					return HoursType.NIGHT;
 				// Then check for regular OT before checking for N to avoid parsing "OT" as Night
 				if (stringValue.IndexOf("OT", StringComparison.OrdinalIgnoreCase) >= 0)
 					return HoursType.OT;
@@ -154,12 +154,12 @@ namespace DorriRio.Converters
 					return HoursType.DT;
 				// Check for standalone N after OT to ensure N isn't part of "OT" 
 				if (System.Text.RegularExpressions.Regex.IsMatch(stringValue, @"\bN\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant))
-					return HoursType.Night;
+					return HoursType.NIGHT;
 
 			}
 
-			// Text with no recognised tag, and any non-string value, is General.
-			return HoursType.General;
+			// Text with no recognised tag, and any non-string value, is AUTO.
+			return HoursType.AUTO;
 		}
 
 		/// <summary>

@@ -14,13 +14,13 @@ namespace DorriRio.Converters
 			if (value is ValueTuple<DateTime, BidStatus>(var dateTime, var status))
 			{
 				// Bids that are already underway or finished stay black, whatever the date.
-				if (status is BidStatus.Accepted or BidStatus.In_Progress or BidStatus.IP or BidStatus.Completed or BidStatus.MinimumCall or BidStatus.Deposited)
+				if (status is BidStatus.AWARDED or BidStatus.COMPLETE)
 					return System.Windows.Media.Brushes.Black;
 
                 // Past due is tested before today, so an earlier time today is shown red.
                 if (dateTime < DateTime.Now)
 				{
-					if (status == BidStatus.Rejected)
+					if (status == BidStatus.NOTACCEPTED)
 						return System.Windows.Media.Brushes.DarkRed;
 					else
 						return System.Windows.Media.Brushes.Red;

@@ -44,7 +44,7 @@ public sealed class DesktopReportsHost : IReportsHost
         await OnUi(() => kind switch
         {
             ReportOpenKind.Print => selector.Print(),
-            ReportOpenKind.SavePdf => selector.SaveToPdf(selector.DisplayName),
+            ReportOpenKind.Pdf => selector.SaveToPdf(selector.DisplayName),
             ReportOpenKind.Design => selector.Design(),
             _ => selector.Preview(_caller),
         });

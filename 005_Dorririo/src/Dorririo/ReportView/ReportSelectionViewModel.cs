@@ -202,7 +202,7 @@ namespace DorriRio.ReportView
         public void SaveToPdfCurrent()
         {
             // The report's display name is passed through to SaveToPdf.
-            if (ReportToOpen(ReportOpenKind.SaveToFile) is { } x)
+            if (ReportToOpen(ReportOpenKind.Pdf) is { } x)
                 Busy(x.SaveToPdf, x.DisplayName);
         }
 
