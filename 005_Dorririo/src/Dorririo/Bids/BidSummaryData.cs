@@ -22,6 +22,7 @@ namespace DorriRio.Bids {
         public IEnumerable<SummaryLine> Lines => Calculation!.GetLines(HideEmpty);
         public IEnumerable<SummaryLine> Profits => Calculation!.GetProfits(true);
         public IEnumerable<SummaryLine> Taxes => Calculation!.GetTaxes(true);
+        public IEnumerable<SummaryLine> Bonds => Calculation!.GetBonds(true);
     }
     /// <summary>
     /// One row per active alternate price, carrying the same line, profit and tax views as the bid
@@ -36,5 +37,6 @@ namespace DorriRio.Bids {
         public IEnumerable<SummaryLine> Lines => Calculation!.GetLines(HideEmpty);
         public IEnumerable<SummaryLine> Profits => Calculation!.GetProfits(true);
         public IEnumerable<SummaryLine> Taxes => Calculation!.GetTaxes(true);
+        public IEnumerable<SummaryLine> Bonds => Calculation!.GetBonds(true);
     }
 }
