@@ -23,12 +23,17 @@ public class XRControl
     public event EventHandler? AfterPrint;
 
     /// <summary>Every control below this one, depth first, that is a T.</summary>
-    public IEnumerable<T> AllControls<T>() where T : XRControl
+    public IEnumerable<T> AllControls<T>() where T : XRControl => Walk().OfType<T>();
+
+    /// <summary>The controls below this one; the report of a subreport below is not entered.</summary>
+    internal virtual IEnumerable<XRControl> Walk() => Below();
+
+    private protected IEnumerable<XRControl> Below()
     {
         foreach (var child in Controls)
         {
-            if (child is T t) yield return t;
-            foreach (var inner in child.AllControls<T>()) yield return inner;
+            yield return child;
+            foreach (var inner in child.Below()) yield return inner;
         }
     }
 
@@ -74,6 +79,9 @@ public class Band : XRControl
 public class XRSubreport : XRControl
 {
     public XtraReport? ReportSource { get; set; }
+
+    /// <summary>A subreport's controls include those of the report it prints.</summary>
+    internal override IEnumerable<XRControl> Walk() => Below().Concat(ReportSource?.Walk() ?? []);
 }
 
 public class DetailReportBand : XtraReportBase
