@@ -1,4 +1,5 @@
 using Calteto.Repository;
+using DorriRio.Bids;
 
 namespace Cards.Documents;
 
