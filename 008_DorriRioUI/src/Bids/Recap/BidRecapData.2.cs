@@ -3,17 +3,6 @@ using Cards.Documents;
 namespace Dorririo.UI.Bids.Recap;
 
 /// <summary>
-/// Bid outcome used for grouping recap figures.
-/// </summary>
-public enum BidRecapOutcome
-{
-    Pending,
-    Awarded,
-    Lost,
-    Void
-}
-
-/// <summary>
 /// One month's bid and award totals with their counts.
 /// </summary>
 public sealed record BidRecapMonthRow(
