@@ -11,8 +11,3 @@ public class Shell2ViewModel : IShell
        
     }
     }
-
-internal interface IShell
-{
-    void SetupMainFont();
-}

@@ -90,7 +90,7 @@ namespace Cards.Shell
 
             // DI: Services first
             builder.AddSingleton<IFileOpenService, DesktopFileOpenService>();
-            builder.AddSingleton<IFileOpenNotifier, WpfFileOpenNotifier>();
+            builder.AddSingleton<IFileOpenNotifier, Dorririo.ViewModels.Abstractions.UiFileOpenNotifier>();
             builder.AddSingleton<IFileSaveService, WpfFileSaveService>();
 
             builder.AddTransient<TestMTypeMSizeViewModel>();

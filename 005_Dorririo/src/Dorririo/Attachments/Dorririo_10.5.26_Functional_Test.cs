@@ -577,8 +577,6 @@ namespace DorriRio.Controls
         void Activate(string prop);
     }
 
-    // File: DorriRio/Controls/ItemDoubleClickEvent.cs
-    public delegate void ItemDoubleClickHandler(object sender, ItemDoubleClickEventArgs ad);
 
     // File: DorriRio/Controls/TravelType.cs
     public enum TravelType
@@ -598,15 +596,6 @@ namespace DorriRio.Interfaces
     {
         IMTypeMSizeCache SizeCache { get; }
     }
-}
-
-namespace DorriRio.Payroll
-{
-    // File: DorriRio/Payroll/AddEvent.cs
-    public delegate void AddEventHandler(object sender, AddEventArgs e);
-
-    // File: DorriRio/Payroll/RemoveEvent.cs
-    public delegate void RemoveEventHandler(object sender, RemoveEventArgs e);
 }
 
 namespace DorriRio.ReportView

@@ -1,4 +1,3 @@
-using Autofac;
 using Cards.Documents;
 using Cards.Services;
 using Microsoft.Extensions.Configuration;
@@ -14,42 +13,42 @@ namespace DorriRio.Services
 	{
 		private static Version _version;
 
-		public static LocalSettings LocalSettings(this Autofac.IComponentContext c)
+		public static LocalSettings LocalSettings(this IServiceProvider c)
 		{
 			return c.Resolve<LocalSettings>();
 		}
 
-		public static CustomerEditorViewModel CustomersVM(this Autofac.IComponentContext c)
+		public static CustomerEditorViewModel CustomersVM(this IServiceProvider c)
 		{
 			return c.Resolve<CustomerEditorViewModel>();
 		}
 
-		public static VenderEditorViewModel VendorsVM(this Autofac.IComponentContext c)
+		public static VenderEditorViewModel VendorsVM(this IServiceProvider c)
 		{
 			return c.Resolve<VenderEditorViewModel>();
 		}
 
-		public static ClipboardService Clipboard(this Autofac.IComponentContext c)
+		public static DocumentClipboard Clipboard(this IServiceProvider c)
 		{
-			return c.Resolve<ClipboardService>();
+			return c.Resolve<DocumentClipboard>();
 		}
 
-		public static async Task<Cards.Documents.Company?> GetCompany(this Autofac.IComponentContext c)
+		public static async Task<Cards.Documents.Company?> GetCompany(this IServiceProvider c)
 		{
-			return await c.ActiveData().CurrentCompany();
+			return await c.ActiveData().CurrentCompany(c);
 		}
 
-		public static string? GetCompanyId(this Autofac.IComponentContext c)
+		public static string? GetCompanyId(this IServiceProvider c)
 		{
 			return c.ActiveData().CompanyId;
 		}
 
-		public static ActiveData ActiveData(this Autofac.IComponentContext c)
+		public static ActiveData ActiveData(this IServiceProvider c)
 		{
 			return c.Resolve<ActiveData>();
 		}
 
-		public static Version CurrentVersion(this Autofac.IComponentContext c)
+		public static Version CurrentVersion(this IServiceProvider c)
 		{
 			// Read once into a static field shared by every container; a null result is fetched
 			// again on the next call.
@@ -65,11 +64,11 @@ namespace DorriRio.Services
 		/// The window is kept on ThisAppInfo, not in the container, so every container reads back
 		/// the same window.
 		/// </summary>
-		public static void SetMainWindow(this Autofac.IComponentContext c,Window main)
+		public static void SetMainWindow(this IServiceProvider c,Window main)
 		{
 			ThisAppInfo.MainWindow = main;
 		}
-		public static Window GetMainWindow(this Autofac.IComponentContext c)
+		public static Window GetMainWindow(this IServiceProvider c)
 		{
 			return ThisAppInfo.MainWindow;
 		}
