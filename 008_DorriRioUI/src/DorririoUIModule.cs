@@ -5,7 +5,6 @@ using Cards.Services.Local;
 using Cards.Services.Web;
 using Radzen;
 using DevExpress.Blazor;
-using DevExpress.Printing;
 using DevExpress.XtraPrinting;
 using DevExpress.XtraReports.Services;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.ComponentModel;
-using DevExpress.Data.Filtering;
-using DevExpress.Data.Filtering.Helpers;
 using Cards.Documents;
 using Cards.Services;
 using Dorririo.UI.ViewModels;
