@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Cards.Documents;
 using Calteto.Repository;
-using Calteto.Wpf;
 
 namespace DorriRio;
 

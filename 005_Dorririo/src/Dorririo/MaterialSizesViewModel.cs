@@ -1,7 +1,5 @@
 using Cards.Documents;
 using Cards.Services;
-using Cards.UI;
-using Cards.Usage;
 using DorriRio.Controls;
 using System.Collections.ObjectModel;
 using System.Windows;

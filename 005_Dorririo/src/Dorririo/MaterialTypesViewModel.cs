@@ -1,6 +1,5 @@
 using Cards.Documents;
 using Cards.Services;
-using Cards.UI;
 using DorriRio.Controls;
 using System.Collections.ObjectModel;
 using System.Windows;

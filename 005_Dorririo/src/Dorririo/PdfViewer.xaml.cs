@@ -7,7 +7,6 @@ using System.Windows.Input;
 using Calteto.UI.Tools;
 using Cards.Services;
 using Calteto.Repository;
-using Calteto.Wpf;
 
 namespace DorriRio;
 

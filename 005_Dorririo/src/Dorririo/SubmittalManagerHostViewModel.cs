@@ -1,4 +1,3 @@
-using DorriRio.Views;
 using Calteto.Repository;
 
 

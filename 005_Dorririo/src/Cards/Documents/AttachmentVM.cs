@@ -9,7 +9,6 @@ using Calteto.Repository;
 using Calteto.Tools;
 using Calteto.Tools.Printing;
 using Calteto.UI.Tools;
-using Calteto.common;
 
 namespace Cards.Documents;
 public partial class AttachmentVM : DocumentVM<Attachment>, ITaskFile, IAttachmentVM, IAttachment

@@ -5,19 +5,14 @@ using Dorririo.UI;
 using Calteto.UI.Tools;
 using Calteto.UI.Tools.BaseControls;
 using Calteto.TableDCOM.Model;
-using Calteto.AddressPopup;
 using DevExpress.XtraReports.UI;
 using System.Windows.Media.Media3D;
-using Calteto.EmailPopup;
 using DevExpress.Pdf;
-using Calteto.Print;
 using DevExpress.ReportDesigner;
 using DevExpress.Mvvm.Native;
 using Calteto.Tools;
 using Cards.Reports;
-using Cards.Reports.XtraReports;
 using Cards.Documents;
-using Cards.Documents.HTML;
 
 namespace Cards.Material
 {

@@ -6,7 +6,6 @@ namespace Cards.Micro
 	using Documents.Authorization;
 	using System.ComponentModel;
 	using System.Windows;
-	using Calteto.Micro;
 	using Calteto.Repository;
 	using Calteto.UI;
 	using Calteto.UI.Tools;

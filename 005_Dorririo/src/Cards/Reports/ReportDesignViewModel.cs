@@ -1,9 +1,7 @@
 using DorriRio;
 using Stimulsoft.Report;
 using Calteto.Repository;
-using Calteto.Security;
 using Calteto.Tools;
-using Calteto.WPF;
 using Cards.Services;
 using Cards.Micro;
 using System.ComponentModel;

@@ -2,9 +2,7 @@ using DorriRio;
 using Stimulsoft.Report;
 using System;
 using Calteto.Repository;
-using Calteto.Security;
 using Calteto.Tools;
-using Calteto.WPF;
 using Cards.Services;
 using Cards.Micro;
 

@@ -3,7 +3,6 @@ using Cards.Documents;
 using Cards.Documents.Authorization;
 using Cards.Graph;
 using Cards.Material;
-using Cards.Material.ViewModels;
 using Cards.Reports;
 using Cards.Services;
 using Cards.Services.Files;

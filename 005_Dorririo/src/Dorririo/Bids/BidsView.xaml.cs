@@ -5,7 +5,6 @@ using Cards.Tools;
 using DevExpress.Spreadsheet;
 using DevExpress.Xpf.RichEdit;
 using Dorririo.ViewModels;
-using DorriRio.Documents;
 using DorriRio.ViewModels;
 using Stimulsoft.Base;
 using System.Reactive.Linq;

@@ -2,12 +2,10 @@ namespace DorriRio.Inventory;
 
 using Cards.Documents;
 using Cards.Graph;
-using Cards.Messaging;
 using DevExpress.Xpf.Grid;
 using Dorririo.UI;
 using Calteto.Repository;
 using Dorririo.ViewModels;
-using Calteto.Mvvm;
 using Cards.Services;
 using Calteto.Tools;
 using System.Reactive.Linq;

@@ -9,7 +9,6 @@ using Calteto.Repository;
 using Dorririo.ViewModels;
 using DevExpress.Xpf.Grid;
 using Calteto.DataBinding.ViewModels;
-using Calteto.Mvvm;
 using Cards.Services;
 using DynamicData;
 using Cards.Documents.Tools;

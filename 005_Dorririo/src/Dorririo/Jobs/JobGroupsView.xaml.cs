@@ -10,7 +10,6 @@ using DevExpress.Spreadsheet;
 using System.Data;
 using Calteto.Documents;
 using DorriRio.UI.Containers;
-using DorriRio.Views;
 using Calteto.Repository;
 using Calteto.Services;
 using Calteto.Services.Shell;

@@ -12,7 +12,6 @@ using Calteto.UI.Tools;
 using Calteto.UI.Tools.BaseControls;
 using System.Windows;
 using System.Windows.Controls;
-using DorriRio.Views;
 using Cards.Documents.Management;
 using Cards.Ling;
 using DorriRio.UI.LogUpgrades;

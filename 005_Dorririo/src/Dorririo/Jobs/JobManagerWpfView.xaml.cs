@@ -12,7 +12,6 @@ using Calteto.Repository.Extensions;
 using Calteto.UI.Tools;
 using Calteto.UI.Tools.BaseControls;
 using Calteto.Extensions;
-using Calteto.Security;
 using DevExpress.Pdf;
 using DevExpress.XtraPrinting;
 using Dorririo;

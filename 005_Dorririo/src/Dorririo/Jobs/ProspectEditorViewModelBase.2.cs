@@ -2,7 +2,6 @@ using Autofac;
 using Cards.Documents;
 using Cards.Services;
 using DynamicData;
-using DorriRio.Messages;
 using DorriRio.Tools;
 using System;
 using System.Collections.Generic;

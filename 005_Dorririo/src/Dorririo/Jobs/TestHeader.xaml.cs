@@ -9,7 +9,6 @@ using Cards.Graph;
 using Cards.Services;
 using Microsoft.Graph.Models;
 using Dorririo.UI;
-using Calteto.DataBinding;
 using Calteto.Documents;
 using Calteto.Repository;
 using Calteto.Services;

@@ -36,19 +36,19 @@ namespace DorriRio.Services
 		/// <summary>
 		/// Runs Send synchronously and then returns an already completed task.
 		/// </summary>
-		public Task SendAsync(Exception ex, string email = null)
+		public Task SendAsync(Exception ex)
 		{
-			Send(ex, email);
+			Send(ex);
 			return Task.FromResult(0);
 		}
 
-		public Task SendAsync(string error, string email = null)
+		public Task SendAsync(string error)
 		{
-			Send(error, email);
+			Send(error);
 			return Task.FromResult(0);
 		}
 
-		public Task SendAsync(IEnumerable<string> errors, string email = null)
+		public Task SendAsync(IEnumerable<string> errors)
 		{
 			var m = new StringBuilder();
 			foreach (var item in errors)
@@ -56,7 +56,7 @@ namespace DorriRio.Services
 				m.AppendLine(item);
 			}
 			var e = new Exception(m.ToString());
-			return SendAsync(e, email);
+			return SendAsync(e);
 		}
 
 		public void Track(string name, IDictionary<string, string> properties = null)

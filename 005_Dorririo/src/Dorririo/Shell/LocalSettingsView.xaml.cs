@@ -1,10 +1,8 @@
 using CommunityToolkit.Mvvm.Messaging;
-using DorriRio.Messages;
 using System.Windows;
 using System.Windows.Controls;
 using DorriRio.Services;
 using Calteto.Repository;
-using Calteto.Reporting;
 using Calteto.Tools;
 using WpfAnimatedGif;
 

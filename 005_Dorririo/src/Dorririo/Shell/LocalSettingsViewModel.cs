@@ -1,7 +1,6 @@
 using DorriRio.Blazor;
 using DorriRio.Services;
 using CommunityToolkit.Mvvm.Messaging;
-using DorriRio.Messages;
 using System.Windows.Forms;
 using Calteto.Repository;
 using Calteto.Tools;

@@ -1,10 +1,8 @@
 using CommunityToolkit.Mvvm.Messaging;
-using DorriRio.Messages;
 using System;
 using System.Windows;
 using System.Windows.Controls;
 using Calteto.Repository;
-using Calteto.Reporting;
 using Calteto.Tools;
 
 namespace DorriRio.Shell

@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.Messaging;
-using DorriRio.Messages;
 using System;
 using Calteto.Repository;
-using Calteto.Reporting;
 using Calteto.Tools;
 
 namespace DorriRio.Shell

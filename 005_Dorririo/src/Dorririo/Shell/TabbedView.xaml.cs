@@ -5,7 +5,6 @@ using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using CommunityToolkit.Mvvm.Messaging;
-using DorriRio.Messages;
 using Cards.Micro;
 using Calteto.Repository;
 using Cards.Services;

@@ -6,7 +6,6 @@ using Dorririo.ViewModels;
 using Cards.Documents;
 using DorriRio.Bids;
 using DorriRio.DataAccess;
-using DorriRio.Documents;
 using DorriRio.Jobs;
 using DorriRio.ViewModels;
 

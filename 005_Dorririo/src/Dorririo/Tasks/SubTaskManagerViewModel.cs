@@ -11,7 +11,6 @@ using System.Data;
 using System.Linq;
 using System.Runtime.Versioning;
 using System.Windows;
-using Calteto.Reporting;
 using Calteto.Repository;
 using Calteto.Tools;
 

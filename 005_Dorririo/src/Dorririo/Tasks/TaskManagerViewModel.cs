@@ -14,7 +14,6 @@ using Dorririo.UI.Tasks;
 using System.Runtime.Versioning;
 using System.Windows;
 using Calteto.Extensions;
-using Calteto.Reporting;
 using Calteto.Repository;
 using Calteto.Repository.ReactiveRepositories;
 using Calteto.Tools;

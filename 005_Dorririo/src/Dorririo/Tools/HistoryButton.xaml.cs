@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
-using Calteto.Models;
 using Calteto.Tools;
 using Calteto.UI.Tools;
 
