@@ -25,7 +25,7 @@ public class TaskItemVM : MainDocumentVM<TaskItem>, IHaveAttachmentsVM, IHaveAtt
     IAttachmentService _aservice;
     ISystemClipboardService _clipboard;
 
-    LinkPanelViewModel _linkPanelVM;
+    WebTaskGlueSearch _linkPanelVM;
 
     IUserLinkService _users;
 
@@ -54,7 +54,7 @@ public class TaskItemVM : MainDocumentVM<TaskItem>, IHaveAttachmentsVM, IHaveAtt
     /// <summary>
     /// Resolved on first access and then kept for the life of this view model.
     /// </summary>
-    public LinkPanelViewModel LinkPanelDataContext => _linkPanelVM ??= Locator.Resolve<LinkPanelViewModel>();
+    public WebTaskGlueSearch LinkPanelDataContext => _linkPanelVM ??= Locator.Resolve<WebTaskGlueSearch>();
 
 
     public IHaveAttachments GetAttachmentDoc()

@@ -79,7 +79,7 @@ namespace Cards.Shell
             builder.AddTransient<EmployeeSummaryViewModel>();
             builder.AddTransient<EmployeesViewModel>();
             builder.AddTransient<TemplatesViewModel>();
-            builder.AddTransient<LinkPanelViewModel>();
+            builder.AddTransient<WebTaskGlueSearch>();
 
 
             builder.AddTransient<ITaskGlueSearchFactory, DesktopTaskGlueSearchFactory>();

@@ -1,10 +1,9 @@
-using DorriRio.ViewModels;
 using Dorririo.UI.Tasks;
 using Calteto.Repository;
 
 namespace DorriRio.Tasks;
 
-/// <summary>Desktop glue search resolved as <see cref="LinkPanelViewModel"/>.</summary>
+/// <summary>Desktop glue search resolved as <see cref="WebTaskGlueSearch"/>.</summary>
 public sealed class DesktopTaskGlueSearchFactory : ITaskGlueSearchFactory
 {
     private readonly ILocator _locator;
@@ -12,5 +11,5 @@ public sealed class DesktopTaskGlueSearchFactory : ITaskGlueSearchFactory
     public DesktopTaskGlueSearchFactory(ILocator locator) => _locator = locator;
 
     public ITaskGlueSearch Create() =>
-        _locator.Resolve<LinkPanelViewModel>() ?? throw new InvalidOperationException("Glue search is not available.");
+        _locator.Resolve<WebTaskGlueSearch>() ?? throw new InvalidOperationException("Glue search is not available.");
 }
