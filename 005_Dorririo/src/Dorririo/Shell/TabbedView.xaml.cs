@@ -66,7 +66,7 @@ namespace DorriRio.Shell
             {
                 // If CloseTab raises this event again for the same view, that pass closes at once
                 // instead of committing again.
-                ctx.CloseTab(ic);
+                ctx.CloseTab(ic, true);
                 return;
             }
             // A close triggered while the commit or its prompt is pending is refused, so only one
@@ -85,7 +85,7 @@ namespace DorriRio.Shell
             var registry = FocusedEditorBoundary.Registered(ic, host?.ClassicViewModel);
             if (registry == null)
             {
-                ctx.CloseTab(ic);
+                ctx.CloseTab(ic, true);
                 return;
             }
             // Set before the await; setting it after the first await would come too late to stop
@@ -106,7 +106,7 @@ namespace DorriRio.Shell
                 _commitInFlight.Remove(ic);
             }
 
-            if (outcome == FocusedCommitCloseResult.StayOpen)
+            if (outcome == FocusedCommitCloseResult.Canceled)
                 return; // the user cancelled; the window must not close
 
             // Skips commits for the close that follows so surfaces are not committed twice,
@@ -115,7 +115,7 @@ namespace DorriRio.Shell
             _commitBeforeClose.Add(ic);
             try
             {
-                ctx.CloseTab(ic);
+                ctx.CloseTab(ic, true);
             }
             finally
             {
