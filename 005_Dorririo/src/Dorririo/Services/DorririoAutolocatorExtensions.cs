@@ -43,11 +43,6 @@ namespace DorriRio.Services
 			return c.ActiveData().CompanyId;
 		}
 
-		public static ActiveData ActiveData(this IServiceProvider c)
-		{
-			return c.Resolve<ActiveData>();
-		}
-
 		public static Version CurrentVersion(this IServiceProvider c)
 		{
 			// Read once into a static field shared by every container; a null result is fetched
