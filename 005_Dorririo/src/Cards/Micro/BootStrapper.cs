@@ -160,6 +160,7 @@ namespace Cards.Micro
             });
 
             var loc = BootStrapSingleton(builder, Locate);
+            app.Host = loc.Current.Resolve<IHost>();
 
             ErrorServiceFactory.Setup(loc.Current);
             app.Resources["services"] = loc.Current;
