@@ -6,6 +6,7 @@ using Calteto.Blazor;
 using Calteto.Repository;
 using Dorririo.ViewModels;
 using MudBlazor;
+using DateRange = Cards.Documents.DateRange;
 
 namespace Dorririo.UI.ViewModels;
 

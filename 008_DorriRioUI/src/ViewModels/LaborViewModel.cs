@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Cards.Documents;
 using Cards.Services;
 using MudBlazor;
+using DateRange = Cards.Documents.DateRange;
 using Dorririo.ViewModels;
 using Calteto.Blazor;
 using Calteto.Repository;

@@ -1,6 +1,7 @@
 using Cards.Documents;
 using Cards.Services;
 using MudBlazor;
+using DateRange = Cards.Documents.DateRange;
 using System;
 using System.Threading.Tasks;
 using Calteto.Blazor;

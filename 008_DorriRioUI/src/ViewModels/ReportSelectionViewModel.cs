@@ -1,6 +1,7 @@
 using Cards.Documents;
 using Cards.Services;
 using MudBlazor;
+using DateRange = Cards.Documents.DateRange;
 using Dorririo.UI.Hosting;
 using Dorririo.ViewModels;
 using Calteto.Blazor;
