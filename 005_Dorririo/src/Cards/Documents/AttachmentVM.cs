@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using Calteto.Repository;
 using Calteto.Tools;
-using Calteto.Tools.Printing;
 using Calteto.UI.Tools;
 
 namespace Cards.Documents;

@@ -11,7 +11,6 @@ using Cards.Services;
 using Cards.Documents;
 using DorriRio;
 using Calteto.Tools;
-using IContainer = Calteto.Tools.IContainer;
 using System;
 
 namespace Cards.Documents

@@ -9,7 +9,6 @@ using Calteto.Repository;
 using Calteto.Tools;
 using Calteto.UI.Tools;
 using Cards.Documents;
-using IContainer = Calteto.Tools.IContainer;
 
 namespace Cards.Documents;
 

@@ -1,7 +1,6 @@
 using Cards;
 using Cards.Documents;
 using Cards.Material;
-using DevExpress.Docs;
 using DevExpress.Pdf;
 using DorriRio;
 using System.Linq;

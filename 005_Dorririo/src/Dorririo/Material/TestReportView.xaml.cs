@@ -12,7 +12,6 @@ using Rectangle = System.Drawing.Rectangle;
 using Calteto.Tools;
 using Cards.Documents;
 using DevExpress.Pdf;
-using DevExpress.Docs;
 
 namespace DorriRio.Material
 {
