@@ -7,7 +7,5 @@ namespace Dorririo;
 /// </summary>
 public enum UpdateCheckOutcome { Finished, AlreadyRunning, LockHeld }
 
-public enum PendingUpdateAction { None, Apply, Replace, KeepAsDeltaBase }
-
 // Serialized by member name elsewhere; never reorder or rename a member.
-public enum SkippedUpdateAction { Download, Ask, Skip }
+public enum SkippedUpdateAction { Download, Ask, Skip, OfferNormally }
