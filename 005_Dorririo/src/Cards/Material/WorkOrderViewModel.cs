@@ -1,7 +1,6 @@
 using Cards.Documents;
 using Cards.Reports;
 using Cards.Services;
-using Dorririo.Common.Jobs;
 using DorriRio;
 using DorriRio.Material;
 using DorriRio.Services;

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using Dorririo.UI;
 using Calteto.UI.Tools;
 using Calteto.UI.Tools.BaseControls;
-using Calteto.TableDCOM.Model;
 using DevExpress.XtraReports.UI;
 using System.Windows.Media.Media3D;
 using DevExpress.Pdf;

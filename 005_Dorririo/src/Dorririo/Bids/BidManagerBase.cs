@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.Input;
 using DorriRio.Controls;
 using DevExpress.Xpf.Grid;
 

@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
-using Calteto.UI.Tools.Communications;
 using Calteto.Tools;
 
 using Keyboard = System.Windows.Input.Keyboard;

@@ -1,5 +1,4 @@
 using Cards.Documents;
-using DorriRio.ViewModels;
 using System;
 using System.Windows;
 using System.Windows.Controls;

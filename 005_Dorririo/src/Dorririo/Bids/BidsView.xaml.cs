@@ -1,11 +1,8 @@
-using Cards.Bids;
-using Cards.DataValue;
 using Cards.Documents;
 using Cards.Tools;
 using DevExpress.Spreadsheet;
 using DevExpress.Xpf.RichEdit;
 using Dorririo.ViewModels;
-using DorriRio.ViewModels;
 using Stimulsoft.Base;
 using System.Reactive.Linq;
 using System.Windows;

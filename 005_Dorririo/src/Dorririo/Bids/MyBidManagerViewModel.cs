@@ -1,9 +1,5 @@
 using Cards.Documents;
-using Cards.Security;
 using Cards.Services;
-using Calteto.Collections;
-using Cards.Utilities;
-using Calteto.Extensions;
 using System;
 using System.ComponentModel;
 using System.Web;

@@ -11,8 +11,6 @@ using Calteto.UI.Tools;
 using Calteto.UI.Tools.BaseControls;
 
 using DorriRio.Blazor;
-using DorriRio.DataAccess;
-using DorriRio.UI.Wpf.Dialogs;
 
 using Dorririo.UI;
 

@@ -1,8 +1,6 @@
-using DorriRio.ViewModels;
 using System.Threading.Tasks;
 
 using Cards.Documents;
-using Cards.Services.Helpers;
 
 using MudBlazor;
 

@@ -3,7 +3,6 @@ using System.Windows;
 using Cards.Documents;
 using Cards.Reports;
 using Cards.Services;
-using DorriRio.Nesting;
 using Dorririo.UI.Hosting;
 using Calteto.Repository;
 using Calteto.Tools;

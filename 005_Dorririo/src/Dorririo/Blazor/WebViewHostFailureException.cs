@@ -1,5 +1,4 @@
 using System;
-using Cards.Documents.Hosting;
 
 namespace DorriRio.Blazor;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Cards.Documents.Hosting;
 
 namespace DorriRio.Blazor;
 

@@ -8,7 +8,6 @@ using Dorririo.UI;
 using Calteto.Repository;
 using Dorririo.ViewModels;
 using DevExpress.Xpf.Grid;
-using Calteto.DataBinding.ViewModels;
 using Cards.Services;
 using DynamicData;
 using Cards.Documents.Tools;

@@ -5,7 +5,6 @@ using Calteto.Repository;
 using Calteto.UI.Tools;
 using DorriRio.Tasks;
 using Cards.Documents;
-using Calteto.UI.Messages;
 
 namespace DorriRio.Jobs;
 

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using Cards.Documents;
 using Calteto.Documents;
 using Calteto.UI.Tools;
-using Cards.Repository;
 using Calteto.Repository;
 
 namespace DorriRio.Jobs

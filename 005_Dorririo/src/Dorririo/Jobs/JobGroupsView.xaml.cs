@@ -1,28 +1,17 @@
-using Cards.Authentication.Client.Services;
 using Cards.Documents;
-using Cards.Documents.Management;
-using Cards.Objects.Contacts;
-using Cards.Repository.TypedRepositories;
 using Cards.Reports;
-using Cards.Reports.Jobs;
 using Cards.Services;
 using DevExpress.Spreadsheet;
 using System.Data;
 using Calteto.Documents;
-using DorriRio.UI.Containers;
 using Calteto.Repository;
 using Calteto.Services;
-using Calteto.Services.Shell;
 using Calteto.Tools;
 using Calteto.UI.Tools;
 using Calteto.UI.Tools.BaseControls;
-using Cards.Repository.Contracts;
-using Cards.Objects;
 using System.Windows;
 using System.Windows.Controls;
 using DataTable = System.Data.DataTable;
-using Cards.Repository;
-using Cards.Reports.Documents.Trackers;
 
 namespace DorriRio.Jobs
 {

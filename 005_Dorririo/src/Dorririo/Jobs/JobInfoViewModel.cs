@@ -14,7 +14,6 @@ using Dorririo.UI.Components.Attachments;
 using Dorririo.UI.Jobs;
 using Dorririo.ViewModels.Jobs;
 using Dorririo.UI.ViewModels;
-using Dorririo.AI.Jobs;
 using DorriRio.Bids;
 using DorriRio.Material;
 using DorriRio.Services;

@@ -3,8 +3,6 @@ using System.Reactive.Linq;
 using CommunityToolkit.Mvvm.Input;
 using Cards.Documents;
 using Cards.Micro;
-using Dorririo.ViewModels.Contacts;
-using DorriRio.Jobs.Export;
 using DorriRio.Material;
 using DynamicData;
 using DynamicData.Binding;
@@ -19,14 +17,11 @@ using Cards.Services;
 using DorriRio.Bids;
 using Calteto.UI.Tools;
 using DorriRio.Tools;
-using DorriRio.Tools.RX;
 using DorriRio.Services;
-using DorriRio.Material.DetailsEditors;
 using System.Windows.Input;
 using Cards.Services.Files;
 using DevExpress.Spreadsheet;
 using Cards.Graph;
-using Dorririo.Environment;
 using SpreadsheetCommand = DevExpress.Xpf.Spreadsheet.SpreadsheetCommand;
 
 namespace DorriRio.Jobs

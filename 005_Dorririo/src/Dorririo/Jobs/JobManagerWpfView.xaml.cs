@@ -1,6 +1,5 @@
 using System;
 using Cards.Documents;
-using Cards.Extensions;
 using Cards.Reports;
 using DevExpress.XtraReports.UI;
 using System.Windows;
@@ -8,14 +7,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using Calteto.Repository;
-using Calteto.Repository.Extensions;
 using Calteto.UI.Tools;
 using Calteto.UI.Tools.BaseControls;
-using Calteto.Extensions;
 using DevExpress.Pdf;
 using DevExpress.XtraPrinting;
 using Dorririo;
-using DorriRio.Common;
 
 namespace DorriRio.Jobs
 {

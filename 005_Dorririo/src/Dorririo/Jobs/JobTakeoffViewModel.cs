@@ -8,7 +8,6 @@ using Microsoft.Identity.Client;
 using Dorririo.AI;
 using Dorririo.ViewModels;
 using DorriRio.Interfaces;
-using DorriRio.Models;
 using DorriRio.Shell;
 using DorriRio.Tools;
 using System;

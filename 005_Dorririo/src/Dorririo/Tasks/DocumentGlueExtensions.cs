@@ -5,9 +5,7 @@ using Dorririo.ViewModels;
 
 using Cards.Documents;
 using DorriRio.Bids;
-using DorriRio.DataAccess;
 using DorriRio.Jobs;
-using DorriRio.ViewModels;
 
 using Calteto.Repository;
 using Calteto.Tools;

@@ -1,11 +1,9 @@
-using Cards.CommonMark;
 using Cards.Documents;
 using Cards.Micro;
 using Cards.Services;
 using CommunityToolkit.Mvvm.Input;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Spreadsheet;
-using Dorririo.UI.CSE;
 using Dorririo.UI.Tasks;
 using System.Data;
 using System.Linq;

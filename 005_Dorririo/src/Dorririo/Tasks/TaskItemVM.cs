@@ -4,7 +4,6 @@ using Cards.Services;
 using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using DynamicData.Binding;
-using DorriRio.Common;
 using DorriRio.Tools;
 using System;
 using System.Collections.Concurrent;

@@ -1,21 +1,13 @@
-using Cards.CommonMark;
 using Cards.Documents;
-using Cards.Documents.Extract;
-using Cards.Documents.FormFields;
-using Cards.Documents.Import;
-using Cards.Documents.Import.Field;
 using Cards.Micro;
 using Cards.Services;
 using CommunityToolkit.Mvvm.Input;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Spreadsheet;
-using Dorririo.UI.CSE;
 using Dorririo.UI.Tasks;
 using System.Runtime.Versioning;
 using System.Windows;
-using Calteto.Extensions;
 using Calteto.Repository;
-using Calteto.Repository.ReactiveRepositories;
 using Calteto.Tools;
 
 namespace DorriRio.Tasks;

@@ -1,6 +1,5 @@
 using Cards.Documents;
 using Cards.Services;
-using Cards.Services.Services.Tasks;
 using Dorririo.UI.Tasks;
 using Calteto.Repository;
 using Calteto.Tools;

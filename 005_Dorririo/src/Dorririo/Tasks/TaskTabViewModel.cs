@@ -1,9 +1,7 @@
 using Cards.Documents;
-using Cards.Reports.ViewModels;
 using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
 using Cards.Services;
-using Cards.Services.Services.Tasks;
 using DynamicData;
 using Dorririo.UI.Tasks;
 using System;

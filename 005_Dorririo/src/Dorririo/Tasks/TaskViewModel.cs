@@ -1,11 +1,6 @@
-using Cards.AI;
 using Cards.Documents;
 using Cards.Services;
-using Cards.Shared;
-using Cards.UI.Visuals;
-using Cards.UI.ViewModels;
 using Calteto.Repository;
-using Calteto.Services.Generation;
 
 namespace DorriRio.Tasks;
 

@@ -3,16 +3,12 @@
 using Cards.Authentication.Client;
 using Cards.Documents;
 using Cards.Services;
-using Cards.Services.Estimates;
-using Cards.Services.Sheets;
 
 using Calteto.Repository;
 using Calteto.Tools;
 using Calteto.UI.Tools;
 
-using DorriRio.Bids.Pricing;
 using DorriRio.Blazor;
-using DorriRio.UI.Wpf.Dialogs;
 
 using System.Reactive.Linq;
 using System.Windows;

@@ -1,9 +1,7 @@
 using Cards.Documents;
 using Cards.Micro;
-using Cards.Payrolls;
 using Cards.Tools;
 
-using DorriRio.Common.ViewModels;
 
 using System.Dynamic;
 
