@@ -9,7 +9,6 @@ using Calteto.Repository;
 using Calteto.Tools;
 using Calteto.UI.Tools;
 using Cards.Documents;
-using IContainer = Calteto.Tools.IContainer;
 
 namespace Cards.Documents;
 
@@ -25,7 +24,7 @@ public class TaskItemVM : MainDocumentVM<TaskItem>, IHaveAttachmentsVM, IHaveAtt
     IAttachmentService _aservice;
     ISystemClipboardService _clipboard;
 
-    LinkPanelViewModel _linkPanelVM;
+    WebTaskGlueSearch _linkPanelVM;
 
     IUserLinkService _users;
 
@@ -54,7 +53,7 @@ public class TaskItemVM : MainDocumentVM<TaskItem>, IHaveAttachmentsVM, IHaveAtt
     /// <summary>
     /// Resolved on first access and then kept for the life of this view model.
     /// </summary>
-    public LinkPanelViewModel LinkPanelDataContext => _linkPanelVM ??= Locator.Resolve<LinkPanelViewModel>();
+    public WebTaskGlueSearch LinkPanelDataContext => _linkPanelVM ??= Locator.Resolve<WebTaskGlueSearch>();
 
 
     public IHaveAttachments GetAttachmentDoc()
