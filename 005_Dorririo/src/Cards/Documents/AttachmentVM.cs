@@ -7,9 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Calteto.Repository;
 using Calteto.Tools;
-using Calteto.Tools.Printing;
 using Calteto.UI.Tools;
-using Calteto.common;
 
 namespace Cards.Documents;
 public partial class AttachmentVM : DocumentVM<Attachment>, ITaskFile, IAttachmentVM, IAttachment

@@ -8,8 +8,6 @@ using Dorririo.UI;
 using Calteto.Repository;
 using Dorririo.ViewModels;
 using DevExpress.Xpf.Grid;
-using Calteto.DataBinding.ViewModels;
-using Calteto.Mvvm;
 using Cards.Services;
 using DynamicData;
 using Cards.Documents.Tools;
