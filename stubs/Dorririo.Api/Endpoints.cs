@@ -1,9 +1,9 @@
 // Stand-in for the program's HTTP API server, written from the client's callers. This file: the named routes
 // of 010 (FunctionsService, BidFunctionService, UserDataService, NotificationService, SearchService, POService,
 // InventoryService, Customer/Vendor/BusinessFunctionService, JobHoursService, JobWIPService,
-// ImportBillingService, WeldingFunctionService, WorkScopeService, AttachmentService, DxReportService,
-// PdfService, ComputerVersionService) and 008 ClockService and AutoCompleteService, each answered from the
-// stored documents.
+// ImportBillingService, WeldingFunctionService, JobFunctionService, ShipperService, WorkScopeService,
+// AttachmentService, DxReportService, PdfService, ComputerVersionService) and 008 ClockService and
+// AutoCompleteService, each answered from the stored documents.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -373,6 +373,11 @@ static class Endpoints
             var type = S(p, "DocType") is { Length: > 0 } t ? t : "poitem";
             return ApiServer.Json(Arr(store.OfType(Company(ctx), type).Where(d => MaterialMatches(d, p))));
         });
+        api.MapPost("FindShipperItems", async (HttpContext ctx, DocumentStore store) =>
+        {
+            var p = await ctx.Body();
+            return ApiServer.Json(Arr(store.OfType(Company(ctx), "shipperitem").Where(d => MaterialMatches(d, p))));
+        });
         api.MapPost("GetPO", async (HttpContext ctx, DocumentStore store) =>
         {
             var p = await ctx.Body();
@@ -478,6 +483,28 @@ static class Endpoints
 
     // ---- Jobs: hours, WIP, billing import, scopes, welding ----------------------------------------------------
 
+    /// <summary>One job against JobQueryParameters; each filled field narrows (text by containment, any case).</summary>
+    static bool JobMatches(JsonObject j, JsonNode? p)
+    {
+        var status = (long?)DocQuery.Num(j["Status"]);
+        if (Is(p, "Active") && status is 4 or 32) return false; // COMPLETED, CANCELED
+        if (DocQuery.Num(p?["ActiveYear"]) is { } y)
+        {
+            var from = new DateTimeOffset(new DateTime((int)y, 1, 1));
+            var to = from.AddYears(1);
+            DateTimeOffset? date = DocQuery.Date(j["date"]), billed = DocQuery.Date(j["DateBilledComlete"]);
+            if (!((date >= from && date < to) || (billed >= from && billed < to) || (date < from && billed is null))) return false;
+        }
+        if (Is(p, "UnBilled") && (DocQuery.Num(j["ContractAmount"]) ?? 0) - (DocQuery.Num(j["Discount"]) ?? 0) - (DocQuery.Num(j["TotalAmountBilled"]) ?? 0) <= 0) return false;
+        foreach (var (flag, field) in new[] { ("Flagged", "IsFlagged"), ("RetentionFlagged", "FlagForRetention"), ("FieldMeasureFlagged", "FlagForFieldMeasure"), ("DetailingFlagged", "FlagForDetailing"), ("RushFlagged", "FlagForRush") })
+            if (Is(p, flag) && !Is(j, field)) return false;
+        if (DocQuery.Num(p?["Status"]) is { } s && (status is not { } st || (st & (long)s) != (long)s)) return false;
+        return Has(j, "customer.Name", S(p, "Customer")) && Has(j, "number", S(p, "Number")) && Has(j, "name", S(p, "Name"))
+            && Has(j, "manager.DisplayName", S(p, "Manager"))
+            && (S(p, "Address") == "" || new[] { "address.address1", "address.address2", "address.city", "address.zip" }.Any(a => Has(j, a, S(p, "Address"))))
+            && InRange(j, "date", p?["Date"]) && InRange(j, "Received", p?["ReceivedDate"]);
+    }
+
     /// <summary>Timecards of a job (or, with extras, of the job and its x-extras) up to a date (none = all).</summary>
     static IEnumerable<JsonObject> Timecards(DocumentStore store, string company, string job, DateTimeOffset? upTo, bool extras)
         => store.OfType(company, "timecard").Where(t => DocQuery.Bool(t["IsDeleted"]) != true)
@@ -501,6 +528,27 @@ static class Endpoints
 
     static void MapJobs(RouteGroupBuilder api)
     {
+        // JobQueryParameters, read as 010 JobQueryBuilder.Build reads them (JobQueryBuilderEX), with the manager and
+        // flag filters of 011 JobQueryParametersEX.Passes; Pinned narrows nothing (Build ignores it).
+        api.MapPost("FindJobs", async (HttpContext ctx, DocumentStore store) =>
+        {
+            var p = await ctx.Body();
+            var since = DocQuery.Date(p?["Timestamp"])?.ToUnixTimeSeconds();
+            var rows = store.OfType(Company(ctx), "job").Where(j => JobMatches(j, p) && (since is null || (DocQuery.Num(j["_ts"]) ?? 0) >= since));
+            return ApiServer.Json(Arr(rows));
+        });
+
+        // The job and its tree: every document whose jobId is the job's id (JobFunctionService.LoadJob).
+        api.MapPost("DeleteJob/{id}", (string id, HttpContext ctx, DocumentStore store) =>
+        {
+            var company = Company(ctx);
+            if (store.Get(company, id) is not { } j || S(j, "docType") != "job") return Results.NotFound();
+            foreach (var d in store.All(company).Where(d => S(d, "jobId") == id))
+                store.Delete(company, S(d, "id"));
+            store.Delete(company, id);
+            return Results.Ok();
+        });
+
         api.MapPost("JobHoursSummary", async (HttpContext ctx, DocumentStore store) =>
         {
             var p = await ctx.Body();

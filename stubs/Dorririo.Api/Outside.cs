@@ -1,7 +1,8 @@
 // Stand-in for the program's HTTP API server, written from the client's callers. This file: PLAIN STAND-INS for
 // the outside services the real server relays to and which can't be reached here: Microsoft Graph (Teams
-// channels, messages, job folders; e-mail send/search), QuickBooks, the sales-tax lookup, the contract reader
-// (ExtractJobBillingFromContract) and the server-side bid report renderer (RenderBidDxReport). Each records
+// channels, messages, job folders; e-mail send/search), QuickBooks, the sales-tax lookup, the street-address
+// check (VerifyAddress), the contract readers (ExtractJobBillingFromContract, ExtractJobChangeOrderFromContract)
+// and the server-side bid report renderer (RenderBidDxReport). Each records
 // what it was sent, per company, and answers from that record only: no Microsoft, Intuit or tax service is
 // called, no real rate, team or invoice is known, and the rendered "report" is a one-page PDF naming what was
 // asked for.
@@ -61,6 +62,32 @@ public sealed class OutsideServices
                 ["id"] = $"jobBilling~{Guid.NewGuid()}", ["docType"] = "jobBilling", ["CompanyId"] = c.CompanyId, ["jobId"] = jobId,
                 ["Name"] = fileName, ["createdBy"] = c.Email, ["createdById"] = c.UserId, ["createdOn"] = DateTime.UtcNow,
             });
+        });
+
+        // The change-order reader (ImportChangeOrderService): as above, the change order comes back empty for the job,
+        // described by the file name.
+        api.MapPost("ExtractJobChangeOrderFromContract", async (HttpContext ctx) =>
+        {
+            using var ms = new MemoryStream();
+            await ctx.Request.Body.CopyToAsync(ms);
+            var jobId = ctx.Request.Query["jobId"].ToString();
+            var fileName = ctx.Request.Query["fileName"].ToString();
+            Record(ctx, new JsonObject { ["jobId"] = jobId, ["fileName"] = fileName, ["bytes"] = ms.Length });
+            var c = ctx.Caller();
+            return ApiServer.Json(new JsonObject
+            {
+                ["id"] = $"jobChangeOrder~{Guid.NewGuid()}", ["docType"] = "jobChangeOrder", ["CompanyId"] = c.CompanyId, ["jobId"] = jobId,
+                ["Description"] = fileName, ["createdBy"] = c.Email, ["createdById"] = c.UserId, ["createdOn"] = DateTime.UtcNow,
+            });
+        });
+
+        // The street-address check (StreetService): no address register is known here, so an address with street,
+        // city, state and zip is taken as it was sent, and one lacking any of them can't be verified (404).
+        api.MapPost("VerifyAddress", async (HttpContext ctx) =>
+        {
+            var a = await ctx.Body();
+            Record(ctx, a);
+            return new[] { "address1", "city", "state", "zip" }.All(f => !string.IsNullOrWhiteSpace(S(a, f))) ? ApiServer.Json(a) : Results.NotFound();
         });
 
         // RenderBidReportRequest{ReportName, DataSources[{Name, ...}]} -> PDF bytes.
