@@ -570,8 +570,8 @@ static class Endpoints
             return ApiServer.Json(new JsonObject { ["HoursByJob"] = byJob });
         });
 
-        // The client wraps the date in a one-value object (x<DateTime>) whose member name is not known: the first
-        // date-valued member is taken. Each job: contract, billed to date, shop/field hours and completion by hours.
+        // The client wraps the date in a one-value object (010 x<DateTime>: {"Value": date}); its first date-valued
+        // member is taken. Each job: contract, billed to date, shop/field hours and completion by hours.
         api.MapPost("JobWIP", async (HttpContext ctx, DocumentStore store) =>
         {
             var body = await ctx.Body();
