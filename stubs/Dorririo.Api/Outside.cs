@@ -2,10 +2,9 @@
 // the outside services the real server relays to and which can't be reached here: Microsoft Graph (Teams
 // channels, messages, job folders; e-mail send/search), QuickBooks, the sales-tax lookup, the street-address
 // check (VerifyAddress), the contract readers (ExtractJobBillingFromContract, ExtractJobChangeOrderFromContract)
-// and the server-side bid report renderer (RenderBidDxReport). Each records
-// what it was sent, per company, and answers from that record only: no Microsoft, Intuit or tax service is
-// called, no real rate, team or invoice is known, and the rendered "report" is a one-page PDF naming what was
-// asked for.
+// and the server-side bid report renderer (RenderBidDxReport). Each records what it was sent, per company, and
+// answers from that record only: no Microsoft, Intuit, tax or address service is called, no real rate, team,
+// address register or invoice is known, and the rendered "report" is a one-page PDF naming what was asked for.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text;
