@@ -2,8 +2,6 @@ using Cards.Documents;
 using Cards.Micro;
 using Cards.Services;
 using CommunityToolkit.Mvvm.Input;
-using DocumentFormat.OpenXml;
-using DocumentFormat.OpenXml.Spreadsheet;
 using Dorririo.UI.Tasks;
 using System.Data;
 using System.Linq;
