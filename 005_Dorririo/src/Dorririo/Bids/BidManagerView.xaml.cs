@@ -12,7 +12,6 @@ using System.Windows.Input;
 using Calteto.Tools;
 
 using Keyboard = System.Windows.Input.Keyboard;
-using MessageBox = Calteto.UI.Tools.Dialogs.MessageBox;
 
 namespace DorriRio.Bids
 {

@@ -8,7 +8,6 @@ using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static Cards.Documents.LanguageServices;
 using Cards.Reports;
 
 namespace DorriRio.Bids

@@ -11,7 +11,6 @@ using DevExpress.Xpf.Grid;
 using Cards.Services;
 using DynamicData;
 using Cards.Documents.Tools;
-using STR = Cards.Messaging.DocumentMessages;
 using Calteto.Tools;
 
 public class InventoryManagerViewModel : CardsViewModelBase

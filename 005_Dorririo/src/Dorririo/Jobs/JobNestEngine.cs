@@ -13,7 +13,6 @@ using Calteto.UI.Tools;
 
 using MudBlazor;
 using Length = Calteto.Tools.Length;
-using static Cards.Services.MachineEventManager;
 
 
 /// <summary>

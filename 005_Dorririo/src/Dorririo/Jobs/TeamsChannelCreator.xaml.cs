@@ -9,7 +9,6 @@ using Cards.Graph;
 using Calteto.Documents;
 using Calteto.UI.Tools;
 using System.Collections;
-using static Calteto.Repository.Message;
 using System.Collections.Generic;
 
 public partial class TeamsChannelCreator : UserControl

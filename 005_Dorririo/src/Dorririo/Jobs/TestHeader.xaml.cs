@@ -14,7 +14,6 @@ using Calteto.Repository;
 using Calteto.Services;
 using Calteto.Tools;
 using Calteto.UI.Tools;
-using static Cards.Authentication.Client.CardAuthorizer;
 using static System.Windows.MessageBoxButton;
 using static System.Windows.MessageBoxImage;
 

@@ -4,7 +4,6 @@ using System.Linq.Expressions;
 using Cards.Services;
 using Calteto.Repository;
 using Cards.Documents;
-using static Calteto.Repository.Message;
 using MudBlazor;
 
 public class VenderEditorViewModel : ProspectEditorViewModelBase

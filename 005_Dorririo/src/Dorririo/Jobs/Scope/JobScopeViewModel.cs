@@ -1,7 +1,6 @@
 namespace DorriRio.Jobs.Scope;
 
 using Cards.Documents;
-using static Calteto.Repository.Message;
 using DevExpress.Xpf.Grid;
 using Dorririo.UI;
 using Calteto.Repository;
