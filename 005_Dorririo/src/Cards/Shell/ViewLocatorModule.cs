@@ -142,7 +142,6 @@ namespace Cards.Shell
             builder.AddTransient<TestReportViewModel>();
             builder.AddTransient<SOVTakeoffViewModel>();
             builder.AddTransient<WorkOrderViewModel>();
-            builder.AddTransient<EmailSearchViewModel>();
             builder.AddTransient<MaterialTypesViewModel>();
 
             builder.AddTransient<MicrosoftLoginService>();
