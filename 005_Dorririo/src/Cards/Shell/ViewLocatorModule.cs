@@ -77,7 +77,6 @@ namespace Cards.Shell
 
             builder.AddSingleton<TabbedViewModel>();
             builder.AddTransient<EmployeeSummaryViewModel>();
-            builder.AddTransient<EmployeesViewModel>();
             builder.AddTransient<TemplatesViewModel>();
             builder.AddTransient<WebTaskGlueSearch>();
 
@@ -93,7 +92,6 @@ namespace Cards.Shell
             builder.AddSingleton<IFileSaveService, WpfFileSaveService>();
 
             builder.AddTransient<TestMTypeMSizeViewModel>();
-            builder.AddTransient<LaborViewModel>();
             builder.AddTransient<JobLaborViewModel>();
 
             builder.AddSingleton<MultiReportPrinterViewModel>();
@@ -252,7 +250,6 @@ namespace Cards.Shell
             builder.AddSingleton<TaskManagerViewModel>();
             builder.AddTransient<TaskTabViewModel>();
             builder.AddTransient<TaskQuickViewModel>();
-            builder.AddSingleton<MyTaskManagerViewModel>();
             builder.AddSingleton<FollowupTasksViewModel>();
             builder.AddSingleton<ScopeManagerViewModel>();
             builder.AddTransient<ScopeTabViewModel>();
