@@ -22,6 +22,7 @@ using Calteto.Blazor;
 using Calteto.Repository;
 using Calteto.Services;
 using Calteto.Tools;
+using ClipboardService = Calteto.Blazor.ClipboardService;
 
 namespace Dorririo.UI
 {

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components;
 using MudBlazor;
 using Dorririo.UI.Components;
 using Dorririo.UI.ViewModels;
+using IDialogService = MudBlazor.IDialogService;
 
 namespace Dorririo.UI.Pages;
 

@@ -333,7 +333,7 @@ namespace Dorririo.UI.Pages
             // to null through this editor.
             builder.AddComponentParameter(2, "ValueChanged", EventCallback.Factory.Create<string>(this, v => { write(item, v ?? string.Empty); Edited(); }));
             builder.AddComponentParameter(3, "Lines", lines);
-            builder.AddComponentParameter(4, "Sizing", InputSizing.Small);
+            builder.AddComponentParameter(4, "Sizing", InputSizing.Fixed);
             builder.AddComponentParameter(5, "Label", label);
             builder.CloseComponent();
         };

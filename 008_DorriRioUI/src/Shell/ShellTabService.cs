@@ -45,7 +45,7 @@ public sealed class ShellTabService : IDisposable
 
     public bool AnyDirty => _tabs.Any(IsDirty);
 
-    public Task OpenRouteAsync(string uri, bool fromBrowser) =>
+    public Task OpenRouteAsync(string uri, bool fromBrowser = false) =>
         RunAsync(() => OpenRouteLockedAsync(uri, fromBrowser));
 
     public Task OpenAsync(ShellOpenRequest request, bool updateUrl) =>

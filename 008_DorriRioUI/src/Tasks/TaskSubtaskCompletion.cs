@@ -11,6 +11,7 @@ using Cards.Services;
 using MudBlazor;
 using Calteto.Repository;
 using ITR = Calteto.Repository.IRepository;
+using IDialogService = MudBlazor.IDialogService;
 
 namespace Dorririo.UI.Tasks;
 

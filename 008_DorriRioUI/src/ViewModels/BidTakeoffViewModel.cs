@@ -8,6 +8,7 @@ using System.Reactive.Subjects;
 using Calteto.Blazor;
 using Calteto.Repository;
 using Calteto.Tools;
+using IDialogService = MudBlazor.IDialogService;
 
 namespace Dorririo.UI.ViewModels
 {

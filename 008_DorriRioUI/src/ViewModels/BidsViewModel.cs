@@ -14,6 +14,7 @@ using System.Text.Json;
 using Calteto.Blazor;
 using Calteto.Repository;
 using Calteto.Tools;
+using ClipboardService = Calteto.Blazor.ClipboardService;
 
 
 namespace Dorririo.UI.ViewModels;

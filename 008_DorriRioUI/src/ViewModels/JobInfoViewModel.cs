@@ -17,6 +17,7 @@ using Job = Cards.Documents.job;
 using JobNote = Cards.Documents.jobNote;
 using JobRequirement = Cards.Documents.jobRequirement;
 using ServicesJob = Cards.Documents.jobEX;
+using ClipboardService = Calteto.Blazor.ClipboardService;
 
 namespace Dorririo.UI.ViewModels;
 

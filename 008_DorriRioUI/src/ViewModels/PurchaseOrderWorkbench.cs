@@ -11,6 +11,7 @@ using Dorririo.UI.Shell;
 using Dorririo.ViewModels;
 using Calteto.Blazor;
 using Calteto.Repository;
+using ClipboardService = Calteto.Blazor.ClipboardService;
 
 namespace Dorririo.UI.ViewModels;
 
@@ -127,9 +128,21 @@ public sealed class PurchaseOrderWorkbench : IPurchaseOrderWorkbench, IShellClos
     /// Falls back to an empty business rather than null so bindings against the vendor never see
     /// null.
     /// </summary>
-    public business CurrentProspect =>
-        Prospects.FirstOrDefault(vendor => vendor.Id == CurrentOrder?.prospect?.Id)
-        ?? new business();
+    public business CurrentProspect
+    {
+        get => Prospects.FirstOrDefault(vendor => vendor.Id == CurrentOrder?.prospect?.Id)
+            ?? new business();
+        set
+        {
+            if (CurrentOrder is null || value is null)
+            {
+                return;
+            }
+
+            CurrentOrder.prospect = (businessLink)value;
+            Notify();
+        }
+    }
 
     public contact CurrentContact
     {

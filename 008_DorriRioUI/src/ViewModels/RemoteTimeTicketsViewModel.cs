@@ -211,7 +211,7 @@ public class RemoteTimeTicketsViewModel : TimeTicketsViewModel
     /// <summary>Every pending remote ticket that fails <c>TimeTicketWeek.Validate</c>, with its complaint,
     /// so the error names each bad row instead of only the first. Tickets pending deletion are skipped and
     /// each ticket is counted once.</summary>
-    protected override IReadOnlyList<(TimeTicket Ticket, string Complaint)> PendingSaveErrors()
+    protected override IReadOnlyList<(TimeTicket ticket, string what)> PendingSaveErrors()
     {
         var repository = Locator!.Repository();
         // Ids are compared ordinally, so two ids that differ only in letter case count as

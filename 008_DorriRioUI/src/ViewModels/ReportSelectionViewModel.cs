@@ -6,6 +6,7 @@ using Dorririo.UI.Hosting;
 using Dorririo.ViewModels;
 using Calteto.Blazor;
 using Calteto.Repository;
+using IDialogService = MudBlazor.IDialogService;
 
 namespace Dorririo.UI.ViewModels;
 

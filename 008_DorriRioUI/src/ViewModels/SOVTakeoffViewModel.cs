@@ -6,6 +6,7 @@ using Calteto.Repository;
 using System.Collections;
 using System.Collections.Immutable;
 using System.Reactive.Subjects;
+using IDialogService = MudBlazor.IDialogService;
 
 namespace Dorririo.UI.ViewModels
 {

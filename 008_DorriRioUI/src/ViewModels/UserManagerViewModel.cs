@@ -5,6 +5,7 @@ using Calteto.Blazor;
 using Calteto.Repository;
 using Dorririo.UI.Shell;
 using Dorririo.ViewModels;
+using ClipboardService = Calteto.Blazor.ClipboardService;
 
 namespace Dorririo.UI.ViewModels;
 

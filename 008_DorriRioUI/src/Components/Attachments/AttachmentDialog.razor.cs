@@ -13,6 +13,7 @@ using Dorririo.UI.Services;
 using Dorririo.UI.Tasks;
 using Calteto.Blazor;
 using Calteto.Repository;
+using IDialogService = MudBlazor.IDialogService;
 
 namespace Dorririo.UI.Components.Attachments;
 

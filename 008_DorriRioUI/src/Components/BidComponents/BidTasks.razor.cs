@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
-using Dorririo.UI.Components.DocumentComponents;
 using Dorririo.UI.ViewModels;
 using Calteto.Repository;
 

@@ -417,7 +417,7 @@ namespace Dorririo.UI.Components.JobComponents
                     editor.AddComponentParameter(1, "Value", item.DescriptionSummary);
                     editor.AddComponentParameter(2, "ValueChanged", EventCallback.Factory.Create<string>(this, v => SetText(item, v, () => item.DescriptionSummary, value => item.DescriptionSummary = value)));
                     editor.AddComponentParameter(3, "Lines", 3);
-                    editor.AddComponentParameter(4, "Sizing", InputSizing.Small);
+                    editor.AddComponentParameter(4, "Sizing", InputSizing.Fixed);
                     editor.AddComponentParameter(5, "Label", "Description");
                     editor.AddComponentParameter(6, "Placeholder", "Description");
                     editor.CloseComponent();

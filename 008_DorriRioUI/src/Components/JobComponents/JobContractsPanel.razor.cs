@@ -8,6 +8,7 @@ using MudBlazor;
 using Dorririo.UI.Components.Attachments;
 using Dorririo.UI.Components.Grid;
 using Dorririo.UI.Jobs;
+using SortDirection = MudBlazor.SortDirection;
 
 namespace Dorririo.UI.Components.JobComponents;
 
@@ -65,7 +66,7 @@ public class JobContractsPanel : ViewModelComponentBase<IJobContractsScreen>
         {
             { dialog => dialog.Item, source },
         };
-        DialogReference dialog = await Dialogs.ShowAsync<AttachmentDialog>(
+        IDialogReference dialog = await Dialogs.ShowAsync<AttachmentDialog>(
             "Attachments", parameters, AttachmentDialog.Options());
         // The method waits until the dialog closes. StateHasChanged then redraws the attachment
         // counts and icons, which may have changed inside the dialog.
@@ -375,7 +376,7 @@ public class JobContractsPanel : ViewModelComponentBase<IJobContractsScreen>
                 if (multiline)
                 {
                     editor.AddComponentParameter(12, "Lines", 2);
-                    editor.AddComponentParameter(13, "Sizing", InputSizing.Small);
+                    editor.AddComponentParameter(13, "Sizing", InputSizing.Fixed);
                 }
                 editor.AddComponentParameter(14, "Label", label);
                 editor.AddComponentParameter(15, "Placeholder", placeholder);

@@ -69,7 +69,7 @@ public partial class JobInfo : ComponentBase
 	/// first.
 	/// </summary>
 	private static IEnumerable<History<T>> Ordered<T>(IEnumerable<History<T>>? rows)
-		=> rows?.OrderBy(row => row.date) ?? [];
+		=> rows?.OrderBy(row => row.date) ?? Enumerable.Empty<History<T>>();
 
 	/// <summary>
 	/// Deletes from the live job history, so the popup drops the row on the next render.

@@ -50,7 +50,7 @@ public partial class JobSubmittals : IDisposable
     /// <summary>Every distinct area present on submittals, sorted — the area
     /// filter's value set (rendered only when non-empty).</summary>
     private List<string> Areas =>
-        (VM.Submittals ?? [])
+        ((IEnumerable<jobSubmittal>?)VM.Submittals ?? [])
             .Select(s => s.area?.Trim() ?? string.Empty)
             .Where(a => a.Length > 0)
             .Distinct(StringComparer.OrdinalIgnoreCase)

@@ -1,4 +1,3 @@
-using Calteto.Blazor.Components.Components;
 using Calteto.Repository;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

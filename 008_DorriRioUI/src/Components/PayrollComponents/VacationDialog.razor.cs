@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
-using Dorririo.ViewModels.FinancialReportViewModels;
 
 namespace Dorririo.UI.Components.PayrollComponents;
 

@@ -9,6 +9,7 @@ using Dorririo.UI.Tasks;
 using System.ComponentModel;
 using Calteto.Blazor;
 using Calteto.Repository;
+using IDialogService = MudBlazor.IDialogService;
 
 namespace DorriRio.Blazor;
 
