@@ -59,17 +59,17 @@ public static class MudDataGridSelection
         DataGridRowSelection.SelectAll(current, shown, comparer);
 
     /// <summary>Rows Delete applies to: the whole selection, else just the current row.</summary>
-    public static IReadOnlyList<T> ForDelete<T>(IEnumerable<T>? selected, T? current, IEnumerable<T>? visible = null)
+    public static IReadOnlyList<T> ForDelete<T>(this IEnumerable<T>? selected, T? current = null, IEnumerable<T>? items = null)
         where T : class =>
-        DataGridRowSelection.ForDelete(selected, current, visible);
+        DataGridRowSelection.ForDelete(selected, current, items);
 
     /// <summary>Selection after a per-row batch: attempted rows still visible and not saved.</summary>
     public static HashSet<T> KeepRemaining<T>(
-        IEnumerable<T>? attempted,
-        IEnumerable<T>? remaining,
+        this IEnumerable<T>? attempted,
+        IEnumerable<T>? items,
         IEqualityComparer<T>? comparer = null)
         where T : class =>
-        DataGridRowSelection.KeepRemaining(attempted, remaining, comparer);
+        DataGridRowSelection.KeepRemaining(attempted, items, comparer);
 
     /// <summary>Row class for rows that are among the selected items.</summary>
     public static Func<T, int, string> MultiRowClassFunc<T>(IEnumerable<T>? selectedItems)
