@@ -19,7 +19,7 @@ namespace Dorririo.UI.Tasks;
 /// It round-trips the <b>whole</b> row: every member is a real read/write against the
 /// document, not a stub.
 /// </remarks>
-public sealed class WebTaskRow : MainDocumentVM<TaskItem>, ITaskRow
+public sealed class WebTaskRow : MainDocumentVM<TaskItem>, ITaskRow, IHaveAttachments
 {
     public WebTaskRow(TaskItem item, ILocator locator) : base(item, locator) { }
 
