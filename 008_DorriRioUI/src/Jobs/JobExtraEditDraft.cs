@@ -222,7 +222,7 @@ public sealed class JobExtraEditorSnapshot
             if (_dateCreated != date)
             {
                 extra.DateCreated = date;
-                JobExtrasEdit.CommitExtra(screen, extra, nameof(JobExtraEditDraft.DateCreated), individual: false);
+                JobExtrasEdit.CommitExtra(screen, extra, nameof(JobExtraEditDraft.DateCreated), recalcJob: false);
                 fields++;
             }
 
@@ -244,7 +244,7 @@ public sealed class JobExtraEditorSnapshot
                     extra.BidId = null;
                 // No recalc here: the price table is about to be replaced, and the recalc runs
                 // once later.
-                JobExtrasEdit.CommitExtra(screen, extra, nameof(JobExtraEditDraft.BidNo), individual: false, recalc: false);
+                JobExtrasEdit.CommitExtra(screen, extra, nameof(JobExtraEditDraft.BidNo), recalcJob: false);
                 fields++;
                 priceListChanged = true;
             }
@@ -256,7 +256,7 @@ public sealed class JobExtraEditorSnapshot
             {
                 extra.Detailer = detailer;
                 extra.DetailerId = detailerId;
-                JobExtrasEdit.CommitExtra(screen, extra, nameof(JobExtraEditDraft.Detailer), individual: false);
+                JobExtrasEdit.CommitExtra(screen, extra, nameof(JobExtraEditDraft.Detailer), recalcJob: false);
                 fields++;
             }
 
@@ -265,20 +265,20 @@ public sealed class JobExtraEditorSnapshot
             if (_status != draft.Status)
             {
                 extra.Status = draft.Status;
-                JobExtrasEdit.CommitExtra(screen, extra, nameof(JobExtraEditDraft.Status), individual: false);
+                JobExtrasEdit.CommitExtra(screen, extra, nameof(JobExtraEditDraft.Status), recalcJob: false);
                 fields++;
             }
             else if (_percentComplete != draft.PercentCompleteFraction)
             {
                 extra.PercentComplete = draft.PercentCompleteFraction;
-                JobExtrasEdit.CommitExtra(screen, extra, nameof(jobExtra.PercentComplete), individual: false);
+                JobExtrasEdit.CommitExtra(screen, extra, nameof(jobExtra.PercentComplete), recalcJob: false);
                 fields++;
             }
 
             if (_retentionPercent != draft.RetentionFraction)
             {
                 extra.RetentionPercent = draft.RetentionFraction;
-                JobExtrasEdit.CommitExtra(screen, extra, nameof(jobExtra.RetentionPercent), individual: false);
+                JobExtrasEdit.CommitExtra(screen, extra, nameof(jobExtra.RetentionPercent), recalcJob: false);
                 fields++;
             }
 
@@ -448,7 +448,7 @@ public sealed class JobExtraEditorSnapshot
             return false;
 
         assign(value);
-        JobExtrasEdit.CommitExtra(screen, extra, property, individual: false);
+        JobExtrasEdit.CommitExtra(screen, extra, property, recalcJob: false);
         return true;
     }
 
@@ -459,7 +459,7 @@ public sealed class JobExtraEditorSnapshot
             return false;
 
         assign(value);
-        JobExtrasEdit.CommitExtra(screen, extra, property, individual: false);
+        JobExtrasEdit.CommitExtra(screen, extra, property, recalcJob: false);
         return true;
     }
 

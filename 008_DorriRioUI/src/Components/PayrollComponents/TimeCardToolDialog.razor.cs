@@ -47,16 +47,16 @@ public partial class TimeCardToolDialog : ComponentBase
         string title,
         string question,
         DateTime value,
-        bool showTime,
-        bool showMinutes)
+        bool timeField = true,
+        bool minutes = true)
     {
         var parameters = new DialogParameters<TimeCardToolDialog>
         {
             { d => d.Title, title },
             { d => d.Question, question },
             { d => d.Value, value },
-            { d => d.ShowTime, showTime },
-            { d => d.ShowMinutes, showMinutes }
+            { d => d.ShowTime, timeField },
+            { d => d.ShowMinutes, minutes }
         };
 
         var options = new DialogOptions
