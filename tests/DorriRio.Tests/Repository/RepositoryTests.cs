@@ -9,7 +9,7 @@ namespace DorriRio.Tests.Repository;
 public class RepositoryTests
 {
     // Stands in for the remote save service: records what reaches it and answers with the status it is given.
-    sealed class FakeSaveService : ISaveService
+    internal sealed class FakeSaveService : ISaveService
     {
         public List<object> Saved { get; } = new();
         public List<object> Deleted { get; } = new();
@@ -37,9 +37,10 @@ public class RepositoryTests
         public Task SendAsync(IEnumerable<string> errors) => Task.CompletedTask;
     }
 
-    internal static ILocator NewLocator(ISaveService saves)
+    internal static ILocator NewLocator(ISaveService saves, Action<IServiceCollection>? more = null)
     {
         var services = new ServiceCollection();
+        more?.Invoke(services);
         services.LoadModule<RepositoryModule>();
         services.AddSingleton(saves);
         services.AddSingleton<IErrorService, NoErrors>();
