@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Calteto.UI.Tools;
+using Calteto.Services;
 
 namespace Dorririo.UI;
 
@@ -77,7 +77,7 @@ public sealed class Debouncer : IDisposable
             // Nobody awaits this task: log and report rather than leave
             // the exception unobserved.
             Console.WriteLine($"Debounced action failed: {ex}");
-            ErrorCatcher.CatchError?.Invoke(ex);
+            ErrorServiceFactory.Current?.SendAsync(ex);
         }
     }
 

@@ -770,7 +770,7 @@ public class JobInfoViewModel : IDisposable, IShellCloseable, IJobSubmittalsScre
     }
 
     // Requirements
-     public jobRequirement? NewJobRequirement(JobRequirementType type = JobRequirementType.None)
+     public jobRequirement? NewJobRequirement(JobRequirementType type = default)
     {
         if (Repository is null || Job is null) return null;
 

@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 using Calteto.Blazor;
 using Calteto.Repository;
 using Calteto.Tools;
-using Calteto.UI.Tools;
+using Calteto.Services;
 
 namespace Dorririo.UI.ViewModels
 {
@@ -206,7 +206,7 @@ namespace Dorririo.UI.ViewModels
                 }
 
                 Console.WriteLine($"{failure}: {e}");
-                ErrorCatcher.CatchError?.Invoke(e);
+                ErrorServiceFactory.Current?.SendAsync(e);
                 _snackbar.Add(failure + ": " + HttpUserMessage.ForDisplay(e), Severity.Error);
             }
         }
@@ -615,7 +615,7 @@ namespace Dorririo.UI.ViewModels
             catch (Exception ex)
             {
                 Console.WriteLine($"Job manager live sync refresh failed: {ex}");
-                ErrorCatcher.CatchError?.Invoke(ex);
+                ErrorServiceFactory.Current?.SendAsync(ex);
             }
         }
 
