@@ -7,6 +7,7 @@ using Dorririo.UI.ViewModels;
 using DorriRio;
 using DorriRio.Shell;
 using Calteto.Repository;
+using UserManagerViewModel = Dorririo.UI.ViewModels.UserManagerViewModel;
 
 namespace DorriRio.Blazor;
 

@@ -125,6 +125,10 @@ public class ReportSelectorModel : PropertyChangedBase, IReportSelector
         _parameters.Add(new ReportParameter(type, name, value));
     }
 
+    /// <summary>Why this report can't be opened that way (a required parameter unset), or null.</summary>
+    public string? MissingParametersMessage(ReportOpenKind kind) =>
+        MainMenuReportParameters.MissingMessage(kind, ReportGroup, Parameters.ValueOf);
+
     public async Task Design()
     {
         var rpt = await PrepareReport();
