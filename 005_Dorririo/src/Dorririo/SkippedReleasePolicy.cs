@@ -1,29 +1,30 @@
-using System.Collections.Generic;
+using System;
 
 namespace Dorririo;
 
 /// <summary>
-/// Whether a release may be offered, asked about or passed over, from what the user chose before
-/// (SkippedReleaseStore).
+/// Whether a release may be offered, given what the user turned down before.
 /// </summary>
 public static class SkippedReleasePolicy {
 
 	/// <summary>
-	/// A release the user chose to download is offered. One they skipped, or the one they went back
-	/// from, is asked about again only on a check they started; an unattended check passes it over.
-	/// Any other release is asked about.
+	/// A release the user skipped or went back from is passed over by a check they did not ask
+	/// for; a check they asked for asks them again. Any other release is downloaded as usual.
 	/// </summary>
-	public static SkippedUpdateAction Decide( IReadOnlyDictionary<string, SkippedUpdateAction> choices, string version, bool userInitiated ) {
-		if ( choices == null || !choices.TryGetValue( version, out var choice ) ) return SkippedUpdateAction.Ask;
-		if ( choice == SkippedUpdateAction.Download ) return SkippedUpdateAction.OfferNormally;
+	public static SkippedUpdateAction Decide( SkippedReleaseRecord? record, string? version, bool userInitiated ) {
+		if ( record == null || string.IsNullOrEmpty( version ) ) return SkippedUpdateAction.Download;
+		if ( !Same( record.SkippedVersion, version ) && !Same( record.LeftVersion, version ) ) return SkippedUpdateAction.Download;
 		return userInitiated ? SkippedUpdateAction.Ask : SkippedUpdateAction.Skip;
 	}
 
 	/// <summary>
-	/// After the user declined the downloaded release, the feed check that follows asks no more
-	/// about a release they have just answered.
+	/// Once the user declined the downloaded release, the rest of that check no longer counts as
+	/// asked for: they are not asked twice in one check.
 	/// </summary>
 	public static bool FeedCheckIsUserInitiated( bool userInitiated, bool pendingDeclined )
 		=> userInitiated && !pendingDeclined;
+
+	private static bool Same( string? left, string right )
+		=> string.Equals( left, right, StringComparison.OrdinalIgnoreCase );
 
 }
