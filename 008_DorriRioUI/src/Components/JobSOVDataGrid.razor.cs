@@ -29,22 +29,22 @@ public class JobSOVDataGrid : ComponentBase
     /// </summary>
     private static readonly (SOVStatus Value, string Name)[] Statuses =
     [
-        (SOVStatus.Auto, "Auto"),
-        (SOVStatus.Approval, "Approval"),
-        (SOVStatus.Back, "Back"),
-        (SOVStatus.Bidding, "Bidding"),
-        (SOVStatus.Billed, "Billed"),
-        (SOVStatus.Canceled, "Canceled"),
-        (SOVStatus.Completed, "Completed"),
-        (SOVStatus.Detail, "Detail"),
-        (SOVStatus.Fabricate, "Fabricate"),
-        (SOVStatus.Field, "Field"),
-        (SOVStatus.Galv, "Galv/Paint"),
-        (SOVStatus.Hold, "Hold"),
-        (SOVStatus.New, "New"),
-        (SOVStatus.Order, "Order"),
-        (SOVStatus.Ready, "Ready to Ship"),
-        (SOVStatus.Retention, "Retention"),
+        (SOVStatus.AUTO, "Auto"),
+        (SOVStatus.APPROVAL, "Approval"),
+        (SOVStatus.BACK, "Back"),
+        (SOVStatus.BIDDING, "Bidding"),
+        (SOVStatus.BILLED, "Billed"),
+        (SOVStatus.CANCELED, "Canceled"),
+        (SOVStatus.COMPLETED, "Completed"),
+        (SOVStatus.DETAIL, "Detail"),
+        (SOVStatus.FABRICATE, "Fabricate"),
+        (SOVStatus.FIELD, "Field"),
+        (SOVStatus.GALVPAINT, "Galv/Paint"),
+        (SOVStatus.HOLD, "Hold"),
+        (SOVStatus.NEW, "New"),
+        (SOVStatus.ORDER, "Order"),
+        (SOVStatus.READYTOSHIP, "Ready to Ship"),
+        (SOVStatus.RETENTION, "Retention"),
     ];
 
     [Parameter]

@@ -74,12 +74,12 @@ public partial class ProspectEditor : ViewModelComponentBase<ProspectEditorViewM
 	/// Unlisted enum values fall back to their enum name.
 	/// </summary>
 	private static string Describe(communicationType type) => type switch {
-		communicationType.None => "None",
-		communicationType.Phone => "Phone",
-		communicationType.Fax => "Fax",
-		communicationType.Cell => "Cell",
-		communicationType.Email => "Email",
-		communicationType.Other => "Other",
+		communicationType.NONE => "None",
+		communicationType.PHONE => "Phone",
+		communicationType.FAX => "Fax",
+		communicationType.CELL => "Cell",
+		communicationType.EMAIL => "Email",
+		communicationType.OTHER => "Other",
 		_ => type.ToString()
 	};
 }

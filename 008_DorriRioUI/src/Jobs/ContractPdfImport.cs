@@ -141,7 +141,7 @@ public static class ContractPdfImportWorkflow
 
         var attachment = new Attachment
         {
-            AttachmentType = AttachmentType.FileUpload,
+            AttachmentType = AttachmentType.File,
             Data = pdf,
             Description = String.IsNullOrWhiteSpace(fileName) ? "contract.pdf" : Path.GetFileName(fileName)
         };

@@ -83,7 +83,7 @@ public sealed class WebJobContractsScreen : IJobContractsScreen
 
             if( pick is null ) return;
             // Non-PDF picks warn via snackbar when available and import nothing.
-            if( pick.Type != AttachmentType.kPDF )
+            if( pick.Type != AttachmentType.PDF )
             {
                 ISnackbar? snackbar = _vm.Locator.Current.GetService<ISnackbar>();
                 if( snackbar is not null ) snackbar.Add( "Choose a PDF contract to import.", Severity.Warning );

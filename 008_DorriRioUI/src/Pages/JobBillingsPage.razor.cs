@@ -425,7 +425,7 @@ namespace Dorririo.UI.Pages
                     EventCallback.Factory.Create<string>(this, (Action<string>)(v => VM.SetNote(billing, v))));
                 editor.AddComponentParameter(229, "Lines", 2);
                 // AutoGrow starts at two lines and grows with longer notes.
-                editor.AddComponentParameter(230, "Sizing", InputSizing.AutoGrow);
+                editor.AddComponentParameter(230, "Sizing", InputSizing.Auto);
                 editor.AddComponentParameter(231, "Label", "Note");
                 editor.CloseComponent();
             }));

@@ -143,7 +143,7 @@ public class JobFolderTemplatePage : InjectedViewModelComponentBase<JobFolderTem
             return;
         }
 
-        VM.ApplyDrop(_dragNode, target, FolderDropZone.Into);
+        VM.ApplyDrop(_dragNode, target, FolderDropZone.Inside);
         _dragNode = null;
     }
 

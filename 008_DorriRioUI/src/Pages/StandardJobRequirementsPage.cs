@@ -10,6 +10,7 @@ using Dorririo.UI.Components;
 using Dorririo.UI.Components.Grid;
 using Dorririo.UI.ViewModels;
 using Calteto.Tools;
+using EnumEX = Calteto.Tools.EnumEX;
 
 namespace Dorririo.UI.Pages
 {

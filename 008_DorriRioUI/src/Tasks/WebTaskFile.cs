@@ -48,7 +48,7 @@ public sealed class WebTaskFile : ITaskFile
         // A blank description falls back to a fixed name, so the browser always receives a usable
         // file name.
         var name = string.IsNullOrWhiteSpace(Source.Description) ? "attachment" : Source.Description;
-        if (Source.AttachmentType == AttachmentType.Pdf)
+        if (Source.AttachmentType == AttachmentType.PDF)
             await browser.OpenPdfAsync(Source.Data, name);
         else
             await browser.DownloadBytesAsync(name, Source.Data, Mime(Source.AttachmentType));
@@ -60,9 +60,9 @@ public sealed class WebTaskFile : ITaskFile
     /// </summary>
     private static string Mime(AttachmentType type) => type switch
     {
-        AttachmentType.Pdf    => "application/pdf",
-        AttachmentType.Jpeg   => "image/jpeg",
-        AttachmentType.Png    => "image/png",
+        AttachmentType.PDF    => "application/pdf",
+        AttachmentType.JPG   => "image/jpeg",
+        AttachmentType.PNG    => "image/png",
         _                     => "application/octet-stream",
     };
 }

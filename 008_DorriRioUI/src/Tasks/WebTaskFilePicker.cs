@@ -60,14 +60,14 @@ public sealed class WebTaskFilePicker : ITaskFilePicker
         var text = mime + " " + name;
 
         if (text.Contains("pdf", StringComparison.OrdinalIgnoreCase))
-            return AttachmentType.PdfFile;
+            return AttachmentType.PDF;
         if (text.Contains("png", StringComparison.OrdinalIgnoreCase))
-            return AttachmentType.PngImage;
+            return AttachmentType.PNG;
         if (text.Contains("jpeg", StringComparison.OrdinalIgnoreCase)
             || text.Contains("jpg", StringComparison.OrdinalIgnoreCase))
-            return AttachmentType.JpegImage;
+            return AttachmentType.JPG;
 
-        return AttachmentType.Other;
+        return AttachmentType.File;
     }
 }
 

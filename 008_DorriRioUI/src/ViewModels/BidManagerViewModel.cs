@@ -7,6 +7,7 @@ using Dorririo.ViewModels;
 using Calteto.Blazor;
 using Calteto.Repository;
 using Calteto.Tools;
+using DateRange = Cards.Documents.DateRange;
 using static System.String;
 
 namespace Dorririo.UI.ViewModels;

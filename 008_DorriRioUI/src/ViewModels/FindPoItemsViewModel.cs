@@ -4,6 +4,7 @@ using MudBlazor;
 using System.Linq;
 using Calteto.Blazor;
 using Calteto.Repository;
+using DateRange = Cards.Documents.DateRange;
 
 namespace Dorririo.UI.ViewModels;
 

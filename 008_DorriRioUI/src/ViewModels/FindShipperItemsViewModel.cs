@@ -5,6 +5,7 @@ using Dorririo.UI.Tasks;
 using System.Linq;
 using Calteto.Blazor;
 using Calteto.Repository;
+using DateRange = Cards.Documents.DateRange;
 
 namespace Dorririo.UI.ViewModels;
 

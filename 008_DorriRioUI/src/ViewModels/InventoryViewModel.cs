@@ -7,6 +7,7 @@ using Calteto.Tools;
 using Dorririo.ViewModels;
 using Dorririo.UI.Services;
 using MudBlazor;
+using DateRange = Cards.Documents.DateRange;
 
 namespace Dorririo.UI.ViewModels;
 
@@ -589,12 +590,12 @@ public class InventoryViewModel : IDisposable
             return AttachmentType.PNG;
         if (extension.Equals(".jpg", StringComparison.OrdinalIgnoreCase)
             || extension.Equals(".jpeg", StringComparison.OrdinalIgnoreCase))
-            return AttachmentType.JPEG;
+            return AttachmentType.JPG;
         if (extension.Equals(".pdf", StringComparison.OrdinalIgnoreCase))
             return AttachmentType.PDF;
         // A file name with no extension is treated as a PDF. An unrecognised extension gives
         // Other. For example, "report" gives PDF and "scan.tif" gives Other.
-        return string.IsNullOrEmpty(extension) ? AttachmentType.PDF : AttachmentType.Other;
+        return string.IsNullOrEmpty(extension) ? AttachmentType.PDF : AttachmentType.File;
     }
 
     private void Notify() => OnChange?.Invoke();

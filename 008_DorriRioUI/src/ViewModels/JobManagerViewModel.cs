@@ -14,6 +14,7 @@ using Calteto.Blazor;
 using Calteto.Repository;
 using Calteto.Tools;
 using Calteto.Services;
+using DateRange = Cards.Documents.DateRange;
 
 namespace Dorririo.UI.ViewModels
 {

@@ -62,8 +62,8 @@ public class RemoteTimeTicketsViewModel : TimeTicketsViewModel
         var owner = SignedInUser()?.Id ?? string.Empty;
         var cards = (IEnumerable<RemoteTimeTicket>)await EmployeeService!.Query<RemoteTimeTicket>()
             .Add(nameof(RemoteTimeTicket.WeekEndingDate), weekEnding,
-                Cards.Documents.OperationType.Equal)
-            .Add(nameof(RemoteTimeTicket.OwnerUserId), owner, Cards.Documents.OperationType.Equal)
+                Cards.Documents.OperationType.Equals)
+            .Add(nameof(RemoteTimeTicket.OwnerUserId), owner, Cards.Documents.OperationType.Equals)
             .Execute();
         // The owner check is repeated in memory, so rows the server returns for another owner are
         // dropped before they reach the board.

@@ -356,10 +356,10 @@ public class SubmittalManagerViewModel : IDisposable
     public static AttachmentType AttachmentFileType(string fileName) =>
         Path.GetExtension(fileName).ToLowerInvariant() switch
         {
-            ".pdf" => AttachmentType.pdf,
-            ".png" => AttachmentType.png,
-            ".jpg" or ".jpeg" => AttachmentType.jpg,
-            _ => AttachmentType.Unknown,
+            ".pdf" => AttachmentType.PDF,
+            ".png" => AttachmentType.PNG,
+            ".jpg" or ".jpeg" => AttachmentType.JPG,
+            _ => AttachmentType.File,
         };
 
     private static string ContentType(string fileName) =>

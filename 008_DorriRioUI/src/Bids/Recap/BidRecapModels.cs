@@ -19,7 +19,7 @@ public static class BidRecapPeriods
     /// </summary>
     public static IReadOnlyList<BidRecapPeriod> All { get; } = Enum.GetValues<BidRecapPeriod>();
 
-    public static string Label(BidRecapPeriod period) => period switch
+    public static string Label(this BidRecapPeriod period) => period switch
     {
         BidRecapPeriod.ThisMonth => "This Month",
         BidRecapPeriod.LastMonth => "Last Month",

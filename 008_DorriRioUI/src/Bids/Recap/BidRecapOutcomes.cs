@@ -35,7 +35,7 @@ public static class BidRecapOutcomes
         _ => BidRecapOutcome.Pending,
     };
 
-    public static string Label(BidRecapOutcome outcome) => outcome switch
+    public static string Label(this BidRecapOutcome outcome) => outcome switch
     {
         BidRecapOutcome.Awarded => "Awarded",
         BidRecapOutcome.Lost => "Lost",

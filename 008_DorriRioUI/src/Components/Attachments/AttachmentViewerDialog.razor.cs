@@ -29,7 +29,7 @@ public partial class AttachmentViewerDialog
     private double lastX;
     private double lastY;
 
-    private bool IsImage => Type is AttachmentType.Jpeg or AttachmentType.Png;
+    private bool IsImage => Type is AttachmentType.JPG or AttachmentType.PNG;
 
     private string ZoomPercent => $"{Math.Round(Zoom * 100)}%";
 
@@ -45,7 +45,7 @@ public partial class AttachmentViewerDialog
             if (!ReferenceEquals(imageSourceFor, Data))
             {
                 imageSourceFor = Data;
-                var mediaType = Type == AttachmentType.Png ? "image/png" : "image/jpeg";
+                var mediaType = Type == AttachmentType.PNG ? "image/png" : "image/jpeg";
                 imageSource = "data:" + mediaType + ";base64," + Convert.ToBase64String(Data);
             }
             return imageSource;

@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
 using Dorririo.UI.Jobs;
 using Calteto.Tools;
+using EnumEX = Calteto.Tools.EnumEX;
 
 namespace Dorririo.UI.Components.JobComponents;
 

@@ -7,6 +7,7 @@ using MudBlazor;
 using Dorririo.UI.Components.Grid;
 using Dorririo.UI.Jobs;
 using Calteto.Tools;
+using EnumEX = Calteto.Tools.EnumEX;
 
 namespace Dorririo.UI.Components.JobComponents;
 
