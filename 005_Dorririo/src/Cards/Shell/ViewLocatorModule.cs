@@ -3,7 +3,6 @@ using Cards.Documents;
 using Cards.Documents.Authorization;
 using Cards.Graph;
 using Cards.Material;
-using Cards.Material.ViewModels;
 using Cards.Reports;
 using Cards.Services;
 using Cards.Services.Files;
@@ -80,7 +79,7 @@ namespace Cards.Shell
             builder.AddTransient<EmployeeSummaryViewModel>();
             builder.AddTransient<EmployeesViewModel>();
             builder.AddTransient<TemplatesViewModel>();
-            builder.AddTransient<LinkPanelViewModel>();
+            builder.AddTransient<WebTaskGlueSearch>();
 
 
             builder.AddTransient<ITaskGlueSearchFactory, DesktopTaskGlueSearchFactory>();
@@ -90,7 +89,7 @@ namespace Cards.Shell
 
             // DI: Services first
             builder.AddSingleton<IFileOpenService, DesktopFileOpenService>();
-            builder.AddSingleton<IFileOpenNotifier, WpfFileOpenNotifier>();
+            builder.AddSingleton<IFileOpenNotifier, Dorririo.ViewModels.Abstractions.UiFileOpenNotifier>();
             builder.AddSingleton<IFileSaveService, WpfFileSaveService>();
 
             builder.AddTransient<TestMTypeMSizeViewModel>();

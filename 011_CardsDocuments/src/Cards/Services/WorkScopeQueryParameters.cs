@@ -1,9 +1,9 @@
+using Cards.Documents;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Text;
 using System.Text.Json.Serialization;
 using Calteto.Tools;
-using Cards.Documents;
 
 namespace Cards.Services
 {
