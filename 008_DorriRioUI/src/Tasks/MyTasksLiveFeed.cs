@@ -226,7 +226,7 @@ public sealed class MyTasksLiveFeed : IDisposable
     }
 
     private static bool IsTask(JsonDocument? json) =>
-        json is not null && DocumentTypeService.DocumentType(json) == typeof(TaskItem);
+        json is not null && GenericsService.DocumentType(json) == typeof(TaskItem);
 
     private void Queue(string? id, TaskItem? task)
     {

@@ -247,7 +247,7 @@ public class BidsViewModel : BidsViewModelBase, IShellCloseable
     {
         if (Repository == null || string.IsNullOrEmpty(doc.Id))
             return;
-        var type = DocumentTypeService.DocumentType(doc);
+        var type = GenericsService.DocumentType(doc);
         if (type == null || SharedCacheContains(type, doc.Id))
             return;
         if (doc.ToObject(type) is IDocument document)

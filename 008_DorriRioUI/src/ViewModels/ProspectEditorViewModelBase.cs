@@ -525,7 +525,7 @@ public abstract class ProspectEditorViewModelBase : IDisposable, IShellCloseable
 
 	static string? BusinessNoticeId(JsonDocument? doc)
 	{
-		if (doc is null || DocumentTypeService.DocumentType(doc) != typeof(business)) return null;
+		if (doc is null || GenericsService.DocumentType(doc) != typeof(business)) return null;
 		var id = doc.Id;
 		return String.IsNullOrEmpty(id) ? null : id;
 	}

@@ -300,7 +300,7 @@ public class StandardJobRequirementsViewModel : IDisposable, IShellCloseable
 
     private void OnDocumentUpdated(JsonDocument? doc)
     {
-        if (doc is null || DocumentTypeService.DocumentType(doc) != typeof(StandardJobRequirements))
+        if (doc is null || GenericsService.DocumentType(doc) != typeof(StandardJobRequirements))
             return;
 
         // The reload runs without being awaited; ReloadFromSyncAsync catches its own errors so
