@@ -78,7 +78,7 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
         private set => Set(ref _activeContent, value);
     }
 
-    /// <summary>The status row: the text of the last status message until its time runs out.</summary>
+    /// <summary>The status row: the last status message until its time runs out or it is closed.</summary>
     public object? StatusContent
     {
         get => _statusContent;
@@ -202,7 +202,9 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
     private void ShowStatus(StatusUpdateMessage message)
     {
         _statusTimer?.Stop();
-        StatusContent = message.Description;
+        var status = new ShellStatus(message.Description, message.Error);
+        status.CloseStatus += HideStatus;
+        StatusContent = status;
         _statusTimer = new DispatcherTimer { Interval = message.Duration };
         _statusTimer.Tick += ClearStatus;
         _statusTimer.Start();
@@ -212,6 +214,12 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
     {
         if (sender is DispatcherTimer timer) timer.Stop();
         if (ReferenceEquals(sender, _statusTimer)) StatusContent = null;
+    }
+
+    private void HideStatus()
+    {
+        _statusTimer?.Stop();
+        StatusContent = null;
     }
 
     private void OnUpdateReady(UpdateReadyMessage message)

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace DorriRio.Shell
+{
+    public partial class ShellStatusView : UserControl
+    {
+        public ShellStatusView()
+        {
+            InitializeComponent();
+        }
+    }
+}
