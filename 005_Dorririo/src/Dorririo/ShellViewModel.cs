@@ -163,6 +163,8 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
     {
         if (!await _tabs.RequestCloseAsync()) return;
         _tabs.ClearTabs();
+        // A closed view model answers later close requests at once; the tab host lives on.
+        _tabs.Reopen();
         await Locator.Current.Resolve<MicrosoftLoginService>().SignOut();
         Locator.Current.LogoutUser();
         ActiveContent = null;
