@@ -202,6 +202,9 @@ namespace Dorririo.UI.Tasks
 			_checked.AddRange(rows);
 		}
 
+		/// <summary>True while the grid has rows checked.</summary>
+		public bool HasSelection => _checked.Count > 0;
+
 		public IEnumerable<UserLink> UserLinks => _userLinks;
 
 		private ITaskRow? _selectedTask;

@@ -484,7 +484,7 @@ public abstract class ProspectEditorViewModelBase : IDisposable, IShellCloseable
 	{
 		// Undoes pending changes only for records this screen owns. The list is emptied rather
 		// than rebuilt, so a later LoadAsync is needed to show records again.
-		ShellDocumentClose.DiscardPending(_locator, _locator.Repository(), Owns);
+		ShellDocumentClose.DiscardPending<business>(_locator, _locator.Repository(), Owns);
 		_all = [];
 		_filtered = [];
 		_prospect = null;

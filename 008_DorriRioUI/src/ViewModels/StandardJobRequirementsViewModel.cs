@@ -113,7 +113,7 @@ public class StandardJobRequirementsViewModel : IDisposable, IShellCloseable
             if (repo.NewItems<StandardJobRequirements>().Any(Owns))
                 return true;
 
-            return ShellDocumentClose.HasUnsavedChanges(repo, Owns);
+            return ShellDocumentClose.HasUnsavedChanges<StandardJobRequirements>(repo, Owns);
         }
     }
 
@@ -384,7 +384,7 @@ public class StandardJobRequirementsViewModel : IDisposable, IShellCloseable
 
         // Pending repository items owned by this document are thrown away; the document reference
         // is then cleared, so HasChanges is false.
-        ShellDocumentClose.DiscardPending(_locator, _locator.Repository(), Owns);
+        ShellDocumentClose.DiscardPending<StandardJobRequirements>(_locator, _locator.Repository(), Owns);
         _document = null;
         SelectedRequirement = null;
         SaveError = null;

@@ -590,7 +590,7 @@ public class TaskEditDialog : ComponentBase, IDisposable {
         b.AddComponentParameter(7, "ValueChanged", EventCallback.Factory.Create<string>(this, v => { Draft.Description = v ?? string.Empty; }));
         b.AddComponentParameter(8, "Lines", 3);
         b.AddComponentParameter(9, "MaxLines", 10);
-        b.AddComponentParameter(10, "Sizing", InputSizing.Content);
+        b.AddComponentParameter(10, "Sizing", InputSizing.Auto);
         b.AddComponentParameter(11, "Margin", Margin.Dense);
         b.AddComponentParameter(12, "Variant", Variant.Outlined);
         b.AddComponentParameter(13, "Immediate", true);
@@ -731,7 +731,7 @@ public class TaskEditDialog : ComponentBase, IDisposable {
         b.AddComponentParameter(114, "ValueChanged", EventCallback.Factory.Create<string>(this, v => { Draft.Notes = v; }));
         b.AddComponentParameter(115, "Lines", 3);
         b.AddComponentParameter(116, "MaxLines", 12);
-        b.AddComponentParameter(117, "Sizing", InputSizing.Content);
+        b.AddComponentParameter(117, "Sizing", InputSizing.Auto);
         b.AddComponentParameter(118, "Margin", Margin.Dense);
         b.AddComponentParameter(119, "Variant", Variant.Outlined);
         b.AddComponentParameter(120, "Immediate", true);

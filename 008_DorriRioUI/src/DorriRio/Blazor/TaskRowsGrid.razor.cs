@@ -263,7 +263,7 @@ public class TaskRowsGrid : ViewModelComponentBase<ITaskWorkbench>
                     // A cleared description is stored as empty text, never as null.
                     editor.AddComponentParameter(173, "ValueChanged", EventCallback.Factory.Create<string>(this, v => { context.Item.Description = v ?? string.Empty; }));
                     editor.AddComponentParameter(174, "Lines", 1);
-                    editor.AddComponentParameter(175, "Sizing", InputSizing.Content);
+                    editor.AddComponentParameter(175, "Sizing", InputSizing.Auto);
                     editor.AddComponentParameter(176, "Label", "Description");
                     editor.CloseComponent();
                 }));
