@@ -600,7 +600,7 @@ namespace Dorririo.UI.ViewModels
             price.bidId = _currentBid.Id;
             // Rates are copied from the bid, and useDifferentRates is cleared, so the new price
             // follows the bid's rates.
-            price.UpdateRates(_currentBid);
+            BidCalculationEX.UpdateRates((IBidRates)price, _currentBid);
 
             using var children = _currentBid.Children(_locator);
             // The new sort number comes from the container's existing children, which places the

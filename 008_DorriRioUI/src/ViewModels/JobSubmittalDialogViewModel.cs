@@ -220,10 +220,10 @@ public sealed class JobSubmittalDialogViewModel
     {
         get
         {
-            // Days out count only while the status is Submitted or UnderReview, a send date exists
+            // Days out count only while the status is Sent or WaitingApproval, a send date exists
             // and no response date is set; a received date stops the count even if the status has
             // not moved yet.
-            if ((Status is not (SubmittalStatus.Submitted or SubmittalStatus.UnderReview))
+            if ((Status is not (SubmittalStatus.Sent or SubmittalStatus.WaitingApproval))
                 || DateSent is not { } sent || DateReceived is not null) return null;
             // Both sides are taken to the date, so the hour of day never counts. Sent on the 3rd
             // and read on the 10th gives 7. A send date later than today is held at 0 rather than
@@ -316,7 +316,7 @@ public sealed class JobSubmittalDialogViewModel
                 false));
             // A response given without a received date is placed at today, so it still sorts into
             // the timeline.
-            if (ReviewResponse is not ReviewResponse.NotApplicable) rows.Add(new SubmittalTimelineEntry(
+            if (ReviewResponse is not ReviewResponse.None) rows.Add(new SubmittalTimelineEntry(
                 DateReceived ?? _today(),
                 $"Reviewer response: {ReviewResponseNames.DisplayName(ReviewResponse)}", false));
             if (DateReceived is { } received) rows.Add(
@@ -461,7 +461,7 @@ public sealed class JobSubmittalDialogViewModel
         {
             doc.ChangeStatus(Status, (UserLink)user, DateTime.Now);
             // Marking it submitted records who sent it, unless someone already has.
-            if (Status == SubmittalStatus.Submitted && doc.sentBy is null) doc.sentBy = (UserLink)user;
+            if (Status == SubmittalStatus.Sent && doc.sentBy is null) doc.sentBy = (UserLink)user;
         }
         foreach (var note in _pendingNotes)
         {
@@ -481,10 +481,10 @@ public sealed class JobSubmittalDialogViewModel
         _originalNumber = Number = doc?.number ?? string.Empty;
         _originalPhase = Phase = doc?.phase ?? string.Empty;
         _originalDescription = Description = doc?.description ?? string.Empty;
-        // A new record starts as a shop drawing with status Logged, revision 0 and no reviewer
+        // A new record starts as a shop drawing with status Created, revision 0 and no reviewer
         // response.
-        Type = _originalType = doc?.submittalType ?? SubmittalType.ShopDrawing;
-        Status = _originalStatus = doc?.status ?? SubmittalStatus.Logged;
+        Type = _originalType = doc?.submittalType ?? SubmittalType.ShopDrawings;
+        Status = _originalStatus = doc?.status ?? SubmittalStatus.Created;
         _originalSent = DateSent = doc?.date;
         _originalReceived = DateReceived = doc?.dateReceived;
         _originalVia = SentVia = doc?.sentVia ?? string.Empty;
@@ -497,7 +497,7 @@ public sealed class JobSubmittalDialogViewModel
         _originalReviewer = ReviewerName = doc?.reviewerName ?? string.Empty;
         _originalToReviewer = DateSentToReviewer = doc?.dateSentToReviewer;
         SentConfirmed = _originalConfirmed = doc?.sentConfirmed ?? false;
-        ReviewResponse = _originalResponse = doc?.reviewResponse ?? ReviewResponse.NotApplicable;
+        ReviewResponse = _originalResponse = doc?.reviewResponse ?? ReviewResponse.None;
         _originalBall = BallInCourtText = doc?.ballInCourt ?? string.Empty;
         IsInternalOnly = _originalInternal = doc?.isInternalOnly ?? false;
         // Clearing the staged note also keeps a note already filed from being counted as a change
