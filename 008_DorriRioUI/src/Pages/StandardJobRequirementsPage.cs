@@ -10,6 +10,7 @@ using Dorririo.UI.Components;
 using Dorririo.UI.Components.Grid;
 using Dorririo.UI.ViewModels;
 using Calteto.Tools;
+using EnumEX = Calteto.Tools.EnumEX;
 
 namespace Dorririo.UI.Pages
 {
@@ -333,7 +334,7 @@ namespace Dorririo.UI.Pages
             // to null through this editor.
             builder.AddComponentParameter(2, "ValueChanged", EventCallback.Factory.Create<string>(this, v => { write(item, v ?? string.Empty); Edited(); }));
             builder.AddComponentParameter(3, "Lines", lines);
-            builder.AddComponentParameter(4, "Sizing", InputSizing.Small);
+            builder.AddComponentParameter(4, "Sizing", InputSizing.Fixed);
             builder.AddComponentParameter(5, "Label", label);
             builder.CloseComponent();
         };

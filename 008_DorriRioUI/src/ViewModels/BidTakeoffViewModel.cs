@@ -8,6 +8,7 @@ using System.Reactive.Subjects;
 using Calteto.Blazor;
 using Calteto.Repository;
 using Calteto.Tools;
+using IDialogService = MudBlazor.IDialogService;
 
 namespace Dorririo.UI.ViewModels
 {
@@ -599,7 +600,7 @@ namespace Dorririo.UI.ViewModels
             price.bidId = _currentBid.Id;
             // Rates are copied from the bid, and useDifferentRates is cleared, so the new price
             // follows the bid's rates.
-            price.UpdateRates(_currentBid);
+            BidCalculationEX.UpdateRates((IBidRates)price, _currentBid);
 
             using var children = _currentBid.Children(_locator);
             // The new sort number comes from the container's existing children, which places the

@@ -17,6 +17,7 @@ using Job = Cards.Documents.job;
 using JobNote = Cards.Documents.jobNote;
 using JobRequirement = Cards.Documents.jobRequirement;
 using ServicesJob = Cards.Documents.jobEX;
+using ClipboardService = Calteto.Blazor.ClipboardService;
 
 namespace Dorririo.UI.ViewModels;
 
@@ -769,7 +770,7 @@ public class JobInfoViewModel : IDisposable, IShellCloseable, IJobSubmittalsScre
     }
 
     // Requirements
-     public jobRequirement? NewJobRequirement(JobRequirementType type = JobRequirementType.None)
+     public jobRequirement? NewJobRequirement(JobRequirementType type = default)
     {
         if (Repository is null || Job is null) return null;
 

@@ -62,8 +62,8 @@ public class RemoteTimeTicketsViewModel : TimeTicketsViewModel
         var owner = SignedInUser()?.Id ?? string.Empty;
         var cards = (IEnumerable<RemoteTimeTicket>)await EmployeeService!.Query<RemoteTimeTicket>()
             .Add(nameof(RemoteTimeTicket.WeekEndingDate), weekEnding,
-                Cards.Documents.OperationType.Equal)
-            .Add(nameof(RemoteTimeTicket.OwnerUserId), owner, Cards.Documents.OperationType.Equal)
+                Cards.Documents.OperationType.Equals)
+            .Add(nameof(RemoteTimeTicket.OwnerUserId), owner, Cards.Documents.OperationType.Equals)
             .Execute();
         // The owner check is repeated in memory, so rows the server returns for another owner are
         // dropped before they reach the board.
@@ -211,7 +211,7 @@ public class RemoteTimeTicketsViewModel : TimeTicketsViewModel
     /// <summary>Every pending remote ticket that fails <c>TimeTicketWeek.Validate</c>, with its complaint,
     /// so the error names each bad row instead of only the first. Tickets pending deletion are skipped and
     /// each ticket is counted once.</summary>
-    protected override IReadOnlyList<(TimeTicket Ticket, string Complaint)> PendingSaveErrors()
+    protected override IReadOnlyList<(TimeTicket ticket, string what)> PendingSaveErrors()
     {
         var repository = Locator!.Repository();
         // Ids are compared ordinally, so two ids that differ only in letter case count as
