@@ -5,7 +5,6 @@ using Cards.Services.Local;
 using Cards.Services.Web;
 using Radzen;
 using DevExpress.Blazor;
-using DevExpress.Printing;
 using DevExpress.XtraPrinting;
 using DevExpress.XtraReports.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -23,6 +22,7 @@ using Calteto.Blazor;
 using Calteto.Repository;
 using Calteto.Services;
 using Calteto.Tools;
+using ClipboardService = Calteto.Blazor.ClipboardService;
 
 namespace Dorririo.UI
 {
