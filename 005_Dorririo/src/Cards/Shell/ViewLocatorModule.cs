@@ -90,7 +90,7 @@ namespace Cards.Shell
 
             // DI: Services first
             builder.AddSingleton<IFileOpenService, DesktopFileOpenService>();
-            builder.AddSingleton<IFileOpenNotifier, WpfFileOpenNotifier>();
+            builder.AddSingleton<IFileOpenNotifier, Dorririo.ViewModels.Abstractions.UiFileOpenNotifier>();
             builder.AddSingleton<IFileSaveService, WpfFileSaveService>();
 
             builder.AddTransient<TestMTypeMSizeViewModel>();
@@ -137,6 +137,7 @@ namespace Cards.Shell
             builder.AddTransient<JobFolderTemplateViewModel>();
             builder.AddTransient<StandardJobRequirementsViewModel>();
             builder.AddTransient<TimeTicketService>();
+            builder.AddTransient<EmployeeTicketService>();
             builder.AddTransient<JobTakeoffViewModel>();
             builder.AddTransient<CompanyViewModel>();
             builder.AddTransient<TestReportViewModel>();
