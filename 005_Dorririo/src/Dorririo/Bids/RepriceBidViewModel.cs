@@ -101,7 +101,7 @@ namespace DorriRio.Bids
         private async Task ValidateAndGroupByMSize(IEnumerable<material> parts)
         {
             var groups = from a in parts.ToList()
-                         group a by new q<string, string>(a.type, a.size) into g
+                         group a by (type: a.type, size: a.size) into g
                          select g;
             var gitems = groups.ToList();
             

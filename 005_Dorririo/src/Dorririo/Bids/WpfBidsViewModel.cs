@@ -2,6 +2,7 @@ using DorriRio.ViewModels;
 using System.Threading.Tasks;
 
 using Cards.Documents;
+using Cards.Services;
 using Cards.Services.Helpers;
 
 using MudBlazor;
@@ -20,6 +21,14 @@ namespace DorriRio.Bids;
 public sealed class WpfBidsViewModel : BidsViewModelBase
 {
     private readonly BidsViewModel _owner;
+
+    public WpfBidsViewModel(BidsViewModel owner, ILocator locator, BidFunctionService bidService,
+        JobFunctionService jobService, IInternalClipboardService internalClipboard, MapService mapService,
+        IBrowserService browser, Dorririo.ViewModels.Abstractions.IUiNotifier notifier)
+        : base(locator, bidService, jobService, internalClipboard, mapService, browser, notifier)
+    {
+        _owner = owner;
+    }
    
     public override IRepository Repository
     {
