@@ -624,7 +624,7 @@ public abstract class BidManagerBase : CardsSyncViewModelBase
 			return;
 		}
 		// Update the bid
-		bid.Status = BidStatus.Successful;
+		bid.Status = BidStatus.AWARDED;
 		BidJobLink.LinkBidToJob(bid, job.Id, job.number, false);
 		await _bidService.SaveDocument(bid.doc);
 

@@ -13,8 +13,8 @@ internal static class BidOverviewFilters {
     /// below; those count as Pending.
     /// </summary>
     internal static bool IsCompletedBid(BidStatus status) => !(status switch {
-        BidStatus.Unsubmitted or BidStatus.CanceledWork or BidStatus.Recommendation
-            or BidStatus.SubcontractorSelected or BidStatus.NotSelected or BidStatus.Delivered => true,
+        BidStatus.NEW or BidStatus.BIDDING or BidStatus.PENDING
+            or BidStatus.UNDECIDED or BidStatus.FOLLOWUP or BidStatus.HOLD => true,
         _ => false,
     });
 }

@@ -57,10 +57,10 @@ public class BiddingRatesViewModel : CardsViewModelBase
             if (SelectedClassification is null || value is null || !value.Classifications.Contains(SelectedClassification))
                 SelectedClassification = value is null ? null : DefaultClassification(value);
 
-            // A sheet may not offer the current rate type; Classification is the fallback used
+            // A sheet may not offer the current rate type; Regular is the fallback used
             // everywhere here.
             if (value is not null && !value.AvailableRateTypes.Contains(SelectedRateType))
-                SelectedRateType = LaborRateType.Classification;
+                SelectedRateType = LaborRateType.Regular;
 
             RaiseSheetProperties();
         }
@@ -80,7 +80,7 @@ public class BiddingRatesViewModel : CardsViewModelBase
             // The same fallback is enforced on the setter itself, so an unsupported type can never
             // be stored while a sheet is selected.
             if (SelectedSheet is not null && !SelectedSheet.AvailableRateTypes.Contains(value))
-                value = LaborRateType.Classification;
+                value = LaborRateType.Regular;
 
             if (Set(ref _selectedRateType, value))
                 RaisePropertyChanged(nameof(Worksheet));
@@ -131,7 +131,7 @@ public class BiddingRatesViewModel : CardsViewModelBase
     /// </summary>
     public IReadOnlyList<LaborRateType> RateTypes
         => SelectedSheet?.AvailableRateTypes ??
-           new[] { LaborRateType.Classification, LaborRateType.Coefficient, LaborRateType.Variance };
+           new[] { LaborRateType.Regular, LaborRateType.Overtime, LaborRateType.DoubleTime };
 
     /// <summary>
     /// Rebuilt on every read; callers get a fresh worksheet after each property change.
