@@ -214,11 +214,8 @@ namespace DorriRio.Bids
             {
                 _ancillaryMenus = value;
                 RaisePropertyChanged();
-                RaisePropertyChanged(nameof(AncillaryMenu));
             }
         }
-
-        public IEnumerable<MenuName> AncillaryMenu => AncillaryMenus;
 
         public IObservable<IBidItem> ItemAdded => _itemAdded;
 
