@@ -1,9 +1,7 @@
-using DorriRio.ViewModels;
 using System.Threading.Tasks;
 
 using Cards.Documents;
 using Cards.Services;
-using Cards.Services.Helpers;
 
 using MudBlazor;
 
