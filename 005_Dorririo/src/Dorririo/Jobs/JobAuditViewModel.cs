@@ -16,7 +16,7 @@ using Cards.Graph;
 using Cards.Reports;
 using Cards.Services;
 using Cards.Services.Files;
-using JobAuditParameters=Cards.Documents.JobAuditQueryParameters;
+using JobAuditParameters=Cards.Documents.JobQueryParameters;
 using DorriRio.Services;
 using Calteto.Repository;
 using Calteto.UI.Tools;
