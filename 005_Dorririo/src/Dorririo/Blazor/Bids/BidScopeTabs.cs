@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using MudBlazor;
 using Dorririo.UI.Components.BidComponents;
 using DorriRio.Bids;
+using Calteto.Repository;
 
 namespace DorriRio.Blazor.Bids;
 
