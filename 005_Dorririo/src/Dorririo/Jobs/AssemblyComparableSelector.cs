@@ -3,8 +3,8 @@ using Calteto.UI.Tools;
 namespace DorriRio.Jobs;
 
 /// <summary>
-/// Adds nothing to ComparableSelector; exists only as a separate type for assemblies.
+/// Adds nothing to DefaultSortSelector; exists only as a separate type for assemblies.
 /// </summary>
-public class AssemblyComparableSelector : ComparableSelector
+public class AssemblyComparableSelector : DefaultSortSelector
 {
 }

@@ -37,7 +37,7 @@ public class ExcelJobExporter
                         object value = prop.Get();
                         worksheet.Cells[item + 1, cell].SetValue(value?.ToString()??string.Empty);
                     }
-                        var value1 = items[item].GetProperty<object>(columns[cell].Property);
+                        var value1 = items[item].GetProperty(columns[cell].Property);
                         worksheet.Cells[item + 1, cell].SetValue(value1?.ToString()??string.Empty);
                 }
             }
