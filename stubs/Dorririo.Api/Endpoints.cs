@@ -501,6 +501,23 @@ static class Endpoints
 
     static void MapJobs(RouteGroupBuilder api)
     {
+        // JobQueryParameters (011 JobQueryParametersEX.Passes): each filled field narrows the jobs.
+        api.MapPost("FindJobs", async (HttpContext ctx, DocumentStore store) =>
+        {
+            var p = await ctx.Body();
+            var rows = store.OfType(Company(ctx), "job").Where(j =>
+                Has(j, "number", S(p, "Number")) && Has(j, "name", S(p, "Name"))
+                && (S(p, "Customer") == "" || Has(j, "customer.name", S(p, "Customer")) || Has(j, "customer.Name", S(p, "Customer")))
+                && (S(p, "Manager") == "" || Has(j, "manager.DisplayName", S(p, "Manager")))
+                && (S(p, "Address") == "" || DocQuery.Path(j, "address")?.ToJsonString().Contains(S(p, "Address"), StringComparison.OrdinalIgnoreCase) == true)
+                && InRange(j, "date", p?["Date"])
+                && (!Is(p, "Active") || Is(j, "IsActive"))
+                && (!Is(p, "Flagged") || Is(j, "IsFlagged")) && (!Is(p, "RetentionFlagged") || Is(j, "FlagForRetention"))
+                && (!Is(p, "DetailingFlagged") || Is(j, "FlagForDetailing")) && (!Is(p, "FieldMeasureFlagged") || Is(j, "FlagForFieldMeasure"))
+                && (!Is(p, "RushFlagged") || Is(j, "FlagForRush")));
+            return ApiServer.Json(Arr(rows));
+        });
+
         api.MapPost("JobHoursSummary", async (HttpContext ctx, DocumentStore store) =>
         {
             var p = await ctx.Body();

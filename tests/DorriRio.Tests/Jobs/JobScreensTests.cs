@@ -1,0 +1,172 @@
+using System.Net.Http.Headers;
+using Calteto.Repository;
+using Cards.Documents;
+using Cards.Documents.Authorization;
+using Cards.Services;
+using Dorririo.Api;
+using DorriRio.Tests.Documents;
+using DorriRio.Tests.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Kiota.Abstractions;
+
+namespace DorriRio.Tests.Jobs;
+
+/// <summary>
+/// The jobs the desktop job screens (Job Manager, Job Audit, customers, Job Info's labor tab) run
+/// through the services, against the API replacement started in process.
+/// </summary>
+[Collection(ApiTests.Collection)]
+public class JobScreensTests : IAsyncLifetime
+{
+    const string Secret = "job-screens-tests-secret";
+    WebApplication _app = null!;
+    ILocator _loc = null!;
+    ApiTokens _tokens = null!;
+    JobFunctionService _jobs = null!;
+
+    public async Task InitializeAsync()
+    {
+        (_app, var baseUrl) = await ApiServer.StartLocalAsync(Secret, storeFile: null, roles: "Administrator");
+        BaseHttpService2.SetBaseURL(baseUrl);
+        GenericsService.RegisterDocumentNamespace("Cards.Documents", "Cards.Documents");
+        _tokens = new ApiTokens(TestSignIn.Token(Secret));
+
+        var services = new ServiceCollection();
+        services.LoadModule<RepositoryModule>();
+        services.AddSingleton<ITokenProviderFactory>(_tokens);
+        services.AddSingleton<ISaveService>(sp => new FunctionsService(_tokens, sp.GetRequiredService<ILocator>()));
+        services.AddSingleton<Calteto.Services.IErrorService, NoErrors>();
+        services.AddSingleton<ActiveData>();
+        services.AddSingleton(EmptyCatalog.Create());
+        services.AddSingleton<ILocator>(sp => new SingletonLocator(sp));
+        _loc = services.BuildServiceProvider().GetRequiredService<ILocator>();
+        Calteto.Services.ErrorServiceFactory.Setup(_loc.Current);
+        _loc.Current.SetCurrentUser(new user { Id = TestSignIn.UserId, IsActive = true, UserType = UserType.ADMIN, Email = TestSignIn.Email });
+
+        _jobs = new JobFunctionService(_tokens, _loc);
+    }
+
+    public async Task DisposeAsync()
+    {
+        BaseHttpService2.SetBaseURL(ApiBaseUrl.Production);
+        await _app.DisposeAsync();
+    }
+
+    async Task<job> SavedJob(string name, bool active = true, business? customer = null)
+    {
+        var j = await _jobs.GetNewJob();
+        j.name = name;
+        j.IsActive = active;
+        if (customer != null) j.customer = customer;
+        var (_, _, ok) = await _jobs.SaveDocument(j);
+        Assert.True(ok);
+        return j;
+    }
+
+    [Fact]
+    public async Task A_new_job_comes_from_the_server_skeleton_with_the_next_number_of_the_year()
+    {
+        var first = await _jobs.GetNewJob();
+        var second = await _jobs.GetNewJob();
+
+        var yy = DateTime.Now.Year % 100;
+        Assert.Equal($"{yy:00}-001", first.number);
+        Assert.Equal($"{yy:00}-002", second.number);
+        Assert.StartsWith("job~", first.Id);
+        Assert.NotEqual(first.Id, second.Id);
+    }
+
+    [Fact]
+    public async Task The_job_manager_finds_jobs_by_its_parameters_and_loads_only_my_pins()
+    {
+        var rails = await SavedJob("Stair rails");
+        await SavedJob("Canopy");
+        await SavedJob("Old stair", active: false);
+        var mine = new jobPin { userId = TestSignIn.UserId, jobId = rails.Id };
+        mine.SetNewId();
+        var theirs = new jobPin { userId = "someone-else", jobId = rails.Id };
+        theirs.SetNewId();
+        await _jobs.SaveDocument(mine);
+        await _jobs.SaveDocument(theirs);
+
+        var stairs = await _jobs.FindJobs(new JobQueryParameters { Name = "stair" });
+        var active = await _jobs.FindAuditJobs(new JobQueryParameters { Name = "stair", Active = true });
+        var byNumber = await _jobs.FindJobs(new JobQueryParameters { Number = rails.number });
+        var pins = await _jobs.LoadJobPins();
+
+        Assert.Equal(2, stairs.Count());
+        Assert.Equal(rails.Id, Assert.Single(active).Id);
+        Assert.Equal("Stair rails", Assert.Single(byNumber).name);
+        Assert.Equal(rails.Id, Assert.Single(pins).jobId);
+        Assert.Equal(rails.Id, (await _jobs.JobId(rails.number)));
+    }
+
+    [Fact]
+    public async Task Merging_a_customer_moves_its_jobs_to_the_kept_customer_and_removes_it()
+    {
+        var businesses = new BusinessFunctionService(_tokens, _loc);
+        var keep = new business { name = "Acme Steel", IsCustomer = true };
+        keep.SetNewId();
+        var old = new business { name = "ACME Steel Inc", IsCustomer = true };
+        old.SetNewId();
+        Assert.True((await businesses.SaveDocument(keep)).Item3);
+        Assert.True((await businesses.SaveDocument(old)).Item3);
+        var j = await SavedJob("Canopy", customer: old);
+
+        var result = await businesses.MergeAsync(keep, old);
+
+        Assert.True(result.Succeeded, result.Message);
+        Assert.Equal(old.Id, result.DeletedId);
+        var reloaded = Assert.Single(await _jobs.FindJobs(new JobQueryParameters { Number = j.number }));
+        Assert.Equal(keep.Id, reloaded.customer!.Id);
+        Assert.False((await businesses.MergeAsync(keep, keep)).Succeeded);
+    }
+
+    [Fact]
+    public async Task Job_hours_sum_per_department_from_stored_time_cards_up_to_the_date()
+    {
+        var j = await SavedJob("Canopy");
+        timecard Card(string dept, DateTime day, decimal hours, decimal ot = 0m)
+        {
+            var t = new timecard { Job = j.number, Department = dept, TimeIn = day, Hours = hours, OtHours = ot };
+            t.SetNewId();
+            return t;
+        }
+        foreach (var t in new[]
+                 {
+                     Card("Shop Fab", new DateTime(2026, 3, 2), 8m, 2m), Card("Shop Fab", new DateTime(2026, 3, 3), 6m),
+                     Card("Field", new DateTime(2026, 3, 3), 4m), Card("Field", new DateTime(2026, 4, 1), 9m),
+                 })
+            Assert.True((await _jobs.SaveDocument(t)).Item3);
+
+        var hours = await new JobHoursService(_tokens, _loc).GetHours(j.number, new DateTime(2026, 3, 31));
+
+        Assert.Equal(16m, hours.TotalHours("shop"));    // 8 + 2 OT + 6; "shop" matches "Shop Fab"
+        Assert.Equal(4m, hours.TotalHours("field"));    // the April card is after the date
+        Assert.Equal(0m, hours.TotalHours("paint"));
+    }
+
+    sealed class NoErrors : Calteto.Services.IErrorService
+    {
+        public Task SendAsync(Exception ex) => Task.CompletedTask;
+        public Task SendAsync(string error) => Task.CompletedTask;
+        public Task SendAsync(IEnumerable<string> errors) => Task.CompletedTask;
+    }
+
+    /// <summary>Clients over the network that carry the test account's bearer token.</summary>
+    sealed class ApiTokens(string token) : ITokenProviderFactory, IRequestAuthenticator
+    {
+        public IRequestAuthenticator GetAuthenticator(params string[] scopes) => this;
+        public HttpClient CreateClient() => new() { DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("Bearer", token) } };
+        public HttpClient CreateClient(string key) => CreateClient();
+        public void SetScopes(params string[] scopes) { }
+        public Task AuthenticateRequestAsync(HttpRequestMessage request)
+        {
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            return Task.CompletedTask;
+        }
+        public Task AuthenticateRequestAsync(RequestInformation request, Dictionary<string, object>? additionalAuthenticationContext = null, CancellationToken cancellationToken = default) =>
+            Task.CompletedTask;
+    }
+}
