@@ -127,6 +127,13 @@ public interface IJob : ISOV, IJobItem, IHaveAddress, ISearchWords, IGlueable, I
     string? TeamId { get; set; }
     string? TeamChannelId { get; set; }
     string? TeamChannelName { get; set; }
+    bool resale { get; set; }
+    string? County { get; set; }
+    string? LicenseCity { get; set; }
+    decimal taxRate { get; set; }
+    DateTime? taxRateDate { get; set; }
+    void RefreshLatestBillingNote(string? note);
+    void RefreshLatestStatusNote(string? note);
 }
 
 public interface IJobBilling : IDocument

@@ -293,6 +293,7 @@ public interface IBid : ICalculation, IGalvanized, ISortNumber, IJobScope, IText
     /// The latest status note is set through this method rather than assigned directly.
     /// </summary>
     void RefreshLatestStatusNote(string note);
+    HistoryCollection<string> StatusNoteHistory { get; }
     void SetContact(contactRecord link);
     void SetCustomer(businessLink link);
     void SetInitialStatus(ILocator loc);

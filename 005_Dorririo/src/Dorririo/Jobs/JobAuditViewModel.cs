@@ -543,7 +543,7 @@ namespace DorriRio.Jobs
                 //create a new Job Record
                 var j = new job();
                 j.SetNewId();
-                j.Status = JobStatus.Contract;
+                j.Status = JobStatus.NEW;
                 j.address = new address();
                 // Every imported job gets the state "CA" by default, because the column list has
                 // no state column.

@@ -399,19 +399,19 @@ namespace DorriRio.Jobs
         }
 
         /// <summary>
-        /// Bid and estimator prices rebuild the SOV from the bid price hierarchy, and estimator
-        /// prices pass the extra flag. Any other price type deletes its linked SOV price. In every
+        /// Debit (bid) and credit (estimator) prices rebuild the SOV from the bid price hierarchy,
+        /// and credit prices pass the extra flag. Any other price type deletes its linked SOV price. In every
         /// case the round-price flag is copied and the whole job is recalculated afterwards.
         /// </summary>
         private async Task UpdateSOV(IJobExtra jex, jobExtraPrice bp)
         {
-            if (bp.PriceType == ExtraPriceType.Bid)
+            if (bp.PriceType == ExtraPriceType.DEBIT)
             {
                 IBidPrice bidPrice = await LoadBidPriceHierarchyAsync(bp);
                 if (bidPrice != null)
                     jex.UpdateSOV(bidPrice, Locator);
             }
-            else if (bp.PriceType == ExtraPriceType.Estimator)
+            else if (bp.PriceType == ExtraPriceType.CREDIT)
             {
                 IBidPrice bidPrice = await LoadBidPriceHierarchyAsync(bp);
                 if (bidPrice != null)
@@ -1469,7 +1469,7 @@ namespace DorriRio.Jobs
             ex.SetNewId();
             ex.DateCreated = DateTime.Now.Date;
             ex.jobId = j.Id;
-            ex.Status = JobStatus.Pending;
+            ex.Status = JobStatus.NEW;
             ex.Number = JobManagerLogic.NextExtraNumber(existing);
             repository.StoreNew(ex);
             extrasSort.OnNext(new ExtraSorter());

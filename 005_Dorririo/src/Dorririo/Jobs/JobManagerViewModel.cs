@@ -474,7 +474,7 @@ namespace DorriRio.Jobs
       {
         job j = new job();
         j.SetNewId();
-        j.Status = JobStatus.COMPLETE;
+        j.Status = JobStatus.COMPLETED;
         j.address = new address();
         j.address.state = "CA";
         var properties = l.Split('\t');

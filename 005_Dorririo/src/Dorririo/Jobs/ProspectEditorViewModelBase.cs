@@ -66,7 +66,7 @@ namespace DorriRio.Jobs
         public void Add()
         {
             var prospect = new business();
-            prospect.SetAsNew(Locator);
+            prospect.SetAsNew(Locator.Current.CurrentUser());
             prospect.SetNewId();
             prospect.CompanyId = CompanyId();
             prospect.Address = new address();
