@@ -25,10 +25,12 @@ namespace DevExpress.Xpf.RichEdit
         {
             AddVisualChild(box);
             AddLogicalChild(box);
+            Document = new RichEditDocument(box);
             box.TextChanged += (_, _) =>
             {
                 if (loading)
                     return;
+                ContentChanged?.Invoke(this, EventArgs.Empty);
                 loading = true;
                 SetCurrentValue(ContentProperty, contentIsRtf ? SimpleHtml.ToRtf(box.Document) : SimpleHtml.FromDocument(box.Document));
                 loading = false;
@@ -62,6 +64,14 @@ namespace DevExpress.Xpf.RichEdit
         }
 
         public event EventHandler DocumentLoaded;
+
+        /// <summary>Raised on every edit of the text (not when Content loads it).</summary>
+        public event EventHandler ContentChanged;
+
+        public RichEditDocument Document { get; }
+
+        /// <summary>The selected text.</summary>
+        public string Selection => box.Selection.Text;
 
         void Load(object content)
         {
