@@ -7,6 +7,7 @@ using DorriRio.Jobs;
 using DorriRio.Nesting;
 using DorriRio.Services;
 using DorriRio.Tasks;
+using DorriRio.Tools;
 using Dorririo.ViewModels.Abstractions;
 using System;
 using System.Collections.Generic;
@@ -139,8 +140,7 @@ namespace DorriRio.Bids
             Notes = Repository.CacheDocumentSet<bidNote>(n => n.bidId == b.Id);
             _shared.UpdateLatestNotes();
             _currentItemHistory.Clear();
-            InternalSetCurrentItem(Locator.ResolveVM(
-                (IDocument)Dorririo.ViewModels.Bids.BidTakeoffSelection.ChooseDefaultCurrentItem(null, b)));
+            InternalSetCurrentItem(Dorririo.ViewModels.Bids.BidTakeoffSelection.ChooseDefaultCurrentItem(null, CurrentBid));
         }
 
         private async Task ReloadBid(DateTime stamp)
