@@ -1,11 +1,12 @@
 using Cards.Documents;
 using Cards.Reports;
-using Cards.Reports.Core;
 using Cards.Services;
+using Cards.Services.Files;
 using DorriRio.Blazor;
 using DorriRio.Jobs;
 using DorriRio.Nesting;
 using DorriRio.Services;
+using DorriRio.Shell;
 using DorriRio.Tasks;
 using DorriRio.Tools;
 using Dorririo.ViewModels.Abstractions;
@@ -16,6 +17,7 @@ using System.Reactive.Subjects;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
+using Calteto.Data;
 using Calteto.Repository;
 using Calteto.Tools;
 
@@ -701,12 +703,12 @@ namespace DorriRio.Bids
             if (FilterRepriceOnSelection && CurrentItem is IBidItem item && item is not IBid)
                 parts = Descendants(item).OfType<bidPart>();
             ScopeRepriceItems = parts
-                .GroupBy(p => (type: p.type.Normalize(), size: p.size.Normalize(), grade: p.grade.Normalize()))
+                .GroupBy(p => (type: (p.type ?? string.Empty).Trim(), size: (p.size ?? string.Empty).Trim(), grade: (p.grade ?? string.Empty).Trim()))
                 .Select(g =>
                 {
                     var first = g.First();
                     var prices = g.Select(p => p.costper).Distinct().ToList();
-                    var galv = g.Select(p => ((IGalv)p).galvanize).Distinct().ToList();
+                    var galv = g.Select(p => (p as IGalv)?.galvanize ?? 0m).Distinct().ToList();
                     return new repricePart
                     {
                         type = first.type,
@@ -734,7 +736,8 @@ namespace DorriRio.Bids
                 foreach (var link in row.parts)
                 {
                     link.Part.Reprice(row.costper, row.costdesig);
-                    ((IGalv)link.Part).galvanize = row.galvanize;
+                    if (link.Part is IGalv galvanized)
+                        galvanized.galvanize = row.galvanize;
                 }
             }
             RecalcCurrentBid();
@@ -982,18 +985,17 @@ namespace DorriRio.Bids
 
         public Task DesignSummary() => SummaryReportPrinter.Design();
 
-        /// <summary>The bid's report of this kind, titled and filed by the bid, in the bid's folder.</summary>
+        /// <summary>
+        /// The bid's report of this kind (the layout of the kind's name, over the bid), titled by
+        /// the bid and saved to the bid's folder.
+        /// </summary>
         private DxReportPrint BidPrinter(BidReportKind kind) => new DxReportPrint(async rp =>
         {
             if (CurrentBid?.doc is not { } b)
                 return null;
             rp.DefaultPath = (await b.FindFolderAsync(Locator))?.FullName ?? string.Empty;
-            rp.Title = BidReportBuilder.FileName(kind, b);
-            var company = kind is BidReportKind.ShippingForm or BidReportKind.BidAcceptance
-                ? await IDocumentAutoLocatorEX.GetCompany(Locator)
-                : null;
-            return new DxReport().Named(BidReportNames.LayoutName(kind))
-                .With(BidReportBuilder.GetDataSources(kind, b, Locator, HideZeroLinesOnSummary, company));
+            rp.Title = $"{b.number} {kind}";
+            return new DxReport().Named(kind.ToString()).With("Bid", b);
         }, _caller, Locator);
 
         #endregion
