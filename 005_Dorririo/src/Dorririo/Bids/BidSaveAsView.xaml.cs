@@ -5,7 +5,7 @@ namespace DorriRio.Bids;
 public partial class BidSaveAsView : UserControl
 {
     /// <summary>
-    /// Its XAML holds only an empty Grid.
+    /// Its XAML offers the two choices: a new bid or a revision.
     /// </summary>
     public BidSaveAsView()
     {
