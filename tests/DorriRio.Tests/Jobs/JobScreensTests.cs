@@ -103,6 +103,39 @@ public class JobScreensTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Imported_jobs_take_their_columns_through_the_mapping_and_replace_a_job_only_when_asked()
+    {
+        // The import screen's mapping: a column caption to the job member it fills (ConvertDictionary).
+        var map = new Dictionary<string, (string, Action<job, object>)>
+        {
+            ["Job #"] = ("number", null!), ["Job Name"] = ("name", null!),
+            ["Contract Amount"] = ("ContractAmount", null!), ["Date Written"] = ("date", null!),
+        };
+        IEnumerable<job> Read(string csv) => new Cards.Documents.Tools.DataImporter<job>(new Cards.Documents.Tools.CSVData(csv, true).SplitData().ToList(), map).ImportData();
+        async Task<bool[]> Import(string csv, bool overwrite)
+        {
+            var saved = new List<bool>();
+            foreach (var j in Read(csv))
+            {
+                j.SetNewId();
+                saved.Add(await _jobs.SaveIfNew(j, overwrite));
+            }
+            return saved.ToArray();
+        }
+
+        Assert.Equal(new[] { true, true }, await Import("Job #,Job Name,Contract Amount,Date Written,Notes\n19-101,Canopy,12500.50,2019-04-02,x\n19-102,Stair,900,2019-05-01,y", false));
+        var first = Assert.Single(await _jobs.FindJobs(new JobQueryParameters { Number = "19-101" }));
+        Assert.Equal(("Canopy", 12500.50m, new DateTime(2019, 4, 2)), (first.name, first.ContractAmount, first.date!.Value.Date));
+
+        Assert.Equal(new[] { false }, await Import("Job #,Job Name\n19-101,Canopy roof", false));
+        Assert.Equal("Canopy", Assert.Single(await _jobs.FindJobs(new JobQueryParameters { Number = "19-101" })).name);
+
+        Assert.Equal(new[] { true }, await Import("Job #,Job Name\n19-101,Canopy roof", true));
+        var replaced = Assert.Single(await _jobs.FindJobs(new JobQueryParameters { Number = "19-101" }));
+        Assert.Equal((first.Id, "Canopy roof"), (replaced.Id, replaced.name));
+    }
+
+    [Fact]
     public async Task Merging_a_customer_moves_its_jobs_to_the_kept_customer_and_removes_it()
     {
         var businesses = new BusinessFunctionService(_tokens, _loc);
