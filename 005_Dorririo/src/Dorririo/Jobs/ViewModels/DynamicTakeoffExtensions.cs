@@ -29,10 +29,10 @@ public static class DynamicTakeoffExtensions
     public static DocumentSet<IDynamicTakeoff> GetTakeoff(this IJobItem doc, IRepository rep) =>
         doc switch
         {
-            job j => rep.DocumentSet(j.TakeoffChildren<jobExtra>().Transform<IDynamicTakeoff, IJobItem, string>(d => new JobExtraVM((jobExtra)d, rep))),
-            jobExtra je => rep.DocumentSet(je.TakeoffChildren<drawing>().Transform<IDynamicTakeoff, IJobItem, string>(d => new DrawingVM((drawing)d, rep))),
-            drawing dr => rep.DocumentSet(dr.TakeoffChildren<assembly>().Transform<IDynamicTakeoff, IJobItem, string>(a => new AssemblyVM((assembly)a, rep))),
-            assembly ass => rep.DocumentSet(ass.TakeoffChildren<part>().Transform<IDynamicTakeoff, IJobItem, string>(p => new PartVM((part)p, rep))),
+            job j => rep.DocumentSet(j.TakeoffChildren<jobExtra>(rep.Locator).Transform<IDynamicTakeoff, IJobItem, string>(d => new JobExtraVM((jobExtra)d, rep))),
+            jobExtra je => rep.DocumentSet(je.TakeoffChildren<drawing>(rep.Locator).Transform<IDynamicTakeoff, IJobItem, string>(d => new DrawingVM((drawing)d, rep))),
+            drawing dr => rep.DocumentSet(dr.TakeoffChildren<assembly>(rep.Locator).Transform<IDynamicTakeoff, IJobItem, string>(a => new AssemblyVM((assembly)a, rep))),
+            assembly ass => rep.DocumentSet(ass.TakeoffChildren<part>(rep.Locator).Transform<IDynamicTakeoff, IJobItem, string>(p => new PartVM((part)p, rep))),
             _ => DocumentSet<IDynamicTakeoff>.Empty(),
         };
 }
