@@ -14,4 +14,6 @@ public class BaseUserControl : UserControl
 /// </summary>
 public class LocatorUserControl : BaseUserControl
 {
+    /// <summary>The locator of the view model the view shows.</summary>
+    public Calteto.Repository.ILocator? Locator => (DataContext as Calteto.Repository.IHaveLocator)?.Locator;
 }

@@ -346,7 +346,7 @@ namespace DorriRio.Bids
             var price = new bidPrice { number = b.number, Name = "New Price" };
             price.SetNewId();
             price.bidId = b.Id;
-            price.UpdateRates(b);
+            price.UpdateRates((IBidRates)b);
             using (var children = bidPartEX.Children((IBidItem)b, Locator))
                 price.sortNumber = children.NextPartSort();
             price.useDifferentRates = false;

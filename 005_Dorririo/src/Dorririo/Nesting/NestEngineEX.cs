@@ -4,6 +4,7 @@ using Cards.Services;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Calteto.Data;
 using Calteto.Tools;
 using Calteto.UI.Tools;
 
