@@ -198,6 +198,12 @@ namespace DevExpress.Xpf.Editors
 
         public string ValueMember { get; set; }
 
+        public int SelectedIndex
+        {
+            get => list.SelectedIndex;
+            set => list.SelectedIndex = value;
+        }
+
         public DataTemplate ItemTemplate
         {
             get => list.ItemTemplate;

@@ -144,6 +144,9 @@ namespace DevExpress.Xpf.Grid
 
         public IList SelectedItems => dataGrid.SelectedItems;
 
+        /// <summary>Ends the edit of the current row, keeping the entered values.</summary>
+        public void CommitEdit() => dataGrid.CommitEdit(DataGridEditingUnit.Row, true);
+
         public static readonly DependencyProperty AutoGenerateColumnsProperty = DependencyProperty.Register(nameof(AutoGenerateColumns),
             typeof(AutoGenerateColumnsMode), typeof(GridControl), new PropertyMetadata(AutoGenerateColumnsMode.None, (d, e) => ((GridControl)d).GenerateColumns()));
 

@@ -247,7 +247,7 @@ public abstract class BidManagerBase : CardsSyncViewModelBase
 		_bidSorter = new SortProcessor<bidVM>(source, Locator.ErrorService())
 		{
 			InitialSort = b =>  b.IsPinned,
-			InitialSortDirection = SortDirection.Descending,
+			InitialSortDirection = DynamicData.Binding.SortDirection.Descending,
 			InitialSortProperties = [nameof(bidVM.IsPinned)],
 		};
 
@@ -338,7 +338,7 @@ public abstract class BidManagerBase : CardsSyncViewModelBase
 	private async Task FindBidsAsync(DateTime stamp)
 	{
 		// The clone keeps the refresh timestamp out of the user's parameters.
-		var q = Parameters.Clone();
+		var q = ObjectCopier.Clone(Parameters);
 		q.Timestamp = stamp;
 		var jbs = await _bidService.FindBids(q);
 		AddBids(jbs);

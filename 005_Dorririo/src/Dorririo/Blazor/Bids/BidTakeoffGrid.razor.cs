@@ -40,8 +40,8 @@ public class BidTakeoffGrid : ComponentBase
 
     private static string GalvText(AUTO value) => value switch
     {
-        AUTO.Yes => "Yes",
-        AUTO.No => "No",
+        AUTO.YES => "Yes",
+        AUTO.NO => "No",
         _ => "Galv"
     };
 
@@ -545,7 +545,7 @@ public class BidTakeoffGrid : ComponentBase
                     editor.AddComponentParameter(3, "Format", "0");
                     editor.AddComponentParameter(4, "IntBacked", true);
                     editor.AddComponentParameter(5, "Validation", (Func<decimal, string>)SylanexGridFormat.WholeNumber);
-                    editor.AddComponentParameter(6, "InvalidOnSave", SylanexInvalidSave.Revert);
+                    editor.AddComponentParameter(6, "InvalidOnSave", SylanexInvalidSave.KeepOld);
                     editor.AddComponentParameter(7, "Label", "Quan");
                     editor.CloseComponent();
                 });
@@ -569,7 +569,7 @@ public class BidTakeoffGrid : ComponentBase
                     editor.AddComponentParameter(2, "ValueChanged",
                         EventCallback.Factory.Create<string>(this, v => SetLength(editPart, v)));
                     editor.AddComponentParameter(3, "Validation", (Func<string, string?>)LengthError);
-                    editor.AddComponentParameter(4, "InvalidOnSave", SylanexInvalidSave.Revert);
+                    editor.AddComponentParameter(4, "InvalidOnSave", SylanexInvalidSave.KeepOld);
                     editor.AddComponentParameter(5, "Label", "Length");
                     editor.CloseComponent();
                 });

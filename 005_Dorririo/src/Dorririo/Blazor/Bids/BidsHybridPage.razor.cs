@@ -38,14 +38,14 @@ public class BidsHybridPage : ViewModelComponentBase<BidsViewModel>
         // An Invalid commit result vetoes the revision, so a bad cell value cannot be stored under
         // a new revision. The null check comes first so no commit is attempted without a view
         // model.
-        if (VM is null || await _openEdits.CommitAsync() == FocusedCommitOutcome.Invalid)
+        if (VM is null || await _openEdits.CommitAsync() == FocusedCommitOutcome.Failed)
             return;
         VM.SaveRevision();
     }
 
     private async Task SaveAs()
     {
-        if (VM is null || await _openEdits.CommitAsync() == FocusedCommitOutcome.Invalid)
+        if (VM is null || await _openEdits.CommitAsync() == FocusedCommitOutcome.Failed)
             return;
         VM.SaveAs();
     }

@@ -80,7 +80,7 @@ namespace DorriRio.Blazor.Bids
                 // Only snippets that match for exclusions (not ancillary-only) are kept. A null
                 // result from the service becomes an empty list, so _scopeSnippets is never null
                 // when it reaches the editor.
-                _scopeSnippets = snippets?.Where(s => BidScopeMarkdown.MatchesSnippet(s, forExclusion: true, ancillaryOnly: false)).ToList()
+                _scopeSnippets = snippets?.Where(s => BidScopeMarkdown.MatchesSnippet(s, forScope: false, forExclusions: true)).ToList()
                                  ?? new List<scopeSnippet>();
             }
             catch
