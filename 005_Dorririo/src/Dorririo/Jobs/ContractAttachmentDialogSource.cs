@@ -23,9 +23,9 @@ namespace DorriRio.Jobs;
 /// </summary>
 public sealed class ContractAttachmentDialogSource : IAttachmentDialogSource, INotifyPropertyChanged
 {
-   public ContractAttachmentDialogSource(JobChangeOrderVM item) => _item = item;
+   public ContractAttachmentDialogSource(jobChangeOrderVM item) => _item = item;
 
-   private readonly JobChangeOrderVM _item;
+   private readonly jobChangeOrderVM _item;
 
    /// <summary>
    /// A blank or whitespace change order number shows the description alone instead of a leading

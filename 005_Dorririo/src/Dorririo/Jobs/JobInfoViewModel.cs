@@ -85,7 +85,7 @@ namespace DorriRio.Jobs
                 exception => Locator.SendErrorAsync(exception));
         }
         IEnumerable<IJobChangeOrder> IJobContractsScreen.ChangeOrders => ChangeOrders;
-        IJobChangeOrder IJobContractsScreen.SelectedContract { get => SelectedContract; set => SelectedContract = value as JobChangeOrderVM; }
+        IJobChangeOrder IJobContractsScreen.SelectedContract { get => SelectedContract; set => SelectedContract = value as jobChangeOrderVM; }
         INotifyPropertyChanged IJobContractsScreen.Job => Job;
         decimal IJobContractsScreen.ContractsPercentBilled => Job?.PercentBilled ?? 0m;
         decimal IJobContractsScreen.ContractsJobTotal => Job?.ContractAmount ?? 0m;
@@ -96,7 +96,7 @@ namespace DorriRio.Jobs
             var calc = Job; if (calc == null) return; calc.RecalcJobPrice(); }
         IAttachmentDialogSource IJobContractsScreen.GetContractAttachments(IJobChangeOrder contract)
         {
-            return contract is JobChangeOrderVM vm ? new ContractAttachmentDialogSource(vm) : null;
+            return contract is jobChangeOrderVM vm ? new ContractAttachmentDialogSource(vm) : null;
         }
         public string ContractImportMessage
         {
@@ -928,7 +928,7 @@ namespace DorriRio.Jobs
         private DocumentSet<business> _customers;
         private jobBillingVM _selectedBilling;
         private jobExtra _selectedExtra;
-        private JobChangeOrderVM _selectedcontract;
+        private jobChangeOrderVM _selectedcontract;
         private DocumentSet<jobSubmittal> _submittals;
         private MapService _maps;
         /// <summary>
@@ -1132,8 +1132,8 @@ namespace DorriRio.Jobs
             private set => Set(ref _submittals, value);
         }
 
-        private DocumentSet<JobChangeOrderVM> _changeorders;
-        public DocumentSet<JobChangeOrderVM> ChangeOrders
+        private DocumentSet<jobChangeOrderVM> _changeorders;
+        public DocumentSet<jobChangeOrderVM> ChangeOrders
         {
             get => _changeorders;
             private set => Set(ref _changeorders, value);
@@ -1316,7 +1316,7 @@ namespace DorriRio.Jobs
                 // The imported contract may not yet appear in the filtered ChangeOrders set. In
                 // that case a standalone view model is built so there is still something to
                 // select.
-                SelectedContract = ChangeOrders.FirstOrDefault(c => c.Id == result.Contract.Id) ?? new JobChangeOrderVM(result.Contract, Locator);
+                SelectedContract = ChangeOrders.FirstOrDefault(c => c.Id == result.Contract.Id) ?? new jobChangeOrderVM(result.Contract, Locator);
                 SelectedContract.AttachmentsRefreshView();
                 RaisePropertyChanged(nameof(ChangeOrders));
                 await InternalRecalcJobAsync();
@@ -1333,7 +1333,7 @@ namespace DorriRio.Jobs
 
         public void RemoveJobContract()
         {
-            JobChangeOrderVM current = SelectedContract;
+            jobChangeOrderVM current = SelectedContract;
             if (current == null)
                 return;
             Repository.Delete(current.doc);
@@ -1497,7 +1497,7 @@ namespace DorriRio.Jobs
             }
         }
         public jobBillingVM SelectedBilling { get => _selectedBilling; set => Set(ref _selectedBilling, value); }
-        public JobChangeOrderVM SelectedContract
+        public jobChangeOrderVM SelectedContract
         {
             get => _selectedcontract;
             set
@@ -1667,7 +1667,7 @@ namespace DorriRio.Jobs
                 ChangeOrders = Repository.CacheConnect<jobChangeOrder>()
                     .AutoRefresh()
                     .Filter(c => c.jobId == id, true)
-                    .Transform(c => new JobChangeOrderVM(c, Locator))
+                    .Transform(c => new jobChangeOrderVM(c, Locator))
                     .DocumentSet();
                 Submittals = Repository.DocumentSet<jobSubmittal>(c => c.jobId == id);
                 SetExtras(id);
