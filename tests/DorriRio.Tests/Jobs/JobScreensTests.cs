@@ -57,7 +57,7 @@ public class JobScreensTests : IAsyncLifetime
     {
         var j = await _jobs.GetNewJob();
         j.name = name;
-        j.IsActive = active;
+        if (!active) j.Status = JobStatus.COMPLETED;
         if (customer != null) j.customer = customer;
         var (_, _, ok) = await _jobs.SaveDocument(j);
         Assert.True(ok);
