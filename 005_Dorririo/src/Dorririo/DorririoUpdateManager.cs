@@ -3,13 +3,11 @@ using Velopack;
 namespace Dorririo;
 
 /// <summary>
-/// The program's Velopack update manager on its feed. It may install a lower version, which going
-/// back one version needs.
+/// The program's Velopack update client, reading the release feed at <c>urlOrPath</c>.
 /// </summary>
 public class DorririoUpdateManager : UpdateManager {
 
-	public DorririoUpdateManager( string urlOrPath )
-		: base( urlOrPath, new UpdateOptions { AllowVersionDowngrade = true } ) {
+	public DorririoUpdateManager( string urlOrPath ) : base( urlOrPath ) {
 	}
 
 }

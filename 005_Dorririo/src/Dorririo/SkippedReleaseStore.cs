@@ -1,22 +1,30 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
-using System.Text.Json.Serialization;
+
 using Velopack;
 
 namespace Dorririo;
 
 /// <summary>
-/// The user's answer per release version (download, skip, or the release they went back from),
-/// kept as JSON in this computer's local application data. Actions are stored by member name.
+/// The releases the user turned down: the one they chose to skip and the one they went back from.
+/// </summary>
+public sealed class SkippedReleaseRecord {
+
+	public string? SkippedVersion { get; set; }
+
+	public string? LeftVersion { get; set; }
+
+}
+
+/// <summary>
+/// Keeps the <see cref="SkippedReleaseRecord"/> of this user in a small file, so a skipped
+/// release stays skipped across runs.
 /// </summary>
 public sealed class SkippedReleaseStore {
 
-	private static readonly JsonSerializerOptions Options = new() {
-		WriteIndented = true,
-		Converters = { new JsonStringEnumConverter() }
-	};
+	public static SkippedReleaseStore Active { get; } = new( Path.Combine(
+		Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "Dorririo", "skipped-release.json" ) );
 
 	private readonly string _path;
 
@@ -24,31 +32,39 @@ public sealed class SkippedReleaseStore {
 		_path = path;
 	}
 
-	public static SkippedReleaseStore Active { get; } = new( Path.Combine(
-		Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "DorriRio", "skipped-releases.json" ) );
-
-	/// <summary>The stored answers; none when nothing was stored or the file cannot be read.</summary>
-	public IReadOnlyDictionary<string, SkippedUpdateAction> Load() {
+	/// <summary>The stored record; an empty one when there is none or it cannot be read.</summary>
+	public SkippedReleaseRecord Load() {
 		try {
 			if ( File.Exists( _path ) )
-				return JsonSerializer.Deserialize<Dictionary<string, SkippedUpdateAction>>( File.ReadAllText( _path ), Options )
-					?? new Dictionary<string, SkippedUpdateAction>();
+				return JsonSerializer.Deserialize<SkippedReleaseRecord>( File.ReadAllText( _path ) ) ?? new SkippedReleaseRecord();
 		} catch ( Exception ex ) when ( ex is IOException or UnauthorizedAccessException or JsonException ) {
+			// An unreadable record skips nothing.
 		}
-		return new Dictionary<string, SkippedUpdateAction>();
+		return new SkippedReleaseRecord();
 	}
 
-	public void Skip( SemanticVersion version ) => Save( version, SkippedUpdateAction.Skip );
+	/// <summary>The user chose not to download <paramref name="version"/>.</summary>
+	public void Skip( SemanticVersion version )
+		=> Change( r => r.SkippedVersion = version.ToString() );
 
-	public void Allow( SemanticVersion version ) => Save( version, SkippedUpdateAction.Download );
+	/// <summary>The user chose to download <paramref name="version"/>: it is no longer turned down.</summary>
+	public void Allow( SemanticVersion version )
+		=> Change( r => {
+			var v = version.ToString();
+			if ( r.SkippedVersion == v ) r.SkippedVersion = null;
+			if ( r.LeftVersion == v ) r.LeftVersion = null;
+		} );
 
-	/// <summary>The release the user went back from is not offered again unasked.</summary>
-	public void RememberLeftVersion( SemanticVersion version ) => Save( version, SkippedUpdateAction.Ask );
+	/// <summary>The user went back from <paramref name="version"/> to an earlier release.</summary>
+	public void RememberLeftVersion( SemanticVersion version )
+		=> Change( r => r.LeftVersion = version.ToString() );
 
-	private void Save( SemanticVersion version, SkippedUpdateAction action ) {
-		var choices = new Dictionary<string, SkippedUpdateAction>( Load() ) { [version.ToString()] = action };
-		Directory.CreateDirectory( Path.GetDirectoryName( _path )! );
-		File.WriteAllText( _path, JsonSerializer.Serialize( choices, Options ) );
+	private void Change( Action<SkippedReleaseRecord> change ) {
+		var record = Load();
+		change( record );
+		var folder = Path.GetDirectoryName( _path );
+		if ( !string.IsNullOrEmpty( folder ) ) Directory.CreateDirectory( folder );
+		File.WriteAllText( _path, JsonSerializer.Serialize( record ) );
 	}
 
 }

@@ -215,7 +215,7 @@ public class ThisAppInfo {
 		var store = SkippedReleaseStore.Active;
 
 		switch ( SkippedReleasePolicy.Decide( store.Load(), version.ToString(), userInitiated ) ) {
-			case SkippedUpdateAction.OfferNormally:
+			case SkippedUpdateAction.Download:
 				return true;
 			case SkippedUpdateAction.Skip:
 				DiscardLocalPackage( pendingPackage );
@@ -367,7 +367,7 @@ public class ThisAppInfo {
 			// Without a pending release there is nothing to apply.
 			if ( mgr.UpdatePendingRestart is not { Version: { } pendingVersion } pending ) return;
 
-			if ( SkippedReleasePolicy.Decide( SkippedReleaseStore.Active.Load(), pendingVersion.ToString(), userInitiated: false ) != SkippedUpdateAction.OfferNormally ) return;
+			if ( SkippedReleasePolicy.Decide( SkippedReleaseStore.Active.Load(), pendingVersion.ToString(), userInitiated: false ) != SkippedUpdateAction.Download ) return;
 
 			mgr.ApplyUpdatesAndRestart( pending );
 		} catch ( Exception ex ) {
