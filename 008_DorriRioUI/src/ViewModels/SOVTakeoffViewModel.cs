@@ -1047,7 +1047,7 @@ namespace Dorririo.UI.ViewModels
         {
             switch (_currentItem)
             {
-                case ISOV c:
+                case ISOV c when c is not IJob:
                     // SOV items list their raw children. A job lists its SOVs only while a
                     // repository is bound; otherwise the list is cleared.
                     CurrentChildren = IRepositoryEX.DocumentSet<ISOV>(c.RawChildren(_locator));
