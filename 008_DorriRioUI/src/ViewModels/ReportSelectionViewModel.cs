@@ -1,10 +1,12 @@
 using Cards.Documents;
 using Cards.Services;
 using MudBlazor;
+using DateRange = Cards.Documents.DateRange;
 using Dorririo.UI.Hosting;
 using Dorririo.ViewModels;
 using Calteto.Blazor;
 using Calteto.Repository;
+using IDialogService = MudBlazor.IDialogService;
 
 namespace Dorririo.UI.ViewModels;
 
