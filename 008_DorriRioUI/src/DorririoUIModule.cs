@@ -56,7 +56,6 @@ namespace Dorririo.UI
             builder.AddTransient<IFunctionService, FunctionsService>();
             builder.AddTransient<ISaveService, FunctionsService>();
 
-            builder.AddScoped<IErrorService, RaygunService>();
             builder.AddScoped<IUiNotifier, BlazorUiNotifier>();
             builder.AddScoped<INavigationService, BlazorNavigationService>();
             builder.AddScoped<IHostDialogService, BlazorHostDialogService>();
@@ -81,7 +80,6 @@ namespace Dorririo.UI
             builder.AddScoped<JobTasksViewModel>();
             builder.AddScoped<JobScopeViewModel>();
             builder.AddScoped<BlazorBrowserService>();
-            builder.AddScoped<IBrowserService, BlazorBrowserServiceAdapter>();
             builder.AddScoped<BidReportLayoutLoader>();
             builder.AddScoped<ClientBidReportService>();
             builder.AddScoped<BidReportViewerState>();
@@ -187,6 +185,9 @@ namespace Dorririo.UI
             // The true argument is passed through to DIModuleEX.LoadModule when ServiceModule is
             // loaded.
             DIModuleEX.LoadModule<ServiceModule>(builder, true);
+            // Registered after ServiceModule, whose desktop IBrowserService (Process.Start) would win otherwise;
+            // ServiceModule also registers IErrorService, so this module does not.
+            builder.AddScoped<IBrowserService, BlazorBrowserServiceAdapter>();
         }
 
     }
