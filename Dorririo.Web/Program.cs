@@ -23,7 +23,8 @@ public static class WebStart
     /// <summary>Builds the web app; tests start it in process with <c>--urls=http://127.0.0.1:0</c>.</summary>
     public static WebApplication Build(string[] args)
     {
-        var builder = WebApplication.CreateBuilder(args);
+        // Named, so a host started from another entry assembly (the tests) still finds this app's static assets.
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ApplicationName = typeof(WebStart).Assembly.GetName().Name });
 
         // The program's own choice of API root (010 ApiBaseUrl): a Release build never takes a localhost setting.
         BaseHttpService2.SetBaseURL(ApiBaseUrl.Select(TestSignInDecision.IsReleaseBuild,
@@ -35,9 +36,9 @@ public static class WebStart
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         builder.Services.LoadModule<DorririoUIModule>(true);
         builder.Services.AddMudServices();
+        builder.Services.AddSingleton<IAppVersionService, WebAppVersion>();
         builder.Services.AddScoped<BusyService>();
         builder.Services.AddScoped(sp => (UserDataService)sp.GetRequiredService<IUserService>());
-        builder.Services.AddSingleton<InternalClipboardService>();
 
         // The named clients the services use, as BootStrapper registers them.
         builder.Services.AddTransient<ApiAuthorizationHandler>();
