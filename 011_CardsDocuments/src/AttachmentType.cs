@@ -8,5 +8,16 @@ public enum AttachmentType
     PDF,
     JPG,
     PNG,
-    File
+    File,
+    /// <summary>The spellings of the four kinds above that the desktop and web code use.</summary>
+    Pdf = PDF,
+    Jpeg = JPG,
+    Png = PNG,
+    Other = File,
+    /// <summary>The kinds the desktop's clipboard, signature and preview code adds, from 4 on.</summary>
+    Image,
+    SierraImage,
+    Signature,
+    Photo,
+    ODSFormat
 }

@@ -1,4 +1,3 @@
-using Cards.Shell;
 using System;
 using System.ComponentModel;
 using System.Windows;

@@ -23,7 +23,7 @@ internal static class BlazorAppRoot
     public static void Ensure(
         RootComponentsCollection roots,
         Type componentType,
-        IReadOnlyDictionary<string, object>? parameters)
+        IReadOnlyDictionary<string, object>? parameters = null)
     {
         ArgumentNullException.ThrowIfNull(roots);
         ArgumentNullException.ThrowIfNull(componentType);
@@ -53,7 +53,7 @@ internal static class BlazorAppRoot
     /// <param name="parameters">Main-page parameter values.</param>
     /// <returns>A mutable copy, or null when no parameters are supplied.</returns>
     private static Dictionary<string, object>? Copy(
-        IReadOnlyDictionary<string, object>? parameters)
+        IReadOnlyDictionary<string, object>? parameters = null)
     {
         // Both null and an empty dictionary become null, so a root built with no parameters and
         // one built with an empty set are treated alike.

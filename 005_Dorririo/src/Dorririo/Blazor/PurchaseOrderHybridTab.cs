@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Calteto.Repository;
 using Calteto.Tools;
 using Dorririo.UI.Shell;
+using Dorririo.UI.ViewModels;
 
 namespace DorriRio.Blazor;
 
@@ -22,7 +23,7 @@ public static class PurchaseOrderHybridTab
 			?? throw new InvalidOperationException("Could not resolve the hybrid purchase-order host.");
 
 		// The cast throws if the purchase-order view model does not implement IClose.
-		host.Configure("pos", (IClose)vm, isIcon: true);
+		host.Configure("pos", (IClose)vm, disposeClassic: true);
 		caller.Send(new OpenTabMessage(host));
 	}
 }

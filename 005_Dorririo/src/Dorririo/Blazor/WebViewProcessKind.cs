@@ -1,9 +1,5 @@
 namespace DorriRio.Blazor;
 
-using System.Windows;
-
-using Microsoft.Web.WebView2.Wpf;
-
 /// <summary>
 /// The exit kind of a failed web view process, used to decide whether the view must be recreated.
 /// </summary>

@@ -20,8 +20,8 @@ public sealed class JobManagerHostViewModel(ILocator loc) : CloseViewModel(loc)
 public partial class JobManagerView : BaseUserControl, ILocatorConstructor {
     public JobManagerView(ILocator loc) {
         InitializeComponent();
-        // The BlazorWebView is set up only through the shared helper, so this view carries no host
-        // page or root component of its own.
+        // The BlazorWebView is set up through the shared helper; its root is the job manager page.
         HostClarity.Prepare(BlazorHost);
+        BlazorAppRoot.Ensure(WebViewRecoveryHost.Current(BlazorHost).RootComponents, typeof(JobManagerBlazorHost));
     }
 }

@@ -125,6 +125,9 @@ public class ReportSelectorModel : PropertyChangedBase, IReportSelector
         _parameters.Add(new ReportParameter(type, name, value));
     }
 
+    public string? MissingParametersMessage(ReportOpenKind kind) =>
+        MainMenuReportParameters.MissingMessage(kind, ReportGroup, Parameters.ValueOf);
+
     public async Task Design()
     {
         var rpt = await PrepareReport();

@@ -17,7 +17,7 @@ namespace DorriRio.Tasks
         }
     }
 
-    public interface IDataVM
+    public interface IDataVM<out T> where T : IDocument
     {
         IDocument GetDocument();
         void DeleteGlue(Glue g);

@@ -1,6 +1,5 @@
 using Cards.Documents;
 using Cards.Micro;
-using Pdf2Image.CSE;
 using DorriRio.Attachments;
 using System.Windows;
 using System.Windows.Controls;

@@ -308,7 +308,7 @@ namespace DorriRio.Tasks
             {
                 foreach (var g in task.Glue ?? new ObservableDocumentCollection<Glue>())
                     g.PublishLoadedName(Locator);
-                task.RaisePropertyChanged(nameof(TaskItem.GlueText));
+                task.RaisePropertyChanged(nameof(IGlueableVM.GlueText));
             }
         }
 
