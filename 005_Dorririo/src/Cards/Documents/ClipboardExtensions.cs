@@ -322,7 +322,7 @@ namespace Cards.Documents
         /// Attachment kind and bytes for a file, read from disk. A file whose
         /// kind <see cref="AttachmentPick.FileKind"/> does not name comes back empty.
         /// </summary>
-        public static (AttachmentType?, byte[]) ExtractFile(FileInfo fi)
+        public static (AttachmentType?, byte[]) ExtractFile(this FileInfo fi)
         {
             if (fi is null || !fi.Exists) return (null, Array.Empty<byte>());
             // The kind is judged from the file name alone, not from the file's contents.

@@ -254,7 +254,7 @@ public class TaskItemVM : MainDocumentVM<TaskItem>, IHaveAttachmentsVM, IHaveAtt
             if (doc.DateDue is not DateTime utc) return null;
             return TaskDueClock.ToViewer(utc, doc.DueTimeSet, TaskDueClock.Viewer);
         }
-        set => TaskDueClock.WriteViewer(doc, value);
+        set => TaskDueClock.WriteViewer(doc, value, null);
     }
 
     public bool DueTimeSet

@@ -14,5 +14,15 @@ namespace DorriRio.Tasks
             if (avm?.Item == null || avm.DataLoaded) return;
             await avm.Locator.Resolve<IAttachmentService>().LoadAttachment(avm.Item);
         }
+
+        /// <summary>
+        /// Reads the files of every attachment of the item's document (those loaded already are not
+        /// fetched again), then refreshes the item's attachment view.
+        /// </summary>
+        public static async Task LoadAttachmentsAsync(this IHaveAttachmentsVM vm, IAttachmentService service)
+        {
+            await service.LoadAttachments(vm.GetAttachmentDoc());
+            vm.AttachmentsRefreshView();
+        }
     }
 }
