@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Calteto.Repository;
 using Calteto.Tools;
 using Dorririo.UI.Shell;
-using Dorririo.UI.ViewModels;
 
 namespace DorriRio.Blazor;
 
