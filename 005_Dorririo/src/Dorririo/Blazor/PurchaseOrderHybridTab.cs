@@ -22,7 +22,7 @@ public static class PurchaseOrderHybridTab
 			?? throw new InvalidOperationException("Could not resolve the hybrid purchase-order host.");
 
 		// The cast throws if the purchase-order view model does not implement IClose.
-		host.Configure("pos", (IClose)vm, isIcon: true);
+		host.Configure("pos", (IClose)vm, disposeClassic: true);
 		caller.Send(new OpenTabMessage(host));
 	}
 }
