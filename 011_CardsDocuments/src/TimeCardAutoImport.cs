@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.ComponentModel;
 using System.Linq;
 using Calteto.Tools;
+using Cards.Services;
 
 namespace Cards.Documents
 {
@@ -180,4 +181,94 @@ namespace Cards.Documents
         }
     }
 
+    /// <summary>
+    /// Builds time cards from field time ticket rows, and tells which stored cards already stand
+    /// for a row: a linked card carries the ticket and entry ids, a legacy ticket card (imported
+    /// before cards kept those ids) is a ticket card of the same employee, job and day.
+    /// </summary>
+    public static class TimeCardAutoImport
+    {
+        public static bool IsLinkedCard(timecard card, string employeeId, TimeTicket ticket, TimeTicketEnrty entry, bool showUp) =>
+            card != null && !card.IsDeleted
+            && SameEmployee(card.EmployeeId, employeeId)
+            && card.TicketId.NotEmpty() && card.TicketId == ticket.Id
+            && card.TicketEntryId == entry.Id
+            && card.IsShowUp() == showUp;
+
+        public static bool IsLegacyTicketCard(timecard card, string employeeId, TimeTicket ticket, TimeTicketEnrty entry, bool showUp)
+        {
+            if (card == null || card.IsDeleted || !card.Ticket || card.TicketId.NotEmpty() || !SameEmployee(card.EmployeeId, employeeId))
+                return false;
+            if (!string.Equals(card.Job?.Trim(), ticket.Job?.Trim(), StringComparison.OrdinalIgnoreCase) || card.IsShowUp() != showUp)
+                return false;
+            var workedAt = TimeTicketImport.WorkedAt(ticket, entry);
+            // A row with no time at all is placed by the ticket's week ending alone.
+            return workedAt == default
+                ? card.WeekEndingDate == ticket.WeekEndingDate
+                : card.TimeIn.Date == workedAt.Date;
+        }
+
+        /// <summary>
+        /// The signed-in user may make cards only for employees whose time cards they may edit.
+        /// </summary>
+        public static bool CanCreateTimecard(IEmployee employee, ILocator loc) =>
+            employee != null && loc.Current.CurrentUser().IsSelfAuthorized(CardsAuthorization.TimeCards, employee.Id);
+
+        /// <summary>
+        /// The cards of one ticket row: a ticket card of the row's hours (its own hours, else the
+        /// ticket's) when there are any, and, when showUp is set and the ticket pays a show up, a
+        /// show up card costing that amount. The row's Travel (doubled by Travel_X2) and Subs flags
+        /// take the ticket's amounts onto the worked card, or onto the show up card when there are
+        /// no hours.
+        /// </summary>
+        public static List<timecard> TicketCards(ILocator loc, string companyId, DateTime weekEnding, TimeTicket ticket, TimeTicketEnrty entry,
+            IEmployee employee, DateTime workedAt, bool automaticallyImported, bool showUp)
+        {
+            var cards = new List<timecard>();
+            var hours = entry.Hours ?? ticket.Hours;
+            if (hours > 0.0m)
+            {
+                var card = NewCard(loc, companyId, weekEnding, ticket, entry, employee, workedAt, automaticallyImported, hours);
+                card.AddAdjustingPause();
+                card.HoursType = entry.HoursType ?? ticket.HoursType;
+                card.TicketHours = hours;
+                card.DoCalculation(0);
+                card.CalculateAllCost(loc);
+                card.RemoveAdjustingPause();
+                cards.Add(card);
+            }
+            if (showUp && ticket.ShowUp > 0.0m)
+            {
+                var card = NewCard(loc, companyId, weekEnding, ticket, entry, employee, workedAt, automaticallyImported, 0.0m);
+                card.IsShowUp = true;
+                card.Cost = ticket.ShowUp;
+                cards.Add(card);
+            }
+            if (cards.Count > 0)
+            {
+                cards[0].Travel = entry.Travel ? ticket.Travel * (entry.Travel_X2 ? 2 : 1) : 0.0m;
+                cards[0].Subs = entry.Subs ? ticket.Subs : 0.0m;
+            }
+            return cards;
+        }
+
+        static timecard NewCard(ILocator loc, string companyId, DateTime weekEnding, TimeTicket ticket, TimeTicketEnrty entry,
+            IEmployee employee, DateTime workedAt, bool automaticallyImported, decimal hours)
+        {
+            var card = timecard.Create(loc, workedAt, weekEnding, hours, employee, ticket.Code);
+            card.CompanyId = companyId;
+            card.Job = ticket.Job ?? string.Empty;
+            card.Ticket = true;
+            card.TicketId = ticket.Id;
+            card.TicketEntryId = entry.Id;
+            card.TnM = ticket.TnM;
+            card.Foreman = entry.Foreman;
+            card.AutomaticallyImported = automaticallyImported;
+            if (entry.Department.NotEmpty())
+                card.Department = entry.Department;
+            return card;
+        }
+
+        static bool SameEmployee(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+    }
 }

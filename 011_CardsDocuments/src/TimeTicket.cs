@@ -14,10 +14,10 @@ public class TimeTicket : TDocument
     string _job;
     string _code;
     string _description;
-    decimal _hours, _showUp;
+    decimal _hours, _showUp, _travel, _subs;
     HoursType? _hoursType;
     DateTime _timeIn;
-    bool _travel, _subs, _tnm;
+    bool _tnm;
     int _weekEndingDate;
     ObservableDocumentCollection<TimeTicketEnrty> _employeeTickets;
 
@@ -35,8 +35,9 @@ public class TimeTicket : TDocument
     [JsonConverter(typeof(WallClockDateConverter))]
     public DateTime TimeIn { get => _timeIn; set => Set(ref _timeIn, WallClockDate.Of(value)); }
 
-    public bool Travel { get => _travel; set => Set(ref _travel, value); }
-    public bool Subs { get => _subs; set => Set(ref _subs, value); }
+    /// <summary>Ticket-level amounts; each crew row's Travel (Travel_X2 doubles it) and Subs flags say who gets them.</summary>
+    public decimal Travel { get => _travel; set => Set(ref _travel, value); }
+    public decimal Subs { get => _subs; set => Set(ref _subs, value); }
     public decimal ShowUp { get => _showUp; set => Set(ref _showUp, value); }
     public bool TnM { get => _tnm; set => Set(ref _tnm, value); }
     public int WeekEndingDate { get => _weekEndingDate; set => Set(ref _weekEndingDate, value); }

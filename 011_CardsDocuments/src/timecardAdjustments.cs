@@ -279,11 +279,9 @@ namespace Cards.Documents
                 // time.
                 var otDiff = previousMinutes + totalMinutes - otTarget - dtDiff;
                 if(otDiff < 0) {otDiff = 0;}
-                // Divides minutes by 600, not 60, so 600 minutes becomes 1.0; this differs from
-                // the clock-based hour spans below.
-                tc.Hours = (decimal)diff / 600M;
-                tc.OtHours = (decimal)otDiff / 600M;
-                tc.DtHours = (decimal)dtDiff / 600M;
+                tc.Hours = (decimal)diff / 60M;
+                tc.OtHours = (decimal)otDiff / 60M;
+                tc.DtHours = (decimal)dtDiff / 60M;
                 return;
             }
                
