@@ -1,7 +1,6 @@
 using Cards.Documents;
 using Cards.Documents.Extensions;
 using Cards.Services;
-using DevExpress.Data.Common;
 using DynamicData;
 using System;
 using System.Collections.Generic;

@@ -27,10 +27,10 @@ namespace DorriRio
             WIPDateTo = DateTime.Now;
             WEDate = new DateRange();
             WEDate.Start = DateTime.Now.PreviousSaturday().Date;
-            WEDate.Type = DateRangeType.ExactDate;
+            WEDate.Type = DateRangeType.EXACT;
             PayDate = new DateRange();
             PayDate.Start = DateTime.Now.NextFriday().Date;
-            PayDate.Type = DateRangeType.ExactDate;
+            PayDate.Type = DateRangeType.EXACT;
            
             SetDisplayName("Multi Report");
         }

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Calteto.Repository;
 using Calteto.Tools;
 using Calteto.UI.Tools;
+using Dorririo.UI.ViewModels;
 
 namespace DorriRio
 {
@@ -154,6 +155,16 @@ namespace DorriRio
                 RaisePropertyChanged("SelectedCode");
             }
             get => details.SelectedCode;
+        }
+
+        public IEnumerable<jobcode> Codes
+        {
+            set
+            {
+                details.Codes = value;
+                RaisePropertyChanged("Codes");
+            }
+            get => details.Codes;
         }
 
         /// <summary>

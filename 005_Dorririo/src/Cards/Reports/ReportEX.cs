@@ -4,9 +4,6 @@ using Calteto.Repository;
 using Calteto.Tools;
 using DorriRio;
 using Stimulsoft.Report;
-using Stimulsoft.Report.Blocks.ContainerBlocks;
-using Stimulsoft.Report.Components;
-using Stimulsoft.Report.Web;
 
 namespace Cards.Reports
 { 
