@@ -174,7 +174,7 @@ namespace DorriRio.Payroll
             await empTask;
             await LoadEmployees(ticket);
             // A null employee set is passed as an empty list.
-            var vm = DialogViewModel.Show(new EditTimeTicketViewModel(ticket, employees ?? Enumerable.Empty<employee>(), Locator), okCallback);
+            var vm = DialogViewModel.Show(new EditTimeTicketViewModel(ticket, employees ?? Enumerable.Empty<employee>(), Locator), okCallback, Locator);
         }
         private async Task LoadEmployees(TimeTicket ticket)
         {
