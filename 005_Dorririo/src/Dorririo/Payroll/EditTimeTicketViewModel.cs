@@ -1,65 +1,72 @@
-using Cards.Documents;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Calteto.Documents;
+using Cards.Documents;
+using Cards.Micro;
 using Calteto.Repository;
 
 namespace DorriRio.Payroll
 {
     /// <summary>
-    /// The edit dialog of a field time ticket: its date worked, kept inside the ticket's week, and
-    /// its crew, picked from the employees offered.
+    /// The field time ticket dialog: edits the ticket in place (job, code, description, hours, date,
+    /// flags) and the employees on it, picked from the employees given.
     /// </summary>
-    public class EditTimeTicketViewModel : PropertyChangedBase
+    public class EditTimeTicketViewModel : ScreenViewModel
     {
-        string _error;
+        private employee? _selectedEmployee;
+        private TimeTicketEnrty? _selectedEntry;
 
-        public EditTimeTicketViewModel(TimeTicket ticket, IEnumerable<employee> employees, ILocator loc)
+        public EditTimeTicketViewModel(TimeTicket ticket, IEnumerable<employee> employees, ILocator loc) : base(loc)
         {
             Ticket = ticket;
             Employees = employees.ToList();
-            Locator = loc;
+            SetDisplayName("Edit Time Ticket");
         }
 
         public TimeTicket Ticket { get; }
 
         public IReadOnlyList<employee> Employees { get; }
 
-        public ILocator Locator { get; }
+        public IEnumerable<TimeTicketEnrty> EmployeeTickets => Ticket.EmployeeTickets;
 
-        /// <summary>
-        /// A date outside the ticket's week is refused and leaves its message in Error.
-        /// </summary>
-        public DateTime? DateWorked
+        public string Job { get => Ticket.Job; set => Ticket.Job = value; }
+
+        public string Code { get => Ticket.Code; set => Ticket.Code = value; }
+
+        public string Description { get => Ticket.Description; set => Ticket.Description = value; }
+
+        public decimal Hours { get => Ticket.Hours; set => Ticket.Hours = value; }
+
+        public DateTime TimeIn { get => Ticket.TimeIn; set => Ticket.TimeIn = value; }
+
+        public decimal Travel { get => Ticket.Travel; set => Ticket.Travel = value; }
+
+        public decimal Subs { get => Ticket.Subs; set => Ticket.Subs = value; }
+
+        public bool TnM { get => Ticket.TnM; set => Ticket.TnM = value; }
+
+        public employee? SelectedEmployee
         {
-            get => Ticket.TimeIn == default ? null : Ticket.TimeIn;
-            set
-            {
-                TimeTicketWeek.TrySetDateWorked(Ticket, value, out var error);
-                Error = error;
-                RaisePropertyChanged(nameof(DateWorked));
-            }
+            get => _selectedEmployee;
+            set => Set(ref _selectedEmployee, value);
         }
 
-        public string Error
+        public TimeTicketEnrty? SelectedEntry
         {
-            get => _error;
-            private set => Set(ref _error, value);
+            get => _selectedEntry;
+            set => Set(ref _selectedEntry, value);
         }
 
-        /// <summary>
-        /// An employee already on the crew is not added twice.
-        /// </summary>
-        public void AddEmployee(employee emp)
+        /// <summary>Puts the selected employee on the ticket once.</summary>
+        public void AddEmployee()
         {
-            if (emp == null || Ticket.EmployeeTickets.Any(e => e.EmployeeId == emp.Id))
-                return;
-            var entry = new TimeTicketEnrty { Employee = emp };
-            entry.SetNewId();
-            Ticket.AddEntry(entry);
+            if (SelectedEmployee is not { } e || Ticket.EmployeeTickets.Any(t => t.EmployeeId == e.Id)) return;
+            Ticket.AddEntry(new TimeTicketEnrty { TicketId = Ticket.Id, Employee = e });
         }
 
-        public void RemoveEntry(TimeTicketEnrty entry) => Ticket.RemoveEntry(entry);
+        public void RemoveEmployee()
+        {
+            if (SelectedEntry is { } entry) Ticket.RemoveEntry(entry);
+        }
     }
 }
