@@ -39,9 +39,9 @@ namespace DorriRio.Payroll
 
         public DateTime TimeIn { get => Ticket.TimeIn; set => Ticket.TimeIn = value; }
 
-        public bool Travel { get => Ticket.Travel; set => Ticket.Travel = value; }
+        public decimal Travel { get => Ticket.Travel; set => Ticket.Travel = value; }
 
-        public bool Subs { get => Ticket.Subs; set => Ticket.Subs = value; }
+        public decimal Subs { get => Ticket.Subs; set => Ticket.Subs = value; }
 
         public bool TnM { get => Ticket.TnM; set => Ticket.TnM = value; }
 
