@@ -8,4 +8,4 @@ namespace Dorririo;
 public enum UpdateCheckOutcome { Finished, AlreadyRunning, LockHeld }
 
 // Serialized by member name elsewhere; never reorder or rename a member.
-public enum SkippedUpdateAction { Download, Ask, Skip, OfferNormally }
+public enum SkippedUpdateAction { Download, Ask, Skip }
