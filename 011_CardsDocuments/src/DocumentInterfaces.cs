@@ -392,6 +392,7 @@ public interface IOrderBaseVM : IOrderBase, IDocumentVM
 public interface IOrderItem : IDocument
 {
     long number { get; set; }
+    DateTime orderedOn { get; set; }
     string job { get; set; }
     bool taxable { get; set; }
     decimal totalcost { get; set; }

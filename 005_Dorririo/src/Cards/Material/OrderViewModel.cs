@@ -77,6 +77,16 @@ public abstract class OrderViewModel<TOrder, TItem>(IMTypeMSizeCache sizeCache, 
         return mtypeAliases;
     }
 
+    /// <summary>
+    /// Derives the tax rate from the taxes entered on the current order and its items.
+    /// </summary>
+    public void CalcTaxRate()
+    {
+        var items = CurrentOrder is not null ? CurrentOrderItems : null;
+        if (items is not null)
+            CurrentOrder.CalcTaxRate(items);
+    }
+
     internal void UpdateDates()
     {
         InternalUpdateDates(CurrentOrder);
@@ -111,7 +121,7 @@ public abstract class OrderViewModel<TOrder, TItem>(IMTypeMSizeCache sizeCache, 
         // before "10".
         var materials = mtypes
            .Distinct()
-           .OrderBy(k => k, new StringNumericComparer())
+           .OrderBy(k => k, new Calteto.Tools.StringNumericComparer())
            .ToList();
 
         mtypeAliases.Clear();
@@ -278,6 +288,15 @@ public abstract class OrderViewModel<TOrder, TItem>(IMTypeMSizeCache sizeCache, 
         RaisePropertyChanged("CurrentContact");
         NotifyMissingVendorContact();
         RemoveBusy();
+    }
+
+    /// <summary>
+    /// Warns when the order still lists a contact that is not on its vendor.
+    /// </summary>
+    protected void NotifyMissingVendorContact()
+    {
+        if (CurrentOrder?.MissingVendorContactMessage(Locator) is { } message)
+            DorriRio.Shell.DialogService.Alert(message, "Vendor contact");
     }
 
     public abstract void ShowMore();
@@ -457,9 +476,9 @@ public abstract class OrderViewModel<TOrder, TItem>(IMTypeMSizeCache sizeCache, 
         {
             return bt switch
             {
-                BusinessType.Buyer => b.IsCustomer,
-                BusinessType.Seller => b.IsVendor,
-                BusinessType.Both => b.IsCustomer || b.IsVendor,
+                BusinessType.Customer => b.IsCustomer,
+                BusinessType.Vendor => b.IsVendor,
+                BusinessType.CustomerAndVendor => b.IsCustomer || b.IsVendor,
                 _ => true,
             };
         }

@@ -7,7 +7,6 @@ using Calteto.UI.Tools.BaseControls;
 using DevExpress.XtraReports.UI;
 using System.Windows.Media.Media3D;
 using DevExpress.Pdf;
-using DevExpress.ReportDesigner;
 using DevExpress.Mvvm.Native;
 using Calteto.Tools;
 using Cards.Reports;
