@@ -24,7 +24,6 @@ static class Endpoints
     {
         MapNew(api);
         MapBids(api);
-        MapFindJobs(api);
         MapUsers(api);
         MapMaterial(api);
         MapBusinesses(api);
@@ -194,26 +193,6 @@ static class Endpoints
             return ApiServer.Json(Arr(rows));
         });
     }
-
-    static void MapFindJobs(RouteGroupBuilder api) =>
-        // JobQueryParameters, filtered as 011 JobQueryParametersEX.Passes does: each filled field narrows the jobs.
-        api.MapPost("FindJobs", async (HttpContext ctx, DocumentStore store) =>
-        {
-            var p = await ctx.Body();
-            var rows = store.OfType(Company(ctx), "job").Where(j =>
-                (!Is(p, "Active") || DocQuery.Bool(DocQuery.Path(j, "IsActive")) == true)
-                && Has(j, "manager.DisplayName", S(p, "Manager")) && Has(j, "number", S(p, "Number"))
-                && Has(j, "name", S(p, "Name")) && Has(j, "customer.Name", S(p, "Customer"))
-                && (S(p, "Address") == "" || DocQuery.Path(j, "address")?.ToJsonString().Contains(S(p, "Address"), StringComparison.OrdinalIgnoreCase) == true)
-                && InRange(j, "date", p?["Date"])
-                && (DocQuery.Num(p?["ActiveYear"]) is not { } year || DocQuery.Date(DocQuery.Path(j, "DateBilledComlete"))?.Year == (int)year)
-                && (!Is(p, "Flagged") || DocQuery.Bool(DocQuery.Path(j, "IsFlagged")) == true)
-                && (!Is(p, "RetentionFlagged") || DocQuery.Bool(DocQuery.Path(j, "FlagForRetention")) == true)
-                && (!Is(p, "FieldMeasureFlagged") || DocQuery.Bool(DocQuery.Path(j, "FlagForFieldMeasure")) == true)
-                && (!Is(p, "DetailingFlagged") || DocQuery.Bool(DocQuery.Path(j, "FlagForDetailing")) == true)
-                && (!Is(p, "RushFlagged") || DocQuery.Bool(DocQuery.Path(j, "FlagForRush")) == true));
-            return ApiServer.Json(Arr(rows));
-        });
 
     /// <summary>True when the text is blank or the document's value at the path contains it (any case).</summary>
     static bool Has(JsonNode doc, string path, string text)

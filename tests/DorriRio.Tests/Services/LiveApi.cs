@@ -50,11 +50,19 @@ public sealed class LiveApi : IAsyncLifetime
         services.AddSingleton<ILocator, ScopedLocator>();
         services.AddSingleton<ITokenProviderFactory>(new TestTokens(TestSignIn.Token(Secret, $"Company~{Guid.NewGuid()}")));
         services.AddTransient<IFunctionService, FunctionsService>();
-        // Registered by the desktop's ViewLocatorModule (WPF), as there.
+        services.AddTransient<ISaveService, FunctionsService>();
+        // Registered by the desktop's ViewLocatorModule (WPF), as there (ISaveService too).
         services.AddSingleton<Calteto.Tools.TMessenger>();
         services.AddTransient<TimeTicketService>();
+        // Stands for the desktop's WPFAppVersion, which error reporting asks for when a repository is made.
+        services.AddSingleton<IAppVersionService>(new AppVersion());
         services.LoadModule<ServiceModule>(true);
         return services.BuildServiceProvider();
+    }
+
+    sealed class AppVersion : IAppVersionService
+    {
+        public string Version => "1.0.0";
     }
 
     /// <summary>The bearer token of the program's test sign-in on every request, over one real HTTP client.</summary>

@@ -1,0 +1,85 @@
+using Calteto.Repository;
+using Cards.Documents;
+using Cards.Services;
+using DorriRio.Tests.Services;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace DorriRio.Tests.Material;
+
+/// <summary>
+/// The material screens' own calls (the material sizes filter, the purchase order screen) against the API
+/// replacement, each test in a company of its own.
+/// </summary>
+[Collection(ApiTests.Collection)]
+public class MaterialApiTests(LiveApi api) : IClassFixture<LiveApi>, IAsyncLifetime
+{
+    ServiceProvider provider = null!;
+
+    public async Task InitializeAsync()
+    {
+        provider = api.Services();
+        provider.SetCurrentUser(await provider.GetRequiredService<IUserService>().Me());
+    }
+
+    public Task DisposeAsync()
+    {
+        provider.Dispose();
+        BaseHttpService2.SetBaseURL(ApiBaseUrl.Production);
+        return Task.CompletedTask;
+    }
+
+    T Get<T>() where T : notnull => provider.GetRequiredService<T>();
+
+    async Task<T> Saved<T>(T doc)
+    {
+        var (status, saved, ok) = await Get<MSizeService>().SaveDocument(doc);
+        Assert.True(ok, $"{typeof(T).Name} not saved: {status}");
+        return saved;
+    }
+
+    [Fact]
+    public async Task Sizes_filter_by_type_alias_and_by_size_text_across_types()
+    {
+        var beam = await Saved(new mtype { Aliases = { "W", "Beam" } });
+        var angle = await Saved(new mtype { Aliases = { "L" } });
+        await Saved(new msize { mtypeId = beam.Id, Aliases = { "W8x10" } });
+        await Saved(new msize { mtypeId = beam.Id, Aliases = { "W10x12" } });
+        await Saved(new msize { mtypeId = angle.Id, Aliases = { "L2x2x1/4" } });
+        var cache = Get<IMTypeMSizeCache>();
+        await cache.Refresh();
+
+        static string[] Names(IEnumerable<IDocument> sizes) => sizes.OfType<msize>().Select(s => s.FirstAlias!).Order().ToArray();
+        Assert.Equal(new[] { "W10x12", "W8x10" }, Names(await cache.FindMSizes("beam", "")));
+        Assert.Equal(new[] { "W10x12" }, Names(await cache.FindMSizes("W", "10x")));
+        Assert.Equal(new[] { "L2x2x1/4", "W10x12", "W8x10" }, Names(await cache.FindMSizes("", "X1")));
+        Assert.Empty(await cache.FindMSizes("Channel", "8"));
+        Assert.Empty(await cache.FindMSizes("", ""));
+    }
+
+    [Fact]
+    public async Task New_purchase_orders_count_on_and_their_loaded_items_total_with_tax_and_freight()
+    {
+        var pos = Get<POService>();
+        var first = await pos.NewPurchaseOrder();
+        var po = await pos.NewPurchaseOrder();
+        Assert.Equal(first.number + 1, po.number);
+
+        var taxable = new poitem { number = po.number, job = "21-200", taxable = true };
+        taxable.SetTotalCost(100m);
+        var exempt = new poitem { number = po.number, job = "21-100", taxable = false };
+        exempt.SetTotalCost(50m);
+        await pos.SaveDocument(taxable);
+        await pos.SaveDocument(exempt);
+        await pos.SaveDocument(new poitem { number = first.number, taxable = true });
+
+        var loaded = Assert.Single(await pos.GetPO(po.number));
+        var items = (await pos.LoadPOItems(po.number)).ToList();
+        loaded.TaxRate = 0.08m;
+        loaded.Freight = 12.5m;
+        loaded.ReCalc(items);
+
+        Assert.Equal(2, items.Count);
+        Assert.Equal((8m, 170.5m), (loaded.Tax, loaded.Total));
+        Assert.Equal(new[] { "21-100", "21-200" }, loaded.JobNumbers);
+    }
+}
