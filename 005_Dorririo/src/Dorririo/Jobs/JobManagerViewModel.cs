@@ -22,7 +22,6 @@ using System.Windows.Input;
 using Cards.Services.Files;
 using DevExpress.Spreadsheet;
 using Cards.Graph;
-using SpreadsheetCommand = DevExpress.Xpf.Spreadsheet.SpreadsheetCommand;
 
 namespace DorriRio.Jobs
 {
