@@ -53,7 +53,9 @@ public static class WebStart
             PooledConnectionIdleTimeout = TimeSpan.FromMinutes(1),
             EnableMultipleHttp2Connections = true
         });
+        // The plain HttpClient the bid report viewer page injects.
         builder.Services.AddHttpClient();
+        builder.Services.AddScoped(sp => sp.GetRequiredService<IHttpClientFactory>().CreateClient());
 
         // Sign-in: the program's test sign-in (011 Authorization/TestAuth*); the API reads the user and company from it.
         builder.Services.AddSingleton<ISignInService, TestSignInService>();
