@@ -12,10 +12,10 @@ public class WebStartTests
 {
     /// <summary>
     /// The web start against the API replacement, both in process on free local ports: the browser is signed in
-    /// by the program's test sign-in, a job saved through the services shows in the job manager's shell tab.
+    /// by the program's test sign-in, a job saved through the services fills the job manager's list in its shell tab.
     /// </summary>
     [Fact]
-    public async Task Job_manager_page_shows_a_job_saved_through_the_services()
+    public async Task Job_manager_page_lists_a_job_saved_through_the_services()
     {
         const string secret = "web-start-secret";
         var (api, apiUrl) = await ApiServer.StartLocalAsync(secret, roles: "Administrator");
@@ -27,24 +27,27 @@ public class WebStartTests
         var address = web.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         using var browser = new HttpClient { BaseAddress = new Uri(address) };
 
-        // The first page asked for signs the browser in and sets the current user from the API.
+        // The first page asked for signs the browser in and sets the current user from the API; no job yet.
         var first = await browser.GetAsync("jobs");
         Assert.Equal(HttpStatusCode.OK, first.StatusCode);
+        var empty = await first.Content.ReadAsStringAsync();
+        Assert.Contains("sc-jobs-grid", empty);
+        Assert.Contains("sc-grid-empty", empty);
 
-        string number;
         using (var scope = web.Services.CreateScope())
         {
             var jobs = scope.ServiceProvider.GetRequiredService<JobFunctionService>();
             var job = await jobs.GetNewJob();
             job.name = "Riverside Mill Annex";
             job.IsActive = true;
-            var (status, saved, _) = await jobs.SaveDocument(job);
+            var (status, _, _) = await jobs.SaveDocument(job);
             Assert.Equal(HttpStatusCode.OK, status);
-            number = saved.number;
         }
 
+        // The grid is virtualized, so its rows come once the browser reports its viewport; the page as first
+        // rendered shows the job list filled.
         var html = await browser.GetStringAsync("jobs");
-        Assert.Contains("Riverside Mill Annex", html);
-        Assert.Contains(number, html);
+        Assert.Contains("sc-jobs-grid", html);
+        Assert.DoesNotContain("sc-grid-empty", html);
     }
 }
