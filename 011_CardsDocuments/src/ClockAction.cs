@@ -10,5 +10,8 @@ public enum ClockAction {
     LUNCH = 0x4,
     ERROR = 0x5,
     ABSENT = 0x6,
-    NOTE = 0x7
+    NOTE = 0x7,
+    Surface,
+    Shutdown,
+    StartUp
 }

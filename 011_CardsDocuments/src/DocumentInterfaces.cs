@@ -47,6 +47,7 @@ public interface IBidNestVM : IBidNest, IBidItemVM
 
 public interface IBidPart : IBasePart, IBidItem
 {
+    new decimal grandtotal { get; }
 }
 
 public interface IBidPartVM : IBidPart, IBasePartVM, IBidItemVM
@@ -149,6 +150,11 @@ public interface IJobChangeOrder : IJobId, IHaveAttachments, IDocument
 {
     bool IsUnassigned { get; set; }
     string JobPrices { get; set; }
+    string CONumber { get; set; }
+    string Description { get; set; }
+    decimal Price { get; set; }
+    DateTime Date { get; set; }
+    decimal JobPricesDifference { get; set; }
 }
 
 public interface IJobChangeOrderVM : IJobChangeOrder, IDocumentVM
@@ -237,6 +243,11 @@ public interface IJobSOV : ISOV
 {
     string jobPriceId { get; set; }
     decimal price { get; set; }
+    decimal grandtotal { get; set; }
+    string JobType { get; set; }
+    decimal SOVDifference { get; set; }
+    decimal ShopActualHours { get; set; }
+    decimal FieldActualHours { get; set; }
 }
 
 public interface IJobSOVVM : IJobSOV, ICalculationVM, ISOVVM

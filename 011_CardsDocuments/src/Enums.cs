@@ -93,5 +93,6 @@ public enum HoursType
     EXCLUDED,//#4
     OTP,//#5
     DTP,//#6
-    NIGHT//#7
+    NIGHT,//#7
+    Vacation//#8
 }

@@ -34,17 +34,17 @@ namespace Dorririo.UI.Components
                 items.CloseComponent();
 
                 items.OpenComponent<MudSelectItem<ExtraPriceType?>>(11);
-                items.AddComponentParameter(12, "Value", (ExtraPriceType?)ExtraPriceType.Accepted);
+                items.AddComponentParameter(12, "Value", (ExtraPriceType?)ExtraPriceType.ACCEPTED);
                 items.AddAttribute(13, "ChildContent", (RenderFragment)(text => text.AddContent(14, "Accepted")));
                 items.CloseComponent();
 
                 items.OpenComponent<MudSelectItem<ExtraPriceType?>>(16);
-                items.AddComponentParameter(17, "Value", (ExtraPriceType?)ExtraPriceType.NotAccepted);
+                items.AddComponentParameter(17, "Value", (ExtraPriceType?)ExtraPriceType.NOTACCEPTED);
                 items.AddAttribute(18, "ChildContent", (RenderFragment)(text => text.AddContent(19, "Not Accepted")));
                 items.CloseComponent();
 
                 items.OpenComponent<MudSelectItem<ExtraPriceType?>>(21);
-                items.AddComponentParameter(22, "Value", (ExtraPriceType?)ExtraPriceType.Credit);
+                items.AddComponentParameter(22, "Value", (ExtraPriceType?)ExtraPriceType.CREDIT);
                 items.AddAttribute(23, "ChildContent", (RenderFragment)(text => text.AddContent(24, "Credit")));
                 items.CloseComponent();
             }));

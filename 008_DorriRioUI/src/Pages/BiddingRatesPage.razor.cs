@@ -124,7 +124,7 @@ namespace Dorririo.UI.Pages
             sheet.Kind = kind;
             // shops have no Night rate — fall back to Straight if it was selected
             if (!sheet.SupportsNight && VM.SelectedRateType == LaborRateType.Night)
-                VM.SelectRateType(LaborRateType.Straight);
+                VM.SelectRateType(LaborRateType.Regular);
             OnInput();
         }
 

@@ -26,7 +26,7 @@ public sealed class BrowserFileSaveService : IFileSaveService
         try
         {
             await _browser.DownloadBytesAsync(suggestedFileName, content, contentType);
-            return new FileSaveResult(FileSaveStatus.Succeeded, suggestedFileName);
+            return new FileSaveResult(FileSaveStatus.Downloaded, suggestedFileName);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

@@ -60,7 +60,7 @@ public class BiddingRatesViewModel : IDisposable
     /// </summary>
     public System.Collections.Generic.IReadOnlyList<LaborRateType> RateTypes =>
         SelectedSheet?.AvailableRateTypes
-        ?? new[] { LaborRateType.PrevailingWage, LaborRateType.StraightTime, LaborRateType.OvertimeTime };
+        ?? new[] { LaborRateType.Regular, LaborRateType.Overtime, LaborRateType.DoubleTime };
 
     /// <summary>
     /// Recomputed on every read from the selected sheet and rate type.
@@ -130,7 +130,7 @@ public class BiddingRatesViewModel : IDisposable
         // A rate type the new sheet has no columns for resets to prevailing wage so the worksheet
         // never uses an unavailable column.
         if (!sheet.AvailableRateTypes.Contains(SelectedRateType))
-            SelectedRateType = LaborRateType.PrevailingWage;
+            SelectedRateType = LaborRateType.Regular;
         Notify();
     }
 

@@ -3,6 +3,7 @@ using Cards.Services;
 using MudBlazor;
 using Calteto.Blazor;
 using Calteto.Repository;
+using Calteto.Tools;
 
 namespace Dorririo.UI.ViewModels;
 

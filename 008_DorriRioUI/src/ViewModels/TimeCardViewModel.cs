@@ -73,8 +73,8 @@ namespace Dorririo.UI.ViewModels
             {
                 user user = _locator.Current.CurrentUser();
                 return SelectedEmployee != null && user != null
-                    && CardsAuthorization.IsEditAuthorized(user, nameof(EntityNameType.TimeCards))
-                    && CardsAuthorization.IsSelfAuthorized(user, nameof(EntityNameType.TimeCards), SelectedEmployee.Id ?? string.Empty);
+                    && CardsAuthorization.IsEditAuthorized(user, CardsAuthorization.TimeCards)
+                    && CardsAuthorization.IsSelfAuthorized(user, CardsAuthorization.TimeCards, SelectedEmployee.Id ?? string.Empty);
             }
         }
 
@@ -466,7 +466,7 @@ namespace Dorririo.UI.ViewModels
             {
                 // Employees whose time the user may not edit are counted and skipped instead of
                 // stopping the whole add.
-                if (currentUser is null || !CardsAuthorization.IsSelfAuthorized(currentUser, nameof(EntityNameType.TimeCards), emp.Id ?? string.Empty))
+                if (currentUser is null || !CardsAuthorization.IsSelfAuthorized(currentUser, CardsAuthorization.TimeCards, emp.Id ?? string.Empty))
                 {
                     skipped++;
                     continue;
@@ -493,7 +493,7 @@ namespace Dorririo.UI.ViewModels
 
                 card.Job = entry.Job ?? string.Empty;
                 card.CompanyId = _locator.GetCompanyId();
-                if (entry.NoLunch) card.BreakType = BreakType.None;
+                if (entry.NoLunch) card.BreakType = BreakType.NONE;
 
                 // Recalculate so hours and cost land on the card
                 timecardAdjustments.DoCalculation(card, 0);
@@ -542,6 +542,7 @@ namespace Dorririo.UI.ViewModels
         }
 
         public bool CanSave => CanEditSelectedEmployee && !IsBusy;
+        public bool CanChangeTime => CanEditSelectedEmployee;
         
         public IReadOnlyList<timecard> SelectedTimeCards
         {
@@ -1053,7 +1054,7 @@ namespace Dorririo.UI.ViewModels
             // Employees whose time the user may not edit are left out without a message, unlike
             // `AddTimeAsync`.
             List<employee> employees = _employees
-                .Where(e => currentUser is not null && CardsAuthorization.IsSelfAuthorized(currentUser, nameof(EntityNameType.TimeCards), e.Id ?? string.Empty))
+                .Where(e => currentUser is not null && CardsAuthorization.IsSelfAuthorized(currentUser, CardsAuthorization.TimeCards, e.Id ?? string.Empty))
                 .ToList();
 
             await _busy.While(() => ImportTimeTicketsAsync(employees, "all employees"));
@@ -1150,7 +1151,7 @@ namespace Dorririo.UI.ViewModels
                 // stays open.
                 card.TimeOut = i + 1 < ops.Count ? ops[i + 1].TimeStamp : null;
                 // The job is normalised through `parse` and only set when present.
-                if (op.Job.NotEmpty()) card.Job = op.Job.parse().ToString();
+                if (op.Job.NotEmpty()) card.Job = JobNo.parse(op.Job).ToString();
                 card.CompanyId = _locator.GetCompanyId();
                 card.TnM = op.TnM;
                 timecardAdjustments.DoCalculation(card, 0);

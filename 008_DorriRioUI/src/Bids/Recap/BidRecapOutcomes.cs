@@ -28,9 +28,9 @@ public static class BidRecapOutcomes
     /// </summary>
     public static BidRecapOutcome For(BidStatus status) => status switch
     {
-        BidStatus.BidWon => BidRecapOutcome.Awarded,
-        BidStatus.BidLost or BidStatus.ProposalLost => BidRecapOutcome.Lost,
-        BidStatus.Void or BidStatus.Delete or BidStatus.Cancel or BidStatus.Declined or BidStatus.RemovedFromLeadBoard
+        BidStatus.AWARDED => BidRecapOutcome.Awarded,
+        BidStatus.LOST or BidStatus.NOTACCEPTED => BidRecapOutcome.Lost,
+        BidStatus.VOID or BidStatus.NOBID or BidStatus.ABANDONED or BidStatus.SUPERSEDED
             => BidRecapOutcome.Void,
         _ => BidRecapOutcome.Pending,
     };
