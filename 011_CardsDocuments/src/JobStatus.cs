@@ -22,6 +22,7 @@ namespace Cards.Documents
         /// <summary>
         /// Highest bit in use is 1 &lt;&lt; 11, which is 2048; a new status takes 1 &lt;&lt; 12.
         /// </summary>
-        [Description("Partial")] PARTIAL = 1 << 11
+        [Description("Partial")] PARTIAL = 1 << 11,
+        [Description("Priced")] Priced = 1 << 12
     }
 }

@@ -615,7 +615,7 @@ namespace Dorririo.UI.Pages
 				// one, so state held only inside a tab component does not survive a switch.
 				if (VM.ActiveTabIndex == TabInfo)
 				{
-					panel.OpenComponent<BidInfo>(280);
+					panel.OpenComponent<Dorririo.UI.Components.BidComponents.BidInfo>(280);
 					panel.CloseComponent();
 				}
 			}));

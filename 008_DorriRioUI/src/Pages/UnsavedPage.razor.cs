@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
 using System.Threading.Tasks;
 using Calteto.Blazor;
+using Dorririo.UI.Components.Grid;
 
 namespace Dorririo.UI.Pages
 {

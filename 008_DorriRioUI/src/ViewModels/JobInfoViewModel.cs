@@ -514,7 +514,7 @@ public class JobInfoViewModel : IDisposable, IShellCloseable, IJobSubmittalsScre
         // and is not tied to the job price.
         if (CanEditBids)
         {
-            b.Status = BidStatus.Accepted;
+            b.Status = BidStatus.AWARDED;
             BidJobLink.TieBidToJobPrice(b, Job.Id, Job.number, ex.Id, ex.Number);
         }
 
@@ -950,7 +950,7 @@ public class JobInfoViewModel : IDisposable, IShellCloseable, IJobSubmittalsScre
             blankBid.Contact = Job.Contact;
             blankBid.extraforjobId = Job.Id;
             Job.address?.CopyTo(blankBid);
-            blankBid.Status = BidStatus.Forecast;
+            blankBid.Status = BidStatus.NEW;
             blankBid.date = DateTime.Now;
 
             // The new bid is linked to the job without edit rights to that link.

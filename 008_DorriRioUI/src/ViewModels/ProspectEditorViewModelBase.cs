@@ -341,8 +341,8 @@ public abstract class ProspectEditorViewModelBase : IDisposable, IShellCloseable
 		prospect.SetNewId();
 		prospect.CompanyId = _locator.GetCompanyId();
 		prospect.Address = new address();
-		// Any kind other than Client becomes a vendor.
-		if (BusinessType == BusinessType.Client) prospect.IsCustomer = true;
+		// Any kind other than Customer becomes a vendor.
+		if (BusinessType == BusinessType.Customer) prospect.IsCustomer = true;
 		else prospect.IsVendor = true;
 
 		_locator.Repository().StoreNew(prospect);

@@ -163,7 +163,7 @@ public class SubmittalManagerViewModel : IDisposable
                 // away, not left waiting for SaveAsync.
                 doc.SetAsNew(user);
                 doc.date = DateTime.Today;
-                doc.status = SubmittalStatus.NoReply;
+                doc.status = SubmittalStatus.Created;
                 doc.sentBy = (UserLink)user;
                 doc.description = "New submittal";
                 await _submittals.SaveDocument(doc);

@@ -108,11 +108,11 @@ public partial class QuickAddTimecardDialog
         Func<QuickAddTimecardEntry, Task> add) =>
         dialogs.ShowAsync<QuickAddTimecardDialog>(adjustment ? "Add adjustment" : "Add time", new DialogParameters<QuickAddTimecardDialog>
         {
-            [d => d.WeekEnding] = weekEnding,
-            [d => d.Employee] = employee,
-            [d => d.Adjustment] = adjustment,
-            [d => d.CodesFor] = codesFor,
-            [d => d.Add] = add
+            { d => d.WeekEnding, weekEnding },
+            { d => d.Employee, employee },
+            { d => d.Adjustment, adjustment },
+            { d => d.CodesFor, codesFor },
+            { d => d.Add, add }
         }, Options() with { MaxWidth = MaxWidth.Large });
 
     /// <summary>Moves one week back and reloads.</summary>
@@ -255,10 +255,10 @@ public partial class QuickAddTimecardDialog
         IReadOnlyList<CompanyDepartment>? departments = null) =>
         dialogs.ShowAsync<QuickAddTimecardDialog>("Add time for several employees", new DialogParameters<QuickAddTimecardDialog>
         {
-            [d => d.WeekEnding] = weekEnding,
-            [d => d.LoadEmployees] = loadEmployees,
-            [d => d.CodesFor] = codesFor,
-            [d => d.Add] = add,
-            [d => d.Departments] = departments
+            { d => d.WeekEnding, weekEnding },
+            { d => d.LoadEmployees, loadEmployees },
+            { d => d.CodesFor, codesFor },
+            { d => d.Add, add },
+            { d => d.Departments, departments }
         }, Options());
 }
