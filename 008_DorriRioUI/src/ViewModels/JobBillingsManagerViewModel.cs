@@ -171,7 +171,7 @@ public class JobBillingsManagerViewModel : IDisposable, IShellCloseable
         var recent = await Search(string.Empty, null, new DateRange
         {
             Start = DefaultSince,
-            Type = DateRangeType.GreaterThanOrEqual,
+            Type = DateRangeType.FROM,
         });
         return MergeDefault(unpaid, recent);
     }

@@ -367,7 +367,7 @@ public class TimeTicketsViewModel : IDisposable, IShellCloseable
     {
         // Only the date changes; the ticket stays the same instance. WeekEndingDate is not touched
         // here, so a move outside the displayed week shows up in MiscTickets.
-        ticket.ChangeCategory(day.Date);
+        ticket.TimeIn = day.Date.Add(ticket.TimeIn.TimeOfDay);
         SelectedTicket = ticket;
         Notify();
     }

@@ -25,7 +25,7 @@ public sealed class BidRecapDataSource(
         {
             Date = new DateRange
             {
-                Type = DateRangeType.DateTimeRange,
+                Type = DateRangeType.RANGE,
                 Start = from,
                 End = to,
             },
