@@ -6,7 +6,7 @@ namespace Dorririo.UI.Tasks;
 /// A task as the task screens show it, whatever view model wraps the TaskItem: its text, people,
 /// dates, completion and glue.
 /// </summary>
-public interface ITaskItemVM : IGlueableVM, IHaveAttachments
+public interface ITaskItemVM : IGlueableVM, IHaveAttachments, ITaskItem
 {
     string Description { get; set; }
     UserLink CreatedBy { get; set; }
