@@ -1,4 +1,11 @@
 using System.Net.Http.Headers;
+using Calteto.Repository;
+using Cards.Documents;
+using Cards.Services;
+using Dorririo.Api;
+using DorriRio.Tests.Documents;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using Cards.Documents.Authorization;
 using Microsoft.Kiota.Abstractions;
 
@@ -36,4 +43,41 @@ sealed class ApiTokens(string token) : ITokenProviderFactory, IRequestAuthentica
 
     public Task AuthenticateRequestAsync(RequestInformation request, Dictionary<string, object>? additionalAuthenticationContext = null, CancellationToken cancellationToken = default) =>
         Task.CompletedTask;
+}
+
+/// <summary>
+/// The API replacement started in process on a free local port, with a repository over it signed in as the
+/// test account (an administrator); disposing it stops the server and puts the production address back.
+/// </summary>
+sealed class ApiSession(WebApplication app, ILocator locator, ApiTokens tokens) : IAsyncDisposable
+{
+    public ILocator Locator => locator;
+    public ApiTokens Tokens => tokens;
+
+    public static async Task<ApiSession> StartAsync(string secret)
+    {
+        var (app, baseUrl) = await ApiServer.StartLocalAsync(secret, storeFile: null, roles: "Administrator");
+        BaseHttpService2.SetBaseURL(baseUrl);
+        GenericsService.RegisterDocumentNamespace("Cards.Documents", "Cards.Documents");
+        var tokens = new ApiTokens(TestSignIn.Token(secret));
+
+        var services = new ServiceCollection();
+        services.LoadModule<RepositoryModule>();
+        services.AddSingleton<ITokenProviderFactory>(tokens);
+        services.AddSingleton<ISaveService>(sp => new FunctionsService(tokens, sp.GetRequiredService<ILocator>()));
+        services.AddSingleton<Calteto.Services.IErrorService, NoErrors>();
+        services.AddSingleton<ActiveData>();
+        services.AddSingleton(EmptyCatalog.Create());
+        services.AddSingleton<ILocator>(sp => new SingletonLocator(sp));
+        var loc = services.BuildServiceProvider().GetRequiredService<ILocator>();
+        Calteto.Services.ErrorServiceFactory.Setup(loc.Current);
+        loc.Current.SetCurrentUser(new user { Id = TestSignIn.UserId, IsActive = true, UserType = UserType.ADMIN, Email = TestSignIn.Email });
+        return new ApiSession(app, loc, tokens);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        BaseHttpService2.SetBaseURL(ApiBaseUrl.Production);
+        await app.DisposeAsync();
+    }
 }

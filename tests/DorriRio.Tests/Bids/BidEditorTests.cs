@@ -22,7 +22,7 @@ namespace DorriRio.Tests.Bids;
 public class BidEditorTests : IAsyncLifetime
 {
     const string Secret = "bid-editor-tests-secret";
-    WebApplication _app = null!;
+    ApiSession _api = null!;
     ILocator _loc = null!;
     ApiTokens _tokens = null!;
     BidFunctionService _bids = null!;
@@ -30,22 +30,8 @@ public class BidEditorTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        (_app, var baseUrl) = await ApiServer.StartLocalAsync(Secret, storeFile: null, roles: "Administrator");
-        BaseHttpService2.SetBaseURL(baseUrl);
-        GenericsService.RegisterDocumentNamespace("Cards.Documents", "Cards.Documents");
-        _tokens = new ApiTokens(TestSignIn.Token(Secret));
-
-        var services = new ServiceCollection();
-        services.LoadModule<RepositoryModule>();
-        services.AddSingleton<ITokenProviderFactory>(_tokens);
-        services.AddSingleton<ISaveService>(sp => new FunctionsService(_tokens, sp.GetRequiredService<ILocator>()));
-        services.AddSingleton<Calteto.Services.IErrorService, NoErrors>();
-        services.AddSingleton<ActiveData>();
-        services.AddSingleton(EmptyCatalog.Create());
-        services.AddSingleton<ILocator>(sp => new SingletonLocator(sp));
-        _loc = services.BuildServiceProvider().GetRequiredService<ILocator>();
-        Calteto.Services.ErrorServiceFactory.Setup(_loc.Current);
-        _loc.Current.SetCurrentUser(new user { Id = TestSignIn.UserId, IsActive = true, UserType = UserType.ADMIN, Email = TestSignIn.Email });
+        _api = await ApiSession.StartAsync(Secret);
+        (_loc, _tokens) = (_api.Locator, _api.Tokens);
 
         _bids = new BidFunctionService(_tokens, _loc);
         _jobs = new JobFunctionService(_tokens, _loc);
@@ -53,8 +39,7 @@ public class BidEditorTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        BaseHttpService2.SetBaseURL(ApiBaseUrl.Production);
-        await _app.DisposeAsync();
+        await _api.DisposeAsync();
     }
 
     Editor NewEditor() => new(_loc, _bids, _jobs);
