@@ -1,10 +1,9 @@
 // Stand-in for DevExpress.Blazor's AddDevExpressBlazor (DevExpress Blazor): the stand-in components
-// need no services of their own, so the registration adds none.
-using Microsoft.Extensions.DependencyInjection;
+// need no services of their own, so the registration adds none. Like the vendor's, it sits in the
+// namespace of IServiceCollection, so callers need no using of their own.
+namespace Microsoft.Extensions.DependencyInjection;
 
-namespace DevExpress.Blazor;
-
-public static class ServiceCollectionExtensions
+public static class DevExpressServiceCollectionExtensions
 {
     public static IServiceCollection AddDevExpressBlazor(this IServiceCollection services) => services;
 }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using Cards.Documents;
 using Microsoft.Win32;
 using Calteto.Repository;

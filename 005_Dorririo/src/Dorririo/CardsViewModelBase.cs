@@ -454,7 +454,7 @@ namespace DorriRio
             // The focused editors get to commit before the save runs. If saved is false, the edit
             // was not finished and nothing was written.
             var saved =
-                await this.FocusedEditors.CommitThenSaveAsync(() =>
+                await FocusedEditorBoundary.CommitThenSaveAsync(this.FocusedEditors, () =>
                 {
                     CommitCurrentEdit();
                     return Busy(InternalSave);

@@ -1,3 +1,4 @@
+using Calteto.Repository;
 using Calteto.Tools;
 
 namespace DorriRio

@@ -147,6 +147,9 @@ namespace DevExpress.Xpf.Grid
         /// <summary>Ends the edit of the current row, keeping the entered values.</summary>
         public void CommitEdit() => dataGrid.CommitEdit(DataGridEditingUnit.Row, true);
 
+        /// <summary>Reads the rows again from the items source.</summary>
+        public void RefreshData() => dataGrid.Items.Refresh();
+
         public static readonly DependencyProperty AutoGenerateColumnsProperty = DependencyProperty.Register(nameof(AutoGenerateColumns),
             typeof(AutoGenerateColumnsMode), typeof(GridControl), new PropertyMetadata(AutoGenerateColumnsMode.None, (d, e) => ((GridControl)d).GenerateColumns()));
 

@@ -4,6 +4,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Linq;
 using System.Windows.Controls.Primitives;
+using Calteto.UI.Tools;
 using static Calteto.UI.Tools.VisualTreeEX;
 using System.Reflection;
 

@@ -16,6 +16,8 @@ namespace Cards.Micro
 	/// </summary>
 	public class Screen : BusyViewModel, IScreen
 	{
+		public Screen(ILocator loc) : base(loc) { }
+
 		public void AttachView(object view)
 		{
 			views.Add(view);

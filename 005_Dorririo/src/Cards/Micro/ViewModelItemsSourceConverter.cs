@@ -4,6 +4,7 @@ namespace Cards.Micro
 	using System.Collections.Generic;
 	using System.Windows;
 	using System.Windows.Data;
+	using Calteto.Repository;
 
 	/// <summary>
 	/// Replaces each view model in a bound sequence with its located and bound view. Items with no
@@ -11,6 +12,13 @@ namespace Cards.Micro
 	/// </summary>
 	public class ViewModelItemsSourceConverter : IValueConverter
 	{
+		private readonly ILocator locator;
+
+		public ViewModelItemsSourceConverter(ILocator loc)
+		{
+			locator = loc;
+		}
+
 		public object? Convert(object? value, Type targetType, object? parameter,
 			System.Globalization.CultureInfo culture)
 		{
@@ -23,7 +31,7 @@ namespace Cards.Micro
 				foreach (var o in enm)
 				{
 					DependencyObject? dependencyObject =
-						BootStrapper.LocateAndBindView(o);
+						BootStrapper.LocateAndBindView(o, locator);
 
 					newItems.Add(dependencyObject ?? o);
 				}

@@ -79,7 +79,7 @@ namespace Cards.Services
 			{
 				// Failures are reported rather than rethrown, so Initializing always completes
 				// without a fault. The connection may then still be null.
-				await Calteto.Repository.AutoLocator.SendErrorAsync(e);
+				await Locator.SendErrorAsync(e);
 			}
 		}
 
@@ -161,7 +161,7 @@ namespace Cards.Services
 		{
 			if (t > 5)
 			{
-				AutoLocator.SendError(new Exception(sb?.ToString()));
+				_ = Locator.SendErrorAsync(new Exception(sb?.ToString()));
 				return null;
 			}
 			// A successful negotiation is cached for the life of the service and never refreshed.
@@ -223,7 +223,7 @@ namespace Cards.Services
 		async Task<bool> RemoveFromGroup(GroupSync g)
 		{
 			// CompanyId is set only when leaving a group; AddToGroup sends g as given.
-			var companyId = DorriRio.Services.DorririoAutoLocatorExtensions.GetCompanyId(AutoLocator.Current);
+			var companyId = DorriRio.Services.DorririoAutoLocatorExtensions.GetCompanyId(Locator.Current);
 			g.CompanyId = companyId;
 			var message = g.ToMessage(Locator);
 			var response = await PostAsJsonAsync(RemoveFromGroupConnection, message);
@@ -315,7 +315,7 @@ namespace Cards.Services
 
 		public void DocUpdated<T>(T doc) where T : Documents.TDocument
 		{
-			var cache = AutoLocator.Current.Resolve<ITypeCache<T>>();
+			var cache = Locator.Current.Resolve<ITypeCache<T>>();
 			// Changes are accepted before syncing so the incoming server copy is not seen as a
 			// local edit.
 			doc.AcceptChanges();
@@ -324,7 +324,7 @@ namespace Cards.Services
 
 		public void DocDeleted<T>(T doc) where T : Documents.TDocument
 		{
-			var cache = AutoLocator.Current.Resolve<ITypeCache<T>>();
+			var cache = Locator.Current.Resolve<ITypeCache<T>>();
 			cache.Delete(doc);
 		}
 

@@ -125,7 +125,7 @@ namespace Cards.Shell
             builder.AddTransient<JobManagerViewModel>();
             builder.AddTransient<JobManagerHostViewModel>();
             // Transient, so each consumer gets its own DialogService instance.
-            builder.AddTransient<IDialogService, DialogService>();
+            builder.AddTransient<IDialogService, DorriRio.Shell.DialogService>();
             builder.AddTransient<DTSReportSummary>();
             builder.AddTransient<UnionLaborSummary>();
             builder.AddTransient<FindShipperItemsViewModel>();

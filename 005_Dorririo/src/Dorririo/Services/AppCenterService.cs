@@ -59,10 +59,6 @@ namespace DorriRio.Services
 			return SendAsync(e);
 		}
 
-		Task IErrorService.SendAsync(Exception ex) => SendAsync(ex, null);
-		Task IErrorService.SendAsync(string error) => SendAsync(error, null);
-		Task IErrorService.SendAsync(IEnumerable<string> errors) => SendAsync(errors, null);
-
 		public void Track(string name, IDictionary<string, string> properties = null)
 		{
 		}

@@ -1,3 +1,4 @@
+using Calteto.Repository;
 using Cards.Documents;
 using Cards.Services;
 using Microsoft.Extensions.Configuration;

@@ -19,14 +19,14 @@ namespace DorriRio.Services
 				Data = JObject.FromObject(doc);
 			}
 			/// <summary>
-			/// Returns null when there is no data, no "_type" key or no resolvable type; a resolved
+			/// Returns null when there is no data, no "docType" key or no resolvable type; a resolved
 			/// type that is not T makes the cast throw.
 			/// </summary>
 			public T GetData<T>() where T : class, Calteto.Repository.IDocument
 			{
-				if (data != null && data.ContainsKey("_type"))
+				if (data != null && data.ContainsKey("docType"))
 				{
-					var t = Calteto.Repository.GenericsService.DocumentType(data);
+					var t = Calteto.Repository.GenericsService.DocumentType((string)data["docType"]);
 					if (t != null)
 					{
 						var td = (T)data.ToObject(t);

@@ -3,7 +3,10 @@ using System.Collections;
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
+using Calteto.Repository;
 using Calteto.Tools;
+using Cards.Documents;
+using Cards.Services;
 
 namespace DorriRio.Shell
 {
@@ -216,7 +219,7 @@ namespace DorriRio.Shell
                 // loaded and saved; everyone else just moves the main bar.
                 if (emp.AllCodes(Locator).Any(c=>c.IncVac))
                 {
-                    var par = times.Query().Add<Cards.Documents.timecard, string>(t=>t.EmployeeId, emp.Id!, Cards.Documents.OperationType.Equal);
+                    var par = times.Query().Add<Cards.Documents.timecard, string>(t=>t.EmployeeId, emp.Id!, Cards.Documents.OperationType.Equals);
                     var tm = await par.Execute();
                     res.StoreItems(tm);
                     // The sub-bar is reset for each employee, and a zero count hides it.
@@ -286,7 +289,7 @@ namespace DorriRio.Shell
                 await WriteLine("Processing " + emp.Name);
                 if (emp.AllCodes(Locator).Any(c => c.Wc.NotEmpty()))
                 {
-                    var par = times.Query().Add<Cards.Documents.timecard, string>(t => t.EmployeeId, emp.Id!, Cards.Documents.OperationType.Equal);
+                    var par = times.Query().Add<Cards.Documents.timecard, string>(t => t.EmployeeId, emp.Id!, Cards.Documents.OperationType.Equals);
                     var tm = await par.Execute();
                     res.StoreItems(tm);
                     ResetSubTaskMax(tm.Count);
@@ -368,7 +371,7 @@ namespace DorriRio.Shell
             // prefix is checked again below, because the contains match can also hit the name
             // further inside the Id.
             var wpar = new Cards.Documents.DynamicQueryParameters().AddContains("Id", name);
-            var par = wpar.AddString("docType", name, Cards.Documents.OperationType.NotEqual);
+            var par = wpar.AddString("docType", name, Cards.Documents.OperationType.NotEquals);
             var items = await _poService.DynamicQuery<T>(par);
             var saves = new TaskBuffer();
             TaskMaximum = items.Count();

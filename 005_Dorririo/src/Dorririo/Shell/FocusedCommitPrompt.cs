@@ -37,7 +37,7 @@ public static class FocusedCommitPrompt
         Button cancel = new() { Content = "Cancel", MinWidth = 90, IsCancel = true };
 
         retry.Click += (_, _) => { choice = FocusedCommitCloseChoice.Retry; window.DialogResult = true; };
-        discard.Click += (_, _) => { choice = FocusedCommitCloseChoice.Discard; window.DialogResult = true; };
+        discard.Click += (_, _) => { choice = FocusedCommitCloseChoice.DiscardAndClose; window.DialogResult = true; };
         cancel.Click += (_, _) => { choice = FocusedCommitCloseChoice.Cancel; window.DialogResult = false; };
 
         StackPanel options = new()

@@ -10,7 +10,7 @@ public class SaveTools
 	/// onClosed runs synchronously and always receives true or false, never null.
 	/// </summary>
 	public static void CheckSave(Action<bool?> onClosed, string? header = null, string? content = null) {
-		bool win = DialogService.Ask(content??"There are unsaved changes.\nDo you want to save them?",title:header??"Save Changes?");
+		bool win = DialogService.Ask(content??"There are unsaved changes.\nDo you want to save them?",header:header??"Save Changes?");
 		onClosed(win);
 	}
 }
