@@ -6,6 +6,7 @@ using System.Text.Json;
 using Calteto.Repository;
 using Calteto.Tools;
 using Cards.Documents;
+using Cards.Documents.Extensions;
 using Cards.Services;
 
 namespace DorriRio.Shell
@@ -623,7 +624,7 @@ namespace DorriRio.Shell
             await saves.Flush();
         }
         async Task UpdateSearchFields2<TOrder, TItem>()
-            where TOrder : Cards.Documents.orderbase, Cards.Documents.ISearchWords, Cards.Documents.IJobNumbers
+            where TOrder : Cards.Documents.orderbase, Cards.Documents.ISearchWords
             where TItem : Cards.Documents.orderitem
         {
             var opar = new Cards.Documents.DynamicQueryParameters<TOrder>();
