@@ -15,12 +15,11 @@ public static class CreationExtensions
 
     public static TaskItem CreateTask(this ICreateTasks ict, ILocator loc)
     {
-        // Clear runs after SetAsNew and DateCreated, then Description and CreatedBy are set, so
-        // only those two fields survive any reset Clear performs.
+        // The new task starts with no due date.
         var task = Dorririo.UI.Tasks.TaskPriority.CreateNewTask();
         task.SetAsNew();
         task.DateCreated = DateTime.Now;
-        task.Clear();
+        TaskDue.Clear(task);
         task.Description = "New Task";
         task.CreatedBy = loc.GetUser();
 
