@@ -288,7 +288,7 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
 
     public void ManageJobs() => OpenFeature<DorriRio.Jobs.JobManagerViewModel>(HybridFeatureKeys.JobManager, "Job Manager");
 
-    public void ShowSubmittals() => Open<SubmittalManagerHostViewModel>();
+    public void ShowSubmittals() => OpenPage(HybridFeatureKeys.Submittals, "Submittals");
 
     public void ShowShipper() => OpenPage(HybridFeatureKeys.Shippers, "Shippers");
 
@@ -322,7 +322,7 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
 
     public void ShowVendors() => OpenFeature<VenderEditorViewModel>(HybridFeatureKeys.Vendors, "Vendors");
 
-    public void ShowFindPoItems() => OpenFeature<FindPOItemsViewModel>(HybridFeatureKeys.FindPoItems, "Find PO Items");
+    public void ShowFindPoItems() => OpenPage(HybridFeatureKeys.FindPoItems, "Find PO Items");
 
     public void ShowTestReports() => OpenFeature<DorriRio.Material.TestReportViewModel>(HybridFeatureKeys.TestReports, "Test Reports");
 
@@ -342,11 +342,11 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
 
     public void ShowTemplates() => OpenFeature<DorriRio.TemplatesViewModel>(HybridFeatureKeys.Templates, "Templates");
 
-    public void PrintMulti() => OpenFeature<DorriRio.MultiReportPrinterViewModel>(HybridFeatureKeys.PayrollReports, "Print Multiple");
+    public void PrintMulti() => OpenPage(HybridFeatureKeys.PayrollReports, "Print Multiple");
 
     public void ShowPunches() => Open<TimeClockPunchesViewModel>();
 
-    public void MyTimeMenu() => Open<MyTimeViewModel>();
+    public void MyTimeMenu() => OpenPage(HybridFeatureKeys.RemoteTime, "My Time");
 
     public void RemoteTimeTicket() => OpenPage(HybridFeatureKeys.RemoteTime, "Remote Time Ticket");
 
