@@ -84,7 +84,7 @@ namespace DorriRio.Services
 			catch (Exception e)
 			{
 				cutid = null;
-				Calteto.Repository.AutoLocator.SendError(e);
+				_ = Calteto.Services.ErrorServiceFactory.Current.SendAsync(e);
 			}
 
 			return null;
@@ -104,7 +104,7 @@ namespace DorriRio.Services
 			catch (Exception e)
 			{
 				cutid = null;
-				Calteto.Repository.AutoLocator.SendError(e);
+				_ = Calteto.Services.ErrorServiceFactory.Current.SendAsync(e);
 			}
 			return null;
 		}
