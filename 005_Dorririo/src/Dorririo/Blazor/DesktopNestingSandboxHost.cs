@@ -6,6 +6,7 @@ using Cards.Services;
 using Dorririo.UI.Hosting;
 using Calteto.Repository;
 using Calteto.Tools;
+using DorriRio.Nesting;
 
 namespace DorriRio.Blazor;
 

@@ -27,7 +27,7 @@ public class JobInfoHybridRoot : ViewModelComponentBase<JobInfoViewModel>
     /// Null whenever VM, its Job, or the Job's Document is null. Descendants must handle a null
     /// cascaded value.
     /// </summary>
-    private Cards.Documents.job? Document => VM?.Job?.Document;
+    private Cards.Documents.job? Document => VM?.Job?.doc;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -83,10 +83,10 @@ public class JobInfoHybridRoot : ViewModelComponentBase<JobInfoViewModel>
             {
                 return;
             }
-            Observe(job.address, deep: true);
-            Observe(job.PercentCompleteHistory, deep: true);
-            Observe(job.JobStatusHistory, deep: true);
-            Observe(job.TaxRateHistory, deep: true);
+            Observe(job.address, deepItems: true);
+            Observe(job.PercentCompleteHistory, deepItems: true);
+            Observe(job.JobStatusHistory, deepItems: true);
+            Observe(job.TaxRateHistory, deepItems: true);
         });
     }
 
@@ -121,7 +121,7 @@ public class JobInfoHybridRoot : ViewModelComponentBase<JobInfoViewModel>
         string? text, CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        IEnumerable<Cards.Documents.business> customers = VM?.Customers ?? [];
+        IEnumerable<Cards.Documents.business> customers = VM?.Customers.AsEnumerable() ?? [];
         if (!string.IsNullOrWhiteSpace(text))
         {
             customers = customers.Where(c =>
@@ -136,11 +136,11 @@ public class JobInfoHybridRoot : ViewModelComponentBase<JobInfoViewModel>
     /// <summary>Commits the pending edit of the focused input, waiting at most 5 seconds.</summary>
     private Task<FocusedCommitOutcome> CommitFocusedEdit()
     {
-        // Once the component is disposed, its JS runtime is not used, so it reports that nothing
-        // was focused.
+        // Once the component is disposed, its JS runtime is not used: no edit is pending, so it reports
+        // the commit as done.
         if (IsDisposed)
         {
-            return Task.FromResult(FocusedCommitOutcome.NothingFocused);
+            return Task.FromResult(FocusedCommitOutcome.Committed);
         }
         return FocusedInputCommit.CommitFocused(JS, TimeSpan.FromSeconds(5));
     }

@@ -75,9 +75,9 @@ public sealed class ContractAttachmentDialogSource : IAttachmentDialogSource, IN
    public Task<bool> OpenFileAsync(Attachment attachment) =>
       Application.Current.Dispatcher.InvokeAsync(async () =>
       {
-         var item = _item.Attachments.FirstOrDefault(file => file.Item == attachment);
+         var item = _item.Attachments.FirstOrDefault(file => file == attachment);
          if (item == null) return false;
-         await item.ShowInNewWindow();
+         await new AttachmentVM(item, Locator).ShowInNewWindow();
          return true;
       }).Task.Unwrap();
 
@@ -91,8 +91,8 @@ public sealed class ContractAttachmentDialogSource : IAttachmentDialogSource, IN
    public Task RemoveSavedAttachmentAsync(Attachment attachment) => Dispatch(() =>
    {
       // An attachment not in the list is ignored rather than reported.
-      var item = _item.Attachments.FirstOrDefault(file => file.Item == attachment);
-      if (item != null) _item.RemoveAttachment(item);
+      var item = _item.Attachments.FirstOrDefault(file => file == attachment);
+      if (item != null) _item.RemoveAttachment(new AttachmentVM(item, Locator));
       return Task.CompletedTask;
    });
 

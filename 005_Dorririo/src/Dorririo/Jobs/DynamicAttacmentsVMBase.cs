@@ -21,17 +21,19 @@ public partial class DynamicAttacmentsVMBase<T> : DynamicVMBase<T>, IHaveAttachm
         get => selectedAttachment;
         set => SetProperty(ref selectedAttachment, value);
     }
+    IAttachmentVM? IHaveAttachmentsVM.SelectedAttachment { get => SelectedAttachment; set => SelectedAttachment = value as AttachmentVM; }
+    ObservableDocumentCollection<Attachment> IHaveAttachments.Attachments { get => _doc.Attachments; set => _doc.Attachments = value; }
 
     /// <summary>
     /// Each read builds a fresh set of attachment view models, so callers should not expect the
     /// same instances across reads; an empty set stands in when the transform yields null.
     /// </summary>
     public DocumentSet<AttachmentVM> Attachments =>
-        _doc.Attachments.Transform(a => new AttachmentVM(a, Repository)) ?? DocumentSet<AttachmentVM>.Empty();
+        _doc.Attachments.Transform(a => new AttachmentVM(a, Locator)) ?? DocumentSet<AttachmentVM>.Empty();
 
     public void AddAttachmentFromClipboard()
     {
-        (AttachmentType? at, byte[]? d) = ClipboardExtensions.GetAttachment();
+        (AttachmentType? at, byte[]? d) = ClipboardExtensions.GetAttachment(Locator.Resolve<ISystemClipboardService>());
         this.AddNewAttachment((at, d));
     }
 
@@ -47,6 +49,7 @@ public partial class DynamicAttacmentsVMBase<T> : DynamicVMBase<T>, IHaveAttachm
     {
         this.RemoveAttachmentVM(avm);
     }
+    void IHaveAttachmentsVM.RemoveAttachment(IAttachmentVM avm) => this.RemoveAttachmentVM(avm);
 
     [RelayCommand]
     private void CopyAttachment()

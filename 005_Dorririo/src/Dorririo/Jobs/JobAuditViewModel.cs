@@ -234,7 +234,7 @@ namespace DorriRio.Jobs
             // The initial sort uses the same pinned-first rule as PrimaryJobSort, so pinned jobs
             // stay on top until the user picks another column.
             jobSorter.InitialSort = jj => jj.IsPinned;
-            jobSorter.InitialSortDirection = SortDirection.Descending;
+            jobSorter.InitialSortDirection = DynamicData.Binding.SortDirection.Descending;
             jobSorter.InitialSortProperties = new[] {nameof(jobVM.IsPinned)};
             var results = jobSorter.ApplySort();
             // Assigning Jobs disposes the previous DocumentSet in the setter.
@@ -701,7 +701,7 @@ namespace DorriRio.Jobs
                     // address.
                     j.address.CopyTo(bid);
                     //status pending
-                    bid.Status = BidStatus.Pending;
+                    bid.Status = BidStatus.PENDING;
                     bid.date = DateTime.Now;
                     //manually create the link
                     BidJobLink.LinkBidToJob(bid, j.Id, j.number);
@@ -733,7 +733,7 @@ namespace DorriRio.Jobs
 
         public async Task CreateTeamAsync() {
             // No team is created when the job already has a channel, so it is never duplicated.
-            if(SelectedItem is not IJob j || j.JobAlreadyHasChannel()) {return;}
+            if(SelectedItem is not IJob j || TeamsChannelLogic.JobAlreadyHasChannel(j)) {return;}
             var result = await TeamsChannelWorkflow.PromptAndCreateAsync(j, Locator);
 
             if(result.Cancelled) {return;}
@@ -932,7 +932,7 @@ namespace DorriRio.Jobs
         {
             // The job leaves the repository and the list only after the service confirms the
             // delete, so a failed delete keeps it visible.
-            if (await _funcService.DeleteJob(j))
+            if (await _funcService.DeleteJob(j is jobVM vm ? vm.doc : (job)j))
             {
                 Repository.Remove(j);
                 TryRemoveJob(j);

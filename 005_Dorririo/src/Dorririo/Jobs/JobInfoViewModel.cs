@@ -497,7 +497,7 @@ namespace DorriRio.Jobs
                 {
                     ex.BidId = bid.Id;
                     ex.BidNo = bid.number;
-                    bid.TieBidToJobPrice(job.Id, job.number, ex.Id, ex.Number);
+                    BidJobLink.TieBidToJobPrice(bid, job.Id, job.number, ex.Id, ex.Number);
                 }
             }
         }
@@ -876,8 +876,8 @@ namespace DorriRio.Jobs
             // The save still runs either way.
             if (CanEditBids)
             {
-                b.Status = BidStatus.Accepted;
-                b.TieBidToJobPrice(job.Id, job.number, ex.Id, ex.Number);
+                b.Status = BidStatus.AWARDED;
+                BidJobLink.TieBidToJobPrice(b, job.Id, job.number, ex.Id, ex.Number);
             }
             try
             {
@@ -904,8 +904,8 @@ namespace DorriRio.Jobs
                 DirectoryInfo dink = await fserv.FindJobAsync(settings.SearchFolderLocation ?? string.Empty, Job?.number ?? string.Empty);
                 if (dink != null && dink.Exists)
                 {
-                    var extNew = dink.SubDirectory("Extras");
-                    extNew?.SubDirectory(bid.number);
+                    var extNew = dink.CreateSubdirectory("Extras");
+                    extNew?.CreateSubdirectory(bid.number);
                 }
             }
         }
@@ -916,8 +916,8 @@ namespace DorriRio.Jobs
             DirectoryInfo dink = await fserv.FindJobAsync(settings.SearchFolderLocation ?? string.Empty, Job?.number ?? string.Empty);
             if (dink != null && dink.Exists)
             {
-                var extNew = dink.SubDirectory("Extras");
-                extNew?.SubDirectory(b.number);
+                var extNew = dink.CreateSubdirectory("Extras");
+                extNew?.CreateSubdirectory(b.number);
             }
         }
         private jobVM _job;
@@ -1115,7 +1115,7 @@ namespace DorriRio.Jobs
         {
             if (SelectedContact is contactLink item)
             {
-                IJob job = Job;
+                jobVM job = Job;
                 if (job != null && job.Contacts.Contains(item))
                     job.Contacts.Remove(item);
             }
@@ -1435,7 +1435,7 @@ namespace DorriRio.Jobs
             else
                 ex.Price = b.DisplayPrice;
             ex.Accepted = true;
-            UserLink estimator = b.EstimatorCopy();
+            UserLink estimator = BidJobLink.EstimatorCopy(b);
             if (estimator != null)
                 ex.estimator = estimator;
             ex.JobType = b.jobType;
@@ -1452,7 +1452,7 @@ namespace DorriRio.Jobs
                 RecalcJob();
                 return null;
             }
-            b.TieBidToJobPrice(_job.doc.Id, _job.doc.number, ex.Id, ex.Number);
+            BidJobLink.TieBidToJobPrice(b, _job.doc.Id, _job.doc.number, ex.Id, ex.Number);
             return ex;
         }
         /// <summary>
@@ -1577,6 +1577,7 @@ namespace DorriRio.Jobs
                 Clipboard.SetText(text);
             }
         }
+        public void SetTaxInfo() => Busy(() => Job.SetTaxInfoAsync());
         public void CopyJobInfoToClipboard()
         {
             jobVM job = Job;
@@ -1741,7 +1742,7 @@ namespace DorriRio.Jobs
         }
         private void SetNotes(job j)
         {
-            Notes = Repository.CacheQuery<jobNote>(j, n => n.jobId == j.Id, Locator);
+            Notes = j.CacheQuery<jobNote>(n => n.jobId == j.Id, Locator);
         }
 
         public bool HideNoCostExtras { get => _hideNoCostExtras; private set => Set(ref _hideNoCostExtras, value); }
@@ -1853,7 +1854,7 @@ namespace DorriRio.Jobs
         private void SetJobBids(job j, StringComparison comparison = StringComparison.CurrentCultureIgnoreCase)
         {
             JobBids = Repository.DocumentSet<bid, IBidVM>(
-                b => b.IsListedOnJob(j.number, j.Id, j.bidId, comparison),
+                b => BidJobLink.IsListedOnJob(b, j.number, j.Id, j.bidId, comparison),
                 b => Locator.ResolveVM<bidVM>(b));
         }
         private IRelayCommand bkd;
@@ -2232,7 +2233,7 @@ namespace DorriRio.Jobs
         }
         private void SetRequirements(job j)
         {
-            Requirements = Repository.CacheQuery<jobRequirement>(j, r => r.jobId == j.Id, Locator);
+            Requirements = j.CacheQuery<jobRequirement>(r => r.jobId == j.Id, Locator);
         }
         private double NextRequirementSort()
         {

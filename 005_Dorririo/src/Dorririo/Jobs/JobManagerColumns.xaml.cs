@@ -13,6 +13,8 @@ namespace Dorririo.Jobs;
 
 public partial class JobManagerColumns
 {
+    public JobManagerColumns() => InitializeComponent();
+
     /// <summary>
     /// Items that are not jobs always pass. Retention-flagged jobs are excluded here and in the
     /// underbilled filter, so each job lands in exactly one of the three lists.

@@ -573,7 +573,7 @@ namespace DorriRio.Jobs
           j.address.CopyTo(bid);
           bid.Status =  BidStatus.PENDING;
           bid.date = DateTime.Now;
-          bid.LinkBidToJob(j.Id,j.number);
+          BidJobLink.LinkBidToJob(bid, j.Id, j.number);
           await _bidService.SaveDocument(bid);
           await Busy(bid.OpenBidAsync(_caller, Locator));
         }
@@ -597,7 +597,7 @@ namespace DorriRio.Jobs
     {
       if (this.SelectedItem is not IJob j) return;
       // A job that already has a channel is left alone.
-      if (j.JobAlreadyHasChannel()) return;
+      if (TeamsChannelLogic.JobAlreadyHasChannel(j)) return;
       var result = await TeamsChannelWorkflow.PromptAndCreateAsync(j, Locator);
       if (result.Cancelled) return;
       if (result.Succeeded)
@@ -796,7 +796,7 @@ namespace DorriRio.Jobs
     {
       // The job leaves the repository and the list only when the service reports the delete
       // succeeded.
-      if (await _funcService.DeleteJob(j))
+      if (await _funcService.DeleteJob(j is jobVM vm ? vm.doc : (job)j))
       {
         Repository.Remove(j);
         TryRemoveJob(j);

@@ -122,7 +122,7 @@ public class JobNestEngine : CardsViewModelBase
             // 2b) Parts that are not nestable, or pieces without a size and
             //     without any length, are posted as they are.
             // ------------------------------------------------------------
-            if (nestItem.Nestable == Nestable.No || mg.Key.Item1.IsEmpty() && mg.Sum(p => p.length) == 0)
+            if (nestItem.Nestable == Nestable.EA || mg.Key.Item1.IsEmpty() && mg.Sum(p => p.length) == 0)
             {
                 // Reached when the part is not nestable, or when the size id is empty and the
                 // group's lengths total zero (&& binds before ||). This runs before the key check,
@@ -158,8 +158,7 @@ public class JobNestEngine : CardsViewModelBase
                 .ToList();          // 1.3 Safe: stable list for projection
 
             // Wrap raw purchasables into NestingItems, mark Purchase=true
-            List<NestingItem> converted = [.. purchasable.Select(s => new NestingItem(s))
-                    .Apply(s => s.Purchase = true)];
+            List<NestingItem> converted = [.. purchasable.Select(s => new NestingItem(s) { Purchase = true })];
 
 
             NestingResult? final = null;
@@ -187,8 +186,8 @@ public class JobNestEngine : CardsViewModelBase
 		// Results go into a fresh jobNest rather than the one passed in; Nest() copies them back
 		// through PopulateResults.
 		jobNest nested = new jobNest();
-		await NestEX.PostResults(nested, finalResults, overwriteResults, _sizeCache);
-		NestEX.PostStock(nested, stock);
+		await Cards.Nesting.NestEX.PostResults(nested, finalResults, overwriteResults, _sizeCache);
+		Cards.Nesting.NestEX.PostStock(nested, stock);
 
 		nested.SummaryText = Summarize(nested);
 		return nested;
@@ -235,8 +234,7 @@ public class JobNestEngine : CardsViewModelBase
 					.ToList();          // 1.3 Safe: stable list for projection
 
 				// Wrap raw purchasables into NestingItems, mark Purchase=true
-				var converted = purchasable.Select(s => new NestingItem(s))
-					.Apply(s => s.Purchase = true)
+				var converted = purchasable.Select(s => new NestingItem(s) { Purchase = true })
 					.ToList();
 				// Adds purchasable options for every keyed group; groups with a null key add
 				// nothing.
@@ -310,8 +308,8 @@ public class JobNestEngine : CardsViewModelBase
 
 		// Results are posted into CurrentNest, which is created when still null.
 		CurrentNest ??= new Nest();
-		await NestEX.PostResults(CurrentNest, finalResults, overwriteResults, _sizeCache);
-		NestEX.PostStock(CurrentNest, stock);
+		await Cards.Nesting.NestEX.PostResults(CurrentNest, finalResults, overwriteResults, _sizeCache);
+		Cards.Nesting.NestEX.PostStock(CurrentNest, stock);
 
 		CurrentNest.SummaryText = Summarize(CurrentNest);
 	}

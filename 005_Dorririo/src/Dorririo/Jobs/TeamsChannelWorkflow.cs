@@ -3,6 +3,7 @@ using Cards.Graph;
 using Cards.Graph.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DevExpress.Mvvm.DataAnnotations;
+using Calteto.Repository;
 using Calteto.Tools;
 
 namespace DorriRio.Jobs;

@@ -22,6 +22,33 @@ public static class jobExtensions
     /// </summary>
     static Dictionary<string, DirectoryInfo?> folders = new Dictionary<string, DirectoryInfo?>();
 
+    /// <summary>
+    /// The bid's prices to copy onto a job extra: those already held locally, else the server's.
+    /// </summary>
+    public static async Task<IEnumerable<bidPrice>> BidPricesForJobExtra(this IBid b, ILocator loc)
+    {
+        var local = bidEX.Prices(b, loc).ToList();
+        if (local.Count > 0)
+            return local;
+        return await loc.Resolve<BidFunctionService>().LoadBidPrices(b.Id);
+    }
+
+    /// <summary>
+    /// Stages the bid's prices on the new job extra and shows them: OK keeps them with the scope
+    /// name entered, Cancel takes them back and reports false.
+    /// </summary>
+    public static bool MakeIntoJobExtra(this IBidVM b, jobExtra ex, MaterialPartCalculator calc)
+    {
+        var vm = new CreateJobViewModel(b, ex, b.Locator, calc);
+        if (DialogViewModel.ShowViewOkCancel(new CreateJobView { DataContext = vm }, b.Locator).DialogResult)
+        {
+            ex.Scope = vm.ScopeName;
+            return true;
+        }
+        vm.RevertStagedPrices();
+        return false;
+    }
+
     public static async Task<bid?> MakeBidAsync(this jobVM j, TMessenger _caller, bool open = false)
     {
         return await MakeBidAsync(j.doc, _caller, j.Locator, open);
@@ -48,7 +75,7 @@ public static class jobExtensions
             // job number.
             b.extraforjobId = j.Id;
             j.address.CopyTo(b);
-            b.Status = BidStatus.Bid;
+            b.Status = BidStatus.BIDDING;
             b.date = DateTime.Now;
             BidJobLink.LinkBidToJob(b, j.Id, j.number, false);
             var saveResult = await _bidService.SaveDocument(b);
@@ -199,7 +226,7 @@ public static class jobExtensions
     public static async Task<FileOpenResult> OpenJobFolderAsync(this Glue item, ILocator loc)
     {
         if (!item.LinksTo<job>())
-            return FileOpenResult.NotFound();
+            return FileOpenResult.NoFolder();
 
         string? local = CachedFolder(item.LinkToId);
         if (local == null)
@@ -218,7 +245,7 @@ public static class jobExtensions
     public static async Task<FileOpenResult> OpenBidFolderAsync(this Glue item, ILocator loc)
     {
         if (!item.LinksTo<bid>())
-            return FileOpenResult.NotFound();
+            return FileOpenResult.NoFolder();
 
         string? local = CachedFolder(item.LinkToId);
         if (local == null)

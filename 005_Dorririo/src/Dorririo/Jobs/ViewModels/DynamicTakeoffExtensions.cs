@@ -29,10 +29,10 @@ public static class DynamicTakeoffExtensions
     public static DocumentSet<IDynamicTakeoff> GetTakeoff(this IJobItem doc, IRepository rep) =>
         doc switch
         {
-            job j => rep.DocumentSet(j.TakeoffChildren<jobExtra>(rep.Locator).Transform<IDynamicTakeoff, IJobItem, string>(d => new JobExtraVM((jobExtra)d, rep))),
-            jobExtra je => rep.DocumentSet(je.TakeoffChildren<drawing>(rep.Locator).Transform<IDynamicTakeoff, IJobItem, string>(d => new DrawingVM((drawing)d, rep))),
-            drawing dr => rep.DocumentSet(dr.TakeoffChildren<assembly>(rep.Locator).Transform<IDynamicTakeoff, IJobItem, string>(a => new AssemblyVM((assembly)a, rep))),
-            assembly ass => rep.DocumentSet(ass.TakeoffChildren<part>(rep.Locator).Transform<IDynamicTakeoff, IJobItem, string>(p => new PartVM((part)p, rep))),
+            job j => j.TakeoffChildren<jobExtra>(rep.Locator).Transform<IDynamicTakeoff, IJobItem, string>(d => new JobExtraVM((jobExtra)d, rep)).DocumentSet(),
+            jobExtra je => je.TakeoffChildren<drawing>(rep.Locator).Transform<IDynamicTakeoff, IJobItem, string>(d => new DrawingVM((drawing)d, rep)).DocumentSet(),
+            drawing dr => dr.TakeoffChildren<assembly>(rep.Locator).Transform<IDynamicTakeoff, IJobItem, string>(a => new AssemblyVM((assembly)a, rep)).DocumentSet(),
+            assembly ass => ass.TakeoffChildren<part>(rep.Locator).Transform<IDynamicTakeoff, IJobItem, string>(p => new PartVM((part)p, rep)).DocumentSet(),
             _ => DocumentSet<IDynamicTakeoff>.Empty(),
         };
 }
