@@ -188,7 +188,7 @@ namespace DorriRio.Jobs
 		{
 			if ((DataContext as JobTakeoffViewModel) is JobTakeoffViewModel viewModel)
 			{
-				if (data is IJobItemVM vm)
+				if (data is IJobItem and IDocumentVM vm)
 				{
 					// Double-clicking a bidPart does not change the current item.
 					if (vm is bidPart)
@@ -196,7 +196,7 @@ namespace DorriRio.Jobs
 						return;
 					}
 					viewModel.CurrentItem = vm;
-					SelectItemPath(vm);
+					SelectItemPath((IJobItem)vm);
 				}
 			}
 		}
@@ -225,7 +225,7 @@ namespace DorriRio.Jobs
 			{
 				// A takeoff status edit is pushed down to the children first and then the parent
 				// status is reset.
-				if (args.Item is IJobItem jobItem && args.Property == nameof(ITakeoffStatus.takeoffStatus))
+				if (args.Item is IJobItem jobItem && args.Property == nameof(IJobItem.takeoffStatus))
 				{
 					jobEX.UpdateChildrenStatus(jobItem, Locator);
 					jobEX.ResetParentStatus(jobItem, Locator);
@@ -247,7 +247,7 @@ namespace DorriRio.Jobs
 		{
 			if ((DataContext as JobTakeoffViewModel) is JobTakeoffViewModel viewModel)
 			{
-				if (obj is IJobItemVM item)
+				if (obj is IJobItem and IDocumentVM item)
 				{
 					viewModel.CurrentItem = item;
 				}
@@ -258,7 +258,7 @@ namespace DorriRio.Jobs
 		{
 			if ((DataContext as JobTakeoffViewModel) is JobTakeoffViewModel viewModel)
 			{
-				if (ad.Item is IJobItemVM item)
+				if (ad.Item is IJobItem and IDocumentVM item)
 				{
 					viewModel.CurrentItem = item;
 				}

@@ -506,7 +506,7 @@ namespace DorriRio.Jobs
         {
             var ll = await _sizeCache.GetMTypeAliases();
             // Duplicates are removed and the values are sorted in numeric-aware order.
-            ll = ll.Distinct().OrderBy(k => k,new StringNumericComparer()).ToList();
+            ll = ll.Distinct().OrderBy(k => k,new Calteto.Tools.StringNumericComparer()).ToList();
             mtypeAliases.Clear();
             mtypeAliases.AddRange(ll);
         }
@@ -538,7 +538,7 @@ namespace DorriRio.Jobs
             if (_currentItem is IJobItem item)
             {
                 var parent = item.ParentVM(Locator);
-                if (parent is IJobItemVM ji)
+                if (parent is IJobItem and IDocumentVM ji)
                 {
                     this.CurrentItem = ji;
                 }
@@ -1042,15 +1042,15 @@ namespace DorriRio.Jobs
         }
 
         /// <summary>
-        /// Parts are soft-deleted by setting the deleted flag. The part definition total is then
+        /// Parts are deleted through the repository. The part definition total is then
         /// recalculated, and that step is skipped when the part has no definition.
         /// </summary>
         private void DeletePart(part part)
         {
             if (part != null)
             {
-                var def = part.partdef;
-                part.Set(cc => cc.deleted = true);
+                var def = part.def;
+                this.Repository.Delete(part);
                 if (def == null)
                 {
                     return;
@@ -1635,7 +1635,7 @@ namespace DorriRio.Jobs
                 else if (item is IJob job)
                 {
                     ex = job.BaseExtra(Locator);
-                }else if(item is IJobItemVM vm)
+                }else if(item is IJobItem and IDocumentVM vm)
                 {
                     ex = (vm.Document as IJobItem)?.JobExtra(Locator);
                 }

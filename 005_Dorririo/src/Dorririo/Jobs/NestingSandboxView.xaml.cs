@@ -5,6 +5,7 @@ using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
 using Cards.Documents;
 using Calteto.UI.Tools;
+using Dorririo.UI.ViewModels;
 
 namespace DorriRio.Jobs
 {

@@ -29,15 +29,15 @@ namespace DorriRio.Jobs
 			switch (e.NewValue)
 			{
 				case IJob job:
-					content = GetContent(nameof(JobTreeItem)); break;
+					content = GetContent("JobTreeItem"); break;
 				case IJobSOV jobSov:
-					content = GetContent(nameof(JobSOVTreeItem)); break;
+					content = GetContent("JobSOVTreeItem"); break;
 				case ISOVPrice price:
-					content = GetContent(nameof(SOVPriceTreeItem)); break;
+					content = GetContent("SOVPriceTreeItem"); break;
 				case ISOVGroup group:
-					content = GetContent(nameof(SOVGroupTreeItem)); break;
+					content = GetContent("SOVGroupTreeItem"); break;
 				case ISOVPart part:
-					content = GetContent(nameof(SOVPartTreeItem)); break;
+					content = GetContent("SOVPartTreeItem"); break;
 				default:
 					// Anything unrecognised, including a null data context, gets an empty
 					// TextBlock rather than a missing resource lookup.
