@@ -27,7 +27,8 @@ public static class jobExtensions
     /// </summary>
     public static async Task<IEnumerable<bidPrice>> BidPricesForJobExtra(this IBid b, ILocator loc)
     {
-        var local = bidEX.Prices(b, loc).ToList();
+        using var prices = bidEX.Prices(b, loc);
+        var local = prices.ToList();
         if (local.Count > 0)
             return local;
         return await loc.Resolve<BidFunctionService>().LoadBidPrices(b.Id);
