@@ -13,6 +13,9 @@ namespace DorriRio.Jobs
     /// </summary>
     public partial class JobAuditView : LocatorUserControl
     {
+        /// <summary>The view locator creates views without arguments: the columns are made here.</summary>
+        public JobAuditView() : this(new JobManagerColumns()) { }
+
         public JobAuditView(JobManagerColumns jcol) : base()
         {
             // Merged before InitializeComponent, so the column collections the layout handlers
