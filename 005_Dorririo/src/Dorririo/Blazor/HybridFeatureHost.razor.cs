@@ -87,7 +87,7 @@ public class HybridFeatureHost : ComponentBase
             {
                 __builder.OpenComponent<BidsHybridPage>(0);
                 // Passes null to the page when ClassicViewModel is not a BidsViewModel.
-                __builder.AddAttribute(1, nameof(BidsHybridPage.VM), ClassicViewModel as BidsViewModel);
+                __builder.AddAttribute(1, nameof(BidsHybridPage.VM), ClassicViewModel as DorriRio.Bids.BidsViewModel);
                 __builder.CloseComponent();
             },
             "bids/my" => __builder => { __builder.OpenComponent<MyBidsPage>(0); __builder.CloseComponent(); },

@@ -385,7 +385,7 @@ public sealed class HybridFeatureHostViewModel
         }
         // An open edit is committed before asking, so the prompt sees the committed value. Only
         // Failed blocks here. CanCloseAsync is stricter and blocks on any outcome other than
-        // Completed.
+        // Committed.
         if (_standardReqs is not null
             && await _standardReqs.CommitOpenEditAsync() == FocusedCommitOutcome.Failed)
             return false;
@@ -435,21 +435,21 @@ public sealed class HybridFeatureHostViewModel
             // edits here as well, so navigation code cannot prompt a second time
             // about platform-committed edits that are merely waiting to be saved.
             if (_timeCards is not null
-                && await _timeCards.CommitOpenEditAsync() != FocusedCommitOutcome.Completed)
+                && await _timeCards.CommitOpenEditAsync() != FocusedCommitOutcome.Committed)
                 return false;
             // Each pending edit must complete before the tab may close. Any other outcome keeps
             // the tab open.
             if (_billings is not null
-                && await _billings.CommitOpenEditAsync() != FocusedCommitOutcome.Completed)
+                && await _billings.CommitOpenEditAsync() != FocusedCommitOutcome.Committed)
                 return false;
             if (_standardReqs is not null
-                && await _standardReqs.CommitOpenEditAsync() != FocusedCommitOutcome.Completed)
+                && await _standardReqs.CommitOpenEditAsync() != FocusedCommitOutcome.Committed)
                 return false;
             // The sandbox may prompt about its open edit. Only an explicit Cancel keeps the tab
             // open.
             if (_sandbox is not null
                 && await FocusedCommitClose.ResolveAsync(_sandbox.CommitOpenEditAsync, FocusedCommitPrompt.AskAsync)
-                    == FocusedCommitCloseResult.Cancel)
+                    == FocusedCommitCloseResult.Canceled)
                 return false;
             // Base checks run last, after all hosted edits have been committed or kept.
             return await base.CanCloseAsync();
@@ -476,11 +476,11 @@ public sealed class HybridFeatureHostViewModel
         FocusedCommitCloseResult result = await FocusedCommitClose.ResolveAsync(
             CommitFocusedEditorsAsync,
             FocusedCommitPrompt.AskAsync);
-        if (result == FocusedCommitCloseResult.Cancel)
+        if (result == FocusedCommitCloseResult.Canceled)
             return false;
         // When the user keeps the current values, the classic editors are told to skip committing
         // during this close, so they do not commit again.
-        if (result == FocusedCommitCloseResult.KeepCurrentValues
+        if (result == FocusedCommitCloseResult.DiscardAndClose
             && _classicViewModel is IFocusedEditorHost classicEditors)
             classicEditors.FocusedEditors.SkipCommitsForClose();
         return true;
@@ -489,7 +489,7 @@ public sealed class HybridFeatureHostViewModel
     private async Task<FocusedCommitOutcome> CommitFocusedEditorsAsync()
         => _classicViewModel is IFocusedEditorHost editors
             ? await editors.FocusedEditors.CommitAsync()
-            : FocusedCommitOutcome.Completed;
+            : FocusedCommitOutcome.Committed;
 
     protected override void CloseNow(bool success = true)
     {

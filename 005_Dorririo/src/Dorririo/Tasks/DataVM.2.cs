@@ -27,12 +27,12 @@ namespace DorriRio.Tasks
         /// Adds glue only when none exists yet, so calling this twice for the same target creates
         /// one link and raises GlueAdded once.
         /// </summary>
-        public void GlueTo(IGlueTarget sw, string label)
+        public void GlueTo(IGlueTarget sw, ILocator loc, string label)
         {
             if (GetDocument() is IGlueable gg)
                 if (!gg.LocalGlueExists(sw))
                 {
-                    Glue g = gg.GlueTo(sw, label);
+                    Glue g = gg.GlueTo(sw, loc, label);
                     GlueAdded(g);
                 }
         }

@@ -79,7 +79,7 @@ public class DataVMBase<T> : PropertyChangedBase, IDataVM<T>, IDocumentWrapper, 
     {
         if (this.GlueExists(g))
         {
-            g.Delete();
+            (GetDocument() as IGlueable)?.Glue.Remove(g);
             GlueDeleted(g);
         }
     }
@@ -124,11 +124,11 @@ public class ManagerVMBase<T> : DataVMBase<T> where T : IDocument
     {
     }
 
-    public void GlueTo(UserLink ul)
+    public void GlueTo(UserLink ul, ILocator loc)
     {
         if (_doc is IGlueable gl && !DocumentGlueEX.GlueExists(gl, ul))
         {
-            Glue g = gl.GlueTo(ul, "ManagerGlue");
+            Glue g = gl.GlueTo(ul, loc, "ManagerGlue");
             GlueAdded(g);
             RaisePropertyChanged(nameof(ManagerGlueText));
         }

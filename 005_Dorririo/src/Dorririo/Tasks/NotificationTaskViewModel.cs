@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Cards.Documents;
 using Cards.Services;
 using DevExpress.Mvvm;
+using Calteto.Tools;
 
 namespace DorriRio.Tasks
 {
@@ -15,6 +16,12 @@ namespace DorriRio.Tasks
         private TaskItemService _taskItemService;
         private string? _taskId;
         private bool _disposed;
+
+        public NotificationTaskViewModel(TaskItemService service, TMessenger msgr, IUserLinkService users,
+                                         IAttachmentService aservice) : base(service, msgr, users, aservice)
+        {
+            _taskItemService = service;
+        }
 
         public override string DisplayName => "Task";
 

@@ -317,7 +317,7 @@ namespace DorriRio.Tasks
             // This works on a clone so that setting Timestamp does not change the shared
             // Parameters. With refresh set, the results are merged in rather than replacing the
             // list.
-            var p = Parameters.Clone<TaskQueryParameters>();
+            var p = ObjectCopier.Clone(Parameters);
             p.Timestamp = stamp;
             await FindTasksAsync(p, true);
         }
@@ -561,14 +561,14 @@ namespace DorriRio.Tasks
         protected void WatchTaskList(DocumentSet<TaskItemVM> tasks)
         {
             if (tasks != null)
-                tasks.CollectionChanged += OnTaskListChanged;
+                ((System.Collections.Specialized.INotifyCollectionChanged)tasks).CollectionChanged += OnTaskListChanged;
             RefreshShownTasks();
         }
 
         protected void UnwatchTaskList(DocumentSet<TaskItemVM> tasks)
         {
             if (tasks != null)
-                tasks.CollectionChanged -= OnTaskListChanged;
+                ((System.Collections.Specialized.INotifyCollectionChanged)tasks).CollectionChanged -= OnTaskListChanged;
         }
 
         void OnTaskListChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
