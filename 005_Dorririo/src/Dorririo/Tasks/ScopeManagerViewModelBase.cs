@@ -1,6 +1,8 @@
 using Cards.Documents;
 using Cards.Services;
 using DynamicData;
+using DorriRio.Shell;
+using DorriRio.Tools;
 using Dorririo.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -96,6 +98,17 @@ namespace DorriRio.Tasks
         }
 
         Task FindScopeAsync() => FindScopeAsync(Parameters);
+
+        /// <summary>
+        /// The refresh: scopes changed since the stamp are merged into the list. It works on a copy,
+        /// so the shared Parameters keep no timestamp.
+        /// </summary>
+        Task FindScopeAsync(DateTime stamp)
+        {
+            var p = ObjectCopier.Clone(Parameters);
+            p.Timestamp = stamp;
+            return FindScopeAsync(p, true);
+        }
 
         protected abstract Task FindScopeAsync(WorkScopeQueryParameters p, bool refresh = false);
 
