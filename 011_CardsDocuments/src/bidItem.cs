@@ -238,7 +238,7 @@ namespace Cards.Documents
         /// <summary>
         /// Unlike Sum, this runs for every item type regardless of IsSummary or AutoCalculate.
         /// </summary>
-        public static void Calculate(this bidItem item)
+        public static void Calculate(this bidItem item, ILocator loc)
         {
             switch (item.ItemType)
             {
@@ -258,13 +258,13 @@ namespace Cards.Documents
                     item.Cost = item.CostPer;
                     break;
                 case BidItemType.Profit:
-                    item.Cost = item.CalculateProfit();
+                    item.Cost = item.CalculateProfit(loc);
                     break;
                 case BidItemType.SalesTax:
-                    item.Cost = item.CalculateSalesTax();
+                    item.Cost = item.CalculateSalesTax(loc);
                     break;
                 case BidItemType.Total:
-                    item.Cost = item.TotalCost();
+                    item.Cost = item.TotalCost(loc);
                     break;
             }
         }
@@ -314,16 +314,16 @@ namespace Cards.Documents
         /// Total leaves out only other Total lines, so it includes the profit and sales tax lines
         /// as they stand. Those need recalculating first or the total is stale.
         /// </summary>
-        public static double TotalCost(this bidItem item)
+        public static double TotalCost(this bidItem item, ILocator loc)
         {
             //We sum all the summary items total so far
-            return item.Bid().BidSummaryItems().Where(bi => bi.ItemType != BidItemType.Total).Sum(bi => bi.Cost);
+            return item.Bid(loc).BidSummaryItems(loc).Where(bi => bi.ItemType != BidItemType.Total).Sum(bi => bi.Cost);
         }
-        public static double CalculateProfit(this bidItem item)
+        public static double CalculateProfit(this bidItem item, ILocator loc)
         {
-            var b = item.Bid();
+            var b = item.Bid(loc);
             //the bid subtotal                
-            var subtotal = b == null ? 0.0d : b.SubTotal();
+            var subtotal = b == null ? 0.0d : b.SubTotal(loc);
             // Percentage is a fraction, not a whole number: 0.15 on a 2000 subtotal gives 300.
             return item.Percentage * subtotal;
         }
@@ -332,28 +332,28 @@ namespace Cards.Documents
         /// Uses the same fraction rule as profit. The base depends on the bid's fob flag, through
         /// SalesTaxSubTotal.
         /// </summary>
-        public static double CalculateSalesTax(this bidItem item)
+        public static double CalculateSalesTax(this bidItem item, ILocator loc)
         {
-            var subtotal = item.Bid().SalesTaxSubTotal();
+            var subtotal = item.Bid(loc).SalesTaxSubTotal(loc);
             return item.Percentage * subtotal;
         }
 
         /// <summary>
         /// Leaves out Total, Profit and SalesTax so that profit is not charged on itself or on tax.
         /// </summary>
-        public static double SubTotal(this bid? b)
+        public static double SubTotal(this bid? b, ILocator loc)
         {
             //using where not missing any items since if no items exist sum will be 0            
-            return b.BidSummaryItems()
+            return b.BidSummaryItems(loc)
                 .Where(bi => bi.ItemType != BidItemType.Total)
                 .Where(bi => bi.ItemType != BidItemType.Profit)
                 .Where(bi => bi.ItemType != BidItemType.SalesTax)
                 .Sum(bi => bi.Cost);
         }
 
-        public static double SubTotalWithProfit(this bid? b)
+        public static double SubTotalWithProfit(this bid? b, ILocator loc)
         {
-            return b.BidSummaryItems()
+            return b.BidSummaryItems(loc)
                 .Where(bi => bi.ItemType != BidItemType.Total)
                 .Where(bi => bi.ItemType != BidItemType.SalesTax)
                 .Sum(bi => bi.Cost);
@@ -363,27 +363,27 @@ namespace Cards.Documents
         /// A bid with fob set taxes the whole subtotal including profit. Otherwise only the taxable
         /// summary items are taxed, and profit is not.
         /// </summary>
-        public static double SalesTaxSubTotal(this bid? b)
+        public static double SalesTaxSubTotal(this bid? b, ILocator loc)
         {
             if (b.fob)
             {
-                return b.SubTotalWithProfit();
+                return b.SubTotalWithProfit(loc);
             }
             else
             {
-                return b.TaxableItems().Sum(bi => bi.Cost);
+                return b.TaxableItems(loc).Sum(bi => bi.Cost);
             }
         }
         /// <summary>
         /// A resale bid has no taxable items, so its sales tax comes to 0.
         /// </summary>
-        public static IEnumerable<bidItem> TaxableItems(this bid? b)
+        public static IEnumerable<bidItem> TaxableItems(this bid? b, ILocator loc)
         {
             if (b.resale)
             {
                 return Enumerable.Empty<bidItem>();
             }
-            return b.BidSummaryItems().Where(bi => bi.IsTaxable());
+            return b.BidSummaryItems(loc).Where(bi => bi.IsTaxable());
         }
 
         /// <summary>
@@ -421,13 +421,13 @@ namespace Cards.Documents
         /// The IsSummary flag splits a bid's items into detail lines (this method) and summary
         /// lines (BidSummaryItems).
         /// </summary>
-        public static IEnumerable<bidItem> BidItems(this bid b)
+        public static IEnumerable<bidItem> BidItems(this bid b, ILocator loc)
         {
-            return IRepositoryEX.CacheQuery<bidItem>(b, bi => bi.bidId == b.Id && bi.IsSummary == false);                
+            return IRepositoryEX.CacheQuery<bidItem>(b, bi => bi.bidId == b.Id && bi.IsSummary == false, loc);                
         }
-        public static IEnumerable<bidItem> BidSummaryItems(this bid b)
+        public static IEnumerable<bidItem> BidSummaryItems(this bid b, ILocator loc)
         {
-            return IRepositoryEX.CacheQuery<bidItem>(b, bi => bi.bidId == b.Id && bi.IsSummary == true);
+            return IRepositoryEX.CacheQuery<bidItem>(b, bi => bi.bidId == b.Id && bi.IsSummary == true, loc);
         }
         /// <summary>
         /// CWT and C prices are per hundred: a CWT price of 50 on 300 lb gives 300 × 0.5 = 150. Any
@@ -455,12 +455,12 @@ namespace Cards.Documents
         /// Reloads the bid when it is not yet cached or when bidId has changed since it was linked.
         /// Returns null for a null item.
         /// </summary>
-        public static bid? Bid(this bidItem item)
+        public static bid? Bid(this bidItem item, ILocator loc)
         {
             if (item == null) { return null; }
             if (item.Bid == null || item.bidId != item.Bid.Id)
             {
-                item.SetBid(item.GetDocument<bid>(item.bidId));
+                item.SetBid(loc.GetDocument<bid>(item.bidId));
             }
             return item.Bid;
         }
