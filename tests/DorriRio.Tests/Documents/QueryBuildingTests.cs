@@ -1,6 +1,8 @@
 using System.Linq.Expressions;
 using Cards.Builder;
+using Calteto.Repository;
 using Cards.Documents;
+using Cards.Documents.QueryBuilder;
 using Cards.Services;
 
 namespace DorriRio.Tests.Documents;
@@ -42,5 +44,18 @@ public class QueryBuildingTests
 
         Assert.Equal("SELECT VALUE(r) FROM docs r JOIN g IN r.Glue WHERE r.CompanyId = @cid and r.docType = @doctype and ( CONTAINS(g.Description, @Description1, true) and g.LinkToId = @LinkToId2)", query.QueryText);
         Assert.Equal("job~1", query.parameters["@LinkToId2"].Value);
+    }
+
+    [Fact]
+    public void A_query_checked_against_documents_in_memory_keeps_its_parentheses()
+    {
+        GenericsService.RegisterDocumentNamespace("Cards.Documents", "Cards.Documents");
+        Expression<Func<job, bool>> filter = j => j.number == "2601" && (j.name.Contains("mall") || j.County == "Kern");
+        var query = filter.AsQuery();
+
+        Assert.True(query.FilterPass(new job { number = "2601", name = "Valley Mall", County = "Fresno" }));
+        Assert.True(query.FilterPass(new job { number = "2601", name = "School", County = "Kern" }));
+        Assert.False(query.FilterPass(new job { number = "2601", name = "School", County = "Fresno" }));
+        Assert.False(query.FilterPass(new job { number = "2602", name = "School", County = "Kern" }));
     }
 }
