@@ -37,11 +37,7 @@ public enum ExtraPriceType
     [Display(Name = "Credit")]
     CREDIT = 1,
     [Display(Name = "Not Accepted")]
-    NOTACCEPTED = 2,
-    [Display(Name = "Money Only")]
-    MoneyOnly = 3,
-    [Display(Name = "Debit")]
-    DEBIT = 4
+    NOTACCEPTED = 2
 }
 
 

@@ -140,7 +140,7 @@ public class JobExtraPriceViewModel : INotifyPropertyChanged, IComparable, IHave
 	}
 
 	/// <summary>
-	/// DEBIT and CREDIT write the SOV from the linked bid price, with true marking a credit. Any
+	/// ACCEPTED and CREDIT write the SOV from the linked bid price, with true marking a credit. Any
 	/// other type, including null, deletes the existing SOV price and its children. The owning job
 	/// is reloaded and recalculated afterwards.
 	/// </summary>
@@ -148,7 +148,7 @@ public class JobExtraPriceViewModel : INotifyPropertyChanged, IComparable, IHave
 	{
 		switch (bp.PriceType)
 		{
-			case ExtraPriceType.DEBIT:
+			case ExtraPriceType.ACCEPTED:
 				var debit = await GetBidPrice();
 				if (debit != null)
 				{

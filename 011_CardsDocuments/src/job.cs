@@ -211,7 +211,7 @@ namespace Cards.Documents
         public TakeoffStatus? takeoffStatus
         {
             get => _tstatus;
-            // A null takeoff status is stored as Open, so the getter never returns null.
+            // A null takeoff status is stored as AUTO, so the getter never returns null.
             set => Set(ref _tstatus, value ?? TakeoffStatus.AUTO);
         }
 

@@ -188,7 +188,7 @@ public class jobExtraPrice : SubDocument, IJobExtraPrice
 	}
 
 	[JsonIgnore]
-	public bool IsAccepted => priceType is ExtraPriceType.ACCEPTED or ExtraPriceType.MoneyOnly;
+	public bool IsAccepted => priceType is ExtraPriceType.ACCEPTED or ExtraPriceType.CREDIT;
 
 	public bool IsOld
 	{

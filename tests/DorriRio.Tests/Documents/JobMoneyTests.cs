@@ -60,4 +60,19 @@ public class JobMoneyTests
         Assert.Equal(100.004m, order.JobPricesDifference);
         Assert.All(extras, e => Assert.Equal("PCO-7", e.CustomerOrderNumber));
     }
+
+    [Fact]
+    public void A_credit_is_an_accepted_price_that_takes_money_off_and_is_kept_when_the_bid_changes()
+    {
+        var ex = new jobExtra();
+        var accepted = new jobExtraPrice { PriceType = ExtraPriceType.ACCEPTED, price = 1000m };
+        var credit = new jobExtraPrice { PriceType = ExtraPriceType.CREDIT, price = 250m };
+        var declined = new jobExtraPrice { PriceType = ExtraPriceType.NOTACCEPTED, price = 400m };
+        foreach (var p in new[] { accepted, credit, declined }) ex.Prices.Add(p);
+
+        ex.RecalcPrice();
+
+        Assert.Equal(750m, ex.Price);
+        Assert.Equal(new[] { accepted, credit }, jobEX.BidChangePrices(ex.Prices, []));
+    }
 }
