@@ -114,6 +114,8 @@ public interface IJob : ISOV, IJobItem, IHaveAddress, ISearchWords, IGlueable, I
     decimal SOVAmount { get; set; }
     decimal SOVDifference { get; set; }
     decimal TotalAmountBilled { get; set; }
+    bool FlagForRetention { get; set; }
+    decimal BillableAmount { get; }
     DateTime? LastBilled { get; set; }
     DateTime? DateBilledComlete { get; set; }
     HistoryCollection<decimal> PercentCompleteHistory { get; }

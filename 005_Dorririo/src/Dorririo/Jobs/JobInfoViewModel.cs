@@ -399,13 +399,13 @@ namespace DorriRio.Jobs
         }
 
         /// <summary>
-        /// Debit (bid) and credit (estimator) prices rebuild the SOV from the bid price hierarchy,
+        /// Accepted (bid) and credit (estimator) prices rebuild the SOV from the bid price hierarchy,
         /// and credit prices pass the extra flag. Any other price type deletes its linked SOV price. In every
         /// case the round-price flag is copied and the whole job is recalculated afterwards.
         /// </summary>
         private async Task UpdateSOV(IJobExtra jex, jobExtraPrice bp)
         {
-            if (bp.PriceType == ExtraPriceType.DEBIT)
+            if (bp.PriceType == ExtraPriceType.ACCEPTED)
             {
                 IBidPrice bidPrice = await LoadBidPriceHierarchyAsync(bp);
                 if (bidPrice != null)
