@@ -176,6 +176,14 @@ namespace DevExpress.Xpf.Grid
         public event RowEventHandler GroupRowExpanded;
         public event RowEventHandler GroupRowCollapsed;
 
+        /// <summary>Every row shows, as this grid makes no groups to collapse.</summary>
+        public void ExpandAllGroups()
+        {
+        }
+
+        /// <summary>Raised after a new items source is shown.</summary>
+        public event EventHandler ItemsSourceChanged;
+
         /// <summary>The row at a row handle (its position in the grid), or null.</summary>
         public object GetRow(int rowHandle) =>
             rowHandle >= 0 && rowHandle < dataGrid.Items.Count ? dataGrid.Items[rowHandle] : null;
@@ -186,6 +194,7 @@ namespace DevExpress.Xpf.Grid
         {
             dataGrid.ItemsSource = ItemsSource as IEnumerable;
             GenerateColumns();
+            ItemsSourceChanged?.Invoke(this, EventArgs.Empty);
         }
 
         void GenerateColumns()

@@ -69,6 +69,11 @@ public class StiReport : IDisposable
         if (synchronize) Dictionary.SynchronizeBusinessObjects();
     }
 
+    /// <summary>A template here holds no script, so compiling only drops the last render: the next one reads the data anew.</summary>
+    public void Compile() => RenderedLines = null;
+
+    public void Render(bool showProgress) => RenderWithWpf(showProgress);
+
     /// <summary>Renders every business object, in the order registered, with the dictionary's columns.</summary>
     public void RenderWithWpf(bool showProgress)
     {

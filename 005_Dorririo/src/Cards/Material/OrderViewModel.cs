@@ -14,7 +14,7 @@ namespace Cards.Material;
 public abstract class OrderViewModel<TOrder, TItem>(IMTypeMSizeCache sizeCache, ILocator loc)
     : CardsSyncViewModelBase(loc), IOrderViewModel, IHaveSizeCacheViewModel
     where TOrder : class, IItemOrderBase<TItem>
-    where TItem : class, IOrderItem, IDocument
+    where TItem : class, IOrderItem, IDocument, ISortNumber
 {
     string _currentFilter;
     protected long lastOrder;

@@ -2,6 +2,7 @@ using Cards.Documents;
 using Cards.Reports;
 using Cards.Services;
 using DorriRio;
+using DorriRio.Services;
 using DorriRio.Shell;
 using System;
 using System.Collections;

@@ -254,7 +254,7 @@ namespace DorriRio.Controls
                 {
                     // One date is stored as End with no Start in ExactDate mode, otherwise as
                     // Start with an open End.
-                    if (Date.Type == DateRangeType.ExactDate)
+                    if (Date.Type == DateRangeType.EXACT)
                     {
                         Date.Start = null;
                         Date.End = dates[0];

@@ -404,7 +404,7 @@ public class RangeDatePicker : Control
             Date.Start = null;
             Date.End = null;
         }
-        else if (dates.Count == 1 && Date.Type == DateRangeType.End)
+        else if (dates.Count == 1 && Date.Type == DateRangeType.TO)
         {
             Date.Start = null;
             Date.End = dates[0];
@@ -434,10 +434,10 @@ internal static class DateTypeOptions
 
     static readonly Option[] Options =
     {
-        new(DateRangeType.Range, "Range"),
-        new(DateRangeType.End, "To"),
-        new(DateRangeType.Start, "From"),
-        new(DateRangeType.Exact, "Exact"),
+        new(DateRangeType.RANGE, "Range"),
+        new(DateRangeType.TO, "To"),
+        new(DateRangeType.FROM, "From"),
+        new(DateRangeType.EXACT, "Exact"),
     };
 
     private sealed class Option

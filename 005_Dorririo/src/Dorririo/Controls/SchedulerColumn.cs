@@ -186,6 +186,8 @@ namespace DorriRio.Controls
 
     }
 
+    public delegate void CategoryChangeEventHandler(object sender, CategoryChangedEventArgs args);
+
     public class CategoryChangedEventArgs : RoutedEventArgs
     {
         public CategoryChangedEventArgs(RoutedEvent evt) : base(evt) { }

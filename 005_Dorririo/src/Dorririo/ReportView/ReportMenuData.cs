@@ -59,7 +59,7 @@ namespace DorriRio.ReportView {
                 var o = ps.ValueOf(pmtDates);
                 // Loading runs only when the parameter holds a DateRange with invoice dates;
                 // otherwise the report gets no data and no Info.
-                if (o is DateRange dt && dt.HasInvoiceDates()) {
+                if (o is DateRange dt && MainMenuReportParameters.HasInvoiceDates(dt)) {
                     //get the invoices from the database first.
                     var loaded = await _billingS.LoadDateRange(dt);
                     // Invoices are stored so that jobs and extras stored afterwards share the same
@@ -88,7 +88,7 @@ namespace DorriRio.ReportView {
             rpt.LoadData = async (r, ps) => {
                 //datarange for invoices
                 var o = ps.ValueOf(pmtDates);
-                if (o is DateRange dt && dt.HasInvoiceDates()) {
+                if (o is DateRange dt && MainMenuReportParameters.HasInvoiceDates(dt)) {
                     //get the invoices from the database first.
                     var loaded = await _billingS.LoadDateRange(dt);
                     repository.StoreItems(loaded);

@@ -190,7 +190,7 @@ namespace DorriRio.ReportView
         public void PreviewCurrent()
         {
             if (ReportToOpen(ReportOpenKind.Preview) is { } x)
-                Busy(x.Preview, _caller);
+                Busy(c => x.Preview(c), _caller);
         }
 
         public void PrintCurrent()
@@ -203,7 +203,7 @@ namespace DorriRio.ReportView
         {
             // The report's display name is passed through to SaveToPdf.
             if (ReportToOpen(ReportOpenKind.Pdf) is { } x)
-                Busy(x.SaveToPdf, x.DisplayName);
+                Busy(t => x.SaveToPdf(t), x.DisplayName);
         }
 
         public void DesignCurrent()

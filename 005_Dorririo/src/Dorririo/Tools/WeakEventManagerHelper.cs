@@ -10,10 +10,10 @@ namespace DorriRio.Tools;
 /// </summary>
 public static class WeakEventManagerHelper
 {
-    public static void WeakCollectionChanged(INotifyCollectionChanged source, EventHandler<NotifyCollectionChangedEventArgs> handler) =>
+    public static void WeakCollectionChanged(this INotifyCollectionChanged source, EventHandler<NotifyCollectionChangedEventArgs> handler) =>
         CollectionChangedEventManager.AddHandler(source, handler);
 
     /// <summary>Every property's changes reach <paramref name="handler"/>.</summary>
-    public static void WeakPropertyChanged(INotifyPropertyChanged source, EventHandler<PropertyChangedEventArgs> handler) =>
+    public static void WeakPropertyChanged(this INotifyPropertyChanged source, EventHandler<PropertyChangedEventArgs> handler) =>
         PropertyChangedEventManager.AddHandler(source, handler, string.Empty);
 }
