@@ -170,6 +170,7 @@ public interface IJobExtra : IJobItem, IDocument
     decimal FobPrice { get; set; }
     string JobType { get; set; }
     bool NewStatus { get; set; }
+    bool NewPercentageComplete { get; set; }
     string Number { get; set; }
     void OnAcceptedChanged(ILocator loc);
     decimal PercentComplete { get; set; }

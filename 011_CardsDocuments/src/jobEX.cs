@@ -313,7 +313,7 @@ namespace Cards.Documents
 		}
 
 		public static List<jobExtraPrice> BidChangePrices(
-			IEnumerable<jobExtraPrice> current,
+			this IEnumerable<jobExtraPrice> current,
 			IEnumerable<IBidPrice> newBidPrices,
 			Func<jobExtraPrice, bool> isAccepted = null)
 		{

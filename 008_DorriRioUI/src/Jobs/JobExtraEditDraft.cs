@@ -333,8 +333,8 @@ public sealed class JobExtraEditorSnapshot
         }
     }
 
-    /// <summary>Retire the rows a bid change is about to swap out: a Retail or Cost row that
-    /// the new bid rows carry neither by reference nor by key is set to Fixed, un-marked as
+    /// <summary>Retire the rows a bid change is about to swap out: an ACCEPTED or CREDIT row that
+    /// the new bid rows carry neither by reference nor by key is set to MoneyOnly, un-marked as
     /// old and recalculated.</summary>
     private static async Task RetireDepartingRowsAsync(
         jobExtra extra, IJobExtrasScreen screen, IReadOnlyList<jobExtraPrice> bidRows)
@@ -346,16 +346,16 @@ public sealed class JobExtraEditorSnapshot
         var kept = new HashSet<string>(bidRows.Select(PriceKey), StringComparer.Ordinal);
         foreach (var row in extra.Prices.ToList())
         {
-            // Only Retail and Cost rows are retired. Other types are left untouched.
-            if (row.PriceType is not (ExtraPriceType.Retail or ExtraPriceType.Cost))
+            // Only ACCEPTED and CREDIT rows are retired. Other types are left untouched.
+            if (row.PriceType is not (ExtraPriceType.ACCEPTED or ExtraPriceType.CREDIT))
                 continue;
             if (bidRows.Any(r => ReferenceEquals(r, row)))
                 continue;
             if (kept.Contains(PriceKey(row)))
                 continue;
 
-            // Set to Fixed and recalculated individually before the table swap.
-            row.PriceType = ExtraPriceType.Fixed;
+            // Set to MoneyOnly and recalculated individually before the table swap.
+            row.PriceType = ExtraPriceType.MoneyOnly;
             row.IsOld = false;
             await screen.RecalcJobExtraAsync(extra, row);
         }

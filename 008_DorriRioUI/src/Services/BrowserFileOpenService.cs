@@ -52,6 +52,34 @@ public sealed class BrowserFileOpenService : IFileOpenService
         }
     }
 
+    // A folder found on the server arrives after the browser has let the click's right to open a
+    // tab lapse: a blank tab is opened first and sent to the folder once it is known, or closed
+    // when there is none.
+    public async Task<FileOpenResult> OpenWhenFoundAsync(Func<Task<string?>> find, CancellationToken ct = default)
+    {
+        IJSObjectReference? tab = null;
+        try { tab = await _js.InvokeAsync<IJSObjectReference?>("open", ct, "about:blank", "_blank"); }
+        catch (Exception ex) when (ex is JSException or InvalidOperationException) { }
+        try
+        {
+            var folder = await find();
+            var url = folder is null ? null : WebAddress(FileOpenRequest.ForSharePoint(folder));
+            if (url is null)
+            {
+                if (tab is not null) await CloseQuietly(tab);
+                return FileOpenResult.NotFound(folder);
+            }
+            if (tab is null)
+                return FileOpenResult.Blocked(url);
+            await tab.InvokeVoidAsync("location.replace", ct, url);
+            return FileOpenResult.SharePoint(url);
+        }
+        finally
+        {
+            if (tab is not null) await DisposeQuietly(tab);
+        }
+    }
+
     private static async Task CloseQuietly(IJSObjectReference tab)
     {
         try { await tab.InvokeVoidAsync("close"); }

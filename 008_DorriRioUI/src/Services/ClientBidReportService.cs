@@ -36,11 +36,11 @@ public class ClientBidReportService
             return null;
 
         // Company is only looked up for the kinds whose layouts need it.
-        Company? company = (kind == BidReportKind.ShippingForm || kind == BidReportKind.BidAcceptance)
+        Company? company = kind == BidReportKind.Proposal
             ? await IDocumentAutoLocatorEX.GetCompany(_locator)
             : null;
 
-        // Company is null for every kind except shipping form and bid acceptance.
+        // Company is null for every kind except the proposal.
         var dataSources = BidReportBuilder.GetDataSources(kind, bid, _locator, hideZeroLinesOnSummary, company);
 
         return DxReportRenderer.BuildReport(layout, dataSources);

@@ -221,7 +221,7 @@ public sealed class MyTasksLiveFeed : IDisposable
     {
         if (IsTask(json))
         {
-            AcceptDeleted(json.Id());
+            AcceptDeleted(json.Id);
         }
     }
 

@@ -74,7 +74,7 @@ public sealed class WebTaskDocumentActions : ITaskDocumentActions
 
         // A missing folder reports NotFound instead of asking the file service to open nothing.
         return folder == null
-            ? FileOpenResult.NotFound()
+            ? FileOpenResult.NotFound(null)
             : await _files.OpenAsync(FileOpenRequest.ForSharePoint(folder));
     }
 }

@@ -230,7 +230,7 @@ namespace Dorririo.UI.Tasks
 
 		public void ClearParameters()
 		{
-			Parameters.ClearParameters(forSubTasks: true);
+			Parameters.ClearParameters(true);
 
 			if (_kind == WebTaskKind.Mine)
 			{
@@ -454,7 +454,7 @@ namespace Dorririo.UI.Tasks
 			try
 			{
 				await users.EnsureUsersLoaded();
-				_userLinks = users.Links ?? Array.Empty<UserLink>();
+				_userLinks = (IEnumerable<UserLink>?)users.Links ?? Array.Empty<UserLink>();
 				Raise(nameof(UserLinks));
 			}
 			catch (Exception ex)
@@ -630,7 +630,7 @@ namespace Dorririo.UI.Tasks
 				foreach (var glue in task.Glue ?? new ObservableDocumentCollection<Glue>())
 					glue.PublishLoadedName(_locator);
 
-				task.RaisePropertyChanged(nameof(TaskItem.GlueText));
+				task.RaisePropertyChanged(nameof(IGlueableVM.GlueText));
 			}
 		}
 

@@ -28,10 +28,10 @@ public class CustomerEditorViewModel : ProspectEditorViewModelBase
     protected override string Noun => "customer";
 
     /// <summary>
-    /// Customers are queried as post-prospect business types; IsThisKind then keeps only those
+    /// Customers are queried as the Customer business type; IsThisKind then keeps only those
     /// flagged as customers.
     /// </summary>
-    protected override BusinessType BusinessType => BusinessType.postProspect;
+    protected override BusinessType BusinessType => BusinessType.Customer;
 
     protected override bool CanEditKind => ManagerSaveLogic.CanEditCustomers(Locator);
 

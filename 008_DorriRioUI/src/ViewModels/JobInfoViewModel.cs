@@ -314,7 +314,7 @@ public class JobInfoViewModel : IDisposable, IShellCloseable, IJobSubmittalsScre
         // Prices is fed from the whole cached jobExtra stream through a replaceable filter, so
         // showing or hiding no-cost rows needs no new set. It stays empty until the filter below
         // is pushed.
-        Prices = Repository.DocumentSet(Repository.CacheConnect<jobExtra>().Filter(_extrasFilter));
+        Prices = Repository.CacheConnect<jobExtra>().Filter(_extrasFilter).DocumentSet();
         // The first filter is pushed only after the set is connected. ToggleNoCostExtras later
         // swaps this predicate for one that also drops rows priced at zero.
         _extrasFilter.OnNext(e => e.jobId == jobId);
@@ -334,7 +334,7 @@ public class JobInfoViewModel : IDisposable, IShellCloseable, IJobSubmittalsScre
         {
             try
             {
-                await Repository.Save();
+                await Repository.SaveChanges();
                 Notify();
             }
             catch (Exception ex)
@@ -953,8 +953,8 @@ public class JobInfoViewModel : IDisposable, IShellCloseable, IJobSubmittalsScre
             blankBid.Status = BidStatus.NEW;
             blankBid.date = DateTime.Now;
 
-            // The new bid is linked to the job without edit rights to that link.
-            BidJobLink.LinkBidToJob(blankBid, Job.Id, Job.number, canEdit: false);
+            // The new bid is linked to the job, not as its primary bid.
+            BidJobLink.LinkBidToJob(blankBid, Job.Id, Job.number);
 
             var saved = (await _bidService.SaveDocument(blankBid)).Item2;
             await bidEX.SetDefaultRates(saved, _locator);
@@ -1148,14 +1148,14 @@ public class JobInfoViewModel : IDisposable, IShellCloseable, IJobSubmittalsScre
     {
         if (Repository is null) return;
 
-        // Bid and Manual prices rebuild their SOV from the loaded bid price hierarchy. The last
-        // argument of UpdateSOV is true only for Manual.
-        if (bp.PriceType == ExtraPriceType.Bid)
+        // DEBIT and CREDIT prices rebuild their SOV from the loaded bid price hierarchy. The last
+        // argument of UpdateSOV is true only for CREDIT.
+        if (bp.PriceType == ExtraPriceType.DEBIT)
         {
             if (await LoadBidPriceHierarchyAsync(bp) is { } bidHierarchy)
                 jobEX.UpdateSOV(jex, bidHierarchy, Repository, false);
         }
-        else if (bp.PriceType == ExtraPriceType.Manual)
+        else if (bp.PriceType == ExtraPriceType.CREDIT)
         {
             if (await LoadBidPriceHierarchyAsync(bp) is { } customHierarchy)
                 jobEX.UpdateSOV(jex, customHierarchy, Repository, true);
@@ -1332,7 +1332,7 @@ public class JobInfoViewModel : IDisposable, IShellCloseable, IJobSubmittalsScre
         {
             try
             {
-                Labor = (await _laborService.LoadJobLabor(searchNumber: Job.number!)).ToList();
+                Labor = (await _laborService.LoadJobLabor(null, job: Job.number!)).ToList();
                 _laborLoaded = true;
             }
             catch (Exception ex) { _snackbar.Add("Error loading labor: " + ex.Message, Severity.Error); return; }
@@ -1626,7 +1626,7 @@ public class JobInfoViewModel : IDisposable, IShellCloseable, IJobSubmittalsScre
             Job,
             existing,
             canEdit: existing is null ? CanCreate : CanEditSubmittals,
-            existingNumbersProvider: () => Submittals ?? Enumerable.Empty<jobSubmittal>());
+            siblings: () => Submittals ?? Enumerable.Empty<jobSubmittal>());
     }
 
     public async Task ReloadSubmittalsAsync()

@@ -35,8 +35,8 @@ public class MultiReportPrinterViewModel : IDisposable
 
         // Both ranges default to the current pay week: week-ending is the previous Saturday and
         // pay date the next Friday, both trimmed to midnight.
-        WEDate = new DateRange { Start = DateTime.Now.PreviousSaturday().Date, Type = DateRangeType.LastWeek };
-        PayDate = new DateRange { Start = DateTime.Now.NextFriday().Date, Type = DateRangeType.LastWeek };
+        WEDate = new DateRange { Start = DateTime.Now.PreviousSaturday().Date, Type = DateRangeType.EXACT };
+        PayDate = new DateRange { Start = DateTime.Now.NextFriday().Date, Type = DateRangeType.EXACT };
         WIPDateTo = DateTime.Now;
 
         // Busy changes are forwarded to OnChange so the page repaints while work runs; Dispose

@@ -6,7 +6,7 @@ using MudBlazor;
 using Dorririo.UI.Components.JobComponents;
 using Dorririo.UI.ViewModels;
 using Calteto.Repository;
-using Cards.Tax;
+using Cards.Services;
 
 namespace Dorririo.UI.Components.BidComponents;
 

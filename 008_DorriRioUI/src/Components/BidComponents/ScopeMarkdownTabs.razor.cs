@@ -64,7 +64,7 @@ namespace Dorririo.UI.Components.BidComponents
         /// reload.
         /// </summary>
         private IEnumerable<scopeSnippet> Filtered
-            => _snippets.Where(s => BidScopeMarkdown.MatchesSnippet(s, includeScope: !ForExclusions, includeExclusions: ForExclusions));
+            => _snippets.Where(s => BidScopeMarkdown.MatchesSnippet(s, forScope: !ForExclusions, forExclusions: ForExclusions));
 
         private RenderFragment Editor(BidScopeSection section) => builder =>
         {
@@ -142,20 +142,20 @@ namespace Dorririo.UI.Components.BidComponents
             builder.AddAttribute(12, "ChildContent", (RenderFragment)(tabs =>
             {
                 tabs.OpenComponent<MudTabPanel>(13);
-                tabs.AddAttribute(14, "Text", BidScopeMarkdown.SectionTitle(ForExclusions, BidScopeSection.Combined));
-                tabs.AddAttribute(15, "ChildContent", (RenderFragment)(panel => panel.AddContent(16, Editor(BidScopeSection.Combined))));
+                tabs.AddAttribute(14, "Text", BidScopeMarkdown.SectionTitle(ForExclusions, BidScopeSection.Main));
+                tabs.AddAttribute(15, "ChildContent", (RenderFragment)(panel => panel.AddContent(16, Editor(BidScopeSection.Main))));
                 tabs.CloseComponent();
 
                 tabs.OpenComponent<MudTabPanel>(18);
-                tabs.AddAttribute(19, "Text", BidScopeMarkdown.SectionTitle(ForExclusions, BidScopeSection.Standard));
-                tabs.AddAttribute(20, "Disabled", !BidScopeMarkdown.IsSectionEnabled(Item.AutoCombineScope, BidScopeSection.Standard));
-                tabs.AddAttribute(21, "ChildContent", (RenderFragment)(panel => panel.AddContent(22, Editor(BidScopeSection.Standard))));
+                tabs.AddAttribute(19, "Text", BidScopeMarkdown.SectionTitle(ForExclusions, BidScopeSection.Header));
+                tabs.AddAttribute(20, "Disabled", !BidScopeMarkdown.IsSectionEnabled(Item.AutoCombineScope, BidScopeSection.Header));
+                tabs.AddAttribute(21, "ChildContent", (RenderFragment)(panel => panel.AddContent(22, Editor(BidScopeSection.Header))));
                 tabs.CloseComponent();
 
                 tabs.OpenComponent<MudTabPanel>(24);
-                tabs.AddAttribute(25, "Text", BidScopeMarkdown.SectionTitle(ForExclusions, BidScopeSection.Custom));
-                tabs.AddAttribute(26, "Disabled", !BidScopeMarkdown.IsSectionEnabled(Item.AutoCombineScope, BidScopeSection.Custom));
-                tabs.AddAttribute(27, "ChildContent", (RenderFragment)(panel => panel.AddContent(28, Editor(BidScopeSection.Custom))));
+                tabs.AddAttribute(25, "Text", BidScopeMarkdown.SectionTitle(ForExclusions, BidScopeSection.Footer));
+                tabs.AddAttribute(26, "Disabled", !BidScopeMarkdown.IsSectionEnabled(Item.AutoCombineScope, BidScopeSection.Footer));
+                tabs.AddAttribute(27, "ChildContent", (RenderFragment)(panel => panel.AddContent(28, Editor(BidScopeSection.Footer))));
                 tabs.CloseComponent();
             }));
             builder.CloseComponent();

@@ -30,7 +30,7 @@ namespace Dorririo.UI.Components.JobComponents
         /// </summary>
         private IReadOnlyList<QuickbooksArAgingRow> AgingRows =>
             QuickbooksArAging.Build(VM.Billings ?? Enumerable.Empty<jobBilling>(),
-                customer: Job?.customer?.Name, job: Job?.number,
+                customerOverride: Job?.customer?.Name, jobNumberOverride: Job?.number,
                 today: QuickbooksArAging.UtcDate);
 
         protected override void OnInitialized()

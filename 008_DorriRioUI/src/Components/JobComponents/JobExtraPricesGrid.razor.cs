@@ -22,7 +22,7 @@ public class JobExtraPricesGrid : ComponentBase
     /// <summary>
     /// The leading null lets the Accepted combo clear the price type. It shows as a blank cell.
     /// </summary>
-    private static readonly ExtraPriceType?[] PriceTypes = [null, ExtraPriceType.FOB, ExtraPriceType.CI, ExtraPriceType.EXW];
+    private static readonly ExtraPriceType?[] PriceTypes = [null, ExtraPriceType.ACCEPTED, ExtraPriceType.NOTACCEPTED, ExtraPriceType.CREDIT];
 
     [Parameter, EditorRequired] public jobExtra Extra { get; set; } = default!;
     [Parameter, EditorRequired] public IJobExtrasScreen Screen { get; set; } = default!;

@@ -17,9 +17,9 @@ namespace Dorririo.UI.Components.JobComponents
         private static readonly ExtraPriceType?[] PriceTypes =
         {
             null,
-            ExtraPriceType.Increase,
-            ExtraPriceType.Replace,
-            ExtraPriceType.Decrease
+            ExtraPriceType.ACCEPTED,
+            ExtraPriceType.NOTACCEPTED,
+            ExtraPriceType.CREDIT
         };
 
         [Parameter]

@@ -85,9 +85,9 @@ public partial class JobSubmittals : IDisposable
 
     private static readonly SubmittalFilter[] Tabs =
     [
-        SubmittalFilter.Actionable, SubmittalFilter.All, SubmittalFilter.ToSend,
-        SubmittalFilter.WithReviewer, SubmittalFilter.ReturnedToReview, SubmittalFilter.ToConsultant,
-        SubmittalFilter.WithConsultant, SubmittalFilter.ReturnedToBr,
+        SubmittalFilter.Active, SubmittalFilter.All, SubmittalFilter.InReview,
+        SubmittalFilter.NeedsRev, SubmittalFilter.AtReviewer, SubmittalFilter.OnHold,
+        SubmittalFilter.Approved, SubmittalFilter.Void,
     ];
 
     protected override void OnInitialized() => VM.OnChange += OnVMChanged;

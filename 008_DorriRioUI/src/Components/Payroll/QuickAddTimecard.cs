@@ -4,7 +4,12 @@ namespace Dorririo.UI.Components.Payroll;
 
 // Pure logic the quick-add dialog calls. `Employees` is declared
 // IReadOnlyList<employee>.
-public sealed record QuickAddEmployeeGroup(string Department, IReadOnlyList<employee> Employees);
+public sealed record QuickAddEmployeeGroup(string Department, IReadOnlyList<employee> Employees)
+{
+    /// <summary>IDs of this group's employees that time was added for while the dialog showed this week.</summary>
+    public HashSet<string> Added { get; } = new(StringComparer.Ordinal);
+    public int AddedCount => Added.Count;
+}
 
 /// <summary>
 /// Groups are keyed case-insensitively, so each group's Department shows the spelling of the first

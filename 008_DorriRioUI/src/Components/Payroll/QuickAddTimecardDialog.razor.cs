@@ -212,6 +212,8 @@ public partial class QuickAddTimecardDialog
             // along with From/To. A missing date falls back to today.
             await Add(new QuickAddTimecardEntry(people, (_date ?? DateTime.Today).Date, _timeIn.Value, _timeOut,
                 _timeOut is null ? _hours : null, _code, _job, _foreman, _noLunch));
+            foreach (var g in _groups)
+                g.Added.UnionWith(g.Employees.Where(people.Contains).Select(e => e.Id));
             // The message is cleared by the next selection change, so it always refers to the last
             // Apply.
             _message = $"Added time for {people.Count} {(people.Count == 1 ? "employee" : "employees")}.";

@@ -566,7 +566,7 @@ public class TaskGlueDialog : ComponentBase, IDisposable
         {
             case TaskLinkDraft.LinkOpen.Stay:
                 return;
-            case TaskLinkDraft.LinkOpen.Apply:
+            case TaskLinkDraft.LinkOpen.ApplyThenOpen:
                 // On a completed task, Apply is refused, and the link is not opened either.
                 if (TaskCompletedGate.IsCompleted(Item))
                 {
@@ -576,7 +576,7 @@ public class TaskGlueDialog : ComponentBase, IDisposable
                 // Staged links are written onto the task before the target opens.
                 _draft.Apply(Item, Locator);
                 break;
-            case TaskLinkDraft.LinkOpen.Discard:
+            case TaskLinkDraft.LinkOpen.DiscardThenOpen:
                 _draft.Clear();
                 break;
         }

@@ -598,7 +598,7 @@ public class TaskRowsGrid : ViewModelComponentBase<ITaskWorkbench>
     {
         // A null property name means every property may have changed, so selection is resynced
         // then too.
-        if (args.PropertyName is nameof(ITaskWorkbench.SelectedTask) or nameof(ITaskWorkbench.SelectedItem) or null) SyncSelected();
+        if (args.PropertyName is nameof(ITaskWorkbench.SelectedTask) or "SelectedItem" or null) SyncSelected();
     }
 
     /// <summary>Keeps the workbench row selected in the grid selection.</summary>

@@ -83,7 +83,7 @@ public partial class TaskSearchBox {
             string term = _text.Trim();
             IEnumerable<string> source = _field switch {
                 AssignedTo or CreatedBy => VM.UserLinks.Select( u => u?.DisplayName ?? "" ),
-                Bucket => TaskBuckets.Suggest( VM.Tasks.Select( t => t.Bucket ) ),
+                Bucket => TaskBuckets.Suggest( VM.Tasks.Select( t => t.Bucket ), term ),
                 _ => []
             };
 
