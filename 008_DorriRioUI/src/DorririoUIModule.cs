@@ -188,6 +188,9 @@ namespace Dorririo.UI
             // Registered after ServiceModule, whose desktop IBrowserService (Process.Start) would win otherwise;
             // ServiceModule also registers IErrorService, so this module does not.
             builder.AddScoped<IBrowserService, BlazorBrowserServiceAdapter>();
+            // The keyed repositories are one set per circuit, shared by its tabs (TabRepositoryCache): ServiceModule's
+            // app-wide cache would hand every circuit the first one's repositories, bound to its ended scope.
+            builder.AddScoped(typeof(IKeyedServiceCache<>), typeof(KeyedServiceCache<>));
         }
 
     }

@@ -8,8 +8,12 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace DorriRio.Tests.Web;
 
-public class WebStartTests
+[Collection(DorriRio.Tests.Services.ApiTests.Collection)]
+public class WebStartTests : IDisposable
 {
+    // The web start sets the services' API root (a static) to the test API; the next test finds the production one.
+    public void Dispose() => BaseHttpService2.SetBaseURL(ApiBaseUrl.Production);
+
     /// <summary>
     /// The web start against the API replacement, both in process on free local ports: the browser is signed in
     /// by the program's test sign-in, a job saved through the services fills the job manager's list in its shell tab.
