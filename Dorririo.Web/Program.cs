@@ -1,7 +1,8 @@
 // The web start (issue 7): serves Dorririo.UI (008) as an ASP.NET Core Blazor app with interactive server
 // rendering. DorririoUIModule registers the web UI and, through it, ServiceModule (010); this host adds what the
 // desktop's BootStrapper and ViewLocatorModule (005) add for the pages: the named HttpClients "api" and
-// "baseclient", the API base URL from the setting api:baseUrl, MudBlazor, BusyService and the sign-in.
+// "baseclient", the API base URL from the setting api:baseUrl, MudBlazor, BusyService, the browser's file store
+// (IFileService) and the sign-in.
 using Calteto.Blazor;
 using Calteto.Repository;
 using Calteto.Services;
@@ -38,6 +39,7 @@ public static class WebStart
         builder.Services.AddMudServices();
         builder.Services.AddSingleton<IAppVersionService, WebAppVersion>();
         builder.Services.AddScoped<BusyService>();
+        builder.Services.AddScoped<IFileService, BrowserFileService>();
         builder.Services.AddScoped(sp => (UserDataService)sp.GetRequiredService<IUserService>());
 
         // The named clients the services use, as BootStrapper registers them.

@@ -67,10 +67,10 @@ namespace Dorririo.UI
             builder.AddTransient<TeamsGraphService>();
             builder.AddTransient<EmailGraphService>();
 
-            // Both JS helpers are singletons, shared by all circuits, while ClipboardService below
-            // is scoped per circuit.
-            builder.AddSingleton<JSKeyboardService>();
-            builder.AddSingleton<CaltetoJsInterop>();
+            // The JS helpers are scoped per circuit, like ClipboardService below: each holds its
+            // circuit's JS runtime (as Calteto.Blazor's AddCaltetoServices registers them).
+            builder.AddScoped<JSKeyboardService>();
+            builder.AddScoped<CaltetoJsInterop>();
             builder.AddScoped<ClipboardService>();
             builder.AddScoped<JobInfoViewModel>();
             builder.AddScoped<SOVTakeoffViewModel>();

@@ -1,7 +1,13 @@
 using System.Net;
 using Cards.Services;
 using Dorririo.Api;
+using Dorririo.UI.Pages;
+using Dorririo.UI.Shell;
+using Dorririo.UI.ViewModels;
 using Dorririo.Web;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Routing;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
@@ -14,27 +20,44 @@ public class WebStartTests : IDisposable
     // The web start sets the services' API root (a static) to the test API; the next test finds the production one.
     public void Dispose() => BaseHttpService2.SetBaseURL(ApiBaseUrl.Production);
 
+    const string Secret = "web-start-secret";
+
     /// <summary>
-    /// The web start against the API replacement, both in process on free local ports: the browser is signed in
-    /// by the program's test sign-in, a job saved through the services fills the job manager's list in its shell tab.
+    /// The web start against the API replacement, both in process on free local ports; the browser is signed in
+    /// by the program's test sign-in.
     /// </summary>
+    static async Task<(WebApplication Api, WebApplication Web, HttpClient Browser)> StartAsync()
+    {
+        var (api, apiUrl) = await ApiServer.StartLocalAsync(Secret, roles: "Administrator");
+        var web = WebStart.Build(["--urls=http://127.0.0.1:0", "--environment=Development", "--DORRIRIO_TEST_AUTH=1",
+            "--DORRIRIO_TEST_AUTH_SECRET=" + Secret, "--api:baseUrl=" + apiUrl, "--Logging:LogLevel:Default=None"]);
+        await web.StartAsync();
+        var address = web.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        return (api, web, new HttpClient { BaseAddress = new Uri(address) });
+    }
+
+    /// <summary>The page the shell opened for the address, checked to have opened in its tab without an error.</summary>
+    static async Task<string> OpenedAsync(HttpClient browser, string route)
+    {
+        var response = await browser.GetAsync(route);
+        var html = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == HttpStatusCode.OK, $"{route}: {(int)response.StatusCode}");
+        Assert.False(html.Contains("class=\"sc-tab-pane\"></div>"), $"{route}: no tab opened");
+        Assert.False(html.Contains("This tab hit an error"), $"{route}: the tab hit an error");
+        return html;
+    }
+
+    /// <summary>A job saved through the services fills the job manager's list in its shell tab.</summary>
     [Fact]
     public async Task Job_manager_page_lists_a_job_saved_through_the_services()
     {
-        const string secret = "web-start-secret";
-        var (api, apiUrl) = await ApiServer.StartLocalAsync(secret, roles: "Administrator");
+        var (api, web, browser) = await StartAsync();
         await using var _ = api;
-        var web = WebStart.Build(["--urls=http://127.0.0.1:0", "--environment=Development", "--DORRIRIO_TEST_AUTH=1",
-            "--DORRIRIO_TEST_AUTH_SECRET=" + secret, "--api:baseUrl=" + apiUrl, "--Logging:LogLevel:Default=Warning"]);
-        await web.StartAsync();
         await using var __ = web;
-        var address = web.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        using var browser = new HttpClient { BaseAddress = new Uri(address) };
+        using var ___ = browser;
 
         // The first page asked for signs the browser in and sets the current user from the API; no job yet.
-        var first = await browser.GetAsync("jobs");
-        Assert.Equal(HttpStatusCode.OK, first.StatusCode);
-        var empty = await first.Content.ReadAsStringAsync();
+        var empty = await OpenedAsync(browser, "jobs");
         Assert.Contains("sc-jobs-grid", empty);
         Assert.Contains("sc-grid-empty", empty);
 
@@ -50,8 +73,86 @@ public class WebStartTests : IDisposable
 
         // The grid is virtualized, so its rows come once the browser reports its viewport; the page as first
         // rendered shows the job list filled.
-        var html = await browser.GetStringAsync("jobs");
+        var html = await OpenedAsync(browser, "jobs");
         Assert.Contains("sc-jobs-grid", html);
         Assert.DoesNotContain("sc-grid-empty", html);
+    }
+
+    /// <summary>
+    /// Every fixed address of ShellRoutes opens its page in a tab. Left out: tools/standard-job-requirements, whose
+    /// view model needs the live sync (ISyncService, 005's SignalRService, not yet in the build).
+    /// </summary>
+    [Fact]
+    public async Task Every_page_of_the_shell_opens_in_its_tab()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+
+        string[] routes =
+        [
+            "", "tasks", "tasks/my", "tasks/followup", "bids", "bids/recap", "bids/my", "bids/snippets", "bids/rates",
+            "jobs", "jobs/submittals", "shippers", "customers", "jobs/billings", "jobs/nesting-sandbox",
+            "jobs/find-shipper-items", "jobs/audit", "jobs/import", "jobs/import-billings", "scopes", "scopes/my", "pos",
+            "workorders", "inventory", "vendors", "material/find-po-items", "material/test-reports", "material/types",
+            "material/sizes", "payroll/timecards", "payroll/clock-punches", "payroll/tickets", "profile/my-time",
+            "payroll/labor", "payroll/employees", "payroll/templates", "payroll/reports", "welding/wps",
+            "welding/qualifications", "settings", "admin/permission-test", "reports", "admin/users", "admin/company",
+            "admin/job-types", "admin/job-folders", "admin/database", "admin/computer-versions", "admin/system-date",
+            "unsaved", "bid-report", "notauthorized",
+        ];
+        foreach (var route in routes)
+            await OpenedAsync(browser, route);
+    }
+
+    sealed class Urls : IShellUrlSync
+    {
+        public List<string> Set { get; } = [];
+        public bool IsApplying => false;
+        public void SetUrl(string route) => Set.Add(route);
+        public bool IgnoreLocationChange(string location) => false;
+    }
+
+    /// <summary>
+    /// The shell's tabs over the web app's services: a saved job opens by its number in a job tab (its id found
+    /// through the search), opening it again focuses that tab, and closing it hands the address back to the tab left.
+    /// </summary>
+    [Fact]
+    public async Task The_shell_opens_a_saved_job_once_and_closes_its_tab()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, "jobs");
+
+        // A circuit's scope, its address set as the browser's connection sets it.
+        using var scope = web.Services.CreateScope();
+        var home = browser.BaseAddress!.ToString();
+        ((IHostEnvironmentNavigationManager)scope.ServiceProvider.GetRequiredService<NavigationManager>()).Initialize(home, home);
+        var jobs = scope.ServiceProvider.GetRequiredService<JobFunctionService>();
+        var job = await jobs.GetNewJob();
+        job.name = "Harbor Footbridge";
+        Assert.Equal(HttpStatusCode.OK, (await jobs.SaveDocument(job)).Item1);
+
+        var urls = new Urls();
+        using var shell = new ShellTabService(scope.ServiceProvider, scope.ServiceProvider.GetRequiredService<IShellDocumentResolver>(), urls);
+        await shell.OpenRouteAsync("jobs");
+        await shell.OpenRouteAsync("job/" + job.number);
+        var tab = Assert.Single(shell.Tabs, t => t.ComponentType == typeof(JobPage));
+        Assert.Equal("job:" + job.Id, tab.DedupeKey);
+        Assert.IsType<JobInfoViewModel>(tab.Parameters["VM"]);
+        Assert.Equal(job.number, tab.Parameters["Jobno"]);
+
+        await shell.OpenRouteAsync("jobs");
+        await shell.OpenRouteAsync("job/" + job.number);
+        Assert.Equal(2, shell.Tabs.Count);
+        Assert.Same(tab, shell.Active);
+
+        Assert.True(await shell.CloseAsync(tab, ask: null));
+        Assert.Equal("jobs", Assert.Single(shell.Tabs).Route);
+        Assert.True(tab.Scope.IsDisposed);
+        Assert.Equal("jobs", urls.Set[^1]);
     }
 }

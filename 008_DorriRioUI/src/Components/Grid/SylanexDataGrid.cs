@@ -498,6 +498,9 @@ public class SylanexDataGrid<T> : DorririoDataGrid<T>, ISylanexEditGrid
             _callerRowClass = caller;
 
         var values = parameters.ToDictionary().ToDictionary(pair => pair.Key, pair => pair.Value);
+        // The tab's state arrives cascaded; handed on as a plain value it would be taken for an unmatched attribute.
+        if (values.Remove(nameof(GridState)))
+            GridState = _tabState;
 
         // With a pin order, the items are handed on in pinned order.
         parameters.TryGetValue(nameof(PinnedOrder), out Func<T, int>? order);
