@@ -234,9 +234,9 @@ namespace Dorririo.UI.Tasks
 
 			if (_kind == WebTaskKind.Mine)
 			{
-				// Only active tasks due within a day.
+				// Open tasks, and those completed since yesterday.
 				Parameters.Active = true;
-				// With Active set, ActiveDays of 1 keeps only tasks due within a day of now.
+				// ActiveDays of 1 also keeps the tasks completed since midnight yesterday.
 				Parameters.ActiveDays = 1;
 			}
 

@@ -3,8 +3,11 @@ using Cards.Services;
 using Dorririo.Api;
 using Dorririo.UI.Pages;
 using Dorririo.UI.Shell;
+using Dorririo.UI.Tasks;
 using Dorririo.UI.ViewModels;
 using Dorririo.Web;
+using Calteto.Repository;
+using Cards.Documents;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Builder;
@@ -154,5 +157,41 @@ public class WebStartTests : IDisposable
         Assert.Equal("jobs", Assert.Single(shell.Tabs).Route);
         Assert.True(tab.Scope.IsDisposed);
         Assert.Equal("jobs", urls.Set[^1]);
+    }
+
+    /// <summary>
+    /// My Tasks on the web (WebTaskWorkbench): cleared to its defaults, it finds the signed-in user's open tasks and
+    /// those completed since yesterday, with the users the task fields offer.
+    /// </summary>
+    [Fact]
+    public async Task My_tasks_lists_my_open_tasks_and_those_done_since_yesterday()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, "tasks/my");
+
+        using var scope = web.Services.CreateScope();
+        var home = browser.BaseAddress!.ToString();
+        ((IHostEnvironmentNavigationManager)scope.ServiceProvider.GetRequiredService<NavigationManager>()).Initialize(home, home);
+        var me = new UserLink { Id = TestSignIn.UserId, Email = TestSignIn.Email, DisplayName = TestSignIn.DisplayName };
+        var tasks = scope.ServiceProvider.GetRequiredService<TaskItemService>();
+        foreach (var (description, completed) in new[] { ("Order the stair steel", (DateTime?)null), ("Call the galvanizer", DateTime.Now), ("Send the shop drawings", DateTime.Now.AddDays(-7)) })
+        {
+            var task = new TaskItem { Description = description, CreatedBy = me, AssignedTo = me, DateCreated = DateTime.Now, Completed = completed is not null, CompletedOn = completed };
+            task.SetNewId();
+            await tasks.SaveDocument(task);
+        }
+
+        using var vm = scope.ServiceProvider.GetRequiredService<MyTaskManagerViewModel>();
+        ITaskWorkbench mine = vm;
+        mine.ClearParameters();
+        mine.FindTasks();
+        for (var wait = 0; wait < 100 && mine.Tasks.Count == 0; wait++)
+            await Task.Delay(50);
+
+        Assert.Equal(["Call the galvanizer", "Order the stair steel"], mine.Tasks.Select(t => t.Description).Order());
+        Assert.Contains(mine.UserLinks, u => u.Id == TestSignIn.UserId);
     }
 }
