@@ -334,7 +334,7 @@ public sealed class JobExtraEditorSnapshot
     }
 
     /// <summary>Retire the rows a bid change is about to swap out: an ACCEPTED or CREDIT row that
-    /// the new bid rows carry neither by reference nor by key is set to MoneyOnly, un-marked as
+    /// the new bid rows carry neither by reference nor by key is set to NOTACCEPTED, un-marked as
     /// old and recalculated.</summary>
     private static async Task RetireDepartingRowsAsync(
         jobExtra extra, IJobExtrasScreen screen, IReadOnlyList<jobExtraPrice> bidRows)
@@ -354,8 +354,8 @@ public sealed class JobExtraEditorSnapshot
             if (kept.Contains(PriceKey(row)))
                 continue;
 
-            // Set to MoneyOnly and recalculated individually before the table swap.
-            row.PriceType = ExtraPriceType.MoneyOnly;
+            // Set to NOTACCEPTED and recalculated individually before the table swap.
+            row.PriceType = ExtraPriceType.NOTACCEPTED;
             row.IsOld = false;
             await screen.RecalcJobExtraAsync(extra, row);
         }

@@ -166,7 +166,7 @@ public sealed class JobExtraEditSession
 
     IEnumerable<jobExtraPrice> PriceRows => _bidRows ?? Extra.Prices ?? Enumerable.Empty<jobExtraPrice>();
 
-    static bool IsAcceptedType( ExtraPriceType? type ) => type is ExtraPriceType.ACCEPTED or ExtraPriceType.MoneyOnly;
+    static bool IsAcceptedType( ExtraPriceType? type ) => type is ExtraPriceType.ACCEPTED or ExtraPriceType.CREDIT;
 
     public async Task SaveAsync()
     {

@@ -1148,9 +1148,9 @@ public class JobInfoViewModel : IDisposable, IShellCloseable, IJobSubmittalsScre
     {
         if (Repository is null) return;
 
-        // DEBIT and CREDIT prices rebuild their SOV from the loaded bid price hierarchy. The last
+        // ACCEPTED and CREDIT prices rebuild their SOV from the loaded bid price hierarchy. The last
         // argument of UpdateSOV is true only for CREDIT.
-        if (bp.PriceType == ExtraPriceType.DEBIT)
+        if (bp.PriceType == ExtraPriceType.ACCEPTED)
         {
             if (await LoadBidPriceHierarchyAsync(bp) is { } bidHierarchy)
                 jobEX.UpdateSOV(jex, bidHierarchy, Repository, false);

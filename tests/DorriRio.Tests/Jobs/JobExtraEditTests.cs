@@ -35,14 +35,15 @@ public class JobExtraEditTests
         Assert.Equal(1000m, session.ShownPrice);
         Assert.True(session.ShownAccepted);
 
-        // A credit subtracts; a money-only row keeps the extra accepted without adding to its price.
+        // A credit counts as accepted and takes its amount off; with no accepted row left the extra is not accepted.
         session.SetPriceType(session.Rows[1], ExtraPriceType.CREDIT);
         Assert.Equal(500m, session.ShownPrice);
-        session.SetPriceType(session.Rows[0], ExtraPriceType.MoneyOnly);
+        session.SetPriceType(session.Rows[0], ExtraPriceType.NOTACCEPTED);
         Assert.Equal(-500m, session.ShownPrice);
         Assert.True(session.ShownAccepted);
-        session.SetPriceType(session.Rows[0], ExtraPriceType.NOTACCEPTED);
+        session.SetPriceType(session.Rows[1], ExtraPriceType.NOTACCEPTED);
         Assert.False(session.ShownAccepted);
+        // The edits are staged: the extra's own rows are as they were.
         Assert.Equal(ExtraPriceType.ACCEPTED, extra.Prices[0].PriceType);
     }
 }
