@@ -50,6 +50,15 @@ public class WebStartTests : IDisposable
         return html;
     }
 
+    /// <summary>A circuit's scope of the web app, its address set as the browser's connection sets it.</summary>
+    static IServiceScope CircuitScope(WebApplication web, HttpClient browser)
+    {
+        var scope = web.Services.CreateScope();
+        var home = browser.BaseAddress!.ToString();
+        ((IHostEnvironmentNavigationManager)scope.ServiceProvider.GetRequiredService<NavigationManager>()).Initialize(home, home);
+        return scope;
+    }
+
     /// <summary>A job saved through the services fills the job manager's list in its shell tab.</summary>
     [Fact]
     public async Task Job_manager_page_lists_a_job_saved_through_the_services()
@@ -109,6 +118,33 @@ public class WebStartTests : IDisposable
             await OpenedAsync(browser, route);
     }
 
+    /// <summary>The job page's view model loads a saved job by its number and saves an edit of it.</summary>
+    [Fact]
+    public async Task The_job_page_loads_a_job_by_its_number_and_saves_an_edit()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, "jobs");
+
+        using var scope = CircuitScope(web, browser);
+        var jobs = scope.ServiceProvider.GetRequiredService<JobFunctionService>();
+        var job = await jobs.GetNewJob();
+        job.name = "Harbor Footbridge";
+        Assert.Equal(HttpStatusCode.OK, (await jobs.SaveDocument(job)).Item1);
+
+        var page = scope.ServiceProvider.GetRequiredService<JobInfoViewModel>();
+        await page.LoadAsync();
+        await page.LoadJobByNumberAsync(job.number);
+        Assert.Null(page.LoadError);
+        Assert.Equal(job.Id, page.Job!.Id);
+
+        page.Job.name = "Harbor Footbridge, east span";
+        await page.SaveAsync();
+        Assert.Equal("Harbor Footbridge, east span", (await jobs.LoadJobByNumber(job.number))!.name);
+    }
+
     sealed class Urls : IShellUrlSync
     {
         public List<string> Set { get; } = [];
@@ -130,10 +166,7 @@ public class WebStartTests : IDisposable
         using var ___ = browser;
         await OpenedAsync(browser, "jobs");
 
-        // A circuit's scope, its address set as the browser's connection sets it.
-        using var scope = web.Services.CreateScope();
-        var home = browser.BaseAddress!.ToString();
-        ((IHostEnvironmentNavigationManager)scope.ServiceProvider.GetRequiredService<NavigationManager>()).Initialize(home, home);
+        using var scope = CircuitScope(web, browser);
         var jobs = scope.ServiceProvider.GetRequiredService<JobFunctionService>();
         var job = await jobs.GetNewJob();
         job.name = "Harbor Footbridge";
@@ -172,9 +205,7 @@ public class WebStartTests : IDisposable
         using var ___ = browser;
         await OpenedAsync(browser, "tasks/my");
 
-        using var scope = web.Services.CreateScope();
-        var home = browser.BaseAddress!.ToString();
-        ((IHostEnvironmentNavigationManager)scope.ServiceProvider.GetRequiredService<NavigationManager>()).Initialize(home, home);
+        using var scope = CircuitScope(web, browser);
         var me = new UserLink { Id = TestSignIn.UserId, Email = TestSignIn.Email, DisplayName = TestSignIn.DisplayName };
         var tasks = scope.ServiceProvider.GetRequiredService<TaskItemService>();
         foreach (var (description, completed) in new[] { ("Order the stair steel", (DateTime?)null), ("Call the galvanizer", DateTime.Now), ("Send the shop drawings", DateTime.Now.AddDays(-7)) })
