@@ -67,10 +67,10 @@ namespace Dorririo.UI
             builder.AddTransient<TeamsGraphService>();
             builder.AddTransient<EmailGraphService>();
 
-            // Both JS helpers are singletons, shared by all circuits, while ClipboardService below
-            // is scoped per circuit.
-            builder.AddSingleton<JSKeyboardService>();
-            builder.AddSingleton<CaltetoJsInterop>();
+            // The JS helpers are scoped per circuit, like ClipboardService below: each holds its
+            // circuit's JS runtime (as Calteto.Blazor's AddCaltetoServices registers them).
+            builder.AddScoped<JSKeyboardService>();
+            builder.AddScoped<CaltetoJsInterop>();
             builder.AddScoped<ClipboardService>();
             builder.AddScoped<JobInfoViewModel>();
             builder.AddScoped<SOVTakeoffViewModel>();
@@ -188,6 +188,9 @@ namespace Dorririo.UI
             // Registered after ServiceModule, whose desktop IBrowserService (Process.Start) would win otherwise;
             // ServiceModule also registers IErrorService, so this module does not.
             builder.AddScoped<IBrowserService, BlazorBrowserServiceAdapter>();
+            // The keyed repositories are one set per circuit, shared by its tabs (TabRepositoryCache): ServiceModule's
+            // app-wide cache would hand every circuit the first one's repositories, bound to its ended scope.
+            builder.AddScoped(typeof(IKeyedServiceCache<>), typeof(KeyedServiceCache<>));
         }
 
     }
