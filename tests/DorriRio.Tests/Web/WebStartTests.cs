@@ -145,6 +145,33 @@ public class WebStartTests : IDisposable
         Assert.Equal("Harbor Footbridge, east span", (await jobs.LoadJobByNumber(job.number))!.name);
     }
 
+    /// <summary>The bid page's view model loads a saved bid by its number and saves an edit of it.</summary>
+    [Fact]
+    public async Task The_bid_page_loads_a_bid_by_its_number_and_saves_an_edit()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, "bids");
+
+        using var scope = CircuitScope(web, browser);
+        var bids = scope.ServiceProvider.GetRequiredService<BidFunctionService>();
+        var bid = await bids.GetNewBid();
+        bid.name = "Canal Stair Rails";
+        Assert.Equal(HttpStatusCode.OK, (await bids.SaveDocument(bid)).Item1);
+
+        var page = scope.ServiceProvider.GetRequiredService<BidsViewModel>();
+        await page.LoadAsync();
+        await page.LoadBidByNumberAsync(bid.number);
+        Assert.Null(page.LoadMessage);
+        Assert.Equal(bid.Id, page.CurrentBid!.Id);
+
+        page.CurrentBid.name = "Canal Stair Rails and Gates";
+        await page.SaveAsync();
+        Assert.Equal("Canal Stair Rails and Gates", (await bids.LoadBid(bid.Id)).OfType<bid>().Single().name);
+    }
+
     sealed class Urls : IShellUrlSync
     {
         public List<string> Set { get; } = [];
