@@ -1,4 +1,0 @@
-// TEMPORARY PROBE (branch start only, never merged to main): stand-ins for 008 types that Dorririo.UI
-// doesn't build yet (another helper brings them in). 
-namespace Dorririo.UI.Tasks { public sealed class TaskShownRows { public System.Collections.Generic.IReadOnlyList<ITaskRow> Shown => null!; public string Search => ""; public bool SetSearch(string v)=>true; public void PinUntilSearchChanges(string id){} public ITaskRow Selected => null!; public bool TrySelect(ITaskRow r)=>true; public void Rebuild(System.Collections.Generic.IEnumerable<ITaskRow> s){} } }
-namespace Dorririo.UI.Shell { public sealed class ShellTabScope : Microsoft.Extensions.DependencyInjection.IServiceScope { public ShellTabScope(object a, object b, object c, object d){} public System.IServiceProvider ServiceProvider => null!; public void Dispose(){} public bool IsDisposed=>false; public bool UsesRepositoryKey(string k)=>false; public int ReleaseCache(System.Func<string,bool>? k)=>0; } }
