@@ -3,13 +3,13 @@ using Microsoft.AspNetCore.Components.Rendering;
 
 using MudBlazor;
 
-using Dorririo.UI.Pages;
+using Dorririo.UI;
 
 namespace DorriRio.Blazor;
 
 /// <summary>
-/// Hosts the global options page (008 SettingsPage) of the home tab with the popover, dialog and
-/// snackbar providers; the page resolves its own view model.
+/// Hosts the home page (008 HomePage, the quick search that HomeViewModel's tab shows) with the
+/// popover, dialog and snackbar providers; the page resolves its own view model.
 /// </summary>
 public class HomeBlazorRoot : ComponentBase {
     protected override void BuildRenderTree(RenderTreeBuilder builder) {
@@ -23,7 +23,7 @@ public class HomeBlazorRoot : ComponentBase {
             inner.CloseComponent();
             inner.OpenElement(5, "div");
             inner.AddAttribute(6, "class", "home-hybrid-root");
-            inner.OpenComponent<SettingsPage>(7);
+            inner.OpenComponent<HomePage>(7);
             inner.CloseComponent();
             inner.CloseElement();
         }));

@@ -108,7 +108,9 @@ public partial class HybridFeatureHostView : BaseUserControl, ILocatorConstructo
 
     private BlazorWebView CreateBlazorHost(HybridFeatureHostViewModel vm)
     {
-        var web = new BlazorWebView { HostPage = "wwwroot\\index.html" };
+        // The start path is the feature's route, which pages that pick their view model by route
+        // (the task pages: tasks, tasks/my, tasks/followup) read.
+        var web = new BlazorWebView { HostPage = "wwwroot\\index.html", StartPath = "/" + vm.FeatureKey };
         HostClarity.Prepare(web);
         web.Services = vm.BlazorServices;
         // Index 1 places the web view after ClassicHost in the grid, so it draws over the classic

@@ -8,8 +8,9 @@ using IDocument = Calteto.Repository.IDocument;
 namespace DorriRio.Tasks
 {
     /// <summary>
-    /// The scopes glued to one document (a job's scope tab).
+    /// The scopes glued to one document (a job's scope tab), shown by the scope manager's view.
     /// </summary>
+    [Cards.Micro.View(typeof(ScopeManagerView))]
     public class ScopeTabViewModel : ScopeManagerViewModelBase
     {
         protected IDocument _doc;

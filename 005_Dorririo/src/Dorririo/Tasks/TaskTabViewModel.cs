@@ -15,6 +15,11 @@ using IDocument = Calteto.Repository.IDocument;
 
 namespace DorriRio.Tasks
 {
+    /// <summary>
+    /// The tasks glued to one document (a job's or a bid's task tab), shown by the task page in
+    /// TasksHybridView.
+    /// </summary>
+    [Cards.Micro.View(typeof(DorriRio.Blazor.TasksHybridView))]
     public class TaskTabViewModel : TaskManagerViewModelBase, ISelectorDocumentViewModel
     {
         protected IDocument _doc;
