@@ -709,9 +709,11 @@ public abstract class BidManagerBase : CardsSyncViewModelBase
 			return;
 		var id = bid.Id;
 		var form = Locator.GetInstance<BidsViewModel>(bid.Id);
-		var load = form.LoadBidOnly(id);
-		Busy(load);
-		form.SaveAs();
+		Busy(async () =>
+		{
+			await form.LoadBidOnly(id);
+			form.SaveAs();
+		});
 	}
 	#endregion SaveAs
 	protected override void SelectedItemChanged()

@@ -263,6 +263,7 @@ namespace DorriRio.Bids
             RaisePropertyChanged(nameof(CurrentChildren));
             RaisePropertyChanged(nameof(CurrentScopeItem));
             RaisePropertyChanged(nameof(RatesReadOnly));
+            RaisePropertyChanged(nameof(CurrentNest));
             if (FilterRepriceOnSelection)
                 UpdateScopeRepriceItems();
         }
@@ -761,15 +762,21 @@ namespace DorriRio.Bids
 
         #region Nesting
 
+        /// <summary>The nest the nest view shows: the current item when it is a nest.</summary>
+        public bidNest? CurrentNest => (CurrentItem as bidNestVM)?.doc ?? CurrentItem as bidNest;
+
         /// <summary>Nests the parts of the current nest into stock lengths and prices the bid again.</summary>
         public void RunNest() => Busy(async () =>
         {
-            var nest = (CurrentItem as bidNestVM)?.doc ?? CurrentItem as bidNest;
-            if (nest is null)
+            if (CurrentNest is not { } nest)
                 return;
             await NestEngineEX.DoNesting(nest, _sizeCache, 0d, true);
             await RecalcCurrentBidAsync();
         });
+
+        /// <summary>Copies the current nest's cut list summary as text.</summary>
+        public Task CopyNest() =>
+            CurrentNest is { } nest ? CopyToClipboardAsync(DorriRio.Jobs.NestEX.Summarize(nest)) : Task.CompletedTask;
 
         /// <summary>Applies an edited stock price to the nest's results.</summary>
         public void RepriceNest(bidNest nest, NestingResultGroup group) => Busy(async () =>
@@ -802,6 +809,8 @@ namespace DorriRio.Bids
         public bidNote? NewNote() => _shared.NewNote();
 
         public void UpdateLatestNotes() => _shared.UpdateLatestNotes();
+
+        public void DeleteNote() => _shared.DeleteNote();
 
         public TaskTabViewModel? TaskVM
         {
