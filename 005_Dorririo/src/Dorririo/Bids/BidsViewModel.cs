@@ -745,19 +745,6 @@ namespace DorriRio.Bids
             UpdateScopeRepriceItems();
         }
 
-        /// <summary>Opens the whole-bid reprice sheet and applies it on OK.</summary>
-        public async Task RepriceBid()
-        {
-            if (CurrentBid?.doc is not { } b)
-                return;
-            var vm = new RepriceBidViewModel(_sizeCache, Locator) { CurrentBid = b };
-            if (await DialogViewModel.ShowAsync(vm, Locator))
-            {
-                vm.Reprice();
-                await RecalcCurrentBidAsync();
-            }
-        }
-
         #endregion
 
         #region Nesting
