@@ -41,7 +41,7 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
     private readonly TMessenger _caller;
     private readonly TabbedViewModel _tabs;
     private readonly LocalSettingsService _settingsService;
-    private readonly Dorririo.UI.ViewModels.NotificationsViewModel _notifications;
+    private Dorririo.UI.ViewModels.NotificationsViewModel? _notifications;
     private readonly Task _setupLogin;
     private object? _activeContent;
     private object? _statusContent;
@@ -49,13 +49,12 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
     private bool _updateReady;
 
     public ShellViewModel(TMessenger caller, TabbedViewModel tabs, LocalSettingsService settingsService,
-        Dorririo.UI.ViewModels.NotificationsViewModel notifications, IDesktopFontSettings fontSettings, ILocator loc)
+        IDesktopFontSettings fontSettings, ILocator loc)
         : base(loc)
     {
         _caller = caller;
         _tabs = tabs;
         _settingsService = settingsService;
-        _notifications = notifications;
         SetDisplayName("DorriRio");
 
         // TMessenger holds handlers weakly: they must be methods of this long-lived instance.
@@ -64,7 +63,6 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
         _caller.Register<UpdateReadyMessage>(this, OnUpdateReady);
         _caller.Register<PreviewReportMessage>(this, OnPreviewReport);
         _caller.Register<PreviewDxReportMessage>(this, OnPreviewDxReport);
-        _notifications.HomeRequested += QuickSearch;
         fontSettings.FontSizeChanged += SetupMainFont;
         Locator.Current.ActiveData().EffectiveUserChanged += OnUserChanged;
 
@@ -122,9 +120,12 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
         FunctionalTestNavigation.Clear();
     }
 
-    protected override void ViewChanged()
+    protected override void ViewChanged() => AttachNotifications();
+
+    /// <summary>The drawer shows the notifications, not the shell.</summary>
+    private void AttachNotifications()
     {
-        // The drawer shows the notifications, not the shell.
+        if (_notifications == null) return;
         foreach (var view in GetViews<ShellView>())
             view.NotificationsDrawerView.DataContext = _notifications;
     }
@@ -140,6 +141,14 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
             var user = await Locator.Current.Resolve<MicrosoftLoginService>().GetUser();
             if (user?.IsReal() != true) return;
             Locator.Current.SetCurrentUser(user);
+            // The notifications take the live sync, which connects only when it is made for a
+            // signed-in user: they are made after the first sign-in.
+            if (_notifications == null)
+            {
+                _notifications = Locator.Current.Resolve<Dorririo.UI.ViewModels.NotificationsViewModel>();
+                _notifications.HomeRequested += QuickSearch;
+                AttachNotifications();
+            }
             _settingsService.Load(user);
             SetupMainFont();
             ActiveContent = _tabs;
@@ -440,7 +449,7 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
 
     public void QuickSearch() => OpenTab(Locator.Current.Resolve<HomeViewModel>());
 
-    public Task ToggleNotifications() => _notifications.ToggleAsync();
+    public Task ToggleNotifications() => _notifications?.ToggleAsync() ?? Task.CompletedTask;
 
     public void ApplyPendingUpdate() => ThisAppInfo.ApplyPendingUpdate();
 

@@ -48,7 +48,10 @@ public class DesktopServicesTests
                      typeof(TaskItemService), typeof(ShipperService), typeof(SearchService), typeof(ScopeSnippetService), typeof(MSizeService),
                      typeof(LaborService), typeof(JobBillingService), typeof(InternalClipboardService), typeof(ImportBillingService),
                      typeof(IAttachmentService), typeof(ComputerVersionService), typeof(CodeCopyService), typeof(ActiveData),
-                     typeof(WorkScopeService), typeof(oldGlueService),
+                     typeof(WorkScopeService), typeof(oldGlueService), typeof(INotificationService), typeof(InventoryService),
+                     typeof(JobHoursService), typeof(JobSubmittalFunctionService), typeof(JobWIPService), typeof(PdfService),
+                     typeof(QuickbooksService), typeof(SandboxNest2Service), typeof(StandardJobRequirementsService),
+                     typeof(IBrowserService), typeof(Calteto.Services.IErrorService),
                  })
             Assert.True(scope.ServiceProvider.GetService(type) != null, type.Name + " does not resolve");
     }

@@ -55,8 +55,17 @@ namespace DorriRio.Services
             SearchWOs = false;
         }
 
-        /// <summary>Feature keys (ignoring case) for which the user chose the Blazor page.</summary>
-        public Dictionary<string, bool> UseBlazor { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+        private Dictionary<string, bool> _useBlazor = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Feature keys (ignoring case) for which the user chose the Blazor page; a dictionary read
+        /// from the settings file keeps ignoring case.
+        /// </summary>
+        public Dictionary<string, bool> UseBlazor
+        {
+            get => _useBlazor;
+            set => _useBlazor = new(value ?? new(), StringComparer.OrdinalIgnoreCase);
+        }
 
         public bool GetUseBlazor(string featureKey) =>
             UseBlazor.TryGetValue(featureKey, out var use) && use;
