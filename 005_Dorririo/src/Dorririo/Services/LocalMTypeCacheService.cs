@@ -9,7 +9,7 @@ namespace DorriRio.Services
 {
     /// <summary>
     /// The desktop's durable store of the material type and size catalog: one JSON snapshot in this
-    /// computer's local application data, kept across restarts.
+    /// computer's local application data (the environment's own folder), kept across restarts.
     /// </summary>
     public class LocalMTypeCacheService : IMaterialCatalogStore
     {
@@ -17,7 +17,7 @@ namespace DorriRio.Services
         private readonly string _path;
 
         public LocalMTypeCacheService()
-            : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorriRio", "mtypecache.json"))
+            : this(Path.Combine(DesktopEnvironment.AppDataDirectory(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), DesktopEnvironment.Active), "mtypecache.json"))
         {
         }
 

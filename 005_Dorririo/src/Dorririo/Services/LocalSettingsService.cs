@@ -1,13 +1,15 @@
 using System;
 using System.IO;
 using Cards.Documents;
+using Cards.Services;
 using Newtonsoft.Json;
 
 namespace DorriRio.Services
 {
     /// <summary>
     /// Keeps the one LocalSettings object in a JSON file per user under this computer's local
-    /// application data, so each user of the computer has their own settings.
+    /// application data (the environment's own folder), so each user of the computer has their own
+    /// settings.
     /// </summary>
     public class LocalSettingsService
     {
@@ -16,7 +18,7 @@ namespace DorriRio.Services
         private string? _path;
 
         public LocalSettingsService(LocalSettings settings)
-            : this(settings, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorriRio"))
+            : this(settings, DesktopEnvironment.AppDataDirectory(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), DesktopEnvironment.Active))
         {
         }
 
