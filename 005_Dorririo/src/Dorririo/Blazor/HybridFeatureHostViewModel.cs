@@ -127,7 +127,7 @@ public sealed class HybridFeatureHostViewModel
     /// <summary>This feature has a Blazor implementation and may expose the other UI choice.</summary>
     public bool IsBlazorHybridEnabled => true;
     /// <summary>This feature has only a Blazor UI and no WPF peer.</summary>
-    public bool IsBlazorOnly =>
+    public bool IsBlazorOnly => _classicViewModelType is null ||
         string.Equals(_featureKey, "jobs/submittals", StringComparison.OrdinalIgnoreCase)
         || string.Equals(_featureKey, "payroll/clock-punches", StringComparison.OrdinalIgnoreCase)
         || string.Equals(_featureKey, "pos", StringComparison.OrdinalIgnoreCase)

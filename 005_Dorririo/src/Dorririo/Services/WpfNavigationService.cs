@@ -151,6 +151,7 @@ namespace DorriRio.Services
             var vm = _locator.GetInstance<DorriRio.Bids.BidsViewModel>(bidId);
             if (messenger is null || vm is null) return;
 
+            await vm.Loading();
             await vm.LoadBid(bidId);
             BidHybridTab.Open(vm, bidId, messenger, _locator);
         }
