@@ -279,6 +279,7 @@ namespace Cards.Shell
             builder.AddTransient<WCSummaryReport>();
             builder.AddTransient<WCSummaryDetailReport>();
             builder.AddTransient<WIP2SummaryReport>();
+            builder.AddTransient<WCReportRecap>();
         }
 
         /// <summary>
