@@ -351,7 +351,7 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
 
     public void ShowTemplates() => OpenFeature<DorriRio.TemplatesViewModel>(HybridFeatureKeys.Templates, "Templates");
 
-    public void PrintMulti() => OpenPage(HybridFeatureKeys.PayrollReports, "Print Multiple");
+    public void PrintMulti() => OpenFeature<DorriRio.MultiReportPrinterViewModel>(HybridFeatureKeys.PayrollReports, "Print Multiple");
 
     public void ShowPunches() => Open<TimeClockPunchesViewModel>();
 
