@@ -6,7 +6,7 @@ namespace Cards.Documents;
 /// <summary>
 /// View model over a job change order and its attachments.
 /// </summary>
-public class jobChangeOrderVM : DocumentVM<jobChangeOrder>, IJobChangeOrderVM
+public class jobChangeOrderVM : DocumentVM<jobChangeOrder>, IJobChangeOrderVM, IHaveAttachmentsVM
 {
 	#region Services
 	private readonly Calteto.Repository.ISystemClipboardService? _systemClipboard;
@@ -44,9 +44,7 @@ public class jobChangeOrderVM : DocumentVM<jobChangeOrder>, IJobChangeOrderVM
     }
 
 
-	public void AttachmentsRefreshView()
-	{
-	}
+	public void AttachmentsRefreshView() => RaisePropertyChanged(nameof(Attachments));
 
 	/// <summary>
 	/// The change order view model serves as its own attachment owner.

@@ -58,13 +58,16 @@ public sealed class ContractAttachmentDialogSource : IAttachmentDialogSource, IN
 
    public Task AddFileAsync() => Dispatch(() =>
    {
-      _item.NewAttachment();
+      // The change order's own NewAttachment (011) has no file picker: the desktop's attachment code adds it.
+      _item.AddNewAttachment();
       return Task.CompletedTask;
    });
 
    public Task PasteFileAsync() => Dispatch(() =>
    {
-      _item.AddAttachmentFromClipboard();
+      var clipboard = Locator.Resolve<ISystemClipboardService>();
+      // A file the app cannot attach is reported and nothing is added.
+      if (!clipboard.ReportRejectedClipboardFile(Locator)) _item.AddNewAttachment(clipboard.GetAttachment());
       return Task.CompletedTask;
    });
 
