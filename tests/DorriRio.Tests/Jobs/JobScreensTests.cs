@@ -121,6 +121,38 @@ public class JobScreensTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Imported_billings_find_their_job_through_the_mapped_job_column_and_replace_an_invoice_only_when_asked()
+    {
+        var j = await SavedJob("Canopy");
+        var imports = new ImportBillingService(_tokens, _loc);
+        // The billing import screen's mapping (ImportBillingViewModel): the job column is read through JobNo.
+        var map = new Dictionary<string, (string, Action<jobBilling, object>)>
+        {
+            ["Job"] = ("jobNumber", (b, v) => b.jobNumber = Calteto.Tools.JobNo.parse((string)v).JobString),
+            ["Invoice #"] = ("InvoiceNumber", null!), ["Amount"] = ("Amount", null!), ["Invoice Date"] = ("DateBilled", null!),
+        };
+        async Task<bool> Import(string line, bool overwrite)
+        {
+            var csv = "Job,Invoice #,Amount,Invoice Date\n" + line;
+            var b = Assert.Single(new Cards.Documents.Tools.DataImporter<jobBilling>(new Cards.Documents.Tools.CSVData(csv, true).SplitData().ToList(), map).ImportData());
+            b.SetNewId();
+            b.jobId = await _jobs.JobId(b.jobNumber);
+            return await imports.Import(b, overwrite);
+        }
+        async Task<jobBilling> Stored() => Assert.Single((await _jobs.LoadJobBilling(j.Id)).OfType<jobBilling>());
+        var column = j.number.Replace("-", "");  // the accounting export writes the job without its hyphen
+
+        Assert.True(await Import($"{column},INV-7,1250.75,2026-03-31", false));
+        var first = await Stored();
+        Assert.Equal((j.Id, j.number, "INV-7", 1250.75m, new DateTime(2026, 3, 31)), (first.jobId, first.jobNumber, first.InvoiceNumber, first.Amount, first.DateBilled.Date));
+
+        Assert.False(await Import($"{column},INV-7,1300,2026-03-31", false));
+        Assert.Equal(1250.75m, (await Stored()).Amount);
+        Assert.True(await Import($"{column},INV-7,1300,2026-03-31", true));
+        Assert.Equal((first.Id, 1300m), ((await Stored()).Id, (await Stored()).Amount));
+    }
+
+    [Fact]
     public async Task Merging_a_customer_moves_its_jobs_to_the_kept_customer_and_removes_it()
     {
         var businesses = new BusinessFunctionService(_tokens, _loc);
