@@ -645,6 +645,20 @@ namespace DorriRio.Jobs
       Parameters.ClearParameters();
     }
 
+    // The Load menu: a search from cleared parameters with one preset set.
+    public void LoadActiveJobs() => LoadPreset(p => p.Active = true);
+    public void LoadActiveJobsThisYear() => LoadPreset(p => p.ActiveYear = DateTime.Now.Year);
+    public void LoadActiveJobsLastYear() => LoadPreset(p => p.ActiveYear = DateTime.Now.Year - 1);
+    public void LoadUnBilled() => LoadPreset(p => p.UnBilled = true);
+    public void LoadFlagged() => LoadPreset(p => p.Flagged = true);
+
+    private void LoadPreset(Action<JobQueryParameters> preset)
+    {
+      Parameters.ClearParameters();
+      preset(Parameters);
+      FindJobs();
+    }
+
     private Task FindAsync()
     {
       return ServerBusyNotice.Guard(async () =>
