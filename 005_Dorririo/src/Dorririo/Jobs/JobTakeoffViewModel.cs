@@ -707,6 +707,17 @@ namespace DorriRio.Jobs
             _clipboard.Copy(data);
         }
 
+        /// <summary>
+        /// The menu's Copy: the current price, drawing or assembly (CopyText names it) onto the clipboard.
+        /// </summary>
+        public void CopyCurrent()
+        {
+            if (CurrentItem is IJobItem item)
+            {
+                CopySelection(new object[] { item });
+            }
+        }
+
         public void PasteSelection()
         {
             if (CurrentItem is IJobItem job)
