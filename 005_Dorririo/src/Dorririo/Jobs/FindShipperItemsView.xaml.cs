@@ -6,8 +6,8 @@ namespace DorriRio.Jobs
     public partial class FindShipperItemsView : UserControl
     {
         /// <summary>
-        /// The menu items and edit controls have no handlers or bindings here. Only the grid binds
-        /// to the view model.
+        /// No handlers here: the menu items bind by name, the edit controls to the search
+        /// parameters and the grid to the items.
         /// </summary>
         public FindShipperItemsView()
         {
