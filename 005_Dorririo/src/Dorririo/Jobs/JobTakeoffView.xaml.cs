@@ -214,6 +214,17 @@ namespace DorriRio.Jobs
 			}, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
 		}
 
+		/// <summary>
+		/// A node chosen in the tree becomes the current item, whose children the list shows.
+		/// </summary>
+		private void treeList_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+		{
+			if (DataContext is JobTakeoffViewModel vm && e.NewValue is IDocumentVM item)
+			{
+				vm.CurrentItem = item;
+			}
+		}
+
 		private void ClearSelection_Click(object sender, RoutedEventArgs e)
 		{
 			DeselectChildren();
