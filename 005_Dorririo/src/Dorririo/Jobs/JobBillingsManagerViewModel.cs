@@ -55,6 +55,11 @@ namespace DorriRio.Jobs
             }
         }
 
+        /// <summary>
+        /// The found billings are stored in the repository, so saving it writes the edited ones.
+        /// </summary>
+        public Task SaveBillings() => Save();
+
         public void SearchBillings()
         {
             // Runs the search through Busy, shown in the view by the busy indicator.

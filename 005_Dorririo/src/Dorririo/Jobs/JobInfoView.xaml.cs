@@ -29,5 +29,13 @@ namespace DorriRio.Jobs
             // The named menu items, such as SaveMenu, stay null until this call runs.
             InitializeComponent();
         }
+
+        /// <summary>
+        /// An edited job rate recalculates the job.
+        /// </summary>
+        private void RatesView_RecalcRequest(object sender, System.EventArgs e)
+        {
+            (DataContext as JobInfoViewModel)?.RecalcJob();
+        }
     }
 }
