@@ -49,6 +49,13 @@ namespace Cards.Material
             }
         }
 
+        // The chosen order becomes the view model's CurrentOrder (PO, work order or shipper alike).
+        private void PoTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            if (e.NewValue is not null)
+                DataContext?.TrySetProperty("CurrentOrder", e.NewValue);
+        }
+
         private void PoTree_ScrollChanged(object sender, System.Windows.Controls.ScrollChangedEventArgs e)
         {
  

@@ -443,6 +443,22 @@ public abstract class BidManagerBase : CardsSyncViewModelBase
 		return true;
 	}
 
+	/// <summary>
+	/// Bids whose estimator has a name but no user id get the user of that name; a save stores them.
+	/// </summary>
+	public void FixMissingEstimatorIds()
+	{
+		foreach (var b in Bids.Select(v => v.doc))
+		{
+			if (!string.IsNullOrWhiteSpace(b.estimator?.Id) || string.IsNullOrWhiteSpace(b.estimator?.DisplayName))
+				continue;
+			var user = UserLinks.FirstOrDefault(u =>
+				string.Equals(u.DisplayName?.Trim(), b.estimator.DisplayName.Trim(), StringComparison.OrdinalIgnoreCase));
+			if (user is not null)
+				b.estimator = user;
+		}
+	}
+
 	public void NewBid()
 	{
 		Busy(NewBidAsync);
