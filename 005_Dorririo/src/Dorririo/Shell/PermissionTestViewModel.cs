@@ -31,7 +31,7 @@ namespace DorriRio.Shell
         public string Email
         {
             get => _email;
-            set => Set(ref _email, value);
+            set { if (Set(ref _email, value)) RaisePropertyChanged(nameof(CanApply)); }
         }
 
         public string StatusMessage
