@@ -24,35 +24,23 @@ namespace Cards.Material;
 /// Purchase order screen, on the pattern of <see cref="WorkOrderViewModel"/>. The hybrid tab hands it
 /// to the Blazor purchase order page as its <see cref="IPurchaseOrderWorkbench"/>.
 /// </summary>
-public class PoViewModel : OrderViewModel<purchaseorder, poitem>, IPurchaseOrderWorkbench
+public class PoViewModel : ItemOrderViewModel<purchaseorder, poitem>, IPurchaseOrderWorkbench
 {
     private POService _poService;
     private BusinessFunctionService _bService;
     private InternalClipboardService _clipboard;
-    private RelayCommandAction _showMoreCommand;
-    IPagedQuery<purchaseorder> pQuery;
-    private GroupSync itemUpdates;
-    private GroupSync orderUpdates;
-    private bool _newpoenabled = true;
     private bool _poNotFound;
 
-    public PoViewModel(POService poService, IMTypeMSizeCache sizeCache, BusinessFunctionService vendorService, InternalClipboardService clipboard, Calteto.Tools.TMessenger messenger, Calteto.Repository.ILocator loc) : base(sizeCache, loc)
+    public PoViewModel(POService poService, IMTypeMSizeCache sizeCache, BusinessFunctionService vendorService, InternalClipboardService clipboard, Calteto.Tools.TMessenger messenger, Calteto.Repository.ILocator loc)
+        : base(poService, "PurchaseOrders", "PO", sizeCache, messenger, loc)
     {
-        _caller = messenger;
         _poService = poService;
         _bService = vendorService;
         _clipboard = clipboard;
-        _showMoreCommand = new RelayCommandAction(ShowMore);
         Busy(LoadVendors);
     }
 
     public bool DesktopCommands => true;
-
-    public bool NewPOEnabled
-    {
-        get => _newpoenabled;
-        set => Set(ref _newpoenabled, value);
-    }
 
     /// <summary>True after a number was opened that matches no purchase order.</summary>
     public bool PoNotFound
@@ -84,66 +72,13 @@ public class PoViewModel : OrderViewModel<purchaseorder, poitem>, IPurchaseOrder
             PoNotFound = true;
     }
 
-    public void NewPo()
-    {
-        // As on the work order screen: the button stays off for 3 seconds against repeated clicks.
-        NewPOEnabled = false;
-        Busy(NewPoAsync);
-        ReEnableNewPO();
-    }
+    protected override Task<purchaseorder> NewOrder() => _poService.NewPurchaseOrder();
 
-    private async Task ReEnableNewPO()
-    {
-        await Task.Delay(3000);
-        NewPOEnabled = true;
-    }
+    public void AddPoItem() => AddItem();
 
-    private async Task NewPoAsync()
-    {
-        var po = await _poService.NewPurchaseOrder();
-        if (po != null)
-        {
-            po.createdBy = User()?.DisplayName ?? string.Empty;
-            Repository.StoreNew(po);
-            CurrentOrder = po;
-            RaisePropertyChanged(nameof(Orders));
-        }
-    }
+    public void DeletePoItems() => DeleteSelectedItems();
 
-    public void AddPoItem()
-    {
-        if (CurrentOrder is not { } po)
-            return;
-        var p = new poitem();
-        p.number = po.number;
-        p.SetAsNew();
-        p.orderedOn = po.date.GetValueOrDefault();
-        p.sortNumber = po.Items(Locator).NextPartSort();
-        StoreNewItem(p);
-        SelectedItem = p;
-    }
-
-    /// <summary>The rows selected in the grid, or the single selected item when none are.</summary>
-    public void DeletePoItems()
-    {
-        var items = EditViewSelected<poitem>().ToList();
-        if (items.Count == 0 && SelectedItem is poitem c)
-            items.Add(c);
-        DeletePoItems(items);
-    }
-
-    public void DeletePoItems(IEnumerable<poitem> items)
-    {
-        var order = CurrentOrder;
-        if (items == null || order is null)
-            return;
-        foreach (var it in items.ToList())
-        {
-            if (order.Items(Locator).Contains(it))
-                Repository.Delete(it);
-        }
-        Recalc();
-    }
+    public void DeletePoItems(IEnumerable<poitem> items) => DeleteOrderItems(items);
 
     public void CopyPoItems(IEnumerable<poitem> items) => _clipboard.Copy<IMaterial>(items);
 
@@ -157,22 +92,13 @@ public class PoViewModel : OrderViewModel<purchaseorder, poitem>, IPurchaseOrder
             switch (item)
             {
                 case poitem p:
-                    AddCopied(p.Copy());
+                    AddToCurrentOrder(p.Copy());
                     break;
                 case IMaterial m:
-                    AddCopied(material.Create<poitem>(m));
+                    AddToCurrentOrder(material.Create<poitem>(m));
                     break;
             }
         }
-    }
-
-    void AddCopied(poitem item)
-    {
-        var po = CurrentOrder;
-        item.number = po.number;
-        item.orderedOn = po.date.GetValueOrDefault();
-        item.sortNumber = po.Items(Locator).NextPartSort();
-        StoreNewItem(item);
     }
 
     public void CopyLineInfo()
@@ -222,6 +148,140 @@ public class PoViewModel : OrderViewModel<purchaseorder, poitem>, IPurchaseOrder
         vm.Show();
     }
 
+    protected override async Task<ReportBase> LoadReport()
+    {
+        if (CurrentOrder is not { } po)
+            throw new InvalidOperationException("No purchase order selected.");
+        return await new PurchaseOrderReport(po, po.Items(Locator), Locator).Report();
+    }
+
+    protected override Task<IEnumerable<poitem>> LoadItems(long number) => _poService.LoadPOItems(number);
+
+    public override string FilterWatermark => "Enter PO# or Vendor";
+
+    public override string DisplayName => $"PO# {CurrentOrder?.number}";
+
+    IEnumerable<purchaseorder> IPurchaseOrderWorkbench.Orders => Orders;
+    IEnumerable<poitem> IPurchaseOrderWorkbench.CurrentOrderItems => CurrentOrderItems;
+    IEnumerable<contact> IPurchaseOrderWorkbench.Contacts => Contacts;
+    IEnumerable<business> IPurchaseOrderWorkbench.Prospects => Prospects;
+    void IPurchaseOrderWorkbench.UpdateDates() => UpdateDates();
+}
+
+/// <summary>
+/// What the purchase order and shipper screens share, on the pattern of <see cref="WorkOrderViewModel"/>:
+/// new orders and lines, deleting lines, paging, the report commands and the update groups.
+/// </summary>
+public abstract class ItemOrderViewModel<TOrder, TItem> : OrderViewModel<TOrder, TItem>
+    where TOrder : itemorderbase<TItem>
+    where TItem : orderitem, new()
+{
+    private OrderServiceBase<TOrder> _orderService;
+    private RelayCommandAction _showMoreCommand;
+    IPagedQuery<TOrder> pQuery;
+    private GroupSync itemUpdates;
+    private GroupSync orderUpdates;
+    private bool _newpoenabled = true;
+    readonly string _updatesGroup;
+    readonly string _reportName;
+
+    /// <param name="updatesGroup">The SignalR group of the order type.</param>
+    /// <param name="reportName">Leads the preview title and the PDF file name, e.g. "PO".</param>
+    protected ItemOrderViewModel(OrderServiceBase<TOrder> orderService, string updatesGroup, string reportName, IMTypeMSizeCache sizeCache, Calteto.Tools.TMessenger messenger, Calteto.Repository.ILocator loc) : base(sizeCache, loc)
+    {
+        _caller = messenger;
+        _orderService = orderService;
+        _updatesGroup = updatesGroup;
+        _reportName = reportName;
+        _showMoreCommand = new RelayCommandAction(ShowMore);
+    }
+
+    public bool NewPOEnabled
+    {
+        get => _newpoenabled;
+        set => Set(ref _newpoenabled, value);
+    }
+
+    protected abstract Task<TOrder> NewOrder();
+
+    protected abstract Task<IEnumerable<TItem>> LoadItems(long number);
+
+    /// <summary>The report of the current order, its document loaded; throws when there is no order.</summary>
+    protected abstract Task<ReportBase> LoadReport();
+
+    public void NewPo()
+    {
+        // As on the work order screen: the button stays off for 3 seconds against repeated clicks.
+        NewPOEnabled = false;
+        Busy(NewOrderAsync);
+        ReEnableNewPO();
+    }
+
+    private async Task ReEnableNewPO()
+    {
+        await Task.Delay(3000);
+        NewPOEnabled = true;
+    }
+
+    private async Task NewOrderAsync()
+    {
+        var o = await NewOrder();
+        if (o != null)
+        {
+            o.createdBy = User()?.DisplayName ?? string.Empty;
+            Repository.StoreNew(o);
+            CurrentOrder = o;
+            RaisePropertyChanged(nameof(Orders));
+        }
+    }
+
+    protected void AddItem()
+    {
+        if (CurrentOrder is null)
+            return;
+        var p = new TItem();
+        p.SetAsNew();
+        AddToCurrentOrder(p);
+        SelectedItem = p;
+    }
+
+    /// <summary>Puts the line on the current order, dated as the order and sorted after its lines.</summary>
+    protected void AddToCurrentOrder(TItem item)
+    {
+        var o = CurrentOrder;
+        item.number = o.number;
+        item.orderedOn = o.date.GetValueOrDefault();
+        item.sortNumber = o.Items(Locator).NextPartSort();
+        StoreNewItem(item);
+    }
+
+    /// <summary>The rows selected in the grid, or the single selected item when none are.</summary>
+    protected void DeleteSelectedItems()
+    {
+        var items = EditViewSelected<TItem>().ToList();
+        if (items.Count == 0 && SelectedItem is TItem c)
+            items.Add(c);
+        DeleteOrderItems(items);
+    }
+
+    protected void DeleteOrderItems(IEnumerable<TItem> items)
+    {
+        var order = CurrentOrder;
+        if (items == null || order is null)
+            return;
+        foreach (var it in items.ToList())
+        {
+            if (order.Items(Locator).Contains(it))
+                Repository.Delete(it);
+        }
+        Recalc();
+    }
+
+    protected override void DeleteItems(IEnumerable deleteItems)
+    {
+        DeleteOrderItems(deleteItems.Cast<TItem>());
+    }
+
     /// <summary>Ships to the company's own name and a copy of its address, and turns off will call.</summary>
     public async Task DefaultShipTo()
     {
@@ -233,18 +293,11 @@ public class PoViewModel : OrderViewModel<purchaseorder, poitem>, IPurchaseOrder
         }
     }
 
-    Task<ReportAdv> NewPOReport()
-    {
-        if (CurrentOrder is not { } po)
-            throw new InvalidOperationException("No purchase order selected.");
-        return new PurchaseOrderReport(po, po.Items(Locator), Locator).Report();
-    }
-
     public override async Task Print()
     {
         try
         {
-            (await NewPOReport()).PrintAndRelease();
+            (await LoadReport()).PrintAndRelease();
         }
         catch (Exception ex)
         {
@@ -255,18 +308,18 @@ public class PoViewModel : OrderViewModel<purchaseorder, poitem>, IPurchaseOrder
     public override async Task Preview()
     {
         if (CurrentOrder != null)
-            (await NewPOReport()).Preview(_caller!, $"PO#{CurrentOrder.number} Preview");
+            (await LoadReport()).Preview(_caller!, $"{_reportName}#{CurrentOrder.number} Preview");
     }
 
     public override async Task Design()
     {
-        (await NewPOReport()).Design();
+        (await LoadReport()).Design();
     }
 
     public async Task SaveToPdf()
     {
         if (CurrentOrder != null)
-            (await NewPOReport()).SaveToPdfAndRelease($"PO-{CurrentOrder.number}.pdf");
+            (await LoadReport()).SaveToPdfAndRelease($"{_reportName}-{CurrentOrder.number}.pdf");
     }
 
     public ICommand ShowMoreCommand => _showMoreCommand;
@@ -281,18 +334,13 @@ public class PoViewModel : OrderViewModel<purchaseorder, poitem>, IPurchaseOrder
         // Rebuilt on first use or after a filter change; an empty filter pages through all orders.
         if (pQuery == null || _filterChanged)
         {
-            pQuery = CurrentFilter?.NotEmpty() == true ? _poService.PagedSearchQuery(CurrentFilter) : _poService.PagedQuery();
+            pQuery = CurrentFilter?.NotEmpty() == true ? _orderService.PagedSearchQuery(CurrentFilter) : _orderService.PagedQuery();
             _filterChanged = false;
         }
         Repository.StoreItems(await pQuery.ExecuteNext());
     }
 
     public override ObservableCollection<contact> Contacts => CurrentProspect?.Contacts;
-
-    protected override void DeleteItems(IEnumerable deleteItems)
-    {
-        DeletePoItems(deleteItems.Cast<poitem>());
-    }
 
     protected override async Task LoadOrderItems()
     {
@@ -301,7 +349,7 @@ public class PoViewModel : OrderViewModel<purchaseorder, poitem>, IPurchaseOrder
             try
             {
                 await SetRecentHistory(co.Id);
-                Repository.StoreItems(await _poService.LoadPOItems(co.number));
+                Repository.StoreItems(await LoadItems(co.number));
             }
             catch (Exception ex)
             {
@@ -310,22 +358,18 @@ public class PoViewModel : OrderViewModel<purchaseorder, poitem>, IPurchaseOrder
         }
     }
 
-    public override string FilterWatermark => "Enter PO# or Vendor";
-
-    public override string DisplayName => $"PO# {CurrentOrder?.number}";
-
-    protected override void CurrentOrderChanged(purchaseorder order)
+    protected override void CurrentOrderChanged(TOrder order)
     {
         Busy(OrderChanged, order);
     }
 
-    async Task OrderChanged(purchaseorder s)
+    async Task OrderChanged(TOrder s)
     {
         var sr = await SignalR();
         await sr.RemoveGroupRegistration(itemUpdates);
         if (s != null)
         {
-            itemUpdates = new GroupSync { GroupName = "PurchaseOrders", GroupId = s.number.ToString(), IncludeCompanyId = true };
+            itemUpdates = new GroupSync { GroupName = _updatesGroup, GroupId = s.number.ToString(), IncludeCompanyId = true };
             await sr.RegisterUpdatesFor(itemUpdates);
         }
     }
@@ -337,13 +381,7 @@ public class PoViewModel : OrderViewModel<purchaseorder, poitem>, IPurchaseOrder
 
     protected override async Task RegisterForUpdates()
     {
-        orderUpdates = new GroupSync { GroupName = "PurchaseOrders", IncludeCompanyId = true };
+        orderUpdates = new GroupSync { GroupName = _updatesGroup, IncludeCompanyId = true };
         await (await SignalR()).RegisterUpdatesFor(orderUpdates);
     }
-
-    IEnumerable<purchaseorder> IPurchaseOrderWorkbench.Orders => Orders;
-    IEnumerable<poitem> IPurchaseOrderWorkbench.CurrentOrderItems => CurrentOrderItems;
-    IEnumerable<contact> IPurchaseOrderWorkbench.Contacts => Contacts;
-    IEnumerable<business> IPurchaseOrderWorkbench.Prospects => Prospects;
-    void IPurchaseOrderWorkbench.UpdateDates() => UpdateDates();
 }
