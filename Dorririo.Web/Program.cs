@@ -31,6 +31,9 @@ public static class WebStart
         BaseHttpService2.SetBaseURL(ApiBaseUrl.Select(TestSignInDecision.IsReleaseBuild,
             TestAuthMode.ProcessHost(Environment.GetEnvironmentVariable), builder.Configuration["api:baseUrl"]));
 
+        // The settings the program's services read (sync:baseUrl ...), as BootStrapper hands them on.
+        ClientAppConfiguration.Use(builder.Configuration);
+
         // As the desktop's BootStrapSingleton: the modules register view models whose services only some screens use.
         builder.Host.UseDefaultServiceProvider(o => { o.ValidateScopes = false; o.ValidateOnBuild = false; });
 
@@ -40,6 +43,8 @@ public static class WebStart
         builder.Services.AddSingleton<IAppVersionService, WebAppVersion>();
         builder.Services.AddScoped<BusyService>();
         builder.Services.AddScoped<IFileService, BrowserFileService>();
+        // The live sync, as ViewLocatorModule registers it on the desktop; here one per circuit (user).
+        builder.Services.AddScoped<ISyncService, SignalRService>();
         builder.Services.AddScoped(sp => (UserDataService)sp.GetRequiredService<IUserService>());
 
         // The named clients the services use, as BootStrapper registers them.

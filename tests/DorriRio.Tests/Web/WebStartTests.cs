@@ -33,7 +33,7 @@ public class WebStartTests : IDisposable
     {
         var (api, apiUrl) = await ApiServer.StartLocalAsync(Secret, roles: "Administrator");
         var web = WebStart.Build(["--urls=http://127.0.0.1:0", "--environment=Development", "--DORRIRIO_TEST_AUTH=1",
-            "--DORRIRIO_TEST_AUTH_SECRET=" + Secret, "--api:baseUrl=" + apiUrl, "--Logging:LogLevel:Default=None"]);
+            "--DORRIRIO_TEST_AUTH_SECRET=" + Secret, "--api:baseUrl=" + apiUrl, "--sync:baseUrl=" + apiUrl, "--Logging:LogLevel:Default=None"]);
         await web.StartAsync();
         var address = web.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return (api, web, new HttpClient { BaseAddress = new Uri(address) });
@@ -90,10 +90,7 @@ public class WebStartTests : IDisposable
         Assert.DoesNotContain("sc-grid-empty", html);
     }
 
-    /// <summary>
-    /// Every fixed address of ShellRoutes opens its page in a tab. Left out: tools/standard-job-requirements, whose
-    /// view model needs the live sync (ISyncService, 005's SignalRService, not yet in the build).
-    /// </summary>
+    /// <summary>Every fixed address of ShellRoutes opens its page in a tab.</summary>
     [Fact]
     public async Task Every_page_of_the_shell_opens_in_its_tab()
     {
@@ -112,7 +109,7 @@ public class WebStartTests : IDisposable
             "payroll/labor", "payroll/employees", "payroll/templates", "payroll/reports", "welding/wps",
             "welding/qualifications", "settings", "admin/permission-test", "reports", "admin/users", "admin/company",
             "admin/job-types", "admin/job-folders", "admin/database", "admin/computer-versions", "admin/system-date",
-            "unsaved", "bid-report", "notauthorized",
+            "unsaved", "bid-report", "notauthorized", "tools/standard-job-requirements",
         ];
         foreach (var route in routes)
             await OpenedAsync(browser, route);

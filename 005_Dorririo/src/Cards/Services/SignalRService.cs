@@ -12,7 +12,6 @@ namespace Cards.Services
 	using Newtonsoft.Json;
 	using System.Text.Json;
 	using Calteto.Repository;
-	using Calteto.UI;
 
 	/// <summary>
 	/// Holds one hub connection per service instance, and it is only built when a user is signed
@@ -223,7 +222,7 @@ namespace Cards.Services
 		async Task<bool> RemoveFromGroup(GroupSync g)
 		{
 			// CompanyId is set only when leaving a group; AddToGroup sends g as given.
-			var companyId = DorriRio.Services.DorririoAutoLocatorExtensions.GetCompanyId(Locator.Current);
+			var companyId = Locator.GetCompanyId();
 			g.CompanyId = companyId;
 			var message = g.ToMessage(Locator);
 			var response = await PostAsJsonAsync(RemoveFromGroupConnection, message);
