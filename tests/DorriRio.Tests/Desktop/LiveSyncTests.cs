@@ -9,8 +9,7 @@ namespace DorriRio.Tests.Desktop;
 /// <summary>
 /// Live sync: the groups a screen joins (GroupSync.ToMessage, as 005 SignalRService sends them) against the
 /// names a saved document is broadcast under (SyncGroupBroadcastNames), and a documentupdated /
-/// documentdeleted message's JSON taken as its document type into the type cache as SignalRService's
-/// DocUpdated/DocDeleted do (SignalRService itself is WPF code).
+/// documentdeleted message's JSON taken as its document type into the type cache by SignalRService.
 /// </summary>
 public class LiveSyncTests
 {
@@ -50,12 +49,12 @@ public class LiveSyncTests
         _loc.Repository().StoreItem(shown);
         var sent = new poitem { Id = shown.Id, ETag = "e2", timestamp = new DateTime(2026, 3, 2, 9, 0, 0), number = 1203, mark = "B2" };
 
-        var arrived = Assert.IsType<poitem>(sent.FromObject().AsDocument());
-        arrived.AcceptChanges();
-        cache.SyncItem(arrived);
+        // The program's live-sync client, with no user signed in, so it opens no connection.
+        var sync = new SignalRService(new ApiTokens("token"), _loc);
+        sync.OnDocumentUpdated(sent.FromObject());
         Assert.Equal("B2", Assert.Single(_loc.Repository().Items<poitem>()).mark);
 
-        cache.Delete((poitem)sent.FromObject().AsDocument());
+        sync.DocDeleted((poitem)sent.FromObject().AsDocument());
         Assert.Empty(_loc.Repository().Items<poitem>());
         Assert.Empty(cache.AllItems());
     }
