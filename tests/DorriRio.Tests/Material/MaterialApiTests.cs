@@ -11,32 +11,8 @@ namespace DorriRio.Tests.Material;
 /// replacement, each test in a company of its own.
 /// </summary>
 [Collection(ApiTests.Collection)]
-public class MaterialApiTests(LiveApi api) : IClassFixture<LiveApi>, IAsyncLifetime
+public class MaterialApiTests(LiveApi api) : SignedInServicesTests(api), IClassFixture<LiveApi>
 {
-    ServiceProvider provider = null!;
-
-    public async Task InitializeAsync()
-    {
-        provider = api.Services();
-        provider.SetCurrentUser(await provider.GetRequiredService<IUserService>().Me());
-    }
-
-    public Task DisposeAsync()
-    {
-        provider.Dispose();
-        BaseHttpService2.SetBaseURL(ApiBaseUrl.Production);
-        return Task.CompletedTask;
-    }
-
-    T Get<T>() where T : notnull => provider.GetRequiredService<T>();
-
-    async Task<T> Saved<T>(T doc)
-    {
-        var (status, saved, ok) = await Get<MSizeService>().SaveDocument(doc);
-        Assert.True(ok, $"{typeof(T).Name} not saved: {status}");
-        return saved;
-    }
-
     [Fact]
     public async Task Sizes_filter_by_type_alias_and_by_size_text_across_types()
     {

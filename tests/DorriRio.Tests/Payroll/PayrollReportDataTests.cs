@@ -13,32 +13,9 @@ namespace DorriRio.Tests.Payroll;
 /// (LaborService).
 /// </summary>
 [Collection(ApiTests.Collection)]
-public class PayrollReportDataTests(LiveApi api) : IClassFixture<LiveApi>, IAsyncLifetime
+public class PayrollReportDataTests(LiveApi api) : SignedInServicesTests(api), IClassFixture<LiveApi>
 {
     static readonly DateTime Monday = new(2026, 3, 2), Saturday = new(2026, 3, 7), PayFriday = new(2026, 3, 13);
-    ServiceProvider provider = null!;
-
-    public async Task InitializeAsync()
-    {
-        provider = api.Services();
-        provider.SetCurrentUser(await provider.GetRequiredService<IUserService>().Me());
-    }
-
-    public Task DisposeAsync()
-    {
-        provider.Dispose();
-        BaseHttpService2.SetBaseURL(ApiBaseUrl.Production);
-        return Task.CompletedTask;
-    }
-
-    T Get<T>() where T : notnull => provider.GetRequiredService<T>();
-
-    async Task<T> Saved<T>(T doc)
-    {
-        var (status, saved, ok) = await Get<JobFunctionService>().SaveDocument(doc);
-        Assert.True(ok, $"{typeof(T).Name} not saved: {status}");
-        return saved;
-    }
 
     Task<employee> Employee(string first) => Saved(new employee { FirstName = first, LastName = "Field", Department = "SHOP", IsActive = true });
 

@@ -12,23 +12,8 @@ namespace DorriRio.Tests.Payroll;
 /// read through the services from the API replacement.
 /// </summary>
 [Collection(ApiTests.Collection)]
-public class VacationAccrualTests(LiveApi api) : IClassFixture<LiveApi>, IAsyncLifetime
+public class VacationAccrualTests(LiveApi api) : SignedInServicesTests(api), IClassFixture<LiveApi>
 {
-    ServiceProvider provider = null!;
-
-    public async Task InitializeAsync()
-    {
-        provider = api.Services();
-        provider.SetCurrentUser(await provider.GetRequiredService<IUserService>().Me());
-    }
-
-    public Task DisposeAsync()
-    {
-        provider.Dispose();
-        BaseHttpService2.SetBaseURL(ApiBaseUrl.Production);
-        return Task.CompletedTask;
-    }
-
     static T New<T>(T doc) where T : TDocument
     {
         doc.SetNewId();

@@ -48,7 +48,7 @@ public sealed class LiveApi : IAsyncLifetime
         BaseHttpService2.SetBaseURL(BaseUrl);
         var services = new ServiceCollection();
         services.AddSingleton<ILocator, ScopedLocator>();
-        services.AddSingleton<ITokenProviderFactory>(new TestTokens(TestSignIn.Token(Secret, $"Company~{Guid.NewGuid()}")));
+        services.AddSingleton<ITokenProviderFactory>(new ApiTokens(TestSignIn.Token(Secret, $"Company~{Guid.NewGuid()}")));
         services.AddTransient<IFunctionService, FunctionsService>();
         services.AddTransient<ISaveService, FunctionsService>();
         // Registered by the desktop's ViewLocatorModule (WPF), as there (ISaveService too).
@@ -64,23 +64,35 @@ public sealed class LiveApi : IAsyncLifetime
     {
         public string Version => "1.0.0";
     }
+}
 
-    /// <summary>The bearer token of the program's test sign-in on every request, over one real HTTP client.</summary>
-    sealed class TestTokens(string token) : ITokenProviderFactory, IRequestAuthenticator
+/// <summary>
+/// A test class over the API replacement: each test gets the services of a company of its own, signed in as the
+/// program does (its user from the API), and the production address is put back afterwards.
+/// </summary>
+public abstract class SignedInServicesTests(LiveApi api) : IAsyncLifetime
+{
+    protected ServiceProvider provider = null!;
+
+    public async Task InitializeAsync()
     {
-        readonly HttpClient client = new();
-        public IRequestAuthenticator GetAuthenticator(params string[] scopes) => this;
-        public HttpClient CreateClient() => client;
-        public HttpClient CreateClient(string key) => client;
-        public void SetScopes(params string[] scopes) { }
+        provider = api.Services();
+        provider.SetCurrentUser(await provider.GetRequiredService<IUserService>().Me());
+    }
 
-        public Task AuthenticateRequestAsync(HttpRequestMessage request)
-        {
-            request.Headers.Authorization = new("Bearer", token);
-            return Task.CompletedTask;
-        }
+    public Task DisposeAsync()
+    {
+        provider.Dispose();
+        BaseHttpService2.SetBaseURL(ApiBaseUrl.Production);
+        return Task.CompletedTask;
+    }
 
-        public Task AuthenticateRequestAsync(RequestInformation request, Dictionary<string, object>? additionalAuthenticationContext = null, CancellationToken cancellationToken = default) =>
-            Task.CompletedTask;
+    protected T Get<T>() where T : notnull => provider.GetRequiredService<T>();
+
+    protected async Task<T> Saved<T>(T doc)
+    {
+        var (status, saved, ok) = await Get<JobFunctionService>().SaveDocument(doc);
+        Assert.True(ok, $"{typeof(T).Name} not saved: {status}");
+        return saved;
     }
 }

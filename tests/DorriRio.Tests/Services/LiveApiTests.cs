@@ -10,32 +10,8 @@ namespace DorriRio.Tests.Services;
 /// program does (its user from GetUser) in a company of its own and seeds what it needs through the services.
 /// </summary>
 [Collection(ApiTests.Collection)]
-public class LiveApiTests(LiveApi api) : IClassFixture<LiveApi>, IAsyncLifetime
+public class LiveApiTests(LiveApi api) : SignedInServicesTests(api), IClassFixture<LiveApi>
 {
-    ServiceProvider provider = null!;
-
-    public async Task InitializeAsync()
-    {
-        provider = api.Services();
-        provider.SetCurrentUser(await provider.GetRequiredService<IUserService>().Me());
-    }
-
-    public Task DisposeAsync()
-    {
-        provider.Dispose();
-        BaseHttpService2.SetBaseURL(ApiBaseUrl.Production);
-        return Task.CompletedTask;
-    }
-
-    T Get<T>() where T : notnull => provider.GetRequiredService<T>();
-
-    async Task<T> Saved<T>(T doc)
-    {
-        var (status, saved, ok) = await Get<JobFunctionService>().SaveDocument(doc);
-        Assert.True(ok, $"{typeof(T).Name} not saved: {status}");
-        return saved;
-    }
-
     [Fact]
     public async Task Saved_job_is_found_by_number_and_search_and_loads_with_its_tree()
     {
