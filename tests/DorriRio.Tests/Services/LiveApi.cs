@@ -5,7 +5,6 @@ using Cards.Services;
 using Dorririo.Api;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Kiota.Abstractions;
 
 namespace DorriRio.Tests.Services;
 
