@@ -3,8 +3,9 @@
 // channels, messages, job folders; e-mail send/search), QuickBooks, the sales-tax lookup, the street-address
 // check (VerifyAddress), the contract readers (ExtractJobBillingFromContract, ExtractJobChangeOrderFromContract)
 // and the server-side bid report renderer (RenderBidDxReport). Each records what it was sent, per company, and
-// answers from that record only: no Microsoft, Intuit, tax or address service is called, no real rate, team,
-// address register or invoice is known, and the rendered "report" is a one-page PDF naming what was asked for.
+// answers from that record, QuickBooks from the invoices kept in the store and the sales-tax lookup from the rate
+// table shipped beside the server (sales-tax-rates.json): no Microsoft, Intuit, tax or address service is called,
+// no team or address register is known, and the rendered "report" is a one-page PDF naming what was asked for.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text;
@@ -33,18 +34,32 @@ public sealed class OutsideServices
 
     static string S(JsonNode? n, string name) => DocumentStore.Str(n, name) ?? "";
 
+    /// <summary>The sales-tax rate table: rows {zip | city and state | state, county, city, rate}.</summary>
+    readonly JsonArray _taxRates = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sales-tax-rates.json")),
+        documentOptions: new() { CommentHandling = System.Text.Json.JsonCommentHandling.Skip })!.AsArray();
+
     public void Map(RouteGroupBuilder api)
     {
         MapTeams(api);
         MapMail(api);
         MapQuickbooks(api);
 
-        // address{address1, address2, city, state, zip} -> {rate:{county, city, rate}}: no tax table is known here.
+        // address{address1, address2, city, state, zip} -> {rate:{county, city, rate}} from the rate table shipped beside
+        // the server (sales-tax-rates.json): the row of the zip, else of the city in its state, else of the state; an
+        // address none matches gets 404, which TaxRateService answers as no rate found (null).
         api.MapPost("SalesTax", async (HttpContext ctx) =>
         {
             var a = await ctx.Body();
             Record(ctx, a);
-            return ApiServer.Json(new JsonObject { ["rate"] = new JsonObject { ["county"] = "", ["city"] = S(a, "city"), ["rate"] = 0m } });
+            bool Same(JsonNode? row, string name, string value) => value != "" && string.Equals(S(row, name), value, StringComparison.OrdinalIgnoreCase);
+            var zip = S(a, "zip").Trim();
+            if (zip.Length > 5) zip = zip[..5];
+            var (city, st) = (S(a, "city").Trim(), S(a, "state").Trim());
+            var row = _taxRates.FirstOrDefault(r => Same(r, "zip", zip))
+                ?? _taxRates.FirstOrDefault(r => S(r, "zip") == "" && Same(r, "city", city) && Same(r, "state", st))
+                ?? _taxRates.FirstOrDefault(r => S(r, "zip") == "" && S(r, "city") == "" && Same(r, "state", st));
+            return row is null ? Results.NotFound()
+                : ApiServer.Json(new JsonObject { ["rate"] = new JsonObject { ["county"] = S(row, "county"), ["city"] = S(row, "city"), ["rate"] = row["rate"]?.DeepClone() } });
         });
 
         // The contract PDF is recorded; the billing comes back empty for the job, named after the file.
@@ -236,16 +251,23 @@ public sealed class OutsideServices
         });
     }
 
+    /// <summary>
+    /// One configured QuickBooks company per DorriRio company, its realm id being the company's id. Its invoices are the
+    /// company's "quickbooksInvoice" documents in the store (put there with the --store file), in QuickBooks' names:
+    /// {id: "quickbooksInvoice~&lt;QuickBooks invoice id&gt;", docType, DocNumber, SyncToken, TxnDate, DueDate, TotalAmt,
+    /// Balance, CustomerRef:{name}}. A sync matches each invoice to the job billing linked to it (QuickbooksInvoiceId),
+    /// else to an unlinked one with its number (InvoiceNumber = DocNumber), and writes the invoice's balance on it.
+    /// </summary>
     void MapQuickbooks(RouteGroupBuilder api)
     {
         JsonObject Qb(HttpContext ctx) => State(ctx)["quickbooks"]!.AsObject();
         JsonObject Status(JsonObject qb) => new()
         {
-            ["IsConfigured"] = false, ["IsConnected"] = qb["RealmId"] is not null, ["RealmId"] = qb["RealmId"]?.DeepClone(),
+            ["IsConfigured"] = true, ["IsConnected"] = qb["RealmId"] is not null, ["RealmId"] = qb["RealmId"]?.DeepClone(),
             ["CompanyName"] = qb["CompanyName"]?.DeepClone(), ["ConnectedByEmail"] = qb["ConnectedByEmail"]?.DeepClone(),
             ["ConnectedOn"] = qb["ConnectedOn"]?.DeepClone(), ["LastSyncAt"] = qb["LastSyncAt"]?.DeepClone(),
             ["NeedsReconnect"] = false, ["SyncFailures"] = new JsonArray(), ["Environment"] = "sandbox",
-            ["RecommendedFlow"] = "Stand-in: no QuickBooks company is reachable; connections are only recorded.",
+            ["RecommendedFlow"] = "Stand-in: the authorize address is the consent's redirect; paste it into Complete Auth.",
         };
         JsonObject Connect(HttpContext ctx, JsonObject qb, string realm, string? company)
         {
@@ -256,16 +278,21 @@ public sealed class OutsideServices
             return Status(qb);
         }
 
+        // Consent needs no one here, so the address handed out is the redirect Intuit would send the browser to.
         api.MapGet("Quickbooks/Authorize", (HttpContext ctx) =>
         {
             var qb = Qb(ctx);
-            var state = Guid.NewGuid().ToString("N");
-            lock (qb) qb["PendingState"] = state;
+            var (state, code) = (Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"));
+            lock (qb) { qb["PendingState"] = state; qb["PendingCode"] = code; }
             return ApiServer.Json(new JsonObject
             {
-                ["AuthorizeUrl"] = $"{ctx.Request.Scheme}://{ctx.Request.Host}/api/Quickbooks/Authorize?state={state}", ["State"] = state, ["Environment"] = "sandbox",
+                ["AuthorizeUrl"] = $"{ctx.Request.Scheme}://{ctx.Request.Host}/api/Quickbooks/Callback?code={code}&realmId={Uri.EscapeDataString(ctx.Caller().CompanyId)}&state={state}",
+                ["State"] = state, ["Environment"] = "sandbox",
             });
         });
+        // The redirect page the browser lands on; like Intuit's, it needs no sign-in.
+        api.MapGet("Quickbooks/Callback", () => Results.Text("QuickBooks stand-in: access granted. Paste this page's address into QuickBooks Billing Sync and click Complete Auth."))
+            .AllowAnonymous();
         api.MapGet("Quickbooks/Status", (HttpContext ctx) => { var qb = Qb(ctx); lock (qb) return ApiServer.Json(Status(qb)); });
         api.MapPost("Quickbooks/Disconnect", (HttpContext ctx) =>
         {
@@ -273,7 +300,7 @@ public sealed class OutsideServices
             Record(ctx, null);
             lock (qb) { qb.Remove("RealmId"); qb.Remove("CompanyName"); qb.Remove("ConnectedByEmail"); qb.Remove("ConnectedOn"); return ApiServer.Json(Status(qb)); }
         });
-        // {Code, RealmId, State}: accepted only for the state Authorize handed out.
+        // {Code, RealmId, State}: accepted only for the code and state Authorize handed out, on the company's realm.
         api.MapPost("Quickbooks/CompleteAuth", async (HttpContext ctx) =>
         {
             var p = await ctx.Body();
@@ -281,10 +308,11 @@ public sealed class OutsideServices
             var qb = Qb(ctx);
             lock (qb)
             {
-                if (S(p, "State") == "" || S(p, "State") != S(qb, "PendingState") || S(p, "RealmId") == "")
+                if (S(p, "State") == "" || S(p, "State") != S(qb, "PendingState") || S(p, "Code") != S(qb, "PendingCode") || S(p, "RealmId") != ctx.Caller().CompanyId)
                     return ApiServer.Json(Status(qb), 400);
                 qb.Remove("PendingState");
-                return ApiServer.Json(Connect(ctx, qb, S(p, "RealmId"), null));
+                qb.Remove("PendingCode");
+                return ApiServer.Json(Connect(ctx, qb, S(p, "RealmId"), "QuickBooks stand-in"));
             }
         });
         api.MapPost("Quickbooks/SeedTokens", async (HttpContext ctx) =>
@@ -295,23 +323,65 @@ public sealed class OutsideServices
             lock (qb)
                 return S(p, "RealmId") == "" || S(p, "RefreshToken") == "" ? ApiServer.Json(Status(qb), 400) : ApiServer.Json(Connect(ctx, qb, S(p, "RealmId"), DocumentStore.Str(p, "CompanyName")));
         });
-        // {FromDate, ToDate, OverwriteExisting, MaxResults}: no invoices can be fetched here.
-        api.MapPost("Quickbooks/SyncInvoices", async (HttpContext ctx) =>
+        // {FromDate, ToDate, OverwriteExisting, MaxResults}: the company's invoices dated (TxnDate) in the range, oldest
+        // first. An invoice first written on a billing counts as imported, a changed one (SyncToken) as updated, an
+        // unchanged one as skipped unless OverwriteExisting.
+        api.MapPost("Quickbooks/SyncInvoices", async (HttpContext ctx, DocumentStore store) =>
         {
             var p = await ctx.Body();
             Record(ctx, p);
             var qb = Qb(ctx);
             lock (qb)
+                if (qb["RealmId"] is null)
+                    return ApiServer.Json(new JsonObject { ["Messages"] = new JsonArray("QuickBooks is not connected."), ["UnmatchedInvoices"] = new JsonArray() }, 409);
+            var c = ctx.Caller();
+            var (from, to) = (DocQuery.Date(p?["FromDate"])?.Date, DocQuery.Date(p?["ToDate"])?.Date);
+            var invoices = store.OfType(c.CompanyId, "quickbooksInvoice")
+                .Where(i => DocQuery.Date(i["TxnDate"])?.Date is { } d && (from is null || d >= from) && (to is null || d <= to))
+                .OrderBy(i => DocQuery.Date(i["TxnDate"])).ToList();
+            if ((int)(DocQuery.Num(p?["MaxResults"]) ?? 0) is > 0 and var max) invoices = invoices.Take(max).ToList();
+            var billings = store.OfType(c.CompanyId, "jobBilling");
+            int imported = 0, updated = 0, skipped = 0, failed = 0;
+            var unmatched = new JsonArray();
+            foreach (var invoice in invoices)
             {
-                var connected = qb["RealmId"] is not null;
-                if (connected) qb["LastSyncAt"] = DateTimeOffset.UtcNow;
-                return ApiServer.Json(new JsonObject
+                var id = S(invoice, "id")[(S(invoice, "id").IndexOf('~') + 1)..];
+                var number = S(invoice, "DocNumber").Trim();
+                var billing = billings.FirstOrDefault(b => S(b, "QuickbooksInvoiceId") == id)
+                    ?? billings.FirstOrDefault(b => S(b, "QuickbooksInvoiceId") == "" && number != "" && string.Equals(S(b, "InvoiceNumber").Trim(), number, StringComparison.OrdinalIgnoreCase));
+                if (billing is null)
                 {
-                    ["Fetched"] = 0, ["Imported"] = 0, ["Updated"] = 0, ["Skipped"] = 0, ["Unmatched"] = 0, ["Failed"] = 0,
-                    ["Messages"] = new JsonArray(connected ? "No invoices: the QuickBooks stand-in holds none." : "QuickBooks is not connected."),
-                    ["UnmatchedInvoices"] = new JsonArray(),
-                }, connected ? 200 : 409);
+                    unmatched.Add(new JsonObject
+                    {
+                        ["QuickbooksInvoiceId"] = id, ["InvoiceNumber"] = number, ["CustomerName"] = DocumentStore.Str(invoice["CustomerRef"], "name"),
+                        ["Amount"] = DocQuery.Num(invoice["TotalAmt"]) ?? 0m, ["DateBilled"] = DocQuery.Date(invoice["TxnDate"])?.DateTime,
+                        ["Hint"] = $"No job billing has invoice number {number}.",
+                    });
+                    continue;
+                }
+                var linked = S(billing, "QuickbooksInvoiceId") == id;
+                if (linked && !(DocQuery.Bool(p?["OverwriteExisting"]) ?? false) && S(billing, "QuickbooksSyncToken") == S(invoice, "SyncToken"))
+                {
+                    skipped++;
+                    continue;
+                }
+                var balance = DocQuery.Num(invoice["Balance"]) ?? 0m;
+                billing["QuickbooksInvoiceId"] = id;
+                billing["QuickbooksSyncToken"] = S(invoice, "SyncToken");
+                billing["Balance"] = balance;
+                billing["AmountPaid"] = (DocQuery.Num(invoice["TotalAmt"]) ?? 0m) - balance;
+                if (DocQuery.Date(invoice["DueDate"]) is { } due) billing["DueDate"] = due.DateTime;
+                if (store.Save(c.CompanyId, c, billing, false).Status != 200) failed++;
+                else if (linked) updated++;
+                else imported++;
             }
+            lock (qb) qb["LastSyncAt"] = DateTimeOffset.UtcNow;
+            return ApiServer.Json(new JsonObject
+            {
+                ["Fetched"] = invoices.Count, ["Imported"] = imported, ["Updated"] = updated, ["Skipped"] = skipped, ["Unmatched"] = unmatched.Count, ["Failed"] = failed,
+                ["Messages"] = failed == 0 ? new JsonArray() : new JsonArray($"{failed} billings changed meanwhile and were not written; sync again."),
+                ["UnmatchedInvoices"] = unmatched,
+            });
         });
     }
 
