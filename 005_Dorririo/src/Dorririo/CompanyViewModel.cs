@@ -1,5 +1,7 @@
 using System.Linq;
 using Cards.Documents;
+using Cards.Services;
+using DorriRio.Shell;
 using Calteto.Repository;
 
 namespace DorriRio;
@@ -61,6 +63,36 @@ public class CompanyViewModel : CardsViewModelBase
         get => _currentScopeItem;
         set => Set(ref _currentScopeItem, value);
     }
+
+    /// <summary>The rates editor's buttons, as BidsViewModel has them for a bid's rates.</summary>
+    public void CopyBidRates()
+    {
+        if (CurrentScopeItem is BidRates rates)
+            Locator.Current.Resolve<IInternalClipboardService>().CopyItem(rates);
+    }
+
+    public void PasteBidRates()
+    {
+        if (Locator.Current.Resolve<IInternalClipboardService>().PasteItem<BidRates>().FirstOrDefault() is { } rates)
+            CurrentScopeItem.UpdateRates(rates);
+    }
+
+    /// <summary>Puts back the default rates the company has saved.</summary>
+    public void SetDefaultRates() => Busy(async () =>
+        CurrentScopeItem.UpdateRates((await Locator.ActiveData().LoadCompany(Locator.Current)).DefaultBiddingRates));
+
+    /// <summary>Looks up the tax rate of the company's address and puts it on the default rates.</summary>
+    public void GetTaxRate() => Busy(async () =>
+    {
+        var taxes = Locator.Current.Resolve<IOnlineTaxRateService>();
+        if (CurrentCompany?.CloneAddress() is not { } where || !taxes.CanLookup(where))
+        {
+            DialogService.Alert("The company address is not eligible for automatic tax rate lookup.", null);
+            return;
+        }
+        if (await taxes.TaxRates(where) is { } rate && CurrentScopeItem is { } rates)
+            rates.taxRate = rate.Rate;
+    });
 
     public bool CanAddDepartment => CurrentCompany != null;
 

@@ -120,7 +120,12 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
         FunctionalTestNavigation.Clear();
     }
 
-    protected override void ViewChanged() => AttachNotifications();
+    /// <summary>
+    /// The view is attached before BootStrap puts it in the main window; the drawer is filled once
+    /// the window has it laid out, for a sign-in that finished in the constructor too.
+    /// </summary>
+    protected override void ViewChanged() =>
+        Application.Current?.Dispatcher.InvokeAsync(AttachNotifications, DispatcherPriority.Loaded);
 
     /// <summary>The drawer shows the notifications, not the shell.</summary>
     private void AttachNotifications()
@@ -141,6 +146,7 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
             var user = await Locator.Current.Resolve<MicrosoftLoginService>().GetUser();
             if (user?.IsReal() != true) return;
             Locator.Current.SetCurrentUser(user);
+            _ = RefreshMaterialCatalogAsync();
             // The notifications take the live sync, which connects only when it is made for a
             // signed-in user: they are made after the first sign-in.
             if (_notifications == null)
@@ -156,6 +162,23 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
             _ = _notifications.InitializeAsync();
             if (!FunctionalTestMode.IsEnabled)
                 _ = ThisAppInfo.CheckForUpdates(Locator, userInitiated: false);
+        }
+        catch (Exception ex)
+        {
+            Locator.SendError(ex);
+        }
+    }
+
+    /// <summary>
+    /// Reads the company's catalog from mtypecache.json, refreshes it from the server and writes it
+    /// back, so material type and size lookups have the catalog after sign-in.
+    /// </summary>
+    private async Task RefreshMaterialCatalogAsync()
+    {
+        try
+        {
+            await Locator.Current.Resolve<MaterialCatalogCoordinator>()
+                .RefreshAndStoreAsync(Locator.Current.Resolve<IMTypeMSizeCache>());
         }
         catch (Exception ex)
         {
@@ -503,7 +526,11 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
             case NewItemKind.Task:
                 var task = this.CreateTask(Locator);
                 draft.Apply(task);
-                await functions.SaveDocument(task);
+                if (!(await functions.SaveDocument(task)).saved)
+                {
+                    Status($"The {draft.Label} could not be saved.", true);
+                    return;
+                }
                 await new DesktopNotificationTaskOpener(Locator).OpenAsync(task);
                 break;
             case NewItemKind.Bid:

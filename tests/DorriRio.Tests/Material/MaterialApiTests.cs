@@ -1,6 +1,7 @@
 using Calteto.Repository;
 using Cards.Documents;
 using Cards.Services;
+using DorriRio.Services;
 using DorriRio.Tests.Services;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -30,6 +31,29 @@ public class MaterialApiTests(LiveApi api) : SignedInServicesTests(api), IClassF
         Assert.Equal(new[] { "L2x2x1/4", "W10x12", "W8x10" }, Names(await cache.FindMSizes("", "X1")));
         Assert.Empty(await cache.FindMSizes("Channel", "8"));
         Assert.Empty(await cache.FindMSizes("", ""));
+    }
+
+    [Fact]
+    public async Task The_catalog_started_at_sign_in_is_refreshed_from_the_server_and_kept_in_mtypecache_json()
+    {
+        var beam = await Saved(new mtype { Aliases = { "W" } });
+        var size = await Saved(new msize { mtypeId = beam.Id, Aliases = { "w8x10" } });
+        var path = Path.Combine(Path.GetTempPath(), $"mtypecache-{Guid.NewGuid():N}.json");
+        try
+        {
+            var store = new LocalMTypeCacheService(path);
+            var cache = Get<IMTypeMSizeCache>();
+            await new MaterialCatalogCoordinator(store, Get<ActiveData>()).RefreshAndStoreAsync(cache);
+
+            Assert.Equal(size.Id, (await cache.FindMSize("W", "W8x10"))?.Id);
+            var kept = await store.ReadAsync();
+            Assert.Equal(Get<ActiveData>().CompanyId, kept?.CompanyId);
+            Assert.Equal(new[] { size.Id }, kept!.Msizes.Select(s => s.Id));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
     }
 
     [Fact]

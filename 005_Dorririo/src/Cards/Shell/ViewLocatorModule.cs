@@ -189,6 +189,19 @@ namespace Cards.Shell
 
             builder.AddScoped<BusyService>();
             builder.AddScoped<Dorririo.UI.Services.BlazorBrowserService>();
+            // The pages' other services, as DorririoUIModule registers them for the web: the file
+            // picker of the Tasks pages' attachments, the time clock, the busy scope and the bid
+            // report.
+            builder.AddScoped<ITaskFilePicker, WebTaskFilePicker>();
+            builder.AddScoped<IClockService, Cards.Services.Local.ClockService>();
+            builder.AddScoped<IActiveEmployeeService, Cards.Services.Web.ActiveEmployeeService>();
+            builder.AddScoped<Dorririo.UI.Clock.WebClockPunchScreen>();
+            builder.AddScoped<Dorririo.ViewModels.Abstractions.IBusyService, Dorririo.UI.Services.BlazorBusyServiceAdapter>();
+            builder.AddScoped<Dorririo.UI.Services.BidReportLayoutLoader>();
+            builder.AddScoped<Dorririo.UI.Services.ClientBidReportService>();
+            builder.AddScoped<Dorririo.UI.Services.BidReportViewerState>();
+            builder.AddScoped<DevExpress.XtraReports.Services.IReportProviderAsync, Dorririo.UI.Services.BidReportProvider>();
+            builder.AddScoped<Dorririo.UI.Services.BidReportProvider>();
 
             // Portable workbenches + dialogs/notifications.
             RegisterBlazorUiViewModels(builder);

@@ -24,7 +24,7 @@ public partial class BidRatesView : UserControl
     private void Recalc()
     {
         // Does nothing while DataContext is null or not a BidsViewModel; the button handlers below
-        // follow the same rule.
+        // also act on the company's default rates when the Company screen embeds this view.
         if (DataContext is BidsViewModel viewModel)
         {
             viewModel.RecalcCurrentBid();
@@ -37,6 +37,10 @@ public partial class BidRatesView : UserControl
         {
             viewModel.GetTaxRate();
         }
+        else if (DataContext is CompanyViewModel company)
+        {
+            company.GetTaxRate();
+        }
     }
 
     void CopyRate_Click(object sender, RoutedEventArgs e)
@@ -44,6 +48,10 @@ public partial class BidRatesView : UserControl
         if (DataContext is BidsViewModel viewModel)
         {
             viewModel.CopyBidRates();
+        }
+        else if (DataContext is CompanyViewModel company)
+        {
+            company.CopyBidRates();
         }
     }
 
@@ -53,6 +61,10 @@ public partial class BidRatesView : UserControl
         {
             viewModel.PasteBidRates();
         }
+        else if (DataContext is CompanyViewModel company)
+        {
+            company.PasteBidRates();
+        }
     }
 
     void SetDefaultRates_Click(object sender, RoutedEventArgs e)
@@ -60,6 +72,10 @@ public partial class BidRatesView : UserControl
         if (DataContext is BidsViewModel viewModel)
         {
             viewModel.SetDefaultRates();
+        }
+        else if (DataContext is CompanyViewModel company)
+        {
+            company.SetDefaultRates();
         }
     }
 }

@@ -55,6 +55,7 @@ public class UserManagerViewModel : CardsViewModelBase
             Set(ref _currentUser, value);
             RaisePropertyChanged(nameof(IsEnabled));
             RaisePropertyChanged(nameof(CanCopyPermissions));
+            RaisePropertyChanged(nameof(CanViewAsCurrentUser));
             RaisePropertyChanged(nameof(Roles));
             RaisePropertyChanged(nameof(Claims));
         }

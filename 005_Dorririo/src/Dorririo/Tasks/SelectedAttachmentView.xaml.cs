@@ -1,3 +1,4 @@
+using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -17,7 +18,7 @@ namespace DorriRio.Tasks
         
         /// <summary>
         /// This is registered under the name "AttachmentType" but stored in the MyPropertyProperty
-        /// field. The default is Image.
+        /// field. The default is Image. A change rebuilds the viewer, as a ByteData change does.
         /// </summary>
         public AttachmentType AttachmentType
         {
@@ -28,7 +29,7 @@ namespace DorriRio.Tasks
         // Using a DependencyProperty as the backing store for AttachmentType.  This enables animation, styling, binding, etc...
         public static readonly DependencyProperty MyPropertyProperty =
             DependencyProperty.Register("AttachmentType", typeof(AttachmentType), typeof(SelectedAttachmentView),
-            new PropertyMetadata(AttachmentType.Image));
+            new PropertyMetadata(AttachmentType.Image, ByteDataChanged));
 
 
         public byte[] ByteData
@@ -43,8 +44,8 @@ namespace DorriRio.Tasks
             new PropertyMetadata(null, ByteDataChanged));
 
         /// <summary>
-        /// Only a ByteData change rebuilds the viewer. Changing AttachmentType alone does not, so
-        /// set AttachmentType before ByteData.
+        /// A ByteData or AttachmentType change rebuilds the viewer, so the two may be set in either
+        /// order.
         /// </summary>
         private static void ByteDataChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
@@ -58,17 +59,28 @@ namespace DorriRio.Tasks
         {
             switch (AttachmentType)
             {
-                // Photo and Image share the image viewer. Every other type goes to the PDF viewer.
-                // Each change builds a new viewer that replaces the previous content.
-                case AttachmentType.Photo or AttachmentType.Image:
+                // A PDF, or a file holding one (an imported contract), goes to the PDF viewer, any
+                // other file shows as text, and every picture type shares the image viewer. Each
+                // change builds a new viewer that replaces the previous content.
+                case AttachmentType.PDF:
+                case AttachmentType.File when ByteData is [(byte)'%', (byte)'P', (byte)'D', (byte)'F', ..]:
+                    PdfViewer pdf = new PdfViewer();
+                    pdf.PdfData = ByteData;
+                    contentswitcher.Content = pdf;
+                    break;
+                case AttachmentType.File:
+                    contentswitcher.Content = new TextBox
+                    {
+                        Text = Encoding.UTF8.GetString(ByteData ?? []),
+                        IsReadOnly = true,
+                        TextWrapping = TextWrapping.Wrap,
+                        VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+                    };
+                    break;
+                default:
                     ImageViewer iv = new ImageViewer();
                     iv.ImageData = ByteData;
                     contentswitcher.Content = iv;
-                    break;
-                default:
-                    PdfViewer pdf = new PdfViewer();
-                    pdf.PdfData = ByteData;
-                    contentswitcher.Content = pdf; ;
                     break;
             }
 

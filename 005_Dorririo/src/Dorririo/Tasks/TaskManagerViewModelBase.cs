@@ -121,6 +121,8 @@ namespace DorriRio.Tasks
 
         async Task LoadUsersAsync()
         {
+            // The links stay null in a session where no other screen has loaded them yet.
+            await _userService.EnsureUsersLoaded();
             var users = _userService.Links;
             // Any earlier user set is disposed before it is replaced.
             _userLinks?.Dispose();
