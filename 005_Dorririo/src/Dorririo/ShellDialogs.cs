@@ -358,9 +358,9 @@ public class DialogViewModel : ScreenViewModel
     {
       stask.SetResult(true);
     };
-    s.Canceled += () =>
+    s.Closed += () =>
     {
-      stask.SetResult(false);
+      stask.TrySetResult(false);
     };
 
     s.Show();

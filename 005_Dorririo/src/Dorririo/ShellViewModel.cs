@@ -508,6 +508,8 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
                 break;
             case NewItemKind.Bid:
                 var bid = await functions.GetNewBid();
+                bid.date = bid.Received = DateTime.Now;
+                await bid.SetDefaultRates(Locator);
                 draft.Apply(bid);
                 await functions.SaveDocument(bid);
                 navigation.NavigateTo($"/bid/{bid.number}");

@@ -1,8 +1,10 @@
+using System.Globalization;
+using System.Windows.Data;
 using Calteto.UI.Tools;
 
 namespace DorriRio.Bids
 {
-    public class BidItemColumnSelector : ColumnCollectionSelector
+    public class BidItemColumnSelector : ColumnCollectionSelector, IValueConverter
     {
         public EditColumnCollection Parts { get; set; } = EmptyColumnCollection.Empty;
         
@@ -34,5 +36,10 @@ namespace DorriRio.Bids
                 _ => EmptyColumnCollection.Empty,
             };
         }
+
+        /// <summary>The columns of the item itself, for a row that shows one item outside an EditView.</summary>
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => SelectColumns(value);
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotSupportedException();
     }
 }

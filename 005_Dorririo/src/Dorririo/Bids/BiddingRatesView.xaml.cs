@@ -18,4 +18,11 @@ public partial class BiddingRatesView : UserControl
         if (DataContext is BiddingRatesViewModel model)
             model.RefreshWorksheet();
     }
+
+    /// <summary>A department chooses its first sheet, a sheet itself.</summary>
+    private void Tree_SelectedItemChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<object> e)
+    {
+        if (DataContext is BiddingRatesViewModel model && e.NewValue is not null)
+            model.SelectedTreeItem = e.NewValue;
+    }
 }

@@ -9,6 +9,7 @@ using DorriRio.Services;
 using DorriRio.Shell;
 using DorriRio.Tasks;
 using DorriRio.Tools;
+using Dorririo.UI.Services;
 using Dorririo.ViewModels.Abstractions;
 using System;
 using System.Collections.Generic;
@@ -813,6 +814,7 @@ namespace DorriRio.Bids
             vm.Repository = Repository;
             vm.SetDocument(b);
             vm.ShowSave = false;
+            Busy(Locator.Current.Resolve<IUserLinkService>().EnsureUsersLoaded());
             TaskVM = vm;
             TaskVM.FindTasks();
         }
@@ -841,7 +843,7 @@ namespace DorriRio.Bids
             if (CurrentBid is not { } b)
                 return;
             var choice = new BidSaveAsViewModel(b.number, Locator);
-            if (!await DialogViewModel.ShowAsync(choice, Locator))
+            if (!await DialogViewModel.ShowAsync(choice, true, false, Locator))
                 return;
             if (choice.BidRevision)
                 await OpenNewBid(await _shared.SaveRevisionAsync());
@@ -991,7 +993,8 @@ namespace DorriRio.Bids
                 return null;
             rp.DefaultPath = (await b.FindFolderAsync(Locator))?.FullName ?? string.Empty;
             rp.Title = $"{b.number} {kind}";
-            return new DxReport().Named(kind.ToString()).With("Bid", b);
+            var company = kind == BidReportKind.Proposal ? await Locator.GetCompany() : null;
+            return new DxReport().Named(kind.ToString()).With(BidReportBuilder.GetDataSources(kind, b, Locator, HideZeroLinesOnSummary, company));
         }, _caller, Locator);
 
         #endregion
