@@ -25,9 +25,10 @@ public class JobFunctionService : QueryService<job>, IJobFunctionService
 	static readonly string[] SOVTypeFilters = ["job", "jobExtra", "jobSOV", "sovGroup", "sovPart", "sovPrice", "sovNest"];
 
 	/// <summary>
-	/// The job information screen: the job, its prices, billings, change orders and submittals.
+	/// The job information screen: the job, its prices, billings, change orders, submittals,
+	/// requirements and notes.
 	/// </summary>
-	static readonly string[] BillingTypeFilters = [.. TypeQueryFilters.JobInfoTypeFiltes, "jobSubmittal"];
+	static readonly string[] BillingTypeFilters = [.. TypeQueryFilters.JobInfoTypeFiltes, "jobSubmittal", "jobRequirement", "jobNote"];
 
 	readonly BidFunctionService _bids;
 

@@ -175,6 +175,7 @@ public class EditRow : ContentControl
         var template = ChildrenTemplate();
         if (template == null)
             return null;
+        EditView?.RowChildrenExpanded(DataContext);
         var content = template.LoadContent() as FrameworkElement;
         if (content == null)
             return null;

@@ -1084,7 +1084,7 @@ public partial class EditView : UserControl, IEditView
         }
     }
 
-    private void RowChildrenExpanded(object obj) => ChildrenExpanded?.Invoke(obj);
+    internal void RowChildrenExpanded(object obj) => ChildrenExpanded?.Invoke(obj);
 
     public event Action<object> ChildrenExpanded;
 

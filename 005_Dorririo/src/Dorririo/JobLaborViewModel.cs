@@ -163,8 +163,8 @@ namespace DorriRio
 
         public async Task FindLaborAsync()
         {
-            // A null job is sent as an empty string; a null date range is passed through as is.
-            var labor = await _laborService.LoadJobLabor(Date, Job ?? string.Empty);
+            // A null job is sent as an empty string; a null date range and employee are passed through as is.
+            var labor = await _laborService.LoadJobLabor(Date, Job ?? string.Empty, Employee);
             // Only the collection swap is inside the try; a failure while loading propagates to
             // the caller.
             try

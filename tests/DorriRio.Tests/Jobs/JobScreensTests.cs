@@ -88,6 +88,27 @@ public class JobScreensTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_reopened_job_brings_back_its_requirements_and_notes_so_seeding_adds_only_the_missing_types()
+    {
+        var j = await SavedJob("Canopy");
+        var insurance = JobRequirementCatalog.Create(j.Id, j.number, JobRequirementType.Insurance);
+        var note = new jobNote { jobId = j.Id, Notes = "Call before delivery" };
+        insurance.SetNewId();
+        note.SetNewId();
+        Assert.True((await _jobs.SaveDocument(insurance)).Item3);
+        Assert.True((await _jobs.SaveDocument(note)).Item3);
+
+        // What Job Info (desktop and web) loads when it opens a job.
+        var loaded = (await _jobs.LoadJobBilling(j.Id)).ToList();
+
+        Assert.Equal(insurance.Id, Assert.Single(loaded.OfType<jobRequirement>()).Id);
+        Assert.Equal("Call before delivery", Assert.Single(loaded.OfType<jobNote>()).Notes);
+        var seeded = JobRequirementCatalog.MissingCommon(j.Id, j.number, loaded.OfType<jobRequirement>());
+        Assert.Equal(JobRequirementCatalog.Common.Length - 1, seeded.Count);
+        Assert.DoesNotContain(seeded, r => r.RequirementType == JobRequirementType.Insurance);
+    }
+
+    [Fact]
     public async Task Imported_jobs_take_their_columns_through_the_mapping_and_replace_a_job_only_when_asked()
     {
         // The import screen's mapping: a column caption to the job member it fills (ConvertDictionary).

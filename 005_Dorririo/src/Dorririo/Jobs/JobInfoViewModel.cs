@@ -1578,6 +1578,22 @@ namespace DorriRio.Jobs
             }
         }
         public void SetTaxInfo() => Busy(() => Job.SetTaxInfoAsync());
+        /// <summary>Looks up the tax rate of the job's address and puts it on the job's rates, as the bid editor does.</summary>
+        public void GetTaxRate() => Busy(async () =>
+        {
+            var taxes = Locator.Current.Resolve<IOnlineTaxRateService>();
+            if (Job?.address is not { } where || !taxes.CanLookup(where))
+            {
+                DialogService.Alert("The job address is not eligible for automatic tax rate lookup.", null);
+                return;
+            }
+            var rate = await taxes.TaxRates(where);
+            if (rate is not null && Job?.Rates is { } rates)
+            {
+                rates.taxRate = rate.Rate;
+                await InternalRecalcJobAsync();
+            }
+        });
         public void CopyJobInfoToClipboard()
         {
             jobVM job = Job;

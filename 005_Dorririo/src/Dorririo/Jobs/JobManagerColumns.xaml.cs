@@ -108,15 +108,15 @@ public partial class JobManagerColumns
     }
 
     /// <summary>
-    /// Prefers the locator of the enclosing job view model and falls back to the sender's own data
-    /// context; throws when neither supplies one.
+    /// Prefers the locator of the enclosing job view model and falls back to the nearest data
+    /// context that has one (a price row's extra); throws when neither supplies one.
     /// </summary>
     private static ILocator FindLocator(DependencyObject source)
     {
         if (FindJobInfoViewModel(source)?.Locator is { } locator)
             return locator;
 
-        if (source is FrameworkElement { DataContext: IHaveLocator scopeVm })
+        if (source.FindLogicalDataContext<IHaveLocator>() is { } scopeVm)
             return scopeVm.Locator;
 
         throw new InvalidOperationException("Could not resolve ILocator for job extra price recalculation.");

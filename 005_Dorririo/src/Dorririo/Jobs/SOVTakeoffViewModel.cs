@@ -131,6 +131,7 @@ namespace DorriRio.Jobs
             {
                 Repository.StoreDocument(doc);
             }
+            SelectDefaultCurrentItem();
         }
 
         public event System.Action<part> AutoAssemblyChanged;

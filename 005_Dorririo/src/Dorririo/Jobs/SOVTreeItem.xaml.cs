@@ -61,8 +61,8 @@ namespace DorriRio.Jobs
 		}
 
 		/// <summary>
-		/// The menu item's data context is the tree node, while this control's data context must be
-		/// the takeoff view model for the refresh to run; either mismatch does nothing.
+		/// The menu item's data context is the tree node, and the takeoff view model is the data context
+		/// of the view that holds the tree; either missing does nothing.
 		/// </summary>
 		private void MenuItem_Click(object sender, RoutedEventArgs e)
 		{
@@ -70,7 +70,7 @@ namespace DorriRio.Jobs
 			{
 				if (menuItem.DataContext is IJobSOV jobSov)
 				{
-					if (DataContext is SOVTakeoffViewModel viewModel)
+					if (this.FindLogicalDataContext<SOVTakeoffViewModel>() is SOVTakeoffViewModel viewModel)
 					{
 						viewModel.RefreshSOVRecalculate(jobSov);
 					}
@@ -84,7 +84,7 @@ namespace DorriRio.Jobs
 			{
 				if (menuItem.DataContext is IJob job)
 				{
-					if (DataContext is SOVTakeoffViewModel viewModel)
+					if (this.FindLogicalDataContext<SOVTakeoffViewModel>() is SOVTakeoffViewModel viewModel)
 					{
 						JobViewModel jobViewModel = viewModel.NewJobViewModel(job);
 						
