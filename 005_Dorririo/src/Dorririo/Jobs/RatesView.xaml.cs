@@ -23,5 +23,13 @@ namespace DorriRio.Jobs
         }
 
         public event EventHandler RecalcRequest;
+
+        /// <summary>
+        /// A handler rather than the name binding: the binder skips buttons of tabs not yet shown.
+        /// </summary>
+        private void GetTaxRate_Click(object sender, System.Windows.RoutedEventArgs e)
+        {
+            (DataContext as JobInfoViewModel)?.GetTaxRate();
+        }
     }
 }
