@@ -45,6 +45,12 @@ public class WeldingQualificationsPage : InjectedViewModelComponentBase<WeldingM
             content.AddComponentParameter(10, "Style", "background-color: var(--mud-palette-surface);");
             content.AddAttribute(11, "ChildContent", (RenderFragment)(toolbar =>
             {
+                toolbar.OpenComponent<MudIconButton>(0);
+                toolbar.AddComponentParameter(1, "Icon", Icons.Material.Filled.Add);
+                toolbar.AddComponentParameter(2, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, VM.NewQualification));
+                toolbar.AddComponentParameter(3, "Title", "New Qualification");
+                toolbar.CloseComponent();
+
                 toolbar.OpenComponent<MudIconButton>(12);
                 toolbar.AddComponentParameter(13, "Icon", Icons.Material.Filled.Save);
                 // Binding to this component makes Blazor re-render the page after the save task

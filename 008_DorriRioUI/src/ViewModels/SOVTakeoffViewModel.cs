@@ -863,7 +863,7 @@ namespace Dorririo.UI.ViewModels
                 return null;
             }
 
-            var sov = new jobSOV { SOVName = name ?? "New SOV" };
+            var sov = new jobSOV { SOVName = name ?? "New SOV", Calculation = new BidCalculation() };
             sov.SetNewId();
             sov.jobId = bb.Id;
             sov.parentId = bb.Id;

@@ -194,6 +194,8 @@ namespace Dorririo.UI.ViewModels
                         return;
                     }
                     Repository.StoreNew(o);
+                    // Saved at once, as New Job does, so the tab opened for its number finds it.
+                    await Repository.SaveChanges([o]);
                     // Inserted at the top to match the descending-number order without reloading a
                     // page.
                     _allOrders.Insert(0, o);

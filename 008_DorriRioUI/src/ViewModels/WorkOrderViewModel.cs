@@ -296,8 +296,10 @@ namespace Dorririo.UI.ViewModels
                     // Stamp the friendly DisplayName instead.
                     wo.createdBy = _locator.Current.CurrentUser()?.DisplayName;
 
-                    // Stored as new so the next save inserts it rather than updating.
+                    // Stored as new and saved at once, as New Job does, so the tab opened for its
+                    // number (the desktop's asks the server) finds it.
                     Repository.StoreNew(wo);
+                    await Repository.SaveChanges([wo]);
                     CurrentOrder = wo;
 
                     // Inserted at the top to match the descending-number order without

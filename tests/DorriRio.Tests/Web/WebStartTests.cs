@@ -29,7 +29,7 @@ public class WebStartTests : IDisposable
     /// The web start against the API replacement, both in process on free local ports; the browser is signed in
     /// by the program's test sign-in.
     /// </summary>
-    static async Task<(WebApplication Api, WebApplication Web, HttpClient Browser)> StartAsync()
+    internal static async Task<(WebApplication Api, WebApplication Web, HttpClient Browser)> StartAsync()
     {
         var (api, apiUrl) = await ApiServer.StartLocalAsync(Secret, roles: "Administrator");
         var web = WebStart.Build(["--urls=http://127.0.0.1:0", "--environment=Development", "--DORRIRIO_TEST_AUTH=1",
@@ -40,7 +40,7 @@ public class WebStartTests : IDisposable
     }
 
     /// <summary>The page the shell opened for the address, checked to have opened in its tab without an error.</summary>
-    static async Task<string> OpenedAsync(HttpClient browser, string route)
+    internal static async Task<string> OpenedAsync(HttpClient browser, string route)
     {
         var response = await browser.GetAsync(route);
         var html = await response.Content.ReadAsStringAsync();
@@ -51,7 +51,7 @@ public class WebStartTests : IDisposable
     }
 
     /// <summary>A circuit's scope of the web app, its address set as the browser's connection sets it.</summary>
-    static IServiceScope CircuitScope(WebApplication web, HttpClient browser)
+    internal static IServiceScope CircuitScope(WebApplication web, HttpClient browser)
     {
         var scope = web.Services.CreateScope();
         var home = browser.BaseAddress!.ToString();
@@ -169,7 +169,7 @@ public class WebStartTests : IDisposable
         Assert.Equal("Canal Stair Rails and Gates", (await bids.LoadBid(bid.Id)).OfType<bid>().Single().name);
     }
 
-    sealed class Urls : IShellUrlSync
+    internal sealed class Urls : IShellUrlSync
     {
         public List<string> Set { get; } = [];
         public bool IsApplying => false;
