@@ -323,7 +323,7 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
 
     #region Material, Payroll, Profile, Welding
 
-    public void ShowPO() => OpenPage(HybridFeatureKeys.PurchaseOrders, "Purchase Orders");
+    public void ShowPO() => PurchaseOrderHybridTab.Open(Locator.Current.Resolve<Cards.Material.PoViewModel>(), _caller, Locator);
 
     public void ShowWorkOrders() => OpenPage(HybridFeatureKeys.WorkOrders, "Work Orders");
 
@@ -347,7 +347,7 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
 
     public void ShowLabor() => OpenPage(HybridFeatureKeys.Labor, "Labor");
 
-    public void ShowEmployees() => OpenFeature<EmployeeSummaryViewModel>(HybridFeatureKeys.Employees, "Employees");
+    public void ShowEmployees() => OpenPage(HybridFeatureKeys.Employees, "Employees");
 
     public void ShowTemplates() => OpenFeature<DorriRio.TemplatesViewModel>(HybridFeatureKeys.Templates, "Templates");
 
@@ -359,7 +359,7 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
 
     public void RemoteTimeTicket() => OpenPage(HybridFeatureKeys.RemoteTime, "Remote Time Ticket");
 
-    public void ManageWelding() => OpenFeature<WPSManagerViewModel>(HybridFeatureKeys.Wps, "Manage Welding");
+    public void ManageWelding() => OpenPage(HybridFeatureKeys.Wps, "Manage Welding");
 
     public void ShowWeldingManager() => OpenFeature<DorriRio.Welding.WeldingManagerViewModel>(HybridFeatureKeys.WeldingQualifications, "Welding Manager");
 

@@ -13,6 +13,9 @@ namespace DorriRio
 		private void InitEmployeeSummary()
 		{
 			_empSummary = Locator.Current.Resolve<EmployeeSummaryViewModel>(Guid.NewGuid().ToString());
+			// The summary works in this screen's repository, so new and edited templates are the
+			// ones Save writes.
+			_empSummary.Repository = Repository;
 			_empSummary.ShowTemplates = true;
 			_empSummary.ShowDate = false;
 			_empSummary.PropertyChanged += OnEmpSummaryPropertyChanged;

@@ -251,6 +251,26 @@ namespace DorriRio
 
 		}
 
+		/// <summary>The selected template leaves the list; Save deletes it.</summary>
+		public void RemoveTemplate()
+		{
+			if (CurrentTemplate is { } t)
+			{
+				Repository.Delete((object)t.Document);
+				_empSummary.Templates.Remove(t);
+				// Rebuilds the summary's groups from its templates.
+				_empSummary.ShowTemplates = true;
+				_empSummary.CurrentItem = null;
+			}
+		}
+
+		/// <summary>Shows the vacation the selected template has available this year.</summary>
+		public void ViewVacation()
+		{
+			if (CurrentTemplate is { } t)
+				Busy(async () => Shell.DialogService.Alert($"Vacation available: {await t.VacationAvailableToUse(Locator):0.##} hours", t.Name));
+		}
+
 		public void AddNewJobCode()
 		{
 			if (CurrentTemplate is not null)

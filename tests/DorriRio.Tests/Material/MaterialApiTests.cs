@@ -32,6 +32,21 @@ public class MaterialApiTests(LiveApi api) : SignedInServicesTests(api), IClassF
         Assert.Empty(await cache.FindMSizes("", ""));
     }
 
+    /// <summary>The Inventory screen's Find: pieces on hand by PO, job and heat; a cut piece is no longer on hand.</summary>
+    [Fact]
+    public async Task Inventory_is_found_by_po_job_and_heat_and_cut_pieces_are_left_out()
+    {
+        var onPo = await Saved(new inventory { number = 512, job = "21-100", heatnumber = "H1" });
+        var other = await Saved(new inventory { number = 513, job = "21-200", heatnumber = "H2" });
+        await Saved(new inventory { number = 512, job = "21-100", heatnumber = "H1", cutOn = DateTime.Today });
+        var inventory = Get<InventoryService>();
+
+        async Task<string[]> Found(MaterialQueryParameters p) => (await inventory.FindInventory(p)).Select(i => i.Id).ToArray();
+        Assert.Equal(new[] { onPo.Id }, await Found(new MaterialQueryParameters { Number = "512", Pinned = true }));
+        Assert.Equal(new[] { other.Id }, await Found(new MaterialQueryParameters { Job = "21-200", Pinned = true }));
+        Assert.Equal(new[] { onPo.Id }, await Found(new MaterialQueryParameters { HeatNumber = "H1" }));
+    }
+
     [Fact]
     public async Task New_purchase_orders_count_on_and_their_loaded_items_total_with_tax_and_freight()
     {

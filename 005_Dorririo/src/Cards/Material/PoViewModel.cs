@@ -116,8 +116,13 @@ public class PoViewModel : ItemOrderViewModel<purchaseorder, poitem>, IPurchaseO
             {
                 if (int.TryParse(vm.Answer, out int amt))
                 {
+                    // The rest of the quantity goes on a new line of the order, as the page's split does.
+                    var rest = material.Create<poitem>(p);
+                    rest.quan = p.quan - amt;
+                    rest.job = p.job;
+                    rest.notes = p.notes;
                     p.quan = amt;
-                    material.Create<poitem>(p);
+                    AddToCurrentOrder(rest);
                 }
             }, Locator);
         }
@@ -159,7 +164,7 @@ public class PoViewModel : ItemOrderViewModel<purchaseorder, poitem>, IPurchaseO
 
     public override string FilterWatermark => "Enter PO# or Vendor";
 
-    public override string DisplayName => $"PO# {CurrentOrder?.number}";
+    public override string DisplayName => CurrentOrder is null ? "Purchase Orders" : $"PO# {CurrentOrder.number}";
 
     IEnumerable<purchaseorder> IPurchaseOrderWorkbench.Orders => Orders;
     IEnumerable<poitem> IPurchaseOrderWorkbench.CurrentOrderItems => CurrentOrderItems;

@@ -514,10 +514,17 @@ public class WorkOrderViewModel : OrderViewModel<workorder, workorderitem>
             Action<QuestionViewModel> qa = vm => {
                 if (int.TryParse(vm.Answer, out int amt))
                 {
-                    // The selected item keeps the entered quantity before material.Create is
-                    // called with it.
+                    // The selected item keeps the entered quantity; the rest goes on a new line of
+                    // the order, as the Purchase Orders page's split does.
+                    var rest = material.Create<workorderitem>(p);
+                    rest.quan = p.quan - amt;
+                    rest.job = p.job;
+                    rest.notes = p.notes;
+                    rest.number = p.number;
+                    rest.orderedOn = p.orderedOn;
+                    rest.sortNumber = CurrentOrder.Items(Locator).NextPartSort();
                     p.quan = amt;
-                    material.Create<workorderitem>(p);
+                    StoreNewItem(rest);
                 }
             };
 

@@ -1,7 +1,9 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
 using Dorririo.UI.Hosting;
+using Dorririo.ViewModels.Abstractions;
 
 namespace DorriRio.Blazor;
 
@@ -15,6 +17,13 @@ public partial class DesktopHostFrame : IDisposable
     [Parameter] public RenderFragment? ChildContent { get; set; }
 
     [Inject] private IDesktopFontSettings FontSettings { get; set; } = default!;
+
+    /// <summary>
+    /// The desktop's web views have no router: a page's NavigationManager.NavigateTo("/po/…") is
+    /// handed to the program's navigation service (WpfNavigationService), which opens the tab.
+    /// </summary>
+    [Inject] private NavigationManager Navigation { get; set; } = default!;
+    [Inject] private INavigationService Navigator { get; set; } = default!;
 
     /// <remarks>
     /// A ComponentBase cannot recover from its own rendering exception, so the
@@ -37,6 +46,7 @@ public partial class DesktopHostFrame : IDisposable
     protected override void OnInitialized()
     {
         FontSettings.FontSizeChanged += OnFontSizeChanged;
+        Navigation.LocationChanged += OnLocationChanged;
         Apply();
     }
 
@@ -49,6 +59,8 @@ public partial class DesktopHostFrame : IDisposable
         Apply();
         StateHasChanged();
     });
+
+    void OnLocationChanged(object? sender, LocationChangedEventArgs e) => Navigator.NavigateTo(e.Location);
 
     /// <summary>Re-renders the current view after an error.</summary>
     void Retry() => _errors?.Recover();
@@ -66,5 +78,9 @@ public partial class DesktopHostFrame : IDisposable
     /// Unsubscribing stops the settings service from keeping this frame alive and calling into a
     /// disposed component.
     /// </summary>
-    public void Dispose() => FontSettings.FontSizeChanged -= OnFontSizeChanged;
+    public void Dispose()
+    {
+        FontSettings.FontSizeChanged -= OnFontSizeChanged;
+        Navigation.LocationChanged -= OnLocationChanged;
+    }
 }

@@ -20,8 +20,8 @@ namespace DorriRio.Material
         }
 
         /// <summary>
-        /// Works only when the DataContext is a FindPOItemsViewModel. OfType drops any selected row
-        /// that is not a poitem.
+        /// Copies the selected rows of a FindPOItemsViewModel (poitems) or an InventoryViewModel
+        /// (inventory). OfType drops any selected row of another type.
         /// </summary>
         private void CopyParts_Clicked(object sender, RoutedEventArgs e)
         {
@@ -32,6 +32,7 @@ namespace DorriRio.Material
                 var items = itemsList.Selection.SelectedItems.OfType<poitem>();
                 model.CopyParts(items);
             }
+            (DataContext as InventoryViewModel)?.CopyParts(itemsList.Selection.SelectedItems.OfType<inventory>());
         }
 
         private void itemsList_EditCommited(object sender, Calteto.UI.Tools.EditCommittedEventArgs args)

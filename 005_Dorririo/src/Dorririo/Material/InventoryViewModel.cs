@@ -150,6 +150,37 @@ namespace DorriRio.Material
             _inventory.Add(i);
         }
 
+        /// <summary>
+        /// Lists the inventory found by type, size, grade, job, heat, PO and date, as the Inventory
+        /// page (008 InventoryViewModel) searches it; the pieces are the repository's, so Save
+        /// writes their edits.
+        /// </summary>
+        public void FindInventory() => Busy(FindInventoryAsync);
+
+        async Task FindInventoryAsync()
+        {
+            var found = await Locator.Current.Resolve<InventoryService>().FindInventory(new MaterialQueryParameters
+            {
+                MaterialType = FindType,
+                MaterialSize = FindSize,
+                MaterialGrade = FindGrade,
+                Job = FindJob,
+                HeatNumber = FindHeat,
+                Number = FindPO,
+                Pinned = FindActive,
+                Date = Date
+            });
+            _inventory.Clear();
+            _inventory.AddRange(Repository.StoreItems(found).Where(i => i is not null));
+        }
+
+        /// <summary>Opens the purchase order of the selected piece.</summary>
+        public void GoToPo()
+        {
+            if (EditViewSelected<inventory>().FirstOrDefault() is { } piece)
+                Locator.Current.Resolve<Dorririo.ViewModels.Abstractions.INavigationService>().NavigateTo($"/po/{piece.number}");
+        }
+
         public ObservableCollection<inventory> CurrentInventoryItems
         {
             get { return _inventory; }

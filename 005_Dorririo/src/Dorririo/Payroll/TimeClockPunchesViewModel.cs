@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Calteto.Repository;
 using Cards.Documents;
+using Cards.Reports;
 using Cards.Services;
 
 namespace DorriRio.Payroll
@@ -38,5 +39,8 @@ namespace DorriRio.Payroll
             var found = await _service.FindOperations(Job.Trim());
             Punches = new ObservableCollection<ClockOperation>(found.OrderBy(p => p.TimeStamp));
         }
+
+        /// <summary>Prints the punches found, as Job Labor prints its rows (DxReport layout "TimeClockPunches").</summary>
+        public Task PrintPunches() => new DxReport().Named("TimeClockPunches").With("Punches", Punches).Print(Locator);
     }
 }

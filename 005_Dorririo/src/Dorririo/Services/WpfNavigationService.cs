@@ -9,8 +9,8 @@ using Calteto.Tools;
 namespace DorriRio.Services
 {
     /// <summary>
-    /// Opens job, bid, purchase order, work order and shipper tabs from in-app links. A route that
-    /// matches no known segment is ignored.
+    /// Opens job, bid, purchase order, work order and shipper tabs from in-app links, and the clock
+    /// punches from their route. A route that matches no known segment is ignored.
     /// </summary>
     public sealed class WpfNavigationService : INavigationService
     {
@@ -71,6 +71,10 @@ namespace DorriRio.Services
                     await OpenShipperByNumberAsync(shipperNumber);
                     return;
                 }
+
+                // Timecards' go-to-punches opens the shell's Edit Punches screen.
+                if (path.TrimEnd('/').Equals("/" + HybridFeatureKeys.ClockPunches, StringComparison.OrdinalIgnoreCase))
+                    _locator.Current.Resolve<ShellViewModel>()?.EditPunches();
             }
             catch (Exception ex)
             {
