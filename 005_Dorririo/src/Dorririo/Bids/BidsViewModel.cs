@@ -182,8 +182,8 @@ namespace DorriRio.Bids
             }
         }
 
-        /// <summary>The rows of the current item, the takeoff list shows.</summary>
-        public DocumentSet<IBidItemVM>? CurrentChildren => (CurrentItem as IBidItemVM)?.children;
+        /// <summary>The rows of the current item, the takeoff list shows: a bid's are its prices.</summary>
+        public DocumentSet<IBidItemVM>? CurrentChildren => (CurrentItem as IBidItemVM)?.children ?? (CurrentItem as bidVM)?.children;
 
         public string? CopyText
         {
@@ -283,7 +283,9 @@ namespace DorriRio.Bids
         /// <summary>Going up through CurrentItem pushes the child, so GoBack returns to it.</summary>
         public void GoUp()
         {
-            if (_currentItem is IBidItem item && item is not IBid && item.ParentVM(Locator) is IBidItemVM parent)
+            if (_currentItem is IBidPrice)
+                CurrentItem = CurrentBid;
+            else if (_currentItem is IBidItem item && item is not IBid && item.ParentVM(Locator) is IBidItemVM parent)
                 CurrentItem = parent;
         }
 
