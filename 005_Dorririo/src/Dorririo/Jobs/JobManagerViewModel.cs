@@ -412,7 +412,7 @@ namespace DorriRio.Jobs
 
     private async Task SetTaxInfoAsync()
     {
-      if (SelectedItem is not job j) return;
+      if (SelectedItem is not IJob j) return;
       // Without an address no lookup is made. When the service returns null, the job's tax fields
       // stay unchanged.
       if (j.address != null)
