@@ -938,8 +938,7 @@ public class DorririoDataGrid<T> : MudDataGrid<T> where T : class
 
         try
         {
-            // The static task is shared by every grid. It is reset on failure, so a later call
-            // tries the import again.
+            // The task is reset on failure, so a later call tries the import again.
             _shellModule ??= JS.InvokeAsync<IJSObjectReference>(
                 "import",
                 "./_content/Dorririo.UI/shellTabs.js").AsTask();
@@ -1079,9 +1078,9 @@ public class DorririoDataGrid<T> : MudDataGrid<T> where T : class
     }
 
     /// <summary>
-    /// Static, so one import is shared across every grid instance.
+    /// Per grid, so each import belongs to the grid's own circuit.
     /// </summary>
-    static Task<IJSObjectReference> _shellModule;
+    Task<IJSObjectReference> _shellModule;
     bool _rendered;
     bool _chromeApplied;
     bool _columnOrderApplied;

@@ -1446,9 +1446,9 @@ public class PurchaseOrdersPage : ViewModelComponentBase<IPurchaseOrderWorkbench
     {
         builder.OpenComponent<SylanexGridCell<poitem>>(0);
         builder.AddComponentParameter(1, "Item", item);
-        builder.AddComponentParameter(2, "Property", property);
-        builder.AddComponentParameter(3, "DisplayContent", MarkLine(item, property, display));
-        builder.AddComponentParameter(4, "EditContent", MarkLine(item, property, editor));
+        builder.AddComponentParameter(2, "Field", property);
+        builder.AddComponentParameter(3, "ChildContent", MarkLine(item, property, display));
+        builder.AddComponentParameter(4, "Editor", MarkLine(item, property, editor));
         builder.CloseComponent();
     };
 
