@@ -1,4 +1,5 @@
 using System.Net;
+using Bunit;
 using Cards.Services;
 using Dorririo.Api;
 using Dorririo.UI.Pages;
@@ -6,6 +7,7 @@ using Dorririo.UI.Shell;
 using Dorririo.UI.Tasks;
 using Dorririo.UI.ViewModels;
 using Dorririo.Web;
+using Calteto.Blazor;
 using Calteto.Repository;
 using Cards.Documents;
 using Microsoft.AspNetCore.Components;
@@ -14,6 +16,8 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
+using MudBlazor.Services;
 
 namespace DorriRio.Tests.Web;
 
@@ -51,9 +55,9 @@ public class WebStartTests : IDisposable
     }
 
     /// <summary>A circuit's scope of the web app, its address set as the browser's connection sets it.</summary>
-    static IServiceScope CircuitScope(WebApplication web, HttpClient browser)
+    static AsyncServiceScope CircuitScope(WebApplication web, HttpClient browser)
     {
-        var scope = web.Services.CreateScope();
+        var scope = web.Services.CreateAsyncScope();
         var home = browser.BaseAddress!.ToString();
         ((IHostEnvironmentNavigationManager)scope.ServiceProvider.GetRequiredService<NavigationManager>()).Initialize(home, home);
         return scope;
@@ -248,5 +252,83 @@ public class WebStartTests : IDisposable
 
         Assert.Equal(["Call the galvanizer", "Order the stair steel"], mine.Tasks.Select(t => t.Description).Order());
         Assert.Contains(mine.UserLinks, u => u.Id == TestSignIn.UserId);
+    }
+
+    /// <summary>
+    /// A page the shell opens in a browser's circuit of the web start (the web app's services of its own scope, the
+    /// browser's JS runtime bunit's, set up by <paramref name="js"/>), rendered in its tab as ShellTabHost renders it.
+    /// </summary>
+    static async Task<(BunitContext Circuit, ShellTabService Shell, IRenderedComponent<CascadingValue<TabGridState>> Page)>
+        OpenInCircuitAsync(IServiceScope scope, string route, Action<BunitJSInterop>? js = null)
+    {
+        var circuit = new BunitContext();
+        circuit.JSInterop.Mode = JSRuntimeMode.Loose;
+        js?.Invoke(circuit.JSInterop);
+        // The services that talk to the browser are the circuit's own.
+        circuit.Services.AddMudServices();
+        circuit.Services.AddCaltetoServices();
+        circuit.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        var shell = new ShellTabService(scope.ServiceProvider, scope.ServiceProvider.GetRequiredService<IShellDocumentResolver>(), new Urls());
+        await shell.OpenRouteAsync(route);
+        var tab = shell.Active!;
+        var page = circuit.Render<CascadingValue<TabGridState>>(p => p.Add(c => c.Value, tab.GridState)
+            .AddChildContent<DynamicComponent>(d => d.Add(x => x.Type, tab.ComponentType).Add(x => x.Parameters, tab.Parameters!)));
+        return (circuit, shell, page);
+    }
+
+    /// <summary>
+    /// A grid page opened in one browser and then in a second once the first has gone: the second circuit's grid
+    /// reads its scroll through the shellTabs.js module its own circuit imported, not the first one's.
+    /// </summary>
+    [Fact]
+    public async Task A_grid_page_opens_in_a_second_browser_after_the_first_has_gone()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, "admin/job-types");
+
+        for (var opened = 0; opened < 2; opened++)
+        {
+            await using var scope = CircuitScope(web, browser);
+            JSRuntimeInvocationHandler<double> readScroll = null!;
+            var (circuit, shell, _) = await OpenInCircuitAsync(scope, "admin/job-types",
+                js => readScroll = js.SetupModule("./_content/Dorririo.UI/shellTabs.js").Setup<double>("readGridScroll", _ => true));
+            await using var ____ = circuit;
+            using var _____ = shell;
+            Assert.NotEmpty(readScroll.Invocations);
+            // The browser tab closes: its circuit's JS calls fail from now on.
+            readScroll.SetException(new JSDisconnectedException("The browser has gone."));
+        }
+    }
+
+    /// <summary>A saved PO opens with its line in the page's grid; a line added there is saved with it.</summary>
+    [Fact]
+    public async Task A_po_shows_its_lines_and_saves_a_line_added_on_the_page()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, "pos");
+
+        await using var scope = CircuitScope(web, browser);
+        var orders = scope.ServiceProvider.GetRequiredService<POService>();
+        var po = await orders.NewPurchaseOrder();
+        var line = new poitem { number = po.number, quan = 4, notes = "Hot-dip galvanize" };
+        line.SetAsNew();
+        Assert.Equal(HttpStatusCode.OK, (await orders.SaveDocument(line)).Item1);
+
+        var (circuit, shell, page) = await OpenInCircuitAsync(scope, "po/" + po.number);
+        await using var ____ = circuit;
+        using var _____ = shell;
+        page.WaitForAssertion(() => Assert.Contains("Hot-dip galvanize", page.Markup), TimeSpan.FromSeconds(10));
+
+        page.Find("button[title='Add line (Ctrl+A)']").Click();
+        page.Find("button[title='Save (Ctrl+S)']").Click();
+        for (var wait = 0; wait < 100 && (await orders.LoadPOItems(po.number)).Count() < 2; wait++)
+            await Task.Delay(50);
+        Assert.Equal(2, (await orders.LoadPOItems(po.number)).Count());
     }
 }
