@@ -1,7 +1,7 @@
 using System.Linq;
 using Cards.Documents;
 using Cards.Services;
-using DorriRio.Shell;
+using DorriRio.Services;
 using Calteto.Repository;
 
 namespace DorriRio;
@@ -84,14 +84,8 @@ public class CompanyViewModel : CardsViewModelBase
     /// <summary>Looks up the tax rate of the company's address and puts it on the default rates.</summary>
     public void GetTaxRate() => Busy(async () =>
     {
-        var taxes = Locator.Current.Resolve<IOnlineTaxRateService>();
-        if (CurrentCompany?.CloneAddress() is not { } where || !taxes.CanLookup(where))
-        {
-            DialogService.Alert("The company address is not eligible for automatic tax rate lookup.", null);
-            return;
-        }
-        if (await taxes.TaxRates(where) is { } rate && CurrentScopeItem is { } rates)
-            rates.taxRate = rate.Rate;
+        if (await Locator.Current.LookUpTaxRate(CurrentCompany?.CloneAddress(), "company") is { } rate && CurrentScopeItem is { } rates)
+            rates.taxRate = rate;
     });
 
     public bool CanAddDepartment => CurrentCompany != null;

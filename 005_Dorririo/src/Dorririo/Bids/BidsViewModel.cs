@@ -662,16 +662,9 @@ namespace DorriRio.Bids
         /// <summary>Looks up the tax rate of the bid's address and puts it on the edited rates.</summary>
         public void GetTaxRate() => Busy(async () =>
         {
-            var taxes = Locator.Current.Resolve<IOnlineTaxRateService>();
-            if (CurrentBid?.address is not { } where || !taxes.CanLookup(where))
+            if (await Locator.Current.LookUpTaxRate(CurrentBid?.address, "bid") is { } rate && GetBidRates()?.Rates is { } rates)
             {
-                DialogService.Alert("The bid address is not eligible for automatic tax rate lookup.", null);
-                return;
-            }
-            var rate = await taxes.TaxRates(where);
-            if (rate is not null && GetBidRates()?.Rates is { } rates)
-            {
-                rates.taxRate = rate.Rate;
+                rates.taxRate = rate;
                 await RecalcCurrentBidAsync();
             }
         });

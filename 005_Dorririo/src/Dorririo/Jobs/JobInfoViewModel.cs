@@ -1581,16 +1581,9 @@ namespace DorriRio.Jobs
         /// <summary>Looks up the tax rate of the job's address and puts it on the job's rates, as the bid editor does.</summary>
         public void GetTaxRate() => Busy(async () =>
         {
-            var taxes = Locator.Current.Resolve<IOnlineTaxRateService>();
-            if (Job?.address is not { } where || !taxes.CanLookup(where))
+            if (await Locator.Current.LookUpTaxRate(Job?.address, "job") is { } rate && Job?.Rates is { } rates)
             {
-                DialogService.Alert("The job address is not eligible for automatic tax rate lookup.", null);
-                return;
-            }
-            var rate = await taxes.TaxRates(where);
-            if (rate is not null && Job?.Rates is { } rates)
-            {
-                rates.taxRate = rate.Rate;
+                rates.taxRate = rate;
                 await InternalRecalcJobAsync();
             }
         });

@@ -39,6 +39,21 @@ namespace DorriRio.Services
 			return await c.ActiveData().CurrentCompany(c);
 		}
 
+		/// <summary>
+		/// The online tax rate of an address, or null when none is returned; an address the service
+		/// can't look up is told to the user as not eligible ("The {what} address ...").
+		/// </summary>
+		public static async Task<decimal?> LookUpTaxRate(this IServiceProvider c, address? where, string what)
+		{
+			var taxes = c.Resolve<IOnlineTaxRateService>();
+			if (where is null || !taxes.CanLookup(where))
+			{
+				DorriRio.Shell.DialogService.Alert($"The {what} address is not eligible for automatic tax rate lookup.", null);
+				return null;
+			}
+			return (await taxes.TaxRates(where))?.Rate;
+		}
+
 		public static string? GetCompanyId(this IServiceProvider c)
 		{
 			return c.ActiveData().CompanyId;
