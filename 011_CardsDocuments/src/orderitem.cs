@@ -22,6 +22,21 @@ public class orderitem : material, IOrderItem, IJustFob, INotes, ISortNumber
     _receipts = new ObservableDocumentCollection<materialReceipt>(this, nameof(Receipts));
   }
 
+  /// <summary>
+  /// Splits a line: it keeps <paramref name="keep"/>, and the new line returned, of the same order,
+  /// material, job and notes, takes the rest of the quantity.
+  /// </summary>
+  public static T Split<T>(T item, int keep) where T : orderitem, new()
+  {
+    var rest = Create<T>((material)item);
+    rest.number = item.number;
+    rest.quan = item.quan - keep;
+    rest.job = item.job;
+    rest.notes = item.notes;
+    item.quan = keep;
+    return rest;
+  }
+
   protected override void OntypeChanged()
   {
     // Ancillary status depends on type, so it is recomputed before the base handler raises its own

@@ -399,15 +399,7 @@ public sealed class PurchaseOrderWorkbench : IPurchaseOrderWorkbench, IShellClos
 
         // Integer halving gives the remainder to the new line, e.g. a quantity of 7 leaves 3 here
         // and 4 on the new line, so the total is kept.
-        var half = item.quan / 2;
-        var created = Cards.Documents.material.Create<poitem>((material)item);
-        created.number = item.number;
-        created.quan = item.quan - half;
-        created.job = item.job;
-        created.notes = item.notes;
-        item.quan = half;
-
-        AddCopied(created);
+        AddCopied(orderitem.Split(item, item.quan / 2));
         // Only the original line is revalidated; the new line picks up order totals through the
         // same recalculation.
         _ = Recalc(item);

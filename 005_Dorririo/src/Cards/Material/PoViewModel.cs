@@ -117,12 +117,7 @@ public class PoViewModel : ItemOrderViewModel<purchaseorder, poitem>, IPurchaseO
                 if (int.TryParse(vm.Answer, out int amt))
                 {
                     // The rest of the quantity goes on a new line of the order, as the page's split does.
-                    var rest = material.Create<poitem>(p);
-                    rest.quan = p.quan - amt;
-                    rest.job = p.job;
-                    rest.notes = p.notes;
-                    p.quan = amt;
-                    AddToCurrentOrder(rest);
+                    AddToCurrentOrder(orderitem.Split(p, amt));
                 }
             }, Locator);
         }

@@ -516,14 +516,9 @@ public class WorkOrderViewModel : OrderViewModel<workorder, workorderitem>
                 {
                     // The selected item keeps the entered quantity; the rest goes on a new line of
                     // the order, as the Purchase Orders page's split does.
-                    var rest = material.Create<workorderitem>(p);
-                    rest.quan = p.quan - amt;
-                    rest.job = p.job;
-                    rest.notes = p.notes;
-                    rest.number = p.number;
+                    var rest = orderitem.Split(p, amt);
                     rest.orderedOn = p.orderedOn;
                     rest.sortNumber = CurrentOrder.Items(Locator).NextPartSort();
-                    p.quan = amt;
                     StoreNewItem(rest);
                 }
             };
