@@ -191,8 +191,11 @@ namespace Cards.Shell
             builder.AddScoped<Dorririo.UI.Services.BlazorBrowserService>();
             // The pages' other services, as DorririoUIModule registers them for the web: the file
             // picker of the Tasks pages' attachments, the time clock, the busy scope and the bid
-            // report.
-            builder.AddScoped<ITaskFilePicker, WebTaskFilePicker>();
+            // report. The picker is a web view's: resolved outside a scope, as the root locator of
+            // the desktop's task rows and change orders does, there is none, and those add files
+            // through the desktop's own dialog.
+            builder.AddScoped<ITaskFilePicker>(sp => ReferenceEquals(sp, sp.GetService<IServiceScopeFactory>())
+                ? null! : ActivatorUtilities.CreateInstance<WebTaskFilePicker>(sp));
             builder.AddScoped<IClockService, Cards.Services.Local.ClockService>();
             builder.AddScoped<IActiveEmployeeService, Cards.Services.Web.ActiveEmployeeService>();
             builder.AddScoped<Dorririo.UI.Clock.WebClockPunchScreen>();
