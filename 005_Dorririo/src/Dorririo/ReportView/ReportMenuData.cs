@@ -12,8 +12,7 @@ namespace DorriRio.ReportView {
         JobExtraService _extraS;
         PayrollReportDataService _payrollS;
         /// <summary>
-        /// The payroll service is resolved only on first use, because the payroll report loads
-        /// nothing yet.
+        /// The payroll service is resolved only on first use, when a payroll report first loads.
         /// </summary>
         PayrollReportDataService PayrollData => _payrollS ??= loc.Current.Resolve<PayrollReportDataService>();
         IRepository repository;
@@ -45,9 +44,9 @@ namespace DorriRio.ReportView {
         }
         public void AddPayrollData(IReportSelector rpt) {
             rpt.AddDateRangeParameter("Pay Dates", new DateRange());
-            rpt.LoadData = async (r, ps) => {
-                
-            };
+            // Loads the time of the picked pay dates as the Payroll Reports screen does ("Time" and
+            // "Info"); nothing while no pay-date span is picked.
+            rpt.LoadData = (r, ps) => MainMenuReportParameters.LoadPayrollData(r, ps.ValueOf, PayrollData.LoadPayDateData);
         }
         public void AddBillingsData(IReportSelector rpt) {
             var pmtDates = "Invoice Dates";
