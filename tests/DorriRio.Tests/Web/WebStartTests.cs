@@ -331,4 +331,60 @@ public class WebStartTests : IDisposable
             await Task.Delay(50);
         Assert.Equal(2, (await orders.LoadPOItems(po.number)).Count());
     }
+
+    /// <summary>Purchase Orders › Tools › Split on a line of 7: the line keeps 3, and a new line of the PO takes the other 4.</summary>
+    [Fact]
+    public async Task Split_on_the_po_page_keeps_half_on_the_line_and_puts_the_rest_on_a_new_line()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, "pos");
+
+        await using var scope = CircuitScope(web, browser);
+        var orders = scope.ServiceProvider.GetRequiredService<POService>();
+        var po = await orders.NewPurchaseOrder();
+        var line = new poitem { number = po.number, quan = 7, job = "26-014", notes = "Hot-dip galvanize" };
+        line.SetAsNew();
+        Assert.Equal(HttpStatusCode.OK, (await orders.SaveDocument(line)).Item1);
+
+        var page = scope.ServiceProvider.GetRequiredService<PurchaseOrderWorkbench>();
+        await page.OpenByNumberAsync(po.number.ToString());
+        for (var wait = 0; wait < 100 && page.CurrentOrderItems?.Any() != true; wait++)
+            await Task.Delay(50);
+        page.SelectedItem = Assert.Single(page.CurrentOrderItems!);
+        page.SplitCurrentItem();
+
+        Assert.Equal([(po.number, 3, "26-014", "Hot-dip galvanize"), (po.number, 4, "26-014", "Hot-dip galvanize")],
+            page.CurrentOrderItems!.Select(i => (i.number, i.quan, i.job, i.notes)));
+    }
+
+    /// <summary>Job Types › Add Job Type: the new row is named in its cell, saved, and listed with its name after Refresh.</summary>
+    [Fact]
+    public async Task A_job_type_added_named_in_the_grid_and_saved_is_listed_after_refresh()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, "admin/job-types");
+
+        await using var scope = CircuitScope(web, browser);
+        var (circuit, shell, page) = await OpenInCircuitAsync(scope, "admin/job-types");
+        await using var ____ = circuit;
+        using var _____ = shell;
+        var types = (JobTypeViewModel)shell.Active!.Parameters["VM"]!;
+        page.WaitForState(() => !types.IsBusy);
+
+        page.Find("button[title='Add Job Type']").Click();
+        page.Find("td input[value='new']").Change("Canopy");
+        page.Find("button[title='Save']").Click();
+        var jobTypes = scope.ServiceProvider.GetRequiredService<JobTypesService>();
+        for (var wait = 0; wait < 100 && !(await jobTypes.Load()).Items.Any(t => t.Name == "Canopy"); wait++)
+            await Task.Delay(50);
+
+        page.Find("button[title='Refresh']").Click();
+        page.WaitForAssertion(() => Assert.Single(page.FindAll("td input[value='Canopy']")), TimeSpan.FromSeconds(10));
+    }
 }
