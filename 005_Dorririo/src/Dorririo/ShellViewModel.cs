@@ -274,17 +274,21 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
 
     private void Open<T>() where T : class, IClose => OpenTabMessage.Send<T>(_caller, (Action<T>?)null);
 
-    /// <summary>The classic screen, or the hybrid host around it where the feature is hosted.</summary>
-    private void OpenFeature<T>(string featureKey, string title) where T : class, IClose
+    /// <summary>
+    /// The classic screen, or the hybrid host around it where the feature is hosted; the hosted screen is
+    /// returned (null when the classic screen opens on its own).
+    /// </summary>
+    private T? OpenFeature<T>(string featureKey, string title) where T : class, IClose
     {
         if (!BlazorHybridFeatures.HostsFeature(featureKey))
         {
             Open<T>();
-            return;
+            return null;
         }
         var host = Locator.Current.Resolve<HybridFeatureHostViewModel>();
         host.Configure(featureKey, title, typeof(T));
         OpenTab(host);
+        return host.ClassicViewModel as T;
     }
 
     /// <summary>A feature the program has only as a Blazor page.</summary>
@@ -364,7 +368,7 @@ public class ShellViewModel : ScreenViewModel, IShell, ICreateTasks
 
     public void ShowTimecards() => OpenPage(HybridFeatureKeys.TimeCards, "Timecards");
 
-    public void EditPunches() => OpenFeature<ClockOperationViewModel>(HybridFeatureKeys.ClockPunches, "Edit Punches");
+    public ClockOperationViewModel? EditPunches() => OpenFeature<ClockOperationViewModel>(HybridFeatureKeys.ClockPunches, "Edit Punches");
 
     public void TimeTickets() => OpenPage(HybridFeatureKeys.TimeTickets, "Time Tickets");
 

@@ -221,7 +221,8 @@ public class TimeCardsPage : InjectedViewModelComponentBase<TimeCardViewModel>
         if (VM.CurrentCard is not { } card) return;
 
         // open the clock punches in their own tab so the time cards tab keeps its place; fall back to a
-        // full navigation when there is no tab host.
+        // full navigation when there is no tab host. The desktop has none: its navigation opens Edit Punches
+        // in a tab with a screen of its own, so the employee and week go with the address for it to set there.
         IClockPunchScreen? screen;
         if (Services.GetService(typeof(ShellTabService)) is ShellTabService tabs)
         {
@@ -231,7 +232,7 @@ public class TimeCardsPage : InjectedViewModelComponentBase<TimeCardViewModel>
         else
         {
             screen = Services.GetService(typeof(WebClockPunchScreen)) as IClockPunchScreen;
-            Nav.NavigateTo("/payroll/clock-punches");
+            Nav.NavigateTo($"/payroll/clock-punches?employee={Uri.EscapeDataString(card.EmployeeId)}&week={card.TimeIn:yyyy-MM-dd}");
         }
 
         if (screen is not null)

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Cards.Services;
 using Dorririo.ViewModels.Abstractions;
 using DorriRio.Blazor;
+using Microsoft.AspNetCore.WebUtilities;
 using Calteto.Repository;
 using Calteto.Tools;
 
@@ -72,9 +73,17 @@ namespace DorriRio.Services
                     return;
                 }
 
-                // Timecards' go-to-punches opens the shell's Edit Punches screen.
-                if (path.TrimEnd('/').Equals("/" + HybridFeatureKeys.ClockPunches, StringComparison.OrdinalIgnoreCase))
-                    _locator.Current.Resolve<ShellViewModel>()?.EditPunches();
+                // Timecards' go-to-punches opens the shell's Edit Punches screen on the card's employee and week,
+                // which come in the query. The week's list is still loading, so the employee is loaded by id.
+                if (path.TrimEnd('/').Equals("/" + HybridFeatureKeys.ClockPunches, StringComparison.OrdinalIgnoreCase)
+                    && _locator.Current.Resolve<ShellViewModel>()?.EditPunches() is { } punches)
+                {
+                    var query = QueryHelpers.ParseQuery(route.Split('?', 2).ElementAtOrDefault(1));
+                    if (DateTime.TryParse(query["week"].ToString(), out var week))
+                        punches.empSummary.WeekEndingDate = week;
+                    if (query.TryGetValue("employee", out var employee))
+                        punches.empSummary.CurrentItem = await punches.empSummary.Employee(employee.ToString());
+                }
             }
             catch (Exception ex)
             {
