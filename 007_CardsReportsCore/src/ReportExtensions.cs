@@ -38,8 +38,8 @@ public class CardsReport : XtraReport
         // `BeforePrint` event.
         foreach (var subreport in AllControls<XRSubreport>())
         {
-            // Subscribed on every print pass, so a report printed more than once adds the handler
-            // again.
+            // Removed first, so a report printed more than once keeps a single handler.
+            subreport.BeforePrint -= SubReport_BeforePrint;
             subreport.BeforePrint += SubReport_BeforePrint;
         }
     }

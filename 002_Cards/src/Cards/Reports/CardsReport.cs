@@ -28,6 +28,7 @@ public class CardsReport : XtraReport
 
         foreach (XRSubreport subReport in AllControls<XRSubreport>())
         {
+            subReport.BeforePrint -= SubReport_BeforePrint;
             subReport.BeforePrint += SubReport_BeforePrint;
         }
     }
@@ -60,6 +61,7 @@ public class CardsReport : XtraReport
 
             foreach (XRSubreport nested in subReport.AllControls<XRSubreport>())
             {
+                nested.BeforePrint -= SubReport_BeforePrint;
                 nested.BeforePrint += SubReport_BeforePrint;
 
                 /*
