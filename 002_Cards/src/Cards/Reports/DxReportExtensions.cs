@@ -202,9 +202,10 @@ namespace Cards.Reports
             catch (Exception ex)
             {
                 await loc.SendErrorAsync(ex);
+                return false;
             }
-            // Rewound so the service reads the layout from the start; if serializing failed, the
-            // stream may be empty or partial and is still sent.
+            // Rewound so the service reads the layout from the start; if serializing failed,
+            // nothing is sent.
             ms.Position = 0;
             return await ser.SaveReport(id, ms);
         }
@@ -237,9 +238,9 @@ namespace Cards.Reports
             catch (Exception ex)
             {
                 await loc.SendErrorAsync(ex);
+                return false;
             }
-            // Rewound before upload; a failed serialize is reported and whatever was written is
-            // still sent.
+            // Rewound before upload; a failed serialize is reported and nothing is sent.
             ms.Position = 0;
             return await ser.SaveReport(rpt.Id, ms);
         }
