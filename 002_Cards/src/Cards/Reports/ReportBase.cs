@@ -301,7 +301,7 @@ public abstract class ReportBase : IHaveLocator
                 doc.Name = vmt.ReportName;
             }
 
-            SaveReportDoc(doc);
+            SaveReportDocCopy(doc);
         }, true, Locator, false);
     }
 
@@ -406,6 +406,10 @@ public abstract class ReportBase : IHaveLocator
         catch (Exception e)
         {
             Locator.SendError(e);
+        }
+        finally
+        {
+            ClearDesignReport(this);
         }
     }
 
