@@ -88,11 +88,11 @@ namespace DorriRio.Converters
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 		{
-			// int and double targets both get minutes. Text that does not parse gives 0.
+			// int targets get minutes and double targets get hours. Text that does not parse gives 0.
 			if (targetType == typeof(int))
 				return ConvertToMinutes(value);
 			if (targetType == typeof(double))
-				return ConvertToMinutes(value);
+				return (double)ConvertToHours(value);
 			if (targetType == typeof(MinutesOT))
 			{
 				return ConvertToMinutesOT(value);
