@@ -25,7 +25,7 @@ public class DocumentChange(
     public IDocument Document => doc;
     public DocumentChangeAction Action => dp;
     public int Index => index;
-    public bool Undone { get; private set; }
+    public bool Undone { get; protected set; }
 
 
 
@@ -69,12 +69,22 @@ public class CollectionChange : DocumentChange
                 // item is never touched.
                 case CollectionChangeAction.Add:
                     if (newvalue != null)
-                        return travlist.TryRemove(newvalue);
+                    {
+                        var removed = travlist.TryRemove(newvalue);
+                        if (removed)
+                            Undone = true;
+                        return removed;
+                    }
                     break;
 
                 case CollectionChangeAction.Remove:
                     if (newvalue != null)
-                        return travlist.TryAdd(newvalue);
+                    {
+                        var added = travlist.TryAdd(newvalue);
+                        if (added)
+                            Undone = true;
+                        return added;
+                    }
                     break;
             }
         }
