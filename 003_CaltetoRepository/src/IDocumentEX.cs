@@ -389,8 +389,8 @@ namespace Calteto.Repository
                 return ("", "");
             }
             var parts = id.Split('~');
-            // An id without a tilde has only one part, so reading the second part throws.
-            return (parts[0], parts[1]);
+            // An id without a tilde has only one part, so it is returned whole as the guid part.
+            return parts.Length > 1 ? (parts[0], parts[1]) : ("", id);
         }
 
         /// <summary>
