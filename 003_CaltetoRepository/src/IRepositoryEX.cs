@@ -237,8 +237,8 @@ namespace Calteto.Repository
         public static DocumentSet<K> DocumentSet<T, K>(this IObservable<IChangeSet<T, string>> cs, Func<T, K> transform)
         {
             var vm = new ObservableCollectionExtended<K>();
-            var trans = cs.Transform(transform).Bind(vm);
-            var disp = trans.Subscribe();
+            var trans = cs.Transform(transform);
+            var disp = trans.Bind(vm).Subscribe();
 
             // Observable wraps the transformed stream, so Connect on the result yields K items
             // rather than the original T items.
@@ -255,9 +255,9 @@ namespace Calteto.Repository
         public static DocumentSet<T> DocumentSet<T>(this IObservable<IChangeSet<T, string>> cs, SynchronizationContext ctx)
         {
             var vm = new ObservableCollectionExtended<T>();
-            // Bind comes before ObserveOn, so vm is updated on whichever thread produces the
-            // changes. ctx only affects notifications that reach the subscriber after binding.
-            var disp = cs.Bind(vm).ObserveOn(ctx)
+            // ObserveOn comes before Bind, so vm is updated on ctx whichever thread produces the
+            // changes.
+            var disp = cs.ObserveOn(ctx).Bind(vm)
                 .Subscribe();
 
             return new DocumentSet<T>(vm) { Subscription = disp, Observable = new DynamicSet<T>(cs) };
