@@ -86,10 +86,10 @@ public class Property
         _prop.GetCustomAttribute<DisplayNameAttribute>()?.DisplayName ?? PropertyType.Name;
 
     /// <summary>
-    /// Value types that are not classes are never reported as nullable here.
+    /// Value types other than Nullable&lt;T&gt; are never reported as nullable here.
     /// </summary>
     public bool IsNullable =>
-        PropertyType.IsClass || PropertyType.IsInterface || typeof(Nullable<>).IsAssignableFrom(PropertyType);
+        PropertyType.IsClass || PropertyType.IsInterface || Nullable.GetUnderlyingType(PropertyType) != null;
 
     public string Name => _prop.Name;
 
@@ -114,8 +114,8 @@ public class Property
 
     public bool IsEnumerableT => PropertyType == typeof(string)
         ? false
-        : typeof(IEnumerable<>)
-            .IsAssignableFrom(PropertyType);
+        : PropertyType.GetInterfaces().Append(PropertyType)
+            .Any(t => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(IEnumerable<>));
 
     public bool IsEnumerableOf<T>() =>
         PropertyType == typeof(string) ? false : typeof(IEnumerable<T>).IsAssignableFrom(PropertyType);
