@@ -462,7 +462,7 @@ namespace Calteto.Repository
         }
         return new SaveResult<T>
         {
-          Success = result.Item1 == HttpStatusCode.OK,
+          Success = result.Item1 is HttpStatusCode.OK or HttpStatusCode.Created,
           Item = result.Item2,
           Code = result.Item1
         };

@@ -621,7 +621,7 @@ public partial class WorkingSet<T> : IWorkingSet, IHaveLocator, ITypeCacheHolder
 
 			return new SaveResult<T>
 			{
-				Success = code == HttpStatusCode.OK,
+				Success = code is HttpStatusCode.OK or HttpStatusCode.Created,
 				Item = serverTrueDoc,
 				Code = code
 			};
