@@ -197,7 +197,7 @@ namespace Calteto.Tools
                 case DayOfWeek.Saturday:
                     return date.AddDays(2);
                 case DayOfWeek.Sunday:
-                    return date.AddDays(2);
+                    return date.AddDays(1);
                 default:
                     return date.AddDays(1);
             }
