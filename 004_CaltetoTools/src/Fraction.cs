@@ -103,11 +103,11 @@ public class Fraction
         // Euclid on absolute values, so the gcd is never negative and the signs of r1 and r2
         // survive the divisions below.
         var gcd = GCD(Math.Abs(r1), Math.Abs(r2));
-        // Casting a double that is out of int range does not throw in unchecked code, so sums or
-        // products too large for int come out as wrong values; CheckMinValue only catches
-        // int.MinValue.
-        var n = (int)(r1 / gcd);
-        var d = (int)(r2 / gcd);
+        // Casting a double that is out of int range does not throw in unchecked code, so the casts
+        // are checked and sums or products too large for int throw OverflowException; CheckMinValue
+        // also rejects int.MinValue.
+        var n = checked((int)(r1 / gcd));
+        var d = checked((int)(r2 / gcd));
         CheckMinValue(n);
         CheckMinValue(d);
 
@@ -179,8 +179,13 @@ public class Fraction
 
     public static Fraction operator ^(Fraction a, int n)
     {
-        // A negative n gives fractional doubles from Math.Pow, and the gcd and int casts of those
-        // are not exact.
+        // A negative n inverts the fraction and raises it to -n, so Math.Pow only sees whole
+        // powers and the gcd and int casts stay exact.
+        if (n < 0)
+        {
+            CheckDenominatorZero(a.num);
+            return new Fraction(Math.Pow(a.den, -(double)n), Math.Pow(a.num, -(double)n));
+        }
         return new Fraction(Math.Pow(a.num, n), Math.Pow(a.den, n));
     }
 
