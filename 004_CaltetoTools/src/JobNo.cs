@@ -36,6 +36,8 @@ public class JobNo : IComparable
         if (obj is JobNo)
         {
             var j = (JobNo)obj;
+            if (j.unformatted || unformatted)
+                return j.unformatted && unformatted && j._job == _job;
             // Four-digit jobs are compared on the number alone; any other mix is compared on year,
             // number and extra.
             if (j._4numberJob && _4numberJob)
@@ -217,6 +219,8 @@ public class JobNo : IComparable
             var j = (JobNo)obj;
             // Orders by year, then number, then extra; four-digit jobs have year 0 and sort before
             // year-based jobs.
+            if (unformatted && j.unformatted)
+                return string.CompareOrdinal(_job, j._job);
             var y = _jobyear.CompareTo(j._jobyear);
             if (y == 0)
             {
