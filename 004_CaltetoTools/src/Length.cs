@@ -232,7 +232,7 @@ public struct Length
             var frac = new Fraction(f / 2, inch16s);
 
             // 400 units gives 1' - 0 - 1/2".
-            return asString = $"{feet}' - {inches + (f > 0 ? " - " + frac : "")}\"";
+            return asString = $"{feet}' - {inches + (f != 0 ? " - " + frac : "")}\"";
         }
 
         return asString = "";
@@ -289,7 +289,10 @@ public struct Length
     }
 
     public static Length operator -(Length len1, Length len2) =>
-        new Length(len1.Value - len2.Value);
+        new Length(len1.Value - len2.Value)
+        {
+            squaredMultiplier = len1.squaredMultiplier
+        };
 
     /// <summary>
     /// An ordering comparison with a null side is always false.
@@ -313,7 +316,10 @@ public struct Length
         len1.Value.HasValue ? new Length(-len1.Value.Value) : new Length((int?)null);
 
     public static Length operator +(Length len1, Length len2) =>
-        new Length(len1.Value + len2.Value);
+        new Length(len1.Value + len2.Value)
+        {
+            squaredMultiplier = len1.squaredMultiplier
+        };
 
     /// <summary>
     /// Adding the two multipliers tracks the power of 1/32 inch, so Length * Length is an area
@@ -406,7 +412,7 @@ public struct Length
             throw new Exception("Gauge outside range of available gauges");
 
         var index = 0;
-        if (gauge < 0)
+        if (gauge <= 0)
             index = gauge + 7;
         else if (gauge > 0)
             index = gauge + 8;
