@@ -25,6 +25,7 @@ namespace Calteto.Tools
         {
             num = GetInt(n);
             dec = GetDec(n);
+            if (dec == 100) { num++; dec = 0; }
             _currency = false;
             if (n < 0) negative = true;
             else negative = false;
@@ -35,6 +36,7 @@ namespace Calteto.Tools
             decimal n = new decimal(dbl);
             num = GetInt(n);
             dec = GetDec(n);
+            if (dec == 100) { num++; dec = 0; }
             _currency = false;
             if (n < 0) negative = true;
             else negative = false;
@@ -93,6 +95,8 @@ namespace Calteto.Tools
             decimal n2 = ((decimal)(b.num * a.dec)) * new decimal(0.01);
             n = n + GetInt(n2);
             d = d + GetDec(n2);
+            n = n + d / 100;
+            d = d % 100;
             bool neg = IsNeg(a, b);
             return new Money(n, d, neg);
         }
@@ -115,6 +119,7 @@ namespace Calteto.Tools
         {
             if (a.negative && !b.negative) return false;
             if (!a.negative && b.negative) return true;
+            if (a.negative) return b.num > a.num || (a.num == b.num && b.dec > a.dec);
             if (a.num > b.num) return true;
             if (a.num == b.num && a.dec > b.dec) return true;
             return false;
