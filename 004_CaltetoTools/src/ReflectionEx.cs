@@ -38,7 +38,7 @@ namespace Calteto.Tools
         public static IEnumerable<string> GetPublicInstancePropertyNames(this Type t)
         {
             // Keeps public instance getters only and drops indexers.
-            return t.GetRuntimeProperties().Where(p => p.GetMethod!.IsStatic == false && p.GetMethod.IsPublic && p.GetIndexParameters().Length == 0).Select(p => p.Name);
+            return t.GetRuntimeProperties().Where(p => p.GetMethod is not null && p.GetMethod.IsStatic == false && p.GetMethod.IsPublic && p.GetIndexParameters().Length == 0).Select(p => p.Name);
         }
 
         public static IEnumerable<string> GetIgnoredPropertyNames(this Type t)
