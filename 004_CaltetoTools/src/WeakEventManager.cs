@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace Calteto.Tools;
@@ -9,6 +10,7 @@ namespace Calteto.Tools;
 public sealed class WeakEventManager<TEventArgs> where TEventArgs : EventArgs
 {
     private readonly List<WeakReference<ListenerEntry>> _listeners = [];
+    private readonly ConditionalWeakTable<object, List<ListenerEntry>> _anchors = new();
     private readonly object _gate = new();
 
     /// <summary>Subscribes with a weak reference to the target object. When target is GC'd, the subscription is auto-removed on next raise.</summary>
@@ -27,6 +29,7 @@ public sealed class WeakEventManager<TEventArgs> where TEventArgs : EventArgs
 		lock (_gate)
 		{
 			_listeners.Add(weakRef);
+			_anchors.GetOrCreateValue(target).Add(entry);
 		}
 
 		return new Subscription(this, entry);
@@ -43,8 +46,8 @@ public sealed class WeakEventManager<TEventArgs> where TEventArgs : EventArgs
             for (var i = 0; i < _listeners.Count; i++)
             {
                 var weakRef = _listeners[i];
-                // The list holds only weak references to entries, so an entry whose Subscription
-                // was dropped can be collected and is pruned here.
+                // The list holds only weak references to entries, and each entry is kept alive by its
+                // target, so an entry whose target was collected can be cleared and is pruned here.
                 if (!weakRef.TryGetTarget(out var entry))
                 {
                     deadRefs ??= [];
@@ -91,6 +94,8 @@ public sealed class WeakEventManager<TEventArgs> where TEventArgs : EventArgs
 			// Each call also prunes every entry whose weak reference has already cleared, not only
 			// the one being removed.
 			_listeners.RemoveAll(wr => !wr.TryGetTarget(out var e) || ReferenceEquals(e, entry));
+			if (entry.Target.TryGetTarget(out var target) && _anchors.TryGetValue(target, out var anchored))
+				anchored.Remove(entry);
 		}
 		// Detach runs outside the lock, so an onDetach callback can subscribe or dispose without
 		// deadlocking; the _detached flag keeps it to one call even when Raise detached it first.
