@@ -64,6 +64,19 @@ namespace Calteto.Nesting
         }
         void DoSwap(Swap swap)
         {
+            var col = (GroupedNestColumn)swap.column;
+            var newCol = col.CloneGroup();
+            var tranferSmaller = swap.swapPart.CloneSingle();
+            newCol.Remove(tranferSmaller);
+            var tranferParts = swap.unUsedPart.CloneSingle();
+            newCol.AddPart(tranferParts);
+
+            SwapSingleColumn(col, newCol);
+
+            UnUsedParts.Deduct(tranferParts, 1);
+            UnUsedParts.Increase(tranferSmaller, 1);
+            UsedParts.Increase(tranferParts, 1);
+            UsedParts.Deduct(tranferSmaller, 1);
 
         }
         class Swap
@@ -168,6 +181,7 @@ namespace Calteto.Nesting
             foreach (var unused in UnUsedParts.Values.OrderByDescending(s => s.length).ToList())
             {
                 var move = unused;
+                used = UsedColumns.Values.OrderByDescending(s => s.rem).ToList();
                 foreach (var col in used)
                 {
                     // Candidate to swap out is the column's largest part of a different length.
@@ -186,6 +200,7 @@ namespace Calteto.Nesting
 
                             SwapSingleColumn(col, newCol);
                             UnUsedParts.Deduct(movePart, 1);
+                            UsedParts.Increase(movePart, 1);
 
                             break;
                         }
@@ -205,6 +220,8 @@ namespace Calteto.Nesting
 
                             UnUsedParts.Deduct(tranferParts, 1);
                             UnUsedParts.Increase(tranferSmaller, 1);
+                            UsedParts.Increase(tranferParts, 1);
+                            UsedParts.Deduct(tranferSmaller, 1);
 
                             // The displaced part becomes the one to place in the following
                             // columns, which chains shorter parts down the list.
@@ -220,6 +237,7 @@ namespace Calteto.Nesting
             foreach (var unused in UnUsedParts.Values.OrderByDescending(s => s.length).ToList())
             {
                 var move = unused;
+                used = UsedColumns.Values.OrderByDescending(s => s.rem).ToList();
                 foreach (var col in used)
                 {
                     // The length that still has to be freed on this column beyond its current
@@ -237,6 +255,7 @@ namespace Calteto.Nesting
 
                             SwapSingleColumn(col, newCol);
                             UnUsedParts.Deduct(movePart, 1);
+                            UsedParts.Increase(movePart, 1);
 
                             break;
                         }
@@ -252,6 +271,8 @@ namespace Calteto.Nesting
 
                             UnUsedParts.Deduct(tranferParts, 1);
                             UnUsedParts.Increase(tranferSmaller, 1);
+                            UsedParts.Increase(tranferParts, 1);
+                            UsedParts.Deduct(tranferSmaller, 1);
 
                             move = tranferSmaller;
                         }
@@ -265,6 +286,7 @@ namespace Calteto.Nesting
             foreach (var unused in UnUsedParts.Values.OrderByDescending(s => s.length).ToList())
             {
                 var move = unused;
+                used = UsedColumns.Values.OrderByDescending(s => s.rem).ToList();
                 foreach (var col in used)
                 {
                     var required = move.length - col.rem;
@@ -282,6 +304,7 @@ namespace Calteto.Nesting
                             newCol.AddPart(movePart);
                             SwapSingleColumn(col, newCol);
                             UnUsedParts.Deduct(movePart, 1);
+                            UsedParts.Increase(movePart, 1);
                             break;
                         }
                         if (fit > move.length)
@@ -299,6 +322,9 @@ namespace Calteto.Nesting
                             UnUsedParts.Deduct(tranferParts, 1);
                             UnUsedParts.Increase(tranferOne, 1);
                             UnUsedParts.Increase(tranferTwo, 1);
+                            UsedParts.Increase(tranferParts, 1);
+                            UsedParts.Deduct(tranferOne, 1);
+                            UsedParts.Deduct(tranferTwo, 1);
 
                             move = two.Smaller;
                         }
@@ -844,7 +870,7 @@ namespace Calteto.Nesting
             {
                 var single = col.Clone();
                 single.AddPart(partToAdd);
-                UseColumn(single, 1);
+                UsedColumns.Increase((NestColumn)single, 1);
                 UsedColumns.Deduct((NestColumn)col, 1);
             }
         }
@@ -856,7 +882,7 @@ namespace Calteto.Nesting
             {
                 var single = col.Clone();
                 single.AddItems(partsToAdd);
-                UseColumn(single, 1);
+                UsedColumns.Increase((NestColumn)single, 1);
                 UsedColumns.Deduct((NestColumn)col, 1);
                 return true;
             }
@@ -877,11 +903,13 @@ namespace Calteto.Nesting
                     length = tryShrinkTo;
                 }
                 var single = new NestColumn(length, onSingle);
-                UseColumn(single, 1);
+                UsedColumns.Increase(single, 1);
                 UsedColumns.Deduct((NestColumn)col, 1);
-                // The original piece goes back to unused stock, while UseColumn above took the new
+                // The original piece goes back to unused stock before UseStock takes the new
                 // length, which may be shorter.
+                UsedStock.Deduct(col.length, 1);
                 UnUsedStock.Increase(col.length, 1);
+                UseStock(single, 1);
                 return true;
             }
             return false;
@@ -907,6 +935,8 @@ namespace Calteto.Nesting
                 nest.UsedColumns.Add(UsedColumns.Values);
                 nest.UsedStock = UsedStock.Clone();
                 nest.UnUsedStock = UnUsedStock.Clone();
+                nest.smallestPart = smallestPart;
+                nest.percentageOfItemToTake = percentageOfItemToTake;
                 nest.isSealed = true;
             }
             return nest;
