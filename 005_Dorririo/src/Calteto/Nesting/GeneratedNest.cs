@@ -351,7 +351,7 @@ namespace Calteto.Nesting
                 // column's stock but longer than the column minus the biggest remainder. For
                 // example, a 240 column with remainder 60 pairs with 200 stock, since 180 < 200 <
                 // 240.
-                var set = usedCols.SelectMany(t => UnUsedStock, (t, c) => new { t, c }).Where(a => a.c.Key < a.t.Value.length).Where(a => a.t.Value.length - biggestRem < a.c.Key)
+                var set = usedCols.SelectMany(t => UnUsedStock.Where(s => s.Value.quan > 0), (t, c) => new { t, c }).Where(a => a.c.Key < a.t.Value.length).Where(a => a.t.Value.length - biggestRem < a.c.Key)
                     .Select(a => new { col = a.t.Value, goalstock = a.c.Value });
 
                 foreach (var go in set)
@@ -693,7 +693,7 @@ namespace Calteto.Nesting
             index = Math.Max(0, index);
             var key = UnUsedParts.ElementAt(index).Key;
 
-            foreach (var row in UnUsedStock)
+            foreach (var row in UnUsedStock.Where(s => s.Value.quan > 0))
             {
                 // One candidate per unused stock length, each built around the chosen part length.
                 // Max picks the best by NestColumn's own ordering.
@@ -710,7 +710,7 @@ namespace Calteto.Nesting
             // The length with the highest remaining quantity becomes the part each candidate
             // column must include.
             double first = UnUsedParts.OrderByDescending(p => p.Value.quan).Select(v => v.Value).First().length;
-            foreach (var row in UnUsedStock)
+            foreach (var row in UnUsedStock.Where(s => s.Value.quan > 0))
             {
                 NestColumn col = ColumnGenerator.Best(row.Key, UnUsedParts.Values, first);
                 cols.Add(col);

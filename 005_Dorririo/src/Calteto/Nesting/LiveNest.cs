@@ -106,7 +106,7 @@ namespace Calteto.Nesting
                 if (toBeReplaced != null)
                 {
                     var singles = toBeReplaced.Parts.AsSingles();
-                    bool changed = true;
+                    bool changed = false;
                     List<NestColumn> replacements = new List<NestColumn>();
                     foreach (NestPart p in singles)
                     {
@@ -114,19 +114,22 @@ namespace Calteto.Nesting
                         if (column != null)
                         {
                             replacements.Add(column);
+                            changed = true;
                         }
                     }
                     if (changed)
                     {
+                        int before = UsedStockCount;
                         foreach (NestColumn column in replacements.OrderBy(c => c.rem))
                         {
                             ReplaceColumn(column);
                         }
 
-                        // Recurses after each round of replacements. It stops once
-                        // GetReplacementCount no longer meets the bounds above, or no column is
-                        // found to replace.
-                        OptimizeColumnQuantity();
+                        // Recurses after a round of replacements that lowers the used stock
+                        // count. It stops once GetReplacementCount no longer meets the bounds
+                        // above, or no column is found to replace.
+                        if (UsedStockCount < before)
+                            OptimizeColumnQuantity();
                     }
 
                 }
@@ -500,6 +503,10 @@ namespace Calteto.Nesting
                 UsedColumns.Deduct(col.Clone(), quan);
                 UsedColumns.Deduct(combineInto.Clone(), quan);
                 UsedColumns.Increase(nc, quan);
+
+                var freed = new NestPart { quan = quan, length = col.length };
+                UsedStock.Deduct(freed);
+                UnUsedStock.Increase(freed);
             }
         }
 
@@ -662,7 +669,7 @@ namespace Calteto.Nesting
             var parts = UnUsedParts.Values.OrderByDescending(p => p.length).ToList();
 
 
-            foreach (var s in UnUsedStock)
+            foreach (var s in UnUsedStock.Where(s => s.Value.quan > 0))
             {
                 ColumnGenerator col = new ColumnGenerator(s.Key, parts);
 
@@ -734,7 +741,7 @@ namespace Calteto.Nesting
                 return false;
 
             NestColumn col = LargestUnUsedColumn();
-            if (col.PartCount == 0)
+            if (col == null || col.PartCount == 0)
                 return false;
 
             return UseColumnMax(col);
@@ -877,9 +884,7 @@ namespace Calteto.Nesting
             {
 
 
-                // The quantity is reduced on the copy's source before cloning, so the cloned
-                // pattern starts from the reduced quantity.
-                col.quan--;
+                // The copy is taken from the grouped column before its quantity is reduced.
                 var nc = col.Clone() as NestColumn;
                 nc.AddPart(partToAdd);
 
@@ -890,7 +895,7 @@ namespace Calteto.Nesting
                     Columns.Add(hashcode, nc);
                 }
 
-                UseColumn(nc, 1);
+                UsedColumns.Increase(nc, 1);
                 UsedColumns.Deduct(col, 1);
             }
         }
