@@ -65,7 +65,7 @@ public class NestColumn : IComparable
     }
     public virtual int PartCount { get => Parts.Sum(n => n.quan); }
     public double ItemTotalLength => Parts.Sum(p => p.length * p.quan);
-    public Dictionary<double, NestPart> ItemsByLength => _items.ToDictionary(p => p.length);
+    public Dictionary<double, NestPart> ItemsByLength => GroupParts().ToDictionary(p => p.length);
     /// <summary>
     /// How many copies of this layout can be cut, limited by both part supply and bars of this
     /// length in stock.
