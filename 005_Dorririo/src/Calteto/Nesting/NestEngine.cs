@@ -262,10 +262,10 @@ namespace Calteto.Nesting
             NestResult nextResult = result.Clone();
             NestColumn nextColumn = columns[0];
             int amountAdded = nextResult.AddColumn(nextColumn);
+            remainingColumns.RemoveAt(0);
 
             if (amountAdded > 0)
             {
-                remainingColumns.RemoveAt(0);
                 NestResult temp = OptimizeQuantity(nextResult, remainingColumns);
                 if (temp.IsBetterThan(best))
                 {
@@ -284,6 +284,10 @@ namespace Calteto.Nesting
                         best = temp;
                     }
                 }
+            }
+            else
+            {
+                best = OptimizeQuantity(result, remainingColumns);
             }
 
 
