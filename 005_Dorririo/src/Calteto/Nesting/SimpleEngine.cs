@@ -208,7 +208,7 @@ namespace Calteto.Nesting
             {
                 // Moves all parts of a filled bar onto the shortest empty bar longer than its cut
                 // length. Bars with the most waste are tried first.
-                Stock replace = stock.OrderBy(s => s.length).Where(s => !s.Nested).Where(s => s.length > item.PartsTotalLength).FirstOrDefault();
+                Stock replace = stock.OrderBy(s => s.length).Where(s => !s.Nested).Where(s => s.length > item.PartsTotalLength).Where(s => s.length < item.length).FirstOrDefault();
                 if (replace != null)
                 {
                     replace.AddParts(item.Parts);
@@ -230,6 +230,7 @@ namespace Calteto.Nesting
             foreach (var n0 in nested.ToList())
             {
                 nests.Remove(n0);
+                if (!n0.Nested) continue;
 
                 foreach (var n1 in nests)
                 {
@@ -247,6 +248,7 @@ namespace Calteto.Nesting
 
                         n1.ClearParts();
                         n0.ClearParts();
+                        nests.Remove(n1);
                         break;
                     }
                 }
@@ -279,7 +281,9 @@ namespace Calteto.Nesting
 
         private void OrderItems()
         {
+            var placed = stock.SelectMany(s => s.Parts).ToList();
             itemsUnNested = items.OrderByDescending(i => i).ToList();
+            foreach (var p in placed) itemsUnNested.Remove(p);
         }
     }
 }
