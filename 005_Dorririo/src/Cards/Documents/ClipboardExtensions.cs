@@ -282,7 +282,8 @@ namespace Cards.Documents
                 {
                     using var ms = (MemoryStream)clipboard.GetData("PNG")!;
                     ms.Position = 0;
-                    return new Bitmap(ms);
+                    using var img = new Bitmap(ms);
+                    return new Bitmap(img);
                 }
                 if (clipboard.ContainsData("System.Drawing.Bitmap"))
                 {
@@ -344,7 +345,8 @@ namespace Cards.Documents
             if (avm.IsImage())
             {
                 using (var ms = new MemoryStream(avm.Item.Data))
-                    return new Bitmap(ms);
+                using (var img = new Bitmap(ms))
+                    return new Bitmap(img);
             }
             return null;
         }
