@@ -105,6 +105,8 @@ public class WorkOrderViewModel : OrderViewModel<workorder, workorderitem>
         if (CurrentOrder != null)
         {
             var n = new workorderitem(item);
+            n.number = CurrentOrder.number;
+            n.sortNumber = CurrentOrder.Items(Locator).NextPartSort();
             StoreNewItem(n);
             return n;
         }
