@@ -140,9 +140,8 @@ namespace Cards.Micro
 		public static void RegisterBind<T>(DependencyProperty prop, BindingMode mode = BindingMode.TwoWay,
 			IValueConverter converter = null, string BindTo = null)
 		{
-			// BindTo is not forwarded here, so it stays null for registrations made through this
-			// overload.
-			RegisterBind(typeof (T), prop, mode, converter);
+			// BindTo is forwarded so registrations made through this overload keep their target.
+			RegisterBind(typeof (T), prop, mode, converter, BindTo);
 		}
 
 		public static void RegisterBind(Type type, string eventName, string methodName = null)
