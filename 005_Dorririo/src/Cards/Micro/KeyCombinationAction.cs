@@ -48,7 +48,7 @@ namespace Cards.Micro
                     kca.ActionString = filter[0].Trim();
                     foreach (var key in keys)
                     {
-                        if (Enum.TryParse(key.Trim(), out Key k))
+                        if (TryParseKey(key.Trim(), out Key k))
                         {
                             kca.Keys.Add(k);
                         }
@@ -67,20 +67,33 @@ namespace Cards.Micro
             return ret;
         }
 
+        private static bool TryParseKey(string name, out Key key)
+        {
+            switch (name)
+            {
+                case SHIFT: key = Key.LeftShift; return true;
+                case CTRL: key = Key.LeftCtrl; return true;
+                case ALT:
+                case MENU: key = Key.LeftAlt; return true;
+                case WINDOWS: key = Key.LWin; return true;
+                default: return Enum.TryParse(name, out key);
+            }
+        }
+
         public override bool Equals(object obj)
         {
             if (obj is KeyCombinationAction kca)
             {
                 var kca2 = (KeyCombinationAction)obj;
-                // Compares key sets by hash, so order and duplicates of keys do not matter and the
+                // Compares key sets, so order and duplicates of keys do not matter and the
                 // action name is ignored.
-                return obj.GetHashCode() == GetHashCode();
+                return new HashSet<Key>(kca.Keys).SetEquals(Keys);
             }
             else if (obj is string kcastr)
             {
                 // A string is parsed and only its first combination is compared.
                 var kca2 = Parse(kcastr).FirstOrDefault();
-                return kca2 != null && kca2.GetHashCode() == GetHashCode();
+                return kca2 != null && new HashSet<Key>(kca2.Keys).SetEquals(Keys);
             }
 
            return false;
