@@ -90,8 +90,8 @@ namespace Cards.Nesting
                     usedQuan[itm.Id] += quan;
                     var resultItem = CreateItem(itm, quan);
                     results.Add(resultItem);
-                    // Checks against quan, not uncutQuan, when removing the item here.
-                    if(totalUsed == itm.quan)
+                    // Checks against uncutQuan when removing the item here.
+                    if(totalUsed == itm.uncutQuan)
                     {
                         items.Remove(itm);
                         
