@@ -93,6 +93,8 @@ namespace Cards.Reports
         {
             if (d is ReportPreviewAdv ctrl)
             {
+                ctrl._report = null;
+                ctrl.reportCompiled = false;
                 ctrl.LoadReport();
             }
         }
