@@ -64,8 +64,8 @@ public static class AttachmentExtensions
                     return;
                 var r = img.GetThumbnailScale();
 
-                var width = (int)(img.PixelWidth * r);
-                var height = (int)(img.PixelHeight * r);
+                var width = (int)(img.Width * r);
+                var height = (int)(img.Height * r);
                 var thn = new Bitmap(img.ToBitmap(), width, height);
                 a.Thumbnail = thn.ToByteArray();
                 a.SaveThumbnail(aservice);
@@ -206,7 +206,9 @@ public static class AttachmentExtensions
             var a = new Attachment { AttachmentType = ca.type!.Value, Description = description ?? string.Empty, Data = ca.file! };
             // The thumbnail is set on the attachment before it is added to the document.
             service.SetThumbnail(a);
-            service.SaveNewAttachment(vm, a);
+            service.SaveNewAttachment(vm, a).ContinueWith(
+                t => service.ErrorService()?.SendAsync(t.Exception!.GetBaseException()),
+                TaskContinuationOptions.OnlyOnFaulted);
         }
     }
 
@@ -385,7 +387,8 @@ public static class AttachmentExtensions
             var enc = new BmpBitmapEncoder();
             enc.Frames.Add(BitmapFrame.Create(bitmapImage));
             enc.Save(outStream);
-            return new Bitmap(outStream);
+            using var decoded = new Bitmap(outStream);
+            return new Bitmap(decoded);
         }
     }
 

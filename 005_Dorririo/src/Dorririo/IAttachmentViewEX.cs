@@ -18,7 +18,9 @@ public static class IAttachmentViewEX
                 var attachs = obj.ConvertToAttachments(d.Locator);
                 foreach (var att in attachs)
                 {
-                    d.SaveNewAttachment(att, d.Locator);
+                    d.SaveNewAttachment(att, d.Locator).ContinueWith(
+                        t => d.Locator.ErrorService()?.SendAsync(t.Exception!.GetBaseException()),
+                        TaskContinuationOptions.OnlyOnFaulted);
                 }
             }
         }

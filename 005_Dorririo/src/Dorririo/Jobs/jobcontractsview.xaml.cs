@@ -75,7 +75,9 @@ public partial class JobContractsView : UserControl
         var service = Locator.Resolve<IAttachmentService>();
         if (service is null) return;
 
-        service.SaveNewAttachment(target, attachment);
+        service.SaveNewAttachment(target, attachment).ContinueWith(
+            t => Locator.ErrorService()?.SendAsync(t.Exception!.GetBaseException()),
+            TaskContinuationOptions.OnlyOnFaulted);
     }
 
     /// <summary>
