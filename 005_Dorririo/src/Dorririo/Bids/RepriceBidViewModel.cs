@@ -55,6 +55,7 @@ namespace DorriRio.Bids
             // Starts a new row collection on each refresh so rows from the previous bid are not
             // mixed in.
             parts = new ObservableCollection<RepriceMaterial>();
+            RaisePropertyChanged(nameof(Parts));
             var bid = CurrentBid;
             // Not awaited: rows are added as each size lookup completes, after Refresh has already
             // returned.
@@ -104,6 +105,7 @@ namespace DorriRio.Bids
                          group a by (type: a.type, size: a.size) into g
                          select g;
             var gitems = groups.ToList();
+            var target = this.parts;
             
             if (gitems.Count > 0)
             {
@@ -112,6 +114,10 @@ namespace DorriRio.Bids
                     var item = gitems[i];
                     var fparts = item.ToList();
                     var msize = await _cache.FindMSize(item.Key.type, item.Key.size);
+                    if (!ReferenceEquals(target, this.parts))
+                    {
+                        return;
+                    }
                     PostMaterial(msize?.Id, fparts);
                 }
             }
