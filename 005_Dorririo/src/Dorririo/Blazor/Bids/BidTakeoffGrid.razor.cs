@@ -694,11 +694,9 @@ public class BidTakeoffGrid : ComponentBase
             var item = context.Item;
             AddCheckBox(cell, ((INeedsAttention)item).NeedsAttention, e =>
             {
-                // Unlike the other flags, this checkbox does not raise ItemEdited, so the host is
-                // not notified of the change.
-                if (CanEdit)
-                    ((INeedsAttention)item).NeedsAttention = Checked(e);
-                return Task.CompletedTask;
+                // Like the other flags, this checkbox goes through SetFlag, so the host is
+                // notified of the change.
+                return SetFlag(item, () => ((INeedsAttention)item).NeedsAttention = Checked(e));
             });
         });
     }
