@@ -285,14 +285,14 @@ public class BidTakeoffPanel : ViewModelComponentBase<BidsViewModel>
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        // VM is checked with ?. here, yet VM.IsBusy is read inside the fragment.
+        // VM is checked with ?. here, and again where IsBusy is read inside the fragment.
         if (VM?.CurrentBid is null)
         {
             builder.OpenComponent<MudText>(0);
             builder.AddComponentParameter(1, "Typo", Typo.body2);
             builder.AddComponentParameter(2, "Class", "pa-4");
             builder.AddAttribute(3, "ChildContent", (RenderFragment)(content =>
-                content.AddContent(4, VM.IsBusy ? "Loading bid..." : "Bid not loaded.")));
+                content.AddContent(4, VM?.IsBusy == true ? "Loading bid..." : "Bid not loaded.")));
             builder.CloseComponent();
             return;
         }
@@ -320,7 +320,7 @@ public class BidTakeoffPanel : ViewModelComponentBase<BidsViewModel>
             item.AddComponentParameter(19, "Value", context.Value);
             item.AddComponentParameter(20, "Items", context.Children);
             item.AddComponentParameter(21, "CanExpand", context.Expandable);
-            item.AddComponentParameter(22, "ExpandOnClick", "true");
+            item.AddComponentParameter(22, "ExpandOnClick", true);
             item.AddComponentParameter(23, "Text", context.Text);
             item.AddComponentParameter(24, "Icon", context.Icon);
             item.AddComponentParameter(25, "Class", IsInactive(context.Value) ? "bh-tree-inactive" : null);
