@@ -250,20 +250,22 @@ public sealed class HybridFeatureHostViewModel
         // unsaved changes would still count in HasChanges and still drive the save prompts for the
         // new feature.
         DetachSandbox();
-        _disposeClassic = disposeClassic;
-        if (_disposeClassic && _classicViewModel is IDisposable oldClassic
-            && _classicViewModelType is not null && _classicViewModelType != classicViewModelType
-            && _classicViewModel is not null)
-        {
-            if (_classicViewModel is INotifyPropertyChanged oldNotifier)
-                oldNotifier.PropertyChanged -= OnClassicPropertyChanged;
-            oldClassic.Dispose();
-        }
+        var oldClassicViewModel = _classicViewModel;
+        bool disposeOldClassic = _disposeClassic;
         _featureKey = featureKey;
         _title = title;
         _classicViewModelType = classicViewModelType;
         _classicViewModel = classicFactory() ?? throw new InvalidOperationException(
             $"Classic view model factory returned null for {classicViewModelType.Name}.");
+        _disposeClassic = disposeClassic;
+        // A replaced instance is unhooked, and disposed only if the host owned it.
+        if (oldClassicViewModel is not null && !ReferenceEquals(oldClassicViewModel, _classicViewModel))
+        {
+            if (oldClassicViewModel is INotifyPropertyChanged oldNotifier)
+                oldNotifier.PropertyChanged -= OnClassicPropertyChanged;
+            if (disposeOldClassic && oldClassicViewModel is IDisposable oldClassic)
+                oldClassic.Dispose();
+        }
         (_classicViewModel as SelectionViewModelBase)?.ReloadIfCacheReleased();
         if (_classicViewModel is INotifyPropertyChanged notifyPropertyChanged)
         {
