@@ -99,10 +99,10 @@ public sealed class HybridTabServices : IServiceProvider, IServiceScopeFactory
 		List<ShellTabScope> scopes;
 		lock (_scopes)
 		{
-			// The scopes are copied and the list cleared under the lock, then released outside it,
+			// The scopes are copied and disposed ones pruned under the lock, then released outside it,
 			// so a slow release never blocks CreateScope.
 			scopes = _scopes.ToList();
-			_scopes.Clear();
+			_scopes.RemoveAll(s => s.IsDisposed);
 		}
 
 		var released = 0;
