@@ -52,8 +52,8 @@ namespace Cards.Services
             if (_sig == null)
             {
                 _sig = Locator.Current.Resolve<ISyncService>();
-                await _sig.Initializing;
             }
+            await _sig.Initializing;
             return _sig;
         }
 

@@ -49,15 +49,26 @@ namespace DorriRio
 
         protected async Task<ISyncService> SignalR()
         {
-            // The service is resolved once and reused; its initialization is awaited before the
-            // first use so group calls never reach a service that is still starting.
+            // The service is resolved once and reused; its initialization is awaited before every
+            // use so group calls never reach a service that is still starting.
             if(_sig == null)
             {
                 _sig = Locator.Current.Resolve<ISyncService>();
-                await _sig.Initializing;
             }
 
-            return _sig;
+            var sig = _sig;
+            try
+            {
+                await sig.Initializing;
+            }
+            catch
+            {
+                if (ReferenceEquals(_sig, sig))
+                    _sig = null;
+                throw;
+            }
+
+            return sig;
         }
 
         protected abstract Task DeleteRegistrations();
