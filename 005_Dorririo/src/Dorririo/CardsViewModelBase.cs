@@ -85,7 +85,7 @@ namespace DorriRio
         {
             if (IsInDesignMode) return false;
             var u = User();
-            return u != null && CardsAuthorization.NotViewAuthorized(u, roles); ;
+            return u == null || CardsAuthorization.NotViewAuthorized(u, roles); ;
         }
         protected bool IsCreateAuthorized(string role)
         {
@@ -555,10 +555,10 @@ namespace DorriRio
         {
             if (AskToSave && NeedsSaving)
             {
-                SaveTools.CheckSave(new Action<bool?>(saved =>
+                SaveTools.CheckSave(new Action<bool?>(async saved =>
                 {
                     if(saved == true)
-                        Save();
+                        await Save();
 
                     callback();
 
