@@ -395,6 +395,7 @@ namespace DorriRio.Controls
                     .Bind(out var bound)
                     .Subscribe();
                 this._itemset = bound;
+                Sort(string.Empty, null, false);
             }
             return _itemset;
         }
