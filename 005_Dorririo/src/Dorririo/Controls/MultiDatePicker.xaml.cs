@@ -29,6 +29,8 @@ namespace DorriRio.Controls
         public MultiDatePicker()
         {
             InitializeComponent();
+            // Each picker gets its own range; a shared default instance would link all pickers.
+            SetCurrentValue(DateProperty, new DateRange());
             InitSelection();
         }
 
@@ -107,10 +109,12 @@ namespace DorriRio.Controls
 
         private void Date_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // Only Type changes reach the list; Start and End edits are drawn by
-            // UpdateSelectedDates.
+            // Type changes reach the list; Start and End edits made outside the calendar are
+            // drawn by UpdateSelectedDates.
             if (e.PropertyName == nameof(DateRange.Type))
                 SyncTypeList();
+            else if (!_updateDates && (e.PropertyName == nameof(DateRange.Start) || e.PropertyName == nameof(DateRange.End)))
+                UpdateSelectedDates(Date);
         }
         #endregion
 
@@ -174,7 +178,7 @@ namespace DorriRio.Controls
 
 
         public static readonly DependencyProperty DateProperty =
-            DependencyProperty.Register("Date", typeof(DateRange), typeof(MultiDatePicker), new PropertyMetadata(new DateRange(), DateChanged));
+            DependencyProperty.Register("Date", typeof(DateRange), typeof(MultiDatePicker), new PropertyMetadata(null, DateChanged));
 
 
         private static void DateChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -240,6 +244,7 @@ namespace DorriRio.Controls
                 return;
 
             Date ??= new DateRange();
+            _updateDates = true;
             if (sender is System.Windows.Controls.Calendar calendar)
             {
                 // Sorted so the earliest date becomes Start and the latest End, whatever the click
@@ -273,6 +278,8 @@ namespace DorriRio.Controls
                     Date.End = dates.Count > 1 ? dates[dates.Count - 1] : null;
                 }
             }
+            _updateDates = false;
+            UpdateSelectedDates(Date);
         }
 
         #endregion

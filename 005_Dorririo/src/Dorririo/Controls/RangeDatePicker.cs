@@ -222,10 +222,12 @@ public class RangeDatePicker : Control
 
     void Date_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        // Only Type changes reach the type list. Start and End changes made on the instance are
-        // not echoed to the calendar here.
+        // Type changes reach the type list; Start and End changes made on the instance are drawn
+        // on the calendar (UpdateSelectedDates skips those made by the calendar itself).
         if (e.PropertyName == nameof(DateRange.Type))
             SyncTypeList();
+        else if (e.PropertyName == nameof(DateRange.Start) || e.PropertyName == nameof(DateRange.End))
+            UpdateSelectedDates(Date);
     }
 
     public bool IsOpen
