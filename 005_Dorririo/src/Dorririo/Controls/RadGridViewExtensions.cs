@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Windows;
 
 namespace DorriRio.Controls
@@ -60,25 +61,25 @@ namespace DorriRio.Controls
 		}
 
 		/// <summary>
-		/// A grid stays in this map until UnWatchGroupsExpanded removes it.
+		/// A grid stays in this map until UnWatchGroupsExpanded removes it or the grid is collected.
 		/// </summary>
-		private static readonly Dictionary<GridControl, List<int>> ExpandedGroups = new();
+		private static readonly ConditionalWeakTable<GridControl, List<int>> ExpandedGroups = new();
 
 		public static void WatchGroupsExpanded(this GridControl grid)
 		{
 			// Only TableView grids are tracked. A second call is ignored, so the handlers are
 			// never attached twice.
-			if (grid.View is not TableView || ExpandedGroups.ContainsKey(grid))
+			if (grid.View is not TableView || ExpandedGroups.TryGetValue(grid, out _))
 				return;
 
-			ExpandedGroups[grid] = new List<int>();
+			ExpandedGroups.Add(grid, new List<int>());
 			grid.GroupRowExpanded += OnGroupRowExpanded;
 			grid.GroupRowCollapsed += OnGroupRowCollapsed;
 		}
 
 		public static void UnWatchGroupsExpanded(this GridControl grid)
 		{
-			if (grid.View is not TableView || !ExpandedGroups.ContainsKey(grid))
+			if (grid.View is not TableView || !ExpandedGroups.TryGetValue(grid, out _))
 				return;
 
 			grid.GroupRowExpanded -= OnGroupRowExpanded;
@@ -119,7 +120,7 @@ namespace DorriRio.Controls
 				grid.UnWatchGroupsExpanded();
 		}
 
-		private static readonly Dictionary<GridControl, List<string>> MultiEditItems = new();
+		private static readonly ConditionalWeakTable<GridControl, List<string>> MultiEditItems = new();
 
 		public static readonly DependencyProperty EnableMultiRowEditForProperty =
 			DependencyProperty.RegisterAttached(
@@ -140,7 +141,7 @@ namespace DorriRio.Controls
 			                     .Where(s => s.Length > 0)
 			                     .ToList();
 
-			MultiEditItems[grid] = list;
+			MultiEditItems.AddOrUpdate(grid, list);
 
 			if (grid.View is TableView tableView)
 			{
