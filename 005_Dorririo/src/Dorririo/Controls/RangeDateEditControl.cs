@@ -140,7 +140,7 @@ public class RangeDateEditControl : EditControl
         var value = Value ?? GetValue();
 
         var be = GetBindingExpression(ValueProperty);
-        if (be.Status == BindingStatus.Unattached)
+        if (be?.Status == BindingStatus.Unattached)
         {
             var dc = be.DataItem;
         }
