@@ -32,6 +32,10 @@ namespace DorriRio.Controls
             // Each picker gets its own range; a shared default instance would link all pickers.
             SetCurrentValue(DateProperty, new DateRange());
             InitSelection();
+            // The range is unhooked while the picker is unloaded, so a view model that outlives the
+            // view does not keep it alive; it is hooked and redrawn again on load.
+            Loaded += (s, e) => { HookDate(Date); UpdateSelectedDates(Date); SyncTypeList(); };
+            Unloaded += (s, e) => HookDate(null);
         }
 
         private void InitSelection()

@@ -64,6 +64,26 @@ public class RangeDatePicker : Control
             new FrameworkPropertyMetadata(typeof(RangeDatePicker)));
     }
 
+    public RangeDatePicker()
+    {
+        // Each picker gets its own DateRange, so edits never reach the shared default instance.
+        SetCurrentValue(DateProperty, new DateRange());
+        Loaded += Picker_Loaded;
+        Unloaded += Picker_Unloaded;
+    }
+
+    void Picker_Loaded(object sender, RoutedEventArgs e)
+    {
+        HookDate(Date);
+        UpdateSelectedDates(Date);
+        SyncTypeList();
+    }
+
+    void Picker_Unloaded(object sender, RoutedEventArgs e)
+    {
+        HookDate(null);
+    }
+
     public override void OnApplyTemplate()
     {
         base.OnApplyTemplate();
@@ -352,7 +372,12 @@ public class RangeDatePicker : Control
             {
                 // Only the two endpoints are selected. Reading back the sorted first and last
                 // dates gives the same span.
-                if (date.Start != null && date.End != null)
+                if (calendar.SelectionMode == System.Windows.Controls.CalendarSelectionMode.SingleDate)
+                {
+                    calendar.SelectedDates.Clear();
+                    calendar.SelectedDate = date.Start;
+                }
+                else if (date.Start != null && date.End != null)
                 {
                     calendar.SelectedDates.Clear();
                     calendar.SelectedDates.Add(date.Start.Value);
