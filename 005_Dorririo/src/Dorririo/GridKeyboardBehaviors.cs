@@ -41,7 +41,7 @@ public static class GridKeyboardBehaviors
         v.PreviewKeyDown -= OnPreviewKeyDown;
         // The handler stays attached while either option is on and is detached only when both are
         // off.
-        if (e.NewValue is true || GetEnterMovesRight(v))
+        if (GetSuppressVerticalEdit(v) || GetEnterMovesRight(v))
             v.PreviewKeyDown += OnPreviewKeyDown;
     }
 
