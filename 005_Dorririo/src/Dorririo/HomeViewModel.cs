@@ -247,7 +247,7 @@ namespace DorriRio
 
             var his = await GetRecentHistory();
             // Nothing is written back when the id was not in history.
-            if (his.RemoveItem(id))
+            if (his is not null && his.RemoveItem(id))
             {
                 await SaveRecentHistory(his);
                 return true;
