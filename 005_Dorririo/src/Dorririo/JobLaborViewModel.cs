@@ -125,7 +125,7 @@ namespace DorriRio
         {
             var report = GetReport(data);
             // Each part starts empty so a missing job or date simply drops out of the file name,
-            // e.g. "Labor Sheet 1234 From: 3/1/2024.pdf".
+            // e.g. "Labor Sheet 1234 From 2024-03-01.pdf".
             string from = "", to = "", job = "";
             if (Job.NotEmpty())
                 job = " " + Job;
@@ -134,11 +134,11 @@ namespace DorriRio
                 // A range sets both From and To; an exact date overwrites the From text without a
                 // label, so only one date appears.
                 if (Date.IsFrom || Date.IsRange)
-                    from = $" From: {Date.From:d}";
+                    from = $" From {Date.From:yyyy-MM-dd}";
                 if (Date.IsTo || Date.IsRange)
-                    to = $" To: {Date.To:d}";
+                    to = $" To {Date.To:yyyy-MM-dd}";
                 if (Date.IsExact)
-                    from = $" {Date.From:d}";
+                    from = $" {Date.From:yyyy-MM-dd}";
             }
             var file = $"Labor Sheet{job}{from}{to}.pdf";
             await report.SaveToPdf(file, "", Locator);
