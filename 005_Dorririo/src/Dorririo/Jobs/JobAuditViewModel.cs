@@ -697,7 +697,7 @@ namespace DorriRio.Jobs
                                        
                     //bid is extra for job
                     bid.extraforjobId = j.Id;
-                    // The job's address is copied onto the bid. This throws if the job has no
+                    // The job's address is copied onto the bid; a job without one reads an empty
                     // address.
                     j.address.CopyTo(bid);
                     //status pending
