@@ -624,10 +624,11 @@ namespace DorriRio.Jobs
       var job = await _funcService.GetNewJob();
       job.date = DateTime.Now;
       job.Received = DateTime.Now;
-      // The instance returned by StoreItem is the one wrapped and listed.
+      // The instance returned by StoreItem is the one wrapped and listed, and its listed view
+      // model is selected.
       var stored = Repository.StoreItem(job);
       InsertJob(stored);
-      this.SelectedItem = job;
+      this.SelectedItem = _jobSource.Items.FirstOrDefault(b => b.Id == stored.Id);
     }
 
     public void FillAmountBilled()
