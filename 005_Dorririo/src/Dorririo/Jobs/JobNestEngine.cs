@@ -62,7 +62,7 @@ public class JobNestEngine : CardsViewModelBase
 			await Task.Run(async () =>
 			{
 				await FillMSizeId(nest.Parts);
-				jobNest final = await DoNesting(nest);
+				jobNest final = await DoNesting(nest, Kerf);
 				await nest.PopulateResults(final, _sizeCache);
 			});
 		}
