@@ -524,7 +524,12 @@ namespace DorriRio.Jobs
                 var last = _currentItemHistory.Pop();
                 if (last is IJobItem item)
                 {
+                    var count = _currentItemHistory.Count;
                     SetCurrentItem(item);
+                    if (_currentItemHistory.Count > count)
+                    {
+                        _currentItemHistory.Pop();
+                    }
                 }
             }
         }
