@@ -21,7 +21,12 @@ public abstract class JobViewModelBase : CardsSyncViewModelBase
     {
         // Wraps the open call in FileOpenFeedback so the user gets feedback if the folder does not
         // open.
-        return FileOpenFeedback.ShowIfNotOpened(GetCurrentJob().OpenFolderAsync(), Locator);
+        jobVM? job = GetCurrentJob();
+        if (job is null)
+        {
+            return Task.CompletedTask;
+        }
+        return FileOpenFeedback.ShowIfNotOpened(job.OpenFolderAsync(), Locator);
     }
 
     public void OpenJobFolder()
