@@ -14,6 +14,7 @@ namespace DorriRio.Material
         /// </summary>
         public SalesTaxView()
         {
+            InitializeComponent();
         }
     }
 }
