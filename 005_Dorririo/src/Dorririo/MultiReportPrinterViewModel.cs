@@ -328,8 +328,9 @@ namespace DorriRio
         async Task<ReportBase?> PrepareDTS()
         {
             DTSReport por = Locator.Current.Resolve<DTSReport>();
-            // Unlike PrepareTC and PrepareWC, this does not check for null. Exact dates must be
-            // set before the DTS report is chosen.
+            // Like PrepareTC and PrepareWC, this returns null without exact dates, and the report
+            // is skipped.
+            if (WEDate.Exact == null || PayDate.Exact == null) return null;
             await por.LoadData(WEDate.Exact.Value, PayDate.Exact.Value);
             await por.LoadReportDoc();
             return por;
@@ -556,30 +557,28 @@ namespace DorriRio
         }
         async Task MultiExport<T>(DateRange weDate, DateRange payDate) where T : IReport
         {
-            var from = weDate.From ?? weDate.From.Value;
-            var to = weDate.To ?? WEDate.From.Value;
-            var pfrom = payDate.From ?? payDate.From.Value;
+            var from = weDate.From ?? weDate.To.Value;
+            var to = weDate.To ?? from;
+            var pfrom = payDate.From ?? payDate.To.Value;
             var pto = payDate.To ?? payDate.From.Value;
             // Both cursors advance by one week per pass, so the loop stops when either range runs
             // out. With week-ending dates of the 1st to the 15th and pay dates of the 5th to the
             // 12th, it exports two weeks, not three.
             while (from <= to && pfrom <= pto)
             {
-                // A failing week only sets Status and the loop moves on to the next one. Because
-                // the advance sits inside the try, a failure leaves from and pfrom where they were
-                // and the same week is tried again.
+                // A failing week only sets Status and the loop moves on to the next one. The
+                // advance sits after the try, so a failure still moves from and pfrom on.
                 try
                 {
                     await Export<T>(from, pfrom);
-                    from = from.NextWeek();
-                    pfrom = pfrom.NextWeek();
                 }
                 catch (Exception ex)
                 {
-                    // The error text carries only the week-ending date. The exception detail is
-                    // not kept.
-                    Status = "Error: " + from.ToShortDateString();
+                    // The error text carries the week-ending date and the exception message.
+                    Status = "Error: " + from.ToShortDateString() + " " + ex.Message;
                 }
+                from = from.NextWeek();
+                pfrom = pfrom.NextWeek();
             }
         }
 
