@@ -34,7 +34,7 @@ namespace DorriRio.Payroll
             _ticketService = tickets;
             _empService = empService;
             // Setting the week starts LoadTickets, which needs _emp. LoadEmployees only assigns
-            // _emp after its await, so this order matters.
+            // _emp after its await, so it loads the week's tickets itself once _emp is set.
             WeekEndingDate = DateTime.Now.NextSaturday();
             empTask = LoadEmployees();
             
@@ -54,6 +54,7 @@ namespace DorriRio.Payroll
             {
                 employees.Add(emp);
                 _emp = emp;
+                await LoadTickets(_weekendingDate);
             }
         }
         /// <summary>
@@ -154,12 +155,18 @@ namespace DorriRio.Payroll
 
             var we = weekendingDate.ToLong();
 
+            var loaded = await Repository.LoadAll(_ticketService.TicketsByWeekEnding(we, _emp.Id));
+
+            // A load for a week that is no longer displayed is dropped.
+            if (weekendingDate != _weekendingDate)
+                return;
+
             // Clear the ticket list to remove all the tickets.
             TicketItems.Clear();
 
-            // The list was cleared first so that switching weeks never mixes tickets from two
-            // weeks.
-            foreach (var t in await Repository.LoadAll(_ticketService.TicketsByWeekEnding(we, _emp.Id)))
+            // The list is cleared and filled together after the await so that switching weeks
+            // never mixes tickets from two weeks.
+            foreach (var t in loaded)
             {
                 TicketItems.Add(t);
             }
