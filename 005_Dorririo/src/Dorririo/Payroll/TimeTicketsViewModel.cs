@@ -198,6 +198,8 @@ namespace DorriRio.Payroll
             // Tickets are loaded into the repository before the set is built, so the filtered set
             // sees them.
             await Repository.LoadAll(_ticketService.TicketsByWeekEnding(we));
+            if (_weekendingDate.ToLong() != we)
+                return;
 
             this.TicketItems = Repository.DocumentSet<TimeTicket>(t => t.WeekEndingDate == we, t => t.Job);
             
