@@ -74,7 +74,7 @@ public class EmployeeTicket : TDocument, ISchedulerItem
         }
     }
     /// <summary>
-    /// Category becomes "Misc" when TimeIn's next Saturday equals WeekEndingDate, otherwise it is
+    /// Category becomes "Misc" when TimeIn's next Saturday differs from WeekEndingDate, otherwise it is
     /// TimeIn's date. It is recomputed only when TimeIn changes, not when WeekEndingDate does.
     /// </summary>
     void SetCategory()
@@ -93,7 +93,7 @@ public class EmployeeTicket : TDocument, ISchedulerItem
         {
             // Both sides are in the numeric form produced by ToLong, so WeekEndingDate must be
             // stored in that same form.
-            return TimeIn.NextSaturday().ToLong() == WeekEndingDate;
+            return TimeIn.NextSaturday().ToLong() != WeekEndingDate;
         }
     }
 
