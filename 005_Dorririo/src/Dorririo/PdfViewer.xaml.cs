@@ -24,6 +24,13 @@ public partial class PdfViewer : UserControl
     {
         InitializeComponent();
         Unloaded += PdfViewer_Unloaded;
+        Loaded += PdfViewer_Loaded;
+    }
+
+    private void PdfViewer_Loaded(object sender, RoutedEventArgs e)
+    {
+        if (string.IsNullOrEmpty(_tempPdfPath) && PdfData.HasData())
+            LoadDocumentFromData();
     }
 
     private void PdfViewer_Unloaded(object sender, RoutedEventArgs e)
