@@ -95,14 +95,14 @@ namespace DorriRio.Services
         {
             var path = route;
 
-            // Absolute URIs keep only their path, which drops scheme, host, query and fragment.
-            if (Uri.TryCreate(route, UriKind.Absolute, out var absolute))
-            {
-                path = absolute.AbsolutePath;
-            }
-            else if (route.StartsWith("dorririo://", StringComparison.OrdinalIgnoreCase))
+            // Other absolute URIs keep only their path, which drops scheme, host, query and fragment.
+            if (route.StartsWith("dorririo://", StringComparison.OrdinalIgnoreCase))
             {
                 path = route["dorririo://".Length..];
+            }
+            else if (Uri.TryCreate(route, UriKind.Absolute, out var absolute))
+            {
+                path = absolute.AbsolutePath;
             }
 
             path = path.Trim();
