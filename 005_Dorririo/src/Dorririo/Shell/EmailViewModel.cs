@@ -99,8 +99,8 @@ public class EmailViewModel : CardsViewModelBase
         // Commit any in-flight edit so the body reflects what the user sees
         CommitCurrentEdit();
 
-        string[] tosplit = EmailTo.Split(',', ' ', ';');
-        string[] ccsplit = EmailCC.Split(',', ' ', ';');
+        string[] tosplit = EmailTo.Split(new[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries);
+        string[] ccsplit = EmailCC.Split(new[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries);
 
         // A null Body is sent as an empty body.
         await _emailService.SendHtmlEmail(Subject, Body ?? string.Empty, tosplit, ccsplit);
