@@ -183,7 +183,7 @@ namespace DorriRio.Shell
             // Guard against re-entrancy: RemoveTab fires DeferredRemoveCollection.CollectionChanged,
             // which calls RequestCloseAsync on the tab if its content is a Control, which in turn
             // issues another RequestClose and can cause a recursive re-entrancy.
-            if (tab is null || !_closingTabs.Add(tab))
+            if (tab is null || !success || !_closingTabs.Add(tab))
             {
                 return;
             }
