@@ -116,8 +116,7 @@ namespace DorriRio.Shell
             {
                 if (item == null)
                 {
-                    if (tree.ItemContainerGenerator.ContainerFromItem(tree.SelectedItem)
-                        is TreeViewItem current)
+                    if (FindContainer(tree, tree.SelectedItem) is TreeViewItem current)
                     {
                         current.IsSelected = false;
                     }
@@ -127,6 +126,19 @@ namespace DorriRio.Shell
                     TrySelect(tree, item);
                 }
             });
+        }
+
+        static TreeViewItem? FindContainer(ItemsControl parent, object? item)
+        {
+            if (parent.ItemContainerGenerator.ContainerFromItem(item) is TreeViewItem found)
+                return found;
+            foreach (var child in parent.Items)
+            {
+                if (parent.ItemContainerGenerator.ContainerFromItem(child) is TreeViewItem container &&
+                    FindContainer(container, item) is TreeViewItem nested)
+                    return nested;
+            }
+            return null;
         }
 
         /// <summary>
