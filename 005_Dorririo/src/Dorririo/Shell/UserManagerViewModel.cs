@@ -148,17 +148,17 @@ public class UserManagerViewModel : CardsViewModelBase
     public Claim SelectedRole
     {
         get => _selectedClaim;
-        set => Set(ref _selectedClaim, value);
+        set { Set(ref _selectedClaim, value); RaisePropertyChanged(nameof(SelectedClaim)); }
     }
     public Claim SelectedClaim
     {
         get => _selectedClaim;
-        set => Set(ref _selectedClaim, value);
+        set { Set(ref _selectedClaim, value); RaisePropertyChanged(nameof(SelectedRole)); }
     }
 
     public void RemoveClaim()
     {
-        if (SelectedClaim != null)
+        if (SelectedClaim != null && SelectedClaim.Name != ClaimNames.Role)
         {
             CurrentUser?.RemoveClaim(SelectedClaim);
             RaisePropertyChanged(nameof(Claims));
@@ -167,7 +167,7 @@ public class UserManagerViewModel : CardsViewModelBase
 
     public void RemoveRole()
     {
-        if (SelectedRole != null)
+        if (SelectedRole != null && SelectedRole.Name == ClaimNames.Role)
         {
             CurrentUser?.RemoveClaim(SelectedRole);
             RaisePropertyChanged(nameof(Roles));
