@@ -13,8 +13,14 @@ namespace DorriRio.Shell
             // Once 25 tasks are pending, Add waits for all of them before accepting more.
             if (tasks.Count >= 25)
             {
-                await Task.WhenAll(tasks);
-                tasks.Clear();
+                try
+                {
+                    await Task.WhenAll(tasks);
+                }
+                finally
+                {
+                    tasks.Clear();
+                }
             }
         }
         public async Task Flush()
