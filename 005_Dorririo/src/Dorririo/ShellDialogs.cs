@@ -227,6 +227,7 @@ public class DialogViewModel : ScreenViewModel
       owner = owner ?? w;
     }
     var s = new DialogViewModel(null, loc, owner);
+    s._owner = owner;
     s.view = view;
     s.ButtonsVisible = true;
 
@@ -335,6 +336,10 @@ public class DialogViewModel : ScreenViewModel
     s.ApplyVisible = false;
     s.CancelVisible = true;
     var stask = new TaskCompletionSource<bool>();
+    s.Closed += () =>
+    {
+      stask.TrySetResult(false);
+    };
     s.Success += () =>
     {
       stask.SetResult(true);
@@ -435,7 +440,7 @@ public class DialogViewModel : ScreenViewModel
   public void Cancel()
   {
     DialogResult = false;
-
+    OnCancel();
     InternalClose();
 
 
@@ -457,9 +462,9 @@ public class DialogViewModel : ScreenViewModel
   /// </summary>
   public void Ok()
   {
-    DialogResult = true;
     if (OnCanSuceed())
     {
+      DialogResult = true;
       OnSuccess();
       InternalClose();
     }
