@@ -257,7 +257,8 @@ namespace DorriRio.Tasks
                     using var ms = (MemoryStream)obj.GetData("PNG");
                     // Rewinds the stream so the Bitmap reads from the first byte.
                     ms.Position = 0;
-                    return new Bitmap(ms);
+                    using var loaded = new Bitmap(ms);
+                    return new Bitmap(loaded);
                 }
                 else if (formats.Contains("System.Drawing.Bitmap"))
                 {
@@ -333,7 +334,8 @@ namespace DorriRio.Tasks
             if (IsImage(avm))
             {
                 using Stream ms = new MemoryStream(avm.Item.Data);
-                return new Bitmap(ms);
+                using var loaded = new Bitmap(ms);
+                return new Bitmap(loaded);
             }
             else
                 return null;
