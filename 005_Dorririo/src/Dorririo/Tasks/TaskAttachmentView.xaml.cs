@@ -96,7 +96,7 @@ public class ByteToImageStream : IValueConverter {
         if (value is ByteAttachment ba) {
             // Null or empty data yields no image, because a ByteAttachment never matches the
             // byte[] case below.
-            if (ba.type == AttachmentType.Image || ba.type == AttachmentType.ODSFormat) {
+            if (ba.type == AttachmentType.Image || ba.type == AttachmentType.Photo) {
                 var data = ba.data;
                 if (data != null && data.Length > 0)
                     return LoadImage(data);
