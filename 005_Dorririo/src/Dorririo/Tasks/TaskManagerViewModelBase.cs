@@ -34,6 +34,7 @@ namespace DorriRio.Tasks
         private DxReportPrint _tasklistprinter;
         private bool _resourcesReleased;
         private readonly TaskShownRows _shown = new TaskShownRows();
+        private TaskItem _pendingSelect;
 
         [System.Runtime.Versioning.SupportedOSPlatform("Windows")]
         public TaskManagerViewModelBase(TaskItemService service, TMessenger msgr, IUserLinkService users,
@@ -195,10 +196,23 @@ namespace DorriRio.Tasks
             // The new task stays shown until the search text changes, even if the current search
             // would filter it out.
             _shown.PinUntilSearchChanges(task.Id);
+            _pendingSelect = task;
             _taskSource.Add(task);
             RaiseNewTaskAdded(task);
-            // Nothing is selected unless the new task's view model is already in Tasks.
-            SelectItem(task);
+            // The new task is selected once its view model appears in Tasks.
+            SelectPendingTask();
+        }
+
+        private void SelectPendingTask()
+        {
+            var pending = _pendingSelect;
+            if (pending == null)
+                return;
+            var t = Tasks.FirstOrDefault(v => v.doc == pending);
+            if (t == null)
+                return;
+            _pendingSelect = null;
+            SelectedItem = t;
         }
 
         protected virtual void RaiseNewTaskAdded(TaskItem ti)
@@ -576,6 +590,7 @@ namespace DorriRio.Tasks
         void OnTaskListChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
             RefreshShownTasks();
+            SelectPendingTask();
         }
 
         /// <summary>
