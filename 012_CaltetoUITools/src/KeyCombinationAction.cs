@@ -120,7 +120,7 @@ namespace Calteto.UI.Tools
             // Modifiers are read from the keyboard state at call time, not from the event.
             var test = new KeyCombinationAction()
             {
-                Key = e.Key,
+                Key = e.Key == Key.System ? e.SystemKey : e.Key,
                 Shift = KeyboardModifiersEX.IsShiftDown(Keyboard.Modifiers),
                 Ctrl = KeyboardModifiersEX.IsControlDown(Keyboard.Modifiers),
                 Alt = KeyboardModifiersEX.IsAltDown(Keyboard.Modifiers),
@@ -140,7 +140,7 @@ namespace Calteto.UI.Tools
             }
             else if (!string.IsNullOrWhiteSpace(ActionString))
             {
-                var m = context.GetType().GetMethod(ActionString);
+                var m = context?.GetType().GetMethod(ActionString);
                 if( m != null)
                     m.Invoke(context, null);
             }

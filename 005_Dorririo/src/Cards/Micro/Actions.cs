@@ -703,22 +703,23 @@ namespace Cards.Micro
 		public static void KeyCombination_KeyDown(object sender, KeyEventArgs e)
 		{
 			var fe = sender as FrameworkElement;
+			var key = e.Key == Key.System ? e.SystemKey : e.Key;
 			if (fe is not null)
 			{
 				if(currentKeys.ContainsKey(fe))
 				{
 					if (currentKeys[fe] != null)
 					{
-						currentKeys[fe].Add(e.Key);
+						currentKeys[fe].Add(key);
 					}
 					else
 					{
-						currentKeys[fe] = [e.Key];
+						currentKeys[fe] = [key];
 					}
 				}
 				else
 				{
-					currentKeys.Add(fe, [e.Key]);
+					currentKeys.Add(fe, [key]);
 				}
 				var currentKey = currentKeys[fe];
 				foreach (var kca in GetKeyCombinations(fe))

@@ -137,7 +137,7 @@ namespace Cards.Micro
             {
                 // Only a public parameterless method named ActionString on the context is called;
                 // a missing one is ignored.
-                var meth = context.GetType().GetRuntimeMethod(ActionString, new Type[] { });
+                var meth = context?.GetType().GetRuntimeMethod(ActionString, new Type[] { });
                 if (meth != null)
                 {
                     meth.Invoke(context, null);

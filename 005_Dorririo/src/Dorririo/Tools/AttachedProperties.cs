@@ -388,7 +388,7 @@ public static class AttachedProperties
 	/// covers the TextBox inside. PreventAutoSelectText on that TextBox opts it out.
 	/// </summary>
 	private static void OnGotFocus(object sender, RoutedEventArgs e) {
-		if (FocusManager.GetFocusedElement(sender as DependencyObject) is TextBox tb && !(bool)tb.GetValue(PreventAutoSelectTextProperty)) {
+		if (((object?)FocusManager.GetFocusedElement(sender as DependencyObject) ?? e.OriginalSource) is TextBox tb && !(bool)tb.GetValue(PreventAutoSelectTextProperty)) {
 			tb.Select(0, tb.Text.Length);
 		}
 	}
@@ -527,7 +527,7 @@ public class KeyCombinationAction
 	/// </summary>
 	public bool Equal(KeyEventArgs e) {
 		return new KeyCombinationAction() {
-			Key = e.Key,
+			Key = e.Key == Key.System ? e.SystemKey : e.Key,
 			Shift = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift),
 			Ctrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control),
 			Alt = Keyboard.Modifiers.HasFlag(ModifierKeys.Alt),
@@ -545,7 +545,7 @@ public class KeyCombinationAction
 		}
 
 		if (!string.IsNullOrWhiteSpace(ActionString)) {
-			MethodInfo? mi = context.GetType().GetMethod(ActionString);
+			MethodInfo? mi = context?.GetType().GetMethod(ActionString);
 			if (mi != null) {
 				mi.Invoke(context, null);
 			}
