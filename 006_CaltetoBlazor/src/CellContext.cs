@@ -125,6 +125,8 @@ namespace Calteto.Blazor
 				bool _ when val is bool => (bool)val,
 				bool _ when val is string s => bool.TryParse(s, out var newvalue) ? newvalue : false,
 				_ when val is null => null,
+				_ when val is string s && TypeDescriptor.GetConverter(DefaultValue.GetType()).CanConvertFrom(typeof(string)) => TypeDescriptor.GetConverter(DefaultValue.GetType()).ConvertFromString(s),
+				_ => val,
 			};
 		}
 
@@ -137,11 +139,12 @@ namespace Calteto.Blazor
 				return string.Empty;
 			}
 
-			// Types without a parameterless constructor cannot supply a default and throw, which
+			// Reference types without a parameterless constructor cannot supply a default and throw, which
 			// only happens while Value is null.
-			if (ptype.GetConstructor(Type.EmptyTypes) != null)
+			var vtype = Nullable.GetUnderlyingType(ptype) ?? ptype;
+			if (vtype.IsValueType || ptype.GetConstructor(Type.EmptyTypes) != null)
 			{
-				return Activator.CreateInstance(ptype);
+				return Activator.CreateInstance(vtype);
 			}
 			else
 			{
