@@ -25,7 +25,7 @@ namespace Calteto.Tools
             IComparable xc => xc.CompareTo(y),
             _ => y switch
             {
-                IComparable yc => yc.CompareTo(x),
+                IComparable yc => -Math.Sign(yc.CompareTo(x)),
                 _ => StringLogicalComparer.Compare(x as string, y as string)
             }
         };

@@ -27,9 +27,8 @@ public class NumericSorter : IComparer
         }
         else if (y is IComparable yc)
         {
-            // The result is from y's view, so its sign is the reverse of what x-versus-y would
-            // give.
-            return yc.CompareTo(x);
+            // The result is from y's view, so its sign is turned round to give x-versus-y.
+            return -Math.Sign(yc.CompareTo(x));
         }
         else
         {
@@ -94,7 +93,7 @@ public class NumericComparer : IComparer<object>
             return xc.CompareTo(y);
         } else if (y is IComparable yc)
         {
-            return yc.CompareTo(x);
+            return -Math.Sign(yc.CompareTo(x));
         } else
         {
             // Default to string compare

@@ -29,7 +29,7 @@ namespace Calteto.UI.Tools
             }
             if (y is IComparable)
             {
-                return (y as IComparable).CompareTo(x);
+                return -Math.Sign((y as IComparable).CompareTo(x));
             }
             return StringLogicalComparer.Compare(x as string, y as string);
         }
