@@ -5,8 +5,7 @@ using Calteto.Tools;
 namespace Calteto.Blazor;
 
 /// <summary>
-/// Non-strings come before strings; when both are non-strings, x is still reported as lower, so the
-/// order is not symmetric.
+/// Non-strings come before strings; when both are non-strings, they are reported as equal.
 /// </summary>
 public class ObjectNaturalComparer : IComparer
 {
@@ -14,7 +13,7 @@ public class ObjectNaturalComparer : IComparer
     public int Compare(object? x, object? y)
     {
         if (x is not string xs)
-            return -1;
+            return y is string ? -1 : 0;
         if (y is not string ys)
             return 1;
 

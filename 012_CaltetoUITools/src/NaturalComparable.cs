@@ -30,14 +30,14 @@ namespace Calteto.UI.Tools
     public class ObjectNaturalComparer : IComparer
     {
         /// <summary>
-        /// Only string pairs reach NaturalComparer. A non-string x always yields -1, even when y is
-        /// not a string either. A string x with a non-string y yields 1.
+        /// Only string pairs reach NaturalComparer. A non-string x yields -1 against a string y and
+        /// 0 against a non-string y. A string x with a non-string y yields 1.
         /// </summary>
         public int Compare(object x, object y)
         {
             if (x is not string xstring)
             {
-                return -1;
+                return y is string ? -1 : 0;
             }
             if (y is not string ystring)
             {
