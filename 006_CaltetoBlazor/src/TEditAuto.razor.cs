@@ -33,6 +33,15 @@ public class TEditAuto : TEditorPopupBase
 
     private string? StringValue { get; set; }
 
+    /// <summary>
+    /// A new Value, from the parent or committed here, also becomes the text shown.
+    /// </summary>
+    protected override void HandleValueChanged(string value)
+    {
+        StringValue = value;
+        base.HandleValueChanged(value);
+    }
+
     [Parameter]
     public Func<object?, string>? StringFunc { get; set; }
 
@@ -118,10 +127,10 @@ public class TEditAuto : TEditorPopupBase
         builder.AddAttribute(4, "Content", (RenderFragment<ICellContext>)(context => content =>
         {
             content.OpenComponent<TEditInput>(5);
-            content.AddComponentParameter(6, "Value", Value);
+            content.AddComponentParameter(6, "Value", StringValue);
             content.AddComponentParameter(7, "OnFocus", EventCallback.Factory.Create<FocusEventArgs>(this, focus));
             content.AddComponentParameter(8, "OnBlur", EventCallback.Factory.Create<FocusEventArgs>(this, blurred));
-            content.AddComponentParameter(9, "ValueChanged", EventCallback.Factory.Create<string>(this, HandleValueChanged));
+            content.AddComponentParameter(9, "ValueChanged", EventCallback.Factory.Create<string>(this, value => StringValue = value));
             content.AddComponentParameter(10, "OnInput", EventCallback.Factory.Create<ChangeEventArgs>(this, input));
             content.AddComponentReferenceCapture(11, value => tinput = (TEditInput)value);
             content.CloseComponent();
