@@ -88,6 +88,7 @@ namespace Calteto.Blazor
             else if (IsLetter(e.Key))
             {
                 charinput += e.Key;
+                ResetTimer();
                 UpdateSelectedItem();
             }
 
