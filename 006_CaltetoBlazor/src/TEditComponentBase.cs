@@ -44,7 +44,8 @@ namespace Calteto.Blazor
 
         public virtual void Dispose()
         {
-            ChangingState?.Dispose();
+            _changestatesource?.TrySetResult();
+            _changestatesource = null;
         }
     }
 }
