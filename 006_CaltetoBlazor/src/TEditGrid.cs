@@ -72,9 +72,10 @@ public partial class TEditGrid : TEditComponentBase
     public object SelectedItem 
     {
         get => _selectedItem;
-        // The callback fires on every assignment, even when the value is unchanged.
+        // The callback fires only when the value changes.
         set
         {
+            if (Equals(_selectedItem, value)) return;
             _selectedItem = value;
             SelectedItemChanged.InvokeAsync(value);    
         }
@@ -139,6 +140,9 @@ public partial class TEditGrid : TEditComponentBase
         if (sortSelector != null)
             editsrc.SortSelector = sortSelector;
 
+        _itemChangeWatcher?.Dispose();
+        _collectionChangeWatcher?.Dispose();
+        _source?.Dispose();
         var itemset = editsrc.ItemSet();
         ItemsSet = itemset;
         _itemChangeWatcher = itemset.WatchAnyPropertyChanged().Subscribe(this.OnItemChanged);
