@@ -51,6 +51,7 @@ namespace Calteto.Blazor
 		protected void OpenPopup()
 		{
 			IsOpen = true;
+			_ = IsOpenChanged.InvokeAsync(true);
 			StateHasChanged();
 		}
 
@@ -67,6 +68,7 @@ namespace Calteto.Blazor
 		protected void ClosePopup()
 		{
 			IsOpen = false;
+			_ = IsOpenChanged.InvokeAsync(false);
 			StateHasChanged();
 		}
 
@@ -81,6 +83,7 @@ namespace Calteto.Blazor
 
 			await base.blurred(e);
 			IsOpen = false;
+			await IsOpenChanged.InvokeAsync(false);
 			popupClosed = false;
 			StateHasChanged();
 		}
