@@ -1,9 +1,10 @@
+using System;
 using Microsoft.AspNetCore.Components.Rendering;
 using Calteto.Blazor;
 
 namespace Calteto.Blazor;
 
-public class TFillPanel : ComponentBase
+public class TFillPanel : ComponentBase, IDisposable
 {
     [Inject]
     public CaltetoJsInterop jsi { get; set; }
@@ -18,13 +19,20 @@ public class TFillPanel : ComponentBase
     public RenderFragment FooterContent { get; set; }
 
     /// <summary>
-    /// The subscription is made on every parameter set and is never disposed, so each extra
-    /// parameter update adds another resize handler.
+    /// The subscription is made once and is disposed when the component is removed.
     /// </summary>
     protected override async Task OnParametersSetAsync()
     {
-        jsi.WindowResizeNotifications.Subscribe(WindowResized);
+        resizeSubscription ??= jsi.WindowResizeNotifications.Subscribe(WindowResized);
         await base.OnParametersSetAsync();
+    }
+
+    private IDisposable resizeSubscription;
+
+    public void Dispose()
+    {
+        resizeSubscription?.Dispose();
+        resizeSubscription = null;
     }
 
     private void WindowResized(double size)
