@@ -72,10 +72,11 @@ public class CardsReport : XtraReport
         // Binds the band scope hooks for the subreport's own report before it prints.
         ReportScopeHtml.Attach(subreport.ReportSource);
 
-        foreach (var innerSubreport in subreport.AllControls<XRSubreport>())
+        foreach (var innerSubreport in subreport.ReportSource?.AllControls<XRSubreport>() ?? [])
         {
             // Nested subreports are wired on demand as their parent prints, because the root only
             // sees its own controls.
+            innerSubreport.BeforePrint -= SubReport_BeforePrint;
             innerSubreport.BeforePrint += SubReport_BeforePrint;
             // So a `_self` subreport renders the same report as its parent.
             if (innerSubreport.Name.EndsWith("_self"))

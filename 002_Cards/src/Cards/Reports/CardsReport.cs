@@ -59,7 +59,7 @@ public class CardsReport : XtraReport
         {
             Core.ReportScopeHtml.Attach(subReport.ReportSource);
 
-            foreach (XRSubreport nested in subReport.AllControls<XRSubreport>())
+            foreach (XRSubreport nested in subReport.ReportSource?.AllControls<XRSubreport>() ?? [])
             {
                 nested.BeforePrint -= SubReport_BeforePrint;
                 nested.BeforePrint += SubReport_BeforePrint;
