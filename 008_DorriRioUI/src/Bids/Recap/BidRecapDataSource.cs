@@ -27,7 +27,7 @@ public sealed class BidRecapDataSource(
             {
                 Type = DateRangeType.RANGE,
                 Start = from,
-                End = to,
+                End = to.AddDays(1).AddTicks(-1),
             },
         });
 
