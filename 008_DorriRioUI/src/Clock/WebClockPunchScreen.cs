@@ -108,9 +108,10 @@ public sealed class WebClockPunchScreen : IClockPunchScreen
     {
         if (string.Equals(_selectedId, id, StringComparison.Ordinal)) return;
         _selectedId = id;
-        // The current punch belongs to the previous employee, so it is cleared before the new
-        // employee's punches load.
+        // The current punch and the punch list belong to the previous employee, so they are cleared
+        // before the new employee's punches load.
         _current = null;
+        _operations = [];
         Notify(nameof(SelectedEmployeeId));
         Notify(nameof(CanEdit));
         _ = LoadOperationsAsync();
@@ -277,6 +278,9 @@ public sealed class WebClockPunchScreen : IClockPunchScreen
         Notify(nameof(EmployeesLoaded));
         Notify(nameof(Departments));
         Notify(nameof(CanEdit));
+        Notify(nameof(SelectedEmployeeId));
+        Notify(nameof(Operations));
+        Notify(nameof(Current));
         if (_selectedId != null) await LoadOperationsAsync();
     }
 
