@@ -25,7 +25,7 @@ public partial class BidMaterialPrices : ComponentBase
     {
         // The key lists each part's id and every grouped field, so a new Parts instance with the
         // same content keeps the rows and any unposted edits.
-        string key = string.Join("|", (Parts ?? []).Select(p => $"{p.Id}:{p.type}:{p.size}:{p.grade}:{p.costdesig}:{p.costper}:{p.galvanize}"));
+        string key = string.Join("|", (Parts ?? []).Select(p => $"{p?.Id}:{p?.type}:{p?.size}:{p?.grade}:{p?.costdesig}:{p?.costper}:{p?.galvanize}"));
         if (key == _sourceKey) return;
         _sourceKey = key;
         _rows = [.. Group(Parts ?? [])];
@@ -79,7 +79,7 @@ public partial class BidMaterialPrices : ComponentBase
         // Rebuilding regroups the written-back parts, so rows whose new values now match merge
         // into one.
         _rows = [.. Group(Parts ?? [])];
-        _sourceKey = string.Join("|", (Parts ?? []).Select(p => $"{p.Id}:{p.type}:{p.size}:{p.grade}:{p.costdesig}:{p.costper}:{p.galvanize}"));
+        _sourceKey = string.Join("|", (Parts ?? []).Select(p => $"{p?.Id}:{p?.type}:{p?.size}:{p?.grade}:{p?.costdesig}:{p?.costper}:{p?.galvanize}"));
         _selected = [];
         await Posted.InvokeAsync();
     }
