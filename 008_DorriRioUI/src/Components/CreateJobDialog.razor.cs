@@ -38,6 +38,7 @@ namespace Dorririo.UI.Components
         {
             _contact = null;
             _customerContacts = new();
+            _loadingContacts = false;
 
             // A cleared customer leaves the contact list empty, and the contact select stays
             // disabled.
@@ -45,15 +46,18 @@ namespace Dorririo.UI.Components
                 return;
             // While this is true the contact select is disabled and shows a disabled "Loading
             // contacts..." row.
+            var customer = _customer;
             _loadingContacts = true;
             try
             {
-                var contacts = await VM.GetCustomerContactsAsync(_customer);
-                _customerContacts = contacts.ToList();
+                var contacts = await VM.GetCustomerContactsAsync(customer);
+                if (ReferenceEquals(customer, _customer))
+                    _customerContacts = contacts.ToList();
             }
             finally
             {
-                _loadingContacts = false;
+                if (ReferenceEquals(customer, _customer))
+                    _loadingContacts = false;
                 // Runs even when the lookup throws, so the select never stays stuck in the loading
                 // state.
                 StateHasChanged();
