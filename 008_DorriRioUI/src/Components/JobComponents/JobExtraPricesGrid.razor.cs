@@ -57,7 +57,7 @@ public class JobExtraPricesGrid : ComponentBase
     /// </summary>
     private bool ShownRound(jobExtraPrice price) => Session?.ShownRound(price) ?? price.RoundPrice;
 
-    private ExtraPriceType? ShownPriceType(jobExtraPrice price) => Session?.ShownPriceType(price) ?? price.PriceType;
+    private ExtraPriceType? ShownPriceType(jobExtraPrice price) => Session is not null ? Session.ShownPriceType(price) : price.PriceType;
 
     private decimal ShownTotal(jobExtraPrice price) => Session?.ShownTotal(price) ?? price.DisplayPrice;
 
