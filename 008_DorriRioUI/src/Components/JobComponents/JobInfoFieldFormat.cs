@@ -105,7 +105,8 @@ public static class JobInfoFieldFormat
     /// Parses a date string back to a DateTime. Returns false on failure.
     /// </summary>
     public static bool TryParseHistoryDate(string? text, out DateTime date)
-        => DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces, out date);
+        => DateTime.TryParseExact(text, "M/d/yyyy h:mm tt", CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out date)
+           || DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces, out date);
 
     private static string Description(JobStatus flag)
     {
