@@ -222,7 +222,7 @@ public class TimeCardsView : ComponentBase
         // Compared before the field is replaced, since the grid may hand back the same set it was
         // given.
         var unchanged = _selected.SetEquals(selected);
-        _selected = selected;
+        _selected = new HashSet<timecard>(selected);
         // Among several selected rows the current one stays current;
         // otherwise the first selected row becomes it.
         var current = selected.Contains(_current) && selected.Count > 1
@@ -439,9 +439,9 @@ public class TimeCardsView : ComponentBase
         builder.AddComponentParameter(3, "Items", (IEnumerable<timecard>)Rows);
         builder.AddComponentParameter(4, "GroupExpanded", true);
         builder.AddComponentParameter(5, "GroupClass", "timecards-day-header");
-        // The grid gets the live set, and OnSelectionChanged replaces it with the one the grid
+        // The grid gets a copy of the set, and OnSelectionChanged keeps a copy of the one the grid
         // hands back.
-        builder.AddComponentParameter(6, "SelectedItems", _selected);
+        builder.AddComponentParameter(6, "SelectedItems", new HashSet<timecard>(_selected));
         builder.AddComponentParameter(7, "SelectedItemsChanged", EventCallback.Factory.Create<HashSet<timecard>>(this, OnSelectionChanged));
         builder.AddComponentParameter(8, "CanEdit", Editable);
         builder.AddComponentParameter(9, "Bordered", true);
