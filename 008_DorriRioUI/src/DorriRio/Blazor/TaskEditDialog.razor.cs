@@ -409,7 +409,8 @@ public class TaskEditDialog : ComponentBase, IDisposable {
             _subFor = Item;
             Sub?.AttachView(this);
             _hooked = Sub;
-            Sub.PropertyChanged += OnChanged;
+            if (Sub is not null)
+                Sub.PropertyChanged += OnChanged;
         }
         if (!ReferenceEquals(_attachmentsLoadedFor, Item)) {
             _attachmentsLoadedFor = Item;
