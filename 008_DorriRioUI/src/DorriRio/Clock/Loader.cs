@@ -19,7 +19,7 @@ namespace Dorririo.Clock
         /// Before the task finishes, or if it faulted, the fallback is returned; Result is read
         /// only when it will not throw.
         /// </summary>
-        public T Get() => task.IsCompleted && task.Exception is null
+        public T Get() => task.Status == TaskStatus.RanToCompletion
             ? task.Result
             : alt;
     }
