@@ -99,6 +99,9 @@ public class PurchaseOrdersPage : ViewModelComponentBase<IPurchaseOrderWorkbench
     {
         base.OnParametersSet();
 
+        if (string.IsNullOrWhiteSpace(Pono))
+            _openedPono = null;
+
         if (VM == null || string.IsNullOrWhiteSpace(Pono))
             return;
 
@@ -202,6 +205,7 @@ public class PurchaseOrdersPage : ViewModelComponentBase<IPurchaseOrderWorkbench
             return;
 
         VM.CurrentOrder = po;
+        _openedPono = null;
     }
 
     private Task OnSearchKey(KeyboardEventArgs e)
@@ -1124,7 +1128,7 @@ public class PurchaseOrdersPage : ViewModelComponentBase<IPurchaseOrderWorkbench
         builder.AddAttribute(118, "class", "po-field");
         builder.AddAttribute(119, "style", "grid-area: will");
         builder.OpenComponent<MudCheckBox<bool>>(120);
-        builder.AddComponentParameter(121, "Disabled", vm.CurrentOrder == null);
+        builder.AddComponentParameter(121, "Disabled", vm.CurrentOrder == null || vm.IsReadOnly);
         builder.AddComponentParameter(122, "Dense", true);
         builder.AddComponentParameter(123, "Value", po.willCall);
         builder.AddComponentParameter(124, "ValueChanged", EventCallback.Factory.Create<bool>(this, value => po.willCall = value));
