@@ -116,7 +116,7 @@ public partial class SubmittalManager : InjectedViewModelComponentBase<Submittal
     {
         // At most 10 files are taken per pick; each is attached on its own, so one failure leaves
         // the others attached.
-        foreach (var file in e.GetMultipleFiles(10))
+        foreach (var file in e.GetMultipleFiles(e.FileCount).Take(10))
         {
             try
             {
