@@ -22,15 +22,28 @@ public class WorkScopeDetailPage : InjectedViewModelComponentBase<WorkScopeDetai
 
     [Parameter] public string? ScopeId { get; set; }
 
+    // Route id the page last loaded for, so a reused page reloads when only ScopeId changes.
+    private string? _shownScopeId;
+
     /// <summary>
     /// The early return relies on the VM outliving the page; the ScopeId comparison ignores case,
     /// so "/scope/ab1" reuses a VM loaded for "AB1".
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
+        _shownScopeId = ScopeId;
         // Skip the initial load if the cascaded VM already holds this scope.
         if (VM.Scope is not null && string.Equals(VM.ScopeId, ScopeId, StringComparison.OrdinalIgnoreCase))
             return;
+        await VM.LoadAsync(ScopeId);
+    }
+
+    protected override async Task OnParametersSetAsync()
+    {
+        await base.OnParametersSetAsync();
+        if (string.Equals(_shownScopeId, ScopeId, StringComparison.OrdinalIgnoreCase))
+            return;
+        _shownScopeId = ScopeId;
         await VM.LoadAsync(ScopeId);
     }
 
