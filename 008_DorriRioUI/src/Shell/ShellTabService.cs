@@ -162,6 +162,7 @@ public sealed class ShellTabService : IDisposable
             // Ids are resolved so that different parameter forms for the same document share one
             // dedupe key and reuse one tab.
             var id = await _resolver.ResolveIdAsync(match.DocumentKind, match.ParameterValue ?? "");
+            if (Volatile.Read(ref _disposed) == 1) return;
             dedupeKey = ShellRoutes.DedupeKey(match.DocumentKind, id, match.ParameterValue ?? "");
         }
 
@@ -315,6 +316,7 @@ public sealed class ShellTabService : IDisposable
         foreach (var tab in _tabs.ToList()) tab.Scope.Dispose();
         _tabs.Clear();
         Active = null;
-        _gate.Dispose();
+        // The gate is not disposed: work in flight still releases it, and queued callers still
+        // wait on it and then return without doing work.
     }
 }
