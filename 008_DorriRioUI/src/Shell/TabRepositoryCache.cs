@@ -44,13 +44,21 @@ internal sealed class TabRepositoryCache : IKeyedServiceCache<IRepository>, IKey
         Wrap(key, (IRepository)((IKeyedServiceCache)_circuit).GetOrCreate(key, factory));
 
     /// <summary>
-    /// Drops the tab's wrapper but leaves the shared count as it was; the circuit entry is removed
+    /// Drops the tab's wrapper and its share of the shared count; the circuit entry is removed
     /// for every tab.
     /// </summary>
     public bool TryRemove(string key)
     {
         lock (_wrappers)
-            _wrappers.Remove(key);
+            if (_wrappers.Remove(key) && !_released)
+            {
+                var open = OpenKeys.GetValue(_circuit, _ => new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase));
+                lock (open)
+                    if (open.TryGetValue(key, out var count) && count > 1)
+                        open[key] = count - 1;
+                    else
+                        open.Remove(key);
+            }
         return ((IKeyedServiceCache)_circuit).TryRemove(key);
     }
 
