@@ -139,7 +139,10 @@ public class BiddingRatesViewModel : IDisposable
         SelectedClassification = classification;
         // Keeps the sheet in step when a classification from another sheet is picked.
         if (classification.GetParentDoc() is LaborRateSheet sheet)
-            SelectedSheet = sheet;
+        {
+            SelectSheet(sheet);
+            return;
+        }
         Notify();
     }
 
