@@ -360,7 +360,8 @@ public class JobInfoViewModel : IDisposable, IShellCloseable, IJobSubmittalsScre
     {
         // With no job open, the next number is "BASE".
         if (Job is null) return "BASE";
-        return JobManagerLogic.NextExtraNumber(Prices);
+        using var allExtras = Repository?.DocumentSet<jobExtra>(e => e.jobId == Job.Id);
+        return JobManagerLogic.NextExtraNumber(allExtras);
     }
 
     public jobExtra? CreateJobExtra(
@@ -549,8 +550,9 @@ public class JobInfoViewModel : IDisposable, IShellCloseable, IJobSubmittalsScre
         ex.jobno = j.number;
         ex.Status = JobStatus.Priced;
         Repository.StoreNew(ex);
-        // The number is taken from the current Prices set after the extra is stored.
-        ex.Number = JobManagerLogic.NextExtraNumber(Prices);
+        // The number is taken from all of the job's extras after the extra is stored.
+        using var allExtras = Repository.DocumentSet<jobExtra>(e => e.jobId == j.Id);
+        ex.Number = JobManagerLogic.NextExtraNumber(allExtras);
         j.RefreshTotals();
         return ex;
     }
