@@ -398,6 +398,7 @@ public sealed class JobSubmittalDialogViewModel
             {
                 SaveError = SaveFailedMessage;
                 if (created) { _repository.Delete(doc); doc = null; }
+                else foreach (var note in _pendingNotes) ((Collection<SubmittalNote>)doc.NoteLog).Remove(note);
                 return false;
             }
 
@@ -412,14 +413,15 @@ public sealed class JobSubmittalDialogViewModel
         {
             SaveError = SaveFailedMessage;
             // Only a record created in this call is rolled back. An existing record keeps whatever
-            // Apply wrote to it, and the dialog fields are left as typed so the user can try
-            // again.
+            // Apply wrote to it but the pending notes, and the dialog fields are left as typed so
+            // the user can try again.
             if (created && doc is not null)
             {
                 // A failure while rolling back is swallowed so that the save error shown is the
                 // one reported.
                 try { _repository.Delete(doc); } catch (Exception) { }
             }
+            else if (doc is not null) foreach (var note in _pendingNotes) ((Collection<SubmittalNote>)doc.NoteLog).Remove(note);
             return false;
         }
         finally
