@@ -74,7 +74,11 @@ public class JobTypeViewModel : IDisposable
     {
         // Adding before any load creates an empty list, so the item can be added without
         // LoadAsync.
-        _jobTypes ??= new JobTypes();
+        if (_jobTypes == null)
+        {
+            _jobTypes = _service.New();
+            _locator.Repository().StoreItem(_jobTypes);
+        }
         var item = new JobType { Name = "new" };
         _jobTypes.Items.Add(item);
         SelectedItem = item;
