@@ -277,9 +277,10 @@ public abstract class ProspectEditorViewModelBase : IDisposable, IShellCloseable
 				HasLoaded = true;
 				ApplyFilter();
 				// Reselects by id, not by reference, because the reload may return new instances.
-				// The backing field is set directly so the contact and communication selections
-				// are not cleared here; if the id is gone, nothing is selected.
-				_prospect = selectedId is null ? null : _all.FirstOrDefault(b => b.Id == selectedId);
+				// The contact and communication selections are kept only when the same instance
+				// comes back; otherwise they are cleared. If the id is gone, nothing is selected.
+				var reselected = selectedId is null ? null : _all.FirstOrDefault(b => b.Id == selectedId);
+				if (!ReferenceEquals(reselected, _prospect)) Prospect = reselected;
 			}
 			catch (Exception x)
 			{
