@@ -260,9 +260,11 @@ public sealed class QuickSearchViewModel(
         {
             var history = await _users.RecentHistory();
 
-            // A cancelled load also clears the list. The newer request then repopulates it rather
-            // than leaving stale rows in view.
-            if (token.IsCancellationRequested || history?.RecentItems is not { Count: > 0 })
+            // A cancelled load leaves the list alone, because the newer request owns it now.
+            if (token.IsCancellationRequested)
+                return;
+
+            if (history?.RecentItems is not { Count: > 0 })
             {
                 _results.Clear();
                 return;
