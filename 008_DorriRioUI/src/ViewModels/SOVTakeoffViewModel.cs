@@ -805,6 +805,7 @@ namespace Dorririo.UI.ViewModels
             {
                 case IJob:
                 case IJobSOV:
+                case ISOVPart:
                     return null;
             }
 
