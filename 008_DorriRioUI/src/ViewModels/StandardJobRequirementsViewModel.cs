@@ -218,6 +218,7 @@ public class StandardJobRequirementsViewModel : IDisposable, IShellCloseable
                     return;
                 }
 
+                _loadedEmpty = false;
                 _snackbar.Add("Saved.", Severity.Success);
             }
             catch (Exception ex)
