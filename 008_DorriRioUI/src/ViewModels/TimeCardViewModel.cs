@@ -667,7 +667,7 @@ namespace Dorririo.UI.ViewModels
 
             // Each day starts at 6:00, and the loop runs while before the week's end, which gives
             // Monday through Friday: five days.
-            for (DateTime date = saturday.AddHours(6); date < weekEnding; date = date.AddDays(1))
+            for (DateTime date = saturday.AddHours(6); date < weekEnding.Date; date = date.AddDays(1))
             {
                 List<salary> salaries = emp.GetSalaries(date).ToList();
                 decimal weeklyTotal = salaries.Sum(r => r.Amount);
@@ -1005,13 +1005,17 @@ namespace Dorririo.UI.ViewModels
             if (!CanEditTimeCards || WeekEndingDate is null)
                 return;
 
+            user? currentUser = _locator.Current.CurrentUser();
             await _busy.While(async () =>
             {
                 // a copy, so changes to the employee list don't break the loop
                 foreach (employee emp in _employees.ToList())
                 {
-                    // Only employees with clockable codes are imported for.
-                    if (emp.ClockableCodes(_locator).Any())
+                    // Only employees whose time the user may edit and who have clockable codes
+                    // are imported for.
+                    if (currentUser is not null
+                        && CardsAuthorization.IsSelfAuthorized(currentUser, CardsAuthorization.TimeCards, emp.Id ?? string.Empty)
+                        && emp.ClockableCodes(_locator).Any())
                         await ImportClockOperationsAsync(emp);
                 }
             });
