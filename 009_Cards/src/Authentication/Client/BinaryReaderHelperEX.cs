@@ -43,12 +43,12 @@ public static class BinaryReaderHelperEX
     }
 
     /// <summary>
-    /// OpenOrCreate does not truncate, so writing fewer bytes than an existing file holds leaves
-    /// its old tail in place.
+    /// Create truncates an existing file, so writing fewer bytes than it held leaves no old tail
+    /// in place.
     /// </summary>
     public static void WriteAllBytes(this IsolatedStorageFile store, string fileName, byte[] bytes)
     {
-        using (var stream = store.OpenFile(fileName, FileMode.OpenOrCreate, FileAccess.Write))
+        using (var stream = store.OpenFile(fileName, FileMode.Create, FileAccess.Write))
         {
             stream.WriteAllBytes(bytes);
         }
