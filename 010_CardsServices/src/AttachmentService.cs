@@ -64,7 +64,7 @@ namespace Cards.Services
 
         public async Task LoadThumbnail(Attachment attachment)
         {
-            if (attachment.Data == null || attachment.Data.Length == 0)
+            if (attachment.Thumbnail == null || attachment.Thumbnail.Length == 0)
             {
                 attachment.Thumbnail = await LoadThumbnail(attachment.Id);
             }
