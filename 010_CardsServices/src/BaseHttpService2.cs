@@ -141,7 +141,7 @@ public abstract class BaseHttpService2 : IHaveLocator
         if (SkipUnauthorizedTimecardRead(p))
             return new List<T>();
 
-        return await (await PostAsync(TypeQueryUrl, p)).SafeConvertMany<T>();
+        return await (await PostAsync(URL, p)).SafeConvertMany<T>();
     }
 
     /// <summary>
@@ -170,7 +170,7 @@ public abstract class BaseHttpService2 : IHaveLocator
     public async Task<IList<TRES>> DynamicQuery<T, TRES>(
      DynamicQueryParameters p, string URL)
     {
-        return await DynamicQuery<T, TRES>(p, TypeQueryUrl, true);
+        return await DynamicQuery<T, TRES>(p, URL, true);
     }
     /// <summary>
     /// Queries the server with the provided DynamicQueryParameters and returns a list of documents.
@@ -453,6 +453,20 @@ public abstract class BaseHttpService2 : IHaveLocator
 
         if (RefuseTimeTicketOutsideWeek(doc))
             return (HttpStatusCode.BadRequest, doc, false);
+
+        user? u = _loc.Current.CurrentUser();
+        if(u is not null && doc is IMainDocument idoc)
+        {
+            //businesses may become customers or vendors without being saved first
+            if(doc is business b)
+                b.EnsureKindFromId();
+
+            if(!await CardsAuthorization.SaveAuthorized(u, idoc))
+            {
+                UpdateStatus(BuildSaveAuthorizationMessage(doc, u));
+                return (HttpStatusCode.Forbidden, doc, false);
+            }
+        }
 
         if (doc == null)
             return (HttpStatusCode.OK, doc, false);
