@@ -41,7 +41,13 @@ public partial class MTypeMSizeCache(MSizeService msizes, ILocator loc) : IMType
     {
         // Waits for any load already running so two loads never overlap and write the same
         // repository at once.
-        await Loading();
+        try
+        {
+            await Loading();
+        }
+        catch (Exception)
+        {
+        }
         await LoadAll();
     }
 
