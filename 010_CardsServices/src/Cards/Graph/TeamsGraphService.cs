@@ -81,7 +81,8 @@ public class TeamsGraphService : BaseHttpService2, ITeamsChannelOperations
     {
         string url = $"{SendMessageUrl}/{teamId}/Channels/{channelId}/Messages";
 
-        await PostAsJsonAsync(url, new { body = body });
+        var res = await PostAsJsonAsync(url, new { body = body });
+        res.EnsureSuccessStatusCode();
     }
     private async Task SendMessageAsync(string teamId, string channelId, string bodyStr)
     {
