@@ -67,17 +67,19 @@ public class CardsImporterService
                         {
                             part? p;
 
-                            // The key lookup result is discarded; the part is still matched by
-                            // mark below, including a null mark.
+                            // A part without a mark is matched by its type, size and grade
+                            // within its assembly.
                             if (cp.mark == null)
                             {
                                 materialFullKey k = new(cp.type!, cp.size!, cp.grade!);
-                                rep.FindPartByKey(k, a.Id);
+                                p = rep.FindPartByKey(k, a.Id);
                             }
-
-                            // Parts are matched by mark within their assembly; an unmatched part
-                            // is created through the converter.
-                            p = rep.FindPart(cp.mark, a.Id);
+                            else
+                            {
+                                // Parts are matched by mark within their assembly; an unmatched part
+                                // is created through the converter.
+                                p = rep.FindPart(cp.mark, a.Id);
+                            }
 
                             if (p == null)
                                 p = cp.Transform(a, rep, loc, profileConverter);
