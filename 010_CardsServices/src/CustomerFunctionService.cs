@@ -79,7 +79,7 @@ public class CustomerFunctionService : SyncQueryService<customer>, IProspectServ
             newCustomer.Contacts.AddRange(oldCustomer.Contacts);
             var saveResult = await SaveDocument(newCustomer);
             // References are moved only after the merged customer saves; if Item3 is false nothing
-            // is repointed, yet the method still returns true.
+            // is repointed and the method returns false.
             if (saveResult.Item3)
             {
                 // These run one after another; a failure part way leaves the earlier groups
@@ -87,6 +87,10 @@ public class CustomerFunctionService : SyncQueryService<customer>, IProspectServ
                 await UpdateBids(newCustomer, oldCustomer);
                 await UpdateJobs(newCustomer, oldCustomer);
                 await UpdateShippers(newCustomer, oldCustomer);
+            }
+            else
+            {
+                return false;
             }
         }
         catch (System.Exception e)
