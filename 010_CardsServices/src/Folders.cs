@@ -15,7 +15,7 @@ namespace Cards.Services
             {
                 new Process();
                 // The Explorer path is built from WINDIR, so this depends on Windows.
-                Process.Start(Environment.GetEnvironmentVariable("WINDIR") + @"\explorer.exe", filepath);
+                Process.Start(Environment.GetEnvironmentVariable("WINDIR") + @"\explorer.exe", "\"" + filepath + "\"");
             }
         }
 
@@ -29,7 +29,7 @@ namespace Cards.Services
             if (new FileInfo(filepath) is var fi && fi.Exists)
             {
                 new Process();
-                Process.Start(Environment.GetEnvironmentVariable("WINDIR") + @"\explorer.exe", fi.DirectoryName!);
+                Process.Start(Environment.GetEnvironmentVariable("WINDIR") + @"\explorer.exe", "\"" + fi.DirectoryName + "\"");
             }
             else
             {
@@ -37,7 +37,7 @@ namespace Cards.Services
                 {
                     DirectoryInfo di = new DirectoryInfo(filepath);
                     new Process();
-                    Process.Start(Environment.GetEnvironmentVariable("WINDIR") + @"\explorer.exe", di.FullName);
+                    Process.Start(Environment.GetEnvironmentVariable("WINDIR") + @"\explorer.exe", "\"" + di.FullName + "\"");
                 }
             }
         }
