@@ -87,8 +87,8 @@ public class LaborService : QueryService
                     try
                     {
                         int from = payDate.From.Value.Date.ToLong();
-                        // The day is added before conversion so the whole To day is included.
-                        int to = payDate.To.Value.AddDays(1).ToLong();
+                        // The To day number is compared inclusively, so the whole To day is included.
+                        int to = payDate.To.Value.Date.ToLong();
                         q = q.AddGTE(c => c.PayDate, from).AddLTE(c => c.PayDate, to);
                         filtered = true;
                     }
@@ -106,7 +106,7 @@ public class LaborService : QueryService
                 }
                 else if (payDate.IsTo)
                 {
-                    int to = payDate.To.Value.AddDays(1).ToLong();
+                    int to = payDate.To.Value.Date.ToLong();
                     q = q.AddLTE(c => c.PayDate, to);
                     filtered = true;
                 }
