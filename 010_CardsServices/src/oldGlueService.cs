@@ -63,9 +63,8 @@ namespace Cards.Services
                 var type = typeof(T).Name;
                 if (search.NotEmpty())
                     q.AddContains("Description", search);
-                // Both filters apply to LinkFromId, so results come back only when item.Id begins
-                // with the name of T.
-                q.AddStartsWith("LinkFromId", type);
+                // LinkFromId must equal item.Id, and LinkToId must begin with the name of T.
+                q.AddStartsWith("LinkToId", type);
                 return await QueryServiceEx.Execute(q);
             }
             return Enumerable.Empty<DocumentGlue>();
