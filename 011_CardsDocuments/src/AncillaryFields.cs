@@ -95,7 +95,7 @@ namespace Cards.Documents
         {
             foreach (var n in Names)
             {
-                if (n == "ManualDetailing")
+                if (n == "Manual Detailing")
                     continue;
                 yield return new MenuName(n);
             }
