@@ -111,7 +111,8 @@ namespace Cards.Documents
             assembly ac = DocumentCopier.CloneNew(a);
             TakeoffRevision.ClearSuperseded(ac);
             var members = new List<part>();
-            foreach (var p in a.Parts(loc))
+            using var parts = a.Parts(loc);
+            foreach (var p in parts)
             {
                 var pc = partEX.Copy(p);
                 ac.AddPart(pc, loc);

@@ -58,8 +58,8 @@ public static class drawingEX
     {
         asm.drawingId = dwg.Id;
         asm.jobId = dwg.jobId;
-        // This part set is not disposed, unlike the one in AddDrawing.
-        foreach (var p in asm.Parts(loc))
+        using (var parts = asm.Parts(loc))
+        foreach (var p in parts)
             p.jobId = dwg.jobId;
     }
     public static drawing Copy(this drawing dwg)
