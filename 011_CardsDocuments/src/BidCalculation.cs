@@ -140,8 +140,9 @@ public class BidCalculation : SubDocument, IEquatable<BidCalculation>
         if (calc1 is null) return x;
         x.Fob = calc1.Fob * multiplier;
         x.Install = calc1.Install * multiplier;
-        // RoundAmount is not carried over here or in the division, so the result's Total leaves
-        // out calc1's rounding.
+        // RoundAmount is scaled too, so a negated total keeps calc1's rounding. The division does
+        // not carry it over.
+        x.RoundAmount = calc1.RoundAmount * multiplier;
         return x;
     }
     /// <summary>This allows you to multiply the calculation against a specific multiplier</summary>
