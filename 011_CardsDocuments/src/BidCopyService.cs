@@ -113,8 +113,7 @@ public class BidCopyService
         {
             var part = original as IBasePart;
 
-            // For a part, the move task is not awaited here; the method awaits the part
-            // recalculation instead.
+            // The move task is awaited below, before any part recalculation.
             var moveTask = original.SetParentAsync(newParent, _loc, part is null);
 
             using var siblings = newParent.Children(_loc);
@@ -123,6 +122,7 @@ public class BidCopyService
 
             if (part is not null)
             {
+                await moveTask;
                 await part.UpdateCalculateValues(_loc);
             }
             else
@@ -186,6 +186,10 @@ public class BidCopyService
         // price, the parent's price id is inherited.
         var priceId = parent is IBid b and not IBidPrice ? null : parent.priceId;
         FixIds(kid, parent.bidId, priceId);
+        if (kid is not IBidPrice && !priceId.NotEmpty())
+        {
+            kid.SetPriceId(string.Empty);
+        }
         if (kid is IBidPrice kp)
         {
             if (parent is IBid bp)
