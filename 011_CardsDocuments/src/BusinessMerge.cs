@@ -205,9 +205,9 @@ public static class BusinessReferences
         var changed = false;
         foreach (var c in (old.Contacts ?? new()).ToList())
         {
-            // People are matched by Id only. keep.Contacts must be non-null, while old's list may
-            // be null.
-            if (c is not null && !keep.Contacts.Any(k => k.Id == c.Id))
+            // People are matched by Id only. Either record's list may be null; keep's is created
+            // when needed.
+            if (c is not null && !(keep.Contacts ??= new()).Any(k => k.Id == c.Id))
             {
                 keep.Contacts.Add(c);
                 changed = true;
@@ -215,7 +215,7 @@ public static class BusinessReferences
         }
         foreach (var c in (old.communications ?? new()).ToList())
         {
-            if (c is not null && !keep.communications.Any(
+            if (c is not null && !(keep.communications ??= new()).Any(
                     k => k.type == c.type && SameValue(k.value, c.value)))
             {
                 keep.communications.Add(c);
