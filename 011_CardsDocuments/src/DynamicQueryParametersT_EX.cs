@@ -368,7 +368,8 @@ namespace Cards.Documents {
                 p.Add(new QueryPropertyValue {
                     PropertyName = property,
                     Values = values,
-                    OperationType = OperationType.NotArrayContains
+                    OperationType = OperationType.NotArrayContains,
+                    PropertyType = PropertyType.Array
                 });
             }
             return p;

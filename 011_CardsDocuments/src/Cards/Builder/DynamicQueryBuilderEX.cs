@@ -243,10 +243,12 @@ namespace Cards.Builder
     static bool IsZero(this object? value) => value switch
     {
       int i => i == 0,
+      long l => l == 0,
+      float f => f == 0,
       double d => d == 0,
       decimal m => m == 0.0m,
       string s => s == "0" || s == "0.0",
-      _ => true,
+      _ => false,
     };
     
 
@@ -341,31 +343,33 @@ namespace Cards.Builder
 
     static string GetNotArrayContains(QueryPropertyValue value, string property, string parametername)
     {
+      string reference = value.PropertyDesig ?? "r";
       if (value.PropertyType == PropertyType.Array)
       {
-        return $" NOT ARRAY_CONTAINS(r.{property}, @{parametername})";
+        return $" NOT ARRAY_CONTAINS(@{parametername}, {reference}.{property})";
       }
 
-      return $" NOT ARRAY_CONTAINS(@{parametername}, r.{property})";
+      return $" NOT ARRAY_CONTAINS({reference}.{property}, @{parametername})";
     }
     static string GetArrayContains(QueryPropertyValue value, string property, string parametername)
     {
-
+      string reference = value.PropertyDesig ?? "r";
 
       if (value.PropertyType == PropertyType.Array)
       {
-        return $" ARRAY_CONTAINS(@{parametername}, r.{property})";
+        return $" ARRAY_CONTAINS(@{parametername}, {reference}.{property})";
       }
 
-      return $" ARRAY_CONTAINS(r.{property}, @{parametername})";
+      return $" ARRAY_CONTAINS({reference}.{property}, @{parametername})";
     }
     static string GetBetween(QueryPropertyValue value, string property, string parametername)
     {
       string parametername2 = parametername + "2";
+      string reference = value.PropertyDesig ?? "r";
       int count = value.Values.Count();
       if (count == 2)
       {
-        return $" r.{property} BETWEEN(@{parametername}, @{parametername2})";
+        return $" {reference}.{property} BETWEEN(@{parametername}, @{parametername2})";
       }
       return string.Empty;
     }
