@@ -53,6 +53,7 @@ public class ActiveData
         // Both users are null here, so the gate is set to null directly, which gives the same
         // result as syncing.
         CardsAuthorization.User = null;
+        _company = null;
         EffectiveUserChanged?.Invoke();
     }
 
@@ -75,12 +76,13 @@ public class ActiveData
     void SyncAuthorizationUser()
     {
         CardsAuthorization.User = CurrentUser;
+        _company = null;
     }
 
     Company? _company;
     public async Task<Company> CurrentCompany(IServiceProvider sp)
     {
-        // The company is loaded once and then reused. Neither SetUser nor LogoutUser resets it.
+        // The company is loaded once and then reused until the effective user changes.
         var company = _company;
         if (company == null)
         {
