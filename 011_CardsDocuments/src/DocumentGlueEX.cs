@@ -24,8 +24,10 @@ namespace Cards.Documents
         {
             var id = typeof(T).Name;
             // Ids are matched by prefix on the simple type name: with T = job, only ids beginning
-            // "job" are kept.
-            return glue.Select(g => g.LinkToId).Where(g => g.StartsWith(id)).ToList();
+            // "job" and not continuing with a letter or digit are kept.
+            return glue.Select(g => g.LinkToId)
+                .Where(g => g.StartsWith(id) && (g.Length == id.Length || !char.IsLetterOrDigit(g[id.Length])))
+                .ToList();
         }
         public static bool HasGlued(this IGlueable doc, Glue g)
         {
