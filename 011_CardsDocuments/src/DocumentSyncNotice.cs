@@ -31,20 +31,21 @@ namespace Cards.Documents
                 return false;
             try
             {
-                JsonObject mine = null, incomingNode = null;
+                JsonObject mine = null, incomingNode = null, updatedBase = null;
                 //On the cached object's own thread
                 DispatcherService.CurrentDispatcher.Invoke(() =>
                 {
                     mine = JsonSerializerSerialize(cached);
                     incomingNode = JsonSerializerSerialize(incoming);
+                    if (mine == null || incomingNode == null) return;
+                    // The new basis starts as a copy of the old one and changes only where incoming
+                    // values are taken or nested objects merged.
+                    updatedBase = base0.DeepClone() as JsonObject ?? new JsonObject();
+                    ApplyLevel(cached, incoming, base0, mine, incomingNode, updatedBase);
                 });
                 // If either copy fails to serialize, the cached copy is left untouched but still
                 // reported as handled.
                 if (mine == null || incomingNode == null) return true;
-                // The new basis starts as a copy of the old one and changes only where incoming
-                // values are taken or nested objects merged.
-                var updatedBase = base0.DeepClone() as JsonObject ?? new JsonObject();
-                ApplyLevel(cached, incoming, base0, mine, incomingNode, updatedBase);
                 //The accepted copy becomes the new common ground for later merges.
                 DocumentEditBase.Remember(cached, updatedBase);
                 return true;
