@@ -250,10 +250,15 @@ public static class DocumentThreeWayMerge
 				foreach (PropertyInfo wire in Writable(item.GetType()))
 				{
 					PropertyInfo? localProp = mine.GetType().GetProperty(wire.Name);
-					// List members of the kept instance are not overwritten, so nested lists on
-					// subtype items keep their local contents.
-					if (localProp is not null && localProp.CanWrite && !IsList(localProp.PropertyType))
-						localProp.SetValue(mine, wire.GetValue(item));
+					// List members of the kept instance take the merged list, keeping their own
+					// subtype items where the ids match.
+					if (localProp is not null && localProp.CanWrite)
+					{
+						object? value = wire.GetValue(item);
+						if (!IsList(localProp.PropertyType) || !(localProp.GetValue(mine) is IList nested
+							&& value is IList nestedItems && TryKeepSubclassItems(nested, nestedItems)))
+							localProp.SetValue(mine, value);
+					}
 				}
 				updated.Add(mine);
 			}
