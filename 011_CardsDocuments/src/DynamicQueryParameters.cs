@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using Cards.Documents;
 using System.Text.Json.Serialization;
 using Calteto.Tools;
@@ -165,9 +166,9 @@ public static class DynamicQueryParametersEX
 	}
 	public static DynamicQueryParameters AddDate(this DynamicQueryParameters p, string property, DateTime value, OperationType optype = OperationType.Equals)
 	{
-		// Formatted with the current culture's default pattern, so the same date produces
-		// different text on machines with different cultures.
-		string v = value.ToString();
+		// Formatted with the round-trip ISO 8601 pattern, so the same date produces
+		// the same text on every machine regardless of culture.
+		string v = value.ToString("o", CultureInfo.InvariantCulture);
 
 		p.Add(new QueryPropertyValue() { PropertyName = property, Value = v, PropertyType = PropertyType.Date, OperationType = optype });
 		return p;

@@ -71,11 +71,11 @@ namespace Cards.Documents {
         }
 
         /// <summary>
-        /// Formats the date with DateTime.ToString and stores it as text. The property name is
+        /// Formats the date in the round-trip ISO 8601 pattern and stores it as text. The property name is
         /// stored exactly as given and is neither checked against T nor mapped to its JSON name.
         /// </summary>
         public static DynamicQueryParameters<T> AddDate<T>(this DynamicQueryParameters<T> p, string property, DateTime value, OperationType optype = OperationType.Equals) {
-            string val = value.ToString();
+            string val = value.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
             p.Add(new QueryPropertyValue {
                 PropertyName = property,
                 Value = val,
@@ -251,7 +251,7 @@ namespace Cards.Documents {
         public static DynamicQueryParameters<T> Add<T>(this DynamicQueryParameters<T> p, string property, DateTime value, OperationType optype = OperationType.Equals) {
             var desc = GetPropertyName<T>(property);
             if (desc != null) {
-                string val = value.ToString();
+                string val = value.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
                 p.Add(new QueryPropertyValue {
                     PropertyName = desc,
                     Value = val,
