@@ -3,6 +3,7 @@ using Calteto.Tools;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Collections;
+using System.Linq;
 
 namespace Cards.Documents {
     /// <summary>
@@ -161,7 +162,7 @@ namespace Cards.Documents {
         /// </summary>
         public static DynamicQueryParameters<T> OrderBy<T, TProp>(this DynamicQueryParameters<T> p, Expression<Func<T, TProp>> propertyExp) {
             var pname = ExtractPropertyName<T, TProp>(propertyExp);
-            if (PropertyExistsAndIs<T, TProp>(pname)) {
+            if (JsonPropertyExistsAndIs<T, TProp>(pname)) {
                 OrderByProperty order = new OrderByProperty(pname, SortDirection.Ascending);
                 p.OrderBy.Add(order);
             }
@@ -170,7 +171,7 @@ namespace Cards.Documents {
 
         public static DynamicQueryParameters<T> OrderByDescending<T, TProp>(this DynamicQueryParameters<T> p, Expression<Func<T, TProp>> propertyExp) {
             var pname = ExtractPropertyName<T, TProp>(propertyExp);
-            if (PropertyExistsAndIs<T, TProp>(pname)) {
+            if (JsonPropertyExistsAndIs<T, TProp>(pname)) {
                 OrderByProperty order = new OrderByProperty(pname, SortDirection.Descending);
                 p.OrderBy.Add(order);
             }
@@ -289,6 +290,11 @@ namespace Cards.Documents {
             return (info != null) && typeof(I).IsAssignableFrom(info.PropertyType) && info.GetGetMethod(true).IsPublic;
         }
 
+        private static bool JsonPropertyExistsAndIs<T, I>(string jsonName) {
+            return typeof(T).GetProperties().Any(info => info.ExtractPropertyName() == jsonName
+                && typeof(I).IsAssignableFrom(info.PropertyType) && info.GetGetMethod(true)?.IsPublic == true);
+        }
+
         public static DynamicQueryParameters<T> Contains<T>(this DynamicQueryParameters<T> p, string property, string value) {
             var desc = GetPropertyName<T>(property);
             if (desc != null) {
@@ -304,7 +310,7 @@ namespace Cards.Documents {
 
         public static DynamicQueryParameters<T> Contains<T>(this DynamicQueryParameters<T> p, Expression<Func<T, string>> propertyExpression, string value) {
             var prop = ExtractPropertyName<T, string>(propertyExpression);
-            if (PropertyExists<T>(prop)) {
+            if (JsonPropertyExistsAndIs<T, string>(prop)) {
                 p.Add(new QueryPropertyValue {
                     PropertyName = prop,
                     Value = value,
@@ -336,10 +342,10 @@ namespace Cards.Documents {
         /// </summary>
         public static DynamicQueryParameters<T> ArrayContains<T, TProp>(this DynamicQueryParameters<T> p, IEnumerable<TProp> values, Expression<Func<T, TProp>> propertyExp) {
             var pname = ExtractPropertyName<T, TProp>(propertyExp);
-            if (PropertyExistsAndIs<T, TProp>(pname)) {
+            if (JsonPropertyExistsAndIs<T, TProp>(pname)) {
                 p.Add(new QueryPropertyValue {
                     PropertyName = pname,
-                    Values = (IEnumerable<object>)values,
+                    Values = values.Cast<object>(),
                     OperationType = OperationType.ArrayContains,
                     PropertyType = PropertyType.Array
                 });
@@ -408,7 +414,7 @@ namespace Cards.Documents {
         public static DynamicQueryParameters<T> Add<T, PType>(this DynamicQueryParameters<T> p,
                     Expression<Func<T, PType>> propertyExp, PType value, OperationType optype = OperationType.Equals) {
             var prop = ExtractPropertyName<T, PType>(propertyExp);
-            if (PropertyExistsAndIs<T, PType>(prop)) {
+            if (JsonPropertyExistsAndIs<T, PType>(prop)) {
                 p.Add(new QueryPropertyValue {
                     PropertyName = prop,
                     Value = value!,
@@ -426,7 +432,7 @@ namespace Cards.Documents {
         public static DynamicQueryParameters<T> Or<T, PType>(this DynamicQueryParameters<T> p,
                    Expression<Func<T, PType>> propertyExp, PType value, OperationType optype = OperationType.Equals) {
             var prop = ExtractPropertyName<T, PType>(propertyExp);
-            if (PropertyExistsAndIs<T, PType>(prop)) {
+            if (JsonPropertyExistsAndIs<T, PType>(prop)) {
                 p.Or();
                 p.Add(new QueryPropertyValue {
                     PropertyName = prop,
