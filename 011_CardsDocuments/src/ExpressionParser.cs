@@ -18,8 +18,8 @@ namespace Cards.Documents
         {
             var parameters = new DynamicQueryParameters<T>();
 
-            // Returns null for a body that is neither a binary nor a method call, such as a bare
-            // bool member, and the foreach would then throw.
+            // Returns null for a body that is neither a binary, a method call nor a bool member or
+            // its negation, such as a negated comparison, and the foreach would then throw.
             var properties = GetExpression(exp.Body);
             foreach (var r in properties)
             {
@@ -42,6 +42,8 @@ namespace Cards.Documents
             {
                 BinaryExpression be => GetExpression(be),
                 MethodCallExpression mce => GetExpression(mce),
+                MemberExpression me when me.Type == typeof(bool) => new List<QueryPropertyValue> { Combine(GetLeftExpression(me), OperationType.Equals, true) },
+                UnaryExpression { NodeType: ExpressionType.Not, Operand: MemberExpression me } when me.Type == typeof(bool) => new List<QueryPropertyValue> { Combine(GetLeftExpression(me), OperationType.Equals, false) },
                 _ => null
             };            
         }
@@ -364,10 +366,20 @@ namespace Cards.Documents
             { Expression: ConstantExpression { Value: var value }, Member: FieldInfo info } => info.GetValue(value),
             { Expression: ConstantExpression { Value: var value }, Member: PropertyInfo info } => info.GetValue(value),
             { Member: PropertyInfo info, Expression: MemberExpression memberExpression } => info.GetValue(GetValue(memberExpression)),
+            { Member: FieldInfo info, Expression: MemberExpression memberExpression } when IsCaptured(memberExpression) => info.GetValue(GetValue(memberExpression)),
+            { Expression: null, Member: FieldInfo info } => info.GetValue(null),
+            { Expression: null, Member: PropertyInfo info } => info.GetValue(null),
             { NodeType: ExpressionType.MemberAccess } => "NAME:" + MemberName(m),
             _ => null
             };
         }
+
+        private static bool IsCaptured(Expression e) => e switch
+        {
+            ConstantExpression => true,
+            MemberExpression { Expression: var inner } => inner == null || IsCaptured(inner),
+            _ => false
+        };
 
         private string MemberName(MemberExpression me)
         {
