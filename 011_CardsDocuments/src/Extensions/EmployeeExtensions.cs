@@ -128,14 +128,14 @@ public static class EmployeeExtensions
 
     /// <summary>
     /// A jobcode rate takes precedence, and the employee default foreman rate is used only when the
-    /// code is missing or its rate is null.
+    /// code is missing or its rate is null, with the code's offset added in the latter case.
     /// </summary>
     public static decimal? ForemanRate(this IEmployee emp, ILocator loc, string jobcode, DateTime date) =>
-        emp.Code(jobcode, loc)?.Rate(date, true) ?? emp.DefaultRate(loc, date, true);
+        emp.Rate(loc, jobcode, date, true);
     public static decimal? ForemanRate(this IEmployee emp, ILocator loc, DateTime date) =>
         emp.DefaultRate(loc, date, true);
     public static decimal? Rate(this IEmployee emp, ILocator loc, string jobcode, DateTime date) =>
-        emp.Code(jobcode, loc)?.Rate(date) ?? emp.DefaultRate(loc, date);
+        emp.Rate(loc, jobcode, date, false);
     public static decimal? NightRate(this IEmployee emp, ILocator loc, string jobcode, DateTime date) =>
         emp.Rate(loc, jobcode, date).ToNightRate();
     public static decimal? NightRate(this IEmployee emp, ILocator loc, DateTime date) =>
