@@ -38,7 +38,7 @@ namespace Cards.Documents {
         /// </summary>
         public static HistoryCollection<T> NewHistory<T>(
                         this IDocument doc, string watchProperty) {
-            return NewHistory<T>(doc, $"{watchProperty}History", watchProperty);
+            return NewHistory<T>(doc, watchProperty, $"{watchProperty}History");
         }
 
         /// <summary>
