@@ -293,10 +293,10 @@ public static class HoursFormulaEvaluator
 
 	private static decimal ParseDecimal(string value)
 	{
-		if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out var parsed))
+		if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed))
 			return parsed;
 
-		return decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out parsed)
+		return decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out parsed)
 			? parsed
 			: 0;
 	}
