@@ -92,6 +92,7 @@ namespace Cards.Documents
         public void ClearParameters()
         {
             Customer = null;
+            Manager = null;
             Number = null;
             Name = null;
             Address = null;
