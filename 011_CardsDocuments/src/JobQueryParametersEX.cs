@@ -77,7 +77,7 @@ namespace Cards.Documents
                 /// status
                 if (p.Status != null)
                 {
-                    if (j.Status != null && j.Status.Value.HasFlag(p.Status.Value))
+                    if (j.Status == null || !j.Status.Value.HasFlag(p.Status.Value))
                     {
                         return false;
                     }
