@@ -27,7 +27,7 @@ public static class LastSizes
         }
         else StoreLastSize(type, size);
 
-        return size == plus ? string.Empty : size;
+        return search;
     }
     public static string GetLastType(string type)
     {
