@@ -28,7 +28,7 @@ public static class MTypeExtensions
     public static async Task<string?> GetDefaultGrade(this msize? m, IMTypeMSizeCache cache)
     {
         // The size's own default grade wins over its type's.
-        if (m.defaultGrade.NotEmpty()) return m.defaultGrade;
+        if (m?.defaultGrade.NotEmpty() == true) return m.defaultGrade;
         var defaultGrade = await m.MType(cache);
         return defaultGrade?.defaultGrade;
     }
