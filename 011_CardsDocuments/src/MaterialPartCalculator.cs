@@ -134,9 +134,10 @@ namespace Cards.Documents
             {
                total *= -1;
             }
-            if (parent is IBasePrice pp && pp.RoundPrice)
+            if (parent is IBasePrice pp)
             {
-               total.Round();
+               if (pp.PriceType is bidPriceType type) { total *= type; }
+               if (pp.RoundPrice) { total.Round(); }
             }
             parent.Calculation = total;
             FastRecalculateUp(parent);
@@ -227,13 +228,13 @@ namespace Cards.Documents
       }
       private async Task<BidCalculation> RecalculateLink(IBaseLink link)
       {
-         // The linked item is recalculated in place; the link stores the multiplied total but
-         // returns the unmultiplied one.
+         // The linked item is recalculated in place; the link stores and returns the multiplied
+         // total.
          var total = link.IsActive
                         ? (await Recalculate(GetLinkedItem(link))) ?? new()
                         : new BidCalculation();
          link.Calculation = total * link.multiplier;
-         return total;
+         return link.Calculation;
       }
       private ICalculation GetLinkedItem(IBaseLink link)
       {
