@@ -23,7 +23,7 @@ namespace Cards.Documents.Payroll
             }
             else
             {
-                NewItems = NewItems.Concat(cards);
+                NewItems = NewItems.Concat(cards ?? Enumerable.Empty<timecardVM>());
             }
         }
 
@@ -39,7 +39,7 @@ namespace Cards.Documents.Payroll
             }
             else
             {
-                DeletedItems = DeletedItems.Concat(cards);
+                DeletedItems = DeletedItems.Concat(cards ?? Enumerable.Empty<timecardVM>());
             }
         }
 
@@ -55,7 +55,7 @@ namespace Cards.Documents.Payroll
             }
             else
             {
-                CurrentItems = CurrentItems.Concat(cards);
+                CurrentItems = CurrentItems.Concat(cards ?? Enumerable.Empty<timecardVM>());
             }
         }
 
