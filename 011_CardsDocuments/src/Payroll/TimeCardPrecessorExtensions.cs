@@ -397,7 +397,10 @@ namespace Cards.Documents.Payroll {
                         time2.AddAdjustingPause();
                         // A card with no TimeOut counts as success here, which stops the walk.
                         if (time2.RoundEnd())
+                        {
+                            tc = time2;
                             break;
+                        }
                         else
                         {
                             time2.ZeroOut();
@@ -405,6 +408,8 @@ namespace Cards.Documents.Payroll {
                         }
                     }
                     tc?.RemoveAdjustingPause();
+                    if (adjusting)
+                        time.RemoveAdjustingPause();
                 }
             }
             catch (Exception ex)
@@ -485,6 +490,8 @@ namespace Cards.Documents.Payroll {
                 if (adjusting)
                     shift.AddAdjustingPause();
                 shift.RemoveLunch(loc);
+                if (adjusting)
+                    shift.RemoveAdjustingPause();
             }
         }
 
@@ -510,11 +517,12 @@ namespace Cards.Documents.Payroll {
         /// </summary>
         public static void RemoveLunch(this ITimecard tc, ILocator loc)
         {
-            // A shift that fully spans the lunch window loses the whole lunch length. Unlike the
-            // partial cases, it does not recalculate hours and cost here.
+            // A shift that fully spans the lunch window loses the whole lunch length. Like the
+            // partial cases, it recalculates hours and cost here.
             if (tc.TimeIn < tc.LunchTimeIn(loc) && tc.TimeOut > tc.LunchTimeOut(loc))
             {
                 tc.Lunch = (tc.LunchTimeOut(loc) - tc.LunchTimeIn(loc)).TotalHours();
+                tc.CalculateHoursCost(loc);
                 return;
             }
             // The shift ends inside lunch, so only the overlap from lunch start to TimeOut is
