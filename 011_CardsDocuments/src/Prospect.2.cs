@@ -31,7 +31,8 @@ namespace Cards.Documents
             // prospect's own address.
             _address.SetParentDoc(this, nameof(address));
 
-            Watch(p);
+            if (p != null)
+                Watch(p);
         }
 
         /// <summary>
