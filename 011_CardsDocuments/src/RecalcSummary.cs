@@ -672,7 +672,8 @@ public class RecalcSummary : SubDocument, IEquatable<RecalcSummary>
             ManualProfit = ManualProfit,
             ManualFobTax = ManualFobTax,
             ManualInstallTax = ManualInstallTax,
-            Adjustment = Adjustment
+            Adjustment = Adjustment,
+            IsFob = IsFob
         };
         rs.AddShopHours(ShopHours);
         rs.AddFieldHours(FieldHours);
@@ -828,6 +829,7 @@ public class RecalcSummary : SubDocument, IEquatable<RecalcSummary>
         if (status <= SOVStatus.DETAIL)
             return getSum();
         sum.ManualDetailing = sum1.ManualDetailing;
+        sum.DetailingCosts = Summarize(sum1.DetailingCosts);
         sum.FieldTrips = sum1.FieldTrips;
         if (status <= SOVStatus.BACK)
             return getSum();
