@@ -26,7 +26,7 @@ public class ReportDoc : TDocument, IReportDoc
 
     public string GetJsonReportString()
     {
-        // With no report this gives an empty string, which Clone then fails to parse.
+        // With no report this gives an empty string.
         return Report?.RootElement.GetRawText() ?? "";
     }
 
@@ -39,7 +39,8 @@ public class ReportDoc : TDocument, IReportDoc
         rptDoc.SetNewId();
         rptDoc.Name = Name;
         rptDoc.ReportClass = ReportClass;
-        rptDoc.SetReport(GetJsonReportString());
+        if (Report != null)
+            rptDoc.SetReport(GetJsonReportString());
         return rptDoc;
     }
 }
