@@ -837,15 +837,17 @@ public static class ScopeMarkup
 
     /// <summary>
     /// Decodes one entity token including its delimiters. HTML-browser-equivalent payloads
-    /// are accepted, but entities that only decode to markup/control text are left literal.
+    /// are accepted, but entities that only decode to markup/control text are left literal;
+    /// <paramref name="markup"/> lets markup through for output that is encoded again.
     /// </summary>
-    static bool TryDecodeEntity(string entity, out string value)
+    static bool TryDecodeEntity(string entity, out string value, bool markup = false)
     {
         value = "";
         if (entity.Length < 3 || entity[0] != '&' || entity[^1] != ';')
             return false;
         var decoded = System.Net.WebUtility.HtmlDecode(entity);
-        if (decoded.Length == 0 || decoded == entity || decoded.Contains('\0'))
+        if (decoded.Length == 0 || decoded == entity || decoded.Contains('\0') ||
+            (!markup && decoded.IndexOfAny(['<', '>']) >= 0))
             return false;
         value = decoded.Replace('\u00A0', ' ');
         return true;
@@ -1356,10 +1358,10 @@ public static class ScopeMarkup
             if (text[i] == '&')
             {
                 // Decode only tokens that the entity decoder resolves as one complete
-                // markup-safe entity; the result is encoded again below.
+                // entity, markup included, as the result is encoded again below.
                 var entityEnd = EntityEnd(text, i, text.Length);
                 if (entityEnd > i &&
-                    TryDecodeEntity(text.Substring(i, entityEnd - i + 1), out var entity))
+                    TryDecodeEntity(text.Substring(i, entityEnd - i + 1), out var entity, markup: true))
                 {
                     sb.Append(Encode(entity));
                     i = entityEnd + 1;
@@ -1648,6 +1650,8 @@ public static class ScopeMarkup
             var markdown = ToMarkdown(piece);
             if (string.IsNullOrWhiteSpace(markdown))
                 continue;
+            if (sb.Length > 0 && sb[^1] != '\n')
+                sb.Append('\n');
             sb.Append(NormalizeNewlines(markdown));
         }
 
