@@ -148,8 +148,7 @@ public class SOV_Globals
     public decimal T => E20;
     public decimal DP => E20.RoundTo(2);
     /// <summary>
-    /// TAX sums F17 and E17, which are filled from the two Profit figures, not the tax fields F18
-    /// and E18.
+    /// TAX sums F18 and E18, which are filled from the two tax figures.
     /// </summary>
-    public decimal TAX => F17 + E17;
+    public decimal TAX => F18 + E18;
 }
