@@ -20,4 +20,24 @@ public class CellCommitTests
         await MudDataGridCellCommit.CommitAsync<string>(null, "row 2");
         Assert.Equal("row 1", committed);
     }
+
+    public class Line { public decimal? Price { get; set; } }
+
+    class Row(object item) : IViewRow
+    {
+        public TEditGrid Grid { get; set; } = null!;
+        public TWidthPanel WidthPanel { get; set; } = null!;
+        public object Item { get; set; } = item;
+        public void AddCell(ITCell cell) { }
+    }
+
+    [Fact]
+    public void Text_typed_into_an_empty_nullable_cell_is_converted_and_saved()
+    {
+        var line = new Line();
+        var context = new CellContext(new TCell { Row = new Row(line) }, new TEditColumn { Property = "Price" });
+
+        context.HandleValueChanged((object)"12");
+        Assert.Equal(12m, line.Price);
+    }
 }

@@ -12,6 +12,7 @@ public class SortingTests
         marks.Sort(new NumericSorter().Compare);
         Assert.Equal(["Item1", "item2", "item10"], marks);
         Assert.True(new NumericSorter().Compare(2m, 10m) < 0);
+        Assert.True(new NumericSorter().Compare(null, 2m) < 0);
 
         // The AlphaNumeric sort type wraps column values in NaturalComparable.
         Assert.Equal(["A", "B9", "B10"], new[] { "B10", "B9", "A" }.OrderBy(s => new NaturalComparable(s)));

@@ -20,6 +20,19 @@ public class NestingEngineTests
     }
 
     [Fact]
+    public void Best_nest_leaves_unused_only_the_stock_it_does_not_cut()
+    {
+        void Check(NestPart[] parts, NestPart stock)
+        {
+            var result = GeneratedEngine.BestNest(parts, new[] { stock });
+            Assert.Equal(parts.Sum(p => p.quan), result.NestedPartCount());
+            Assert.Equal(stock.quan, result.NestedStockCount() + result.UnUsedStock.Sum(s => s.quan));
+        }
+        Check(new[] { new NestPart(2, 22), new NestPart(5, 55) }, new NestPart(4, 240));
+        Check(new[] { new NestPart(1, 40), new NestPart(3, 96) }, new NestPart(2, 300));
+    }
+
+    [Fact]
     public void Simple_engine_counts_a_kerf_between_parts_and_leaves_what_fits_nowhere()
     {
         var engine = new SimpleEngine(kerf: 3);

@@ -27,6 +27,22 @@ public class OptimizingEngineTests
     }
 
     [Fact]
+    public void Stock_already_cut_is_passed_over_for_the_stock_left()
+    {
+        var result = OptimizingEngine.SimpleNest(new[] { new NestingItem(90, 2) { mark = "A" } }, new[] { new NestingItem(240, 2, 2), new NestingItem(300, 3) });
+        Assert.Equal("300: 2x90A rem 120", Cuts(result));
+        Assert.Empty(result.UnNestedParts);
+    }
+
+    [Fact]
+    public void A_part_line_with_pieces_already_cut_is_used_up_at_its_uncut_quantity()
+    {
+        var parts = new[] { new NestingItem(100, 3, 1) { mark = "A" }, new NestingItem(100, 2) { mark = "B" } };
+        var result = OptimizingEngine.SimpleNest(parts, new[] { new NestingItem(150, 5) });
+        Assert.Equal("150: 1x100A rem 50 | 150: 1x100A rem 50 | 150: 1x100B rem 50 | 150: 1x100B rem 50", Cuts(result));
+    }
+
+    [Fact]
     public void Parts_without_a_phase_are_cut_last_unless_asked_otherwise()
     {
         NestingItem[] Parts() => new[] { new NestingItem(100, 2) { mark = "none" }, new NestingItem(100, 2) { mark = "p1", phase = "1" } };

@@ -87,4 +87,16 @@ public class BidRecalculationTests
         Assert.Equal(40m, alternate.grandtotal);
         Assert.Equal(100m, _bid.grandtotal);
     }
+
+    [Fact]
+    public async Task A_link_adds_the_linked_total_times_its_multiplier()
+    {
+        var price = Price();
+        var group = Group(price, 1);
+        var link = New(new bidItemLink { bidId = _bid.Id, parentId = price.Id, linkId = group.Id, multiplier = 2m });
+
+        await Recalculate(price, group, link, Part(group, 1, 100m));
+
+        Assert.Equal(300m, _bid.grandtotal);      // 100 + 2 x 100
+    }
 }

@@ -37,6 +37,24 @@ public class QueryBuildingTests
     }
 
     [Fact]
+    public void A_bare_bool_member_is_a_condition_on_that_member()
+    {
+        Expression<Func<job, bool>> filter = j => j.Void && !j.tNm;
+
+        var values = filter.AsQuery().PropertiesAndValues.Where(v => v.PropertyType == PropertyType.Bool);
+
+        Assert.Equal(new[] { ("Void", "True"), ("tNm", "False") }, values.Select(v => (v.PropertyName, v.Value as string)));
+    }
+
+    [Fact]
+    public void Leaving_out_a_list_of_values_tests_the_document_value_against_the_list()
+    {
+        var query = new DynamicQueryBuilder("Company~1").Build(new DynamicQueryParameters { DocType = "job" }.NotArrayContains(["2601", "2602"], "number"));
+
+        Assert.EndsWith("( NOT ARRAY_CONTAINS(@number1, r.number))", query.QueryText);
+    }
+
+    [Fact]
     public void Conditions_on_linked_items_are_read_through_the_join_alias()
     {
         var query = new DynamicQueryBuilder("Company~1").Build(

@@ -85,4 +85,14 @@ public class ScheduleOfValuesTests
         Assert.Equal(1m, part.GetPercentageComplete(SOVStatus.BILLED, _loc));
         Assert.Equal(0m, part.GetPercentageComplete(SOVStatus.NEW, _loc));
     }
+
+    [Fact]
+    public void Past_detailing_a_status_counts_the_whole_detailing_cost()
+    {
+        var sum = new RecalcSummary();
+        sum.AddDetailing(new[] { new PercentTotal(0.1m, 1000m) });
+
+        Assert.Equal(50m, (sum * SOVStatus.DETAIL).Detailing);
+        Assert.Equal(100m, (sum * SOVStatus.BACK).Detailing);
+    }
 }

@@ -1,5 +1,6 @@
 using Calteto.Repository;
 using Cards.Documents;
+using Cards.Documents.Extensions;
 using Cards.Documents.Payroll;
 using DorriRio.Tests.Repository;
 
@@ -99,5 +100,15 @@ public class TimeCardTests
         card.DoCalculation();
 
         Assert.Equal((0m, 8m, 2m), (card.Hours, card.OtHours, card.DtHours));
+    }
+
+    [Fact]
+    public void A_code_with_no_rate_of_its_own_pays_the_default_rate_plus_its_offset()
+    {
+        var (loc, emp) = ShopEmployee();
+        emp.DefaultRates.Add(new rate { ChangedOn = Wednesday.AddDays(-7), Rate = 20m });
+        emp.Jobcodes.Add(new jobcode { Code = "WELD", RateOffset = 2m });
+
+        Assert.Equal(22m, emp.Rate(loc, "WELD", Wednesday));
     }
 }

@@ -44,4 +44,26 @@ public class TimeCardsPageTests(LiveApi api) : SignedInServicesTests(api), IClas
         Assert.EndsWith($"/payroll/clock-punches?employee={Uri.EscapeDataString(ann.Id)}&week=2026-03-04",
             ctx.Services.GetRequiredService<NavigationManager>().Uri);
     }
+
+    /// <summary>
+    /// Post Salary on a week ending that carries the time of day (the page starts on this Saturday, now): Monday
+    /// to Friday, five days of a fifth of the weekly salary each.
+    /// </summary>
+    [Fact]
+    public async Task Post_salary_posts_five_days_when_the_week_ending_carries_a_time_of_day()
+    {
+        var bob = new employee { FirstName = "Bob", LastName = "Office", Department = "SHOP", IsActive = true };
+        bob.Salaries.Add(new salary { Amount = 1000m, ChangedOn = new DateTime(2026, 1, 1), JobCode = "100" });
+        bob = await Saved(bob);
+        await using var ctx = new BunitContext();
+        ctx.Services.AddMudServices();
+        var vm = new TimeCardViewModel(Get<TimeCardService>(), Get<EmployeeService>(), Get<TemplateService>(), new BusyService(), ctx.Services.GetRequiredService<ISnackbar>(), Get<ILocator>());
+        await vm.SetWeekEndingAsync(new DateTime(2026, 3, 7, 14, 30, 0));
+        vm.SelectEmployee(bob.Id);
+
+        vm.PostSalary();
+
+        Assert.Equal(5, vm.CurrentTimeCards.Count);
+        Assert.Equal(1000m, vm.CurrentTimeCards.Sum(c => c.Cost));
+    }
 }

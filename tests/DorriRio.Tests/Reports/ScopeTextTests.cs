@@ -46,4 +46,10 @@ public class ScopeTextTests
 
         Assert.Equal(new[] { "Miscellaneous metals\n", "Guardrail\n", "2 stairs S1\n" }, pieces);
     }
+
+    [Fact]
+    public void Pieces_without_a_closing_line_break_are_joined_on_separate_lines()
+    {
+        Assert.Equal("Guardrail\n2 stairs\n", ScopeMarkup.JoinMarkdown(new[] { "Guardrail", "2 stairs\n" }));
+    }
 }

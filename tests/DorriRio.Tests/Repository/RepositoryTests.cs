@@ -97,6 +97,29 @@ public class RepositoryTests
     }
 
     [Fact]
+    public async Task A_save_answered_created_stores_the_new_document()
+    {
+        var saves = new FakeSaveService { SaveStatus = HttpStatusCode.Created };
+        var rep = NewLocator(saves).Repository();
+
+        rep.StoreNew(NewPin("job~1"));
+        await rep.SaveChanges();
+
+        Assert.Empty(rep.NewItems<jobPin>());
+        Assert.False(rep.HasChanges());
+    }
+
+    [Fact]
+    public void Copying_a_list_onto_itself_keeps_its_items()
+    {
+        var marks = new List<string> { "A1", "B2" };
+
+        Assert.True(EnumerableInPlaceCopy.TryCopy(marks, marks));
+
+        Assert.Equal(new[] { "A1", "B2" }, marks);
+    }
+
+    [Fact]
     public void A_new_document_deleted_before_saving_is_never_sent()
     {
         var saves = new FakeSaveService();

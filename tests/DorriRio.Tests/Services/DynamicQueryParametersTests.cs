@@ -37,4 +37,12 @@ public class DynamicQueryParametersTests
         Assert.Equal(2, json.GetProperty("SelectProperties").GetArrayLength());
         Assert.False(json.TryGetProperty("Context", out _));
     }
+
+    [Fact]
+    public void A_condition_on_a_property_stored_under_another_json_name_is_kept()
+    {
+        var q = new DynamicQueryParameters<TaskItem>().Add(t => t.Id, "TaskItem~1");
+
+        Assert.Equal("id", Assert.Single(q.PropertiesAndValues).PropertyName);
+    }
 }
