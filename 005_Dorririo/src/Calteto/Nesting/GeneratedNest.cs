@@ -62,7 +62,10 @@ namespace Calteto.Nesting
                 swap = Move();
             }
         }
-        void DoSwap(Swap swap)
+        /// <summary>
+        /// Puts the unused part in the column in place of swapPart and returns the displaced part.
+        /// </summary>
+        NestPart DoSwap(Swap swap)
         {
             var col = (GroupedNestColumn)swap.column;
             var newCol = col.CloneGroup();
@@ -77,7 +80,7 @@ namespace Calteto.Nesting
             UnUsedParts.Increase(tranferSmaller, 1);
             UsedParts.Increase(tranferParts, 1);
             UsedParts.Deduct(tranferSmaller, 1);
-
+            return tranferSmaller;
         }
         class Swap
         {
@@ -210,22 +213,9 @@ namespace Calteto.Nesting
                         // part fits (70 > 60).
                         if (fit > move.length)
                         {
-                            var newCol = col.CloneGroup();
-                            var tranferSmaller = smaller.CloneSingle();
-                            newCol.Remove(tranferSmaller);
-                            var tranferParts = move.CloneSingle();
-                            newCol.AddPart(tranferParts);
-
-                            SwapSingleColumn(col, newCol);
-
-                            UnUsedParts.Deduct(tranferParts, 1);
-                            UnUsedParts.Increase(tranferSmaller, 1);
-                            UsedParts.Increase(tranferParts, 1);
-                            UsedParts.Deduct(tranferSmaller, 1);
-
                             // The displaced part becomes the one to place in the following
                             // columns, which chains shorter parts down the list.
-                            move = tranferSmaller;
+                            move = DoSwap(new Swap() { swapPart = smaller, unUsedPart = move, column = col });
                         }
                     }
                 }
@@ -261,20 +251,7 @@ namespace Calteto.Nesting
                         }
                         if (fit > move.length)
                         {
-                            var newCol = col.CloneGroup();
-                            var tranferSmaller = smaller.CloneSingle();
-                            newCol.Remove(tranferSmaller);
-                            var tranferParts = move.CloneSingle();
-                            newCol.AddPart(tranferParts);
-
-                            SwapSingleColumn(col, newCol);
-
-                            UnUsedParts.Deduct(tranferParts, 1);
-                            UnUsedParts.Increase(tranferSmaller, 1);
-                            UsedParts.Increase(tranferParts, 1);
-                            UsedParts.Deduct(tranferSmaller, 1);
-
-                            move = tranferSmaller;
+                            move = DoSwap(new Swap() { swapPart = smaller, unUsedPart = move, column = col });
                         }
                     }
                 }
