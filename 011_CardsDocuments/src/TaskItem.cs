@@ -93,7 +93,7 @@ public static class TaskDue
 
     /// <summary>
     /// Was a time given? True when the parsed value has a time-of-day component, or when the
-    /// text contains a ':' or a 'T'/'t'; an explicit midnight in the text therefore counts.
+    /// text contains a ':' or a 'T'/'t' between digits; an explicit midnight in the text therefore counts.
     /// </summary>
     public static bool TimeWasGiven(string text, DateTime parsed)
     {
@@ -103,9 +103,11 @@ public static class TaskDue
         for (int i = 0; i < stamp.Length; i++)
         {
             char c = stamp[i];
-            // Any 'T' counts, including one in a month name such as "Tue" or "Oct", so such text
-            // is treated as timed.
-            if (c == ':' || c == 'T' || c == 't') return true;
+            // A 'T' counts only as a date-time separator between digits, not inside a month or
+            // weekday name such as "Tue" or "Oct".
+            if (c == ':') return true;
+            if ((c == 'T' || c == 't') && i > 0 && i + 1 < stamp.Length
+                && char.IsDigit(stamp[i - 1]) && char.IsDigit(stamp[i + 1])) return true;
         }
         return false;
     }
