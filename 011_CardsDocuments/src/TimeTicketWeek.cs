@@ -93,7 +93,8 @@ public static class TimeTicketWeek
         {
             // Deleted tickets are skipped, and a changed item repeating a new item's id is checked
             // only once.
-            if (ticket is null || deleted.Contains(ticket.Id ?? string.Empty) || !seen.Add(ticket.Id ?? string.Empty))
+            if (ticket is null || deleted.Contains(ticket.Id ?? string.Empty)
+                || (!string.IsNullOrEmpty(ticket.Id) && !seen.Add(ticket.Id)))
                 continue;
             if (Validate(ticket) is { } error)
                 errors.Add((ticket, error));

@@ -229,9 +229,8 @@ public class RemoteTimeTicketsViewModel : TimeTicketsViewModel
             // match a deleted one, so it still takes the checks below.
             if (deleted.Contains(remote.Id ?? string.Empty))
                 continue;    // a deletion is no longer pending; nothing can be saved
-            // Every ticket without an id shares the empty key, so only the first of them is
-            // checked.
-            if (!seen.Add(remote.Id ?? string.Empty))
+            // A ticket without an id is always checked; only a repeated id is skipped.
+            if (!string.IsNullOrEmpty(remote.Id) && !seen.Add(remote.Id))
                 continue;    // counted once
             if (TimeTicketWeek.Validate(remote) is { } complaint)
                 errors.Add((remote, complaint));
