@@ -29,7 +29,7 @@ public class DataImporter<T> where T : IDocument
     public DataImporter(IEnumerable<JsonDocument>? items, IDictionary<string, (string, Action<T, object>)>? propertyMappings = null)
     {
         _items = items;
-        _propertyMappings = propertyMappings!;
+        _propertyMappings = propertyMappings ?? new Dictionary<string, (string, Action<T, object>)>();
     }
 
     public static IEnumerable<T> ImportCSV(string data, bool hasTitleRow, IDictionary<string, (string, Action<T, object>)> propertyMatches)
