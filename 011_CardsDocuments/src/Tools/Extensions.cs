@@ -245,9 +245,9 @@ namespace Cards.Documents.Tools {
                 T val = (T)item;
                 if (_mappings.ContainsKey(val)) {
                     S current = _mappings[val];
-                    // Removes the first equal converted value; the mapping entry for val is left
-                    // in place, so adding val again throws.
+                    // Removes the first equal converted value and the mapping entry for val.
                     this.Remove(current);
+                    _mappings.Remove(val);
                 }
             }
         }
