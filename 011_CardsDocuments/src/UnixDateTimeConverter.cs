@@ -38,9 +38,9 @@ public class UnixDateTimeConverter : JsonConverter<DateTime>
 
 	public override void Write(Utf8JsonWriter writer, DateTime value, JsonSerializerOptions options)
 	{
-		// An Unspecified value is treated as local time by DateTimeOffset, so its epoch depends on
+		// An Unspecified value is treated as local time by ToUniversalTime, so its epoch depends on
 		// the machine's time zone.
-		var epoch = new DateTimeOffset(value).ToUnixTimeSeconds();
+		var epoch = new DateTimeOffset(value.ToUniversalTime()).ToUnixTimeSeconds();
 		writer.WriteNumberValue(epoch);
 	}
 }
