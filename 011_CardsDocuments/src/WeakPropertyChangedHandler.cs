@@ -22,14 +22,17 @@ public sealed class WeakPropertyChangedHandler
         if (source == null || handler == null)
             return;
 
-        var list = _handlers.GetOrCreateValue(source);
+        var isNew = !_handlers.TryGetValue(source, out var list);
+        if (isNew)
+            list = _handlers.GetOrCreateValue(source);
 
         //Prune dead references sometimes so the list doesn’t grow forever
         if ((list.Count % 8) == 0)
             Cleanup(list);
 
         list.Add(new WeakReference<EventHandler<PropertyChangedEventArgs>>(handler));
-        source.PropertyChanged += OnPropertyChanged;
+        if (isNew)
+            source.PropertyChanged += OnPropertyChanged;
     }
 
     public void RemoveHandler(INotifyPropertyChanged source, EventHandler<PropertyChangedEventArgs> handler)
