@@ -47,6 +47,9 @@ namespace Cards.Documents {
             //adjust partschanged
             var x = (decimal)(int)newvalue!;
             var y = (decimal)doc.quan;
+            if (y == 0M) {
+                return;
+            }
             using (var parts = doc.Parts(loc)) {
                 foreach (var p in parts) {
                     // Every part is scaled by new over old quantity; 4 to 6 gives 1.5. An
