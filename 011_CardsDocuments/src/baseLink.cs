@@ -44,9 +44,9 @@ namespace Cards.Documents
             get => _multiplier;
             set
             {
-                // Assigning the multiplier raises no change notification, unlike the other
+                // Assigning the multiplier raises a change notification, like the other
                 // properties here. It defaults to 1, which leaves the value unchanged.
-                _multiplier = value;
+                Set(ref _multiplier, value);
             }
         }
 
