@@ -487,7 +487,7 @@ namespace Cards.Documents
             var t = doc.docType;
             // The model type is found by name: docType "X" must have a generic type
             // "Cards.Documents.XVM`1" reachable by Type.GetType; a missing one throws.
-            var typeName = "Cards.Documents." + t + "VM";
+            var typeName = "Cards.Documents." + t + "VM`1";
             var type = Type.GetType(typeName);
             if (type == null)
             {
