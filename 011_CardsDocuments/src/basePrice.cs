@@ -176,10 +176,10 @@ namespace Cards.Documents
                 // even as its rule decides.
                 if (_roundPrice)
                 {
-                    return price.RoundTo(0);
+                    return (manualPrice ?? price).RoundTo(0);
                 }
 
-                return price;
+                return manualPrice ?? price;
             }
         }
 
@@ -193,9 +193,10 @@ namespace Cards.Documents
                     return new decimal(0.0);
                 }
 
-                // The cents removed by display rounding: with price 1234.56 and rounding to the
-                // nearest whole, 1234.56 - 1235 = -0.44.
-                return price.RoundTo(2) - price.RoundTo(0);
+                // The cents removed by display rounding, from the manual price when one is set:
+                // with price 1234.56 and rounding to the nearest whole, 1234.56 - 1235 = -0.44.
+                var shown = manualPrice ?? price;
+                return shown.RoundTo(2) - shown.RoundTo(0);
             }
         }
         [JsonIgnore]
