@@ -92,7 +92,8 @@ namespace Cards.Documents
         {
             if (item.IsActive)
             {
-                return item.Parent(loc) is IBidItem p && p.ActiveNow(loc);
+                var parent = item.Parent(loc);
+                return parent == null || (parent is IBidItem p && p.ActiveNow(loc));
             }
             return false;
         }
