@@ -142,7 +142,7 @@ namespace Cards.Documents
         public int quan
         {
             get { return _quan; }
-            set { this.Set(ref _quan, value); }
+            set { this.Set(ref _quan, value, HoursChange); }
         }
 
         public decimal ShopHoursPer
