@@ -11,10 +11,10 @@ namespace Cards.Documents;
 public class bidNestVM : calcNestVM<bidNest>, IBidNestVM
 {
     /// <summary>
-    /// Left null by the locator-only constructor, so the bid fields below throw until a
-    /// record-backed instance is used.
+    /// Reads the record currently attached to this view-model, so the bid fields below
+    /// work for either constructor once a record is attached.
     /// </summary>
-    private readonly bidNest _bidNest = null!;
+    private bidNest _bidNest => doc;
     private DocumentSet<IBidItemVM>? _children;
 
     [ActivatorUtilitiesConstructor]
@@ -24,7 +24,6 @@ public class bidNestVM : calcNestVM<bidNest>, IBidNestVM
 
     public bidNestVM(bidNest b, ILocator loc) : base(b, loc)
     {
-        _bidNest = b;
     }
 
     /// <summary>

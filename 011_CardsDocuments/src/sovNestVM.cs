@@ -10,10 +10,10 @@ namespace Cards.Documents;
 public class sovNestVM : calcNestVM<sovNest>, ISOVNestVM
 {
     /// <summary>
-    /// Stays null when built through the locator-only constructor, so the SOV fields below need a
-    /// record-backed instance.
+    /// Reads the record currently attached to this view-model, so the SOV fields below work for
+    /// either constructor once a record is attached.
     /// </summary>
-    private readonly sovNest _sovNest = null!;
+    private sovNest _sovNest => doc;
 
     [ActivatorUtilitiesConstructor]
     public sovNestVM(ILocator loc) : base(loc)
@@ -22,7 +22,6 @@ public class sovNestVM : calcNestVM<sovNest>, ISOVNestVM
 
     public sovNestVM(sovNest s, ILocator loc) : base(s, loc)
     {
-        _sovNest = s;
     }
 
     public string? jobId
