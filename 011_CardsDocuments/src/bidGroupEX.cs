@@ -27,9 +27,9 @@ namespace Cards.Documents
         /// </summary>
         public static IEnumerable<bidPart> AllParts(this IBidGroup grp, ILocator loc)
         {
-            var parts = grp.Parts(loc); 
-            var kidParts = grp.Groups(loc).SelectMany(g => AllParts(g, loc));
-            return parts.Concat(kidParts);
+            using var parts = grp.Parts(loc); 
+            using var groups = grp.Groups(loc);
+            return parts.Concat(groups.SelectMany(g => AllParts(g, loc))).ToList();
         }
 
         public static DocumentSet<bidGroup> Groups(this IBidItem grp, ILocator loc)

@@ -35,10 +35,9 @@ namespace Cards.Documents
 		/// </summary>
 		public static IEnumerable<bidPart> AllParts(this bidPrice alt, ILocator loc)
 		{
-			DocumentSet<bidPart> parts = alt.Parts(loc);
-			IEnumerable<bidPart> allParts =
-				alt.Groups(loc).SelectMany(g => g.AllParts(loc));
-			return parts.Concat(allParts);
+			using DocumentSet<bidPart> parts = alt.Parts(loc);
+			using var groups = (DocumentSet<bidGroup>)alt.Groups(loc);
+			return parts.Concat(groups.SelectMany(g => g.AllParts(loc))).ToList();
 		}
 
 		public static bidPrice Copy(this bidPrice bd)

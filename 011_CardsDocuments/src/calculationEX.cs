@@ -69,9 +69,9 @@ public static class calculationEX
     }
     public static IEnumerable<bidPart> AllParts(this IBidItem calc, ILocator loc)
     {
-        var parts = calc.Parts(loc);
-        var groupParts = calc.Groups(loc).SelectMany(g => g.AllParts(loc));
-        return parts.Concat(groupParts);
+        using var parts = calc.Parts(loc);
+        using var groups = calc.Groups(loc);
+        return parts.Concat(groups.SelectMany(g => g.AllParts(loc))).ToList();
     }
     public static IEnumerable<sovPart> AllParts(this ISOV calc, ILocator loc)
     {
@@ -470,8 +470,16 @@ public static class calculationEX
             .AutoRefresh(i => i.parentId)
             .Filter(i => i.parentId == calc.Id)
             .DocumentSet();
-    public static IEnumerable<basePart> Parts(this ICalculationVM calc) => calc.CalcChildren(calc.Locator).OfType<basePart>();
-    public static IEnumerable<basePart> Parts(this ICalculation calc, ILocator loc) => calc.CalcChildren(loc).OfType<basePart>();
+    public static IEnumerable<basePart> Parts(this ICalculationVM calc)
+    {
+        using var docs = calc.CalcChildren(calc.Locator);
+        return docs.OfType<basePart>().ToList();
+    }
+    public static IEnumerable<basePart> Parts(this ICalculation calc, ILocator loc)
+    {
+        using var docs = calc.CalcChildren(loc);
+        return docs.OfType<basePart>().ToList();
+    }
     /// <summary>
     /// The list is copied before the set is disposed, so the result stays valid.
     /// </summary>
