@@ -9,14 +9,22 @@ namespace Cards.Documents
     public static class EmployeeTemplates
     {
         /// <summary>
-        /// Only clears the list; the given templates are not added, and the dictionary is left as
-        /// it is.
+        /// Replaces the contents of the list and the dictionary with the given templates; null
+        /// entries are skipped.
         /// </summary>
         public static void SetTemplates(IEnumerable<employee?>? temps)
         {
             if (temps != null)
             {
                 Templates.Clear();
+                TemplatesDictionary.Clear();
+                foreach (var t in temps)
+                {
+                    if (t != null)
+                    {
+                        t.SaveTemplate();
+                    }
+                }
             }
         }
 
