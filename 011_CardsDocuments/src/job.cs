@@ -420,9 +420,9 @@ namespace Cards.Documents
         {
             get
             {
-                // The guard checks ContractAmount, not the adjusted amount, so a discount equal to
-                // the contract still divides by zero.
-                if (ContractAmount == 0.0M) return 0.0M;
+                // The guard checks the adjusted amount, so a discount equal to the contract returns
+                // zero.
+                if (AdjustedContractAmount == 0.0M) return 0.0M;
                 return UnbilledAmount / AdjustedContractAmount;
             }
         }
@@ -443,9 +443,9 @@ namespace Cards.Documents
         {
             get
             {
-                // Same guard as UnbilledPercent: the check is on ContractAmount while the division
-                // is by AdjustedContractAmount.
-                if (ContractAmount == 0) return 0.0M;
+                // Same guard as UnbilledPercent: the check is on AdjustedContractAmount, the value
+                // the division uses.
+                if (AdjustedContractAmount == 0) return 0.0M;
                 return TotalAmountBilled / AdjustedContractAmount;
             }
         }
