@@ -200,7 +200,7 @@ namespace Cards.Documents
 			foreach (var child in TakeoffChildren(item, loc).DocumentSet())
 			{
 				var (newChild, newChildren) = child.CloneNew(loc);
-				newChild.parentId = newitem.parentId;
+				newChild.parentId = newitem.Id;
 				lst.Add(newChild);
 				lst.AddRange(newChildren);
 			}
