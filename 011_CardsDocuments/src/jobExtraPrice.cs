@@ -145,6 +145,7 @@ public class jobExtraPrice : SubDocument, IJobExtraPrice
 		set
 		{
 			Set(ref price1, value);
+			RaisePropertyChanged(nameof(DisplayPrice));
 		}
 	}
 
