@@ -183,8 +183,8 @@ public partial class jobcode : SubDocument
         if (obj is not jobcode jobcode)
             return false;
 
-        // Equality trims the codes and is case-sensitive. GetHashCode hashes the untrimmed code,
-        // so codes differing only by surrounding space are equal yet may hash differently.
+        // Equality trims the codes and is case-sensitive. GetHashCode hashes the trimmed code,
+        // so codes differing only by surrounding space are equal and hash alike.
         return jobcode.Code.TrimNull() == this.Code.TrimNull();
     }
 
@@ -193,7 +193,7 @@ public partial class jobcode : SubDocument
         if (string.IsNullOrWhiteSpace(Code))
             return string.Empty.GetHashCode();
 
-        return Code.GetHashCode();
+        return Code.Trim().GetHashCode();
     }
 
     public decimal? Rate(DateTime date, bool foreman = false, bool vacation = false)
