@@ -263,7 +263,10 @@ namespace Cards.Documents {
 
 		public decimal weightPer {
 			get => _weightPer;
-			set => Set(ref _weightPer, value);
+			set {
+				if (Set(ref _weightPer, value))
+					OnweightPerChanged();
+			}
 		}
 
 		/// <summary>
@@ -553,8 +556,15 @@ namespace Cards.Documents {
 
 		private void OnweightPerChanged() {
 			if (IsDeserializing == false && IsMapping == false && CalcCost == false) {
-				cc.ReleaseManualSubtotal();
-				((IMaterial)this).CalculateTotalCost();
+				// As in OnweightChanged, only weight-priced designations drop the manual subtotal.
+				switch (costdesig) {
+					case costdesig.LB:
+					case costdesig.CWT:
+						cc.ReleaseManualSubtotal();
+						break;
+				}
+				if (!manualSubtotal)
+					((IMaterial)this).CalculateTotalCost();
 			}
 			weightChanged();
 		}
