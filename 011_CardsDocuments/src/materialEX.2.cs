@@ -18,7 +18,7 @@ public static partial class materialEX
         if (item.Receipts.Sum(r=>r.quan) ==item.quan)
         {
             item.AllReceived = true;
-            item.receivedOn = item.Receipts.Max(r => r.ReceivedOn);
+            item.receivedOn = item.Receipts.Any() ? item.Receipts.Max(r => r.ReceivedOn) : null;
         }
         else
         {
