@@ -410,6 +410,7 @@ public partial class part : TDocument,
             Errors.Clear();
             return;
         }
+        Errors.Clear();
         foreach (var error in def.Errors)
         {
             ((ICollection<KeyValuePair<string, string>>)Errors).Add(error);
