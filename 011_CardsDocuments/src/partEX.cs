@@ -14,7 +14,7 @@ namespace Cards.Documents
 
         public static drawing drawing(this part p, ILocator loc)
         {
-            return p.assembly(loc).Drawing(loc);
+            return p.assembly(loc)?.Drawing(loc);
         }
 
         /// <summary>
@@ -23,7 +23,7 @@ namespace Cards.Documents
         public static bool IsFob(this part p, ILocator loc)
         {
             if (p.fob) return true;
-            return p.assembly(loc).IsFob();
+            return p.assembly(loc)?.IsFob() ?? false;
         }
 
         public static bool IsFob(this assembly a)
