@@ -77,7 +77,7 @@ public class poitem : orderitem, IPoItem, IJobMaterial
   /// <summary>
   /// Builds a line from nested stock; parts without an id get no nesting entry.
   /// </summary>
-  public poitem(NestedStock item)
+  public poitem(NestedStock item) : this()
   {
     quan = item.quan;
     type = item.type;
@@ -102,7 +102,7 @@ public class poitem : orderitem, IPoItem, IJobMaterial
   /// Copies only the material description with a quantity of one; number, job and receipts are not
   /// carried over.
   /// </summary>
-  public poitem(poitem item)
+  public poitem(poitem item) : this()
   {
     quan = 1;
     type = item.type;
@@ -114,7 +114,7 @@ public class poitem : orderitem, IPoItem, IJobMaterial
   /// <summary>
   /// The part's mark goes into notes here, not mark as in the base constructor.
   /// </summary>
-  public poitem(part item)
+  public poitem(part item) : this()
   {
     quan = item.quan;
     type = item.type;
