@@ -588,7 +588,7 @@ public static class sovEX
       _ = ErrorServiceFactory.Current.SendAsync( e );
     }
 
-    return null;
+    return emptyset;
   }
 
   private static IObservable<IChangeSet<ISOV, string>>? RawGroupsAndParts( IJob p, ILocator loc )
@@ -607,7 +607,7 @@ public static class sovEX
       _ = ErrorServiceFactory.Current.SendAsync( e );
     }
 
-    return null;
+    return emptyset;
   }
 
   /// <summary>
@@ -763,8 +763,7 @@ public static class sovEX
   }
 
   /// <summary>
-  /// Returns null if the source cannot connect or the item is not a document, despite the NotNull
-  /// attribute.
+  /// Returns an empty set if the source cannot connect or the item is not a document.
   /// </summary>
   [return: NotNull]
   public static DocumentSet<ISOV> SOVChildren( this IJob p, ILocator loc )
@@ -774,7 +773,7 @@ public static class sovEX
       if( p is IDocument t )
       {
         IObservable<IChangeSet<ISOV, string>>? ocg = t.CacheTransformConnect<jobSOV, ISOV>( loc );
-        return ocg?.AutoRefresh( i => i.parentId ).Filter( a => a.parentId == t.Id ).DocumentSet();
+        return ocg?.AutoRefresh( i => i.parentId ).Filter( a => a.parentId == t.Id ).DocumentSet() ?? DocumentSet<ISOV>.Empty();
       }
     }
     catch( Exception e )
@@ -782,6 +781,6 @@ public static class sovEX
       _ = ErrorServiceFactory.Current.SendAsync( e );
     }
 
-    return null;
+    return DocumentSet<ISOV>.Empty();
   }
 }
