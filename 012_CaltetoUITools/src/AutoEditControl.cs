@@ -14,9 +14,10 @@ namespace Calteto.UI.Tools
         {
             // When Value is bound, the declared type of the source property decides. A bool?
             // property does not equal bool, so it gets the base editor. Unbound, the current value
-            // decides, and null gets the base editor.
+            // decides, and null gets the base editor. A binding whose source or property name is not
+            // yet resolved is treated as unbound.
             var b = GetBindingExpression(ValueProperty);
-            if (b != null)
+            if (b != null && b.ResolvedSource != null && b.ResolvedSourcePropertyName != null)
             {
                 var type = b.ResolvedSource.GetType().GetProperty(b.ResolvedSourcePropertyName).PropertyType;
                 return GetEditElement(type);
