@@ -120,7 +120,7 @@ namespace Calteto.UI.Tools
             else
             {
                 var type = obj.GetType();
-                if (type.IsValueType && obj == Activator.CreateInstance(type))
+                if (type.IsValueType && obj.Equals(Activator.CreateInstance(type)))
                 {
                     State = EditState.Watermark;
                 }
