@@ -30,8 +30,8 @@ namespace Calteto.UI.Tools
             // list.
             editor.BeginInit();
             // Leaves a 10-unit margin inside the host. If the host is narrower than 10, the result
-            // is negative.
-            editor.MinWidth = ActualWidth - 10;
+            // is held at 0.
+            editor.MinWidth = Math.Max(0, ActualWidth - 10);
             editor.ItemsSource = GetItemsSource();
             editor.DisplayMember = DisplayMemberPath;
             editor.ImmediatePopup = AutoOpenDropDown;

@@ -14,7 +14,7 @@ public class ValueComboEditControl : ItemsEditControl
         // Settings are batched between BeginInit and EndInit so the editor applies them together.
         editElement.BeginInit();
         // Keeps the editor about as wide as the cell, 10 units narrower than its current width.
-        editElement.MinWidth = ActualWidth - 10;
+        editElement.MinWidth = Math.Max(0, ActualWidth - 10);
         editElement.IsTextEditable = IsComboBoxEditable;
         editElement.IncrementalFiltering = true;
         editElement.FilterCondition = SearchMode == TextSearchMode.StartsWith

@@ -46,7 +46,7 @@ namespace DorriRio.Controls
         {
             TextBox tb = new TextBox();
             // For example, a control 150 wide gives the text box a minimum width of 140.
-            tb.MinWidth = ActualWidth - 10;
+            tb.MinWidth = Math.Max(0, ActualWidth - 10);
             tb.DataContext = this;
             tb.AcceptsReturn = AcceptsReturn;
             tb.TextAlignment = TextAlignment;
