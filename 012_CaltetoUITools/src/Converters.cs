@@ -172,7 +172,7 @@ namespace Calteto.UI.Tools
             }
             else if (onlydigits.Length > 7 && onlydigits.Length <= 10)
             {
-                return string.Format("1({0}) {1}-{2}", onlydigits.Substring(0, 3), onlydigits.Substring(3, 3), onlydigits.Substring(6));
+                return string.Format("({0}) {1}-{2}", onlydigits.Substring(0, 3), onlydigits.Substring(3, 3), onlydigits.Substring(6));
             }
             else if (onlydigits.Length <= 7 && onlydigits.Length >= 3)
             {
@@ -959,7 +959,7 @@ namespace Calteto.UI.Tools
                     }
 
                     // The result is total minutes: "2h 15m" gives 2 * 60 + 15 = 135.
-                    return (hrs * 60) + mins;
+                    return (int)((hrs * 60) + mins);
                 }
                 else
                 {
@@ -1153,7 +1153,7 @@ namespace Calteto.UI.Tools
             else
             {
                 // A non-string value is shown by its ToString(), uppercased.
-                return obj.ToString().ToUpper();
+                return obj?.ToString().ToUpper();
             }
         }
 
@@ -1165,7 +1165,7 @@ namespace Calteto.UI.Tools
             }
             else
             {
-                return obj.ToString().ToUpper();
+                return obj?.ToString().ToUpper();
             }
         }
     }
@@ -1180,7 +1180,7 @@ namespace Calteto.UI.Tools
             // a digit is uppercased and any other text is lowercased.
             if (parameter is string && (parameter as string) == DWG)
             {
-                return value.ToString().ToUpper();
+                return value?.ToString().ToUpper();
             }
             else if (value is string s)
             {
@@ -1209,7 +1209,7 @@ namespace Calteto.UI.Tools
         {
             if (parameter is string && (parameter as string) == DWG)
             {
-                return value.ToString().ToUpper();
+                return value?.ToString().ToUpper();
             }
             else if (value is string s)
             {
