@@ -215,7 +215,7 @@ namespace Calteto.UI.Tools
 
                 // A click on the day already held returns early, so the value is not set again and
                 // PropertyChanged is not raised.
-                if (currTime.Year == newTime.Year && currTime.Month == newTime.Month && currTime.Day == newTime.Day)
+                if (DateValue != null && currTime.Year == newTime.Year && currTime.Month == newTime.Month && currTime.Day == newTime.Day)
                     return;
 
                 // The day comes from the calendar and the time is kept from the current value, for
