@@ -12,7 +12,8 @@ namespace Calteto.UI.Tools {
             new PropertyMetadata(false, IsReadOnlyChanged));
 
 
-        public static readonly RoutedEvent EditCommitedEvent = EventManager.RegisterRoutedEvent("EditCommited", RoutingStrategy.Bubble, typeof(EditComittedEventHandler), typeof(EditCheckBox));
+        // The edit control's own event, so rows and views that listen for edit commits hear check boxes too.
+        public static readonly RoutedEvent EditCommitedEvent = EditControl.EditCommitedEvent.AddOwner(typeof(EditCheckBox));
 
         /// <summary>
         /// Set only by a mouse or keyboard click, so checks made through a binding or in code raise
@@ -21,6 +22,7 @@ namespace Calteto.UI.Tools {
         private bool clicked;
 
         protected override void OnClick() {
+            if (IsReadOnly) return;
             this.clicked = true;
             base.OnClick();
         }
@@ -91,7 +93,7 @@ namespace Calteto.UI.Tools {
         }
 
         protected virtual void RaiseEditCommittedEvent(string property) {
-            var newEventArgs = new EditCommittedEventArgs(EditControl.EditCommitedEvent, DataContext) { Property = property, IsMultiEdit = IsMultiEdit };
+            var newEventArgs = new EditCommittedEventArgs(EditCheckBox.EditCommitedEvent, DataContext) { Property = property, IsMultiEdit = IsMultiEdit };
             RaiseEvent(newEventArgs);
         }
     }

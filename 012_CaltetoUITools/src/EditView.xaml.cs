@@ -343,7 +343,6 @@ public partial class EditView : UserControl, IEditView
         AddHandler(SortButton.FilterPopupEvent, new RoutedEventHandler(FilterPopupRequested));
 
         AddHandler(EditControl.EditCommitedEvent, new EditComittedEventHandler(HandleEditCommitted));
-        AddHandler(EditCheckBox.EditCommitedEvent, new EditComittedEventHandler(HandleEditCommitted));
         AddHandler(EditControl.EditBeginEvent, new EditComittedEventHandler(HandleEditBegin));
         AddHandler(EditControl.EditCancelledEvent, new EditComittedEventHandler(HandleEditCancelled));
     }

@@ -138,7 +138,6 @@ namespace Calteto.UI.Tools
 			// event. Because that is a different routed event, the re-raise does not come back to
 			// this handler.
 			AddHandler(EditControl.EditCommitedEvent, new EditComittedEventHandler(HandleEditCommitted));
-			AddHandler(EditCheckBox.EditCommitedEvent, new EditComittedEventHandler(HandleEditCommitted));
 		}
 
 		public Brush ItemBorderBrush
