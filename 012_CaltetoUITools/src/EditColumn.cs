@@ -93,7 +93,7 @@ public class EditColumn : FrameworkElement
 		{
 			editControl.AcceptsReturn = AcceptsReturn;
 			TransferOneWayBinding(editControl, EditControl.AcceptsCtrlReturnProperty, AcceptsCtrlReturnProperty);
-			editControl.CharacterCasing = CharacterCasting;
+			editControl.CharacterCasing = CharacterCasing != CharacterCasing.Normal ? CharacterCasing : CharacterCasting;
 		}
 		else if (fe is TextBox textBox)
 		{
@@ -326,7 +326,7 @@ public class EditColumn : FrameworkElement
 	{
 		get
 		{
-			return ValuePath ?? ValueBinding?.Path.Path;
+			return ValuePath ?? ValueBinding?.Path?.Path;
 		}
 	}
 

@@ -28,7 +28,7 @@ public class EditColumnAdv : ItemsColumnBase
                                           };
         control.SetBinding(EditControl.ValueProperty, bclone);
         control.Watermark = Watermark;
-        control.CharacterCasing = CharacterCasting;
+        control.CharacterCasing = CharacterCasing != CharacterCasing.Normal ? CharacterCasing : CharacterCasting;
         control.ComboBoxBinding = ComboBoxBinding;
         // Gives the control either the method name or a OneWay items binding, never both.
         SetItemsSource(control);
