@@ -168,7 +168,8 @@ namespace Calteto.UI.Tools
         /// </summary>
         Type GetItemsType()
         {
-            Type type = ItemsSource.GetType();
+            object source = ItemsSource ?? ItemsSourceView;
+            Type type = source.GetType();
             Type? itemsType = null;
             // Is it IEnumerable?
             if (typeof(IEnumerable).IsAssignableFrom(type))
@@ -185,7 +186,7 @@ namespace Calteto.UI.Tools
                 else
                 {
                     // Examine sample data
-                    IEnumerator enumerator = (ItemsSource as IEnumerable).GetEnumerator();
+                    IEnumerator enumerator = (source as IEnumerable).GetEnumerator();
                     // Only the first element is sampled, so a mixed collection is typed by
                     // whatever comes first.
                     if (enumerator.MoveNext())
