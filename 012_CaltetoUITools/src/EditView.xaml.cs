@@ -362,7 +362,7 @@ public partial class EditView : UserControl, IEditView
     private void HandleEditCancelled(object sender, EditCommittedEventArgs e)
     {
         RaiseEditCancelledEvent(e.Item, e.Property, e.IsMultiEdit, e.OriginalSource);
-        if (CurrentEditor == sender) CurrentEditor = null;
+        if (CurrentEditor == e.OriginalSource) CurrentEditor = null;
     }
 
     public IEnumerable ItemsSet { get; private set; }
@@ -528,7 +528,7 @@ public partial class EditView : UserControl, IEditView
             MultiEdit(e.Item, e.Property);
         }
         
-        if (CurrentEditor == sender) CurrentEditor = null;
+        if (CurrentEditor == e.OriginalSource) CurrentEditor = null;
 
         if (e.OriginalSource is EditCheckBox cb)
         {
