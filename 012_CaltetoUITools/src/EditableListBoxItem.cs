@@ -602,7 +602,7 @@ namespace Calteto.UI.Tools
                 // Non-string values are always shown through ToString. Strings are assigned only
                 // when they differ from the current text.
                 if (!(obj is string))
-                    displayItem.Text = obj.ToString();
+                    displayItem.DataContext = obj;
 
                 string editvalue = obj as string;
 
@@ -610,7 +610,7 @@ namespace Calteto.UI.Tools
                     {
                     // insert changed value
                     if (displayItem.Text != editvalue)
-                        displayItem.Text = editvalue;
+                        displayItem.DataContext = editvalue;
                     }
                 }
             }
