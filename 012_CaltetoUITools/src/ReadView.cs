@@ -75,7 +75,7 @@ namespace Calteto.UI.Tools
 			set { SetValue(GroupBySortProperty, value); }
 		}
 		public static readonly DependencyProperty GroupBySortProperty =
-			DependencyProperty.Register("GroupBySort", typeof(string), typeof(EditView),
+			DependencyProperty.Register("GroupBySort", typeof(string), typeof(ReadView),
 										new PropertyMetadata(null));
 
 		public string GroupBy
