@@ -30,6 +30,7 @@ namespace Calteto.UI.Tools
                 if (sortcolumn != null && sortcolumn != string.Empty)
                 {
                     col.LiveSortingProperties.Add(sortcolumn);
+                    col.IsLiveSorting = true;
                     col.SortDescriptions.Add(new SortDescription(sortcolumn, ListSortDirection.Ascending));
                 }
 
