@@ -157,7 +157,7 @@ namespace Calteto.UI.Tools
         /// The hour accepts 1–24, though the hour-parsing pattern in ParseStandard allows only up
         /// to 23. The minutes and the a/p marker are optional.
         /// </summary>
-        const string regular = @"((1[0-9]|2[0-4])|(0?[1-9]))[\s]*:[\s]*([0-5][0-9])?\s*([aApP][mM]?)?";
+        const string regular = @"((1[0-9]|2[0-4])|(0?[1-9]))[\s]*:[\s]*([0-5][0-9]?)?\s*([aApP][mM]?)?";
         /// <summary>
         /// Decimal form such as "9.5p". The digits after the point are read as fractions of an
         /// hour.
@@ -205,11 +205,11 @@ namespace Calteto.UI.Tools
         private DateTime? ParseStandard(string value)
         {
             var hrMatch = System.Text.RegularExpressions.Regex.Match(value, @"((1[0-9]|2[0-3])|(0?[1-9]))[\s]*(?=\:)"); //loose definition IAW ISD
-            var minMatch = System.Text.RegularExpressions.Regex.Match(value, @"(?<=\:)[\s]*([0-5][0-9])");
+            var minMatch = System.Text.RegularExpressions.Regex.Match(value, @"(?<=\:)[\s]*([0-5][0-9]?)");
             var apmMatch = System.Text.RegularExpressions.Regex.Match(value, @"[aApP][mM]?");
 
             var hr = GetHour(hrMatch.Value);
-            var min = GetMin(minMatch.Value);
+            var min = GetMin(minMatch.Groups[1].Value);
 
             return SetTime(hr, min, IsPM(hr, apmMatch.Value));
         }
