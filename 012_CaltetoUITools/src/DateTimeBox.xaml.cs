@@ -236,7 +236,8 @@ namespace Calteto.UI.Tools
                 // time into an empty box makes a full value.
                 var currTime = DateValue ?? DateTime.Now;
 
-                if (currTime.Hour == newTime.Hour && currTime.Minute == newTime.Minute && currTime.Second == newTime.Second)
+                // Parsed text has no seconds, so the same hour and minute keep the held seconds.
+                if (DateValue != null && currTime.Hour == newTime.Hour && currTime.Minute == newTime.Minute)
                     return;
 
                 // Only the hour, minute and second of the parsed time are used, and the stored

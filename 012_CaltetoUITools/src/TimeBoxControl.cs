@@ -15,10 +15,12 @@ namespace Calteto.UI.Tools
     {
         private System.Windows.Controls.TextBox editElement;
         private TextBlock viewElement;
+        private string originalText;
 
         protected override FrameworkElement GetEditElement()
         {
             System.Windows.Controls.TextBox tb = new System.Windows.Controls.TextBox();
+            this.originalText = null;
             tb.DataContext = this.DataContext;
             tb.TextAlignment = this.TextAlignment;
             tb.FontSize = this.FontSize;
@@ -29,6 +31,7 @@ namespace Calteto.UI.Tools
                 // Shown with ToShortTimeString, so the text follows the current culture's short
                 // time format.
                 tb.Text = dt.ToShortTimeString();
+                this.originalText = tb.Text;
             }
             this.editElement = tb;
             return tb;
@@ -77,8 +80,11 @@ namespace Calteto.UI.Tools
         {
             // The time is written before base.OnEditEnded, so the edit ends with the new value
             // already in place.
-            DateTime t = this.ConvertBack(this.editElement.Text);
-            this.SetTime(t);
+            if (this.editElement.Text != this.originalText)
+            {
+                DateTime t = this.ConvertBack(this.editElement.Text);
+                this.SetTime(t);
+            }
             base.OnEditEnded();
         }
 
