@@ -93,6 +93,10 @@ namespace Calteto.UI.Tools
 					// The index is read before Add, so adding to a list of 3 returns index 3.
 					int index = items.Count;
 					list.Add(item);
+					if (this.Count < items.Count)		// a notifying collection has already refreshed this view
+					{
+						this.Add(new ValueItem(items, index));
+					}
 					return index;
 				}
 			}
@@ -212,7 +216,7 @@ namespace Calteto.UI.Tools
 					var e = items.GetEnumerator();
 					if (e.MoveNext())
 					{
-						_itemsType = e.Current.GetType();
+						_itemsType = e.Current != null ? e.Current.GetType() : typeof(object);
 					}
 					else
 					{
@@ -253,7 +257,7 @@ namespace Calteto.UI.Tools
 				list.RemoveAt(index);
 				if (this.Count > items.Count)		// a notifying collection has already refreshed this view
 				{
-					base.RemoveItem(index);
+					this.Refresh();
 				}
 			}
 		}
