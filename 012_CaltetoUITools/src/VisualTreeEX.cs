@@ -182,13 +182,12 @@ namespace Calteto.UI.Tools
 		public static bool IsFocusedElementInside(this FrameworkElement parent)
 		{
 			// Only focus within the first active window's focus scope is seen.
-			DependencyObject elem =
+			Window aWin = Application.Current.Windows.OfType<Window>().Where(x => x.IsActive).FirstOrDefault();
+			DependencyObject elem = aWin == null ? null :
 				 System.Windows
 				 .Input
 				 .FocusManager
-				 .GetFocusedElement(
-					  Application.Current.Windows.OfType<Window>().Where(x => x.IsActive).FirstOrDefault() as
-							DependencyObject) as DependencyObject;
+				 .GetFocusedElement(aWin) as DependencyObject;
 
 			// Returns false when the focused element is parent itself, because IsVisualParent
 			// skips the starting object.
@@ -221,7 +220,7 @@ namespace Calteto.UI.Tools
 		public static T FindVisualParentFromPopup<T>(this DependencyObject d) where T : class
 		{
 			var popup = d.FindLogicalParent<System.Windows.Controls.Primitives.Popup>();
-			if (popup != null)
+			if (popup != null && popup.PlacementTarget != null)
 			{
 				// Popup content is not a visual descendant of the popup's target, so the upward
 				// search continues from PlacementTarget.
