@@ -94,7 +94,7 @@ namespace Calteto.UI.Tools
         }
         static private void ChangeWatermark(DependencyObject source, DependencyPropertyChangedEventArgs e)
         {
-            ((WatermarkTextBox)source).UpdateWatermark(e.NewValue.ToString());
+            ((WatermarkTextBox)source).UpdateWatermark(e.NewValue != null ? e.NewValue.ToString() : "");
         }
 
         private void UpdateWatermark(string NewText)
