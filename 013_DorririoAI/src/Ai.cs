@@ -135,6 +135,7 @@ namespace Dorririo.AI
                         if (c.Content.ToLower() == "length")
                         {
                             lengthColumn = c.ColumnIndex;
+                            splitLength = false;
                             // A "length" header spanning two columns is taken as feet plus inches;
                             // the inches are read from the next column.
                             if (c.ColumnSpan == 2)
