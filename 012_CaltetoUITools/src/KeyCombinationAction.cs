@@ -85,7 +85,7 @@ namespace Calteto.UI.Tools
             }
             else if (obj is string)
             {
-                return (Parse((string)obj).GetHashCode() == GetHashCode());
+                return Parse((string)obj) is [var parsed] && parsed.GetHashCode() == GetHashCode();
             }
             return false;
         }
