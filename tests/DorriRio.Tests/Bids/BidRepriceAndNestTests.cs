@@ -39,6 +39,17 @@ public class BidRepriceAndNestTests
         BidRecalculation.PrepareAsync(items.Prepend(_group).Prepend(_price).Prepend(_bid).ToList(), _bid, EmptyCatalog.Create(), _loc);
 
     [Fact]
+    public void A_nest_view_model_built_by_the_container_reads_the_nest_it_is_given()
+    {
+        var nest = New(new bidNest { bidId = _bid.Id, priceId = _price.Id });
+
+        var vm = new bidNestVM(_loc);   // the container's constructor, then ResolveVM's SetDocument
+        vm.SetDocument(nest);
+
+        Assert.Equal((_bid.Id, _price.Id), (vm.bidId, vm.priceId));
+    }
+
+    [Fact]
     public async Task Repricing_one_material_type_and_size_per_foot_reprices_only_its_parts()
     {
         var plate = Part("PL", "1/4x4", quanPer: 3, length: FiveFeet, each: 10m);

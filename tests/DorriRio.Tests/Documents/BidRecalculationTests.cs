@@ -99,4 +99,16 @@ public class BidRecalculationTests
 
         Assert.Equal(300m, _bid.grandtotal);      // 100 + 2 x 100
     }
+
+    [Fact]
+    public async Task A_manual_price_is_shown_instead_of_the_computed_one()
+    {
+        var price = Price();
+        var group = Group(price, 1);
+
+        await Recalculate(price, group, Part(group, 1, 100m));
+        price.manualPrice = 90m;
+
+        Assert.Equal((100m, 90m), (price.price, price.DisplayPrice));
+    }
 }

@@ -75,4 +75,12 @@ public class JobMoneyTests
         Assert.Equal(750m, ex.Price);
         Assert.Equal(new[] { accepted, credit }, jobEX.BidChangePrices(ex.Prices, []));
     }
+
+    [Fact]
+    public void A_job_discounted_to_nothing_shows_zero_percents_instead_of_throwing()
+    {
+        var job = new job { ContractAmount = 1000m, Discount = 1000m };
+
+        Assert.Equal((0m, 0m), (job.UnbilledPercent, job.PercentBilled));
+    }
 }

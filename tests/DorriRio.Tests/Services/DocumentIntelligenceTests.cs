@@ -32,6 +32,26 @@ public class DocumentIntelligenceTests
     }
 
     [Fact]
+    public async Task A_later_table_with_a_one_column_length_is_not_read_as_feet_and_inches()
+    {
+        var split = DocumentAnalysisModelFactory.DocumentTable(3, 3,
+        [
+            Cell(0, 0, "Bill of Material", 3), Cell(1, 0, "Mark"), Cell(1, 1, "Length", 2),
+            Cell(2, 0, "B1"), Cell(2, 1, "20'"), Cell(2, 2, "6\""),
+        ], null, null);
+        var plain = DocumentAnalysisModelFactory.DocumentTable(3, 3,
+        [
+            Cell(0, 0, "Bill of Material", 3), Cell(1, 0, "Mark"), Cell(1, 1, "Length"), Cell(1, 2, "Weight"),
+            Cell(2, 0, "PL1"), Cell(2, 1, "2'-3\""), Cell(2, 2, "40"),
+        ], null, null);
+        var ai = new Ai(new FakeClient(DocumentAnalysisModelFactory.AnalyzeResult(tables: [split, plain])));
+
+        var pl1 = (await ai.ExtractBom([1])).Last();
+
+        Assert.Equal((false, null, "40"), (pl1.SplitLength, pl1.LengthInches, pl1.Weight));
+    }
+
+    [Fact]
     public async Task Drawing_number_fields_come_from_the_custom_model()
     {
         DocumentField Text(string s) => DocumentAnalysisModelFactory.DocumentField(DocumentFieldType.String, null, s, null, null, 1f);

@@ -136,6 +136,14 @@ public class TaskListTests : IAsyncLifetime
     }
 
     [Fact]
+    public void A_pasted_due_date_with_a_month_name_and_no_time_stays_date_only()
+    {
+        Assert.True(TaskDueClock.TryParseDue("Oct 5, 2026", "America/Denver", null, out var stored, out var timeSet, out _));
+        Assert.False(timeSet);
+        Assert.Equal(new DateTime(2026, 10, 5), stored);
+    }
+
+    [Fact]
     public async Task An_attachment_is_saved_and_read_back_with_its_thumbnail()
     {
         var service = new AttachmentService(_tokens, _loc);
