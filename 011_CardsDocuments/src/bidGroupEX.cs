@@ -25,12 +25,7 @@ namespace Cards.Documents
         /// parts. Recursion only ends when a group has no subgroups, so a parentId cycle would
         /// never return.
         /// </summary>
-        public static IEnumerable<bidPart> AllParts(this IBidGroup grp, ILocator loc)
-        {
-            using var parts = grp.Parts(loc); 
-            using var groups = grp.Groups(loc);
-            return parts.Concat(groups.SelectMany(g => AllParts(g, loc))).ToList();
-        }
+        public static IEnumerable<bidPart> AllParts(this IBidGroup grp, ILocator loc) => calculationEX.AllParts((IBidItem)grp, loc);
 
         public static DocumentSet<bidGroup> Groups(this IBidItem grp, ILocator loc)
         {

@@ -33,12 +33,7 @@ namespace Cards.Documents
 		/// <summary>
 		/// Direct parts of the price come first, then each group's parts in group order.
 		/// </summary>
-		public static IEnumerable<bidPart> AllParts(this bidPrice alt, ILocator loc)
-		{
-			using DocumentSet<bidPart> parts = alt.Parts(loc);
-			using var groups = (DocumentSet<bidGroup>)alt.Groups(loc);
-			return parts.Concat(groups.SelectMany(g => g.AllParts(loc))).ToList();
-		}
+		public static IEnumerable<bidPart> AllParts(this bidPrice alt, ILocator loc) => calculationEX.AllParts((IBidItem)alt, loc);
 
 		public static bidPrice Copy(this bidPrice bd)
 		{

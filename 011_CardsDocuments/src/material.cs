@@ -554,19 +554,7 @@ namespace Cards.Documents {
 			weightChanged();
 		}
 
-		private void OnweightPerChanged() {
-			if (IsDeserializing == false && IsMapping == false && CalcCost == false) {
-				// As in OnweightChanged, only weight-priced designations drop the manual subtotal.
-				switch (costdesig) {
-					case costdesig.LB:
-					case costdesig.CWT:
-						cc.ReleaseManualSubtotal();
-						break;
-				}
-				if (!manualSubtotal)
-					((IMaterial)this).CalculateTotalCost();
-			}
-			weightChanged();
-		}
+		// A weight-per edit prices like a weight edit: only LB and CWT drop the manual subtotal.
+		private void OnweightPerChanged() => OnweightChanged();
 	}
 }
