@@ -501,9 +501,9 @@ namespace Dorririo.UI.Tasks
 
 						// Put the loaded tasks into the repository's store, so
 						// a loaded task carries store identity before any
-						// later edit.
-						foreach (var task in found)
-							Repository.StoreDocument(task);
+						// later edit; the rows wrap the store's instance, as
+						// one the store already held stays its copy.
+						found = found.Select(task => Repository.StoreDocument(task) as TaskItem ?? task).ToList();
 
 						lock (_rows)
 						{

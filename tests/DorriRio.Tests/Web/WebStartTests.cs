@@ -255,6 +255,45 @@ public class WebStartTests : IDisposable
     }
 
     /// <summary>
+    /// My Tasks opened again after a reload: the task the repository already holds from the first load is edited on
+    /// its row and saved, and the API's store has the edit.
+    /// </summary>
+    [Fact]
+    public async Task A_task_loaded_again_after_a_reload_saves_an_edit()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, "tasks/my");
+
+        var me = new UserLink { Id = TestSignIn.UserId, Email = TestSignIn.Email, DisplayName = TestSignIn.DisplayName };
+        var task = new TaskItem { Description = "Order the stair steel", CreatedBy = me, AssignedTo = me, DateCreated = DateTime.Now };
+        task.SetNewId();
+        ITaskRow row = null!;
+        for (var load = 0; load < 2; load++)
+        {
+            await using var scope = CircuitScope(web, browser);
+            var tasks = scope.ServiceProvider.GetRequiredService<TaskItemService>();
+            if (load == 0)
+                await tasks.SaveDocument(task);
+            using var vm = scope.ServiceProvider.GetRequiredService<MyTaskManagerViewModel>();
+            ITaskWorkbench mine = vm;
+            mine.ClearParameters();
+            mine.FindTasks();
+            for (var wait = 0; wait < 100 && mine.Tasks.Count == 0; wait++)
+                await Task.Delay(50);
+            row = Assert.Single(mine.Tasks);
+            if (load == 0)
+                continue;
+
+            row.Description = "Order anchor bolts for 26-001";
+            Assert.True(await vm.SaveRowAsync(row));
+            Assert.Equal("Order anchor bolts for 26-001", Assert.Single(await tasks.MyTasks()).Description);
+        }
+    }
+
+    /// <summary>
     /// A page the shell opens in a browser's circuit of the web start (the web app's services of its own scope, the
     /// browser's JS runtime bunit's, set up by <paramref name="js"/>), rendered in its tab as ShellTabHost renders it.
     /// </summary>
