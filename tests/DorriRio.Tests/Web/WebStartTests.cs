@@ -336,7 +336,8 @@ public class WebStartTests : IDisposable
                 js => readScroll = js.SetupModule("./_content/Dorririo.UI/shellTabs.js").Setup<double>("readGridScroll", _ => true));
             await using var ____ = circuit;
             using var _____ = shell;
-            Assert.NotEmpty(readScroll.Invocations);
+            // The grid reads its scroll on every render, so its calls are counted on the renderer's thread.
+            await circuit.Renderer.Dispatcher.InvokeAsync(() => Assert.NotEmpty(readScroll.Invocations));
             // The browser tab closes: its circuit's JS calls fail from now on.
             readScroll.SetException(new JSDisconnectedException("The browser has gone."));
         }
