@@ -41,9 +41,9 @@ public class ScopeSnippetViewModel : IDisposable
             try
             {
                 var items = await _service.GetScopeSnippets();
-                // Loaded snippets go into the repository so edits to them are saved by SaveAsync.
-                _locator.Repository().StoreItems(items);
-                _snippets = items.ToList();
+                // Loaded snippets go into the repository so edits to them are saved by SaveAsync;
+                // the list shows the store's instances, as one the store already held stays its copy.
+                _snippets = _locator.Repository().StoreItems(items).ToList();
                 Notify();
             }
             catch (Exception ex) { _snackbar.Add($"Error loading snippets: {ex.Message}", Severity.Error); }
