@@ -459,9 +459,10 @@ public sealed class PurchaseOrderWorkbench : IPurchaseOrderWorkbench, IShellClos
             }
 
             var orders = (await query.ExecuteNext())?.ToList();
-            if (orders is not null && _listed.Accept(generation, orders))
+            // The list takes the store's instances: an order it already held stays its copy.
+            if (orders is not null && generation == _listed.Generation)
             {
-                Repository.StoreItems(orders);
+                _listed.Accept(generation, Repository.StoreItems(orders));
             }
         });
         Notify();
