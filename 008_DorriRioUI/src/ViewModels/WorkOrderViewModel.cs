@@ -238,7 +238,8 @@ namespace Dorririo.UI.ViewModels
                     await _vendorService.LoadVendorsIntoCache();
 
                     var orders = await _woService.LoadPO(woNumber);
-                    Repository.StoreItems(orders);
+                    // The store's instance is the one edited: an order it already held stays its copy.
+                    orders = Repository.StoreItems(orders);
                     // Only the first returned order becomes current; an empty result leaves
                     // CurrentOrder null and loads no items.
                     CurrentOrder = orders.FirstOrDefault();
