@@ -92,7 +92,8 @@ namespace Dorririo.UI.ViewModels
                     // as soon as the shipper appears.
                     await _customerService.LoadCustomersIntoCache();
                     var recs = await _shipperService.LoadShipper(shipperNumber);
-                    Repository.StoreItems(recs);
+                    // The store's instance is the one edited: a shipper it already held stays its copy.
+                    recs = Repository.StoreItems(recs);
                     // With no match CurrentOrder becomes null and no lines are loaded; the editor
                     // then shows "Shipper" as its name.
                     CurrentOrder = recs.FirstOrDefault();
