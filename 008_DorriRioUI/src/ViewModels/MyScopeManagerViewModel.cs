@@ -63,7 +63,7 @@ public class MyScopeManagerViewModel : IDisposable
                 var items = await _scopeService.FindScope(Parameters);
                 // Results are stored in the shared repository so later edits are tracked and
                 // picked up by SaveAsync.
-                _locator.Repository().StoreItems(items);
+                items = _locator.Repository().StoreItems(items);
                 _scopes = items.ToList();
                 Notify();
             }
