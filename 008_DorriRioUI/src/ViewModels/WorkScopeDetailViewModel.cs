@@ -94,7 +94,7 @@ namespace Dorririo.UI.ViewModels
                     // Storing the scope in this tab's repository is what makes edits to it tracked
                     // and saved.
                     if (Scope != null)
-                        Repository.StoreItem(Scope);
+                        Scope = Repository.StoreItem(Scope);
                     else
                         LoadError = "Couldn't load this scope.";
                     // The catch path does not call Notify, so views rely on the busy change event
