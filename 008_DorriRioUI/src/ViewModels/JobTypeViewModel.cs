@@ -60,7 +60,7 @@ public class JobTypeViewModel : IDisposable
                 _jobTypes = await _service.Load();
                 // Stored in the shared repository so SaveAsync below picks up edits made to this
                 // list.
-                _locator.Repository().StoreItem(_jobTypes);
+                _jobTypes = _locator.Repository().StoreItem(_jobTypes);
                 Notify();
             }
             catch (Exception ex)
