@@ -236,7 +236,12 @@ public class BiddingRatesViewModel : IDisposable
         Notify();
     }
 
-    public void NotifySheetChanged() => Notify();
+    // A classification's edit stops at its sheet; the sheet's own save request marks the company, as a sheet edit does.
+    public void NotifySheetChanged()
+    {
+        SelectedSheet?.RequestSave(nameof(LaborRateSheet.Classifications));
+        Notify();
+    }
 
     public async Task SaveAsync()
     {
