@@ -1,4 +1,5 @@
 using System.Net;
+using DorriRio.Tests.Services;
 using Bunit;
 using Cards.Services;
 using Dorririo.Api;
@@ -426,5 +427,264 @@ public class WebStartTests : IDisposable
 
         page.Find("button[title='Refresh']").Click();
         page.WaitForAssertion(() => Assert.Single(page.FindAll("td input[value='Canopy']")), TimeSpan.FromSeconds(10));
+    }
+
+    /// <summary>
+    /// Scope Snippets opened again after a reload: the snippet the repository already holds from the first load is
+    /// edited on the page and saved, and the API's store has the edit.
+    /// </summary>
+    [Fact]
+    public async Task A_scope_snippet_loaded_again_after_a_reload_saves_an_edit()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, "bids/snippets");
+
+        var snippet = new scopeSnippet { Name = "Stair rail scope" };
+        snippet.SetNewId();
+        for (var load = 0; load < 2; load++)
+        {
+            await using var scope = CircuitScope(web, browser);
+            var snippets = scope.ServiceProvider.GetRequiredService<ScopeSnippetService>();
+            if (load == 0)
+                Assert.Equal(HttpStatusCode.OK, (await snippets.SaveDocument(snippet)).Item1);
+            using var vm = scope.ServiceProvider.GetRequiredService<ScopeSnippetViewModel>();
+            await vm.LoadAsync();
+            var shown = Assert.Single(vm.Snippets);
+            if (load == 0)
+                continue;
+
+            shown.Name = "Stair and guard rail scope";
+            await vm.SaveAsync();
+            Assert.Equal("Stair and guard rail scope", Assert.Single(await snippets.GetScopeSnippets()).Name);
+        }
+    }
+
+    /// <summary>
+    /// Purchase Orders listed again after a reload: the order picked from the list is the one the repository already
+    /// holds from the first load, so its edit is saved and the API's store has it.
+    /// </summary>
+    [Fact]
+    public async Task A_po_listed_again_after_a_reload_saves_an_edit()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, "pos");
+
+        long number = 0;
+        for (var load = 0; load < 2; load++)
+        {
+            await using var scope = CircuitScope(web, browser);
+            var orders = scope.ServiceProvider.GetRequiredService<POService>();
+            if (load == 0)
+                number = (await orders.NewPurchaseOrder()).number;
+            using var page = scope.ServiceProvider.GetRequiredService<PurchaseOrderWorkbench>();
+            page.ShowMore();
+            for (var wait = 0; wait < 100 && !page.Orders.Any(); wait++)
+                await Task.Delay(50);
+            page.CurrentOrder = Assert.Single(page.Orders, o => o.number == number);
+            if (load == 0)
+                continue;
+
+            page.CurrentOrder.ShipTo = "Dock 4";
+            await page.Save();
+            Assert.Equal("Dock 4", Assert.Single(await orders.GetPO(number)).ShipTo);
+        }
+    }
+
+    /// <summary>A work order opened again after a reload saves an edit of its header.</summary>
+    [Fact]
+    public async Task A_work_order_opened_again_after_a_reload_saves_an_edit()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, "workorders");
+
+        long number = 0;
+        for (var load = 0; load < 2; load++)
+        {
+            await using var scope = CircuitScope(web, browser);
+            var orders = scope.ServiceProvider.GetRequiredService<WorkOrderService>();
+            if (load == 0)
+            {
+                var wo = await orders.NewWorkOrder();
+                Assert.Equal(HttpStatusCode.OK, (await orders.SaveDocument(wo)).Item1);
+                number = wo.number;
+            }
+            // The vendor list keeps the API address of the first start in the test process; it is answered empty here.
+            var vendors = new BusinessFunctionService(new FakeTokens(new RecordingApi { Answer = _ => RecordingApi.Json("[]") }),
+                scope.ServiceProvider.GetRequiredService<ILocator>());
+            using var vm = ActivatorUtilities.CreateInstance<WorkOrderViewModel>(scope.ServiceProvider, vendors);
+            await vm.LoadWorkOrderByNumberAsync(number);
+            Assert.NotNull(vm.CurrentOrder);
+            if (load == 0)
+                continue;
+
+            vm.CurrentOrder.willCall = true;
+            await vm.SaveAsync();
+            Assert.True(Assert.Single(await orders.LoadPO(number)).willCall);
+        }
+    }
+
+    /// <summary>A shipper opened again after a reload saves an edit of its header.</summary>
+    [Fact]
+    public async Task A_shipper_opened_again_after_a_reload_saves_an_edit()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, "shippers");
+
+        long number = 0;
+        for (var load = 0; load < 2; load++)
+        {
+            await using var scope = CircuitScope(web, browser);
+            var shippers = scope.ServiceProvider.GetRequiredService<ShipperService>();
+            if (load == 0)
+            {
+                var shipper = await shippers.NewShipper();
+                Assert.Equal(HttpStatusCode.OK, (await shippers.SaveDocument(shipper)).Item1);
+                number = shipper.number;
+            }
+            // The customer list keeps the API address of the first start in the test process; it is answered empty here.
+            var customers = new BusinessFunctionService(new FakeTokens(new RecordingApi { Answer = _ => RecordingApi.Json("[]") }),
+                scope.ServiceProvider.GetRequiredService<ILocator>());
+            using var vm = ActivatorUtilities.CreateInstance<ShipperViewModel>(scope.ServiceProvider, customers);
+            await vm.LoadShipperByNumberAsync(number);
+            Assert.NotNull(vm.CurrentOrder);
+            if (load == 0)
+                continue;
+
+            vm.CurrentOrder.ShipTo = "Yard 2";
+            await vm.SaveAsync();
+            Assert.Equal("Yard 2", Assert.Single(await shippers.LoadShipper(number)).ShipTo);
+        }
+    }
+
+    /// <summary>My Scopes loaded in a second circuit: its row is the repository's held scope, so an edit saves.</summary>
+    [Fact]
+    public async Task A_scope_of_mine_loaded_again_after_a_reload_saves_an_edit()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, "scopes/my");
+
+        string id = null!;
+        for (var load = 0; load < 2; load++)
+        {
+            await using var scope = CircuitScope(web, browser);
+            var scopes = scope.ServiceProvider.GetRequiredService<WorkScopeService>();
+            if (load == 0)
+            {
+                var made = await scopes.GetNewScope();
+                made.Description = "Stair stringers";
+                made.AddGlue(new Glue { Id = TestSignIn.UserId, LinkToId = TestSignIn.UserId, Label = "ManagerGlue" });
+                await scopes.SaveDocument(made);
+                id = made.Id;
+            }
+            var vm = scope.ServiceProvider.GetRequiredService<MyScopeManagerViewModel>();
+            await vm.LoadAsync();
+            var row = Assert.Single(vm.Scopes);
+            if (load == 0)
+                continue;
+
+            row.Number = "26-001-07";
+            await vm.SaveAsync();
+            Assert.Equal("26-001-07", (await scopes.LoadAsync(id)).Number);
+        }
+    }
+
+    /// <summary>A scope tab opened again in a second circuit edits the repository's held scope, so an edit saves.</summary>
+    [Fact]
+    public async Task A_scope_opened_again_after_a_reload_saves_an_edit()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, "scopes");
+
+        string id = null!;
+        for (var load = 0; load < 2; load++)
+        {
+            await using var scope = CircuitScope(web, browser);
+            var scopes = scope.ServiceProvider.GetRequiredService<WorkScopeService>();
+            if (load == 0)
+            {
+                var made = await scopes.GetNewScope();
+                made.Description = "Stair stringers";
+                await scopes.SaveDocument(made);
+                id = made.Id;
+            }
+            var vm = scope.ServiceProvider.GetRequiredService<WorkScopeDetailViewModel>();
+            await vm.LoadAsync(id);
+            Assert.NotNull(vm.Scope);
+            if (load == 0)
+                continue;
+
+            vm.Scope.Description = "Handrail at 26-001";
+            await vm.SaveAsync();
+            Assert.Equal("Handrail at 26-001", (await scopes.LoadAsync(id)).Description);
+        }
+    }
+
+    /// <summary>Job Types loaded in a second circuit: its list is the repository's held one, so a rename saves.</summary>
+    [Fact]
+    public async Task A_job_type_loaded_again_after_a_reload_saves_an_edit()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, "admin/job-types");
+
+        for (var load = 0; load < 2; load++)
+        {
+            await using var scope = CircuitScope(web, browser);
+            var vm = scope.ServiceProvider.GetRequiredService<JobTypeViewModel>();
+            await vm.LoadAsync();
+            if (load == 0)
+            {
+                vm.AddJobType();
+                vm.SelectedItem!.Name = "Canopy";
+                await vm.SaveAsync();
+                continue;
+            }
+
+            vm.JobTypes.Single(t => t.Name == "Canopy").Name = "Awning";
+            await vm.SaveAsync();
+            var jobTypes = scope.ServiceProvider.GetRequiredService<JobTypesService>();
+            Assert.Contains((await jobTypes.Load()).Items, t => t.Name == "Awning");
+        }
+    }
+
+    /// <summary>Bidding Rates: a classification's Base Rate edited on the selected sheet and saved is in the API's company.</summary>
+    [Fact]
+    public async Task A_base_rate_edited_on_the_bidding_rates_page_is_saved()
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, "bids/rates");
+
+        await using var scope = CircuitScope(web, browser);
+        using var page = scope.ServiceProvider.GetRequiredService<BiddingRatesViewModel>();
+        await page.LoadAsync();
+        page.SelectedClassification!.BaseRate = 71.25m;
+        page.NotifySheetChanged();
+        await page.SaveAsync();
+
+        var company = await scope.ServiceProvider.GetRequiredService<IUserService>().Company();
+        Assert.Contains(company.LaborRateSheets.SelectMany(s => s.Classifications), c => c.BaseRate == 71.25m);
     }
 }
