@@ -64,6 +64,32 @@ public class WebStartTests : IDisposable
         return scope;
     }
 
+    /// <summary>
+    /// The web start with <paramref name="route"/> opened, then <paramref name="load"/> run in two circuits in turn, as
+    /// the page is opened again after a reload: <c>again</c> is true in the second, whose repository already holds what
+    /// the first loaded.
+    /// </summary>
+    static async Task LoadedTwiceAsync(string route, Func<IServiceProvider, bool, Task> load)
+    {
+        var (api, web, browser) = await StartAsync();
+        await using var _ = api;
+        await using var __ = web;
+        using var ___ = browser;
+        await OpenedAsync(browser, route);
+        foreach (var again in new[] { false, true })
+        {
+            await using var scope = CircuitScope(web, browser);
+            await load(scope.ServiceProvider, again);
+        }
+    }
+
+    /// <summary>
+    /// A vendor or customer list answered empty: BusinessFunctionService keeps the API address of the first start in
+    /// the test process.
+    /// </summary>
+    static BusinessFunctionService EmptyBusinessList(IServiceProvider services) =>
+        new(new FakeTokens(new RecordingApi { Answer = _ => RecordingApi.Json("[]") }), services.GetRequiredService<ILocator>());
+
     /// <summary>A job saved through the services fills the job manager's list in its shell tab.</summary>
     [Fact]
     public async Task Job_manager_page_lists_a_job_saved_through_the_services()
@@ -262,36 +288,28 @@ public class WebStartTests : IDisposable
     [Fact]
     public async Task A_task_loaded_again_after_a_reload_saves_an_edit()
     {
-        var (api, web, browser) = await StartAsync();
-        await using var _ = api;
-        await using var __ = web;
-        using var ___ = browser;
-        await OpenedAsync(browser, "tasks/my");
-
         var me = new UserLink { Id = TestSignIn.UserId, Email = TestSignIn.Email, DisplayName = TestSignIn.DisplayName };
         var task = new TaskItem { Description = "Order the stair steel", CreatedBy = me, AssignedTo = me, DateCreated = DateTime.Now };
         task.SetNewId();
-        ITaskRow row = null!;
-        for (var load = 0; load < 2; load++)
+        await LoadedTwiceAsync("tasks/my", async (services, again) =>
         {
-            await using var scope = CircuitScope(web, browser);
-            var tasks = scope.ServiceProvider.GetRequiredService<TaskItemService>();
-            if (load == 0)
+            var tasks = services.GetRequiredService<TaskItemService>();
+            if (!again)
                 await tasks.SaveDocument(task);
-            using var vm = scope.ServiceProvider.GetRequiredService<MyTaskManagerViewModel>();
+            using var vm = services.GetRequiredService<MyTaskManagerViewModel>();
             ITaskWorkbench mine = vm;
             mine.ClearParameters();
             mine.FindTasks();
             for (var wait = 0; wait < 100 && mine.Tasks.Count == 0; wait++)
                 await Task.Delay(50);
-            row = Assert.Single(mine.Tasks);
-            if (load == 0)
-                continue;
+            var row = Assert.Single(mine.Tasks);
+            if (!again)
+                return;
 
             row.Description = "Order anchor bolts for 26-001";
             Assert.True(await vm.SaveRowAsync(row));
             Assert.Equal("Order anchor bolts for 26-001", Assert.Single(await tasks.MyTasks()).Description);
-        }
+        });
     }
 
     /// <summary>
@@ -436,30 +454,23 @@ public class WebStartTests : IDisposable
     [Fact]
     public async Task A_scope_snippet_loaded_again_after_a_reload_saves_an_edit()
     {
-        var (api, web, browser) = await StartAsync();
-        await using var _ = api;
-        await using var __ = web;
-        using var ___ = browser;
-        await OpenedAsync(browser, "bids/snippets");
-
         var snippet = new scopeSnippet { Name = "Stair rail scope" };
         snippet.SetNewId();
-        for (var load = 0; load < 2; load++)
+        await LoadedTwiceAsync("bids/snippets", async (services, again) =>
         {
-            await using var scope = CircuitScope(web, browser);
-            var snippets = scope.ServiceProvider.GetRequiredService<ScopeSnippetService>();
-            if (load == 0)
+            var snippets = services.GetRequiredService<ScopeSnippetService>();
+            if (!again)
                 Assert.Equal(HttpStatusCode.OK, (await snippets.SaveDocument(snippet)).Item1);
-            using var vm = scope.ServiceProvider.GetRequiredService<ScopeSnippetViewModel>();
+            using var vm = services.GetRequiredService<ScopeSnippetViewModel>();
             await vm.LoadAsync();
             var shown = Assert.Single(vm.Snippets);
-            if (load == 0)
-                continue;
+            if (!again)
+                return;
 
             shown.Name = "Stair and guard rail scope";
             await vm.SaveAsync();
             Assert.Equal("Stair and guard rail scope", Assert.Single(await snippets.GetScopeSnippets()).Name);
-        }
+        });
     }
 
     /// <summary>
@@ -469,121 +480,87 @@ public class WebStartTests : IDisposable
     [Fact]
     public async Task A_po_listed_again_after_a_reload_saves_an_edit()
     {
-        var (api, web, browser) = await StartAsync();
-        await using var _ = api;
-        await using var __ = web;
-        using var ___ = browser;
-        await OpenedAsync(browser, "pos");
-
         long number = 0;
-        for (var load = 0; load < 2; load++)
+        await LoadedTwiceAsync("pos", async (services, again) =>
         {
-            await using var scope = CircuitScope(web, browser);
-            var orders = scope.ServiceProvider.GetRequiredService<POService>();
-            if (load == 0)
+            var orders = services.GetRequiredService<POService>();
+            if (!again)
                 number = (await orders.NewPurchaseOrder()).number;
-            using var page = scope.ServiceProvider.GetRequiredService<PurchaseOrderWorkbench>();
+            using var page = services.GetRequiredService<PurchaseOrderWorkbench>();
             page.ShowMore();
             for (var wait = 0; wait < 100 && !page.Orders.Any(); wait++)
                 await Task.Delay(50);
             page.CurrentOrder = Assert.Single(page.Orders, o => o.number == number);
-            if (load == 0)
-                continue;
+            if (!again)
+                return;
 
             page.CurrentOrder.ShipTo = "Dock 4";
             await page.Save();
             Assert.Equal("Dock 4", Assert.Single(await orders.GetPO(number)).ShipTo);
-        }
+        });
     }
 
     /// <summary>A work order opened again after a reload saves an edit of its header.</summary>
     [Fact]
     public async Task A_work_order_opened_again_after_a_reload_saves_an_edit()
     {
-        var (api, web, browser) = await StartAsync();
-        await using var _ = api;
-        await using var __ = web;
-        using var ___ = browser;
-        await OpenedAsync(browser, "workorders");
-
         long number = 0;
-        for (var load = 0; load < 2; load++)
+        await LoadedTwiceAsync("workorders", async (services, again) =>
         {
-            await using var scope = CircuitScope(web, browser);
-            var orders = scope.ServiceProvider.GetRequiredService<WorkOrderService>();
-            if (load == 0)
+            var orders = services.GetRequiredService<WorkOrderService>();
+            if (!again)
             {
                 var wo = await orders.NewWorkOrder();
                 Assert.Equal(HttpStatusCode.OK, (await orders.SaveDocument(wo)).Item1);
                 number = wo.number;
             }
-            // The vendor list keeps the API address of the first start in the test process; it is answered empty here.
-            var vendors = new BusinessFunctionService(new FakeTokens(new RecordingApi { Answer = _ => RecordingApi.Json("[]") }),
-                scope.ServiceProvider.GetRequiredService<ILocator>());
-            using var vm = ActivatorUtilities.CreateInstance<WorkOrderViewModel>(scope.ServiceProvider, vendors);
+            using var vm = ActivatorUtilities.CreateInstance<WorkOrderViewModel>(services, EmptyBusinessList(services));
             await vm.LoadWorkOrderByNumberAsync(number);
             Assert.NotNull(vm.CurrentOrder);
-            if (load == 0)
-                continue;
+            if (!again)
+                return;
 
             vm.CurrentOrder.willCall = true;
             await vm.SaveAsync();
             Assert.True(Assert.Single(await orders.LoadPO(number)).willCall);
-        }
+        });
     }
 
     /// <summary>A shipper opened again after a reload saves an edit of its header.</summary>
     [Fact]
     public async Task A_shipper_opened_again_after_a_reload_saves_an_edit()
     {
-        var (api, web, browser) = await StartAsync();
-        await using var _ = api;
-        await using var __ = web;
-        using var ___ = browser;
-        await OpenedAsync(browser, "shippers");
-
         long number = 0;
-        for (var load = 0; load < 2; load++)
+        await LoadedTwiceAsync("shippers", async (services, again) =>
         {
-            await using var scope = CircuitScope(web, browser);
-            var shippers = scope.ServiceProvider.GetRequiredService<ShipperService>();
-            if (load == 0)
+            var shippers = services.GetRequiredService<ShipperService>();
+            if (!again)
             {
                 var shipper = await shippers.NewShipper();
                 Assert.Equal(HttpStatusCode.OK, (await shippers.SaveDocument(shipper)).Item1);
                 number = shipper.number;
             }
-            // The customer list keeps the API address of the first start in the test process; it is answered empty here.
-            var customers = new BusinessFunctionService(new FakeTokens(new RecordingApi { Answer = _ => RecordingApi.Json("[]") }),
-                scope.ServiceProvider.GetRequiredService<ILocator>());
-            using var vm = ActivatorUtilities.CreateInstance<ShipperViewModel>(scope.ServiceProvider, customers);
+            using var vm = ActivatorUtilities.CreateInstance<ShipperViewModel>(services, EmptyBusinessList(services));
             await vm.LoadShipperByNumberAsync(number);
             Assert.NotNull(vm.CurrentOrder);
-            if (load == 0)
-                continue;
+            if (!again)
+                return;
 
             vm.CurrentOrder.ShipTo = "Yard 2";
             await vm.SaveAsync();
             Assert.Equal("Yard 2", Assert.Single(await shippers.LoadShipper(number)).ShipTo);
-        }
+        });
     }
 
     /// <summary>My Scopes loaded in a second circuit: its row is the repository's held scope, so an edit saves.</summary>
     [Fact]
     public async Task A_scope_of_mine_loaded_again_after_a_reload_saves_an_edit()
     {
-        var (api, web, browser) = await StartAsync();
-        await using var _ = api;
-        await using var __ = web;
-        using var ___ = browser;
-        await OpenedAsync(browser, "scopes/my");
-
         string id = null!;
-        for (var load = 0; load < 2; load++)
+        await LoadedTwiceAsync("scopes/my", async (services, again) =>
         {
-            await using var scope = CircuitScope(web, browser);
-            var scopes = scope.ServiceProvider.GetRequiredService<WorkScopeService>();
-            if (load == 0)
+            var scopes = services.GetRequiredService<WorkScopeService>();
+            if (!again)
             {
                 var made = await scopes.GetNewScope();
                 made.Description = "Stair stringers";
@@ -591,80 +568,66 @@ public class WebStartTests : IDisposable
                 await scopes.SaveDocument(made);
                 id = made.Id;
             }
-            var vm = scope.ServiceProvider.GetRequiredService<MyScopeManagerViewModel>();
+            var vm = services.GetRequiredService<MyScopeManagerViewModel>();
             await vm.LoadAsync();
             var row = Assert.Single(vm.Scopes);
-            if (load == 0)
-                continue;
+            if (!again)
+                return;
 
             row.Number = "26-001-07";
             await vm.SaveAsync();
             Assert.Equal("26-001-07", (await scopes.LoadAsync(id)).Number);
-        }
+        });
     }
 
     /// <summary>A scope tab opened again in a second circuit edits the repository's held scope, so an edit saves.</summary>
     [Fact]
     public async Task A_scope_opened_again_after_a_reload_saves_an_edit()
     {
-        var (api, web, browser) = await StartAsync();
-        await using var _ = api;
-        await using var __ = web;
-        using var ___ = browser;
-        await OpenedAsync(browser, "scopes");
-
         string id = null!;
-        for (var load = 0; load < 2; load++)
+        await LoadedTwiceAsync("scopes", async (services, again) =>
         {
-            await using var scope = CircuitScope(web, browser);
-            var scopes = scope.ServiceProvider.GetRequiredService<WorkScopeService>();
-            if (load == 0)
+            var scopes = services.GetRequiredService<WorkScopeService>();
+            if (!again)
             {
                 var made = await scopes.GetNewScope();
                 made.Description = "Stair stringers";
                 await scopes.SaveDocument(made);
                 id = made.Id;
             }
-            var vm = scope.ServiceProvider.GetRequiredService<WorkScopeDetailViewModel>();
+            var vm = services.GetRequiredService<WorkScopeDetailViewModel>();
             await vm.LoadAsync(id);
             Assert.NotNull(vm.Scope);
-            if (load == 0)
-                continue;
+            if (!again)
+                return;
 
             vm.Scope.Description = "Handrail at 26-001";
             await vm.SaveAsync();
             Assert.Equal("Handrail at 26-001", (await scopes.LoadAsync(id)).Description);
-        }
+        });
     }
 
     /// <summary>Job Types loaded in a second circuit: its list is the repository's held one, so a rename saves.</summary>
     [Fact]
     public async Task A_job_type_loaded_again_after_a_reload_saves_an_edit()
     {
-        var (api, web, browser) = await StartAsync();
-        await using var _ = api;
-        await using var __ = web;
-        using var ___ = browser;
-        await OpenedAsync(browser, "admin/job-types");
-
-        for (var load = 0; load < 2; load++)
+        await LoadedTwiceAsync("admin/job-types", async (services, again) =>
         {
-            await using var scope = CircuitScope(web, browser);
-            var vm = scope.ServiceProvider.GetRequiredService<JobTypeViewModel>();
+            var vm = services.GetRequiredService<JobTypeViewModel>();
             await vm.LoadAsync();
-            if (load == 0)
+            if (!again)
             {
                 vm.AddJobType();
                 vm.SelectedItem!.Name = "Canopy";
                 await vm.SaveAsync();
-                continue;
+                return;
             }
 
             vm.JobTypes.Single(t => t.Name == "Canopy").Name = "Awning";
             await vm.SaveAsync();
-            var jobTypes = scope.ServiceProvider.GetRequiredService<JobTypesService>();
+            var jobTypes = services.GetRequiredService<JobTypesService>();
             Assert.Contains((await jobTypes.Load()).Items, t => t.Name == "Awning");
-        }
+        });
     }
 
     /// <summary>Bidding Rates: a classification's Base Rate edited on the selected sheet and saved is in the API's company.</summary>
