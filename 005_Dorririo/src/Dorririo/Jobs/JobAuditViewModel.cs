@@ -29,143 +29,143 @@ namespace DorriRio.Jobs
 {
     public class JobAuditViewModel : CardsSyncViewModelBase
     {
-        private ICommand bim;
+        private ICommand _findJobsCommand;
         public ICommand FindJobsCommand { get
             {
-                return bim ?? (bim = new RelayCommand(FindJobs));
+                return _findJobsCommand ?? (_findJobsCommand = new RelayCommand(FindJobs));
             }
         }
 
-        private ICommand bin;
+        private ICommand _clearParametersCommand;
         public ICommand ClearParametersCommand { get
             {
-                return bin ?? (bin = new RelayCommand(ClearParameters));
+                return _clearParametersCommand ?? (_clearParametersCommand = new RelayCommand(ClearParameters));
             }
         }
 
-        private ICommand bio;
+        private ICommand _newJobCommand;
         public ICommand NewJobCommand { get
             {
-                return bio ?? (bio = new RelayCommand(NewJob,()=>CanNewJob));
+                return _newJobCommand ?? (_newJobCommand = new RelayCommand(NewJob,()=>CanNewJob));
             }
         }
 
-        private ICommand bip;
+        private ICommand _saveCommand;
         public ICommand SaveCommand { get
             {
-                return bip ?? (bip = new AsyncRelayCommand(Save, () => CanSave));
+                return _saveCommand ?? (_saveCommand = new AsyncRelayCommand(Save, () => CanSave));
             }
         }
 
-        private ICommand biq;
+        private ICommand _createBidCommand;
         public ICommand CreateBidCommand { get
             {
-                return biq ?? (biq = new RelayCommand(CreateBid, () => SelectedItem != null));
+                return _createBidCommand ?? (_createBidCommand = new RelayCommand(CreateBid, () => SelectedItem != null));
             }
         }
 
-        private ICommand bir;
+        private ICommand _createTeamCommand;
         public ICommand CreateTeamCommand { get
             {
-                return bir ?? (bir = new RelayCommand(CreateTeam, () => SelectedItem != null));
+                return _createTeamCommand ?? (_createTeamCommand = new RelayCommand(CreateTeam, () => SelectedItem != null));
             }
         }
 
-        private ICommand bis;
+        private ICommand _deleteJobCommand;
         public ICommand DeleteJobCommand { get
             {
-                return bis ?? (bis = new AsyncRelayCommand(DeleteJob, () => CanDeleteJob));
+                return _deleteJobCommand ?? (_deleteJobCommand = new AsyncRelayCommand(DeleteJob, () => CanDeleteJob));
             }
         }
 
-        private ICommand bit;
+        private ICommand _openJobInfoCommand;
         public ICommand OpenJobInfoCommand { get
             {
-                return bit ?? (bit = new RelayCommand(OpenJobInfo, () => SelectedItem != null));
+                return _openJobInfoCommand ?? (_openJobInfoCommand = new RelayCommand(OpenJobInfo, () => SelectedItem != null));
             }
         }
 
-        private ICommand biu;
+        private ICommand _openJobTakeoffCommand;
         public ICommand OpenJobTakeoffCommand { get
             {
-                return biu ?? (biu = new RelayCommand(OpenJobTakeoff, () => SelectedItem != null));
+                return _openJobTakeoffCommand ?? (_openJobTakeoffCommand = new RelayCommand(OpenJobTakeoff, () => SelectedItem != null));
             }
         }
 
-        private ICommand biv;
+        private ICommand _addCustomerCommand;
         public ICommand AddCustomerCommand { get
             {
-                return biv ?? (biv = new RelayCommand(AddCustomer, () => CanCreate && SelectedItem != null));
+                return _addCustomerCommand ?? (_addCustomerCommand = new RelayCommand(AddCustomer, () => CanCreate && SelectedItem != null));
             }
         }
 
-        private ICommand biw;
+        private ICommand _editCustomerCommand;
         public ICommand EditCustomerCommand { get
             {
-                return biw ?? (biw = new RelayCommand(EditCustomer, () => SelectedItem != null));
+                return _editCustomerCommand ?? (_editCustomerCommand = new RelayCommand(EditCustomer, () => SelectedItem != null));
             }
         }
 
-        private ICommand bix;
+        private ICommand _copyJobInfoToClipboardCommand;
         public ICommand CopyJobInfoToClipboardCommand { get
             {
-                return bix ?? (bix = new RelayCommand(CopyJobInfoToClipboard, () => SelectedItem != null));
+                return _copyJobInfoToClipboardCommand ?? (_copyJobInfoToClipboardCommand = new RelayCommand(CopyJobInfoToClipboard, () => SelectedItem != null));
             }
         }
 
-        private ICommand biy;
+        private ICommand _editJobTypesCommand;
         public ICommand EditJobTypesCommand { get
             {
-                return biy ?? (biy = new RelayCommand(EditJobTypes));
+                return _editJobTypesCommand ?? (_editJobTypesCommand = new RelayCommand(EditJobTypes));
             }
         }
 
-        private ICommand biz;
+        private ICommand _fillAmountBilledCommand;
         public ICommand FillAmountBilledCommand { get
             {
-                return biz ?? (biz = new RelayCommand(FillAmountBilled));
+                return _fillAmountBilledCommand ?? (_fillAmountBilledCommand = new RelayCommand(FillAmountBilled));
             }
         }
 
-        private ICommand bja;
+        private ICommand _setTaxInfoCommand;
         public ICommand SetTaxInfoCommand { get
             {
-                return bja ?? (bja = new RelayCommand(SetTaxInfo, () => SelectedItem != null));
+                return _setTaxInfoCommand ?? (_setTaxInfoCommand = new RelayCommand(SetTaxInfo, () => SelectedItem != null));
             }
         }
 
-        private ICommand bjb;
+        private ICommand _copyJobIdCommand;
         public ICommand CopyJobIdCommand { get
             {
-                return bjb ?? (bjb = new RelayCommand(CopyJobId, () => SelectedItem != null));
+                return _copyJobIdCommand ?? (_copyJobIdCommand = new RelayCommand(CopyJobId, () => SelectedItem != null));
             }
         }
 
-        private ICommand bjc;
+        private ICommand _openFolderCommand;
         public ICommand OpenFolderCommand { get
             {
-                return bjc ?? (bjc = new RelayCommand(OpenFolder, () => SelectedItem != null));
+                return _openFolderCommand ?? (_openFolderCommand = new RelayCommand(OpenFolder, () => SelectedItem != null));
             }
         }
 
-        private ICommand bjd;
+        private ICommand _openMapCommand;
         public ICommand OpenMapCommand { get
             {
-                return bjd ?? (bjd = new RelayCommand(OpenMap, () => SelectedItem is IHaveAddress));
+                return _openMapCommand ?? (_openMapCommand = new RelayCommand(OpenMap, () => SelectedItem is IHaveAddress));
             }
         }
 
-        private ICommand bje;
+        private ICommand _openMapDistanceCommand;
         public ICommand OpenMapDistanceCommand { get
             {
-                return bje ?? (bje = new AsyncRelayCommand(OpenMapDistance, () => SelectedItem is IHaveAddress));
+                return _openMapDistanceCommand ?? (_openMapDistanceCommand = new AsyncRelayCommand(OpenMapDistance, () => SelectedItem is IHaveAddress));
             }
         }
 
-        private ICommand bjf;
+        private ICommand _openMapCityHallCommand;
         public ICommand OpenMapCityHallCommand { get
             {
-                return bjf ?? (bjf = new RelayCommand(OpenMapCityHall, () => SelectedItem is IHaveAddress));
+                return _openMapCityHallCommand ?? (_openMapCityHallCommand = new RelayCommand(OpenMapCityHall, () => SelectedItem is IHaveAddress));
             }
         }
 

@@ -1866,31 +1866,31 @@ namespace DorriRio.Jobs
                 b => BidJobLink.IsListedOnJob(b, j.number, j.Id, j.bidId, comparison),
                 b => Locator.ResolveVM<bidVM>(b));
         }
-        private IRelayCommand bkd;
-        private IRelayCommand bke;
-        private IRelayCommand bkf;
-        private IRelayCommand bkg;
-        private IRelayCommand bkh;
-        private IRelayCommand bki;
-        private IRelayCommand bkj;
-        private IRelayCommand bkk;
-        private IRelayCommand bkl;
-        private IRelayCommand bkm;
-        private IRelayCommand bkn;
-        private IRelayCommand bko;
-        private IRelayCommand bkp;
-        private IRelayCommand bkq;
-        private IRelayCommand bkr;
-        private IRelayCommand bks;
-        private IRelayCommand bkt;
-        private IRelayCommand bku;
-        private IRelayCommand bkv;
-        private IRelayCommand bkw;
-        private IRelayCommand bkx;
-        private IRelayCommand bky;
-        private IRelayCommand bkz;
-        private IRelayCommand bla;
-        private IRelayCommand blb;
+        private IRelayCommand _createJobExtraCommand;
+        private IRelayCommand _makeBidFolderCommand;
+        private IRelayCommand _createBidCommand;
+        private IRelayCommand _openBidCommand;
+        private IRelayCommand _saveCommand;
+        private IRelayCommand _createTeamCommand;
+        private IRelayCommand _createJobFoldersCommand;
+        private IRelayCommand _addCustomerCommand;
+        private IRelayCommand _editCustomerCommand;
+        private IRelayCommand _updateCustomerCommand;
+        private IRelayCommand _copyJobInfoToClipboardCommand;
+        private IRelayCommand _setTaxInfoCommand;
+        private IRelayCommand _fillInfoFromBasePriceCommand;
+        private IRelayCommand _copyJobIdCommand;
+        private IRelayCommand _exportSOVCommand;
+        private IRelayCommand _cleanSOVCommand;
+        private IRelayCommand _hardRecalcJobPriceCommand;
+        private IRelayCommand _openJobFolderCommand;
+        private IRelayCommand _openJobTakeoffCommand;
+        private IRelayCommand _openMapCommand;
+        private IRelayCommand _openMapDistanceCommand;
+        private IRelayCommand _openMapCityHallCommand;
+        private IRelayCommand _openTeamsChannelCommand;
+        private IRelayCommand _newJobContractCommand;
+        private IRelayCommand _removeJobContractCommand;
         private TaskTabViewModel taskVM;
         private ScopeTabViewModel scopeVM;
 
@@ -2023,56 +2023,56 @@ namespace DorriRio.Jobs
             using var related = Locator.CacheQuery<jobSOV>(sov => sov.jobPriceId == extra.Id);
             return related?.FirstOrDefault();
         }
-        public IRelayCommand CreateJobExtraCommand => bkd ?? (bkd = new RelayCommand(CreateJobExtra, () => CanNewJobExtra && SelectedBid != null));
+        public IRelayCommand CreateJobExtraCommand => _createJobExtraCommand ?? (_createJobExtraCommand = new RelayCommand(CreateJobExtra, () => CanNewJobExtra && SelectedBid != null));
 
-        public IRelayCommand MakeBidFolderCommand => bke ?? (bke = new AsyncRelayCommand(MakeBidFolder, () => SelectedBid != null));
+        public IRelayCommand MakeBidFolderCommand => _makeBidFolderCommand ?? (_makeBidFolderCommand = new AsyncRelayCommand(MakeBidFolder, () => SelectedBid != null));
 
-        public IRelayCommand CreateBidCommand => bkf ?? (bkf = new AsyncRelayCommand(CreateBidAsync, () => Job != null && CanCreateBids));
+        public IRelayCommand CreateBidCommand => _createBidCommand ?? (_createBidCommand = new AsyncRelayCommand(CreateBidAsync, () => Job != null && CanCreateBids));
 
-        public IRelayCommand OpenBidCommand => bkg ?? (bkg = new RelayCommand(OpenBid, () => SelectedBid != null));
+        public IRelayCommand OpenBidCommand => _openBidCommand ?? (_openBidCommand = new RelayCommand(OpenBid, () => SelectedBid != null));
 
-        public IRelayCommand SaveCommand => bkh ?? (bkh = new AsyncRelayCommand(Save));
+        public IRelayCommand SaveCommand => _saveCommand ?? (_saveCommand = new AsyncRelayCommand(Save));
 
-        public IRelayCommand CreateTeamCommand => bki ?? (bki = new RelayCommand(CreateTeam, () => Job != null));
+        public IRelayCommand CreateTeamCommand => _createTeamCommand ?? (_createTeamCommand = new RelayCommand(CreateTeam, () => Job != null));
 
-        public IRelayCommand CreateJobFoldersCommand => bkj ?? (bkj = new RelayCommand(CreateJobFolders,
+        public IRelayCommand CreateJobFoldersCommand => _createJobFoldersCommand ?? (_createJobFoldersCommand = new RelayCommand(CreateJobFolders,
             () => JobFolderCreateCommand.CanExecute(Job)));
 
-        public IRelayCommand AddCustomerCommand => bkk ?? (bkk = new RelayCommand(AddCustomer, () => CanCreate && Job != null));
+        public IRelayCommand AddCustomerCommand => _addCustomerCommand ?? (_addCustomerCommand = new RelayCommand(AddCustomer, () => CanCreate && Job != null));
 
-        public IRelayCommand EditCustomerCommand => bkl ?? (bkl = new RelayCommand(EditCustomer, () => Job != null));
+        public IRelayCommand EditCustomerCommand => _editCustomerCommand ?? (_editCustomerCommand = new RelayCommand(EditCustomer, () => Job != null));
 
-        public IRelayCommand UpdateCustomerCommand => bkm ?? (bkm = new RelayCommand(UpdateCustomer, () => Job != null));
+        public IRelayCommand UpdateCustomerCommand => _updateCustomerCommand ?? (_updateCustomerCommand = new RelayCommand(UpdateCustomer, () => Job != null));
 
-        public IRelayCommand CopyJobInfoToClipboardCommand => bkn ?? (bkn = new RelayCommand(CopyJobInfoToClipboard, () => Job != null));
+        public IRelayCommand CopyJobInfoToClipboardCommand => _copyJobInfoToClipboardCommand ?? (_copyJobInfoToClipboardCommand = new RelayCommand(CopyJobInfoToClipboard, () => Job != null));
 
-        public IRelayCommand SetTaxInfoCommand => bko ?? (bko = new RelayCommand(SetTaxInfo, () => Job != null));
+        public IRelayCommand SetTaxInfoCommand => _setTaxInfoCommand ?? (_setTaxInfoCommand = new RelayCommand(SetTaxInfo, () => Job != null));
 
-        public IRelayCommand FillInfoFromBasePriceCommand => bkp ?? (bkp = new AsyncRelayCommand(FillInfoFromBasePrice, () => Job != null));
+        public IRelayCommand FillInfoFromBasePriceCommand => _fillInfoFromBasePriceCommand ?? (_fillInfoFromBasePriceCommand = new AsyncRelayCommand(FillInfoFromBasePrice, () => Job != null));
 
-        public IRelayCommand CopyJobIdCommand => bkq ?? (bkq = new RelayCommand(CopyJobId, () => Job != null));
+        public IRelayCommand CopyJobIdCommand => _copyJobIdCommand ?? (_copyJobIdCommand = new RelayCommand(CopyJobId, () => Job != null));
 
-        public IRelayCommand ExportSOVCommand => bkr ?? (bkr = new AsyncRelayCommand(ExportSOV, () => Job != null));
+        public IRelayCommand ExportSOVCommand => _exportSOVCommand ?? (_exportSOVCommand = new AsyncRelayCommand(ExportSOV, () => Job != null));
 
-        public IRelayCommand CleanSOVCommand => bks ?? (bks = new RelayCommand(CleanSOV, () => Job != null));
+        public IRelayCommand CleanSOVCommand => _cleanSOVCommand ?? (_cleanSOVCommand = new RelayCommand(CleanSOV, () => Job != null));
 
-        public IRelayCommand HardRecalcJobPriceCommand => bkt ?? (bkt = new RelayCommand(HardRecalcJobPrice, () => Job != null));
+        public IRelayCommand HardRecalcJobPriceCommand => _hardRecalcJobPriceCommand ?? (_hardRecalcJobPriceCommand = new RelayCommand(HardRecalcJobPrice, () => Job != null));
 
-        public IRelayCommand OpenJobFolderCommand => bku ?? (bku = new RelayCommand(OpenJobFolder, () => Job != null));
+        public IRelayCommand OpenJobFolderCommand => _openJobFolderCommand ?? (_openJobFolderCommand = new RelayCommand(OpenJobFolder, () => Job != null));
 
-        public IRelayCommand OpenJobTakeoffCommand => bkv ?? (bkv = new RelayCommand(OpenJobTakeoff, () => Job != null));
+        public IRelayCommand OpenJobTakeoffCommand => _openJobTakeoffCommand ?? (_openJobTakeoffCommand = new RelayCommand(OpenJobTakeoff, () => Job != null));
 
-        public IRelayCommand OpenMapCommand => bkw ?? (bkw = new RelayCommand(OpenMap, () => Job != null));
+        public IRelayCommand OpenMapCommand => _openMapCommand ?? (_openMapCommand = new RelayCommand(OpenMap, () => Job != null));
 
-        public IRelayCommand OpenMapDistanceCommand => bkx ?? (bkx = new AsyncRelayCommand(OpenMapDistance, () => Job != null));
+        public IRelayCommand OpenMapDistanceCommand => _openMapDistanceCommand ?? (_openMapDistanceCommand = new AsyncRelayCommand(OpenMapDistance, () => Job != null));
 
-        public IRelayCommand OpenMapCityHallCommand => bky ?? (bky = new RelayCommand(OpenMapCityHall, () => Job != null));
+        public IRelayCommand OpenMapCityHallCommand => _openMapCityHallCommand ?? (_openMapCityHallCommand = new RelayCommand(OpenMapCityHall, () => Job != null));
 
-        public IRelayCommand OpenTeamsChannelCommand => bkz ?? (bkz = new AsyncRelayCommand(OpenTeamsChannel, () => Job != null));
+        public IRelayCommand OpenTeamsChannelCommand => _openTeamsChannelCommand ?? (_openTeamsChannelCommand = new AsyncRelayCommand(OpenTeamsChannel, () => Job != null));
 
-        public IRelayCommand NewJobContractCommand => bla ?? (bla = new RelayCommand(NewJobContract, () => Job != null && CanCreate));
+        public IRelayCommand NewJobContractCommand => _newJobContractCommand ?? (_newJobContractCommand = new RelayCommand(NewJobContract, () => Job != null && CanCreate));
 
-        public IRelayCommand RemoveJobContractCommand => blb ?? (blb = new RelayCommand(RemoveJobContract, () => SelectedContract != null));
+        public IRelayCommand RemoveJobContractCommand => _removeJobContractCommand ?? (_removeJobContractCommand = new RelayCommand(RemoveJobContract, () => SelectedContract != null));
         private void NotifyCommandsCanExecuteChanged()
         {
             CreateJobExtraCommand.NotifyCanExecuteChanged();
