@@ -11,7 +11,7 @@ namespace DorriRio.Jobs
 {
     public class CustomerEditorViewModel : ProspectEditorViewModelBase
     {
-        public CustomerEditorViewModel(BusinessFunctionService vs, ILocator loc) : base(vs, loc)
+        public CustomerEditorViewModel(BusinessFunctionService service, ILocator loc) : base(service, loc)
         {
 
 

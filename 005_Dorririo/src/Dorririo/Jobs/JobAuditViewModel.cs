@@ -457,23 +457,23 @@ namespace DorriRio.Jobs
             // this method directly.
             if(!CanCreate) return;
             var r=Repository;
-            var r2 = new jobBilling();
-            r2.SetNewId();
+            var billing = new jobBilling();
+            billing.SetNewId();
             // Only the date part is kept, so the billing date has no time of day, unlike
             // NewJobAsync, which keeps the full time.
-            r2.DateBilled = DateTime.Now.Date;
-            r2.jobId = j.Id;
-            r.StoreNew(r2);
+            billing.DateBilled = DateTime.Now.Date;
+            billing.jobId = j.Id;
+            r.StoreNew(billing);
         }
 
         public void DeleteBillings(IEnumerable<jobBilling> billings)
         {
             // The list is copied before the prompt so that deleting items cannot change the
             // sequence being looped over.
-            var extras = billings.ToList();
+            var toDelete = billings.ToList();
             if (DialogService.Ask("Are you sure you want to delete these Billings?"))
             {
-                foreach (var d in extras)
+                foreach (var d in toDelete)
                 {
                     d.Delete(Locator);
                 }
@@ -484,11 +484,11 @@ namespace DorriRio.Jobs
         {
             if (!CanCreate) return;
             var r = Repository;
-            var r2 = new jobExtra();
-            r2.SetNewId();
-            r2.DateCreated = DateTime.Now.Date;
-            r2.jobId = j.Id;
-            r.StoreNew(r2);
+            var extra = new jobExtra();
+            extra.SetNewId();
+            extra.DateCreated = DateTime.Now.Date;
+            extra.jobId = j.Id;
+            r.StoreNew(extra);
         }
 
         public void DeleteExtras(IEnumerable<jobExtra> extras)

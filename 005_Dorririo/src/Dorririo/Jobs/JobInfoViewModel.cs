@@ -901,11 +901,11 @@ namespace DorriRio.Jobs
             {
                 LocalSettings settings = Locator.Current.LocalSettings();
                 FolderSearchService fserv = new FolderSearchService();
-                DirectoryInfo dink = await fserv.FindJobAsync(settings.SearchFolderLocation ?? string.Empty, Job?.number ?? string.Empty);
-                if (dink != null && dink.Exists)
+                DirectoryInfo jobFolder = await fserv.FindJobAsync(settings.SearchFolderLocation ?? string.Empty, Job?.number ?? string.Empty);
+                if (jobFolder != null && jobFolder.Exists)
                 {
-                    var extNew = dink.CreateSubdirectory("Extras");
-                    extNew?.CreateSubdirectory(bid.number);
+                    var extrasFolder = jobFolder.CreateSubdirectory("Extras");
+                    extrasFolder?.CreateSubdirectory(bid.number);
                 }
             }
         }
@@ -913,11 +913,11 @@ namespace DorriRio.Jobs
         {
             LocalSettings settings = Locator.Current.LocalSettings();
             FolderSearchService fserv = new FolderSearchService();
-            DirectoryInfo dink = await fserv.FindJobAsync(settings.SearchFolderLocation ?? string.Empty, Job?.number ?? string.Empty);
-            if (dink != null && dink.Exists)
+            DirectoryInfo jobFolder = await fserv.FindJobAsync(settings.SearchFolderLocation ?? string.Empty, Job?.number ?? string.Empty);
+            if (jobFolder != null && jobFolder.Exists)
             {
-                var extNew = dink.CreateSubdirectory("Extras");
-                extNew?.CreateSubdirectory(b.number);
+                var extrasFolder = jobFolder.CreateSubdirectory("Extras");
+                extrasFolder?.CreateSubdirectory(b.number);
             }
         }
         private jobVM _job;

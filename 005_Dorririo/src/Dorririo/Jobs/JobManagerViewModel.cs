@@ -900,12 +900,12 @@ namespace DorriRio.Jobs
 
     public DocumentSet<jobVM> Jobs
     {
-      get => _jobs1;
+      get => _jobs;
       set
       {
         // The previous set is disposed before being replaced, so it stops following the source.
-        _jobs1?.Dispose();
-        Set(ref _jobs1, value);
+        _jobs?.Dispose();
+        Set(ref _jobs, value);
       }
     }
 
@@ -920,7 +920,7 @@ namespace DorriRio.Jobs
     private GroupSync jobUpdates;
 
     private SortProcessor<jobVM> jobSorter;
-    DocumentSet<jobVM> _jobs1;
+    DocumentSet<jobVM> _jobs;
     private ReportPrint _jobcardPrinter;
 
     public ReportPrint JobCardPrinter

@@ -28,11 +28,11 @@ namespace DorriRio.Jobs
     {
         protected readonly TService _prospectService;
 
-        public ProspectEditorViewModelBase(TService vs)
+        public ProspectEditorViewModelBase(TService service)
         {
             // Starts disabled. Only selecting a non-null prospect enables the editor.
             _disabledCount = 1;
-            _prospectService = vs;
+            _prospectService = service;
             Busy(LoadAll);
 
         }

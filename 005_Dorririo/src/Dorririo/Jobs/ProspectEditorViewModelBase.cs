@@ -24,12 +24,12 @@ namespace DorriRio.Jobs
         /// filtered view gets no predicate until LoadAll assigns SearchText.
         /// </summary>
         private Subject<Func<prospect, bool>> ofilter = new Subject<Func<prospect,bool>>();
-        public ProspectEditorViewModelBase(BusinessFunctionService vs, ILocator loc) : base(loc) 
+        public ProspectEditorViewModelBase(BusinessFunctionService service, ILocator loc) : base(loc) 
         {
             // Editing stays off until a prospect is selected; the Prospect setter enables or
             // disables it.
             _disabledCount = 1; // disable by default
-            _prospectService = vs;
+            _prospectService = service;
             Busy(LoadAll);
         }
 
@@ -249,7 +249,7 @@ namespace DorriRio.Jobs
             }
         }
 
-        private void ContactFilterUpdated(string arg1, string arg2)
+        private void ContactFilterUpdated(string prop, string value)
         {
             RaisePropertyChanged(nameof(CurrentContacts));
         }

@@ -89,12 +89,12 @@ namespace DorriRio.Jobs
             set { Set(ref _currentJob, value, CurrentJobChanged); }
         }
 
-        private void CurrentJobChanged(string arg1, jobVM arg2)
+        private void CurrentJobChanged(string prop, jobVM value)
         {
             // Setting CurrentJob to null leaves CurrentJobs and the loaded documents as they were.
-            if (arg2 != null)
+            if (value != null)
             {
-                jobVM j = arg2;
+                jobVM j = value;
                 // The SOV documents are loaded into the repository under the busy indicator.
                 // CurrentJobs is then replaced with a one-element collection, so the tree root
                 // always shows exactly this job.
