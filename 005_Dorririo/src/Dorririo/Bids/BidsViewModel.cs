@@ -589,7 +589,7 @@ namespace DorriRio.Bids
         public void FixBidIds()
         {
             if (CurrentBid?.doc is { } b)
-                ((IBidItem)b).FixBidIds(b.Id, Locator);
+                b.FixBidIds(b.Id, Locator);
         }
 
         #endregion

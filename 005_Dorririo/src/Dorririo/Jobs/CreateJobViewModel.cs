@@ -40,7 +40,7 @@ public class CreateJobViewModel: CardsViewModelBase {
 												// Each copy gets a new id, so it is stored as its
 												// own document.
 												var newPrice = p.AsExtraPrice();
-												((IDocument)newPrice).SetNewId();
+												newPrice.SetNewId();
 												_extra.Prices.Add(newPrice);
 												Repository.StoreNew(newPrice);
 												_stagedPrices.Add(newPrice);

@@ -101,7 +101,7 @@ public class JobNestEngine : CardsViewModelBase
 
 	private async Task<jobNest> DoNesting(jobNest nest, double kerf = 0, bool overwriteResults = true)
 	{
-		var msizeGroups = ((Nest)nest).Parts.GroupBy(t => (t.msizeId, t.key))
+		var msizeGroups = nest.Parts.GroupBy(t => (t.msizeId, t.key))
 		   .Select(g => g)
 		   .ToList();
 
