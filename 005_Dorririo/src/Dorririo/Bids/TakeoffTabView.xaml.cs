@@ -279,9 +279,7 @@ namespace DorriRio.Bids {
                 var dc = GetDataContext(sender);
 
                 if (dc != null) {
-                    var dcbi = dc;
-
-                    vm.PasteSelection(dcbi);
+                    vm.PasteSelection(dc);
                 } else {
                     vm.PasteSelection();
                 }

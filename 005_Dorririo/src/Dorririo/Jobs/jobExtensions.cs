@@ -361,8 +361,7 @@ public static class jobExtensions
 
         var fs = new FolderSearchService();
         // With no search location configured, an empty string is searched.
-        var ti = await fs.FindJobAsync(ls.SearchFolderLocation ?? string.Empty, search);
-        return ti;
+        return await fs.FindJobAsync(ls.SearchFolderLocation ?? string.Empty, search);
     }
     static async Task<DirectoryInfo?> sourceFolder(IBid j, ILocator loc)
     {
@@ -373,8 +372,7 @@ public static class jobExtensions
         var ls = loc.Current.LocalSettings();
 
         var fs = new FolderSearchService();
-        var ti = await fs.FindBidAsync(ls.SearchFolderLocation ?? string.Empty, search, null);
-        return ti;
+        return await fs.FindBidAsync(ls.SearchFolderLocation ?? string.Empty, search, null);
     }
     #endregion
     #region Bid open
