@@ -178,7 +178,7 @@ namespace DorriRio.Jobs
         private const string _none = "NONE";
         private ReadOnlyObservableCollection<business> _customers;
         private ReadOnlyObservableCollection<businessLink> _businessLinks;
-        private DocumentSet<jobVM> _jobs1;
+        private DocumentSet<jobVM> _jobs;
         private const string jobcardReportId = "jobcard";
         private const string jobcardReportDataName = "Job";
         private GroupSync jobUpdates;
@@ -1009,13 +1009,13 @@ namespace DorriRio.Jobs
 
         public DocumentSet<jobVM> Jobs
         {
-            get { return _jobs1; }
+            get { return _jobs; }
             set
             {
                 // The old set is disposed before it is replaced, so its subscriptions stop feeding
                 // a grid that is no longer bound.
-                _jobs1?.Dispose();
-                Set(ref _jobs1, value, nameof(Jobs));
+                _jobs?.Dispose();
+                Set(ref _jobs, value, nameof(Jobs));
             }
         }
 
