@@ -80,7 +80,7 @@ public class JobNestEngine : CardsViewModelBase
 	private async Task FillMSizeId(IEnumerable<NestingItem> partsList)
 	{
 		// ------------------------------------------------------------
-		// 1) Fill missing msizeId values by resolving type/size once per (type,size)
+		// Fill missing msizeId values by resolving type/size once per (type,size)
 		// ------------------------------------------------------------
 		var gitems = partsList.Where(t => t.msizeId == null)
 			.GroupBy(t => (t.type, t.size))
@@ -108,7 +108,7 @@ public class JobNestEngine : CardsViewModelBase
         List<NestingResult> finalResults = new List<NestingResult>();
         List<NestingItem> stock = new List<NestingItem>();
         // ------------------------------------------------------------
-        // 2) Main nesting loop (one nest per type+size group)
+        // Main nesting loop (one nest per type+size group)
         // ------------------------------------------------------------
         foreach (var mg in msizeGroups)
         {
@@ -119,7 +119,7 @@ public class JobNestEngine : CardsViewModelBase
                 continue;
 
             // ------------------------------------------------------------
-            // 2b) Parts that are not nestable, or pieces without a size and
+            // Parts that are not nestable, or pieces without a size and
             //     without any length, are posted as they are.
             // ------------------------------------------------------------
             if (nestItem.Nestable == Nestable.EA || mg.Key.Item1.IsEmpty() && mg.Sum(p => p.length) == 0)
@@ -139,15 +139,15 @@ public class JobNestEngine : CardsViewModelBase
                 continue;
 
             // ------------------------------------------------------------
-            // 2d) Normal path: key is present → do real stock-based nesting
+            // Normal path: key is present → do real stock-based nesting
             // ------------------------------------------------------------
 
             // All unique & phase-split parts needing cuts
             var partsToNest = UnLockedAndUnCut(mg)
-                .ToList();          // 1.1 Safe: prevents repeated enumeration of IEnumerable
+                .ToList();          // Safe: prevents repeated enumeration of IEnumerable
 
             var items = SplitPhases(partsToNest)
-                .ToList();          // 1.2 Safe: ensures items not re-generated multiple times
+                .ToList();          // Safe: ensures items not re-generated multiple times
 
             // Existing on-hand stock (scrap, leftovers)
             var stockedItems = nest?.KeyedStock(mkey)
@@ -155,14 +155,14 @@ public class JobNestEngine : CardsViewModelBase
 
             // Purchasable stock options (8' plywood, etc.)
             var purchasable = (await _sizeCache.GetPurchaseable(msizeId, nestItem?.grade ?? ""))
-                .ToList();          // 1.3 Safe: stable list for projection
+                .ToList();          // Safe: stable list for projection
 
             // Wrap raw purchasables into NestingItems, mark Purchase=true
             List<NestingItem> converted = [.. purchasable.Select(s => new NestingItem(s) { Purchase = true })];
 
 
             NestingResult? final = null;
-            // 2e) Stocked scraps first; purchasables replace that result when the nest adds purchasables automatically
+            // Stocked scraps first; purchasables replace that result when the nest adds purchasables automatically
             if (stockedItems.Any())
             {
                 final = OptimizingEngine.SimpleNest(items, stockedItems, kerf, true, true);
@@ -231,7 +231,7 @@ public class JobNestEngine : CardsViewModelBase
 			{
 				// Purchasable stock options (8' plywood, etc.)
 				var purchasable = (await _sizeCache.GetPurchaseable(msizeId, nestItem?.grade ?? ""))
-					.ToList();          // 1.3 Safe: stable list for projection
+					.ToList();          // Safe: stable list for projection
 
 				// Wrap raw purchasables into NestingItems, mark Purchase=true
 				var converted = purchasable.Select(s => new NestingItem(s) { Purchase = true })
@@ -253,7 +253,7 @@ public class JobNestEngine : CardsViewModelBase
 		List<NestingResult> finalResults = new List<NestingResult>();
 		List<NestingItem> stock = new List<NestingItem>();
 		// ------------------------------------------------------------
-		// 2) Main nesting loop (one nest per type+size group)
+		// Main nesting loop (one nest per type+size group)
 		// ------------------------------------------------------------
 		foreach (var mg in msizeGroups)
 		{
@@ -265,16 +265,16 @@ public class JobNestEngine : CardsViewModelBase
 
 
 				// ------------------------------------------------------------
-				// 2c) Normal path: key is present → do real stock-based nesting
+				// Normal path: key is present → do real stock-based nesting
 				// ------------------------------------------------------------
 
 				// All unique & phase-split parts needing cuts
 				var items = SplitPhases(UnLockedAndUnCut(mg))
-						.ToList();          // 1.2 Safe: ensures items not re-generated multiple times
+						.ToList();          // Safe: ensures items not re-generated multiple times
 
 				// Purchasable stock options (8' plywood, etc.)
 				var purchasable = (await _sizeCache.GetPurchaseable(msizeId, nestItem?.grade ?? ""))
-					.ToList();          // 1.3 Safe: stable list for projection
+					.ToList();          // Safe: stable list for projection
 
 				// Existing on-hand stock (scrap, leftovers)
 				var stockedItems = CurrentNest?.KeyedStock(mkey)
@@ -284,7 +284,7 @@ public class JobNestEngine : CardsViewModelBase
 				List<NestingItem> converted = [.. purchasable.Select(s => new NestingItem(s))];
 
 				NestingResult? final = null;
-				// 2e) Priority: stocked scraps first, then purchasables
+				// Priority: stocked scraps first, then purchasables
 				if (stockedItems.Any())
 				{
 					// Purchasables are nested only when no stocked items exist for the key. Unlike
