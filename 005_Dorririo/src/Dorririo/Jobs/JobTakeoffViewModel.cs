@@ -1429,13 +1429,13 @@ namespace DorriRio.Jobs
         {
             var job = CurrentJob;
             var info = new { job.name, job.number, job.address, job.customer };
-            var por = new ReportAdv(NestReportId, Locator)
+            var report = new ReportAdv(NestReportId, Locator)
                 .Info(info)
                 .With(NestDataName, nest);
-            por.SetFileName($"{CurrentJob.number} - Nest {nest.Name}.pdf");
-            por.SyncLevel = 3;
-            await por.LoadReportDoc();
-            return por;
+            report.SetFileName($"{CurrentJob.number} - Nest {nest.Name}.pdf");
+            report.SyncLevel = 3;
+            await report.LoadReportDoc();
+            return report;
         }
         public async Task PreviewNest()
         {
@@ -1445,9 +1445,8 @@ namespace DorriRio.Jobs
         {
             if (nest != null)
             {
-                jobNest n = nest;
-                var por = await NestReport(n);
-                por.Preview(_caller,"Nest - " + nest.Name + " Preview");
+                var report = await NestReport(nest);
+                report.Preview(_caller,"Nest - " + nest.Name + " Preview");
             }
         }
         public async Task PrintNest()
@@ -1458,9 +1457,8 @@ namespace DorriRio.Jobs
         {
             if (nest != null)
             {
-                jobNest n = (jobNest)nest;
-                var por = await NestReport(n);
-                por.PrintAndRelease();
+                var report = await NestReport(nest);
+                report.PrintAndRelease();
             }
         }
         public async Task DesignNest()
@@ -1471,9 +1469,8 @@ namespace DorriRio.Jobs
         {
             if (nest != null)
             {
-                jobNest n = nest;
-                var por = await NestReport(n);
-                por.Design();
+                var report = await NestReport(nest);
+                report.Design();
             }
         }
         public async Task SaveNestToPdf()
@@ -1505,9 +1502,8 @@ namespace DorriRio.Jobs
         {
             if (nest != null)
             {
-                jobNest n = (jobNest)nest;
-                var por = await NestReport(n);
-				por.SaveToPdfAndRelease(por.FileName, await CurrentJob.Folder());
+                var report = await NestReport(nest);
+				report.SaveToPdfAndRelease(report.FileName, await CurrentJob.Folder());
             }
         }
 
