@@ -389,12 +389,12 @@ namespace DorriRio.Jobs
 
     public void DeleteExtras(IEnumerable<jobExtra> extras)
     {
-      var bl = extras.ToList();
+      var toDelete = extras.ToList();
       if (DialogService.Ask("Are you sure you want to delete these Extras?"))
       {
-        foreach (var b in bl)
+        foreach (var extra in toDelete)
         {
-          b.Delete(Locator);
+          extra.Delete(Locator);
         }
       }
     }

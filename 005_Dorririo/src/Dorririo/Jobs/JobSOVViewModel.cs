@@ -15,11 +15,11 @@ public class JobSOVViewModel : PropertyChangedBase
     ILocator _loc;
 
 
-    public JobSOVViewModel(IJobSOV ex, MaterialPartCalculator calculator, ILocator loc)
+    public JobSOVViewModel(IJobSOV sov, MaterialPartCalculator calculator, ILocator loc)
     {
         _loc = loc;
         _calculator = calculator;
-        _sov = ex;
+        _sov = sov;
         // A schedule of values without repositories cannot be worked on, so construction fails.
         if (_sov.Repositories(loc).None())
         {

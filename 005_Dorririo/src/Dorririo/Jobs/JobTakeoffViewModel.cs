@@ -388,11 +388,11 @@ namespace DorriRio.Jobs
         }
         public string? OpenKssFile()
         {
-            string rep = "kss";
+            string extension = "kss";
             var dlg = new Microsoft.Win32.OpenFileDialog()
             {
-                DefaultExt = rep, // Default file extension
-                Filter = $"KSS files (*.{rep})|*.{rep}|All files (*.*)|*.*",
+                DefaultExt = extension, // Default file extension
+                Filter = $"KSS files (*.{extension})|*.{extension}|All files (*.*)|*.*",
                 FilterIndex = 1
             };
 
@@ -404,11 +404,11 @@ namespace DorriRio.Jobs
         }
         public string? OpenCardsFile()
         {
-            string rep = "cards";
+            string extension = "cards";
             var dlg = new Microsoft.Win32.OpenFileDialog()
             {
-                DefaultExt = rep, // Default file extension
-                Filter = $"Cards files (*.{rep})|*.{rep}|All files (*.*)|*.*",
+                DefaultExt = extension, // Default file extension
+                Filter = $"Cards files (*.{extension})|*.{extension}|All files (*.*)|*.*",
                 FilterIndex = 1
             };
 
