@@ -351,7 +351,7 @@ namespace DorriRio.Bids
             price.SetNewId();
             price.bidId = b.Id;
             price.UpdateRates((IBidRates)b);
-            using (var children = bidPartEX.Children((IBidItem)b, Locator))
+            using (var children = bidPartEX.Children(b, Locator))
                 price.sortNumber = children.NextPartSort();
             price.useDifferentRates = false;
             price.RoundPrice = true;
