@@ -36,10 +36,10 @@ namespace DorriRio.Bids {
 
         public TakeoffTabView() {
             InitializeComponent();
-            DataContextChanged += BidTakeoffView_DataContextChanged;
+            DataContextChanged += TakeoffTabView_DataContextChanged;
         }
 
-        private void BidTakeoffView_DataContextChanged(object sender, System.Windows.DependencyPropertyChangedEventArgs e) {
+        private void TakeoffTabView_DataContextChanged(object sender, System.Windows.DependencyPropertyChangedEventArgs e) {
             // Dispose before resubscribing. Otherwise a previously bound view model would keep
             // activating rows in this list. If the new context is not a BidsViewModel, no new
             // subscription is made.
@@ -111,7 +111,7 @@ namespace DorriRio.Bids {
                 // entry, and its DataContext is the MenuName. Clicks whose DataContext is not a
                 // MenuName do nothing.
                 if (e.OriginalSource is MenuItem mi) {
-                    if (((FrameworkElement)mi).DataContext is MenuName mn) {
+                    if (mi.DataContext is MenuName mn) {
                         vm.CreateAncillaryPart(mn.Name);
                     }
                 }
