@@ -195,9 +195,9 @@ public partial class BidScopeView : UserControl
         }
 
         // Converted once here because the record is about to be detached from the binding.
-        string rtf = Converter.EditorMarkdown(richeditor.Content);
+        string markdown = Converter.EditorMarkdown(richeditor.Content);
 
-        object? edited = _pendingEdit.WriteTo(rtf);
+        object? edited = _pendingEdit.WriteTo(markdown);
 
         // Cleared before raising Updated, so handlers never see this edit as still pending.
         ClearPendingEdit();
