@@ -51,8 +51,8 @@ namespace DorriRio.Jobs
 				{
 					// Quantities at the same length are added, e.g. 2 and 3 pieces at one length
 					// print as "5 @ length".
-					var len = ss.Sum(g => g.quan);
-					sb.AppendFormat("\t{0} @ {1}", len, Length.New(ss.Key.length));
+					var quan = ss.Sum(g => g.quan);
+					sb.AppendFormat("\t{0} @ {1}", quan, Length.New(ss.Key.length));
 					
 					if(ss.Key.buy) sb.Append(" (Purchase)");
 					
@@ -81,8 +81,8 @@ namespace DorriRio.Jobs
 					// with different marks stay on separate lines.
 					foreach (var part in cut.GroupBy(p => new {p.length, p.mark}))
 					{
-						var len = part.Sum(g => g.quan);
-						sb.AppendFormat("\t\t{0} @ {1}", len, Length.New(part.Key.length));
+						var quan = part.Sum(g => g.quan);
+						sb.AppendFormat("\t\t{0} @ {1}", quan, Length.New(part.Key.length));
 
                         if (!string.IsNullOrWhiteSpace(part.Key.mark))
 							sb.AppendFormat(" - {0}", part.Key.mark);
@@ -134,8 +134,8 @@ namespace DorriRio.Jobs
 
 				foreach (var ss in subsorted)
 				{
-					var len = ss.Sum(g => g.quan);
-					sb.AppendFormat("\t{0} @ {1}", len, Length.New(ss.Key.length));
+					var quan = ss.Sum(g => g.quan);
+					sb.AppendFormat("\t{0} @ {1}", quan, Length.New(ss.Key.length));
 
 					if (ss.Key.buy)
 					{
@@ -163,8 +163,8 @@ namespace DorriRio.Jobs
 
 					foreach (var part in cut.GroupBy(p => new {p.length, p.mark}))
 					{
-						var len = part.Sum(g => g.quan);
-						sb.AppendFormat("\t\t{0} @ {1}", len, Length.New(part.Key.length));
+						var quan = part.Sum(g => g.quan);
+						sb.AppendFormat("\t\t{0} @ {1}", quan, Length.New(part.Key.length));
 
 						if (!string.IsNullOrWhiteSpace(part.Key.mark))
 							sb.AppendFormat(" - {0}", part.Key.mark);
