@@ -206,14 +206,14 @@ public class NestColumn : IComparable
     public NestColumn Fullfill(IEnumerable<NestPart> parts)
     {
         var clone = new NestColumn(length, Parts);
-        var cone = parts.GroupParts().ToDictionary(d => d.length);
-        var two = clone.Parts.GroupParts();
-        foreach (var d in two)
+        var available = parts.GroupParts().ToDictionary(d => d.length);
+        var needed = clone.Parts.GroupParts();
+        foreach (var d in needed)
         {
             var l = d.length;
-            if (cone.ContainsKey(l))
+            if (available.ContainsKey(l))
             {
-                if (cone[l].quan < d.quan)
+                if (available[l].quan < d.quan)
                 {
                     return null;
                 }
@@ -472,15 +472,15 @@ public class NestColumn : IComparable
         {
             if (clmn.length == length)
             {
-                var ip_t = GroupParts().ToList();
-                var o_t = clmn.GroupParts().ToList();
-                if (ip_t.Count == o_t.Count)
+                var ourGroups = GroupParts().ToList();
+                var otherGroups = clmn.GroupParts().ToList();
+                if (ourGroups.Count == otherGroups.Count)
                 {
-                    for (int i = 0; i < ip_t.Count; i++)
+                    for (int i = 0; i < ourGroups.Count; i++)
                     {
-                        var i_t = ip_t[i];
-                        var o2_t = o_t[i];
-                        if (!i_t.Equals(o2_t))
+                        var ours = ourGroups[i];
+                        var theirs = otherGroups[i];
+                        if (!ours.Equals(theirs))
                         {
                             return false;
                         }
