@@ -124,11 +124,11 @@ namespace DorriRio.Material
             StringBuilder sb = new StringBuilder();
             string space = "";
 
-            bic(item.type, ref sb, ref space);
-            bic(item.size, ref sb, ref space);
-            bic(item.grade, ref sb, ref space);
+            AppendPiece(item.type, ref sb, ref space);
+            AppendPiece(item.size, ref sb, ref space);
+            AppendPiece(item.grade, ref sb, ref space);
 
-            bic($"x {Calteto.Tools.Length.New(item.length)}", ref sb, ref space);
+            AppendPiece($"x {Calteto.Tools.Length.New(item.length)}", ref sb, ref space);
 
             return $"{sb.ToString()}\r\nHeat#: {item.heatnumber}\r\nPO#: {item.number}";
         }
@@ -136,7 +136,7 @@ namespace DorriRio.Material
         /// Empty pieces are skipped. A space goes before every written piece except the first, so
         /// no leading or doubled spaces appear.
         /// </summary>
-        private static void bic(string str, ref StringBuilder sb, ref string space)
+        private static void AppendPiece(string str, ref StringBuilder sb, ref string space)
         {
             if(str.NotEmpty())
             {
