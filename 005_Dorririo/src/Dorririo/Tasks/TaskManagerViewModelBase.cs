@@ -440,8 +440,8 @@ namespace DorriRio.Tasks
             titems = Repository.StoreItems(titems);
             // The current items are copied first because removing from the source while
             // enumerating its live Items would change the sequence being walked.
-            var _eh = _taskSource.Items.ToList();
-            SafeClear(_eh);
+            var currentItems = _taskSource.Items.ToList();
+            SafeClear(currentItems);
             SafeAdd(titems);
         }
 
