@@ -313,8 +313,8 @@ namespace Calteto.Nesting
         {
             // Only one copy of the group is replaced; any other copies of oldCol stay as they
             // were.
-            UsedColumns.Deduct((NestColumn)oldCol, 1);
-            UsedColumns.Increase((NestColumn)newCol, 1);
+            UsedColumns.Deduct(oldCol, 1);
+            UsedColumns.Increase(newCol, 1);
         }
         public void ReduceTotalStockUsed()
         {
@@ -847,8 +847,8 @@ namespace Calteto.Nesting
             {
                 var single = col.Clone();
                 single.AddPart(partToAdd);
-                UsedColumns.Increase((NestColumn)single, 1);
-                UsedColumns.Deduct((NestColumn)col, 1);
+                UsedColumns.Increase(single, 1);
+                UsedColumns.Deduct(col, 1);
             }
         }
         bool AddPartsAndSplitColumn(GroupedNestColumn col, IEnumerable<NestPart> partsToAdd)
@@ -859,8 +859,8 @@ namespace Calteto.Nesting
             {
                 var single = col.Clone();
                 single.AddItems(partsToAdd);
-                UsedColumns.Increase((NestColumn)single, 1);
-                UsedColumns.Deduct((NestColumn)col, 1);
+                UsedColumns.Increase(single, 1);
+                UsedColumns.Deduct(col, 1);
                 return true;
             }
             return false;
@@ -881,7 +881,7 @@ namespace Calteto.Nesting
                 }
                 var single = new NestColumn(length, onSingle);
                 UsedColumns.Increase(single, 1);
-                UsedColumns.Deduct((NestColumn)col, 1);
+                UsedColumns.Deduct(col, 1);
                 // The original piece goes back to unused stock before UseStock takes the new
                 // length, which may be shorter.
                 UsedStock.Deduct(col.length, 1);

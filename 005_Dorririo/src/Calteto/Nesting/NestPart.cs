@@ -63,7 +63,7 @@ namespace Calteto.Nesting
         /// </summary>
         public int QuantityToReplace(double stockLength)
         {
-            int result = (int)Math.Ceiling((double)stockLength / length);
+            int result = (int)Math.Ceiling(stockLength / length);
             if (result > quan)
             {
                 return quan;
