@@ -61,7 +61,7 @@ namespace Cards.Micro
 
         public object ViewModel
         {
-            get { return (object)GetValue(ViewModelProperty); }
+            get { return GetValue(ViewModelProperty); }
             set { SetValue(ViewModelProperty, value); }
         }
 

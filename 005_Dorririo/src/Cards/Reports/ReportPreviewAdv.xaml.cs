@@ -67,13 +67,13 @@ namespace Cards.Reports
 
         public object ReportData
         {
-            get { return (object)GetValue(ReportDataProperty); }
+            get { return GetValue(ReportDataProperty); }
             set { SetValue(ReportDataProperty, value); }
         }
 
         public object ReportInfo
         {
-            get { return (object)GetValue(ReportInfoProperty); }
+            get { return GetValue(ReportInfoProperty); }
             set { SetValue(ReportInfoProperty, value); }
         }
 

@@ -82,7 +82,7 @@ namespace DorriRio.Controls
 
         public object Address
         {
-            get { return (object)GetValue(AddressProperty); }
+            get { return GetValue(AddressProperty); }
             set { SetValue(AddressProperty, value); }
         }
     }

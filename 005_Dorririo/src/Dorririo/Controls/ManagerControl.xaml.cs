@@ -47,7 +47,7 @@ namespace DorriRio.Controls
 
         public object Header
         {
-            get { return (object)GetValue(HeaderProperty); }
+            get { return GetValue(HeaderProperty); }
             set { SetValue(HeaderProperty, value); }
         }
 
@@ -72,7 +72,7 @@ namespace DorriRio.Controls
 
         public object Footer
         {
-            get { return (object)GetValue(FooterProperty); }
+            get { return GetValue(FooterProperty); }
             set { SetValue(FooterProperty, value); }
         }
 

@@ -137,7 +137,7 @@ namespace DorriRio.Controls
 
         public object Category
         {
-            get { return (object)GetValue(CategoryProperty); }
+            get { return GetValue(CategoryProperty); }
             set { SetValue(CategoryProperty, value); }
         }
 

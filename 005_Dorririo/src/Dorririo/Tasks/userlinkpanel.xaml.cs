@@ -90,7 +90,7 @@ namespace DorriRio.Tasks
 
         public object ParentDataContext
         {
-            get { return (object)GetValue(ParentDataContextProperty); }
+            get { return GetValue(ParentDataContextProperty); }
             set { SetValue(ParentDataContextProperty, value); }
         }
 

@@ -138,7 +138,7 @@ namespace DorriRio.Tools
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) {
-			return (object)(_con?.ConvertBack(value, targetType, parameter, culture) ?? value);
+			return _con?.ConvertBack(value, targetType, parameter, culture) ?? value;
 		}
 
 		public void SetConverter(IValueConverter con) {
