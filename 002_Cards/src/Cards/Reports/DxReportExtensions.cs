@@ -349,8 +349,7 @@ namespace Cards.Reports
             sd.FileName = name;
             if (sd.ShowDialog() == true)
             {
-                var path = new FileInfo(sd.FileName).FullName;
-                return path;
+                return new FileInfo(sd.FileName).FullName;
             }
             return null;
         }

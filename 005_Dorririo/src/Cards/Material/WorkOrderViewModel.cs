@@ -453,8 +453,7 @@ public class WorkOrderViewModel : OrderViewModel<workorder, workorderitem>
         if (CurrentOrder is not { } por)
             throw new InvalidOperationException("No work order selected.");
 
-        var rpt = new ReportAdv("workorder", RptJobs, Locator, ("WO", por), ("Items", por.Items(Locator)));
-        return rpt;
+        return new ReportAdv("workorder", RptJobs, Locator, ("WO", por), ("Items", por.Items(Locator)));
     }
 
     JobsString RptJobs

@@ -444,8 +444,7 @@ namespace DorriRio.Controls
             {
                 return null;
             }
-            var sort = new DynamicData.Binding.SortExpression<T>(GetFunc(prop), sortDirection.Value);
-            return sort;
+            return new DynamicData.Binding.SortExpression<T>(GetFunc(prop), sortDirection.Value);
         }
 
         private NaturalSortExpressionComparer<T> GetDefaultSorter(ListSortDirection? direction, string prop)

@@ -519,8 +519,7 @@ namespace DorriRio.Shell
         {
             var page = new Cards.Documents.JobQueryParameters();
             page.Number = search;
-            var jobs = await bs.FindJobs(page);
-            return jobs;
+            return await bs.FindJobs(page);
         }
         async Task ConvertBid(Cards.Services.BidFunctionService bs, string num)
         {

@@ -346,8 +346,7 @@ namespace DorriRio.Tasks
             if (IsPdf(avm))
             {
                 // Not disposed here; the caller owns the returned stream.
-                Stream ms = new MemoryStream(avm.Item.Data);
-                return ms;
+                return new MemoryStream(avm.Item.Data);
             }
             else
                 return null;

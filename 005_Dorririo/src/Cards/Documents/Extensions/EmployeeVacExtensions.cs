@@ -28,16 +28,13 @@ public static class EmployeeVacExtensions
     {
         var aVac = loc.Current.Resolve<AccruedVacationService>();
 
-        var rslt = await aVac.AccruedVacationAsync(emp.Id, year);
-
-        return rslt;
+        return await aVac.AccruedVacationAsync(emp.Id, year);
     }
 
     public static async Task<IEnumerable<timecard>> VacationUsed(this IEmployee emp, int year, ILocator loc)
     {
         var empData = loc.Current.Resolve<EmployeeService>();
-        var used = await empData.UsedVacation(emp.Id, year);
-        return used;
+        return await empData.UsedVacation(emp.Id, year);
     }
 
     public static async Task SetVacationAvailable(this IEmployee emp, ILocator loc)
