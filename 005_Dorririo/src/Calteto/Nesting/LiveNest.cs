@@ -424,8 +424,7 @@ namespace Calteto.Nesting
         public IEnumerable<NestColumn> GetAvailableColumnsWithRemLessThan(double length)
         {
 
-            double len = length;
-            return Columns.Values.Where(c => c.rem < len).Where(c => c.GetMaximumToUse(UnUsedParts, UnUsedStock) > 0);
+            return Columns.Values.Where(c => c.rem < length).Where(c => c.GetMaximumToUse(UnUsedParts, UnUsedStock) > 0);
         }
 
         public IEnumerable<NestColumn> GetAvailableColumns()
@@ -685,9 +684,7 @@ namespace Calteto.Nesting
 
         private bool ColumnAvailable(NestColumn col)
         {
-            var outparts = UnUsedParts;
-            var outstock = UnUsedStock;
-            var count = col.GetMaximumToUse(outparts, outstock);
+            var count = col.GetMaximumToUse(UnUsedParts, UnUsedStock);
 
             return count > 0;
         }
@@ -697,8 +694,7 @@ namespace Calteto.Nesting
             if (Columns.Count == 0)
                 return new List<NestColumn>();
 
-            double len = length;
-            return Columns.Values.Where(t => t.ItemsByLength.ContainsKey(len));
+            return Columns.Values.Where(t => t.ItemsByLength.ContainsKey(length));
         }
 
         /// <summary>

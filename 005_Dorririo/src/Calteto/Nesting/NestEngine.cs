@@ -239,8 +239,7 @@ namespace Calteto.Nesting
 
         public IEnumerable<NestColumn> ColumnsContainingLength(double length)
         {
-            double len = length;
-            return from n in Columns where n.length == len select n;
+            return from n in Columns where n.length == length select n;
         }
 
         /// <summary>
