@@ -58,8 +58,8 @@ public partial class TestMTypeMSizeViewModel : CardsViewModelBase
         // lookups shows up by count.
         while (i < 100)
         {
-            await Test1(i);
-            await Test2(i);
+            await TestFindSizeByTypeName(i);
+            await TestFindSizeByAlias(i);
             i++;
         }
         
@@ -102,7 +102,7 @@ public partial class TestMTypeMSizeViewModel : CardsViewModelBase
         progress.Report(builder);
     }
 
-    private async Task Test1(int count)
+    private async Task TestFindSizeByTypeName(int count)
     {
         var s = await _cache.FindMSize("HSS", "6x6x3/8");
 
@@ -116,7 +116,7 @@ public partial class TestMTypeMSizeViewModel : CardsViewModelBase
         }
     }
 
-    private async Task Test2(int count)
+    private async Task TestFindSizeByAlias(int count)
     {
         // If the alias is not found, nothing is reported for this pass, so a missing type shows as
         // a gap in the ",2" lines.
