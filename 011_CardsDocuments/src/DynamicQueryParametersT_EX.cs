@@ -118,8 +118,7 @@ namespace Cards.Documents {
         /// </summary>
         public static DynamicQueryParameters<T> AsQuery<T>(this Expression<Func<T, bool>> exp) {
             ExpressionParser parser = new ExpressionParser();
-            DynamicQueryParameters<T> qp = parser.GetQueryParameters<T>(exp);
-            return qp;
+            return parser.GetQueryParameters<T>(exp);
         }
 
         /// <summary>

@@ -173,8 +173,7 @@ namespace Cards.Documents
             {
                 // Dates stay DateTime here, unlike GetRightStringValue, which writes them in
                 // round-trip "o" format.
-                DateTime ret = dt;
-                return ret;
+                return dt;
             }
             else if (right == null) return null;
             else return right.ToString();

@@ -38,14 +38,12 @@ public static class IMaterialExtensions
     {
         // A document's own Id wins over any reflected "Id" property.
         if (mat is IDocument d) return d.Id;
-        var ret = mat.GetProperty("Id") as string;
-        return ret;
+        return mat.GetProperty("Id") as string;
     }
 
     public static string? GetMark(this IMaterial mat)
     {
-        var ret = mat.GetProperty("mark") as string;
-        return ret;
+        return mat.GetProperty("mark") as string;
     }
 
     public static void CalculateTotalCost(this IMaterial mat)
@@ -151,8 +149,7 @@ public static class IMaterialExtensions
 
     public static async Task<msize?> FindMSizeAsync(this IMaterial mat, IMTypeMSizeCache cache)
     {
-        var dims1 = await cache.FindMSize(mat);
-        return dims1;
+        return await cache.FindMSize(mat);
     }
     public static async Task UpdateWeightSf(this IMaterial mat,
         IMTypeMSizeCache cache)

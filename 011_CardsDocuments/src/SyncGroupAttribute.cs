@@ -137,8 +137,7 @@ namespace Cards.Documents
         {
             ActiveData ad = loc.Current.Resolve<ActiveData>();
             CompanyId = ad.CompanyId;
-            GroupSyncMessage msg = new GroupSyncMessage() { GroupName = this.GetGroup() };
-            return msg;
+            return new GroupSyncMessage() { GroupName = this.GetGroup() };
         }
 
         /// <summary>

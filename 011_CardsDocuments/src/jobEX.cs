@@ -604,8 +604,7 @@ namespace Cards.Documents
 			if (extras.Any())
 			{
 				var all = extras.Select(e => e.Status).Distinct();
-				var s = string.Join(", ", all);
-				return s;
+				return string.Join(", ", all);
 			}
 			return string.Empty;
 		}

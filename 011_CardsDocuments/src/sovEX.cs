@@ -140,8 +140,7 @@ public static class sovEX
 
   public static sovPrice? GetSOVPrice( this IBidPrice bp, ILocator loc )
   {
-    sovPrice? sp = loc.CacheQuery<sovPrice>( s => s.bidItemId == bp.Id ).FirstOrDefault();
-    return sp;
+    return loc.CacheQuery<sovPrice>( s => s.bidItemId == bp.Id ).FirstOrDefault();
   }
 
   public static sovPrice? GetSOVPrice( this IJobExtraPrice bp, IRepository loc ) => bp.GetSOVPrice( loc.Locator );
@@ -155,8 +154,7 @@ public static class sovEX
     jobExtra? e = bp.GetJobPrice();
     if( e is not null )
     {
-      sovPrice? sp = loc.CacheQuery<sovPrice>( s => s.bidItemId == bp.bidPriceId && s.sovId == e.sovId ).FirstOrDefault();
-      return sp;
+      return loc.CacheQuery<sovPrice>( s => s.bidItemId == bp.bidPriceId && s.sovId == e.sovId ).FirstOrDefault();
     }
 
     return null;
@@ -469,8 +467,7 @@ public static class sovEX
       if( sov.Calculation.Total > decimal.Zero )
       {
         decimal children = sov.GetChildrenTotalComplete( loc );
-        decimal returnValue = children / sov.Calculation.Total;
-        return returnValue;
+        return children / sov.Calculation.Total;
       }
 
       return .0M;
@@ -750,8 +747,7 @@ public static class sovEX
     {
       if( j is IDocument t )
       {
-        DocumentSet<jobSOV> c = t.QueryCache<jobSOV>( p => p.parentId == t.Id, loc );
-        return c;
+        return t.QueryCache<jobSOV>( p => p.parentId == t.Id, loc );
       }
     }
     catch( Exception e )

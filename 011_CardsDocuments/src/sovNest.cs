@@ -73,7 +73,6 @@ public class sovNest : calcNest, ISOVNest
     /// </summary>
     public static sovNest CreateCopy(INest nest)
     {
-        sovNest n = ObjectCopier.Transform<INest, sovNest>(nest);
-        return n;
+        return ObjectCopier.Transform<INest, sovNest>(nest);
     }
 }

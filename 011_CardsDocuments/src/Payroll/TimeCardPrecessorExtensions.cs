@@ -664,8 +664,7 @@ namespace Cards.Documents.Payroll {
         public static AdjustmentResult Process(this IEnumerable<timecardVM> time, ILocator loc)
         {
             var p = new TimeCardProcessor(loc);
-            var result = p.Process(time);
-            return result;
+            return p.Process(time);
         }
         /// <summary>
         /// Gets the department number for a timeclock entry.
