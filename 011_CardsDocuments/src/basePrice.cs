@@ -151,7 +151,7 @@ namespace Cards.Documents
         /// </summary>
         public void ResetDisplayPrice()
         {
-            manualPrice = (decimal?)null;
+            manualPrice = null;
             RaisePropertyChanged(nameof(DisplayPrice));
         }
 

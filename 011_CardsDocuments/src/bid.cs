@@ -98,7 +98,7 @@ public partial class bid : BCalcDocument, IBid {
 		// Owned sub-objects and collections are created up front so that getters and search-word
 		// building never see null on a fresh bid.
 		_address = new(this, nameof(address));
-		_businessRecord = (businessRecord)new businessLink();
+		_businessRecord = new businessLink();
 
 		_glue = new(this, nameof(Glue));
 		_jobLinks = new(this, nameof(jobLinks));
@@ -327,7 +327,7 @@ public partial class bid : BCalcDocument, IBid {
 	/// Writes the field directly and then raises customer, bypassing the usual setter path.
 	/// </summary>
 	public void SetCustomer(businessLink link) {
-		_businessRecord = (businessRecord)link;
+		_businessRecord = link;
 		RaisePropertyChanged(nameof(customer));
 	}
 

@@ -1107,7 +1107,7 @@ namespace Cards.Documents
 				// Replaces the job's stored customer with the current customer document when one
 				// is found.
 				if (c != null)
-					j.customer = (businessRecord)c;
+					j.customer = c;
 			}
 		}
 

@@ -38,7 +38,7 @@ public abstract class orderbase : TDocument, IOrderBase
     
     public void SetBusiness(business p)
     {
-        prospect = (businessLink)p;
+        prospect = p;
     }
     public string?          paymentType { get => _paymentType;      set => Set(ref _paymentType, value); }
     public DateTime?        date        { get => _date;             set => Set(ref _date, value); }

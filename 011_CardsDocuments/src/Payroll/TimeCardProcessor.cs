@@ -360,18 +360,18 @@ namespace Cards.Documents.Payroll
             if (time.DailyAdjustedHours() % 0.25m != 0.0m)
             {
                 time.ClearHourAdj();
-                PerformAdjustHours((decimal)time.DailyMinutes(), time.DailyHours(), time, this.AdjustHours);
+                PerformAdjustHours(time.DailyMinutes(), time.DailyHours(), time, this.AdjustHours);
             }
             if (time.DailyAdjustedOtHours() % 0.25m != 0.0m)
             {
                 time.ClearOTHourAdj();
-                PerformAdjustHours((decimal)time.DailyOtMinutes(), time.DailyOtHours(), time, this.AdjustOtHours);
+                PerformAdjustHours(time.DailyOtMinutes(), time.DailyOtHours(), time, this.AdjustOtHours);
             }
             // Unlike the regular and OT branches, this branch does not clear an earlier DT hour
             // adjustment before recomputing.
             if (time.DailyAdjustedDtHours() % 0.25m != 0.0m)
             {
-                PerformAdjustHours((decimal)time.DailyDtMinutes(), time.DailyDtHours(), time, this.AdjustDtHours);
+                PerformAdjustHours(time.DailyDtMinutes(), time.DailyDtHours(), time, this.AdjustDtHours);
             }
         }
 
