@@ -102,7 +102,7 @@ public static class BidSummaryDataEX
         var list = new List<SummaryLine>();
         // Duplicates AddLine's empty-row rule, but captures hideempty and the list from the
         // enclosing method.
-        void aec(string name,
+        void AddRow(string name,
         string fob, decimal fobamount,
         string install, decimal installamount)
         {
@@ -114,7 +114,7 @@ public static class BidSummaryDataEX
         }
         // Labor groups are paired by index the same way AddPercent pairs percent rows, with hours
         // and rate in place of base and percent.
-        void aed(string name, SummaryList<HoursRate> foblabor, SummaryList<HoursRate> installlabor)
+        void AddLabor(string name, SummaryList<HoursRate> foblabor, SummaryList<HoursRate> installlabor)
         {
             var o1 = RecalcSummary.Summarize(foblabor);
             var o2 = RecalcSummary.Summarize(installlabor);
@@ -139,29 +139,29 @@ public static class BidSummaryDataEX
                     d2 = o2[i].Cost;
                     s2 = $"{o2[i].Hours:N2} @ {o2[i].Rate:C}";
                 }
-                aec(first ? name : "", s1, d1, s2, d2);
+                AddRow(first ? name : "", s1, d1, s2, d2);
                 first = false;
             }
         }
 
         // The order of these calls fixes the row order in the summary.
-        aec("Material", $"{c.Fob.Weight:N2} lbs", c.Fob.Material,
+        AddRow("Material", $"{c.Fob.Weight:N2} lbs", c.Fob.Material,
             $"{c.Install.Weight:n2} lbs", c.Install.Material);
-        aec("Nested Material", $"{c.Fob.NestedWeight:N2} lbs", c.Fob.NestedMaterial,
+        AddRow("Nested Material", $"{c.Fob.NestedWeight:N2} lbs", c.Fob.NestedMaterial,
             $"{c.Install.NestedWeight:N2} lbs", c.Install.NestedMaterial);
-        aec("Galvanize", "", c.Fob.Galvanize, "", c.Install.Galvanize);
-        aec("Misc", "", c.Fob.Misc, "", c.Install.Misc);
-        aec("Paint", "", c.Fob.Painting, "", c.Install.Painting);
-        aed("Shop Labor", c.Fob.ShopHours, c.Install.ShopHours);
-        aed("Field Labor", c.Fob.FieldHours, c.Install.FieldHours);
-        aec("Detailing", "", c.Fob.Detailing, "", c.Install.Detailing);
-        aec("Sublet", "", c.Fob.Sublet, "", c.Install.Sublet);
-        aec("Buyout", "", c.Fob.Buyout, "", c.Install.Buyout);
-        aec("Field Trips", "", c.Fob.FieldTrips, "", c.Install.FieldTrips);
-        aec("Delivery", "", c.Fob.Delivery, "", c.Install.Delivery);
-        aec("Crane/Rig", "", c.Fob.Crane, "", c.Install.Crane);
-        aec("Forklist/Scissorlift/Rental", "", c.Fob.Rental, "", c.Install.Rental);
-        aec("Travel + Subsistence", "", c.Fob.TravelSub, "", c.Install.TravelSub);
+        AddRow("Galvanize", "", c.Fob.Galvanize, "", c.Install.Galvanize);
+        AddRow("Misc", "", c.Fob.Misc, "", c.Install.Misc);
+        AddRow("Paint", "", c.Fob.Painting, "", c.Install.Painting);
+        AddLabor("Shop Labor", c.Fob.ShopHours, c.Install.ShopHours);
+        AddLabor("Field Labor", c.Fob.FieldHours, c.Install.FieldHours);
+        AddRow("Detailing", "", c.Fob.Detailing, "", c.Install.Detailing);
+        AddRow("Sublet", "", c.Fob.Sublet, "", c.Install.Sublet);
+        AddRow("Buyout", "", c.Fob.Buyout, "", c.Install.Buyout);
+        AddRow("Field Trips", "", c.Fob.FieldTrips, "", c.Install.FieldTrips);
+        AddRow("Delivery", "", c.Fob.Delivery, "", c.Install.Delivery);
+        AddRow("Crane/Rig", "", c.Fob.Crane, "", c.Install.Crane);
+        AddRow("Forklist/Scissorlift/Rental", "", c.Fob.Rental, "", c.Install.Rental);
+        AddRow("Travel + Subsistence", "", c.Fob.TravelSub, "", c.Install.TravelSub);
         return list;
     }
 

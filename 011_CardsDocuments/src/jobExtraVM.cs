@@ -71,7 +71,7 @@ namespace Cards.Documents
                     return doc.OnPercentCompleteChanged;
                 // Changing the job link looks the job up again and copies its number into jobno.
                 case nameof(jobId):
-                    return abf;
+                    return OnJobIdChanged;
                 case nameof(Price):
                     return doc.OnPriceChanged;
                 case nameof(Accepted):
@@ -92,7 +92,7 @@ namespace Cards.Documents
         /// Takes the locator only to fit the Action&lt;ILocator&gt; signature; it just calls
         /// SetJobNo.
         /// </summary>
-        void abf(ILocator loc)
+        void OnJobIdChanged(ILocator loc)
         {
             SetJobNo();
         }

@@ -309,8 +309,8 @@ namespace Cards.Documents
                 var l = Lunch - RegLunch;
                 if (l > 0.0M)
                 {
-                    var ploh = OtHours + OtHoursAdjustment.GetValueOrDefault(0.0M);
-                    return Math.Abs(ploh) > l ? l : ploh;
+                    var othrs = OtHours + OtHoursAdjustment.GetValueOrDefault(0.0M);
+                    return Math.Abs(othrs) > l ? l : othrs;
                 }
                 return 0.0M;
             }

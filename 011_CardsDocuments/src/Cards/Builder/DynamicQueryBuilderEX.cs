@@ -36,8 +36,8 @@ namespace Cards.Builder
             sb.Append($", r.{property}");
           }
         }
-        string stuff = sb.ToString();
-        string newstart = "SELECT " + stuff + " FROM";
+        string columns = sb.ToString();
+        string newstart = "SELECT " + columns + " FROM";
         def.QueryText = def.QueryText.Replace(startClause, newstart);
       }
       else if (p.Joins.Any())
