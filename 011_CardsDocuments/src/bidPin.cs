@@ -1,12 +1,12 @@
 namespace Cards.Documents;
 
 /// <summary>
-/// Links one user to one bid they pinned; bidId is held in a field named _jobId.
+/// Links one user to one bid they pinned.
 /// </summary>
 [SyncGroup("Bids", true)]
 public class bidPin : TDocument {
 	private string _userId;
-	private string _jobId;
+	private string _bidId;
 
 	public string userId {
 		get => _userId;
@@ -14,7 +14,7 @@ public class bidPin : TDocument {
 	}
 
 	public string bidId {
-		get => _jobId;
-		set => Set(ref _jobId, value);
+		get => _bidId;
+		set => Set(ref _bidId, value);
 	}
 }
