@@ -47,12 +47,11 @@ namespace Cards.Documents.Payroll {
         public static DateTime LunchTimeIn(this ITimecard tc, ILocator loc)
         {
             var tm = tc.Employee(loc);
-            // The fallback is 11:00 even though the variable is named noon; it applies only when
-            // the employee has no lunch time set.
-            var noon = new TimeSpan(11, 0, 0);
+            // The fallback is 11:00; it applies only when the employee has no lunch time set.
+            var defaultLunchTime = new TimeSpan(11, 0, 0);
             // The lunch window is anchored to the date of TimeIn, so a shift crossing midnight is
             // checked against the first day's lunch.
-            return tc.TimeIn.Date + (tm.LunchTime(loc) ?? noon);
+            return tc.TimeIn.Date + (tm.LunchTime(loc) ?? defaultLunchTime);
         }
         /// <summary>
         /// Returns the time the lunch will be out for an IEmployee.
