@@ -43,8 +43,8 @@ namespace Cards.Documents {
             }
             // Only one end is set, so the range type decides which bound(s) that single day
             // produces.
-            var dtoqb = date.Start ?? date.End!.Value;
-            var dt = dtoqb.Date;
+            var singleEnd = date.Start ?? date.End!.Value;
+            var dt = singleEnd.Date;
             switch (date.Type) {
                 case DateRangeType.FROM:
                     qb.AddGTE(property, dt);
