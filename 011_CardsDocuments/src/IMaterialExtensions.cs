@@ -115,7 +115,7 @@ public static class IMaterialExtensions
         var pertm = CalculateCost(mat, 1.0m);
         if (pertm == 0) pertm = 1.0m;
         // Seven decimals keep the total close when multiplied back, e.g. 100.00 / 3 = 33.3333333.
-        var per = (mat.totalcost / pertm).RoundTo(7);
+        var per = (mat.totalcost / pertm).RoundTo(MaterialMoney.CostPerDecimals);
         mat.SetCostPer(per);
     }
 
