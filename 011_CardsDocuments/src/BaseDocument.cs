@@ -528,12 +528,12 @@ public abstract class BaseDocument : ObservableObject, IDocument, IDocumentChang
                 continue;
             }
 
-            var object2 = propertyInfo.GetValue(this);
-            if (object2 is IDocumentCollection col)
+            var value = propertyInfo.GetValue(this);
+            if (value is IDocumentCollection col)
             {
                 col.SetParentDoc(this, propertyInfo.Name);
             }
-            else if (object2 is ISubDocument sub)
+            else if (value is ISubDocument sub)
             {
                 sub.SetParentDoc(this, propertyInfo.Name);
             }
