@@ -50,8 +50,7 @@ public static class RepositoryLoadExtensions
         var rt = new List<IEnumerable<T>>();
         foreach (var value in values)
         {
-            var t1 = rep.StoreItems(value);
-            rt.Add(t1);
+            rt.Add(rep.StoreItems(value));
         }
 
         return rt.ToArray();
