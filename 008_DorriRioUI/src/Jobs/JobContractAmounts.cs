@@ -22,7 +22,7 @@ public static class JobContractsTotals
     /// InvalidCastException. Only a null Attachments list counts as 0.
     /// </summary>
     public static int AttachmentCount(IJobChangeOrder contract)
-        => ((IHaveAttachments)contract).Attachments?.Count ?? 0;
+        => contract.Attachments?.Count ?? 0;
 
     /// <summary>
     /// Zero invites adding one. Any other count shows a number, e.g. 3 gives "3 attachments".

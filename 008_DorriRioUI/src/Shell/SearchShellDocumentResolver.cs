@@ -46,7 +46,7 @@ namespace Dorririo.UI.Shell
                                : kind == ShellDocumentKind.Shipper ? "Shipper"
                                : "";
 
-                QueryResults<JsonDocument> results = (QueryResults<JsonDocument>)await search.Search(key, types);
+                QueryResults<JsonDocument> results = await search.Search(key, types);
 
                 // A null result set is treated as no rows.
                 foreach (JsonDocument json in results?.Items ?? new System.Collections.Generic.List<JsonDocument>())

@@ -59,7 +59,7 @@ internal sealed class TabRepositoryCache : IKeyedServiceCache<IRepository>, IKey
                     else
                         open.Remove(key);
             }
-        return ((IKeyedServiceCache)_circuit).TryRemove(key);
+        return _circuit.TryRemove(key);
     }
 
     private IRepository Wrap(string key, IRepository inner)

@@ -389,8 +389,8 @@ namespace Dorririo.UI.ViewModels
             if (user is null)
                 return;
 
-            var prices = payload.Where(BidPastePlanner.IsPrice).OrderBy(p => ((ISortNumber)p).sortNumber).ToList();
-            var children = payload.Where(BidPastePlanner.IsTakeoffChild).OrderBy(p => ((ISortNumber)p).sortNumber).ToList();
+            var prices = payload.Where(BidPastePlanner.IsPrice).OrderBy(p => p.sortNumber).ToList();
+            var children = payload.Where(BidPastePlanner.IsTakeoffChild).OrderBy(p => p.sortNumber).ToList();
 
             var serv = new BidCopyService(_locator, _repository, user);
             var placedIds = new HashSet<string>();
@@ -406,8 +406,8 @@ namespace Dorririo.UI.ViewModels
                         // as placed only when the paste returns a result and the source has a
                         // non-empty id.
                         var result = await serv.PasteItemAsync(price, bid, board.Cut);
-                        if (result is not null && ((IDocumentBase)price).Id.NotEmpty())
-                            placedIds.Add(((IDocumentBase)price).Id!);
+                        if (result is not null && price.Id.NotEmpty())
+                            placedIds.Add(price.Id!);
                     }
                 }
             }
@@ -420,8 +420,8 @@ namespace Dorririo.UI.ViewModels
                     foreach (var child in children)
                     {
                         var result = await serv.PasteItemAsync(child, parent, board.Cut);
-                        if (result is not null && ((IDocumentBase)child).Id.NotEmpty())
-                            placedIds.Add(((IDocumentBase)child).Id!);
+                        if (result is not null && child.Id.NotEmpty())
+                            placedIds.Add(child.Id!);
                     }
                 }
             }

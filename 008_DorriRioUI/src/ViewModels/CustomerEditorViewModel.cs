@@ -39,7 +39,7 @@ public class CustomerEditorViewModel : ProspectEditorViewModelBase
     /// The cast assumes every business passed in is a prospect; any other type throws
     /// InvalidCastException.
     /// </summary>
-    protected override bool IsThisKind(business b) => ((prospect)b).IsCustomer;
+    protected override bool IsThisKind(business b) => b.IsCustomer;
 
     protected override Task<IEnumerable<business>> LoadKindAsync() => ProspectService.LoadCustomersIntoCache();
 }

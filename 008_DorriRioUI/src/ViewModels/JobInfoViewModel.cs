@@ -1023,7 +1023,7 @@ public class JobInfoViewModel : IDisposable, IShellCloseable, IJobSubmittalsScre
             return null;
         await VerifyBidId(ex);
         var bid = await _jobService.LoadBid(ex);
-        return bid is null ? null : Repository.StoreItem(bid) as Cards.Documents.bid;
+        return bid is null ? null : Repository.StoreItem(bid);
     }
 
     public async Task LoadBidPricesAsync(IJobExtra ex)
@@ -1037,7 +1037,7 @@ public class JobInfoViewModel : IDisposable, IShellCloseable, IJobSubmittalsScre
             {
                 await VerifyBidId(ex);
                 var bidPrices = await _jobService.LoadBidPrices(ex);
-                var repositoryPrices = (Repository.StoreItems(bidPrices) as IEnumerable<bidPrice>)!;
+                var repositoryPrices = Repository.StoreItems(bidPrices)!;
                 jobEX.UpdatePrices(ex, repositoryPrices);
             }
             catch (Exception ex1)

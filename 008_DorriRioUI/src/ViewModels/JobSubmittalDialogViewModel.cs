@@ -398,7 +398,7 @@ public sealed class JobSubmittalDialogViewModel
             {
                 SaveError = SaveFailedMessage;
                 if (created) { _repository.Delete(doc); doc = null; }
-                else foreach (var note in _pendingNotes) ((Collection<SubmittalNote>)doc.NoteLog).Remove(note);
+                else foreach (var note in _pendingNotes) doc.NoteLog.Remove(note);
                 return false;
             }
 
@@ -421,7 +421,7 @@ public sealed class JobSubmittalDialogViewModel
                 // one reported.
                 try { _repository.Delete(doc); } catch (Exception) { }
             }
-            else if (doc is not null) foreach (var note in _pendingNotes) ((Collection<SubmittalNote>)doc.NoteLog).Remove(note);
+            else if (doc is not null) foreach (var note in _pendingNotes) doc.NoteLog.Remove(note);
             return false;
         }
         finally
@@ -467,7 +467,7 @@ public sealed class JobSubmittalDialogViewModel
         }
         foreach (var note in _pendingNotes)
         {
-            ((Collection<SubmittalNote>)doc.NoteLog).Add(note);
+            doc.NoteLog.Add(note);
         }
     }
 

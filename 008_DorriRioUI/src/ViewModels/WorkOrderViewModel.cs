@@ -329,7 +329,7 @@ namespace Dorririo.UI.ViewModels
             if (CurrentOrder == null) return;
 
             var i = new workorderitem();
-            ((Calteto.Repository.IDocument)i).SetAsNew();
+            i.SetAsNew();
             // The item links to its order through the shared number.
             i.number = CurrentOrder.number;
             i.orderedOn = CurrentOrder.date ?? DateTime.Now; // not null; default to today if WO date unknown
