@@ -64,7 +64,7 @@ namespace Dorririo.UI.Components
             if (_screen != null)
             {
                 builder.OpenComponent<TasksPage>(0);
-                builder.AddComponentParameter(1, "VM", (ITaskWorkbench)_screen);
+                builder.AddComponentParameter(1, "VM", _screen);
                 builder.CloseComponent();
             }
         }

@@ -30,7 +30,7 @@ namespace Dorririo.UI.Components
             {
                 // This item has no text, so null shows as a blank entry that clears the type.
                 items.OpenComponent<MudSelectItem<ExtraPriceType?>>(8);
-                items.AddComponentParameter(9, "Value", (ExtraPriceType?)null);
+                items.AddComponentParameter(9, "Value", null);
                 items.CloseComponent();
 
                 items.OpenComponent<MudSelectItem<ExtraPriceType?>>(11);

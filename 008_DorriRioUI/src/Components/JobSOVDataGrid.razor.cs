@@ -177,7 +177,7 @@ public class JobSOVDataGrid : ComponentBase
             AddPropertyColumn<SovWrapper, string>(columns, 152, i => i.grade, "Grade", filterable: false);
             AddTemplateColumn<SovWrapper>(columns, 158, "Length", context => cell =>
             {
-                AddText(cell, 0, Length.New((int?)context.Item.length));
+                AddText(cell, 0, Length.New(context.Item.length));
             }, sortBy: i => i.length, sortable: true);
             AddPropertyColumn<SovWrapper, decimal>(columns, 168, i => i.fieldhours, "Field Hours", format: "N2");
             AddPropertyColumn<SovWrapper, decimal>(columns, 174, i => i.shophours, "Shop Hours", format: "N2");

@@ -18,12 +18,12 @@ namespace Dorririo.UI.Components
         {
             __builder.OpenComponent<MudBlazor.MudPaper>(0);
             // Elevation 0 keeps the shadow off, so only Outlined decides whether any edge shows.
-            __builder.AddComponentParameter(1, "Elevation", (object?)(0));
-            __builder.AddComponentParameter(2, "Outlined", (object?)(Outlined));
-            __builder.AddComponentParameter(3, "Width", (object?)(Width));
-            __builder.AddComponentParameter(4, "Height", (object?)(Height));
-            __builder.AddComponentParameter(5, "Class", (object?)("d-flex align-center justify-center"));
-            __builder.AddComponentParameter(6, "Style", (object?)("background: transparent;"));
+            __builder.AddComponentParameter(1, "Elevation", 0);
+            __builder.AddComponentParameter(2, "Outlined", Outlined);
+            __builder.AddComponentParameter(3, "Width", Width);
+            __builder.AddComponentParameter(4, "Height", Height);
+            __builder.AddComponentParameter(5, "Class", "d-flex align-center justify-center");
+            __builder.AddComponentParameter(6, "Style", "background: transparent;");
             __builder.AddAttribute(7, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.AddContent(8, ChildContent);
             }

@@ -33,10 +33,10 @@ namespace Dorririo.UI.Components
             __builder.OpenComponent<MudBlazor.MudTooltip>(0);
             // Text gets an empty string when there is no message, because Disabled is what
             // actually hides the tooltip.
-            __builder.AddComponentParameter(1, "Text", (object?)(_message ?? ""));
-            __builder.AddComponentParameter(2, "Disabled", (object?)(_message == null));
-            __builder.AddComponentParameter(3, "Delay", (object?)(200d));
-            __builder.AddComponentParameter(4, "Placement", (object?)(Placement.Start));
+            __builder.AddComponentParameter(1, "Text", _message ?? "");
+            __builder.AddComponentParameter(2, "Disabled", _message == null);
+            __builder.AddComponentParameter(3, "Delay", 200d);
+            __builder.AddComponentParameter(4, "Placement", Placement.Start);
             __builder.AddAttribute(5, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.OpenElement(6, "div");
                 __builder2.AddAttribute(7, "class", "po-line-error-host");

@@ -75,17 +75,17 @@ namespace Dorririo.UI.Components
         )
         {
             __builder.OpenComponent<MudBlazor.MudStack>(0);
-            __builder.AddComponentParameter(1, "Row", (object?)true);
-            __builder.AddComponentParameter(2, "Spacing", (object?)(1));
-            __builder.AddComponentParameter(3, "Class", (object?)("task-dialog-links"));
+            __builder.AddComponentParameter(1, "Row", true);
+            __builder.AddComponentParameter(2, "Spacing", 1);
+            __builder.AddComponentParameter(3, "Class", "task-dialog-links");
             __builder.AddAttribute(4, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.OpenComponent<MudBlazor.MudButton>(5);
-                __builder2.AddComponentParameter(6, "Variant", (object?)Variant.Text);
-                __builder2.AddComponentParameter(7, "Color", (object?)Color.Default);
-                __builder2.AddComponentParameter(8, "title", (object?)"Glued to");
-                __builder2.AddComponentParameter(9, "AriaLabel", (object?)"Glued to");
-                __builder2.AddComponentParameter(10, "Class", (object?)("task-dialog-link"));
-                __builder2.AddComponentParameter(11, "OnClick", (object?)(EventCallback.Factory.Create<MouseEventArgs>(this, OpenGlue)));
+                __builder2.AddComponentParameter(6, "Variant", Variant.Text);
+                __builder2.AddComponentParameter(7, "Color", Color.Default);
+                __builder2.AddComponentParameter(8, "title", "Glued to");
+                __builder2.AddComponentParameter(9, "AriaLabel", "Glued to");
+                __builder2.AddComponentParameter(10, "Class", "task-dialog-link");
+                __builder2.AddComponentParameter(11, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenGlue));
                 __builder2.AddAttribute(12, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                     __builder3.AddContent(13, "Glue");
                 }
@@ -93,12 +93,12 @@ namespace Dorririo.UI.Components
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(14, "\r\n    ");
                 __builder2.OpenComponent<MudBlazor.MudButton>(15);
-                __builder2.AddComponentParameter(16, "Variant", (object?)Variant.Text);
-                __builder2.AddComponentParameter(17, "Color", (object?)Color.Default);
-                __builder2.AddComponentParameter(18, "title", (object?)("Attachments"));
-                __builder2.AddComponentParameter(19, "AriaLabel", (object?)("Attachments"));
-                __builder2.AddComponentParameter(20, "Class", (object?)("task-dialog-link"));
-                __builder2.AddComponentParameter(21, "OnClick", (object?)(EventCallback.Factory.Create<MouseEventArgs>(this, OpenAttachments)));
+                __builder2.AddComponentParameter(16, "Variant", Variant.Text);
+                __builder2.AddComponentParameter(17, "Color", Color.Default);
+                __builder2.AddComponentParameter(18, "title", "Attachments");
+                __builder2.AddComponentParameter(19, "AriaLabel", "Attachments");
+                __builder2.AddComponentParameter(20, "Class", "task-dialog-link");
+                __builder2.AddComponentParameter(21, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenAttachments));
                 __builder2.AddAttribute(22, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                     __builder3.AddContent(23, "Attachments");
                 }

@@ -36,31 +36,31 @@ namespace Dorririo.UI.Components
         )
         {
             __builder.OpenComponent<MudBlazor.MudAutocomplete<UserLink>>(0);
-            __builder.AddComponentParameter(1, "Label", (object?)(Label));
-            __builder.AddComponentParameter(2, "Placeholder", (object?)(Placeholder));
-            __builder.AddComponentParameter(3, "Value", (object?)(SelectedItem));
-            __builder.AddComponentParameter(4, "ValueChanged", (object?)(EventCallback.Factory.Create<UserLink?>(this, new Func<UserLink?, Task>(OnSelectedItemChanged))));
+            __builder.AddComponentParameter(1, "Label", Label);
+            __builder.AddComponentParameter(2, "Placeholder", Placeholder);
+            __builder.AddComponentParameter(3, "Value", SelectedItem);
+            __builder.AddComponentParameter(4, "ValueChanged", EventCallback.Factory.Create<UserLink?>(this, new Func<UserLink?, Task>(OnSelectedItemChanged)));
             // Shows DisplayName, falls back to Email only when the name is null, and ends with an
             // empty string. An empty but non-null DisplayName stays empty and does not fall back.
-            __builder.AddComponentParameter(5, "ToStringFunc", (object?)new System.Func<Cards.Documents.UserLink, string>((UserLink u) => {
+            __builder.AddComponentParameter(5, "ToStringFunc", new System.Func<Cards.Documents.UserLink, string>((UserLink u) => {
                 string? name = u?.DisplayName;
                 if (name == null) {
                     name = u?.Email ?? string.Empty;
                 }
                 return name;
             }));
-            __builder.AddComponentParameter(6, "SearchFunc", (object?)new System.Func<string, System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<Cards.Documents.UserLink>>
+            __builder.AddComponentParameter(6, "SearchFunc", new System.Func<string, System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<Cards.Documents.UserLink>>
 >(SearchItems));
             // Waits 300 ms after the last keystroke before searching. At most 15 results are
             // listed.
-            __builder.AddComponentParameter(7, "DebounceInterval", (object?)(300));
-            __builder.AddComponentParameter(8, "ShowProgressIndicator", (object?)(true));
-            __builder.AddComponentParameter(9, "MaxItems", (object?)((int?)15));
-            __builder.AddComponentParameter(10, "Variant", (object?)(Variant.Text));
+            __builder.AddComponentParameter(7, "DebounceInterval", 300);
+            __builder.AddComponentParameter(8, "ShowProgressIndicator", true);
+            __builder.AddComponentParameter(9, "MaxItems", (int?)15);
+            __builder.AddComponentParameter(10, "Variant", Variant.Text);
             __builder.AddAttribute(11, "ProgressIndicatorTemplate", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.OpenComponent<MudBlazor.MudProgressCircular>(12);
-                __builder2.AddComponentParameter(13, "Size", (object?)Size.Small);
-                __builder2.AddComponentParameter(14, "Indeterminate", (object?)true);
+                __builder2.AddComponentParameter(13, "Size", Size.Small);
+                __builder2.AddComponentParameter(14, "Indeterminate", true);
                 __builder2.CloseComponent();
             }
             ));

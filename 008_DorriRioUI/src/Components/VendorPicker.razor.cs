@@ -34,24 +34,24 @@ namespace Dorririo.UI.Components
         )
         {
             __builder.OpenComponent<MudBlazor.MudAutocomplete<businessRecord>>(0);
-            __builder.AddComponentParameter(1, "Label", (object?)"Vendor");
-            __builder.AddComponentParameter(2, "Value", (object?)(SelectedItem));
-            __builder.AddComponentParameter(3, "ValueChanged", (object?)(EventCallback.Factory.Create<businessRecord?>(this, new Func<businessRecord?, Task>(OnSelectedItemChanged))));
+            __builder.AddComponentParameter(1, "Label", "Vendor");
+            __builder.AddComponentParameter(2, "Value", SelectedItem);
+            __builder.AddComponentParameter(3, "ValueChanged", EventCallback.Factory.Create<businessRecord?>(this, new Func<businessRecord?, Task>(OnSelectedItemChanged)));
             // A null vendor or a null Name shows as an empty box rather than throwing.
-            __builder.AddComponentParameter(4, "ToStringFunc", (object?)new System.Func<Cards.Documents.businessRecord, string>((businessRecord? c) => {
+            __builder.AddComponentParameter(4, "ToStringFunc", new System.Func<Cards.Documents.businessRecord, string>((businessRecord? c) => {
                 return c?.Name ?? string.Empty;
             }));
-            __builder.AddComponentParameter(5, "SearchFunc", (object?)new System.Func<string, System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<Cards.Documents.businessRecord>>
+            __builder.AddComponentParameter(5, "SearchFunc", new System.Func<string, System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<Cards.Documents.businessRecord>>
 >(SearchItems));
             // Searches start 300 ms after typing stops. The list is capped at 15 vendors.
-            __builder.AddComponentParameter(6, "DebounceInterval", (object?)(300));
-            __builder.AddComponentParameter(7, "ShowProgressIndicator", (object?)(true));
-            __builder.AddComponentParameter(8, "MaxItems", (object?)((int?)15));
-            __builder.AddComponentParameter(9, "Variant", (object?)(Variant.Text));
+            __builder.AddComponentParameter(6, "DebounceInterval", 300);
+            __builder.AddComponentParameter(7, "ShowProgressIndicator", true);
+            __builder.AddComponentParameter(8, "MaxItems", (int?)15);
+            __builder.AddComponentParameter(9, "Variant", Variant.Text);
             __builder.AddAttribute(10, "ProgressIndicatorTemplate", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                 __builder2.OpenComponent<MudBlazor.MudProgressCircular>(11);
-                __builder2.AddComponentParameter(12, "Size", (object?)Size.Small);
-                __builder2.AddComponentParameter(13, "Indeterminate", (object?)true);
+                __builder2.AddComponentParameter(12, "Size", Size.Small);
+                __builder2.AddComponentParameter(13, "Indeterminate", true);
                 __builder2.CloseComponent();
             }
             ));

@@ -132,7 +132,7 @@ public class BidReportViewerPage : ComponentBase, IAsyncDisposable
         // The viewer fills the window height less 120px, leaving room for the header row.
         builder.AddAttribute(30, "style", "height: calc(100vh - 120px);");
         builder.OpenComponent<DxReportViewer>(31);
-        builder.AddComponentParameter(32, "Report", (IReport)_report);
+        builder.AddComponentParameter(32, "Report", _report);
         // This capture sets the viewer that OnAfterRenderAsync opens the report in.
         builder.AddComponentReferenceCapture(33, value => _viewer = (DxReportViewer)value);
         builder.CloseComponent();

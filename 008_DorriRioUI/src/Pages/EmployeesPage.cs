@@ -99,7 +99,7 @@ namespace Dorririo.UI.Pages
             // The grid receives the view model's collection itself, and each render passes
             // VM.Employees again. After LoadAsync replaces or fills the list, the next render
             // shows the new data.
-            paper.AddAttribute(6, "Items", (IEnumerable<employee>)VM.Employees);
+            paper.AddAttribute(6, "Items", VM.Employees);
             // The height is tied to the viewport minus the toolbar, title and padding, so the grid
             // scrolls on its own. Changing the header layout may require adjusting the 180px.
             paper.AddAttribute(7, "Height", "calc(100vh - 180px)");

@@ -152,7 +152,7 @@ public class ImportBillingsPage :
                      }
 
                      dataTab.OpenComponent<SylanexDataGrid<Dictionary<string, string>>>(60);
-                     dataTab.AddComponentParameter(61, "Items", (IEnumerable<Dictionary<string, string>>)VM.Data);
+                     dataTab.AddComponentParameter(61, "Items", VM.Data);
                      dataTab.AddComponentParameter(62, "Height", "calc(100vh - 320px)");
                      dataTab.AddAttribute(63, "Columns", (RenderFragment)(columns =>
                      {

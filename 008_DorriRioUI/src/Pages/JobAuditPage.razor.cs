@@ -64,29 +64,29 @@ public class JobAuditPage : InjectedViewModelComponentBase<JobAuditViewModel>
             __builder2.AddComponentParameter(9, "Dense", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(
                      true
             ));
-            __builder2.AddComponentParameter(10, "Style", (object)"background-color: var(--mud-palette-surface);");
+            __builder2.AddComponentParameter(10, "Style", "background-color: var(--mud-palette-surface);");
             __builder2.AddAttribute(11, "ChildContent", (RenderFragment)((__builder3) =>
             {
                 __builder3.OpenComponent<global::MudBlazor.MudIconButton>(12);
-                __builder3.AddComponentParameter(13, "Icon", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(
+                __builder3.AddComponentParameter(13, "Icon", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(
                      Icons.Material.Filled.Save
                 ));
                 // EventCallback with this as receiver re-renders the page after the returned Task
                 // completes, which is what refreshes the spinner and the grid.
-                __builder3.AddComponentParameter(14, "OnClick", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, 
+                __builder3.AddComponentParameter(14, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this,
                             Save
                 )));
-                __builder3.AddComponentParameter(15, "Title", (object)"Save");
+                __builder3.AddComponentParameter(15, "Title", "Save");
                 __builder3.CloseComponent();
                 __builder3.AddMarkupContent(16, "\r\n        ");
                 __builder3.OpenComponent<global::MudBlazor.MudIconButton>(17);
-                __builder3.AddComponentParameter(18, "Icon", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(
+                __builder3.AddComponentParameter(18, "Icon", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(
                      Icons.Material.Filled.Refresh
                 ));
-                __builder3.AddComponentParameter(19, "OnClick", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, 
+                __builder3.AddComponentParameter(19, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this,
                                Refresh
                 )));
-                __builder3.AddComponentParameter(20, "Title", (object)"Refresh");
+                __builder3.AddComponentParameter(20, "Title", "Refresh");
                 __builder3.CloseComponent();
                 __builder3.AddMarkupContent(21, "\r\n        ");
                 __builder3.OpenComponent<global::MudBlazor.MudSpacer>(22);
@@ -97,27 +97,27 @@ public class JobAuditPage : InjectedViewModelComponentBase<JobAuditViewModel>
                 if (VM.IsBusy)
                 {
                     __builder3.OpenComponent<global::MudBlazor.MudProgressCircular>(23);
-                    __builder3.AddComponentParameter(24, "Indeterminate", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(
+                    __builder3.AddComponentParameter(24, "Indeterminate", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(
                              true
                     ));
-                    __builder3.AddComponentParameter(25, "Size", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Size>(
+                    __builder3.AddComponentParameter(25, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Size>(
                                           MudBlazor.Size.Small
                     ));
-                    __builder3.AddComponentParameter(26, "Class", (object)"mr-2");
+                    __builder3.AddComponentParameter(26, "Class", "mr-2");
                     __builder3.CloseComponent();
                 }
             }));
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(27, "\r\n\r\n    ");
             __builder2.OpenComponent<global::MudBlazor.MudPaper>(28);
-            __builder2.AddComponentParameter(29, "Class", (object)"pa-4 ma-2");
+            __builder2.AddComponentParameter(29, "Class", "pa-4 ma-2");
             __builder2.AddAttribute(30, "ChildContent", (RenderFragment)((__builder3) =>
             {
                 __builder3.OpenComponent<global::MudBlazor.MudText>(31);
-                __builder3.AddComponentParameter(32, "Typo", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Typo>(
+                __builder3.AddComponentParameter(32, "Typo", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::MudBlazor.Typo>(
                     Typo.h6
                 ));
-                __builder3.AddComponentParameter(33, "Class", (object)"mb-3");
+                __builder3.AddComponentParameter(33, "Class", "mb-3");
                 __builder3.AddAttribute(34, "ChildContent", (RenderFragment)((__builder4) =>
                 {
                     __builder4.AddContent(35, "Job Audit");
@@ -125,32 +125,32 @@ public class JobAuditPage : InjectedViewModelComponentBase<JobAuditViewModel>
                 __builder3.CloseComponent();
                 __builder3.AddMarkupContent(36, "\r\n        ");
                 __builder3.OpenComponent<global::Dorririo.UI.Components.Grid.SylanexDataGrid<global::Cards.Documents.job>>(37);
-                __builder3.AddComponentParameter(38, "Items", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IEnumerable<global::Cards.Documents.job>>(
+                __builder3.AddComponentParameter(38, "Items", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IEnumerable<global::Cards.Documents.job>>(
                               VM.Jobs
                 ));
                 // The grid height tracks the viewport minus 180px, which leaves room for the
                 // toolbar and paper padding above it; change both together.
-                __builder3.AddComponentParameter(39, "Height", (object)"calc(100vh - 180px)");
+                __builder3.AddComponentParameter(39, "Height", "calc(100vh - 180px)");
                 __builder3.AddAttribute(40, "Columns", (RenderFragment)((__builder4) =>
                 {
                     __builder4.OpenComponent<global::MudBlazor.PropertyColumn<global::Cards.Documents.job, string>>(41);
                     // Column titles are the raw lowercase property names; sorting uses the same
                     // expression as the cell value.
                     __builder4.AddComponentParameter(42, "Property", (Expression<Func<global::Cards.Documents.job, string>>)(x => x.number));
-                    __builder4.AddComponentParameter(43, "Title", (object)"number");
+                    __builder4.AddComponentParameter(43, "Title", "number");
                     __builder4.AddComponentParameter(44, "Sortable", (bool?)true);
                     __builder4.CloseComponent();
                     __builder4.AddMarkupContent(45, "\r\n                ");
                     __builder4.OpenComponent<global::MudBlazor.PropertyColumn<global::Cards.Documents.job, string>>(46);
                     __builder4.AddComponentParameter(47, "Property", (Expression<Func<global::Cards.Documents.job, string>>)(x => x.name));
-                    __builder4.AddComponentParameter(48, "Title", (object)"name");
+                    __builder4.AddComponentParameter(48, "Title", "name");
                     __builder4.AddComponentParameter(49, "Sortable", (bool?)true);
                     __builder4.CloseComponent();
                     __builder4.AddMarkupContent(50, "\r\n                ");
                     // Status is nullable, so jobs without a status show an empty cell.
                     __builder4.OpenComponent<global::MudBlazor.PropertyColumn<global::Cards.Documents.job, global::Cards.Documents.JobStatus?>>(51);
                     __builder4.AddComponentParameter(52, "Property", (Expression<Func<global::Cards.Documents.job, global::Cards.Documents.JobStatus?>>)(x => x.Status));
-                    __builder4.AddComponentParameter(53, "Title", (object)"Status");
+                    __builder4.AddComponentParameter(53, "Title", "Status");
                     __builder4.AddComponentParameter(54, "Sortable", (bool?)true);
                     __builder4.CloseComponent();
                 }));

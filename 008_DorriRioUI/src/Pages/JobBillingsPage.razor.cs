@@ -170,13 +170,13 @@ namespace Dorririo.UI.Pages
                             panel.AddAttribute(55, "ChildContent", (RenderFragment)(edits =>
                             {
                                 edits.OpenComponent<SylanexDataGrid<jobBilling>>(56);
-                                edits.AddComponentParameter(57, "Items", (IEnumerable<jobBilling>)VM.Billings);
+                                edits.AddComponentParameter(57, "Items", VM.Billings);
                                 // Editing is switched off while the view model is busy, so a cell
                                 // cannot change rows that a save or load is working on.
                                 edits.AddComponentParameter(58, "CanEdit", !VM.IsBusy);
                                 edits.AddComponentParameter(59, "CurrentItem", VM.SelectedBilling);
                                 edits.AddComponentParameter(60, "CurrentItemChanged",
-                                    EventCallback.Factory.Create<jobBilling>(this, (Action<jobBilling>)(b => VM.SelectedBilling = b)));
+                                    EventCallback.Factory.Create<jobBilling>(this, b => VM.SelectedBilling = b));
                                 // The highlight function captures the selection as it stands
                                 // during this render.
                                 edits.AddComponentParameter(61, "RowClassFunc", MudDataGridSelection.SingleRowClassFunc<jobBilling>(VM.SelectedBilling));
@@ -196,7 +196,7 @@ namespace Dorririo.UI.Pages
                         tabs.AddAttribute(66, "ChildContent", (RenderFragment)(panel =>
                         {
                             panel.OpenComponent<SylanexDataGrid<QuickbooksArAgingRow>>(67);
-                            panel.AddComponentParameter(68, "Items", (IEnumerable<QuickbooksArAgingRow>)VM.ArAging);
+                            panel.AddComponentParameter(68, "Items", VM.ArAging);
                             panel.AddComponentParameter(69, "Height", "calc(100vh - 240px)");
                             panel.AddAttribute(70, "Columns", (RenderFragment)RenderArAgingColumns);
                             panel.CloseComponent();
@@ -422,7 +422,7 @@ namespace Dorririo.UI.Pages
                 editor.OpenComponent<SylanexTextCell>(226);
                 editor.AddComponentParameter(227, "Value", billing.Note);
                 editor.AddComponentParameter(228, "ValueChanged",
-                    EventCallback.Factory.Create<string>(this, (Action<string>)(v => VM.SetNote(billing, v))));
+                    EventCallback.Factory.Create<string>(this, v => VM.SetNote(billing, v)));
                 editor.AddComponentParameter(229, "Lines", 2);
                 // AutoGrow starts at two lines and grows with longer notes.
                 editor.AddComponentParameter(230, "Sizing", InputSizing.Auto);

@@ -106,8 +106,8 @@ public class NestingSandboxPage : InjectedViewModelComponentBase<NestingSandboxV
                 outer.AddComponentParameter(2, "IsFixed", true);
                 outer.AddAttribute(3, "ChildContent", (RenderFragment)(inner =>
                 {
-                    inner.AddContent(0, (RenderFragment)RenderTopBar);
-                    inner.AddContent(1, (RenderFragment)RenderBody);
+                    inner.AddContent(0, RenderTopBar);
+                    inner.AddContent(1, RenderBody);
                 }));
                 outer.CloseComponent();
             }));
@@ -328,7 +328,7 @@ public class NestingSandboxPage : InjectedViewModelComponentBase<NestingSandboxV
         }
         else if (VM.TabIndex == 2)
         {
-            body.AddContent(63, (RenderFragment)(results => RenderResults(results, nest)));
+            body.AddContent(63, results => RenderResults(results, nest));
         }
         else if (string.IsNullOrWhiteSpace(nest.SummaryText))
         {
@@ -383,7 +383,7 @@ public class NestingSandboxPage : InjectedViewModelComponentBase<NestingSandboxV
                 columns.CloseComponent();
                 AddPropertyColumn<NestedStock, int>(columns, 1, x => x.quan, "Quantity", _col());
                 AddTemplateColumn<NestedStock>(columns, 2, "Length", _col(),
-                    s => cell => cell.AddContent(0, LengthText(((NestingItem)s.Item).length)));
+                    s => cell => cell.AddContent(0, LengthText(s.Item.length)));
                 AddPropertyColumn<NestedStock, int>(columns, 3, x => x.partCount, "Parts Nested", _col());
                 AddTemplateColumn<NestedStock>(columns, 4, "Remnant", _col(),
                     s => cell => cell.AddContent(0, LengthText(s.Item.rem)));

@@ -1235,7 +1235,7 @@ public class PurchaseOrdersPage : ViewModelComponentBase<IPurchaseOrderWorkbench
 
         builder.OpenComponent<SylanexDataGrid<poitem>>(2);
         builder.AddComponentParameter(3, "GridStateKey", "purchase-order-items");
-        builder.AddComponentParameter(4, "Items", (IEnumerable<poitem>)Items);
+        builder.AddComponentParameter(4, "Items", Items);
         builder.AddComponentParameter(5, "Hover", true);
         builder.AddComponentParameter(6, "Dense", true);
         builder.AddComponentParameter(7, "Elevation", 0);

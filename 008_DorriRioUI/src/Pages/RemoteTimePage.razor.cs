@@ -51,7 +51,7 @@ public class RemoteTimePage : InjectedViewModelComponentBase<RemoteTimeTicketsVi
       }
       __builder.OpenComponent<TimeTicketWeekEditor>(5);
       // The cast lets the editor's Model parameter take this view model.
-      __builder.AddComponentParameter(6, nameof(TimeTicketWeekEditor.Model), (TimeTicketsViewModel?)VM);
+      __builder.AddComponentParameter(6, nameof(TimeTicketWeekEditor.Model), VM);
       __builder.AddComponentParameter(7, nameof(TimeTicketWeekEditor.Session), Session);
       __builder.CloseComponent();
    }

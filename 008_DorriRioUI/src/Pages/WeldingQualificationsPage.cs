@@ -95,7 +95,7 @@ public class WeldingQualificationsPage : InjectedViewModelComponentBase<WeldingM
 
                 paper.OpenComponent<SylanexDataGrid<WelderQualification>>(37);
                 // The cast selects the IEnumerable parameter type the grid expects for Items.
-                paper.AddComponentParameter(38, "Items", (IEnumerable<WelderQualification>)VM.Qualifications);
+                paper.AddComponentParameter(38, "Items", VM.Qualifications);
                 // The grid fills the viewport minus 180px, leaving room for the toolbar, heading
                 // and paper padding.
                 paper.AddComponentParameter(39, "Height", "calc(100vh - 180px)");

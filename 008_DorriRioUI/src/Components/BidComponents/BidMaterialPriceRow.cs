@@ -30,12 +30,12 @@ public sealed class BidMaterialPriceRow {
     /// </summary>
     public void WriteBack() {
         foreach (var bp in Parts) {
-            ((material)bp).type = Type;
-            ((material)bp).size = Size;
-            ((material)bp).grade = Grade;
-            ((material)bp).costdesig = Per;
-            ((material)bp).costper = Price;
-            ((basePart)bp).galvanize = Galvanize;
+            bp.type = Type;
+            bp.size = Size;
+            bp.grade = Grade;
+            bp.costdesig = Per;
+            bp.costper = Price;
+            bp.galvanize = Galvanize;
         }
     }
 }

@@ -102,7 +102,7 @@ namespace Dorririo.UI.Components.BidComponents
                 // Sequence numbers are fixed per source position so Blazor can diff renders; keep
                 // them unique and do not compute them at runtime.
                 stack.OpenComponent<SylanexDataGrid<bidNote>>(21);
-                stack.AddAttribute(22, "Items", (IEnumerable<bidNote>)VM.Notes);
+                stack.AddAttribute(22, "Items", VM.Notes);
                 stack.AddAttribute(23, "CurrentItem", VM.CurrentNote);
                 stack.AddAttribute(24, "CurrentItemChanged", EventCallback.Factory.Create<bidNote>(this, n => VM.CurrentNote = n));
                 // The row highlight is rebuilt each render from the current note, so selection

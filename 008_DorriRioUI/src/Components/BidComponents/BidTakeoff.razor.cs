@@ -204,7 +204,7 @@ public class BidTakeoff : ComponentBase, IDisposable
             pane.OpenComponent<MudTreeView<IDocument>>(19);
             // The cast only changes the static type that MudTreeView expects; the same collection
             // is passed.
-            pane.AddComponentParameter(20, "Items", (IReadOnlyCollection<ITreeItemData<IDocument>>)TreeItems);
+            pane.AddComponentParameter(20, "Items", TreeItems);
             pane.AddComponentParameter(21, "Hover", true);
             pane.AddComponentParameter(22, "SelectedValue", SelectedTreeValue);
             pane.AddComponentParameter(23, "SelectedValueChanged",
@@ -328,7 +328,7 @@ public class BidTakeoff : ComponentBase, IDisposable
             panel.AddAttribute(136, "ChildContent", (RenderFragment)(grid =>
             {
                 grid.OpenComponent<BidTakeoffDataGrid>(137);
-                grid.AddComponentParameter(138, "Items", (IEnumerable<IBidItem>)TakeoffItems);
+                grid.AddComponentParameter(138, "Items", TakeoffItems);
                 grid.AddComponentParameter(139, "CurrentItem", Takeoff.CurrentItem);
                 // Grid editing follows the bid's save permission, not the selection.
                 grid.AddComponentParameter(140, "CanEdit", VM.MaySave);

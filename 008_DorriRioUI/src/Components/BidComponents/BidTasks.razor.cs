@@ -38,7 +38,7 @@ namespace Dorririo.UI.Components.BidComponents
             builder.OpenComponent<DocumentTasksHost>(0);
             // The cast requires CurrentBid to implement IDocument; it is re-evaluated on every
             // render, so switching bids reuses this host.
-            builder.AddAttribute(1, "Document", (IDocument)VM.CurrentBid);
+            builder.AddAttribute(1, "Document", VM.CurrentBid);
             builder.AddAttribute(2, "Repository", VM.Repository);
             builder.CloseComponent();
         }

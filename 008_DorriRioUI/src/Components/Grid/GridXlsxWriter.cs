@@ -33,7 +33,7 @@ public static class GridXlsxWriter
             // Explicit column widths (no merged cells anywhere in this sheet).
             foreach (var width in widths)
                 using (var column = sheet.CreateColumn())
-                    column.WidthInCharacters = (float)Math.Clamp(width + 2, 6, 60);
+                    column.WidthInCharacters = Math.Clamp(width + 2, 6, 60);
             // One bold formatting object is shared by every header cell.
             var bold = new XlCellFormatting { Font = new XlFont { Bold = true } };
             using (var row = sheet.CreateRow())

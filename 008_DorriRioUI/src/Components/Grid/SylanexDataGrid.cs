@@ -545,7 +545,7 @@ public class SylanexDataGrid<T> : DorririoDataGrid<T>, ISylanexEditGrid
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenComponent<SylanexOpenEditsRegistration>(0);
-        builder.AddComponentParameter(1, "Grid", (ISylanexEditGrid)this);
+        builder.AddComponentParameter(1, "Grid", this);
         builder.CloseComponent();
 
         builder.OpenComponent<SylanexRowEditGate>(3);

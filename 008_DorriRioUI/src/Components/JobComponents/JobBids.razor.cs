@@ -147,7 +147,7 @@ namespace Dorririo.UI.Components.JobComponents
                 stack.CloseComponent();
 
                 stack.OpenComponent<SylanexDataGrid<bid>>(27);
-                stack.AddComponentParameter(28, "Items", (IEnumerable<bid>)VM.JobBids);
+                stack.AddComponentParameter(28, "Items", VM.JobBids);
                 stack.AddComponentParameter(29, "CurrentItem", VM.SelectedBid);
                 // Row clicks write the selection back to the view model, which keeps the grid
                 // highlight and the second button's enabled state in step on the next render.

@@ -117,7 +117,7 @@ namespace Dorririo.UI.Components.JobComponents
                             stack.CloseComponent();
 
                             stack.OpenComponent<SylanexDataGrid<QuickbooksArAgingRow>>(30);
-                            stack.AddComponentParameter(31, "Items", (IEnumerable<QuickbooksArAgingRow>)AgingRows);
+                            stack.AddComponentParameter(31, "Items", AgingRows);
                             stack.AddComponentParameter(32, "Columns", (RenderFragment)(columns =>
                             {
                                 // Sequence numbers step by 10 to leave room for the +1 to +3

@@ -100,7 +100,7 @@ public class JobPurchases : ComponentBase, IDisposable
         builder.OpenComponent<SylanexDataGrid<purchaseorder>>(3);
         builder.AddComponentParameter(4, "Items", VM.Purchases);
         builder.AddComponentParameter(5, "CurrentItem", _selected);
-        builder.AddComponentParameter(6, "CurrentItemChanged", EventCallback.Factory.Create<purchaseorder>(this, (Action<purchaseorder>)(p => _selected = p)));
+        builder.AddComponentParameter(6, "CurrentItemChanged", EventCallback.Factory.Create<purchaseorder>(this, p => _selected = p));
         builder.AddComponentParameter(7, "RowClick", EventCallback.Factory.Create<DataGridRowClickEventArgs<purchaseorder>>(this, OnRowClick));
         // The row-class function is rebuilt each render from the current _selected, so the
         // highlight follows CurrentItemChanged.

@@ -171,7 +171,7 @@ namespace Dorririo.UI.Components.JobComponents
         void RenderGrid( RenderTreeBuilder builder )
         {
             builder.OpenComponent<SylanexDataGrid<WorkScope>>( 20 );
-            builder.AddComponentParameter( 21, "Items", (IEnumerable<WorkScope>)ScopeVM.Scopes );
+            builder.AddComponentParameter( 21, "Items", ScopeVM.Scopes );
             builder.AddComponentParameter( 22, "CurrentItem", ScopeVM.SelectedScope );
             builder.AddComponentParameter( 23, "CurrentItemChanged",
                 EventCallback.Factory.Create<WorkScope>( this, s => { ScopeVM.SelectedScope = s; } ) );

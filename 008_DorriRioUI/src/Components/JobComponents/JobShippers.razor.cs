@@ -93,7 +93,7 @@ namespace Dorririo.UI.Components.JobComponents
         void RenderGrid( RenderTreeBuilder builder )
         {
             builder.OpenComponent<SylanexDataGrid<shipper>>( 10 );
-            builder.AddComponentParameter( 11, "Items", (IEnumerable<shipper>)VM.Shippers );
+            builder.AddComponentParameter( 11, "Items", VM.Shippers );
             builder.AddComponentParameter( 12, "CurrentItem", _selected );
             builder.AddComponentParameter( 13, "CurrentItemChanged",
                 EventCallback.Factory.Create<shipper>( this, s => { _selected = s; } ) );

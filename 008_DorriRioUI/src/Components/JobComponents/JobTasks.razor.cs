@@ -26,7 +26,7 @@ public class JobTasks : ComponentBase, IDisposable {
 
     protected override void BuildRenderTree(RenderTreeBuilder builder) {
         builder.OpenComponent<DocumentTasksHost>(0);
-        builder.AddComponentParameter(1, "Document", (IDocument)VM.Job);
+        builder.AddComponentParameter(1, "Document", VM.Job);
         builder.AddComponentParameter(2, "Repository", VM.Repository);
         // Save is hidden here because the job record owns saving.
         builder.AddComponentParameter(3, "ShowSave", false);

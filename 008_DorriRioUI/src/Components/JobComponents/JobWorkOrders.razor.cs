@@ -69,7 +69,7 @@ public class JobWorkOrders : ComponentBase, IDisposable {
             stack.CloseComponent();
 
             stack.OpenComponent<SylanexDataGrid<workorder>>(10);
-            stack.AddComponentParameter(11, "Items", (IEnumerable<workorder>)VM.WorkOrders);
+            stack.AddComponentParameter(11, "Items", VM.WorkOrders);
             // Selection is held locally; CurrentItemChanged writes it back and the next render
             // passes it into both the grid and the row-class function.
             stack.AddComponentParameter(12, "CurrentItem", _selected);

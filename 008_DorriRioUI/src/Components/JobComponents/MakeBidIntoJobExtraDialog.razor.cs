@@ -123,7 +123,7 @@ public class MakeBidIntoJobExtraDialog : ComponentBase {
                     // Fixed key, so the grid's saved layout is shared by every opening of this
                     // dialog.
                     stack.AddComponentParameter(25, "GridStateKey", "make-bid-into-job-extra");
-                    stack.AddComponentParameter(26, "Items", (IEnumerable<jobExtraPrice>)staging.Prices);
+                    stack.AddComponentParameter(26, "Items", staging.Prices);
                     stack.AddAttribute(27, "Columns", (RenderFragment)(columns => {
                         columns.OpenComponent<PropertyColumn<jobExtraPrice, string>>(28);
                         columns.AddComponentParameter(29, "Property", (Expression<Func<jobExtraPrice, string>>)(p => p.Name));

@@ -302,8 +302,8 @@ public class TimeCardsView : ComponentBase
         builder.OpenElement(3, "aside");
         builder.AddAttribute(4, "class", "timecards-employees");
         builder.AddAttribute(5, "aria-label", "Employees");
-        builder.AddContent(6, (RenderFragment)WeekBar);
-        builder.AddContent(7, (RenderFragment)EmployeeTree);
+        builder.AddContent(6, WeekBar);
+        builder.AddContent(7, EmployeeTree);
         builder.CloseElement();
 
         builder.OpenElement(8, "section");
@@ -436,7 +436,7 @@ public class TimeCardsView : ComponentBase
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "timecards-grid");
         builder.OpenComponent<SylanexDataGrid<timecard>>(2);
-        builder.AddComponentParameter(3, "Items", (IEnumerable<timecard>)Rows);
+        builder.AddComponentParameter(3, "Items", Rows);
         builder.AddComponentParameter(4, "GroupExpanded", true);
         builder.AddComponentParameter(5, "GroupClass", "timecards-day-header");
         // The grid gets a copy of the set, and OnSelectionChanged keeps a copy of the one the grid
@@ -610,7 +610,7 @@ public class TimeCardsView : ComponentBase
         builder.AddAttribute(1, "class", "timecards-grid");
         builder.OpenComponent<SylanexDataGrid<DailyTimeSheetRow>>(2);
         // Built from the rows as they stand at render time.
-        builder.AddComponentParameter(3, "Items", (IEnumerable<DailyTimeSheetRow>)DailyRows);
+        builder.AddComponentParameter(3, "Items", DailyRows);
         builder.AddComponentParameter(4, "Filterable", false);
         builder.AddComponentParameter(5, "SortMode", SortMode.None);
         builder.AddComponentParameter(6, "ShowColumnOptions", false);

@@ -66,7 +66,7 @@ public class TaskAttachDialog : ComponentBase
         builder.OpenComponent<AttachmentDialog>(0);
         // The cast gives the parameter the interface type AttachmentDialog declares rather than
         // the concrete adapter type.
-        builder.AddComponentParameter(1, "Item", (IAttachmentDialogSource?)_source);
+        builder.AddComponentParameter(1, "Item", _source);
         builder.AddComponentParameter(2, "ReadOnly", ReadOnly);
         builder.CloseComponent();
     }

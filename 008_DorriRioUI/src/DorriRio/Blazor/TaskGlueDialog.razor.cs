@@ -235,7 +235,7 @@ public class TaskGlueDialog : ComponentBase, IDisposable
         try
         {
             // The loader receives only the targets of links this dialog lists.
-            await GlueTargetLoader.LoadMissing(Locator, Locator.Repository((string?)null), Links.Select(glue => glue.LinkToId));
+            await GlueTargetLoader.LoadMissing(Locator, Locator.Repository(null), Links.Select(glue => glue.LinkToId));
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
@@ -632,11 +632,11 @@ public class TaskGlueDialog : ComponentBase, IDisposable
         b.AddAttribute(1, "class", "tasks-gl");
         b.AddAttribute(2, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnDialogKey));
         b.AddMarkupContent(3, "<h3 class=\"tasks-group-title\">Glued to</h3>");
-        b.AddContent(4, (RenderFragment)RenderLinks);
+        b.AddContent(4, RenderLinks);
 
         if (Panel is { } panel)
         {
-            b.AddContent(5, (RenderFragment)(x => RenderSearch(x, panel)));
+            b.AddContent(5, x => RenderSearch(x, panel));
         }
 
         b.CloseElement();
@@ -655,7 +655,7 @@ public class TaskGlueDialog : ComponentBase, IDisposable
         b.AddAttribute(2, "class", "tasks-gl-links");
         foreach (var row in rows)
         {
-            b.AddContent(3, (RenderFragment)(x => RenderLink(x, row)));
+            b.AddContent(3, x => RenderLink(x, row));
         }
 
         b.CloseElement();
@@ -828,7 +828,7 @@ public class TaskGlueDialog : ComponentBase, IDisposable
         b.AddAttribute(47, "id", "tasks-gl-results");
         b.AddAttribute(48, "role", "listbox");
         b.AddAttribute(49, "aria-label", "Search results");
-        b.AddContent(50, (RenderFragment)(x => RenderResults(x, panel)));
+        b.AddContent(50, x => RenderResults(x, panel));
         b.CloseElement();
     }
 

@@ -174,7 +174,7 @@ public class TaskPriorityCell : ComponentBase, ISylanexEditGrid, IDisposable
             // Register with the open-edits list only while a session exists; leaving this branch
             // removes the registration.
             builder.OpenComponent<SylanexOpenEditsRegistration>(2);
-            builder.AddComponentParameter(3, "Grid", (ISylanexEditGrid)this);
+            builder.AddComponentParameter(3, "Grid", this);
             builder.CloseComponent();
             builder.OpenComponent<SylanexRowEditGate>(4);
             builder.AddComponentParameter(5, "Editing", true);

@@ -32,7 +32,7 @@ public class TaskRowsGrid : ViewModelComponentBase<ITaskWorkbench>
         builder.OpenComponent<SylanexDataGrid<ITaskRow>>(7);
         // Order, when given, overrides the column order picked in the menu.
         builder.AddComponentParameter(8, "ColumnOrder", TaskColumnOrder.Keys(Order ?? _columnOrder));
-        builder.AddComponentParameter(9, "Items", (IEnumerable<ITaskRow>)VM.Tasks);
+        builder.AddComponentParameter(9, "Items", VM.Tasks);
         // The grid sorts by PinnedRank, so rows with an open edit keep their captured place.
         builder.AddComponentParameter(10, "PinnedOrder", PinnedRank);
         builder.AddComponentParameter(11, "HorizontalScrollbar", false);
