@@ -195,8 +195,7 @@ public class DorririoDataGrid<T> : MudDataGrid<T> where T : class
     {
         // Filtered rows first, so a range covers only what passed the filters; then all items;
         // empty when neither exists.
-        var source = FilteredItems?.ToList() ?? Items?.ToList() ?? new List<T>();
-        return source;
+        return FilteredItems?.ToList() ?? Items?.ToList() ?? new List<T>();
     }
 
     /// <summary>

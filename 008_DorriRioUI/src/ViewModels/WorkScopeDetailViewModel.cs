@@ -89,8 +89,7 @@ namespace Dorririo.UI.ViewModels
             {
                 try
                 {
-                    var result = await _scopeService.LoadAsync(ScopeId);
-                    Scope = result;
+                    Scope = await _scopeService.LoadAsync(ScopeId);
                     // Storing the scope in this tab's repository is what makes edits to it tracked
                     // and saved.
                     if (Scope != null)

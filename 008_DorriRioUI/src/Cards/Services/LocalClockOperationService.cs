@@ -144,8 +144,7 @@ public class LocalClockOperationService : IClockOperationService
         var last = lastOps.SafeGet(empId);
         // The loader starts with the cached punch and fetches from the server; the server result
         // replaces the cached one only when it is not null.
-        var loader = new Loader<ClockOperation>(LoadLast(empId), last);
-        return loader;
+        return new Loader<ClockOperation>(LoadLast(empId), last);
     }
 
     async Task<ClockOperation?> LoadLast(string empId)

@@ -63,8 +63,7 @@ public sealed class ClockService : IClockService
         {
             // A non-success status throws here, so the caller gets null after the error is
             // reported.
-            var operation = await _httpClient.GetFromJsonAsync<ClockOperation>("GetLastClockOperation/" + employeeId, ops);
-            return operation;
+            return await _httpClient.GetFromJsonAsync<ClockOperation>("GetLastClockOperation/" + employeeId, ops);
         }
         catch (Exception ex)
         {
