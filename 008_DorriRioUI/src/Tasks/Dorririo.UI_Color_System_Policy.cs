@@ -88,7 +88,7 @@ namespace Dorririo.UI.Tasks
             List<Choice> choices = new List<Choice>();
             // The viewer's zone is offered as "Local" only when it is none of the US zones under
             // any spelling, so the same zone is not listed twice.
-            if (!UsZones.Any((US) => SameZone(US.Zone, viewer)))
+            if (!UsZones.Any((usZone) => SameZone(usZone.Zone, viewer)))
             {
                 // Each abbreviation is taken at the instant the wall time denotes in that zone, so
                 // a date in July shows PDT and one in January shows PST.

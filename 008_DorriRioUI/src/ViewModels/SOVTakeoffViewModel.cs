@@ -496,7 +496,7 @@ namespace Dorririo.UI.ViewModels
                     var job = CurrentJob;
                     if (job is not null)
                     {
-                        using var extrad = job.Extras(_locator);
+                        using var extras = job.Extras(_locator);
                         using var billed = job.Billings(_locator);
                         using var jobsov = job.ScheduleOfValues(_locator);
                         var jobsovs = jobsov.ToList();
@@ -506,7 +506,7 @@ namespace Dorririo.UI.ViewModels
                             j.RecalculationComplete(_locator);
                         }
 
-                        job.RecalcJobSummaries(extrad.ToList(), billed.ToList(), jobsovs, _locator);
+                        job.RecalcJobSummaries(extras.ToList(), billed.ToList(), jobsovs, _locator);
                     }
 
                     // Assumes the job is still bound after the await. If it was cleared meanwhile,

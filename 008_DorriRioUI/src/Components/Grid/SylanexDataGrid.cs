@@ -86,11 +86,11 @@ public class SylanexDataGrid<T> : DorririoDataGrid<T>, ISylanexEditGrid
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
         await base.OnAfterRenderAsync(firstRender);
-        var repaid = _renderedAll;
-        if (repaid is not null)
+        var renderedAll = _renderedAll;
+        if (renderedAll is not null)
         {
             _renderedAll = null;
-            repaid.TrySetResult();
+            renderedAll.TrySetResult();
         }
 
         // The row-menu script stays bound while the menu is shown, and is
