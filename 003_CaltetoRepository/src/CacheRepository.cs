@@ -194,7 +194,7 @@ public class CacheRepository : IRepository, IStoreItems, IHaveLocator
         var lk = workingSetCache.Lookup(t);
 
         if (lk.HasValue)
-            return (IWorkingSet)lk.Value;
+            return lk.Value;
         else
         {
             return CreateWorkingSet(t);

@@ -23,7 +23,7 @@ namespace Calteto.Repository
         /// </summary>
         public static IMainDocument CloneMainNew(this IMainDocument item, IUser u)
         {
-            var clone = (IMainDocument)ObjectCopier.Clone(item);
+            var clone = ObjectCopier.Clone(item);
             clone.SetMainAsNew(u);
             return clone;
         }

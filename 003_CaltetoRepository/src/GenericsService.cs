@@ -77,7 +77,7 @@ namespace Calteto.Repository
 
         public static JsonDocument AsJson<T>(this T doc) where T : class, IDocument
         {
-            try { return (doc as object).FromObject(); }
+            try { return doc.FromObject(); }
             catch (Exception e)
             {
                 Calteto.Services.ErrorServiceFactory.Current.SendAsync(e);

@@ -122,7 +122,7 @@ namespace Calteto.Repository
         {
             // Type caches are registered as singletons, so every caller of the same T shares one
             // cache instance.
-            return ((IServiceProvider)loc.Current!).Resolve<ITypeCache<T>>();
+            return loc.Current!.Resolve<ITypeCache<T>>();
         }
 
         /// <summary>
@@ -149,13 +149,13 @@ namespace Calteto.Repository
         /// </summary>
         public static ITypeCache<T> TypeCache<T>(this T doc, ILocator loc) where T : class, IDocument
         {
-            return ((IServiceProvider)loc.Current!).Resolve<ITypeCache<T>>();
+            return loc.Current!.Resolve<ITypeCache<T>>();
         }
 
 
         public static ITypeCache<T> TypeCache<T>(this ILocator loc) where T : class, IDocument
         {
-            return ((IServiceProvider)loc.Current!).Resolve<ITypeCache<T>>();
+            return loc.Current!.Resolve<ITypeCache<T>>();
         }
 
         /// <summary>

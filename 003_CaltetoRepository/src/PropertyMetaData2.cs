@@ -42,7 +42,7 @@ public static class PropertyEX
             {
                 // The delegate is built from the first object's runtime type and then reused for
                 // every object with this PropertyInfo.
-                d = (Func<object, object>)CreateGetMethod(obj.GetType(), pi);
+                d = CreateGetMethod(obj.GetType(), pi);
                 getters.Add(pi, d);
             }
         }
@@ -57,7 +57,7 @@ public static class PropertyEX
         {
             if (!setters.TryGetValue(pi, out d))
             {
-                d = (Action<object, object>)CreateSetMethod(obj.GetType(), pi);
+                d = CreateSetMethod(obj.GetType(), pi);
                 setters.Add(pi, d);
             }
         }

@@ -88,7 +88,7 @@ namespace Calteto.Repository
                     }
                     else if (doc != null) //we didn't find a source doc, so put a copy of the dest into the source
                     {
-                        srcdoc = (IMainDocument)DocumentCopier.CloneNew(doc);
+                        srcdoc = DocumentCopier.CloneNew(doc);
                         fromProp.Set(srcdoc);
                     }
                 }

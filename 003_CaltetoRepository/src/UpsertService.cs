@@ -8,7 +8,7 @@ namespace Calteto.Repository
     {
         public static T UpsertSubDocFrom<T>(this T toDoc, T fromDoc, bool erasechanges = false) where T : class, ISubDocument
         {
-            if(toDoc != null && fromDoc != null && ((IDocumentBase)toDoc).Id == ((IDocumentBase)fromDoc).Id )
+            if(toDoc != null && fromDoc != null && toDoc.Id == fromDoc.Id )
             {
                 var mapping = new UpsertMapping<T>(toDoc, fromDoc);
                 mapping.Upsert(erasechanges);
@@ -17,7 +17,7 @@ namespace Calteto.Repository
         }
         public static T UpsertDocFrom<T>(this T toDoc, T fromDoc, bool erasechanges = false) where T : class, IMainDocument
         {
-            if (toDoc != null && fromDoc != null && ((IDocumentBase)toDoc).Id == ((IDocumentBase)fromDoc).Id)
+            if (toDoc != null && fromDoc != null && toDoc.Id == fromDoc.Id)
             {
                 // An equal, non-empty ETag means the same version, so the merge is skipped; unlike
                 // UpsertIDoc, erasechanges does not override this.

@@ -488,7 +488,7 @@ public partial class WorkingSet<T> : IWorkingSet, IHaveLocator, ITypeCacheHolder
 		var stored = _typeCache.Find(doc.Id);
 		if (stored == null)
 			return null;
-		var added = LocalInsert(stored as T);
+		var added = LocalInsert(stored);
 		Claim(added);
 		return added;
 	}
@@ -511,7 +511,7 @@ public partial class WorkingSet<T> : IWorkingSet, IHaveLocator, ITypeCacheHolder
 			return null;
 		// Checked before LocalInsert, since afterwards the id is always present.
 		var fresh = !_scache.Lookup(id).HasValue;
-		var added = LocalInsert(stored as T);
+		var added = LocalInsert(stored);
 		// Only a newly pulled instance is claimed.
 		if (fresh)
 			Claim(added);

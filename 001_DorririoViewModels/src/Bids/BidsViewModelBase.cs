@@ -178,7 +178,7 @@ namespace Dorririo.ViewModels.Bids
                 if (contactId is null)
                     return null;
 
-                return ((prospect)customer).Contacts
+                return customer.Contacts
                     .FirstOrDefault(c => c.Id == contactId);
             }
             set
@@ -769,7 +769,7 @@ namespace Dorririo.ViewModels.Bids
             try
             {
                 if (child.HierarchyId.IsEmpty())
-                    child.HierarchyId = _hierarchy.CreateHierarchyId(((IHaveParent)parent).HierarchyId);
+                    child.HierarchyId = _hierarchy.CreateHierarchyId(parent.HierarchyId);
 
                 foreach (var nested in bidPartEX.Children(child, Locator))
                     EnsureHierarchyIds(child, nested);
