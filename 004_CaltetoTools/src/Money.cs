@@ -280,7 +280,7 @@ namespace Calteto.Tools
         public static explicit operator Money?(decimal? d)
         {
             if (d.HasValue) return new Money(d.Value);
-            return (Money?)null;
+            return null;
         }
 
         /// <summary>
@@ -300,7 +300,7 @@ namespace Calteto.Tools
         public static explicit operator decimal? (Money? m)
         {
             if (m.HasValue) return m.Value.ToDecimal();
-            return (decimal?)null;
+            return null;
         }
 
         /// <summary>
@@ -314,7 +314,7 @@ namespace Calteto.Tools
         public static explicit operator Money?(double? d)
         {
             if (d.HasValue) return new Money(System.Convert.ToDecimal(d));
-            return (Money?)null;
+            return null;
         }
 
         public static explicit operator double (Money m)
@@ -325,7 +325,7 @@ namespace Calteto.Tools
         public static explicit operator double? (Money? m)
         {
             if (m.HasValue) return m.Value.ToDouble();
-            return (Double?)null;
+            return null;
         }
         #endregion
 
