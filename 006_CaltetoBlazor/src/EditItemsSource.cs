@@ -182,7 +182,7 @@ public class EditItemsSource<T> : IEditItemsSource, IDisposable
     {
         return new Func<T, IComparable?>(t =>
         {
-            object? k = ((object?)t).GetProperty(prop);
+            object? k = t.GetProperty(prop);
             if (k is IComparable c)
             {
                 return c;

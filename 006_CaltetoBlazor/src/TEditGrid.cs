@@ -221,7 +221,7 @@ public partial class TEditGrid : TEditComponentBase
     {
         // Dynamic dispatch lets SetupTCollectionWatcher infer T at runtime. An element type that
         // does not implement INotifyPropertyChanged fails in the runtime binder.
-        object x = Items as dynamic;
+        object x = Items;
         if (IsGenericIEnumerable(Items))
             SetupTCollectionWatcher(x as dynamic);
     }

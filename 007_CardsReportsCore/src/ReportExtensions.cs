@@ -110,7 +110,7 @@ internal static class ReportControlExtensions
     /// subreport's report already had.
     /// </summary>
     public static void SetDataSource(this XRSubreport srpt, string name, System.Collections.IEnumerable data) =>
-        ((XtraReportBase)srpt.ReportSource).DataSource = new ObjectDataSource { Name = name, DataSource = data };
+        srpt.ReportSource.DataSource = new ObjectDataSource { Name = name, DataSource = data };
 }
 
 public class ReportDataBuilder

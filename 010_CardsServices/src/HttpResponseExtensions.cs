@@ -303,7 +303,7 @@ namespace Cards.Services
 		{
 			if(b != null)
 			{
-				var urlString = DeleteBidConnection + "/" + ((BaseDocument)b).Id;
+				var urlString = DeleteBidConnection + "/" + b.Id;
 				var res = await PostAsync(urlString);
 				// Only 200 counts as deleted. Other success codes return false.
 				return res.StatusCode == HttpStatusCode.OK;

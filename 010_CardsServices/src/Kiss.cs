@@ -74,7 +74,7 @@ public abstract class kissObject
                 Type? propType = property.PropertyType;
                 if (propType == typeof(string))
                 {
-                    property.Set((object)lineItem);
+                    property.Set(lineItem);
                 }
                 else if (propType == typeof(double))
                 {
@@ -82,19 +82,19 @@ public abstract class kissObject
                     // value rather than throwing.
                     if (double.TryParse(lineItem, out double vd))
                     {
-                        property.Set((object)vd);
+                        property.Set(vd);
                     }
                 }
                 else if (propType == typeof(int))
                 {
                     if (int.TryParse(lineItem, out int vd))
                     {
-                        property.Set((object)vd);
+                        property.Set(vd);
                     }
                 }
                 else if (propType == typeof(bool))
                 {
-                    property.Set((object)!falseTexts.Contains(lineItem));
+                    property.Set(!falseTexts.Contains(lineItem));
                 }
             }
         }
