@@ -199,7 +199,7 @@ public class EditColumn : FrameworkElement
 	}
 	public void SetFontSize(TextBlock e)
 	{
-		((FrameworkElement)e).SetResourceReference(Control.FontSizeProperty, FontSizeReference);
+		e.SetResourceReference(Control.FontSizeProperty, FontSizeReference);
 	}
 	public void SetForeground(Control c)
 	{

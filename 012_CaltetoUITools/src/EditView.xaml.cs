@@ -216,7 +216,7 @@ public partial class EditView : UserControl, IEditView
 
     public object ClearItem
     {
-        get => (object)GetValue(ClearItemProperty);
+        get => GetValue(ClearItemProperty);
         set => SetValue(ClearItemProperty, value);
     }
 

@@ -316,7 +316,7 @@ namespace Calteto.UI.Tools
 
         public object Content
             {
-                get { return (object)GetValue(ContentProperty); }
+                get { return GetValue(ContentProperty); }
                 set { SetValue(ContentProperty, value); }
             }
         #endregion
@@ -423,7 +423,7 @@ namespace Calteto.UI.Tools
             {
             get
                 {
-                return (Object) GetValue(SourceProperty);
+                return GetValue(SourceProperty);
                 }
             set
                 {

@@ -27,16 +27,16 @@ public class ItemsSelection : IEnumerable<object>
 			{
 			// CurrentItem is the view's current position, which is kept apart from the selection
 			// and can differ from it.
-			return ((CollectionView)icont.Items).CurrentItem;
+			return icont.Items.CurrentItem;
 			}
 		}
 	public void MoveCurrentNext()
 		{
-		((CollectionView)icont.Items).MoveCurrentToNext();
+		icont.Items.MoveCurrentToNext();
 		}
 	public void MoveCurrentPrevious()
 		{
-		((CollectionView)icont.Items).MoveCurrentToPrevious();
+		icont.Items.MoveCurrentToPrevious();
 		}
 	public bool Any
 		{

@@ -305,7 +305,7 @@ namespace Calteto.UI.Tools
 			var set = source.ItemSet();
 			Binding b = new Binding
 			{
-				Source = (ReadOnlyObservableCollection<T>)set,
+				Source = set,
 				Mode = BindingMode.OneWay,
 				UpdateSourceTrigger = UpdateSourceTrigger.Default
 			};
@@ -497,7 +497,7 @@ namespace Calteto.UI.Tools
 
 		public object? SelectorItem
 		{
-			get { return (object)GetValue(SelectorItemProperty); }
+			get { return GetValue(SelectorItemProperty); }
 			set { SetValue(SelectorItemProperty, value); }
 		}
 		public static readonly DependencyProperty SelectorItemProperty =
