@@ -226,8 +226,8 @@ public struct Length
             // negative parts, e.g. -400 gives -1 foot and -16 remainder.
             var feet = len.Value / feet32s;
             var r = len.Value % feet32s;
-            var f = r % 32;
-            var inches = r / 32;
+            var f = r % inch32s;
+            var inches = r / inch32s;
             // Halves the 32nds into 16ths, dropping an odd 32nd, so 3/32 prints as 1/16.
             var frac = new Fraction(f / 2, inch16s);
 
@@ -268,7 +268,7 @@ public struct Length
     }
 
     public string ToInches =>
-        len.HasValue ? ((decimal)len.Value / 32.0M).ToString("##.000##") : "";
+        len.HasValue ? ((decimal)len.Value / inchM).ToString("##.000##") : "";
 
     public double ToDoubleInches =>
     len.HasValue ? len.Value / inchD : default(double);
@@ -638,8 +638,8 @@ public struct Length
         {
             var feet = len.Value / feet32s;
             var r = len.Value % feet32s;
-            var f = r % 32;
-            var inches = r / 32;
+            var f = r % inch32s;
+            var inches = r / inch32s;
             var frac = new Fraction(f / 2, inch16s);
 
             var sb = new StringBuilder();
