@@ -234,10 +234,10 @@ public class CacheRepository : IRepository, IStoreItems, IHaveLocator
     {
         switch (ws)
         {
-            case IWorkingSet wordset:
+            case IWorkingSet workingSet:
                // The id is passed as a delegate, so a later change to Id is seen by the working
                // set without re-registering.
-               if (wordset is IRepositoryMember smem) smem.SetRepositoryId(() => Id);
+               if (workingSet is IRepositoryMember repositoryMember) repositoryMember.SetRepositoryId(() => Id);
                break;
         }
 

@@ -61,7 +61,7 @@ public class CollectionChange : DocumentChange
 
         // Only works when the property currently holds an IList; anything else counts as not
         // undone.
-        if(doc.GetProperty(property) is System.Collections.IList travlist)
+        if(doc.GetProperty(property) is System.Collections.IList list)
         {
             switch (action)
             {
@@ -70,7 +70,7 @@ public class CollectionChange : DocumentChange
                 case CollectionChangeAction.Add:
                     if (newvalue != null)
                     {
-                        var removed = travlist.TryRemove(newvalue);
+                        var removed = list.TryRemove(newvalue);
                         if (removed)
                             Undone = true;
                         return removed;
@@ -80,7 +80,7 @@ public class CollectionChange : DocumentChange
                 case CollectionChangeAction.Remove:
                     if (newvalue != null)
                     {
-                        var added = travlist.TryAdd(newvalue);
+                        var added = list.TryAdd(newvalue);
                         if (added)
                             Undone = true;
                         return added;

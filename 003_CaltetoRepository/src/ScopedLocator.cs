@@ -47,12 +47,12 @@ namespace Calteto.Repository
         {
             if (key.IsEmpty())
                 throw new System.ArgumentNullException("key parameter must not be null or empty");
-            var msalus = this.GetInstance<IRepository>(key);
+            var repository = this.GetInstance<IRepository>(key);
 
             // Id is set to the key on every resolve, so the repository always reports the key it
             // was asked for.
-            msalus.Id = key;
-            return msalus;
+            repository.Id = key;
+            return repository;
         }
 
         public ITypeCache<T> GetCache<T>() where T : class, IDocument

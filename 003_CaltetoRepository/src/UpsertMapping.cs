@@ -136,17 +136,17 @@ namespace Calteto.Repository
                 }
                 else if (newProp.IsDictionaryOf<string, IDocument>())
                 {
-                    var dsctd = newProp.Get() as IDictionary<string, IDocument>;
-                    var dscrd = prop.Get() as IDictionary<string, IDocument>;
-                    if (dsctd != null && dscrd != null)
+                    var destItems = newProp.Get() as IDictionary<string, IDocument>;
+                    var sourceItems = prop.Get() as IDictionary<string, IDocument>;
+                    if (destItems != null && sourceItems != null)
                     {
                         // Only keys present in the source cause an upsert, and destination-only
                         // keys are kept. Nothing happens unless both dictionaries exist.
-                        foreach (var item in dsctd.Keys.Concat(dscrd.Keys).Distinct())
+                        foreach (var item in destItems.Keys.Concat(sourceItems.Keys).Distinct())
                         {
-                            if (dscrd.ContainsKey(item))
+                            if (sourceItems.ContainsKey(item))
                             {
-                                dsctd.SafeUpsert(item,  dscrd[item]);
+                                destItems.SafeUpsert(item,  sourceItems[item]);
                             }
                         }
                     }
