@@ -137,13 +137,13 @@ namespace Calteto.UI.Tools
 		/// <returns></returns>
 		public object Default()
 		{
-			Type tyl = ItemsType();
-			if (tyl != typeof(string))
+			Type itemType = ItemsType();
+			if (itemType != typeof(string))
 			{
 				// Reflection is needed because the item type is known only at run time. String is
 				// handled separately because it has no parameterless constructor and would
 				// otherwise default to null.
-				return typeof(ValueListView).GetMethod("GetDefault").MakeGenericMethod(tyl).Invoke(null, null);
+				return typeof(ValueListView).GetMethod("GetDefault").MakeGenericMethod(itemType).Invoke(null, null);
 			}
 			else
 			{
