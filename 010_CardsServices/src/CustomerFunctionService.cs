@@ -23,15 +23,13 @@ public class CustomerFunctionService : SyncQueryService<customer>, IProspectServ
 
     public async Task<IEnumerable<customer>> LoadAll()
     {
-        var x = await GetManyAsync<customer>(GetCustomersConnection);
-        return x;
+        return await GetManyAsync<customer>(GetCustomersConnection);
     }
 
     public async Task<customer> Load(string customerId)
     {
         var connection = $@"{CustomerConnection}/{customerId}";
-        var x = await GetAsync<customer>(connection);
-        return x;
+        return await GetAsync<customer>(connection);
     }
 
 

@@ -180,8 +180,7 @@ namespace Cards.Services
 		public async Task<IEnumerable<bidNest>> LoadBid(string bidId, DateTime? stamp = null)
 		{
 			var loadparameters = this.Query(stamp).Add<bidNest>("bidId", bidId);
-			var res = await QueryServiceEx.Execute<bidNest>(loadparameters);
-			return res;
+			return await QueryServiceEx.Execute<bidNest>(loadparameters);
 		}
 	}
 
@@ -441,8 +440,7 @@ namespace Cards.Services
 		public async Task<IEnumerable<bid>> LoadBids(IEnumerable<string> bidids)
 		{
 			var dto = new LoadMultiParameters { DocIds = bidids.ToArray() };
-			var res = await (await PostAsync(LoadBidsConnection, dto)).SafeConvertMany<bid>();
-			return res;
+			return await (await PostAsync(LoadBidsConnection, dto)).SafeConvertMany<bid>();
 		}
 		public async Task<bool> BidExists(string bidNumber)
 		{

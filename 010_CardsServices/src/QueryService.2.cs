@@ -108,8 +108,7 @@ public static class QueryServiceEx
     /// </summary>
     public DynamicQueryParameters<T> Query<T>()
     {
-        var Q = new DynamicQueryParameters<T>(this);
-        return Q;
+        return new DynamicQueryParameters<T>(this);
     }
 
     /// <summary>

@@ -25,15 +25,13 @@ public class VendorFunctionService : SyncConsumerService, IProspectService<vende
     }
     public async Task<IEnumerable<vender>> LoadAll()
     {
-        var x = await GetManyAsync<vender>(GetVendorsConnection);
-        return x;
+        return await GetManyAsync<vender>(GetVendorsConnection);
     }
 
     public async Task<vender> Load(string vendorId)
     {
         var connection = $@"{VendorConnection}/{vendorId}";
-        var x = await GetAsync<vender>(connection);
-        return x;
+        return await GetAsync<vender>(connection);
     }
 
     public async Task LoadAllIntoCache()
