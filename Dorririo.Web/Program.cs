@@ -1,4 +1,4 @@
-// The web start (issue 7): serves Dorririo.UI (008) as an ASP.NET Core Blazor app with interactive server
+// The web start: serves Dorririo.UI (008) as an ASP.NET Core Blazor app with interactive server
 // rendering. DorririoUIModule registers the web UI and, through it, ServiceModule (010); this host adds what the
 // desktop's BootStrapper and ViewLocatorModule (005) add for the pages: the named HttpClients "api" and
 // "baseclient", the API base URL from the setting api:baseUrl, MudBlazor, BusyService, the browser's file store
