@@ -1,0 +1,7 @@
+namespace Cards.Material
+{
+    public interface IOrderViewModel
+    {
+        void ShowMore();
+    }
+}

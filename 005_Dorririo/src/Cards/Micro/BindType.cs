@@ -1,0 +1,9 @@
+namespace Cards.Micro
+{
+    public enum BindType
+    {
+        EVENT,
+        PROPERTY,
+        CONTROL
+    }
+}

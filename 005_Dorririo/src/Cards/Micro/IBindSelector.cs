@@ -1,0 +1,7 @@
+namespace Cards.Micro
+{
+    public interface IBindSelector
+    {
+        string GetPropertyName(object datacontext);
+    }
+}

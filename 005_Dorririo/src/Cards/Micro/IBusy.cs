@@ -1,0 +1,7 @@
+namespace Cards.Micro
+{
+    public interface IBusy : IClose
+    {
+        bool IsBusy { get; }
+    }
+}

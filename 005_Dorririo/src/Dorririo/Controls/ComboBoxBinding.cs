@@ -1,0 +1,9 @@
+namespace DorriRio.Controls
+{
+    public enum ComboBoxBinding
+    {
+        SelectedValue,
+        SelectedItem,
+        Text
+    }
+}

@@ -1,0 +1,10 @@
+namespace DorriRio.Controls
+{
+    using System.ComponentModel;
+
+    public interface IDynamicItemsSource
+    {
+        void Sort(string prop, ListSortDirection? direction, bool add);
+        void SetPrimarySort(object sort);
+    }
+}

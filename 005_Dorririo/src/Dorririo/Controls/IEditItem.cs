@@ -1,0 +1,9 @@
+namespace DorriRio.Controls
+{
+    public interface IEditItem
+    {
+        void Activate();
+
+        void Activate(string prop);
+    }
+}

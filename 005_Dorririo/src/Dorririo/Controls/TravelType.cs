@@ -1,0 +1,9 @@
+namespace DorriRio.Controls
+{
+    public enum TravelType
+    {
+        None,
+        Travel,
+        Travel_x2
+    }
+}

@@ -1,0 +1,9 @@
+namespace DorriRio
+{
+    using Calteto.Repository;
+
+    public interface ISelectorDocumentViewModel
+    {
+        IDocument SelectorDocument { get; }
+    }
+}

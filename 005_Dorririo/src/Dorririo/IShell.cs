@@ -1,0 +1,7 @@
+namespace DorriRio
+{
+    public interface IShell
+    {
+        void SetupMainFont();
+    }
+}

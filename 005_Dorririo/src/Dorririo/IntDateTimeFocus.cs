@@ -1,0 +1,7 @@
+namespace DorriRio
+{
+    public enum IntDateTimeFocus
+    {
+        INT, DATE, TIME
+    }
+}

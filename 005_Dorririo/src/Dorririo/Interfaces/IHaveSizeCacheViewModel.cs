@@ -1,0 +1,9 @@
+namespace DorriRio.Interfaces
+{
+    using Cards.Services;
+
+    interface IHaveSizeCacheViewModel
+    {
+        IMTypeMSizeCache SizeCache { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace DorriRio
+{
+    public enum PageSize
+    {
+        Letter,
+        Legal,
+        Tabloid
+    }
+}

@@ -1,0 +1,11 @@
+namespace DorriRio.ReportView
+{
+    public enum ReportParameterType
+    {
+        DATE,
+        DATERANGE,
+        NUMBER,
+        INTEGER,
+        TEXT,
+    }
+}

@@ -1,0 +1,9 @@
+namespace DorriRio.Shell
+{
+    using System;
+
+    public interface IStatusContent
+    {
+        event Action CloseStatus;
+    }
+}

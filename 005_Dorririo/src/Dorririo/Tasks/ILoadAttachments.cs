@@ -1,0 +1,10 @@
+namespace DorriRio.Tasks
+{
+    using System.Threading.Tasks;
+    using Cards.Documents;
+
+    public interface ILoadAttachments
+    {
+        Task LoadAttachmentsAsync(IHaveAttachmentsVM ha);
+    }
+}
