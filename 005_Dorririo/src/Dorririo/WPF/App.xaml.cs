@@ -1,6 +1,5 @@
 namespace DorriRio
 {
-    // File: DorriRio/App.xaml.cs
     using System;
     using System.Windows;
     using System.Windows.Controls;
