@@ -6,18 +6,13 @@ using Cards.Documents;
 using Calteto.UI.Tools;
 
 namespace Cards.Material;
-/// <summary>定义 <see cref="PoView"/> 的核心行为。</summary>
 public partial class PoView
 {
-    /// <summary>初始化 <see cref="PoView"/> 的新实例。</summary>
     public PoView()
     {
         InitializeComponent();
     }
 
-    /// <summary>定义 <see cref="taxes_OnEditEnded"/> 的核心行为。</summary>
-    /// <param name="sender">参数 sender。</param>
-    /// <param name="e">参数 e。</param>
     private void taxes_OnEditEnded(object sender, EventArgs e)
     {
         // Every handler does nothing unless the DataContext is a PoViewModel, including when it is
@@ -31,9 +26,6 @@ public partial class PoView
         }
     }
 
-    /// <summary>定义 <see cref="Taxrate_OnEditEnded"/> 的核心行为。</summary>
-    /// <param name="sender">参数 sender。</param>
-    /// <param name="e">参数 e。</param>
     private void Taxrate_OnEditEnded(object sender, EventArgs e)
     {
         if (DataContext is PoViewModel model)
@@ -44,9 +36,6 @@ public partial class PoView
         }
     }
 
-    /// <summary>定义 <see cref="Recalculate"/> 的核心行为。</summary>
-    /// <param name="sender">参数 sender。</param>
-    /// <param name="e">参数 e。</param>
     private void Recalculate(object sender, EventArgs e)
     {
         if (DataContext is PoViewModel model)
@@ -55,9 +44,6 @@ public partial class PoView
         }
     }
 
-    /// <summary>定义 <see cref="itemsList_EditCommited"/> 的核心行为。</summary>
-    /// <param name="sender">参数 sender。</param>
-    /// <param name="args">参数 args。</param>
     private void itemsList_EditCommited(object sender, EditCommittedEventArgs args)
     {
         if (DataContext is PoViewModel model)
@@ -67,9 +53,6 @@ public partial class PoView
         }
     }
 
-    /// <summary>定义 <see cref="deleteitems_click"/> 的核心行为。</summary>
-    /// <param name="sender">参数 sender。</param>
-    /// <param name="e">参数 e。</param>
     private void deleteitems_click(object sender, RoutedEventArgs e)
     {
         if (DataContext is PoViewModel model)
@@ -78,9 +61,6 @@ public partial class PoView
         }
     }
 
-    /// <summary>定义 <see cref="copyitems_click"/> 的核心行为。</summary>
-    /// <param name="sender">参数 sender。</param>
-    /// <param name="e">参数 e。</param>
     private void copyitems_click(object sender, RoutedEventArgs e)
     {
         if (DataContext is PoViewModel model)
@@ -92,9 +72,6 @@ public partial class PoView
         }
     }
 
-    /// <summary>定义 <see cref="DateIssued_Changed"/> 的核心行为。</summary>
-    /// <param name="sender">参数 sender。</param>
-    /// <param name="args">参数 args。</param>
     private void DateIssued_Changed(object sender, EditCommittedEventArgs args)
     {
         if (DataContext is PoViewModel model)
