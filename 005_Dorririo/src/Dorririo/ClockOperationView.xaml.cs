@@ -6,14 +6,7 @@ using Telerik.Windows.Controls.GridView;
 using Calteto.UI.Tools;
 
 namespace DorriRio;
-// ReSharper disable once InconsistentNaming
-public partial class AddTimecardView
-{
-    public AddTimecardView()
-    {
-        InitializeComponent();
-    }
-}
+
 public partial class ClockOperationView
 {
     private Calteto.Repository.ILocator Locator => (DataContext as Calteto.Repository.IHaveLocator)?.Locator;
@@ -41,13 +34,5 @@ public partial class ClockOperationView
     {
         // Every delete is cancelled, so clock records can never be removed through this grid.
         e.Cancel = true;
-    }
-}
-
-public partial class QuickAddView
-{
-    public QuickAddView()
-    {
-        InitializeComponent();
     }
 }

@@ -1,0 +1,9 @@
+namespace DorriRio;
+// ReSharper disable once InconsistentNaming
+public partial class AddTimecardView
+{
+    public AddTimecardView()
+    {
+        InitializeComponent();
+    }
+}

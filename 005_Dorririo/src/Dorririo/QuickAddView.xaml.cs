@@ -1,0 +1,9 @@
+namespace DorriRio;
+
+public partial class QuickAddView
+{
+    public QuickAddView()
+    {
+        InitializeComponent();
+    }
+}
