@@ -46,7 +46,7 @@ public abstract class BaseHttpService2 : IHaveLocator
     private string DynamicQueryUrl => $"{BaseURL}QueryItems";
     private string TypeQueryUrl => $"{BaseURL}TypeQueryItems";
     protected string DeleteDocumentUrl => $"{BaseURL}DeleteDocument";
-    protected static readonly DateTime epsilon = new(1970, 1, 1);
+    protected static readonly DateTime UnixEpoch = new(1970, 1, 1);
 
     /// <summary>
     /// Constructor for a controller in the Mobile/Web app
@@ -670,7 +670,7 @@ public abstract class BaseHttpService2 : IHaveLocator
         }
         return new HttpResponseMessage(HttpStatusCode.RequestTimeout);
     }
-    public long Ticks(DateTime date) => (date - epsilon).Ticks;
+    public long Ticks(DateTime date) => (date - UnixEpoch).Ticks;
 
     /// <summary>Test seam: replaces the gateway-retry delay so unit tests do not wait for real back-off.</summary>
     internal Func<TimeSpan, Task>? GatewayRetryDelay { get; set; }

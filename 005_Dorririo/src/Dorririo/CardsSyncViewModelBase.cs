@@ -13,7 +13,7 @@ namespace DorriRio
     {
         #region Class Variables
 
-        public static readonly DateTime epsilon = new DateTime(1970, 1, 1);
+        public static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1);
         private ISyncService _sig = null;
         private Func<DateTime, Task> _refreshAction = null;
         private DateTime _stamp;

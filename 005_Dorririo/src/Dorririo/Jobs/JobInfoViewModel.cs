@@ -1718,9 +1718,9 @@ namespace DorriRio.Jobs
             job j = Job?.doc;
             if (j == null)
                 return;
-            // A stamp earlier than epsilon is clamped up to epsilon before the job reload.
-            if (stamp < epsilon)
-                stamp = epsilon;
+            // A stamp earlier than UnixEpoch is clamped up to UnixEpoch before the job reload.
+            if (stamp < UnixEpoch)
+                stamp = UnixEpoch;
             foreach (var item in await _funcService.LoadJob(j.Id, stamp))
             {
                 var result = StoreItemEtag(item);
