@@ -82,18 +82,18 @@ public static class TaskBuckets
 	/// </summary>
 	private sealed class CaseKey : IEquatable<CaseKey>
 	{
-		private readonly string nae;
+		private readonly string _display;
 		private readonly string _folded;
 
 		public CaseKey(string display)
 		{
-			nae = display;
+			_display = display;
 			// Folded once at construction so Equals and GetHashCode stay consistent and cheap, and
 			// equal keys always hash alike.
-			_folded = nae.ToUpperInvariant();
+			_folded = _display.ToUpperInvariant();
 		}
 
-		public override string ToString() => nae;
+		public override string ToString() => _display;
 
 		public bool Equals(CaseKey other) =>
 			other is not null && string.Equals(_folded, other._folded, StringComparison.Ordinal);
