@@ -591,7 +591,7 @@ namespace Calteto.Repository
 
             foreach (var t in types)
             {
-                var trans = rep.Connect<T>();
+                var trans = rep.Connect<T>(t);
 
                 if(trans is not null)
                     list.Add(trans);

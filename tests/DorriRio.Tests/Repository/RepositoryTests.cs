@@ -2,6 +2,7 @@ using System.Net;
 using Calteto.Repository;
 using Calteto.Services;
 using Cards.Documents;
+using DynamicData;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DorriRio.Tests.Repository;
@@ -144,5 +145,19 @@ public class RepositoryTests
         var pin = a.StoreItem(NewPin("job~1"));
         Assert.Same(pin, loc.GetCache<jobPin>().Find(pin.Id));
         Assert.Null(loc.Repository("B").Items<jobPin>().FirstOrDefault());
+    }
+
+    [Fact]
+    public void A_combined_set_holds_the_documents_of_every_type_asked_for()
+    {
+        var rep = NewLocator(new FakeSaveService()).Repository();
+        rep.StoreItem(NewPin("job~1"));
+        var bid = new bidPin { bidId = "bid~1", userId = "user~1" };
+        bid.SetNewId();
+        rep.StoreItem(bid);
+
+        using var combined = rep.CombinedSet<TDocument>(typeof(jobPin), typeof(bidPin)).AsObservableCache();
+
+        Assert.Equal(2, combined.Count);
     }
 }
