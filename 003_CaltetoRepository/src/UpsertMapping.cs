@@ -86,10 +86,10 @@ namespace Calteto.Repository
                     {
                         UpsertService.UpsertDocFrom(doc, srcdoc, erasechanges);
                     }
-                    else if (doc != null) //we didn't find a source doc, so put a copy of the dest into the source
+                    else if (srcdoc != null) //no dest doc yet, so put a copy of the source into the dest
                     {
-                        srcdoc = DocumentCopier.CloneNew(doc);
-                        fromProp.Set(srcdoc);
+                        doc = ObjectCopier.Clone(srcdoc);
+                        toProp.Set(doc);
                     }
                 }
                 else //other properites that don't require special processing.

@@ -160,4 +160,21 @@ public class RepositoryTests
 
         Assert.Equal(2, combined.Count);
     }
+
+    public sealed class PinHolder : TDocument
+    {
+        public jobPin? Pin { get; set; }
+    }
+
+    [Fact]
+    public void An_upsert_copies_a_referenced_document_the_destination_lacks()
+    {
+        var to = new PinHolder();
+        to.SetNewId();
+        var from = new PinHolder { Id = to.Id, Pin = NewPin("job~1") };
+
+        to.UpsertDocFrom(from);
+
+        Assert.Equal("job~1", to.Pin?.jobId);
+    }
 }
