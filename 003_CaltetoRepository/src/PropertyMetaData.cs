@@ -287,7 +287,8 @@ public class Property
 
     public object DefaultEnumerable(params object[] args)
     {
-        return Activator.CreateInstance(PropertyType, args);
+        // Optional binding lets (parent, name) reach a constructor with further optional parameters.
+        return Activator.CreateInstance(PropertyType, BindingFlags.CreateInstance | BindingFlags.Public | BindingFlags.Instance | BindingFlags.OptionalParamBinding, null, args, null);
     }
 
 

@@ -177,4 +177,17 @@ public class RepositoryTests
 
         Assert.Equal("job~1", to.Pin?.jobId);
     }
+
+    [Fact]
+    public void An_upsert_brings_over_a_communication_added_at_the_source()
+    {
+        var to = new job();
+        to.SetNewId();
+        var from = new job { Id = to.Id };
+        from.communications.Add(new communication { value = "555-0100" });
+
+        to.UpsertDocFrom(from);
+
+        Assert.Equal("555-0100", Assert.Single(to.communications).value);
+    }
 }
