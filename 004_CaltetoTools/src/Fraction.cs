@@ -364,7 +364,7 @@ public class Fraction
         var parts = fraction.Split('/');
         // Only inputs with 1 or 3 or more than 4 parts, with no empty part, reach the
         // FormatException.
-        if (parts.Any(string.IsNullOrEmpty) || (parts.Length != 2 && parts.Length != 4))
+        if (parts.Any(string.IsNullOrEmpty) || parts.Length == 2 || parts.Length == 4)
             return null;
 
         throw new FormatException($"The input string '{fraction}' was not in a correct format.");

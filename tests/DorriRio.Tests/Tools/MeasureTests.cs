@@ -38,6 +38,13 @@ public class MeasureTests
     }
 
     [Fact]
+    public void Fraction_parse_gives_null_for_a_bad_fraction_and_throws_for_a_bad_shape()
+    {
+        Assert.Null(Fraction.Parse("1/0"));
+        Assert.Throws<FormatException>(() => Fraction.Parse("1/2/3"));
+    }
+
+    [Fact]
     public void Money_rounds_to_cents_and_keeps_sign()
     {
         Assert.Equal(2.35m, (decimal)(Money)2.345m);
