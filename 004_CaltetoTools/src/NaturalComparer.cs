@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Calteto.Tools
 {
@@ -128,11 +129,24 @@ namespace Calteto.Tools
 
         private int CompareNumeric(ReadOnlySpan<char> c1, ReadOnlySpan<char> c2)
         {   
-            // Parses with the current culture. A chunk that does not parse counts as 0.
-            decimal.TryParse(c1, out decimal n1);
-            decimal.TryParse(c2, out decimal n2);
+            // Parses with the invariant culture, so the order does not change with the machine's culture.
+            if (decimal.TryParse(c1, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal n1)
+                && decimal.TryParse(c2, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal n2))
+                return n1.CompareTo(n2);
 
-            return n1.CompareTo(n2);
+            // A chunk that does not parse, such as "1.2.3" or more digits than a decimal holds, is
+            // compared piece by piece between its dots and commas: the longer digit run is larger,
+            // otherwise digit by digit; "1.9.0" comes before "1.10.0".
+            var s1 = c1.ToString().Split('.', ',');
+            var s2 = c2.ToString().Split('.', ',');
+            for (int i = 0; i < s1.Length && i < s2.Length; i++)
+            {
+                var d1 = s1[i].TrimStart('0');
+                var d2 = s2[i].TrimStart('0');
+                int r = d1.Length != d2.Length ? d1.Length.CompareTo(d2.Length) : string.CompareOrdinal(d1, d2);
+                if (r != 0) return Math.Sign(r);
+            }
+            return s1.Length.CompareTo(s2.Length);
         }
 
 

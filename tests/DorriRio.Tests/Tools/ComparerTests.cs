@@ -1,3 +1,4 @@
+using System.Globalization;
 using Calteto.Tools;
 
 namespace DorriRio.Tests.Tools;
@@ -17,6 +18,18 @@ public class ComparerTests
 
         Assert.True(new NumericComparer().Compare(2, 10) < 0);
         Assert.True(new NumericComparer().Compare("2", "10") < 0);
+    }
+
+    [Fact]
+    public void Natural_order_reads_versions_and_ignores_the_machine_culture()
+    {
+        var nc = new NaturalComparer();
+        Assert.True(nc.Compare("v1.9.0", "v1.10.0") < 0);
+
+        var was = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try { Assert.True(nc.Compare("a1.5", "a1.25") > 0); }
+        finally { CultureInfo.CurrentCulture = was; }
     }
 
     [Fact]
