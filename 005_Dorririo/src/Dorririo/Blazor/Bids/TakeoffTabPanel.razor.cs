@@ -77,10 +77,10 @@ namespace DorriRio.Blazor.Bids
             try
             {
                 var snippets = await VM.Locator.Current.Resolve<ScopeSnippetService>().GetScopeSnippets();
-                // Only snippets that match for exclusions (not ancillary-only) are kept. A null
+                // Only snippets that match for scope text (not exclusions-only) are kept. A null
                 // result from the service becomes an empty list, so _scopeSnippets is never null
                 // when it reaches the editor.
-                _scopeSnippets = snippets?.Where(s => BidScopeMarkdown.MatchesSnippet(s, forScope: false, forExclusions: true)).ToList()
+                _scopeSnippets = snippets?.Where(s => BidScopeMarkdown.MatchesSnippet(s, forScope: true, forExclusions: false)).ToList()
                                  ?? new List<scopeSnippet>();
             }
             catch
