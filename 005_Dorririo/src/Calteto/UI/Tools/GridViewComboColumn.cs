@@ -182,7 +182,7 @@ namespace Calteto.UI.Tools
                 EditSettings = null;
                 CellEditTemplate = CreateRowEditTemplate(rowBinding);
                 // Keep the row-context editor off display (re)binds, see CreateCellTemplate.
-                CellTemplate = CreateCellTemplate();
+                CellTemplate = CreateCellTemplate(rowBinding.Path?.Path);
                 return;
             }
 
@@ -248,12 +248,22 @@ namespace Calteto.UI.Tools
         // template combo's own DataContext changes, resolves a different editor instance,
         // and cell edit then targets that editor while the display keeps the original and
         // shows lookup keys.
-        private DataTemplate CreateCellTemplate()
+        private DataTemplate CreateCellTemplate(string rowPath)
         {
             var textBlockFactory = new FrameworkElementFactory(typeof(TextBlock));
             // With no FieldName, the cell shows the row object's own text, from its ToString.
             var path = string.IsNullOrEmpty(FieldName) ? "RowData.Row" : "RowData.Row." + FieldName;
-            textBlockFactory.SetBinding(TextBlock.TextProperty, new Binding(path));
+            if (!string.IsNullOrEmpty(DisplayMemberPath) && DisplayMemberPath != SelectedValueMemberPath)
+            {
+                // The field holds the value member, so the text is the display member of the row
+                // item whose value matches it, as the combo shows it.
+                var text = new MultiBinding { Converter = ComboItemDisplayTextConverter.Instance, ConverterParameter = new[] { SelectedValueMemberPath, DisplayMemberPath } };
+                text.Bindings.Add(new Binding(path));
+                text.Bindings.Add(new Binding(RowItemsPath.ForRowPath(rowPath)));
+                textBlockFactory.SetBinding(TextBlock.TextProperty, text);
+            }
+            else
+                textBlockFactory.SetBinding(TextBlock.TextProperty, new Binding(path));
             // Idle rows don't hit-test: the row template must see the mouse so the grid
             // paints its SelectedACell highlight across the selected row.
             textBlockFactory.SetValue(UIElement.IsHitTestVisibleProperty, false);
@@ -352,7 +362,7 @@ namespace Calteto.UI.Tools
         #endregion
     }
 
-    public sealed class ComboItemDisplayTextConverter : IValueConverter
+    public sealed class ComboItemDisplayTextConverter : IValueConverter, IMultiValueConverter
     {
         public static readonly ComboItemDisplayTextConverter Instance = new ComboItemDisplayTextConverter();
 
@@ -361,7 +371,32 @@ namespace Calteto.UI.Tools
             return value?.ToString() ?? string.Empty;
         }
 
+        /// <summary>
+        /// Values are the stored value and the row's items; the parameter holds the value and
+        /// display member paths. An empty value member path means the item itself is stored. With
+        /// no matching item the stored value's own text is shown.
+        /// </summary>
+        public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            var value = values[0] == DependencyProperty.UnsetValue ? null : values[0];
+            if (parameter is string[] paths && values[1] is System.Collections.IEnumerable items)
+            {
+                foreach (var item in items)
+                {
+                    var itemValue = string.IsNullOrEmpty(paths[0]) ? item : RowItemsPath.Resolve(item, paths[0]);
+                    if (Equals(itemValue, value))
+                        return RowItemsPath.Resolve(item, paths[1])?.ToString() ?? string.Empty;
+                }
+            }
+            return Convert(value, targetType, parameter, culture);
+        }
+
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
         {
             throw new NotSupportedException();
         }
