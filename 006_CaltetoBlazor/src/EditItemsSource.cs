@@ -156,11 +156,11 @@ public class EditItemsSource<T> : IEditItemsSource, IDisposable
         if (CreateSortExpression(prop, direction, sortType) is SortExpression<T> sortExpression)
         {
             currentSorts.SafeAdd(prop, sortExpression);
-            foreach (var se in currentSorts.Values)
-            {
-                if (se is not null)
-                    natsort.Add(se);
-            }
+        }
+        foreach (var se in currentSorts.Values)
+        {
+            if (se is not null)
+                natsort.Add(se);
         }
         // An empty sort set would otherwise sort by the primary sort only; falling back restores
         // the default column or the original order.

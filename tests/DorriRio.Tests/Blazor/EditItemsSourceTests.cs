@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using Calteto.Blazor;
 
@@ -32,5 +33,18 @@ public class EditItemsSourceTests
 
         source.Sort("Mark", null, add: false, SortType.Regular);
         Assert.Equal(["B10", "A", "B9"], shown.Select(r => r.Mark));
+    }
+
+    [Fact]
+    public void Joining_a_column_with_no_direction_keeps_the_current_sorts()
+    {
+        var rows = new ObservableCollection<Row> { new("B10", 1), new("A", 2), new("B9", 2) };
+        var source = new EditItemsSource<Row>(rows);
+        var shown = source.ItemSet()!;
+
+        source.Sort("Mark", ListSortDirection.Descending, add: false, SortType.AlphaNumeric);
+        source.Sort("Quan", null, add: true, SortType.Regular);
+        rows.Add(new("C", 1));
+        Assert.Equal(["C", "B10", "B9", "A"], shown.Select(r => r.Mark));
     }
 }
