@@ -230,13 +230,13 @@ namespace Calteto.UI.Tools
                 // The new column is added to the others before all of them are copied in;
                 // dictionary order decides tie-breaking among them.
                 currentSorts.SafeAdd(prop, sortExp);
+            }
                 
-                foreach (SortExpression<T>? exp in currentSorts.Values)
+            foreach (SortExpression<T>? exp in currentSorts.Values)
+            {
+                if (exp != null)
                 {
-                    if (exp != null)
-                    {
-                        sorter.Add(exp);
-                    }
+                    sorter.Add(exp);
                 }
             }
            
