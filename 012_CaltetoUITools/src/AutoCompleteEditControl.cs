@@ -235,7 +235,16 @@ namespace Calteto.UI.Tools
 
             try
             {
-                var results = await ItemsSearch!(text, token);
+                IEnumerable? results;
+                try
+                {
+                    results = await ItemsSearch!(text, token);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    // A failed search shows as no results.
+                    results = null;
+                }
                 if (token.IsCancellationRequested)
                     return;
 
