@@ -204,8 +204,10 @@ namespace Calteto.UI.Tools
         private void UpdateValue()
         {
             // Assigns Value only when it differs, so the change does not bounce back through
-            // ValuePropertyChanged. When Value is null, it is always reassigned.
-            object newVal = GetValue();
+            // ValuePropertyChanged. When Value is null, it is always reassigned. The new value is
+            // the item's SelectedValuePath member, or the item itself with no path or when the item
+            // is already the Value (see ValuePropertyChanged).
+            object newVal = SelectedValuePath == null || Equals(SelectedItem, Value) ? SelectedItem : SelectedItem?.GetProperty(SelectedValuePath);
             if (!(Value?.Equals(newVal) ?? false))
                 Value = newVal;
         }
