@@ -217,13 +217,14 @@ namespace Calteto.UI.Tools
 
         /// <summary>
         /// Wrapped value lists create their own new entry. Other lists get a default-constructed
-        /// element of the inferred item type.
+        /// element of the inferred item type, except a fixed-size list such as an array, which,
+        /// as in a wrapped value list, gets nothing.
         /// </summary>
         void AddItem(object sender, RoutedEventArgs e)
         {
             if (ItemsSourceView is ValueListView vlv)
                 vlv.AddNew();
-            else
+            else if (!ItemsSourceView.IsFixedSize)
                 ItemsSourceView.Add(Default());
         }
     }
