@@ -203,13 +203,13 @@ namespace Calteto.UI.Tools
         }
 
         /// <summary>
-        /// Does nothing when there is no selection. Otherwise it removes from ItemsSourceView,
-        /// which is the source list unless it was wrapped.
+        /// Does nothing when there is no selection or the list is fixed-size, such as an array.
+        /// Otherwise it removes from ItemsSourceView, which is the source list unless it was wrapped.
         /// </summary>
         void RemoveItem(object sender, RoutedEventArgs e)
         {
             var si = SelectedItem;
-            if (si != null)
+            if (si != null && !ItemsSourceView.IsFixedSize)
             {
                 ItemsSourceView.Remove(si);
             }
