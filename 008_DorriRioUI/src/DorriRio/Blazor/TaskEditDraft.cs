@@ -18,7 +18,8 @@ namespace DorriRio.Blazor;
 /// saves, and reverts when the save fails after writing. Unsaved work is detected by comparing
 /// IsDirty (the draft against the open-time snapshot).
 /// Steps are an ordered collection of description and completed flag. Applying copies them back,
-/// updating original steps in place and adding or removing steps as the list requires.
+/// updating original steps in place, adding or removing steps as the list requires and putting
+/// them in the list's order.
 /// </remarks>
 internal sealed class TaskEditDraft
 {
@@ -436,6 +437,7 @@ internal sealed class TaskEditDraft
     {
         var applied = new HashSet<TaskStep>();
         var added = new List<TaskStep>();
+        var ordered = new List<TaskStep>();
         foreach (var draft in Steps)
         {
             if (_sources.TryGetValue(draft, out var source))
@@ -444,6 +446,7 @@ internal sealed class TaskEditDraft
                 // leaves the tracked document - and its dirty state - alone.
                 WriteStep(draft, source);
                 applied.Add(source);
+                ordered.Add(source);
             }
             else
             {
@@ -455,6 +458,7 @@ internal sealed class TaskEditDraft
                 step.Description = draft.Description ?? string.Empty;
                 step.Completed = draft.Completed ?? false;
                 added.Add(step);
+                ordered.Add(step);
             }
         }
 
@@ -471,6 +475,18 @@ internal sealed class TaskEditDraft
         foreach (var step in added)
         {
             item.AddStep(step);
+        }
+
+        // Puts the steps in the draft's order. A step already in place is left alone, so an
+        // unchanged order does not dirty the document.
+        for (var index = 0; index < ordered.Count; index++)
+        {
+            var currentIndex = item.Steps?.IndexOf(ordered[index]) ?? -1;
+            if (currentIndex >= 0 && currentIndex != index)
+            {
+                item.Steps.RemoveAt(currentIndex);
+                item.Steps.Insert(index, ordered[index]);
+            }
         }
     }
 
