@@ -83,7 +83,8 @@ namespace Dorririo.UI.ViewModels
             BusyService busy,
             ISnackbar snackbar,
             ILocator locator,
-            TeamsGraphService? teamsGraph = null)
+            TeamsGraphService? teamsGraph = null,
+            ISyncService? syncService = null)
         {
             _jobService = jobService;
             _customerService = customerService;
@@ -93,6 +94,7 @@ namespace Dorririo.UI.ViewModels
             _busy = busy;
             _snackbar = snackbar;
             _locator = locator;
+            _syncService = syncService;
             _busy.OnChange += Notify;
         }
 

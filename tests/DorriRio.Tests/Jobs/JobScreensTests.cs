@@ -1,4 +1,6 @@
 using System.Net.Http.Headers;
+using Bunit;
+using Calteto.Blazor;
 using Calteto.Repository;
 using Cards.Documents;
 using Cards.Documents.Authorization;
@@ -9,6 +11,8 @@ using DorriRio.Tests.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Kiota.Abstractions;
+using MudBlazor;
+using MudBlazor.Services;
 
 namespace DorriRio.Tests.Jobs;
 
@@ -216,5 +220,39 @@ public class JobScreensTests : IAsyncLifetime
         Assert.Equal(16m, hours.TotalHours("shop"));    // 8 + 2 OT + 6; "shop" matches "Shop Fab"
         Assert.Equal(4m, hours.TotalHours("field"));    // the April card is after the date
         Assert.Equal(0m, hours.TotalHours("paint"));
+    }
+
+    [Fact]
+    public async Task The_web_job_manager_joins_the_jobs_sync_group_of_the_sync_service_it_is_given_after_a_load()
+    {
+        await SavedJob("Stair rails");
+        var sync = new RecordingSync();
+        await using var ctx = new BunitContext();
+        ctx.Services.AddMudServices();
+        // Built by a container that holds a sync service, as Dorririo.Web's Program registers one.
+        var vm = new ServiceCollection()
+            .AddSingleton(_loc).AddSingleton(_jobs).AddSingleton(new BusinessFunctionService(_tokens, _loc))
+            .AddSingleton(new BidFunctionService(_tokens, _loc)).AddSingleton(new SearchService(_tokens, _loc))
+            .AddSingleton(new BusyService()).AddSingleton(ctx.Services.GetRequiredService<ISnackbar>())
+            .AddSingleton<ISyncService>(sync).AddScoped<Dorririo.UI.ViewModels.JobManagerViewModel>()
+            .BuildServiceProvider().GetRequiredService<Dorririo.UI.ViewModels.JobManagerViewModel>();
+
+        await vm.LoadAsync();
+
+        Assert.Equal("Jobs", sync.Registered?.GroupName);
+    }
+
+    sealed class RecordingSync : ISyncService
+    {
+        public GroupSync? Registered;
+        public Task Initializing => Task.CompletedTask;
+        public Task<bool> RemoveGroupRegistration(GroupSync ur) => Task.FromResult(true);
+        public Task RegisterUpdatesFor(GroupSync gs)
+        {
+            Registered = gs;
+            return Task.CompletedTask;
+        }
+        public event Action<System.Text.Json.JsonDocument>? DocumentUpdated { add { } remove { } }
+        public event Action<System.Text.Json.JsonDocument>? DocumentDeleted { add { } remove { } }
     }
 }
