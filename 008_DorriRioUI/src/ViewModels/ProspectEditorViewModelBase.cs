@@ -66,6 +66,11 @@ public abstract class ProspectEditorViewModelBase : IDisposable, IShellCloseable
 	List<business> _all = [];
 	List<business> _filtered = [];
 	/// <summary>
+	/// Guards _all and _ownIds: sync pushes change them on the sync thread while the UI thread
+	/// loads, filters or reads them.
+	/// </summary>
+	readonly object _listGate = new();
+	/// <summary>
 	/// Ids of records this screen has loaded, added or taken in from sync. HasChanges and
 	/// DiscardChanges use this set so they only see these records. Ids are added but never removed,
 	/// so a record that leaves the list still counts.
@@ -267,20 +272,23 @@ public abstract class ProspectEditorViewModelBase : IDisposable, IShellCloseable
 				// Merges the query results with unsaved new records of this kind, removes
 				// duplicates, drops ids deleted locally but not yet saved, and sorts by name
 				// ignoring case. A null name sorts first.
-				_all = repository.StoreItems(items).Where(b => b is not null)
-					.Concat(repository.NewItems<business>().Where(IsThisKind))
-					.Distinct()
-					.Where(b => !deleted.Contains(b.Id))
-					.OrderBy(b => b.name, StringComparer.OrdinalIgnoreCase)
-					.ToList();
-				Own(_all);
-				HasLoaded = true;
-				ApplyFilter();
-				// Reselects by id, not by reference, because the reload may return new instances.
-				// The contact and communication selections are kept only when the same instance
-				// comes back; otherwise they are cleared. If the id is gone, nothing is selected.
-				var reselected = selectedId is null ? null : _all.FirstOrDefault(b => b.Id == selectedId);
-				if (!ReferenceEquals(reselected, _prospect)) Prospect = reselected;
+				lock (_listGate)
+				{
+					_all = repository.StoreItems(items).Where(b => b is not null)
+						.Concat(repository.NewItems<business>().Where(IsThisKind))
+						.Distinct()
+						.Where(b => !deleted.Contains(b.Id))
+						.OrderBy(b => b.name, StringComparer.OrdinalIgnoreCase)
+						.ToList();
+					Own(_all);
+					HasLoaded = true;
+					ApplyFilter();
+					// Reselects by id, not by reference, because the reload may return new instances.
+					// The contact and communication selections are kept only when the same instance
+					// comes back; otherwise they are cleared. If the id is gone, nothing is selected.
+					var reselected = selectedId is null ? null : _all.FirstOrDefault(b => b.Id == selectedId);
+					if (!ReferenceEquals(reselected, _prospect)) Prospect = reselected;
+				}
 			}
 			catch (Exception x)
 			{
@@ -294,7 +302,7 @@ public abstract class ProspectEditorViewModelBase : IDisposable, IShellCloseable
 	protected bool Owns(business? b)
 	{
 		var id = b?.Id;
-		return id is { Length: > 0 } && _ownIds.Contains(id);
+		lock (_listGate) return id is { Length: > 0 } && _ownIds.Contains(id);
 	}
 
 	void Own(IEnumerable<business> items)
@@ -307,7 +315,7 @@ public abstract class ProspectEditorViewModelBase : IDisposable, IShellCloseable
 
 	protected void RemoveFromList(business b)
 	{
-		_all.Remove(b);
+		lock (_listGate) _all.Remove(b);
 		// Only the backing field is cleared, so no change notice is sent; callers send it
 		// themselves afterwards.
 		if (ReferenceEquals(_prospect, b)) _prospect = null;
@@ -315,14 +323,17 @@ public abstract class ProspectEditorViewModelBase : IDisposable, IShellCloseable
 
 	public void ApplyFilter()
 	{
-		IEnumerable<business> query = _all;
-		if (!String.IsNullOrWhiteSpace(SearchText))
+		lock (_listGate)
 		{
-			// The search text is trimmed but the names are not; matching ignores case using the
-			// invariant culture.
-			query = query.Where(b => b.name.ContainsEX(SearchText.Trim(), StringComparison.InvariantCultureIgnoreCase));
+			IEnumerable<business> query = _all;
+			if (!String.IsNullOrWhiteSpace(SearchText))
+			{
+				// The search text is trimmed but the names are not; matching ignores case using the
+				// invariant culture.
+				query = query.Where(b => b.name.ContainsEX(SearchText.Trim(), StringComparison.InvariantCultureIgnoreCase));
+			}
+			_filtered = query.ToList();
 		}
-		_filtered = query.ToList();
 		Notify();
 	}
 
@@ -347,8 +358,11 @@ public abstract class ProspectEditorViewModelBase : IDisposable, IShellCloseable
 		else prospect.IsVendor = true;
 
 		_locator.Repository().StoreNew(prospect);
-		Own(new[] { prospect });
-		_all.Add(prospect);
+		lock (_listGate)
+		{
+			Own(new[] { prospect });
+			_all.Add(prospect);
+		}
 
 		// The search is cleared so the new record, which has no name yet, shows up in the list.
 		_searchText = String.Empty;
@@ -486,10 +500,13 @@ public abstract class ProspectEditorViewModelBase : IDisposable, IShellCloseable
 		// Undoes pending changes only for records this screen owns. The list is emptied rather
 		// than rebuilt, so a later LoadAsync is needed to show records again.
 		ShellDocumentClose.DiscardPending<business>(_locator, _locator.Repository(), Owns);
-		_all = [];
-		_filtered = [];
-		_prospect = null;
-		_currentContact = null;
+		lock (_listGate)
+		{
+			_all = [];
+			_filtered = [];
+			_prospect = null;
+			_currentContact = null;
+		}
 		Notify();
 	}
 
@@ -514,14 +531,15 @@ public abstract class ProspectEditorViewModelBase : IDisposable, IShellCloseable
 		// makes sure a finished Dispose is seen.
 		if (Volatile.Read(ref _disposed) != 0) return;
 		var id = BusinessNoticeId(doc);
-		if (id is not null) ApplyBusinessUpdated(doc, id);
+		// Applied under the list lock, as the push arrives on the sync thread.
+		if (id is not null) lock (_listGate) ApplyBusinessUpdated(doc, id);
 	}
 
 	void OnDocumentDeleted(JsonDocument doc)
 	{
 		if (Volatile.Read(ref _disposed) != 0) return;
 		var id = BusinessNoticeId(doc);
-		if (id is not null) ApplyBusinessDeleted(id);
+		if (id is not null) lock (_listGate) ApplyBusinessDeleted(id);
 	}
 
 	static string? BusinessNoticeId(JsonDocument? doc)
