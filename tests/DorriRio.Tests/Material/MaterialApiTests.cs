@@ -72,6 +72,12 @@ public class MaterialApiTests(LiveApi api) : SignedInServicesTests(api), IClassF
     }
 
     [Fact]
+    public void A_catalog_kept_before_any_load_does_not_claim_to_be_current()
+    {
+        Assert.Equal(DateTime.MinValue, Get<IMTypeMSizeCache>().ToStorage().TimeStamp);
+    }
+
+    [Fact]
     public async Task New_purchase_orders_count_on_and_their_loaded_items_total_with_tax_and_freight()
     {
         var pos = Get<POService>();

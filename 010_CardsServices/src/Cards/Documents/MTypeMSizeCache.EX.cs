@@ -337,7 +337,8 @@ partial class MTypeMSizeCache
     {
         return new MTypeCacheStorage
         {
-            TimeStamp = lastLoad ?? DateTime.UtcNow.Date,
+            // Before any completed load the snapshot claims no date, so a restore still loads everything.
+            TimeStamp = lastLoad ?? DateTime.MinValue,
             MTypes = rep.Items<mtype>().ToList(),
             Msizes = rep.Items<msize>().ToList()
         };
