@@ -436,9 +436,10 @@ public static class KissEX
             found.jobId = ex.jobId;
             found.drawingId = drawing.Id;
             found.mark = mark;
-            // Quantity and name come from the first detail line seen for this mark; later lines
-            // for the same assembly do not change them.
-            found.quan = k.quantity;
+            // Name comes from the first detail line seen for this mark; later lines for the same
+            // assembly do not change it. Only the main member's line (part mark equal to the
+            // assembly mark) counts assemblies; any other line, or a missing count, makes one.
+            found.quan = k.partMark == k.assemblyMark && k.quantity > 0 ? k.quantity : 1;
             found.name = k.name;
             rep.StoreNew(found);
         }

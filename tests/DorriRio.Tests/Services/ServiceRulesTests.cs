@@ -1,4 +1,7 @@
+using Calteto.Repository;
+using Cards.Documents;
 using Cards.Services;
+using DorriRio.Tests.Repository;
 
 namespace DorriRio.Tests.Services;
 
@@ -30,5 +33,18 @@ public class ServiceRulesTests
         Assert.False(StimulsoftLicenseKey.CoversThisBuild(false, [wpf], built));
         Assert.False(StimulsoftLicenseKey.CoversThisBuild(true, [new StimulsoftLicensedProduct(built, true)], built));
         Assert.False(StimulsoftLicenseKey.CoversThisBuild(true, [new StimulsoftLicensedProduct(built.AddYears(1), false)], built));
+    }
+
+    [Fact]
+    public void Kiss_details_of_an_assembly_without_its_main_member_line_first_keep_their_quantities()
+    {
+        var loc = RepositoryTests.NewLocator(new RepositoryTests.FakeSaveService());
+        var rep = loc.Repository();
+        var extra = new jobExtra { jobId = "job~1" };
+        extra.SetNewId();
+        var kiss = new KissImporterService();
+        kiss.Post(kiss.TransformLines(["D,1,0,B1,p1,4,PL,1/2X6,A36,100,,PLATE", "D,1,0,B1,p2,2,PL,1/4X4,A36,50,,PLATE"]), rep, loc, extra);
+
+        Assert.Equal(new[] { 4, 2 }, rep.Query<part>(p => true).OrderBy(p => p.mark).Select(p => p.quanPer));
     }
 }
