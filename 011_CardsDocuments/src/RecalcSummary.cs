@@ -947,6 +947,7 @@ public class RecalcSummary : SubDocument, IEquatable<RecalcSummary>
         sum.ManualFobTax = sum1.ManualFobTax + sum2.ManualFobTax;
         sum.ManualInstallTax = sum1.ManualInstallTax + sum2.ManualInstallTax;
         sum.ManualProfit = sum1.ManualProfit + sum2.ManualProfit;
+        sum.Adjustment = sum1.Adjustment + sum2.Adjustment;
         sum.AddDetailing(sum1.DetailingCosts);
         sum.AddDetailing(sum2.DetailingCosts);
         sum.SummarizeHours();

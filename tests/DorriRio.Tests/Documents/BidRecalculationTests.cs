@@ -111,4 +111,12 @@ public class BidRecalculationTests
 
         Assert.Equal((100m, 90m), (price.price, price.DisplayPrice));
     }
+
+    [Fact]
+    public void Combining_two_summaries_keeps_their_adjustments_in_the_total()
+    {
+        var combined = new RecalcSummary { Adjustment = 5m } & new RecalcSummary { Adjustment = 7m };
+
+        Assert.Equal(12m, combined.Total);
+    }
 }
