@@ -207,8 +207,8 @@ namespace Cards.Documents
          return total;
       }
       /// <summary>
-      /// Each result overwrites the previous one, so only the last result in Results counts; an
-      /// inactive nest stores an empty total.
+      /// Every result in Results adds its price and weight to the total; an inactive nest stores
+      /// an empty total.
       /// </summary>
       private async Task<BidCalculation> RecalculateNest(ICalcNest nest)
       {
@@ -217,10 +217,10 @@ namespace Cards.Documents
          {
             foreach (var n in nest.Results)
             {
-               total.Fob.NestedMaterial = n.FobPrice();
-               total.Install.NestedMaterial = n.InstallPrice();
-               total.Fob.NestedWeight = n.FobWeight();
-               total.Install.NestedWeight = n.InstallWeight();
+               total.Fob.NestedMaterial += n.FobPrice();
+               total.Install.NestedMaterial += n.InstallPrice();
+               total.Fob.NestedWeight += n.FobWeight();
+               total.Install.NestedWeight += n.InstallWeight();
             }
          }
          nest.Calculation = total;

@@ -505,14 +505,14 @@ public static class calculationEX
         BidCalculation cal = new();
         if (nest.IsActive)
         {
-            // Each result overwrites the previous values rather than adding to them.
+            // Each result adds its price and weight to the nest's total.
             foreach (var mat in nest.Results)
             {
-                cal.Fob.NestedMaterial = mat.FobPrice();
-                cal.Install.NestedMaterial = mat.InstallPrice();
+                cal.Fob.NestedMaterial += mat.FobPrice();
+                cal.Install.NestedMaterial += mat.InstallPrice();
 
-                cal.Fob.NestedWeight = mat.FobWeight();
-                cal.Install.NestedWeight = mat.InstallWeight();
+                cal.Fob.NestedWeight += mat.FobWeight();
+                cal.Install.NestedWeight += mat.InstallWeight();
             }
         }
         nest.Calculation = cal;

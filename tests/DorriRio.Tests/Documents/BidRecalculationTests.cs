@@ -119,4 +119,18 @@ public class BidRecalculationTests
 
         Assert.Equal(12m, combined.Total);
     }
+
+    [Fact]
+    public void A_nest_totals_the_price_of_every_stock_it_uses()
+    {
+        var nest = new bidNest();
+        foreach (var cost in new[] { 100m, 50m })
+        {
+            var stock = new NestedStock(240, 1);
+            stock.SetTotalCost(cost);
+            nest.Results.Add(stock);
+        }
+
+        Assert.Equal(150m, nest.Recalculate().SubTotal);
+    }
 }
