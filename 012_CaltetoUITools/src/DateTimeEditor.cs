@@ -24,10 +24,10 @@ namespace Calteto.UI.Tools {
             }
             set {
                 if (!value.HasValue) return;
-                // A null input is ignored, but the box must already hold a value because .Value is
-                // read. Example: box at 09:15:30, Time set to 14:05 gives the same day at
+                // A null input is ignored. An empty box takes today's date, as DateTimeBox.SetTime
+                // does. Example: box at 09:15:30, Time set to 14:05 gives the same day at
                 // 14:05:00. Milliseconds are dropped.
-                var existing = _box.DateValue.Value;
+                var existing = _box.DateValue ?? DateTime.Now;
                 var v = value.Value;
                 _box.DateValue = new DateTime(existing.Year, existing.Month, existing.Day, v.Hour, v.Minute, v.Second);
                 OnPropertyChanged("Time");
@@ -40,7 +40,7 @@ namespace Calteto.UI.Tools {
             }
             set {
                 if (!value.HasValue) return;
-                var existing = _box.DateValue.Value;
+                var existing = _box.DateValue ?? DateTime.Today;
                 var v = value.Value;
                 _box.DateValue = new DateTime(v.Year, v.Month, v.Day, existing.Hour, existing.Minute, existing.Second);
                 OnPropertyChanged("Date");
