@@ -45,10 +45,10 @@ namespace Cards.Micro
 		private static Dictionary<Type, Dictionary<string, ActionBinding>> multibindings = new();
 		/// <summary>
 		/// One live event subscription per element and event name, so rebinding the same element
-		/// replaces its handler instead of stacking a second one.
+		/// replaces its handler instead of stacking a second one. Elements are held weakly, so a
+		/// closed view and its view model can still be collected.
 		/// </summary>
-		private static IDictionary<(DependencyObject element, string ename), IDisposable> eventBindSubscriptions
-			= new Dictionary<(DependencyObject element, string ename), IDisposable>();
+		private static ConditionalWeakTable<DependencyObject, Dictionary<string, IDisposable>> eventBindSubscriptions = new();
 
 		#endregion
 
@@ -598,15 +598,14 @@ namespace Cards.Micro
 		static void StoreSubscription((DependencyObject element, string ename) key, IDisposable sub)
 		{
 			CancelSubscription(key);
-			eventBindSubscriptions.Add(key, sub);
+			eventBindSubscriptions.GetOrCreateValue(key.element).Add(key.ename, sub);
 		}
 
 		static void CancelSubscription((DependencyObject element, string ename) key)
 		{
-			if (eventBindSubscriptions.ContainsKey(key))
+			if (eventBindSubscriptions.TryGetValue(key.element, out var subs) && subs.Remove(key.ename, out var sub))
 			{
-				eventBindSubscriptions[key].Dispose();
-				eventBindSubscriptions.Remove(key);
+				sub.Dispose();
 			}
 		}
 
