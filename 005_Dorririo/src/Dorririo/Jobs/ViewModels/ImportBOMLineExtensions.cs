@@ -8,12 +8,14 @@ using Calteto.Tools;
 using Calteto.Documents;
 using System.Linq;
 using System;
+using System.Text.RegularExpressions;
 
 public static class ImportBOMLineExtensions
 {
   /// <summary>
-  /// Matched as substrings of the upper-cased description, anywhere in the text. For example, "hex
-  /// nut 3/4" counts as a bolt.
+  /// Matched as substrings of the upper-cased description, anywhere in the text, except the
+  /// two-letter ones, which match only as whole words ("EMBED PLATE" holds no "MB"). For example,
+  /// "hex nut 3/4" counts as a bolt.
   /// </summary>
   static string[] boltstrings = ["BOLT", "MB", "FW", "NUT", "KB", "ANCHOR", "WSHR", "WASHER"];
 
@@ -31,7 +33,7 @@ public static class ImportBOMLineExtensions
       if(x is not null && x.NotEmpty())
         foreach(var bolt in boltstrings)
         {
-          if(x.ToUpper().Contains(bolt))
+          if(bolt.Length > 2 ? x.ToUpper().Contains(bolt) : Regex.IsMatch(x.ToUpper(), $@"\b{bolt}\b"))
             return true;
         }
     }
