@@ -131,7 +131,7 @@ namespace Cards.Documents
             if (previousMinutes < 0) { previousMinutes = 0; }
             var target = tc.GetDtTargetMinutes();
             // Negative delta is the minutes still left before the double-time target; e.g. 600
-            // previous against a 720 target puts DtTimeIn 120 minutes after TimeIn.
+            // previous against a 720 target puts DtTimeIn 120 minutes, plus lunch, after TimeIn.
             var delta = previousMinutes - target;
             if (delta >= 0)
             {
@@ -143,7 +143,9 @@ namespace Cards.Documents
                 // card's adjusted length; otherwise the whole card stays below double time.
                 if (Math.Abs(delta) < tc.AdjustedTotalMinutes)
                 {
-                    tc.DtTimeIn = tc.TimeIn.AddMinutes(Math.Abs(delta));
+                    // Adds lunch minutes as CalculateOtTimeIn does, so the unpaid break does not
+                    // count toward the double-time threshold.
+                    tc.DtTimeIn = tc.TimeIn.AddMinutes(Math.Abs(delta) + tc.LunchMinutes);
                 }
                 else
                 {

@@ -103,6 +103,18 @@ public class TimeCardTests
     }
 
     [Fact]
+    public void Double_time_starts_after_the_lunch_like_overtime()
+    {
+        var card = Card(new employee { Department = "SHOP" }, Wednesday.AddHours(5), Wednesday.AddHours(18).AddMinutes(30));
+        card.Lunch = 0.5m;
+
+        card.DoCalculation();
+
+        Assert.Equal(Wednesday.AddHours(17).AddMinutes(30), card.DtTimeIn);
+        Assert.Equal((8m, 4m, 1m), (card.AdjustedHours, card.OtHours, card.DtHours));
+    }
+
+    [Fact]
     public void A_code_with_no_rate_of_its_own_pays_the_default_rate_plus_its_offset()
     {
         var (loc, emp) = ShopEmployee();
