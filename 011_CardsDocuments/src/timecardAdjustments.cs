@@ -256,7 +256,9 @@ namespace Cards.Documents
             if (tc.HoursType == HoursType.AUTO || tc.HoursType==null)
             {
                 if (previousMinutes < 0) { previousMinutes = 0; }
-                var otTarget = tc.GetOtTargetMinutes();
+                // Overtime may not start after double time, as in CalculateDtTimeIn; on Sunday both
+                // start at once.
+                var otTarget = Math.Min(tc.GetOtTargetMinutes(), tc.GetDtTargetMinutes());
                 var dtTarget = tc.GetDtTargetMinutes();
                 var totalMinutes = tc.TotalMinutes;
                 // Minutes left before overtime after this card; negative means the card crosses
