@@ -273,15 +273,15 @@ namespace Cards.Documents
                 //diff could be positive, but still is OT to start
                 else
                 {
-                    // Only the part up to the overtime target is regular; this can be negative if
-                    // previous minutes already passed it.
-                    diff = otTarget - previousMinutes;
+                    // Only the part up to the overtime target is regular; none if previous minutes
+                    // already passed it.
+                    diff = Math.Max(otTarget - previousMinutes, 0);
                 }
-                var dtDiff = previousMinutes + totalMinutes - dtTarget;
+                var dtDiff = previousMinutes + totalMinutes - Math.Max(dtTarget, previousMinutes);
                 if (dtDiff < 0) {dtDiff = 0;}
-                // Overtime is the minutes above the OT target less those already counted as double
-                // time.
-                var otDiff = previousMinutes + totalMinutes - otTarget - dtDiff;
+                // Overtime is this card's minutes above the OT target less those already counted as
+                // double time.
+                var otDiff = previousMinutes + totalMinutes - Math.Max(otTarget, previousMinutes) - dtDiff;
                 if(otDiff < 0) {otDiff = 0;}
                 tc.Hours = (decimal)diff / 60M;
                 tc.OtHours = (decimal)otDiff / 60M;

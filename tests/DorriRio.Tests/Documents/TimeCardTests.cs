@@ -114,6 +114,23 @@ public class TimeCardTests
         Assert.Equal((8m, 4m, 1m), (card.AdjustedHours, card.OtHours, card.DtHours));
     }
 
+    static timecard AutoTicket(DateTime day, decimal hours) => new()
+    {
+        Department = "SHOP", Ticket = true, HoursType = HoursType.AUTO, TicketHours = hours, TimeIn = day.AddHours(7),
+    };
+
+    [Fact]
+    public void An_auto_ticket_splits_only_its_own_minutes_past_earlier_hours_and_sunday_is_all_double()
+    {
+        var late = AutoTicket(Wednesday, 4m);
+        late.DoCalculation(previousMinutes: 10 * 60);
+        Assert.Equal((0m, 2m, 2m), (late.Hours, late.OtHours, late.DtHours));
+
+        var sunday = AutoTicket(new DateTime(2026, 3, 8), 5m);
+        sunday.DoCalculation();
+        Assert.Equal((0m, 0m, 5m), (sunday.Hours, sunday.OtHours, sunday.DtHours));
+    }
+
     [Fact]
     public void A_code_with_no_rate_of_its_own_pays_the_default_rate_plus_its_offset()
     {
