@@ -72,6 +72,19 @@ public class MaterialApiTests(LiveApi api) : SignedInServicesTests(api), IClassF
     }
 
     [Fact]
+    public async Task A_size_without_its_own_nestable_setting_nests_as_its_type()
+    {
+        var plate = await Saved(new mtype { Aliases = { "PL" }, nestable = Nestable.TWO_DIMENSION });
+        await Saved(new msize { mtypeId = plate.Id, Aliases = { "PL8x10" } });
+        var cache = Get<IMTypeMSizeCache>();
+        await cache.Refresh();
+
+        var mat = new material { type = "PL", size = "PL8x10" };
+        await cache.ValidateSize(mat);
+        Assert.Equal(Nestable.TWO_DIMENSION, mat.Nestable);
+    }
+
+    [Fact]
     public void A_catalog_kept_before_any_load_does_not_claim_to_be_current()
     {
         Assert.Equal(DateTime.MinValue, Get<IMTypeMSizeCache>().ToStorage().TimeStamp);

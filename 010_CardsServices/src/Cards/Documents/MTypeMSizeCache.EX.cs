@@ -215,7 +215,7 @@ partial class MTypeMSizeCache
                 if (size != null)
                 {
                     mat.msizeId = size.Id;
-                    mat.Nestable = size.nestable ?? Nestable.ONE_DIMENSION;
+                    mat.Nestable = size.nestable ?? type.nestable;
                     if (grade.NotEmpty())
                     {
                         // Grades are compared on letters and digits only, so "S355-JR" and "S355

@@ -62,8 +62,8 @@ public partial class MTypeMSizeCache(MSizeService msizes, ILocator loc) : IMType
         {
             mat.msizeId = msz.Id;
             mat.mtypeId = msz.mtypeId;
-            // A size without its own nestable setting is treated as pipe-like.
-            mat.Nestable = msz.nestable ?? Nestable.ONE_DIMENSION;
+            // A size without its own nestable setting takes its type's.
+            mat.Nestable = msz.nestable ?? (await FindMType(mat))!.nestable;
         }
         else
             mat.Nestable = Nestable.EA;
