@@ -62,11 +62,12 @@ public static class CardsImportExtensions
         p.SetNewId();
         p.assemblyId = asm.Id;
         p.jobId = asm.jobId;
-        // Stored before Update and ConjurePartDef run, so the part already exists with ids but
-        // without mark, size or length.
+        // Stored first, so a new definition is stored beside it. Type, size, grade and length
+        // live on the definition, so the one for the mark is linked before Update sets them.
         rep.StoreNew(p);
+        p.mark = d.mark;
+        p.def = p.ConjurePartDef(loc);
         d.Update(p, asm, con);
-        p.ConjurePartDef(loc);
         return p;
     }
 

@@ -84,7 +84,10 @@ public class CardsImporterService
                             if (p == null)
                                 p = cp.Transform(a, rep, loc, profileConverter);
                             else
+                            {
+                                p.def ??= p.ConjurePartDef(loc);
                                 cp.Update(p, a, profileConverter);
+                            }
                         }
                     }
                 }

@@ -356,8 +356,9 @@ public class kissLineAttribute : Attribute
 public static class KissEX
 {
     /// <summary>
-    /// Creates and stores the part before filling it, so the stored copy holds only ids until it is
-    /// saved again elsewhere.
+    /// Creates and stores the part before filling it, so a new definition is stored beside it. Type,
+    /// size, grade and length live on the definition, so the one for the mark is linked before
+    /// Update sets them.
     /// </summary>
     public static part Transform(this kissDetail d, assembly asm, IRepository rep, ILocator loc)
     {
@@ -366,8 +367,9 @@ public static class KissEX
         part.assemblyId = asm.Id;
         part.jobId = asm.jobId;
         rep.StoreNew(part);
+        part.mark = d.partMark;
+        part.def = part.ConjurePartDef(loc);
         d.Update(part, asm);
-        part.ConjurePartDef(loc);
         return part;
     }
 

@@ -120,6 +120,7 @@ namespace Cards.Services
                                     // only on parts that already existed.
                                     break;
                                 }
+                                newp.def ??= newp.ConjurePartDef(loc);
                                 KissEX.Update(p, newp, asm);
                             }
                             break;
@@ -133,6 +134,7 @@ namespace Cards.Services
                             }
                             else
                             {
+                                np.def ??= np.ConjurePartDef(loc);
                                 KissEX.Update(p, np, asm);
                             }
                             break;

@@ -15,6 +15,7 @@ public class EmptyCatalog : DispatchProxy
     {
         "Loading" or "ValidateSize" or "SetMSize" => Task.CompletedTask,
         "FindMSize" => Task.FromResult<msize?>(null),
+        "GetMTypeAliases" => Task.FromResult<IEnumerable<string>>([]),
         _ => throw new NotSupportedException(method.Name),
     };
 }

@@ -1,7 +1,9 @@
 using Calteto.Repository;
 using Cards.Documents;
 using Cards.Services;
+using DorriRio.Tests.Documents;
 using DorriRio.Tests.Repository;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace DorriRio.Tests.Services;
 
@@ -46,5 +48,20 @@ public class ServiceRulesTests
         kiss.Post(kiss.TransformLines(["D,1,0,B1,p1,4,PL,1/2X6,A36,100,,PLATE", "D,1,0,B1,p2,2,PL,1/4X4,A36,50,,PLATE"]), rep, loc, extra);
 
         Assert.Equal(new[] { 4, 2 }, rep.Query<part>(p => true).OrderBy(p => p.mark).Select(p => p.quanPer));
+        Assert.Equal(new[] { "1/2X6", "1/4X4" }, rep.Query<part>(p => true).OrderBy(p => p.mark).Select(p => p.PartDef(loc).size));
+    }
+
+    [Fact]
+    public async Task A_part_new_from_a_cards_import_keeps_its_size_grade_and_length_on_its_definition()
+    {
+        var loc = RepositoryTests.NewLocator(new RepositoryTests.FakeSaveService(), s => s.AddSingleton(EmptyCatalog.Create()));
+        var rep = loc.Repository();
+        var extra = new jobExtra { jobId = "job~1" };
+        extra.SetNewId();
+        var cp = new CPart { mark = "p1", quan = 2, profile = "W8x10", grade = "A992", length = "10'" };
+        await new CardsImporterService().Post([new CDrawing { number = "1", Assemblies = { new CAssembly { mark = "B1", quan = 1, Parts = { cp } } } }], rep, loc, extra);
+
+        var def = Assert.Single(rep.Query<part>(p => true)).PartDef(loc);
+        Assert.Equal(("p1", "W8x10", "A992", 3840), (def.mark, def.size, def.grade, def.length));
     }
 }
