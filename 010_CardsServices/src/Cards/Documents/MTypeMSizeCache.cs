@@ -57,13 +57,14 @@ public partial class MTypeMSizeCache(MSizeService msizes, ILocator loc) : IMType
     /// </summary>
     public async Task SetMSize(IMaterial mat)
     {
-        var msz = await FindMSize(mat);
+        var type = await FindMType(mat);
+        var msz = await FindMSize(mat, type);
         if (msz != null)
         {
             mat.msizeId = msz.Id;
             mat.mtypeId = msz.mtypeId;
             // A size without its own nestable setting takes its type's.
-            mat.Nestable = msz.nestable ?? (await FindMType(mat))!.nestable;
+            mat.Nestable = msz.nestable ?? type!.nestable;
         }
         else
             mat.Nestable = Nestable.EA;
